@@ -1,0 +1,166 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+
+namespace Lanraro;
+
+public sealed partial class ClipPlayer : IDisposable
+{
+    private sealed partial class anm
+    {
+        /// <summary>
+        /// Clearing resumeAfterDrag here means EndScrub does not restart playback after a drag.
+        /// </summary>
+        internal void OnScrubDragStarted(object sender, DragStartedEventArgs e)
+        {
+            kze.Pause();
+            kze.scrubbing = true;
+            kze.resumeAfterDrag = false;
+        }
+
+        internal void OnScrubDragCompleted(object sender, DragCompletedEventArgs e)
+        {
+            kze.EndScrub();
+        }
+
+        internal void OnTrimLayerSizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            kzi();
+        }
+
+        internal void OnEditClick(object sender, RoutedEventArgs e)
+        {
+            kze.Pause();
+            kze.trimMode = !kze.trimMode;
+            if (kze.trimMode)
+            {
+                kze.Seek(kze.trimStart);
+            }
+            var visibility = kze.trimMode ? Visibility.Visible : Visibility.Collapsed;
+            kze.trimLabel.Visibility = visibility;
+            save.Visibility = visibility;
+            kze.trimCanvas.Visibility = visibility;
+            edit.Content = kze.trimMode ? "Done editing" : "✂  Edit clip";
+            kzi();
+        }
+
+        internal async void OnSaveClick(object sender, RoutedEventArgs e)
+        {
+            kze.Pause();
+            save.IsEnabled = false;
+            try
+            {
+                var preferences = kze.playbackPreferences == null
+                    ? new Preferences()
+                    : Store.Read<Preferences>(Path.Combine(Path.GetDirectoryName(kze.playbackPreferences)!, "settings.json"), new Preferences());
+                var folder = !string.IsNullOrEmpty(kze.clip.PublicRoot)
+                    ? kze.clip.PublicRoot
+                    : string.IsNullOrWhiteSpace(preferences.ClipFolder)
+                        ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "Lanraro")
+                        : preferences.ClipFolder;
+                var cut = await LibraryCut.Save(kze.clip, folder, kze.trimStart, kze.trimEnd, preferences.PreferredMonitor);
+                kze.CutSaved?.Invoke(cut);
+                kze.Notice?.Invoke("Cut saved");
+                if (preferences.DeleteOriginalAfterCut)
+                {
+                    // The player is disposed before the original clip is deleted. The disposed
+                    // check stops a second Dispose.
+                    if (!kze.disposed)
+                    {
+                        kze.Dispose();
+                    }
+                    ClipLibrary.Delete(kze.clip, folder);
+                }
+            }
+            catch (Exception ex)
+            {
+                kze.Notice?.Invoke("Cut couldn't be saved: " + ex.Message);
+                Store.Log(ex.ToString());
+            }
+            finally
+            {
+                // Re-enabled on success and on failure, so a failed save can be retried.
+                save.IsEnabled = true;
+            }
+        }
+    }
+
+    private sealed class TrimHandleScope
+    {
+        public Thumb handle = null!;
+        public anm editor = null!;
+
+        internal void OnHandleDragDelta(object sender, DragDeltaEventArgs e)
+        {
+            var player = editor.kze;
+            // Converts the handle's pixel drag into seconds of clip time. The 24 px are taken off
+            // the layer width, and a floor of 1 keeps the divisor positive when the layer is
+            // narrower. Example: a 60 s clip on a 624 px layer gives 600 px, so a 10 px drag moves
+            // 1 s.
+            double delta = e.HorizontalChange / Math.Max(1d, editor.layer.ActualWidth - 24d) * player.clip.Duration;
+            bool isStart = ReferenceEquals(handle, editor.start);
+            if (isStart)
+            {
+                // The start handle stays at least 0.1 s before the end. If the end is already
+                // below 0.1 s, the upper bound is held at zero so that Clamp never gets a maximum
+                // below its minimum.
+                player.trimStart = Math.Clamp(player.trimStart + delta, 0d, Math.Max(0d, player.trimEnd - 0.1));
+            }
+            else
+            {
+                // The end handle stays at least 0.1 s after the start but never past the clip
+                // duration. The lower bound is capped at the duration for the same reason.
+                player.trimEnd = Math.Clamp(player.trimEnd + delta, Math.Min(player.clip.Duration, player.trimStart + 0.1), player.clip.Duration);
+            }
+            player.ScrubTo(isStart ? player.trimStart : player.trimEnd);
+            editor.kzi();
+        }
+    }
+
+    private sealed class SnapshotScope
+    {
+        public string root = null!;
+        public ClipPlayer owner = null!;
+
+        internal void SaveSnapshot(FrameworkElement element, string name)
+        {
+            element.UpdateLayout();
+            var bitmap = new RenderTargetBitmap(
+                Math.Max(1, (int)Math.Ceiling(element.ActualWidth)),
+                Math.Max(1, (int)Math.Ceiling(element.ActualHeight)),
+                96d, 96d, PixelFormats.Pbgra32);
+            var visual = new DrawingVisual();
+            using (var context = visual.RenderOpen())
+            {
+                // The element is drawn through a VisualBrush at the origin, so its own offset
+                // inside its parent does not shift the snapshot.
+                context.DrawRectangle(new VisualBrush(element), null, new Rect(0d, 0d, element.ActualWidth, element.ActualHeight));
+            }
+            bitmap.Render(visual);
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(bitmap));
+            using var stream = File.Create(Path.Combine(root, name + ".png"));
+            encoder.Save(stream);
+        }
+
+        internal async Task WaitForVideoReady()
+        {
+            var clock = Stopwatch.StartNew();
+            // Polls every 20 ms for up to 10 s. It waits until preparation is finished and every
+            // screen reports a nonzero natural video width.
+            while ((owner.preparing || owner.screens.Any(s => s.NaturalVideoWidth == 0)) && clock.Elapsed.TotalSeconds < 10d)
+            {
+                await Task.Delay(20);
+            }
+            // Checked again after the loop, because the loop also ends when the 10 s run out.
+            ejh(!owner.preparing && owner.screens.All(s => s.NaturalVideoWidth > 0), "Native video did not become ready.");
+        }
+    }
+}
