@@ -10,7 +10,7 @@ global using System.Diagnostics;
 global using System.Net.Http;
 global using System.Threading;
 global using System.Windows.Controls;
-global using System.Windows.Forms;
+global using Screen = System.Windows.Forms.Screen;
 global using System.Windows.Media;
 global using System.Threading.Tasks;
 global using System.Windows.Threading;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -8,6 +9,37 @@ public record Track(string Name, string File, double Start = 0)
  public bool DefaultMix { get; init; }
  public string Role { get; init; } = "";
  public string DeviceId { get; init; } = "";
+}
+
+/// <summary>A saved clip, kept as clip.json in its archive, staging or public folder.</summary>
+public class Clip
+{
+ public string Id { get; set; } = Guid.NewGuid().ToString("N"); public string Name { get; set; } = ""; public string Kind { get; set; } = ""; public string Category { get; set; } = ""; public DateTime Created { get; set; } = DateTime.Now; public double Duration { get; set; }
+ public List<Track> Videos { get; set; } = []; public List<Track> Audio { get; set; } = []; public bool SeparateAudioTracks { get; set; } public bool Favorite { get; set; } public string PublicRoot { get; set; } = ""; public List<string> PublicFiles { get; set; } = []; public string ParentClipId { get; set; } = "";
+ /// <summary>The metadata folder, set again after every read.</summary>
+ [JsonIgnore] public string Folder { get; set; } = "";
+ /// <summary>Bytes of the clip's media files that exist on disk.</summary>
+ [JsonIgnore] public long Size => Videos.Concat(Audio).Select(t => Path.Combine(Folder, t.File)).Concat(PublicFiles).Distinct(StringComparer.OrdinalIgnoreCase).Where(File.Exists).Sum(f => new FileInfo(f).Length);
+}
+
+/// <summary>A user's capture and interface settings, kept in users/&lt;user&gt;/settings.json.</summary>
+public class Preferences
+{
+ public int ReplaySeconds { get; set; } = 30; public int BufferSeconds { get; set; } = 600; public bool ReplayOnlyNew { get; set; } public int Fps { get; set; } = 60; public int Quality { get; set; } = 23; public string Encoder { get; set; } = "Auto"; public string Codec { get; set; } = "H.264"; public int Resolution { get; set; } public int BitrateMbps { get; set; }
+ public string ClipFolder { get; set; } = ""; public string ExportFolder { get; set; } = ""; public string PreferredMonitor { get; set; } = "Monitor 1";
+ public bool AutoBuffer { get; set; } = true; public bool StartWithWindows { get; set; } = true; public bool NotificationSounds { get; set; } = true; public bool StartMinimized { get; set; } public bool MinimizeToTray { get; set; } public bool SeparateAudioTracks { get; set; } public bool DeleteOriginalAfterCut { get; set; } public bool DiscordPresence { get; set; } public bool InterfaceBold { get; set; } public bool ReducedMotion { get; set; } public bool HideFriends { get; set; }
+ public List<string> ReplayKeys { get; set; } = ["Alt+F10"]; public List<string> RecordKeys { get; set; } = ["Alt+F9"]; public List<string> ScreenshotKeys { get; set; } = ["Alt+F1"];
+ public List<string> DisabledDisplays { get; set; } = []; public List<string> DisabledAudio { get; set; } = []; public List<string>? EnabledAudio { get; set; } public List<string> ExtraSystemAudio { get; set; } = [];
+ public string InterfaceFont { get; set; } = ""; public string InterfaceFontFile { get; set; } = ""; public double InterfaceScale { get; set; } = 1; public string ButtonShape { get; set; } = "NEW"; public int DefaultsRevision { get; set; }
+ /// <summary>A null EnabledAudio means the default devices, less the disabled ones; a list names exactly the captured ones.</summary>
+ public bool CapturesAudio(string endpointId) => EnabledAudio is null ? !DisabledAudio.Contains(endpointId) : EnabledAudio.Contains(endpointId);
+ /// <summary>Throws when one key combination is bound to two actions.</summary>
+ public void Validate()
+ {
+  var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+  foreach (string key in ReplayKeys.Concat(RecordKeys).Concat(ScreenshotKeys).Where(k => !string.IsNullOrWhiteSpace(k)))
+   if (!used.Add(key.Replace(" ", ""))) throw new ArgumentException($"{key} is used for two actions.");
+ }
 }
 
 public class Account
