@@ -18,7 +18,7 @@ namespace Lanraro;
 public static class AppUpdates
 {
     public const string FeedUrl = "https://updates.example/lanraro-updates/manifest.json";
-    internal static readonly AppRelease CurrentRelease70 = new()
+    internal static readonly AppRelease CurrentRelease = new()
     {
         Version = "2.3.0",
         DisplayVersion = "2.3",

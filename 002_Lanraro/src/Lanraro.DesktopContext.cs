@@ -258,3 +258,15 @@ public sealed class DesktopContext : IDisposable
         }
     }
 }
+
+/// <summary>One identity per game, whatever the spelling: launchers, stores and executables name
+/// the same game with trademark signs, spaces and other cases.</summary>
+public static class GameIdentity
+{
+    /// <summary>Letters and digits only, lower-cased: "Rocket League®" gives "rocketleague".</summary>
+    public static string Key(string name) => new string((name ?? "").Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+    /// <summary>The name shown for a game: without trademark signs and with single spaces, so aliases merge.</summary>
+    public static string Canonical(string name) => Regex.Replace(Regex.Replace(name ?? "", "[®™©]", ""), @"\s+", " ").Trim();
+    /// <summary>Anti-cheat services, bootstrappers, crash reporters and helpers that run beside a game.</summary>
+    public static bool Helper(string executable) => Regex.IsMatch(Path.GetFileNameWithoutExtension(executable), @"anticheat|_eac|^eac|battleye|^beservice|bootstrap|helper|crash(handler|report)", RegexOptions.IgnoreCase);
+}

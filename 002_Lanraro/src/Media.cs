@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Runtime.InteropServices;
 namespace Lanraro;
 public static class Media
 {
@@ -169,5 +170,33 @@ public static class Media
         // existing destination. The partial file is deleted on failure.
         try{await Run(arguments);File.Move(temp,destination,true);}
         catch{if(File.Exists(temp))File.Delete(temp);throw;}
+    }
+}
+/// <summary>Every process Media starts ends with the program: on Windows a job object kills them when
+/// its handle closes, even when the program itself is killed; Close also kills the ones still running.</summary>
+public static class ProcessJob
+{
+    [DllImport("kernel32.dll",CharSet=CharSet.Unicode)] static extern nint CreateJobObject(nint attributes,string? name);
+    [DllImport("kernel32.dll")] static extern bool SetInformationJobObject(nint job,int kind,byte[] info,int length);
+    [DllImport("kernel32.dll")] static extern bool AssignProcessToJobObject(nint job,nint process);
+    [DllImport("kernel32.dll")] static extern bool CloseHandle(nint handle);
+    static readonly List<Process> running=new();
+    static nint job=OperatingSystem.IsWindows()?Create():0;
+    static nint Create()
+    {
+        // JOBOBJECT_EXTENDED_LIMIT_INFORMATION (kind 9) with JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE
+        // (0x2000) in LimitFlags, which follows the two 8-byte time limits.
+        nint handle=CreateJobObject(0,null);var info=new byte[IntPtr.Size==8?144:112];BitConverter.TryWriteBytes(info.AsSpan(16),0x2000);
+        SetInformationJobObject(handle,9,info,info.Length);return handle;
+    }
+    public static void Add(Process process)
+    {
+        lock(running){running.RemoveAll(p=>{try{return p.HasExited;}catch{return true;}});running.Add(process);}
+        if(job!=0)AssignProcessToJobObject(job,process.Handle);
+    }
+    public static void Close()
+    {
+        lock(running){foreach(var p in running)try{if(!p.HasExited)p.Kill(true);}catch{}running.Clear();}
+        if(job!=0){CloseHandle(job);job=0;}
     }
 }

@@ -119,7 +119,7 @@ public static class Store
   string name = Path.GetFileName(path);
   return name == "settings.json" || name == "account.json";
  }
- public static T Read<T>(string path, T fallback)
+ public static T Read<T>(string path, T fallback = default!)
  {
   // Durable files fall back to the backup; other files get one try, then the fallback.
   foreach (string candidate in DurableSettings(path) ? new[] { path, path + ".bak" } : new[] { path })
