@@ -208,3 +208,36 @@ public sealed class CaptureNotifications:IDisposable{
  }
  public void Dispose(){disposed=true;closeTimer.Stop();popup?.Close();popup=null;sound?.Dispose();sound=null;}
 }
+
+/// <summary>Places notices over the game: on the screen it runs on, and above its topmost window.</summary>
+static class GameNotices70
+{
+ [System.Runtime.InteropServices.DllImport("user32.dll")]private static extern nint GetForegroundWindow();
+ [System.Runtime.InteropServices.DllImport("user32.dll")]private static extern nint GetWindow(nint h,uint command);
+ [System.Runtime.InteropServices.DllImport("user32.dll")]private static extern bool SetWindowPos(nint h,nint after,int x,int y,int width,int height,uint flags);
+ internal static Screen? ForegroundScreen(){nint h=GetForegroundWindow();return h==0?null:Screen.FromHandle(h);}
+ /// <summary>
+ /// Moves a notice from the primary work area to the same corner of the game's screen; on the
+ /// primary screen the placement stays as it is.
+ /// </summary>
+ internal static void Follow(Window notice,Screen? screen,bool alert){
+  if(screen is null||screen.Primary)return;
+  var dpi=VisualTreeHelper.GetDpi(notice);var area=screen.WorkingArea;
+  notice.Left=area.Left/dpi.DpiScaleX+(alert?18:2);
+  notice.Top=alert&&notice.ActualHeight>0?area.Bottom/dpi.DpiScaleY-notice.ActualHeight-18:area.Top/dpi.DpiScaleY+(alert?18:64);
+ }
+ /// <summary>
+ /// A game that sets its own topmost flag again covers the notice, so the notice moves back to the
+ /// top of the topmost band every 100 ms while it is open, without taking activation.
+ /// </summary>
+ internal static void KeepOnTop(Window notice){
+  var timer=new WpfTimer{Interval=TimeSpan.FromMilliseconds(100)};
+  timer.Tick+=(_,_)=>{nint h=new System.Windows.Interop.WindowInteropHelper(notice).Handle;if(h!=0)SetWindowPos(h,-1,0,0,0,0,0x13);};
+  notice.Closed+=(_,_)=>timer.Stop();timer.Start();
+ }
+ /// <summary>True when upper comes before lower in the z-order, walking down from upper.</summary>
+ internal static bool IsAbove(nint upper,nint lower){
+  for(nint h=GetWindow(upper,2);h!=0;h=GetWindow(h,2))if(h==lower)return true;
+  return false;
+ }
+}

@@ -77,7 +77,7 @@ public sealed class Engine : IAsyncDisposable
                         // The probe grabs one frame through the duplication source with an 8 s
                         // limit. Only if that succeeds is the display marked for upgrade. The
                         // marker is consumed by RefreshDevices, which then rebuilds that capture.
-                        await Media.Run(["-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", DisplayCapture65.Source(c.Capture.Index70, c.Bounds, 30, true), "-frames:v", "1", "-f", "null", "-"], null, 8000);
+                        await Media.Run(["-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", DisplayCapture.Source(c.Capture.Index, c.Bounds, 30, true), "-frames:v", "1", "-f", "null", "-"], null, 8000);
                         upgrade70[c.Id] = 0;
                         Store.Log(c.Capture.Name + ": desktop duplication available again, leaving GDI fallback");
                         QueueRefresh(false);
@@ -95,7 +95,7 @@ public sealed class Engine : IAsyncDisposable
         // A refresh is queued when a display's bounds moved or its duplication was invalidated and
         // the capture died. The disposal and invalid-operation exceptions are swallowed because
         // this timer can fire while Cleanup is tearing things down.
-        try { TryUpgrade70(); if (displaySnapshot65.Any(p => DisplayCapture65.Bounds(p.Id, p.Bounds) != p.Bounds || (p.Capture.DuplicationInvalidated65 && !p.Capture.IsLive))) QueueRefresh(false); }
+        try { TryUpgrade70(); if (displaySnapshot65.Any(p => DisplayCapture.Bounds(p.Id, p.Bounds) != p.Bounds || (p.Capture.DuplicationInvalidated && !p.Capture.IsLive))) QueueRefresh(false); }
         catch (ObjectDisposedException) { } catch (InvalidOperationException) { }
     }
 
@@ -132,13 +132,13 @@ public sealed class Engine : IAsyncDisposable
             try
             {
                 var screens = Forms.Screen.AllScreens;
-                var selected = screens.Select((d, i) => (Screen: d, Index: i, Bounds: DisplayCapture65.Bounds(d))).Where(x => !Settings.DisabledDisplays.Contains(x.Screen.DeviceName)).ToList();
+                var selected = screens.Select((d, i) => (Screen: d, Index: i, Bounds: DisplayCapture.Bounds(d))).Where(x => !Settings.DisabledDisplays.Contains(x.Screen.DeviceName)).ToList();
                 foreach (var id in displayDevices.Keys.ToArray())
                 {
                     var device = displayDevices[id];
                     var selectedMatch = selected.FirstOrDefault(x => x.Screen.DeviceName == id);
                     var configurationChanged = selectedMatch.Screen is null || selectedMatch.Bounds != device.Bounds;
-                    var framesStale = !device.Capture.HasRecentFrames55;
+                    var framesStale = !device.Capture.HasRecentFrames;
                     var upgradeRequested = upgrade70.TryRemove(id, out _);
                     if (force || configurationChanged || framesStale || upgradeRequested)
                     {
@@ -147,7 +147,7 @@ public sealed class Engine : IAsyncDisposable
                         // its own counts as a failure. The count is capped at 2, so a screen that
                         // stays silent settles on the second fallback and does not climb without
                         // bound.
-                        if (force || configurationChanged || upgradeRequested || device.Capture.DuplicationInvalidated65) { displayFailures55.Remove(id); }
+                        if (force || configurationChanged || upgradeRequested || device.Capture.DuplicationInvalidated) { displayFailures55.Remove(id); }
                         else if (framesStale) displayFailures55[id] = Math.Min(2, displayFailures55.GetValueOrDefault(id) + 1);
                         await device.Capture.Stop(); displayDevices.Remove(id);
                     }
@@ -253,7 +253,7 @@ public sealed class Engine : IAsyncDisposable
             // below, on this thread, in enumeration order.
             var results = await Task.WhenAll(screens.Select(async item =>
             {
-                var bounds = DisplayCapture65.Bounds(item.d);
+                var bounds = DisplayCapture.Bounds(item.d);
                 var capture = new VideoCapture($"Monitor {item.i + 1}", Path.Combine(session, "video" + item.i), clock);
                 try
                 {
@@ -379,7 +379,7 @@ public sealed class Engine : IAsyncDisposable
     }
     private async Task ReplayWithRecovery55(int seconds)
     {
-        if (Videos.Count == 0 || displayDevices.Values.Any(x => !x.Capture.HasRecentFrames55)) await RefreshDevices();
+        if (Videos.Count == 0 || displayDevices.Values.Any(x => !x.Capture.HasRecentFrames)) await RefreshDevices();
         if (Videos.Count == 0) throw new IOException("Desktop capture is reconnecting. Try saving again when capture is ready.");
         var end = CaptureSeconds44;
         var loss = videos.Min(v => v.FirstFrameStart);
@@ -474,7 +474,7 @@ public sealed class Engine : IAsyncDisposable
                 if (copy) { args.AddRange(["-c:v", "copy"]); }
                 else {
                 args.AddRange(["-vf", gpu ? $"scale_cuda={c.Width}:{c.Height}:format=yuv420p" : $"scale={c.Width}:{c.Height},format=yuv420p"]);
-                args.AddRange(Media.Encoding(Encoder!, Settings.Quality, Settings.Fps, Settings.BitrateMbps, c.Width, c.Height, forceH264: category == "Desktop")); }
+                args.AddRange(Media.Encoding(Encoder!, Settings.Quality, Settings.Fps, Settings.BitrateMbps, c.Width, c.Height, desktop: category == "Desktop")); }
                 args.AddRange(["-an", "-movflags", "+faststart", Path.Combine(scratch, file)]);
                 async Task RunVideoJob()
                 {
@@ -562,7 +562,7 @@ public sealed class Engine : IAsyncDisposable
         try
         {
             if (displayDevices.Count == 0 || retryMissingDisplays55
-                || displayDevices.Any(p => DisplayCapture65.Bounds(p.Key, p.Value.Bounds) != p.Value.Bounds || !p.Value.Capture.HasRecentFrames55)
+                || displayDevices.Any(p => DisplayCapture.Bounds(p.Key, p.Value.Bounds) != p.Value.Bounds || !p.Value.Capture.HasRecentFrames)
                 || audioDevices.Values.Any(a => !a.IsLive)) QueueRefresh(false);
             // Segments are kept for the buffer length plus 4 s of slack. An active recording or a
             // pending save pulls the cutoff back to 2 s before its start.
@@ -649,7 +649,7 @@ public sealed class Engine : IAsyncDisposable
             timing.Add((p.To - p.From, i + 1 < pieces.Count ? Math.Max(0, pieces[i + 1].From - p.To) : 0));
         }
         args.AddRange(["-filter_complex", MergeFilter70(timing, width, height, fps), "-map", "[merged]"]);
-        args.AddRange(Media.Encoding(Encoder!, Settings.Quality, fps, Settings.BitrateMbps, width, height, forceH264: category == "Desktop"));
+        args.AddRange(Media.Encoding(Encoder!, Settings.Quality, fps, Settings.BitrateMbps, width, height, desktop: category == "Desktop"));
         var output = Path.Combine(scratch, file); args.AddRange(["-an", "-movflags", "+faststart", output]);
         double total = pieces[^1].To - pieces[0].From;
         async Task Run()
@@ -679,5 +679,27 @@ public sealed class Engine : IAsyncDisposable
         {
             transition.Release();
         }
+    }
+}
+
+/// <summary>
+/// Each video track's first frame, cached beside the clip's metadata, so the player can show it as a
+/// poster while the track opens. Saves warm the cache; the player fills what is missing.
+/// </summary>
+static class FirstFrame66
+{
+    internal static string PathFor(Clip clip, Track track) => Path.Combine(clip.Folder, "first-frame-" + Path.GetFileNameWithoutExtension(track.File) + ".png");
+    internal static ImageSource Read(string path)
+    {
+        using var stream = File.OpenRead(path);
+        var image = new BitmapImage(); image.BeginInit(); image.CacheOption = BitmapCacheOption.OnLoad; image.StreamSource = stream; image.EndInit(); image.Freeze();
+        return image;
+    }
+    internal static void Write(string path, byte[] data) { File.WriteAllBytes(path + ".tmp", data); File.Move(path + ".tmp", path, true); }
+    internal static async Task Warm(Clip clip)
+    {
+        foreach (var track in clip.Videos.Where(t => !File.Exists(PathFor(clip, t))))
+            try { await Media.Run(["-y", "-hide_banner", "-loglevel", "error", "-i", Path.Combine(clip.Folder, track.File), "-frames:v", "1", PathFor(clip, track)], timeout: 30000); }
+            catch (Exception error) { Store.Log("First frame: " + error.Message); }
     }
 }

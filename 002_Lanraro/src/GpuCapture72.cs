@@ -20,7 +20,7 @@ internal static class GpuCapture72Probe {
         var results = new List<object>();
         foreach (var (name, encoder, fps) in new[] { ("hevc60", "hevc_nvenc", 60), ("h26460", "h264_nvenc", 60), ("hevc120", "hevc_nvenc", 120) }) {
             var captureClock = Stopwatch.StartNew();
-            var bounds = DisplayCapture65.Bounds(System.Windows.Forms.Screen.AllScreens[0]);
+            var bounds = DisplayCapture.Bounds(System.Windows.Forms.Screen.AllScreens[0]);
             using var capture = new VideoCapture("Probe " + name, Path.Combine(root, name), captureClock);
             List<Segment> segments = [];
             try {
@@ -29,7 +29,7 @@ internal static class GpuCapture72Probe {
                 await capture.Start(0, bounds, encoder, preferences, false);
                 // The flag file inverts the expectation: with it present the video-processor path
                 // must not be used.
-                if (capture.UsesVideoProcessor72 == expectedFallback) throw new Exception("Unexpected capture conversion path: " + capture.Error);
+                if (capture.UsesVideoProcessor == expectedFallback) throw new Exception("Unexpected capture conversion path: " + capture.Error);
                 await Task.Delay(3500);
                 segments = capture.Segments();
                 // At least three segments are needed so the second-to-last is a finished one.
@@ -47,7 +47,7 @@ internal static class GpuCapture72Probe {
                 // A full decode to the null muxer catches corrupt frames that the probe alone
                 // would not.
                 await Media.Run(["-v", "error", "-i", video.File, "-f", "null", "-"]);
-                results.Add(new { name, ok = true, gpu = capture.UsesVideoProcessor72, width = capture.EncodedWidth, height = capture.EncodedHeight, segments = segments.Count, stream = System.Text.Json.JsonSerializer.Deserialize<object>(stream.GetRawText())! });
+                results.Add(new { name, ok = true, gpu = capture.UsesVideoProcessor, width = capture.EncodedWidth, height = capture.EncodedHeight, segments = segments.Count, stream = System.Text.Json.JsonSerializer.Deserialize<object>(stream.GetRawText())! });
             } catch (Exception ex) {
                  results.Add(new { name, ok = false, error = ex.ToString() });
             } finally {

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Drawing;
+using Point = System.Drawing.Point;
 using System.IO;
 using System.Runtime.InteropServices;
 

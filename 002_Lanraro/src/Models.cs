@@ -6,15 +6,24 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using NAudio.CoreAudioApi;
 namespace Lanraro;
 
 public record Segment(string File, double Start, double End);
+
+/// <summary>A buffer's session.json: what Recovery needs to rebuild an interrupted recording.</summary>
+public class CaptureJournal
+{
+    public string ClipFolder { get; set; } = ""; public string Encoder { get; set; } = ""; public Preferences Settings { get; set; } = new(); public double? RecordingStart { get; set; }
+    public List<JournalTrack> Videos { get; set; } = []; public List<JournalTrack> Audio { get; set; } = [];
+}
+public record JournalTrack(string Name, string Folder, double Offset, int Width, int Height, double FirstFrameStart);
 
 public class VideoCapture : IDisposable
 {
     readonly Stopwatch clock;
     readonly SegmentLedger ledger;
-    DesktopFrames? desktopFrames;
+    DesktopFrames58? desktopFrames;
     bool duplicationInvalidated;
     public int EncodedWidth { get; private set; }
     public int EncodedHeight { get; private set; }
@@ -64,7 +73,7 @@ public class VideoCapture : IDisposable
         if (!forceSoftware)
             foreach (var duplication in preferFallback ? new[] { false } : CapturePaths(bounds.Width, bounds.Height))
             {
-                if (duplication && GpuCapture.Available(encoder))
+                if (duplication && GpuCapture72.Available(encoder))
                     attempts.Add((true, encoder, true));
                 attempts.Add((duplication, encoder, false));
             }
@@ -136,7 +145,7 @@ public class VideoCapture : IDisposable
             FirstFrameStart = Offset;
             duplicationInvalidated = false;
             UsesVideoProcessor = hardware;
-            Process = Media.Start(args, hardware ? GpuCapture.Exe : null);
+            Process = Media.Start(args, hardware ? GpuCapture72.Exe : null);
             if (!duplication)
                 desktopFrames = new(Process.StandardInput.BaseStream, bounds, p.Fps, clock);
             // Copied so the handler keeps this attempt's value rather than the loop variable.
@@ -224,6 +233,112 @@ public class VideoCapture : IDisposable
         }
         Process.Dispose(); Process = null;
         desktopFrames?.Dispose(); desktopFrames = null;
+    }
+    public void Dispose() => Stop().GetAwaiter().GetResult();
+}
+
+/// <summary>
+/// One WASAPI endpoint (loopback for system audio, capture for a microphone) written as 16-bit PCM
+/// WAV segments of about a second, listed in segments.csv as ffmpeg's segment muxer lists them:
+/// name, start and end in seconds from Offset.
+/// </summary>
+public sealed class AudioCapture : IDisposable
+{
+    readonly MMDevice? device; readonly bool loopback; readonly Stopwatch? clock; readonly SegmentLedger? ledger;
+    readonly object gate = new(); readonly Queue<string> listed = new();
+    WasapiCapture? capture; Timer? pump; WaveFileWriter? writer; WaveFormat format = new(); bool fromFloat;
+    long written, segmentStart; int counter; double flushThrough = double.MaxValue;
+    public string Name { get; } public string Role { get; } public string DeviceId { get; } public string Folder { get; } = "";
+    public double Offset { get; private set; }
+    /// <summary>Explicitly selected endpoints and the default endpoint of each direction go into the default mix.</summary>
+    public bool DefaultMix { get; }
+    public bool IsLive => capture is not null && Failure is null;
+    public bool Active => capture?.CaptureState == CaptureState.Capturing;
+    public string? Failure { get; private set; }
+    public float Peak { get; private set; }
+    /// <summary>Frames filled with silence because the endpoint delivered nothing while the clock ran on.</summary>
+    public long UnderflowFrames { get; private set; }
+    public int Discontinuities { get; private set; }
+    public AudioCapture(MMDevice device, bool loopback, string folder, Stopwatch clock, bool explicitSelection)
+    {
+        this.device = device; this.loopback = loopback; Folder = folder; this.clock = clock;
+        DeviceId = device.ID; Role = loopback ? "System" : "Microphone"; Name = (loopback ? "PC Audio - " : "") + device.FriendlyName;
+        try { using var enumerator = new MMDeviceEnumerator(); using var preferred = enumerator.GetDefaultAudioEndpoint(device.DataFlow, NAudio.CoreAudioApi.Role.Multimedia); DefaultMix = explicitSelection || preferred.ID == DeviceId; }
+        catch { DefaultMix = explicitSelection; }
+        Directory.CreateDirectory(folder); ledger = new(folder);
+    }
+    public AudioCapture(string name, string role, string deviceId) { Name = name; Role = role; DeviceId = deviceId; }
+    public List<Segment> Segments()
+    {
+        try { return ledger?.Read().Select(line => Media.ParseSegmentLine(line, Folder, Offset)).OfType<Segment>().ToList() ?? []; }
+        catch (IOException) { return []; }
+    }
+    public void Start()
+    {
+        capture = loopback ? new WasapiLoopbackCapture(device) : new WasapiCapture(device);
+        var source = capture.WaveFormat;
+        fromFloat = source.Encoding == WaveFormatEncoding.IeeeFloat || (source as WaveFormatExtensible)?.SubFormat == NAudio.Dmo.AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT;
+        format = fromFloat ? new WaveFormat(source.SampleRate, 16, source.Channels) : source;
+        Offset = clock!.Elapsed.TotalSeconds;
+        capture.DataAvailable += (_, e) => Guard(() => Write(e.Buffer, e.BytesRecorded / source.BlockAlign));
+        capture.RecordingStopped += (_, e) => { if (e.Exception is not null) Failure = e.Exception.Message; };
+        capture.StartRecording();
+        // Loopback delivers nothing while nothing plays, so the pump keeps the timeline running.
+        pump = new Timer(_ => Guard(() => Write([], 0)), null, 100, 100);
+    }
+    void Guard(Action action) { try { action(); } catch (Exception error) { Failure ??= error.Message; Store.Log(Name + ": " + error); } }
+    void Write(byte[] data, int frames)
+    {
+        lock (gate)
+        {
+            if (capture is null) return;
+            // Sample n stands at Offset + n / rate. Data more than 200 ms behind the clock gets
+            // silence in front of it; data more than 200 ms ahead of it loses its head.
+            int rate = format.SampleRate, skip = 0; long due = (long)((clock!.Elapsed.TotalSeconds - Offset) * rate), late = due - written - frames;
+            if (late > rate / 5) { Put(null, 0, (int)late); UnderflowFrames += late; Discontinuities++; Peak = 0; }
+            else if (-late > rate / 5 && frames > 0) { skip = (int)Math.Min(frames, -late - rate / 10); Discontinuities++; }
+            if (frames > skip) Put(data, skip, frames - skip);
+            if (written - segmentStart >= rate || (written > segmentStart && Offset + written / (double)rate >= flushThrough)) Close();
+        }
+    }
+    void Put(byte[]? data, int first, int frames)
+    {
+        writer ??= new WaveFileWriter(Path.Combine(Folder, $"a{++counter:D9}.wav"), format);
+        if (data is null) writer.Write(new byte[frames * format.BlockAlign], 0, frames * format.BlockAlign);
+        else if (fromFloat)
+        {
+            var pcm = new byte[frames * format.BlockAlign]; float peak = 0;
+            for (int i = 0; i < frames * format.Channels; i++)
+            {
+                float v = BitConverter.ToSingle(data, (first * format.Channels + i) * 4); peak = Math.Max(peak, Math.Abs(v));
+                BitConverter.TryWriteBytes(pcm.AsSpan(i * 2), (short)Math.Clamp(v * 32767f, -32768f, 32767f));
+            }
+            Peak = peak; writer.Write(pcm, 0, pcm.Length);
+        }
+        else writer.Write(data, first * format.BlockAlign, frames * format.BlockAlign);
+        written += frames;
+    }
+    /// <summary>Closes the open segment and lists it; the list keeps its last 1024 lines like ffmpeg's.</summary>
+    void Close()
+    {
+        if (writer is null) return;
+        string file = Path.GetFileName(writer.Filename); writer.Dispose(); writer = null; flushThrough = double.MaxValue;
+        if (written == segmentStart) { File.Delete(Path.Combine(Folder, file)); return; }
+        listed.Enqueue($"{file},{Media.Num(segmentStart / (double)format.SampleRate)},{Media.Num(written / (double)format.SampleRate)}"); segmentStart = written;
+        while (listed.Count > 1024) listed.Dequeue();
+        string list = Path.Combine(Folder, "segments.csv"), temp = list + ".tmp";
+        File.WriteAllLines(temp, listed); try { File.Move(temp, list, true); } catch (IOException) { }
+    }
+    /// <summary>Closes the open segment as soon as it reaches end, so a save need not wait for the full second.</summary>
+    public void FlushThrough(double end) { lock (gate) { flushThrough = end; if (writer is not null && Offset + written / (double)format.SampleRate >= end) Close(); } }
+    public async Task Stop()
+    {
+        var current = capture; if (current is null) return;
+        pump?.Dispose(); pump = null;
+        var stopped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously); current.RecordingStopped += (_, _) => stopped.TrySetResult();
+        try { if (current.CaptureState != CaptureState.Stopped) { current.StopRecording(); await stopped.Task.WaitAsync(TimeSpan.FromSeconds(2)); } } catch { }
+        lock (gate) { Close(); capture = null; }
+        current.Dispose(); device?.Dispose();
     }
     public void Dispose() => Stop().GetAwaiter().GetResult();
 }

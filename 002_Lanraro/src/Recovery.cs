@@ -101,7 +101,7 @@ public static class Recovery
                     args.AddRange(["-an", "-movflags", "+faststart", Path.Combine(work, file)]);
                     // The timeout allows two seconds per recorded second, but never less than
                     // three minutes.
-                    await Media.Run(args, timeoutMilliseconds: Math.Max(180_000, (int)((trackEnd - trackStart) * 2000)));
+                    await Media.Run(args, timeout: Math.Max(180_000, (int)((trackEnd - trackStart) * 2000)));
                     File.Delete(list); clip.Videos.Add(new Track(track.Name, file, trackStart - start));
                 }
                 counter = 0;
@@ -116,12 +116,12 @@ public static class Recovery
                     // apad followed by -t pads audio that ends early with silence, so every audio
                     // track spans exactly end minus start.
                     await Media.Run(["-y", "-v", "error", "-f", "concat", "-safe", "0", "-i", list, "-ss", Media.Num(skip), "-af", $"adelay={Math.Round(offset * 1000)}:all=1,apad",
-                        "-t", Media.Num(end - start), "-c:a", "aac", "-b:a", "128k", "-ar", "48000", "-ac", "2", Path.Combine(work, file)], timeoutMilliseconds: Math.Max(180_000, (int)((end - start) * 1000)));
+                        "-t", Media.Num(end - start), "-c:a", "aac", "-b:a", "128k", "-ar", "48000", "-ac", "2", Path.Combine(work, file)], timeout: Math.Max(180_000, (int)((end - start) * 1000)));
                     File.Delete(list); clip.Audio.Add(new Track(a.Name, file, 0));
                 }
                 // Audio alone does not make a clip; at least one monitor must have produced video.
                 if (clip.Videos.Count == 0) throw new IOException("No recoverable video streams.");
-                await Media.Run(["-y", "-v", "error", "-i", Path.Combine(work, clip.Videos[0].File), "-frames:v", "1", "-vf", "scale=480:-1", Path.Combine(work, "thumbnail.jpg")], timeoutMilliseconds: 180_000);
+                await Media.Run(["-y", "-v", "error", "-i", Path.Combine(work, clip.Videos[0].File), "-frames:v", "1", "-vf", "scale=480:-1", Path.Combine(work, "thumbnail.jpg")], timeout: 180_000);
                 // The session buffer is deleted only after publishing succeeds, so a failure
                 // leaves it for the next startup to try again.
                 Store.Write(Path.Combine(work, "clip.json"), clip); await ClipLibrary.Publish(clip, journal.ClipFolder); Directory.Delete(session, true); restored++; notice("Recording recovered");
