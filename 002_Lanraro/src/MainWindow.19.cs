@@ -61,9 +61,9 @@ public partial class MainWindow : Window
         internal string fnl(Track a) => a.Name;
         internal string fnm(VideoCapture v) => v.Name;
         internal bool fnn(Button b) => b.Tag is int;
-        internal bool fno(VideoCapture v) => v.HasRecentFrames55;
+        internal bool fno(VideoCapture v) => v.HasRecentFrames;
         internal int fnp(VideoCapture v) => v.Process.Id;
-        internal bool fnq(VideoCapture v) => v.HasRecentFrames55;
+        internal bool fnq(VideoCapture v) => v.HasRecentFrames;
         internal bool fny(TextBlock t) => Equals(t.Tag, "ChatSendFailure64");
         /// <summary>
         /// Grid.GetRow returns 0 when no row was set, so a Border without the attached property

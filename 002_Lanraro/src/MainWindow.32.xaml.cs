@@ -95,7 +95,7 @@ public partial class MainWindow
             // The encoder name is one that cannot open, so this passes only if capture falls back
             // to libx264 and still delivers frames.
             await backup.Start(0, screen.Bounds, "h264_lanraro_missing_nvenc", preferences, false, false);
-            Eq(backup.EffectiveEncoder == "libx264" && backup.HasRecentFrames55, "Software backup failed after hardware encoder failure.");
+            Eq(backup.EffectiveEncoder == "libx264" && backup.HasRecentFrames, "Software backup failed after hardware encoder failure.");
             await Task.Delay(1300);
             Eq(backup.Segments().Count > 0, "Backup produced no frames.");
             result.Add(new { ok = true, encoder = backup.EffectiveEncoder, frames = backup.Segments().Count });

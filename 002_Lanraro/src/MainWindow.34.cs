@@ -51,11 +51,11 @@ public partial class MainWindow : Window {
                                                                 SelectedAudio = capture.Audio.Select(a => a.Name).ToArray() });
             // If no microphone qualifies, the sync comparison below is skipped.
             AudioCapture? preparedMic = capture.Audio.FirstOrDefault(a => a.Role == "Microphone" && !a.Name.Contains("Sonar"));
-            if (preparedMic != null) liveReference = new(preparedMic.DeviceId, () => capture.CaptureSeconds);
+            if (preparedMic != null) liveReference = new(preparedMic.DeviceId, () => capture.CaptureSeconds44);
             await capture.ToggleRecording();
             // Read after recording starts; Compare uses it to line up the reference with the
             // recorded track.
-            double start = capture.CaptureSeconds;
+            double start = capture.CaptureSeconds44;
             await Task.Delay(14000);
             liveReference?.Stop();
             await capture.ToggleRecording();
@@ -102,7 +102,7 @@ public partial class MainWindow : Window {
             Store.Write(Path.Combine(root, "phase.json"), new { PsPhase = "Buffering for an actual 60 second replay" });
             // 68 s gives the 60 s replay an 8 s margin. Any stalled worker aborts the test within
             // about a second.
-            while(capture.CaptureSeconds < 68) {
+            while(capture.CaptureSeconds44 < 68) {
                 await Task.Delay(1000);
                 if (capture.Videos.Any(v => !v.HasRecentFrames)) throw new IOException("A healthy capture worker was reported stalled.");
             }
@@ -121,7 +121,7 @@ public partial class MainWindow : Window {
                 await Task.Delay(1700);
                 // With a baseline of 70.0 s and 71.8 s captured now, the clip should last about
                 // 1.8 s, within 0.12 s.
-                double expectedNew = capture.CaptureSeconds - baseline;
+                double expectedNew = capture.CaptureSeconds44 - baseline;
                 Task replayA = capture.Replay(60), replayB = capture.Replay(60);
                 // Reference equality: a second request while one is pending must hand back the
                 // same task, not start another save.

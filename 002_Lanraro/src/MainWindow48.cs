@@ -231,7 +231,7 @@ public partial class MainWindow
         foreach (var (screen, index) in enabled)
         {
             var file = Path.Combine(folder, $"Monitor {index + 1}.png");
-            await DisplayCapture65.Screenshot(index, screen, file);
+            await DisplayCapture.Screenshot(index, screen, file);
             clip.Videos.Add(new Track($"Monitor {index + 1}", file));
         }
         // The metadata is written only after every monitor has been saved. A failing monitor
