@@ -336,7 +336,7 @@ public sealed class AudioCapture : IDisposable
         var current = capture; if (current is null) return;
         pump?.Dispose(); pump = null;
         var stopped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously); current.RecordingStopped += (_, _) => stopped.TrySetResult();
-        try { if (current.CaptureState != CaptureState.Stopped) { current.StopRecording(); await stopped.Task.WaitAsync(TimeSpan.FromSeconds(2)); } } catch { }
+        try { if (current.CaptureState != CaptureState.Stopped) { current.StopRecording(); await stopped.Task.WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false); } } catch { }
         lock (gate) { Close(); capture = null; }
         current.Dispose(); device?.Dispose();
     }
