@@ -19,7 +19,7 @@ public sealed class LinkedAudio55:Microsoft.Web.WebView2.Wpf.WebView2
         // lets the page start audio from a script call without a click inside the embedded view.
         var environment=await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null,Path.Combine(Store.Root,"MusicWeb56"),new("--autoplay-policy=no-user-gesture-required"));
         await EnsureCoreWebView2Async(environment);CoreWebView2.Settings.AreDevToolsEnabled=false;CoreWebView2.Settings.AreDefaultContextMenusEnabled=false;
-        CoreWebView2.WebMessageReceived+=(_,e)=>
+        CoreWebView2.WebMessageReceived+=(sender,e)=>
         {
             // Malformed or unexpected messages are swallowed so a bad post from the page never
             // crashes the handler.

@@ -97,7 +97,7 @@ public partial class MainWindow {
         try {
             while (!cancel.IsCancellationRequested && account?.Username == user) {
                 try {
-                    var events = await SocialService.Get<SocialEvent>(user, "/social/events?after=" + after, cancel.Token);
+                    var events = await SocialService.Get<SocialEvent53>(user, "/social/events?after=" + after, cancel.Token);
                     if (events.LatestId > after) {
                         after = events.LatestId;
                         await RefreshSocialNotifications();

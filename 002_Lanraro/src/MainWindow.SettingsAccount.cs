@@ -260,7 +260,7 @@ Body.Children.Add(Action("Connect",(_,_)=>
 {
 try
 {
-AccountService.Save(url.Text);
+AccountService.Configure(url.Text);
 page="Login";DataContext=loginVm;ShowLogin();
 }
 catch(Exception ex){url.Text=AccountService.Address;loginVm.Error=ex.Message;loginVm.Notice=null;page="Login";DataContext=loginVm;ShowLogin();}

@@ -187,7 +187,18 @@ public static class SocialService
         using var req=Request(user,HttpMethod.Get,route);
         using var res=await http.SendAsync(req,cancellation);await Check(res);return await res.Content.ReadAsStringAsync(cancellation);
     }
-    public static void Invalidate52(){lock(cacheLock52)cache52.Clear();}
+    public static void Invalidate52(){lock(cacheLock52)cache52.Clear();Interlocked.Increment(ref activity36);}
+    static long activity36;
+    public static long LastActivityGeneration()=>Interlocked.Read(ref activity36);
+    // Waits until a social write or a change in the user's folder (profile, playtime) moves the
+    // generation past since, or until the timeout passes.
+    public static async Task<long> WaitActivity(string folder,long since,TimeSpan timeout)
+    {
+        using var watcher=new FileSystemWatcher(folder){EnableRaisingEvents=true};
+        watcher.Changed+=(_,_)=>Interlocked.Increment(ref activity36);
+        for(var end=DateTime.UtcNow+timeout;LastActivityGeneration()==since&&DateTime.UtcNow<end;)await Task.Delay(250);
+        return LastActivityGeneration();
+    }
     public static async Task Send(string user,string route,object value)
     {
         using var req=Request(user,HttpMethod.Post,route);
@@ -216,13 +227,29 @@ public static class SocialService
     public static Task<SocialProfile> Profile(string user,string target)=>Get<SocialProfile>(user,"/social/profile/"+Uri.EscapeDataString(target));
     public static Task<SearchResult> Search(string user,string query,int offset=0)=>Get<SearchResult>(user,"/social/search?q="+Uri.EscapeDataString(query)+"&offset="+offset);
     public static Task Change(string user,string action,string target)=>Send(user,"/social/"+action,new{username=target});
+    // Answers with the relations as they stand after the change.
+    public static async Task<SocialFriends> FriendAction(string user,string action,string target){await Change(user,"friend/"+action,target);return await Friends(user);}
+    public static Task<SearchResult> SearchPeople(string user,string query)=>Search(user,query);
+    // The signed-in user never appears among the peers a search offers.
+    public static IEnumerable<SocialProfile> PeerOverlay(string user,SearchResult result)=>result.Users.Where(p=>!p.Username.Equals(user,StringComparison.OrdinalIgnoreCase));
+    public const int ErrorBodyLogCap=500;
+    static readonly ConcurrentDictionary<string,long> latest36=new();
+    public static Task<MessagePage> Messages24(string user,string peer,long after)=>Get<MessagePage>(user,"/social/messages/"+Uri.EscapeDataString(peer)+"?after="+after);
+    // The newest id is kept per conversation, so MarkRead36 acknowledges exactly what was seen.
+    public static async Task<long> LatestMessageIdSince36(string user,string peer,long since){long latest=(await Messages24(user,peer,since)).LatestMessageId;latest36[(user+"|"+peer).ToLowerInvariant()]=latest;return latest;}
+    public static async Task<long> MarkRead36(string user,string peer){long last=latest36.GetValueOrDefault((user+"|"+peer).ToLowerInvariant());await Send(user,"/social/read",new{peer,last});return last;}
+    public static Task<SharedMedia52> RegisterMedia36(string user,string file)=>UploadShared52(user,"chat",file);
+    // A favourite clip leaves the showcase; the profile upload carries the shorter list to the service.
+    public static async Task DeleteShared52(Account account,string id){account.Showcase.Remove(id);Store.Write(Path.Combine(Store.UserRoot(account.Username),"account.json"),account);await UploadProfile(account);}
+    // "library://id" names a shared clip; it plays from the verified local copy.
+    public static Uri ShareUri(string name){var media=sharedInfo58.GetValueOrDefault(name[(name.IndexOf("://")+3)..])??throw new IOException("Unknown shared media.");return new Uri(Path.Combine(Store.Root,"SharedMedia",media.Id+"-"+media.Hash+"."+media.Format));}
     public static async Task UploadProfile(Account account)
     {
         // Profile upload does nothing while the account service is not connected.
         string user=account.Username;if(!Connected(user))return;
         // Send every profile field; service defaults would otherwise erase a
         // customised social profile when a newly adopted image is synchronised.
-        await Send(user,"/social/profile",new{account.DisplayName,account.Bio,account.ProfileColor,account.NameColor,account.NameFont,account.ProfileEffect,account.StatusText,account.StatusStyle,account.StatusFont,account.NameplateEffect,account.NameplateTint,account.EffectScale,account.EffectTint,account.NameplateScale,account.EffectFade,account.EffectOffsetX,account.EffectOffsetY,account.NameplateBackground,account.ProfileFrame,account.AvatarFrame,account.NameplateFrame,account.HideFriends,account.MusicColor??"",account.MusicLink,account.MusicDesign,account.MusicId,account.MusicTitle,account.MusicBackgroundId,account.Showcase});
+        await Send(user,"/social/profile",new{account.DisplayName,account.Bio,account.ProfileColor,account.NameColor,account.NameFont,account.ProfileEffect,account.StatusText,account.StatusStyle,account.StatusFont,account.NameplateEffect,account.NameplateTint,account.EffectScale,account.EffectTint,account.NameplateScale,account.EffectFade,account.EffectOffsetX,account.EffectOffsetY,account.NameplateBackground,account.ProfileFrame,account.AvatarFrame,account.NameplateFrame,account.HideFriends,MusicColor=account.MusicColor??"",account.MusicLink,account.MusicDesign,account.MusicId,account.MusicTitle,account.MusicBackgroundId,account.Showcase});
         // Each image is tracked by a marker file holding the SHA-256 of the last uploaded version.
         foreach(var asset in new[]{("avatar",account.Avatar),("banner",account.Banner),("effect",account.EffectImage),("nameplate",account.NameplateImage)})
         {
@@ -339,6 +366,21 @@ public sealed class SocialConversation52
     public SocialProfile? Profile {get;set;}
 }
 
+public sealed class MessagePage
+{
+    public List<DirectMessage> Messages {get;set;}=[];
+    public long LatestMessageId {get;set;}
+}
+
+public sealed class DirectMessage
+{
+    public long Id {get;set;}
+    public string Sender {get;set;}="";
+    public string Body {get;set;}="";
+    public SharedMedia52? Attachment {get;set;}
+    public long Created {get;set;}
+    public string Kind {get;set;}="";
+}
 
 public class GameHours
 {
