@@ -55,7 +55,7 @@ public partial class MainWindow {
         internal async Task Open() {
             if (opening | closed) return;
             try {
-                var link = MusicLink.Parse(input.Text);
+                var link = MusicLink53.Parse(input.Text);
                 // Set only after parsing succeeds, so a bad link leaves the prompt open for
                 // another try.
                 opening = true;
@@ -74,7 +74,7 @@ public partial class MainWindow {
             // Texts under 25 characters are not tried as links.
             if (closed || current != generation || input.Text.Length < 25) return;
             try {
-                MusicLink.Parse(input.Text);
+                MusicLink53.Parse(input.Text);
             } catch {
                 return;
             }
