@@ -340,3 +340,35 @@ public sealed class HoverInk : FrameworkElement
         }
     }
 }
+
+public static partial class ButtonArtwork
+{
+    /// <summary>Puts the tile style in the application's resources, as "LanraroTile" and as the look of every plain
+    /// Button: the "Art" surface, the hover ink and the content. Windows and context menus inherit nothing from the
+    /// window that opens them, so each takes the current shape when it loads or opens.</summary>
+    internal static void Install()
+    {
+        var layers = new FrameworkElementFactory(typeof(Grid));
+        var art = new FrameworkElementFactory(typeof(LanraroTileSurface), "Art");
+        art.SetValue(LanraroTileSurface.FillProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+        art.SetValue(LanraroTileSurface.StrokeProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
+        var content = new FrameworkElementFactory(typeof(ContentPresenter));
+        content.SetValue(FrameworkElement.MarginProperty, new TemplateBindingExtension(Control.PaddingProperty));
+        content.SetValue(FrameworkElement.HorizontalAlignmentProperty, new TemplateBindingExtension(Control.HorizontalContentAlignmentProperty));
+        content.SetValue(FrameworkElement.VerticalAlignmentProperty, new TemplateBindingExtension(Control.VerticalContentAlignmentProperty));
+        layers.AppendChild(art); layers.AppendChild(new FrameworkElementFactory(typeof(HoverInk))); layers.AppendChild(content);
+        var tile = new Style(typeof(System.Windows.Controls.Button));
+        tile.Setters.Add(new Setter(Control.TemplateProperty, new ControlTemplate(typeof(System.Windows.Controls.Button)) { VisualTree = layers }));
+        tile.Setters.Add(new Setter(Control.BackgroundProperty, Theme.Cream));
+        tile.Setters.Add(new Setter(Control.BorderBrushProperty, Theme.Pink));
+        tile.Setters.Add(new Setter(Control.ForegroundProperty, Theme.Ink));
+        tile.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(14, 8, 14, 8)));
+        tile.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Center));
+        tile.Setters.Add(new Setter(Control.VerticalContentAlignmentProperty, VerticalAlignment.Center));
+        tile.Setters.Add(new Setter(FrameworkElement.CursorProperty, Cursors.Hand));
+        Application.Current.Resources["LanraroTile"] = tile;
+        Application.Current.Resources[typeof(System.Windows.Controls.Button)] = new Style(typeof(System.Windows.Controls.Button), tile);
+        EventManager.RegisterClassHandler(typeof(System.Windows.Window), FrameworkElement.LoadedEvent, new RoutedEventHandler((window, _) => SetClassic((DependencyObject)window, CurrentClassic)));
+        EventManager.RegisterClassHandler(typeof(ContextMenu), ContextMenu.OpenedEvent, new RoutedEventHandler((menu, _) => SetClassic((DependencyObject)menu, CurrentClassic)));
+    }
+}

@@ -122,7 +122,7 @@ public sealed class AnimatedProfileImage : System.Windows.Controls.Image
     public AnimatedProfileImage(string path, Window owner)
     {
         // Prefer the cached display copy of the GIF.
-        path = GifDisplayCache.Resolve(path);
+        path = GifDisplayCache70.Resolve(path);
         IsHitTestVisible = false;
         this.owner = owner;
         source = new Uri(Path.GetFullPath(path));
@@ -131,7 +131,7 @@ public sealed class AnimatedProfileImage : System.Windows.Controls.Image
 
         // Static preview visible as soon as it is decoded. The GIF is started
         // only when this control becomes visible in the current (foreground) window.
-        firstFrame = ProfileBitmap.Load(path);
+        firstFrame = ProfileBitmap61.Load(path);
         Source = firstFrame;
 
         // App-wide opt-out: keep the first frame only.
@@ -292,7 +292,7 @@ public sealed class AnimatedProfileImage : System.Windows.Controls.Image
     {
         var oldFiltered = filteredPoster;
         pixelFilter = filter;
-        filteredPoster = filter == null || firstFrame == null ? null : GrainTintFilter.ApplyTo(firstFrame, filter);
+        filteredPoster = filter == null || firstFrame == null ? null : GrainTintFilter70.ApplyTo(firstFrame, filter);
         // Source is swapped only while it still shows a poster (null, the first frame, or the old
         // filtered copy), so an animated frame already on screen is left in place.
         if (Source == null || ReferenceEquals(Source, firstFrame)

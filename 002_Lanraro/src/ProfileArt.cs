@@ -55,7 +55,7 @@ public sealed class ProfileArt : Border
                 if (own && string.IsNullOrWhiteSpace(tint))
                 {
                         image.Effect = null;
-                        (image as AnimatedProfileImage)?.SetPixelFilter70(null);
+                        (image as AnimatedProfileImage)?.SetPixelFilter(null);
                         return;
                 }
                 // An empty tint picks a near-black ink on light backgrounds, otherwise the
@@ -68,7 +68,7 @@ public sealed class ProfileArt : Border
                         // The corner colour is sampled only once per instance, because it reads
                         // the file from disk.
                         backdrop70 ??= own ? BackgroundOf(file) : Colors.Black;
-                        animation.SetPixelFilter70(new GrainTintFilter70(color, light && string.IsNullOrWhiteSpace(tint), backdrop70.Value, own).Apply);
+                        animation.SetPixelFilter(new GrainTintFilter70(color, light && string.IsNullOrWhiteSpace(tint), backdrop70.Value, own).Apply);
                 }
                 else
                 {
@@ -118,4 +118,6 @@ public sealed class ProfileArt : Border
                 catch { return Colors.Black; }
         }
 }
+/// <summary>Account.ProfileEffect's choices beside ProfileArt.Names; 0 shows no effect.</summary>
+public static class ProfileEffect { public const int None = 0; }
 }
