@@ -2,6 +2,7 @@
 // the counters and clock settings of the patched build it was written against. It decodes the GIF with WPF's own
 // GifBitmapDecoder, composes each frame onto one Bgra32 canvas (frame offsets, transparency, disposal), passes the
 // canvas through PixelFilter and shows it on the Image as a WriteableBitmap, on the GIF's own frame delays.
+// Frames are decoded from the file bytes as they are due; CacheFramesInMemory keeps each composed canvas instead.
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
@@ -28,6 +29,7 @@ public sealed class Animator : IDisposable
     readonly (int X, int Y, int Width, int Height, TimeSpan Delay, int Disposal)[] frames;
     readonly byte[]?[]? cache;
     readonly RepeatBehavior repeat;
+    readonly TimeSpan loop;
     readonly int width, height;
     readonly byte[] canvas, previous, filtered;
     readonly WriteableBitmap bitmap;
@@ -50,9 +52,10 @@ public sealed class Animator : IDisposable
     Animator(Image image, Stream gif)
     {
         this.image = image;
-        decoder = new GifBitmapDecoder(gif, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+        decoder = new GifBitmapDecoder(gif, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.None);
         frames = decoder.Frames.Select(frame => (Meta: frame.Metadata as BitmapMetadata, frame.PixelWidth, frame.PixelHeight)).Select(f => (Query(f.Meta, "/imgdesc/Left"),
             Query(f.Meta, "/imgdesc/Top"), f.PixelWidth, f.PixelHeight, Delay(f.Meta), Query(f.Meta, "/grctlext/Disposal"))).ToArray();
+        loop = frames.Aggregate(TimeSpan.Zero, (sum, frame) => sum + frame.Delay);
         // The logical screen holds every frame; without it the first frame's size stands in.
         BitmapMetadata? screen = null; try { screen = decoder.Metadata; } catch (NotSupportedException) { }
         width = Math.Max(1, Query(screen, "/logscrdesc/Width") is > 0 and var w ? w : frames[0].Width);
@@ -137,7 +140,7 @@ public sealed class Animator : IDisposable
     {
         if (shared != SharedPresentTick70) { Unsubscribe(); Subscribe(); }
         // After a stall of more than a whole loop the clock is not caught up frame by frame.
-        if (clock.Elapsed - frameEnd > frames.Aggregate(TimeSpan.Zero, (sum, frame) => sum + frame.Delay)) frameEnd = clock.Elapsed;
+        if (clock.Elapsed - frameEnd > loop) frameEnd = clock.Elapsed;
         int advanced = 0;
         while (!finished && clock.Elapsed >= frameEnd)
         {
