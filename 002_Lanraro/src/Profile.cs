@@ -285,6 +285,18 @@ public sealed class AnimatedProfileImage : System.Windows.Controls.Image
     }
 
     internal bool Paused => AnimationBehavior.GetAnimator(this)?.IsPaused ?? true;
+    /// <summary>SHA-256 of the file shown (the display copy when there is one) and of the pixels on screen now.</summary>
+    internal string SourceHash => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(source.LocalPath)));
+    internal string ProcessedHash
+    {
+        get
+        {
+            if (Source is not BitmapSource shown) return "";
+            var pixels = new byte[shown.PixelWidth * shown.PixelHeight * 4];
+            new FormatConvertedBitmap(shown, PixelFormats.Bgra32, null, 0).CopyPixels(pixels, shown.PixelWidth * 4, 0);
+            return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pixels));
+        }
+    }
 
     internal void Resync() => Sync();
 
