@@ -1,4 +1,5 @@
 using System.IO;
+using System.IO.Compression;
 using System.Runtime.InteropServices;
 namespace Lanraro;
 internal static class MpvNative
@@ -6,6 +7,9 @@ internal static class MpvNative
   private const string Dll = "libmpv-2.dll";
   private static readonly object loadLock = new();
   private static bool loaded;
+  /// <summary>libmpv's mpv_format and mpv_event_id values (client.h) that the player uses.</summary>
+  internal static class Format{internal const int Double=5;}
+  internal enum EventId{Shutdown=1,CommandReply=5,FileLoaded=8,PlaybackRestart=21,PropertyChange=22}
   [DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]internal static extern nint mpv_create();
   [DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]internal static extern int mpv_initialize(nint h);
   [DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]internal static extern int mpv_set_option_string(nint h,[MarshalAs(UnmanagedType.LPUTF8Str)]string name,[MarshalAs(UnmanagedType.LPUTF8Str)]string value);
@@ -71,10 +75,10 @@ internal static class MpvNative
   /// it, or the garbage collector may reclaim it.
   /// </summary>
   [UnmanagedFunctionPointer(CallingConvention.Cdecl)]internal delegate void UpdateCallback(nint data);
-  [DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]internal static extern int mpv_render_context_create(out nint context,nint h,[In]Param[] args);
+  [DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]internal static extern int mpv_render_context_create(out nint context,nint h,[In]params Param[] args);
   [DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]internal static extern void mpv_render_context_set_update_callback(nint context,UpdateCallback callback,nint data);
   [DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]internal static extern ulong mpv_render_context_update(nint context);
-  [DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]internal static extern int mpv_render_context_render(nint context,[In]Param[] args);
+  [DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]internal static extern int mpv_render_context_render(nint context,[In]params Param[] args);
   [DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]internal static extern void mpv_render_context_report_swap(nint context);
   [DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]internal static extern void mpv_render_context_free(nint context);
   internal static void AudioFiles(nint h,string[] files)

@@ -586,6 +586,13 @@ public sealed class SoftwareVideo : Grid,IDisposable
         if(!File.Exists(file))throw new IOException("mpv window screenshot failed.");
         return file;
     }
+    /// <summary>The first shown frame as PNG bytes, for the poster cache: a snapshot once the video is prepared.</summary>
+    internal async Task<byte[]>CaptureFirstFrame66()
+    {
+        await Prepared;
+        var file=Path.Combine(Path.GetTempPath(),"lanraro-first-"+Guid.NewGuid().ToString("N")+".png");
+        try{return await File.ReadAllBytesAsync(await Snapshot(file));}finally{File.Delete(file);}
+    }
 
     public void SetMasterVolume37(double value){masterVolume66=Math.Clamp(value,0,1);if(handle!=IntPtr.Zero)MpvNative.mpv_set_property_string(handle,"volume",Media.Num(Math.Clamp(value,0,1)*100));}
     internal double MasterVolume37()=>handle!=IntPtr.Zero?double.Parse(MpvNative.Text(handle,"volume"),CultureInfo.InvariantCulture)/100:0;
