@@ -27,3 +27,9 @@ public sealed class AdaptiveMonitorWall52 : UniformGrid
         return size;
     }
 }
+
+/// <summary>The frame around one monitor's picture in the wall: its Padding (1 embedded, 0 in fullscreen) shows as a thin line.</summary>
+public sealed class MonitorFrame : Border
+{
+    public MonitorFrame() { Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x5A, 0x4A, 0x62)); SnapsToDevicePixels = true; }
+}

@@ -13,8 +13,39 @@ namespace Lanraro;
 
 public sealed partial class ClipPlayer : IDisposable
 {
+    // InstallTrimming's handlers run the bodies below (anm, TrimHandleScope), each given the
+    // controls it works on; kzi lays the handles out again.
+    anm Trimming(Button edit, Button save, Grid layer, Border selected, Thumb start, Thumb end) => new() { kze = this, edit = edit, save = save, layer = layer, start = start, kzi = () => LayoutTrim(layer, selected, start, end) };
+    void TrimDragStarted(object sender, DragStartedEventArgs e) => new anm { kze = this }.OnScrubDragStarted(sender, e);
+    void TrimDragCompleted(object sender, DragCompletedEventArgs e) => new anm { kze = this }.OnScrubDragCompleted(sender, e);
+    void TrimDragDelta(Thumb handle, DragDeltaEventArgs e, Grid layer, Border selected, Thumb start, Thumb end) => new TrimHandleScope { handle = handle, editor = Trimming(null!, null!, layer, selected, start, end) }.OnHandleDragDelta(handle, e);
+    void ToggleTrim(Button edit, Button save, Grid layer, Border selected, Thumb start, Thumb end) => Trimming(edit, save, layer, selected, start, end).OnEditClick(edit, new RoutedEventArgs());
+    void SaveTrim(Button edit, Button save) => new anm { kze = this, edit = edit, save = save }.OnSaveClick(save, new RoutedEventArgs());
+
+    /// <summary>A trim handle on the trim canvas, centred on its time by LayoutTrim.</summary>
+    Thumb TrimHandle(string tip)
+    {
+        var handle = new Thumb { Width = 12, Height = 30, ToolTip = tip, Cursor = System.Windows.Input.Cursors.SizeWE };
+        Canvas.SetTop(handle, (trimCanvas.Height - handle.Height) / 2);
+        trimCanvas.Children.Add(handle);
+        return handle;
+    }
+
+    /// <summary>
+    /// Places the handles and the selected band at x = 12 + t / Duration · (width − 24), the scale
+    /// the handle drag uses, and shows the range in the label.
+    /// </summary>
+    void LayoutTrim(Grid layer, Border selected, Thumb start, Thumb end)
+    {
+        double X(double t) => 12 + t / Math.Max(.1, clip.Duration) * Math.Max(0, layer.ActualWidth - 24);
+        Canvas.SetLeft(start, X(trimStart) - start.Width / 2); Canvas.SetLeft(end, X(trimEnd) - end.Width / 2);
+        Canvas.SetLeft(selected, X(trimStart)); Canvas.SetTop(selected, (trimCanvas.Height - selected.Height) / 2); selected.Width = Math.Max(0, X(trimEnd) - X(trimStart));
+        trimLabel.Text = $"{Format(trimStart)} – {Format(trimEnd)}";
+    }
+
     private sealed partial class anm
     {
+        internal ClipPlayer kze = null!; internal Action kzi = null!; internal Button edit = null!, save = null!; internal Grid layer = null!; internal Thumb start = null!;
         /// <summary>
         /// Clearing resumeAfterDrag here means EndScrub does not restart playback after a drag.
         /// </summary>
@@ -160,7 +191,7 @@ public sealed partial class ClipPlayer : IDisposable
                 await Task.Delay(20);
             }
             // Checked again after the loop, because the loop also ends when the 10 s run out.
-            ejh(!owner.preparing && owner.screens.All(s => s.NaturalVideoWidth > 0), "Native video did not become ready.");
+            Check(!owner.preparing && owner.screens.All(s => s.NaturalVideoWidth > 0), "Native video did not become ready.");
         }
     }
 }

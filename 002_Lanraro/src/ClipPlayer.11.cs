@@ -21,9 +21,9 @@ public sealed partial class ClipPlayer : IDisposable
     /// </summary>
     internal async Task<object> FullscreenProbe62(string root)
     {
-        ProbeScope scope = new ProbeScope();
+        SnapshotScope scope = new SnapshotScope();
         scope.root = root;
-        scope.player = this;
+        scope.owner = this;
         Directory.CreateDirectory(scope.root);
         List<object> probes = new List<object>();
         // Appearance, cursor position and key suppression are captured first so the finally block
@@ -40,7 +40,7 @@ public sealed partial class ClipPlayer : IDisposable
         }
         try
         {
-            await scope.Settle();
+            await scope.WaitForVideoReady();
             // The NEW shape runs first and Classic second; the finally block reapplies the shape
             // that was active before the run.
             foreach (bool classic in new[] { false, true })
@@ -58,7 +58,7 @@ public sealed partial class ClipPlayer : IDisposable
                 await Task.Delay(70);
                 Expect(!playing, "Clicking the paused picture started playback.");
                 play.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-                await scope.Settle();
+                await scope.WaitForVideoReady();
                 await Task.Delay(120);
                 Expect(playing, "Dedicated Play button did not start playback.");
                 screens[0].LeftClick53();
@@ -74,7 +74,7 @@ public sealed partial class ClipPlayer : IDisposable
                 _ = PlaybackPosition;
                 ToggleFullscreen();
                 await Task.Delay(250);
-                await scope.Settle();
+                await scope.WaitForVideoReady();
                 // Fullscreen must reuse the same playback window rather than open a new one; the
                 // later restore checks depend on it.
                 Expect(window == fullscreenWindow, "Fullscreen replaced the playback window.");
@@ -87,7 +87,7 @@ public sealed partial class ClipPlayer : IDisposable
                 // The template is applied first so PART_Track exists even if the slider has not
                 // been laid out yet.
                 fullscreenSeek.ApplyTemplate();
-                Track track = (Track)fullscreenSeek.Template.FindName("PART_Track", fullscreenSeek);
+                System.Windows.Controls.Primitives.Track track = (System.Windows.Controls.Primitives.Track)fullscreenSeek.Template.FindName("PART_Track", fullscreenSeek);
                 Expect(track.Thumb.Width == 12.0 && track.Thumb.Height == 12.0, "Fullscreen lost its original thin white timeline.");
                 Expect(ButtonArtwork.GetClassic(fullscreenPlay36) == classic, "Fullscreen button did not follow Button Shape.");
                 Expect(fullscreenPlay36.Style.BasedOn == System.Windows.Application.Current.FindResource("FloatingSettings"), "Fullscreen did not retain transparent glyph controls.");
@@ -128,7 +128,7 @@ public sealed partial class ClipPlayer : IDisposable
                 // foreground.
                 NativeKey62(32);
                 await Task.Delay(150);
-                await scope.Settle();
+                await scope.WaitForVideoReady();
                 Expect(playing, "Space did not start fullscreen playback through the nonactivating toolbar.");
                 NativeKey62(32);
                 await Task.Delay(100);
@@ -162,7 +162,7 @@ public sealed partial class ClipPlayer : IDisposable
                 fullscreenControls36.Opacity = 1.0;
                 fullscreenControls36.RenderTransform = new TranslateTransform();
                 fullscreenIdle36.Stop();
-                scope.Capture(fullscreenControls36, "fullscreen-controls-" + shape);
+                scope.SaveSnapshot(fullscreenControls36, "fullscreen-controls-" + shape);
                 string snapshot = await screens[0].Snapshot(Path.Combine(scope.root, "native-fullscreen-" + shape + ".png"));
                 double contrast = VerifyTransparentPixels62(scope.root, shape, snapshot);
                 fullscreenSpeaker37.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
@@ -172,7 +172,7 @@ public sealed partial class ClipPlayer : IDisposable
                 // runs at the default level.
                 SetMasterVolume37(1.0);
                 fullscreenPlay36.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-                await scope.Settle();
+                await scope.WaitForVideoReady();
                 await Task.Delay(250);
                 Expect(playing && PlaybackPosition >= target + 0.1, "Fullscreen playback clock did not advance.");
                 // Closing and reopening fullscreen three times must leave each decoder started

@@ -38,6 +38,17 @@ public sealed partial class ClipPlayer : IDisposable
 		}
 	}
 
+	/// <summary>
+	/// Routed left click on a screen, as VerifyClick44 raises it: the press, then the release
+	/// unless only the press (down) is asked for.
+	/// </summary>
+	Task Click(SoftwareVideo video, bool down)
+	{
+		video.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Left) { RoutedEvent = UIElement.MouseLeftButtonDownEvent });
+		if (!down) video.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Left) { RoutedEvent = UIElement.MouseLeftButtonUpEvent });
+		return Task.CompletedTask;
+	}
+
 	internal async Task VerifyFeedback31()
 	{
 		Pause();
@@ -467,4 +478,17 @@ public sealed partial class ClipPlayer : IDisposable
 		// was maximized keeps those bounds as its restore size.
 		owner.WindowState = fullscreenPreviousState;
 	}
+}
+
+/// <summary>
+/// Keeps a fullscreen window over its whole monitor: WPF applies the DIP size it was given in its
+/// next layout, which rounding can leave a pixel short of the monitor, so the exact device-pixel
+/// bounds are set again, topmost, once that layout has run.
+/// </summary>
+static class FullscreenCover70
+{
+	[System.Runtime.InteropServices.DllImport("user32.dll")]
+	static extern bool SetWindowPos(nint window, nint after, int x, int y, int w, int h, uint flags);
+	internal static void Over(Window owner, System.Drawing.Rectangle bounds) => owner.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () =>
+		SetWindowPos(new System.Windows.Interop.WindowInteropHelper(owner).Handle, -1, bounds.Left, bounds.Top, bounds.Width, bounds.Height, 0x10 | 0x40));
 }

@@ -28,7 +28,7 @@ public sealed partial class ClipPlayer : IDisposable
         foreach (var tile in videoWall.Children.OfType<StackPanel>())
         {
             tile.Margin = new Thickness(0);
-            foreach (var header in tile.Children.OfType<DockPanel>()) header.Visibility = Visibility.Collapsed;
+            foreach (var caption in tile.Children.OfType<DockPanel>()) caption.Visibility = Visibility.Collapsed;
             foreach (var frame in tile.Children.OfType<MonitorFrame>()) frame.Padding = new Thickness(0);
         }
         // The bar starts shown at .45 opacity, and revealing returns to that value. The lambda
@@ -83,7 +83,7 @@ public sealed partial class ClipPlayer : IDisposable
         actions.Children.Add(new TextBlock { Text = "Lanraro", FontSize = 18, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 12, 0) });
         var exit = new Button { Content = "⛶", ToolTip = "Exit fullscreen · Esc", Width = 44, FontSize = 24 };
         exit.Style = buttonStyle;
-        exit.Click += async (_, _) => { if (fullscreenWindow != null) await TransitionToEmbed(fullscreenWindow); };
+        exit.Click += (_, _) => CloseFullscreen();
         actions.Children.Add(exit);
         header.Children.Add(actions);
         content.Children.Add(header);
@@ -216,7 +216,7 @@ public sealed partial class ClipPlayer : IDisposable
 
     internal async Task<object> VerifyLatestPlayer()
     {
-        await VerifyTransport();
+        await VerifyRevision12Transport();
         Seek(clip.Duration / 2);
         ToggleFullscreen();
         await Task.Delay(150);

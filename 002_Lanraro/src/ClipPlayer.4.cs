@@ -168,7 +168,7 @@ public sealed partial class ClipPlayer : IDisposable
 
     private async Task<object> VerifySoftwareWake62(string root)
     {
-        var video = new SoftwareVideo(Path.Combine(clip.Folder, clip.Videos[0].File), null, muted: false) { Width = 320, Height = 180 };
+        var video = new SoftwareVideo(Path.Combine(clip.Folder, clip.Videos[0].File), null, directSurface: false) { Width = 320, Height = 180 };
         View.Children.Add(video);
         try
         {
@@ -197,7 +197,7 @@ public sealed partial class ClipPlayer : IDisposable
             // idle again; a paused decoder that stays asleep fails this check.
             if (video.PresentedFrames <= frames || Math.Abs(video.PresentedPosition - target) > .05 || video.RenderingActive62) throw new IOException("Software fallback did not wake for a paused seek and settle again.");
             var encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(video.Source));
+            encoder.Frames.Add(BitmapFrame.Create((BitmapSource)video.Source));
             using (var stream = File.Create(Path.Combine(root, "software-paused-seek.png"))) encoder.Save(stream);
             return new { initialSource = true, repeatedSeekFrame = true, settled = true, target, observed = video.PresentedPosition };
         }
@@ -304,10 +304,6 @@ public sealed partial class ClipPlayer : IDisposable
         Pause();
         return new { rows };
     }
-
-    public StackPanel View { get; }
-
-    public WrapPanel ExportTools { get; }
 
     public event Action<Clip>? CutSaved;
 

@@ -66,7 +66,7 @@ public sealed partial class ClipPlayer : IDisposable
         // Saving is debounced: each change restarts the 220 ms timer and only the final state is
         // written, both to the clip and, when a user folder was given, to the user's playback
         // preferences.
-        mixSaveTimer.Tick += (_, _) => { mixSaveTimer.Stop(); Store.Write(Path.Combine(clip.Folder, "mix.json"), MixState()); if (playbackPreferences is not null) Store.Write(playbackPreferences, MixState()); };
+        mixSaveTimer.Tick += (_, _) => { mixSaveTimer.Stop(); FlushMix(); };
         viewRotations = Store.Read(Path.Combine(clip.Folder, "view-rotation.json"), new Dictionary<string,int>());
         // Tracks are grouped by monitor name, so several recordings of one monitor share one cell
         // and one host grid.
@@ -93,22 +93,22 @@ public sealed partial class ClipPlayer : IDisposable
                 var media = new SoftwareVideo(Path.Combine(clip.Folder, track.File), nativeAudio && screens.Count==0 ? clip.Audio.Select(a=>Path.Combine(clip.Folder,a.File)).ToArray() : null, true) { Stretch = Stretch.Uniform, Height = 330 };
                 // A screen that plays no audio follows the timeline clock instead, which keeps
                 // every view aligned with the one carrying the sound.
-                if (!media.PlaysAudio) media.MasterClock = () => TimelineMasterPosition();
+                if (!media.PlaysAudio) media.MasterClock = () => PlaybackPosition - track.Start;
                 // Trim preparation runs after the media reports it opened and is posted back to
                 // the UI thread.
-                media.MediaOpened += (_, _) => Dispatcher.BeginInvoke(() => PrepareSquareTrim(media));
-                media.Failed += message => { Store.Log($"Player decode fallback: {message}"); Dispatcher.Invoke(() => Status.Text = "Native player stopped · decode fallback active"); };
+                media.MediaOpened += (_, _) => media.Dispatcher.BeginInvoke(() => PrepareSquareTrim(media));
+                media.Failed += message => { Store.Log($"Player decode fallback: {message}"); media.Dispatcher.Invoke(() => Status.Text = "Native player stopped · decode fallback active"); };
                 media.MouseMoved62 += NativeFullscreenPointer62; media.Background = Brushes.Transparent;
-                media.MouseLeftButtonDown += (_, _) => Exclusive(media);
+                media.MouseLeftButtonDown += (_, _) => TogglePlayback();
                 host.Children.Add(media); InstallFirstFrame66(host,media,track); screens.Add(media); screenTracks.Add(track);
             }
         }
         videoWall = wall;
-        wall.SizeChanged += (_,_) => ApplyWallGeometry();
+        wall.SizeChanged += (_,_) => ResizeStage();
         videoStage = new Border { Background = Brushes.Transparent, Child = wall };
         var videoOverlay = new Grid(); videoOverlay.Children.Add(videoStage); videoOverlay.Children.Add(scrubPoster);
         var full = new Button { Content = "⛶", Width = 48, Height = 44, FontSize = 24, Padding = new Thickness(0), Margin = new Thickness(16), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, ToolTip = "Full screen · F" };
-        fullscreenButton = full; full.Click += (_, _) => FullscreenRequested();
+        fullscreenButton = full; full.Click += (_, _) => ToggleFullscreen();
         videoOverlay.Children.Add(full); View.Children.Add(videoOverlay);
         if (!favoritePreview58) InstallMonitorButtons(groups.Select(g=>g.Key).ToArray(), wall);
         // The maximum is kept at least 0.1 so a zero-length clip still gives a usable slider
@@ -153,7 +153,7 @@ public sealed partial class ClipPlayer : IDisposable
             var support = new Grid { Margin = new Thickness(0,0,0,12) }; support.Children.Add(new Border { Child=row, Padding=new Thickness(0,8,0,8), Background=Brushes.Transparent }); audioPanel.Children.Add(support); checks.Add(check); gains.Add(g);
             // With native audio the video decoder owns playback, so the controls only push their
             // state to it instead of feeding a local mixer.
-            if (nativeAudio) { check.Checked += NativeCheckChanged; check.Unchecked += NativeCheckChanged; g.ValueChanged += NativeSliderChanged; }
+            if (nativeAudio) { check.Checked += (_,_) => UpdateNativeMix(); check.Unchecked += (_,_) => UpdateNativeMix(); g.ValueChanged += (_,_) => UpdateNativeMix(); }
             else if (Path.GetExtension(a.File).Equals(".wav", StringComparison.OrdinalIgnoreCase)) try {
                 // Every input is brought to 48 kHz stereo because the mixer was created for that
                 // format and rejects other inputs; a mono source is widened, and any other channel
@@ -184,5 +184,24 @@ public sealed partial class ClipPlayer : IDisposable
         // A favorite preview gets its own transport in place of the trimming controls.
         export = new Button { Content = "Export video", HorizontalAlignment = HorizontalAlignment.Left }; export.Click += Export; export.Background=MainWindow.LanraroSurface55(); Pulse53Player(export); ExportTools.Children.Add(export); if (favoritePreview58) InstallFavoriteTransport58(); else InstallTrimming();
         InstallPlayerKeys(); View.Loaded += (_, _) => Status.Text = nativeAudio ? "Preview ready · native synchronized audio mix" : "Preview ready · audio loads in the background";
+    }
+
+    /// <summary>The status line of the main window holding the player; elsewhere the text goes nowhere.</summary>
+    TextBlock Status => (Window.GetWindow(View) as MainWindow)?.Status ?? new TextBlock();
+
+    /// <summary>Turns every screen of one monitor a further 90° and keeps the angle in view-rotation.json.</summary>
+    void RotateView(IGrouping<string, Track> group)
+    {
+        viewRotations[group.Key] = ((viewRotations.TryGetValue(group.Key, out int angle) ? angle : 0) + 90) % 360;
+        for (int i = 0; i < screens.Count; i++) if (screenTracks[i].Name == group.Key) screens[i].SetPreviewRotation(viewRotations[group.Key]);
+        Store.Write(Path.Combine(clip.Folder, "view-rotation.json"), viewRotations);
+        ResizeStage();
+    }
+
+    /// <summary>Once a screen has opened, its saved rotation reaches mpv and the stage is fitted to the now known picture size.</summary>
+    void PrepareSquareTrim(SoftwareVideo media)
+    {
+        if (viewRotations.TryGetValue(screenTracks[screens.IndexOf(media)].Name, out int angle)) media.SetPreviewRotation(angle);
+        ResizeStage();
     }
 }

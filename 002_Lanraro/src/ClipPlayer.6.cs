@@ -49,6 +49,24 @@ public sealed partial class ClipPlayer : IDisposable {
         return Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
     }
 
+    /// <summary>
+    /// Writes an MP4 of the chosen monitor, or of all monitors combined, with the checked audio
+    /// tracks at their volumes into ExportLocation(). A trimmed range exports only that span.
+    /// </summary>
+    async void Export(object sender, RoutedEventArgs e) {
+        Pause(); export.IsEnabled = false;
+        var audio = clip.Audio.Select((track, i) => (track, gains[i].Value)).Where((_, i) => checks[i].IsChecked == true).ToArray();
+        bool combined = monitor.SelectedIndex >= clip.Videos.Count, apart = separate.IsChecked == true;
+        var destination = Path.Combine(ExportLocation(), DesktopContext.SafeFolder($"{ClipLibrary.DisplayName(clip)} - {monitor.SelectedItem} {DateTime.Now:yyyy-MM-dd HH-mm-ss}") + ".mp4");
+        try {
+            if (trimMode) await TrimExport.Run(clip, audio, destination, trimStart, trimEnd, combined ? null : clip.Videos[monitor.SelectedIndex].Name);
+            else if (combined) await CombinedExport.Run(clip, audio, destination, apart);
+            else await Media.Export(clip, monitor.SelectedIndex, audio, destination, null, apart);
+            Notice?.Invoke("Exported to " + destination);
+        } catch (Exception exception) { Store.Log("Export: " + exception); Notice?.Invoke("Export failed: " + exception.Message); }
+        finally { export.IsEnabled = true; }
+    }
+
     public static string Format(double s) {
         var t = TimeSpan.FromSeconds(Math.Max(0, s));
         // Hours appear only from one hour up. For example, 75 gives "1:15" and 3725 gives
@@ -326,7 +344,6 @@ public sealed partial class ClipPlayer : IDisposable {
         _ = Task.Run(DeletePreview);
     }
 
-    internal StackPanel PopupTools36 { get; } = new();
     internal System.Windows.Controls.Button ExportButton() {
         var button = new System.Windows.Controls.Button { Content = "Export", Padding = new Thickness(18, 8, 18, 8), Margin = new Thickness(8, 0, 0, 8) };
         exportPopup = new System.Windows.Controls.Primitives.Popup {
@@ -441,7 +458,7 @@ public sealed partial class ClipPlayer : IDisposable {
         }
         // If there are no monitor or rotate buttons, the compact row is not placed or refitted.
         if (screenChoice70.Children.Count == 0) return;
-        PlaceScreenChoice70(initial: true);
+        PlaceScreenChoice70(inToolbar: true);
         transportRow36.SizeChanged += (_, _) => FitScreenChoice70();
         toolbar.SizeChanged += (_, _) => FitScreenChoice70();
     }

@@ -346,6 +346,11 @@ public sealed partial class ClipPlayer : IDisposable
         e.Handled = true;
     };
 
+    // The transport's buttons, the seek bar's keys and a click on the picture do what Space and
+    // the arrow keys do.
+    void TogglePlayback() { if (playing) Pause(); else Play(); }
+    void MoveSeek(double seconds) => Seek(seek.Value + seconds);
+
     // --- Fullscreen mode ---
     void ToggleFullscreen()
     {

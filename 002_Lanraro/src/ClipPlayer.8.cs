@@ -59,13 +59,13 @@ public sealed partial class ClipPlayer : IDisposable
         // The fullscreen split only applies to exactly two visible feeds where one is portrait
         // (ratio below 1) and the other landscape; the two then share one height so their widths
         // add up to the available width.
-        bool orientationSplit = IsFullscreen && visibleHosts.Length == 2 && visibleHosts.Any(h => RatioFor(h) < 1.0) && visibleHosts.Any(h => RatioFor(h) >= 1.0);
+        bool orientationSplit = IsFullscreen && visibleHosts.Length == 2 && visibleHosts.Any(h => AspectRatioOf(h) < 1.0) && visibleHosts.Any(h => AspectRatioOf(h) >= 1.0);
         // With a shared height h, the widths are h times each ratio, so h is the width divided by
         // the sum of ratios, capped by the viewport. Example: ratios 0.5625 and 1.778 over 1600px
         // give about 684px.
-        double commonHeight = orientationSplit ? Math.Min(Math.Max(160, viewportHeight), Math.Max(180, width) / visibleHosts.Sum(RatioFor)) : 0;
+        double commonHeight = orientationSplit ? Math.Min(Math.Max(160, viewportHeight), Math.Max(180, width) / visibleHosts.Sum(AspectRatioOf)) : 0;
         // Per-column widths for the split case; null returns the wall to equal columns.
-        videoWall.Weights52 = orientationSplit ? visibleHosts.Select(h => commonHeight * RatioFor(h)).ToArray() : null;
+        videoWall.Weights52 = orientationSplit ? visibleHosts.Select(h => commonHeight * AspectRatioOf(h)).ToArray() : null;
         foreach (var host in videoHosts)
         {
             var sample = host.Children.OfType<SoftwareVideo>().FirstOrDefault();

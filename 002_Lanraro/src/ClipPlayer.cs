@@ -30,20 +30,17 @@ public sealed partial class ClipPlayer : IDisposable
     private TextBlock trimLabel = null!;
     private Button? audioToggle;
     private StackPanel? audioPanel;
-    private readonly Popup audioPopup;
     private Rect fullscreenBounds;
     private WindowStyle previousStyle;
     private ResizeMode previousResize;
     private bool previousTopmost;
     private Grid? fullscreenControls36;
     private Border? fullscreenBackground36;
-    private readonly DispatcherTimer fullscreenIdle36 = new() { Interval = TimeSpan.FromSeconds(2.5) };
     private bool fullscreenHovered36;
     private Button? fullscreenPlay36;
     private Button? fullscreenSpeaker37;
     private Slider? fullscreenVolume37;
     private Grid? fullscreenVolumeHost37;
-    private double masterVolume37 = 100;
     private Window? fullscreenChrome62;
     private Action? revealFullscreen62;
     private double fullscreenRevealEdge62;
@@ -54,7 +51,7 @@ public sealed partial class ClipPlayer : IDisposable
     [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
     private static extern nint SetWindowLong62(nint window, int index, nint value);
     [DllImport("user32.dll", EntryPoint = "GetCursorPos")]
-    private static extern bool GetCursor62(out Cursor62 point);
+    private static extern bool GetCursor62(out CursorPoint point);
     [DllImport("user32.dll", EntryPoint = "SetCursorPos")]
     private static extern bool SetCursor62(int x, int y);
     [DllImport("user32.dll", EntryPoint = "GetForegroundWindow")]
@@ -70,39 +67,25 @@ public sealed partial class ClipPlayer : IDisposable
     [DllImport("gdi32.dll", EntryPoint = "BitBlt")]
     private static extern bool CopyScreen62(nint destination, int x, int y,
         int width, int height, nint source, int sx, int sy, uint operation);
-    private readonly List<Button> monitorButtons = [];
     private StackPanel transportPanel = null!;
     private Grid transportRow36 = null!;
     private Button fullscreenButton = null!;
     private readonly string playbackPreferences = Path.Combine(Store.Root, "preferences.json");
-    private readonly DispatcherTimer mixSaveTimer = new() { Interval = TimeSpan.FromMilliseconds(350) };
     private readonly bool nativeAudio;
     private readonly bool favoritePreview58;
     private readonly Clip clip;
-    private readonly List<SoftwareVideo> screens = [];
-    private readonly List<AudioFileReader> readers = [];
-    private readonly List<VolumeSampleProvider> volumes = [];
-    private readonly List<Task> audioPreparation = [];
-    private readonly List<Track> screenTracks = [];
-    private readonly Stopwatch timeline = new();
     private double positionBase;
-    private readonly List<Grid> videoHosts = [];
-    private readonly List<CheckBox> checks = [];
-    private readonly List<Slider> gains = [];
-    private readonly List<TextBlock> gainLabels = [];
     private WaveOutEvent? output;
-    private readonly Stopwatch syncClock = new();
     private bool renderingSubscribed;
     private bool autoStarted;
     private readonly Slider seek;
     private readonly TextBlock time;
     private readonly Button play;
     private readonly ComboBox monitor;
+    private readonly CheckBox separate;
+    private readonly Button export;
     private bool updating;
     private bool playing, disposed;
-    private readonly HashSet<SoftwareVideo> openedVideos = [];
-    private readonly string previewFolder;
-    private readonly System.Threading.CancellationTokenSource previewCancellation = new();
     private bool preparing;
     private int playGeneration;
     private long audioOrigin;
@@ -112,25 +95,15 @@ public sealed partial class ClipPlayer : IDisposable
     private bool suppressAudioReopen;
     private bool closingAudio36;
     private Button? audioAnchor36;
-    private readonly List<(FrameworkElement Card, Button Button)> rotateButtons70 = [];
-    private readonly StackPanel screenChoice70; private StackPanel? toolbar70;
+    private StackPanel? toolbar70;
     private bool screenChoiceInToolbar70;
-    private Dictionary<string, int> viewRotations = [];
     private AdaptiveMonitorWall52? videoWall; private Border? videoStage; private Window? fullscreenWindow;
     private Slider? fullscreenSeek; private TextBlock? fullscreenTime;
     private bool scrubbing, resumeAfterDrag;
-    private readonly HashSet<SoftwareVideo> playingScreens = [];
-    private double lastScrub;
-    private readonly Stopwatch scrubClock = new();
-    private double liveScrubTarget70; private DispatcherTimer? scrubTrail70; internal int LiveScrubs70;
-    private readonly Popup previewPopup; private readonly Image hoverFrame;
-    private readonly TextBlock hoverTime; private readonly List<BitmapImage> filmFrames = [];
-    private readonly System.Windows.Controls.Primitives.UniformGrid filmstrip;
-    private Task? activeThumbnail;
+    private DispatcherTimer? scrubTrail70; internal int LiveScrubs70;
     private Grid? fullscreenLayer; private Grid? fullscreenRoot; private WindowState fullscreenPreviousState;
     private double fullscreenScrollOffset36;
     private KeyEventHandler? fullscreenKeys;
-    private readonly Image scrubPoster;
     private int uiDropBaseline; private FrameworkElement? pointerTarget;
 
     /// <summary>

@@ -116,3 +116,19 @@ public static class LibraryCut
         finally { if (Directory.Exists(stage) && ClipLibrary.Within(stage, ClipLibrary.StagingRoot) && Path.GetFileName(stage) == ".saving-" + cut.Id) Directory.Delete(stage, true); }
     }
 }
+
+/// <summary>The clip's picture from the preferred monitor: its track, and a cover frame kept beside clip.json.</summary>
+public static class PreferredCover55
+{
+    /// <summary>The preferred monitor's first track, else the clip's first video, as the poster of a cut is chosen.</summary>
+    public static Track Track(Clip clip, string monitor) => clip.Videos.FirstOrDefault(v => v.Name == monitor) ?? clip.Videos[0];
+
+    /// <summary>The cover's path, made once per monitor from the first frame of its track, 480 pixels wide like thumbnail.jpg.</summary>
+    public static async Task<string> Ensure(Clip clip, string monitor)
+    {
+        var track = Track(clip, monitor);
+        var cover = Path.Combine(clip.Folder, $"cover-{clip.Videos.IndexOf(track)}.jpg");
+        if (!File.Exists(cover)) await Media.Run(new[] { "-y", "-v", "error", "-i", Path.Combine(clip.Folder, track.File), "-frames:v", "1", "-vf", "scale=480:-1", cover }, timeout: 180000);
+        return cover;
+    }
+}
