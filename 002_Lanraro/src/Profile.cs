@@ -122,7 +122,7 @@ public sealed class AnimatedProfileImage : System.Windows.Controls.Image
     public AnimatedProfileImage(string path, Window owner)
     {
         // Prefer the cached display copy of the GIF.
-        path = GifDisplayCache.Resolve(path);
+        path = GifDisplayCache70.Resolve(path);
         IsHitTestVisible = false;
         this.owner = owner;
         source = new Uri(Path.GetFullPath(path));
@@ -131,7 +131,7 @@ public sealed class AnimatedProfileImage : System.Windows.Controls.Image
 
         // Static preview visible as soon as it is decoded. The GIF is started
         // only when this control becomes visible in the current (foreground) window.
-        firstFrame = ProfileBitmap.Load(path);
+        firstFrame = ProfileBitmap61.Load(path);
         Source = firstFrame;
 
         // App-wide opt-out: keep the first frame only.
@@ -285,6 +285,18 @@ public sealed class AnimatedProfileImage : System.Windows.Controls.Image
     }
 
     internal bool Paused => AnimationBehavior.GetAnimator(this)?.IsPaused ?? true;
+    /// <summary>SHA-256 of the file shown (the display copy when there is one) and of the pixels on screen now.</summary>
+    internal string SourceHash => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(source.LocalPath)));
+    internal string ProcessedHash
+    {
+        get
+        {
+            if (Source is not BitmapSource shown) return "";
+            var pixels = new byte[shown.PixelWidth * shown.PixelHeight * 4];
+            new FormatConvertedBitmap(shown, PixelFormats.Bgra32, null, 0).CopyPixels(pixels, shown.PixelWidth * 4, 0);
+            return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pixels));
+        }
+    }
 
     internal void Resync() => Sync();
 
@@ -292,7 +304,7 @@ public sealed class AnimatedProfileImage : System.Windows.Controls.Image
     {
         var oldFiltered = filteredPoster;
         pixelFilter = filter;
-        filteredPoster = filter == null || firstFrame == null ? null : GrainTintFilter.ApplyTo(firstFrame, filter);
+        filteredPoster = filter == null || firstFrame == null ? null : GrainTintFilter70.ApplyTo(firstFrame, filter);
         // Source is swapped only while it still shows a poster (null, the first frame, or the old
         // filtered copy), so an animated frame already on screen is left in place.
         if (Source == null || ReferenceEquals(Source, firstFrame)
