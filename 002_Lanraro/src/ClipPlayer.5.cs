@@ -198,9 +198,13 @@ public sealed partial class ClipPlayer : IDisposable
         ResizeStage();
     }
 
-    /// <summary>Once a screen has opened, its saved rotation reaches mpv and the stage is fitted to the now known picture size.</summary>
+    /// <summary>
+    /// Once a screen has opened it counts as opened, its saved rotation reaches mpv and the stage is
+    /// fitted to the now known picture size.
+    /// </summary>
     void PrepareSquareTrim(SoftwareVideo media)
     {
+        openedVideos.Add(media);
         if (viewRotations.TryGetValue(screenTracks[screens.IndexOf(media)].Name, out int angle)) media.SetPreviewRotation(angle);
         ResizeStage();
     }

@@ -59,8 +59,9 @@ public static class CombinedExport
                 // Audio input indexes follow all video inputs; the start is converted to
                 // milliseconds with negatives clamped to 0, so 1.25 s becomes 1250.
                 graph.Add($"[{clip.Videos.Count + i}:a]volume={Media.Num(tracks[i].volume)},adelay={Math.Max(0, (int)(tracks[i].track.Start * 1000))}:all=1[separate{i}]");
-                // Only the first audio stream is marked default, so players pick one track.
-                args.AddRange(new[] { "-map", $"[separate{i}]", "-metadata:s:a:" + i, "title=" + tracks[i].track.Name, "-disposition:a:" + i, i == 0 ? "default" : "0" });
+                // Only the first audio stream is marked default, so players pick one track. MP4 keeps a
+                // track's name as its handler name (the title tag is not stored), as Media.Export writes it.
+                args.AddRange(new[] { "-map", $"[separate{i}]", "-metadata:s:a:" + i, "title=" + tracks[i].track.Name, "-metadata:s:a:" + i, "handler_name=" + tracks[i].track.Name, "-disposition:a:" + i, i == 0 ? "default" : "0" });
             }
             args.AddRange(new[] { "-c:a", "aac", "-b:a", "192k" });
         }
