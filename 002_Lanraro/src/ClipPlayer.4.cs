@@ -73,7 +73,7 @@ public sealed partial class ClipPlayer : IDisposable
         Store.Write(Path.Combine(root, "colors.json"), new { ok = true, results });
     }
 
-    private static async Task NativeElementClick62(FrameworkElement button)
+    internal static async Task NativeElementClick62(FrameworkElement button)
     {
         var point = button.PointToScreen(new Point(button.ActualWidth / 2, button.ActualHeight / 2));
         SetCursor62((int)point.X, (int)point.Y);

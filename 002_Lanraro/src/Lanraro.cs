@@ -13,6 +13,9 @@ namespace Lanraro
 {
 public partial class MainWindow{
 private sealed partial class SocialChecks {
+    public MainWindow window; public Account alice, bob; public string root;
+    void Snap(string name) => new VerificationRun { window = window, root = root }.Snapshot(name);
+    static IEnumerable<TextBlock> Texts(DependencyObject node) => Descendants<TextBlock>(node);
     internal async Task<object> CheckPendingProfileRetry() {
         window.account = alice;
         window.LoadAccount();

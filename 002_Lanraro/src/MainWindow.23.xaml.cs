@@ -30,7 +30,6 @@ using Color = System.Windows.Media.Color;
 using FileDialog = Microsoft.Win32.OpenFileDialog;
 using Image = System.Windows.Controls.Image;
 using Rect = System.Windows.Rect;
-using MessageBox = NXUIMessageBox;
 using Shapes = System.Windows.Shapes;
 using Point = System.Windows.Point;
 using Brush = System.Windows.Media.Brush;
@@ -189,4 +188,8 @@ public partial class MainWindow
         }
         throw new IOException("Live Discord did not acknowledge: "+(File.Exists(status)?File.ReadAllText(status):"No local IPC client"));
     }
+    /// <summary>
+    /// Saves the window as name.png in the UI-test report folder.
+    /// </summary>
+    void Retest(string name) => SaveUiTestShot(root, name);
 }

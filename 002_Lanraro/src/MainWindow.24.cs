@@ -26,49 +26,49 @@ namespace Lanraro;
 
 public partial class MainWindow : Window
 {
-    sealed partial class xt
+    sealed partial class SocialView
     {
         internal async Task LoadSocialAsync()
         {
             try
             {
-                if (own && haf.activity != null) { haf.activity.Sync(); }
+                if (own && owner.activity != null) { owner.activity.Sync(); }
                 // A profile passed in by the caller is used as is, which skips a second fetch.
                 SocialProfile profile = remote ?? await SocialService.Profile(user, target);
                 // Both awaits can outlast a logout or a page change, so results are dropped unless
                 // the same user is signed in and this host is still the shown profile.
-                if (haf.account?.Username != user || !haf.ProfileHostIsCurrent(host)) return;
+                if (owner.account?.Username != user || !owner.ProfileHostIsCurrent(host)) return;
                 if (own)
                 {
-                    haf.ownSocialCache = profile;
+                    owner.ownSocialCache = profile;
                     ((Panel)activityPanel).Children.Clear();
                     // The live tracker's current game wins over the one in the fetched profile.
-                    haf.AddActivity(activityPanel, haf.OwnActivity(), haf.activity?.CurrentGame ?? profile.CurrentGame, true, false);
+                    owner.AddActivity(activityPanel, owner.OwnActivity(), owner.activity?.CurrentGame ?? profile.CurrentGame, true, false);
                     SocialFriends friends = await SocialService.Friends(user);
                     // Checked again because fetching the friends list is a second await that the
                     // check above does not cover.
-                    if (haf.account?.Username != user || !haf.ProfileHostIsCurrent(host)) return;
-                    haf.ownFriendsCache = friends;
-                    hal(friends);
+                    if (owner.account?.Username != user || !owner.ProfileHostIsCurrent(host)) return;
+                    owner.ownFriendsCache = friends;
+                    RenderFriends(friends);
                     if (friends.Incoming.Count > 0)
                     {
-                        ((Panel)host).Children.Add((UIElement)haf.Text("Friend Requests", 20));
+                        ((Panel)host).Children.Add((UIElement)owner.Text("Friend Requests", 20));
                         foreach (SocialProfile request in friends.Incoming)
                         {
-                            haf.AddPerson(host, request);
+                            owner.AddPerson(host, request);
                             WrapPanel buttons = new WrapPanel();
-                            buttons.Children.Add((UIElement)haf.SocialButton("Accept", "friend/accept", request.Username, new Func<Task>(has)));
-                            buttons.Children.Add((UIElement)haf.SocialButton("Decline", "friend/decline", request.Username, new Func<Task>(hat)));
+                            buttons.Children.Add((UIElement)owner.SocialButton("Accept", "friend/accept", request.Username, new Func<Task>(OpenOwnProfile1)));
+                            buttons.Children.Add((UIElement)owner.SocialButton("Decline", "friend/decline", request.Username, new Func<Task>(OpenOwnProfile2)));
                             ((Panel)host).Children.Add(buttons);
                         }
                     }
                     if (friends.Outgoing.Count > 0)
                     {
-                        ((Panel)host).Children.Add((UIElement)haf.Text("Sent requests", 20));
+                        ((Panel)host).Children.Add((UIElement)owner.Text("Sent requests", 20));
                         foreach (SocialProfile sent in friends.Outgoing)
                         {
-                            haf.AddPerson(host, sent);
-                            ((Panel)host).Children.Add((UIElement)haf.SocialButton("Cancel", "friend/remove", sent.Username, new Func<Task>(hau)));
+                            owner.AddPerson(host, sent);
+                            ((Panel)host).Children.Add((UIElement)owner.SocialButton("Cancel", "friend/remove", sent.Username, new Func<Task>(OpenOwnProfile3)));
                         }
                     }
                 }
@@ -77,8 +77,8 @@ public partial class MainWindow : Window
                     WrapPanel actions = new WrapPanel();
                     if (profile.FriendState == "accepted")
                     {
-                        actions.Children.Add((UIElement)haf.Action("Message", han));
-                        actions.Children.Add((UIElement)haf.SocialButton("Remove friend", "friend/remove", target, new Func<Task>(hao)));
+                        actions.Children.Add((UIElement)owner.Action("Message", OnShowFriends));
+                        actions.Children.Add((UIElement)owner.SocialButton("Remove friend", "friend/remove", target, new Func<Task>(OpenRemoteProfile1)));
                     }
                     else if (profile.FriendState == "pending")
                     {
@@ -86,36 +86,36 @@ public partial class MainWindow : Window
                         // accepted; one the user sent can only be cancelled.
                         if (!profile.RequestFrom.Equals(user, StringComparison.OrdinalIgnoreCase))
                         {
-                            actions.Children.Add((UIElement)haf.SocialButton("Accept friend", "friend/accept", target, new Func<Task>(hap)));
+                            actions.Children.Add((UIElement)owner.SocialButton("Accept friend", "friend/accept", target, new Func<Task>(OpenRemoteProfile2)));
                         }
                         else
                         {
-                            actions.Children.Add((UIElement)haf.SocialButton("Cancel request", "friend/remove", target, new Func<Task>(haq)));
+                            actions.Children.Add((UIElement)owner.SocialButton("Cancel request", "friend/remove", target, new Func<Task>(OpenRemoteProfile3)));
                         }
                     }
                     else
                     {
-                        actions.Children.Add((UIElement)haf.SocialButton("Add friend", "friend/request", target, new Func<Task>(har)));
+                        actions.Children.Add((UIElement)owner.SocialButton("Add friend", "friend/request", target, new Func<Task>(OpenRemoteProfile4)));
                     }
                     ((Panel)host).Children.Add(actions);
-                    haf.AddActivity(host, profile.Activity, profile.CurrentGame, profile.Online);
+                    owner.AddActivity(host, profile.Activity, profile.CurrentGame, profile.Online);
                     // The target is escaped because it becomes part of the request path.
                     PublicFriends52 publicFriends = await SocialService.Get<PublicFriends52>(user, "/social/profile-friends/" + Uri.EscapeDataString(target));
                     // Only the host is checked after this await, not the signed-in user.
-                    if (!haf.ProfileHostIsCurrent(host)) return;
-                    StackPanel friendsHost = haf.profileFriendsHost ?? host;
+                    if (!owner.ProfileHostIsCurrent(host)) return;
+                    StackPanel friendsHost = owner.profileFriendsHost ?? host;
                     // A hidden list shows "Friends · Private"; the grid below is still added.
-                    friendsHost.Children.Add((UIElement)haf.Text(publicFriends.Hidden ? "Friends · Private" : "Friends / " + publicFriends.Friends.Count, 23));
+                    friendsHost.Children.Add((UIElement)owner.Text(publicFriends.Hidden ? "Friends · Private" : "Friends / " + publicFriends.Friends.Count, 23));
                     UniformGrid grid = new UniformGrid { Columns = 4 };
                     friendsHost.Children.Add(grid);
-                    foreach (SocialProfile friend in publicFriends.Friends) haf.AddPerson(grid, friend);
+                    foreach (SocialProfile friend in publicFriends.Friends) owner.AddPerson(grid, friend);
                 }
             }
             catch (Exception ex)
             {
                 // The error is shown only while the host is still in Body, so a failure never
-                // writes onto a page that has replaced it.
-                if (((Panel)haf.Body).Children.Contains((UIElement)host)) ((Panel)host).Children.Add((UIElement)haf.Text(ex.Message, 13, true));
+                // writes onto a page that OpenOwnProfile1 replaced it.
+                if (((Panel)owner.Body).Children.Contains((UIElement)host)) ((Panel)host).Children.Add((UIElement)owner.Text(ex.Message, 13, true));
             }
         }
     }
@@ -230,7 +230,7 @@ public partial class MainWindow : Window
             if (!drift.Animation.Paused) throw new Exception("Minimized profile still renders.");
             owner.WindowState = WindowState.Normal; await Task.Delay(150);
             if (drift.Animation.Paused) throw new Exception("Effect did not resume.");
-            return new jf<bool, bool, bool>(false, false, true);
+            return new { hiddenRenders = false, minimizedRenders = false, resumed = true };
         }
     }
 
@@ -273,7 +273,7 @@ public partial class MainWindow : Window
             cell.Children.Add(new Image { Source = bitmap, Width = 240, Height = 130 });
             cell.Children.Add((UIElement)test.owner.Text(ProfileArt.Names[choice], 12)); test.sheet.Children.Add(cell);
             await Task.Yield();
-            return new je<int, string, bool, bool, bool, bool>(choice, hash, true, true, true, true);
+            return new { choice, hash, drawn = true, distinct = true, persisted = true, placed = true };
         }
     }
 
@@ -297,6 +297,13 @@ public partial class MainWindow : Window
             machine.nyy = -1;
             machine.nyz.Start(ref machine);
             return machine.nyz.Task;
+        }
+        /// <summary>The state machine RunAsync starts: it awaits the GIF crop check for this case.</summary>
+        internal struct bby : IAsyncStateMachine
+        {
+            public int nyy; public AsyncTaskMethodBuilder<object> nyz; public ye nza; TaskAwaiter<object> awaiter;
+            public void MoveNext() { var test = nza; AwaitBody(ref this, ref nyy, ref nyz, ref awaiter, () => test.check.test.owner.CheckGifCrop(test.check.test.root, test.check.test.source, test.check.banner, test.shifted)); }
+            public void SetStateMachine(IAsyncStateMachine machine) => nyz.SetStateMachine(machine);
         }
     }
 }

@@ -16,6 +16,12 @@ public partial class MainWindow : Window
 {
     sealed partial class zo
     {
+        public MainWindow hhe = null!; public string root = null!;
+        void hhj(string name) => hhe.Shot(root, name);
+        // The toasts' open actions: both lead to the friends page.
+        void hhs() => hhe.ShowFriends(null);
+        void hht() => hhe.ShowFriends(null);
+
         internal async Task<object> VerifyBackHistory()
         {
             await Task.Yield();

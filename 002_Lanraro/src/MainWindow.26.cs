@@ -18,6 +18,8 @@ namespace Lanraro;
 
 public partial class MainWindow {
     private sealed partial class FixtureRun {
+        public MainWindow window = null!; public Clip? published; public string publicRoot = null!, root = null!;
+        void Capture(string name) => window.Shot(root, name);
         internal async Task<object> VerifySharpDesktopArtworkAsync() {
             window.ShowClips();
             window.Body.Children.Clear();
@@ -113,7 +115,7 @@ public partial class MainWindow {
         internal async Task<object> VerifyStorageIntegrationAsync() {
             if (published == null) throw new Exception("Storage fixture unavailable.");
             window.OpenClip(published);
-            await window.player!.VerifyTransport();
+            await window.player!.VerifyRevision12Transport();
             var timelineFolder = Path.Combine(published.Folder, "timeline");
             // The timestamps are keyed by file name, so a frame that was added, renamed or
             // rewritten on reopen fails the comparison below.
@@ -123,7 +125,7 @@ public partial class MainWindow {
             // against a fresh open that should reuse the cached frames.
             window.ShowClips();
             window.OpenClip(published);
-            await window.player!.VerifyTransport();
+            await window.player!.VerifyRevision12Transport();
             if (timelineStamps.Count != 16 ||
                 Directory.EnumerateFiles(timelineFolder, "frame-*.jpg").Any(f =>
                     !timelineStamps.TryGetValue(Path.GetFileName(f), out var time) ||
@@ -187,7 +189,7 @@ public partial class MainWindow {
             if (checkedAudio.Length != 2 || checkedAudio.Contains("Extra microphone"))
                 throw new Exception("Default player audio is wrong.");
             var playback = await player.VerifyPlayback();
-            var transport = await player.VerifyTransport();
+            var transport = await player.VerifyRevision12Transport();
             Capture("player");
             return new { audio = checkedAudio, playback, transport };
         }

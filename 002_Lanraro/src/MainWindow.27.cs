@@ -26,7 +26,7 @@ public partial class MainWindow {
         var fonts=Descendants<Button>(ModalHost).Where(b=>NameFonts.Contains(b.ToolTip?.ToString()??""));
         if(fonts.Count()!=8 || fonts.Any(b=>b.Content is StackPanel)) throw new("Name fonts retain unrelated icons.");
         Shot($"profile-sections-{width}");
-        CloseProfileEditor();
+        CloseProfileEditor(false);
         return new { width, about=true, colors=2, fonts=8, plainFonts=true };
     }
     async Task<object> effects() {
@@ -36,7 +36,7 @@ public partial class MainWindow {
         int changes=0;
         foreach(int effect in Enumerable.Range(1,MusicMotionFps70)){
             account.ProfileEffect=effect;
-            var card=BuildProfileCard(account);
+            var card=BuildProfileCard(account,false);
             Body.Children.Clear();
             Body.Children.Add(card);
             // The card needs a moment to load before UpdateLayout, or ActualWidth is still zero.
@@ -56,7 +56,7 @@ public partial class MainWindow {
         // Effect 0 with a custom image takes the fallback path, which must still produce an
         // animation.
         account.ProfileEffect=0;
-        var fallbackCard=BuildProfileCard(account);
+        var fallbackCard=BuildProfileCard(account,false);
         Body.Children.Clear();
         Body.Children.Add(fallbackCard);
         await Task.Delay(150);

@@ -28,18 +28,18 @@ public partial class MainWindow
             // nothing is read or written.
             if (name.Length == 0 || name.Length > 80)
                 return;
-            HashSet<string> set = Store.Read(hpg.StatusFavoritesPath44, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+            HashSet<string> set = Store.Read(owner.StatusFavoritesPath44, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
             // Remove returns false when the name is absent, so one call flips membership: a
             // present name is dropped and a new one is added.
             if (!set.Remove(name))
                 set.Add(name);
-            Store.Write(hpg.StatusFavoritesPath44, set);
+            Store.Write(owner.StatusFavoritesPath44, set);
             // The list is rebuilt first, so the selection and text set next refer to the new
             // items.
-            fonts.ItemsSource = hpg.StatusFontChoices44();
+            fonts.ItemsSource = owner.StatusFontChoices44();
             fonts.SelectedItem = name;
             fonts.Text = name;
-            hph();
+            UpdateStar();
         }
     }
 
@@ -305,6 +305,9 @@ internal partial struct bgj : System.Runtime.CompilerServices.IAsyncStateMachine
     private double oxr;
 
     private int oxs;
+    private System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+    public void MoveNext() => AwaitBody(ref this, ref oxh, ref oxi, ref awaiter, oxj.hpk.UIHarness);
+    public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oxi.SetStateMachine(machine);
 }
         [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgk))]
 internal System.Threading.Tasks.Task<object> hpy()
@@ -386,5 +389,86 @@ internal System.Threading.Tasks.Task<object> hqf()
     stateMachine.ozh.Start<MainWindow.abt.bgr>(ref stateMachine);
     return stateMachine.ozh.Task;
 }
+        /// <summary>
+        /// The display class the stubs above hand to their state machines; each machine awaits one
+        /// check body (UiTestHost, Smoke* or UIHarness*) and completes with its result.
+        /// </summary>
+        UiTestHost Host => new() { window = hpk, root = root };
+        /// <summary>The cut piece's source track is the one with the same name.</summary>
+        sealed class abw { public Track v = null!; internal bool hql(Track t) => t.Name == v.Name; }
+        internal struct bgz : System.Runtime.CompilerServices.IAsyncStateMachine { public int paz; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder pba; public abt pbb; public string id; public Func<Task<object>> test; System.Runtime.CompilerServices.TaskAwaiter awaiter;
+            public void MoveNext() { var (run, name, body) = (pbb, id, test); AwaitBody(ref this, ref paz, ref pba, ref awaiter, async () => { var started = Stopwatch.StartNew(); try { var detail = await body(); run.results.Add(new { name, passed = true, durationMs = started.Elapsed.TotalMilliseconds, error = (string?)null, detail }); } catch (Exception error) { run.results.Add(new { name, passed = false, durationMs = started.Elapsed.TotalMilliseconds, error = error.GetType().FullName + ": " + error.Message, detail = (object?)null }); } }); }
+            public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => pba.SetStateMachine(machine); }
+        internal struct bgs : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozo; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozp; public abt ozq; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = ozq; AwaitBody(ref this, ref ozo, ref ozp, ref awaiter, m.Host.VerifySidebarInteraction); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => ozp.SetStateMachine(machine); }
+        internal struct bgt : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozs; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozt; public abt ozu; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = ozu; AwaitBody(ref this, ref ozs, ref ozt, ref awaiter, m.Host.VerifyFirstLaunchAuth); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => ozt.SetStateMachine(machine); }
+        internal struct bgu : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozw; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozx; public abt ozy; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = ozy; AwaitBody(ref this, ref ozw, ref ozx, ref awaiter, m.Host.VerifyCleanFooter); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => ozx.SetStateMachine(machine); }
+        internal struct bgv : System.Runtime.CompilerServices.IAsyncStateMachine { public int paa; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> pab; public abt pac; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = pac; AwaitBody(ref this, ref paa, ref pab, ref awaiter, m.hpk.SmokeTitleArtworkScalingStatic); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => pab.SetStateMachine(machine); }
+        internal struct bgw : System.Runtime.CompilerServices.IAsyncStateMachine { public int pai; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> paj; public abt pak; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = pak; AwaitBody(ref this, ref pai, ref paj, ref awaiter, m.hpk.SmokeCursorEffect); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => paj.SetStateMachine(machine); }
+        internal struct bgx : System.Runtime.CompilerServices.IAsyncStateMachine { public int pan; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> pao; public abt pap; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = pap; AwaitBody(ref this, ref pan, ref pao, ref awaiter, m.hpk.SmokeHoldGlowFollowsPointer); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => pao.SetStateMachine(machine); }
+        internal struct bgy : System.Runtime.CompilerServices.IAsyncStateMachine { public int pau; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> pav; public abt paw; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = paw; AwaitBody(ref this, ref pau, ref pav, ref awaiter, m.hpk.SmokeClipNavigationArrows); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => pav.SetStateMachine(machine); }
+        internal struct bgk : System.Runtime.CompilerServices.IAsyncStateMachine { public int oxt; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oxu; public abt oxv; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = oxv; AwaitBody(ref this, ref oxt, ref oxu, ref awaiter, m.hpk.UIHarnessFullscreen); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oxu.SetStateMachine(machine); }
+        internal struct bgl : System.Runtime.CompilerServices.IAsyncStateMachine { public int oya; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyb; public abt oyc; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = oyc; AwaitBody(ref this, ref oya, ref oyb, ref awaiter, m.hpk.UIHarnessBitrate); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oyb.SetStateMachine(machine); }
+        internal struct bgm : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyh; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyi; public abt oyj; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = oyj; AwaitBody(ref this, ref oyh, ref oyi, ref awaiter, m.hpk.UIHarnessSettings); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oyi.SetStateMachine(machine); }
+        internal struct bgn : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyl; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oym; public abt oyn; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = oyn; AwaitBody(ref this, ref oyl, ref oym, ref awaiter, m.hpk.UIHarnessProfile); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oym.SetStateMachine(machine); }
+        internal struct bgo : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyp; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyq; public abt oyr; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = oyr; AwaitBody(ref this, ref oyp, ref oyq, ref awaiter, m.Host.Seed); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oyq.SetStateMachine(machine); }
+        internal struct bgp : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyu; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyv; public abt oyw; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = oyw; AwaitBody(ref this, ref oyu, ref oyv, ref awaiter, m.Host.SeedHevc); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oyv.SetStateMachine(machine); }
+        internal struct bgq : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyz; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oza; public abt ozb; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = ozb; AwaitBody(ref this, ref oyz, ref oza, ref awaiter, m.Host.VerifyProfileAppearance); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oza.SetStateMachine(machine); }
+        internal struct bgr : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozg; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozh; public abt ozi; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = ozi; AwaitBody(ref this, ref ozg, ref ozh, ref awaiter, m.Host.VerifyTrayRecording); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => ozh.SetStateMachine(machine); }
+    }
+    /// <summary>
+    /// The ui-test.flag checks (VerifyUi): each runs through the UI-test display class rooted at
+    /// the report folder, or directly where the body is a window method.
+    /// </summary>
+    abt UiChecks(string root) => new() { hpk = this, root = root, results = new() };
+    Task<object> VerifySidebarHover(string root) => UiChecks(root).hpn();
+    Task<object> VerifyFirstAccountSession(string root) => UiChecks(root).hpo();
+    Task<object> VerifyClipsLayout(string root) => UiChecks(root).hpp();
+    Task<object> VerifyTitleArtWidths(string root) => UiChecks(root).hpq();
+    Task<object> VerifyCursorInkDecay(string root) => UiChecks(root).hpr();
+    Task<object> VerifyCursorInkBurst(string root) => UiChecks(root).hps();
+    Task<object> VerifyClipArrows(string root) => UiChecks(root).hpt();
+    Task<object> VerifyEffectTint(string root, string label, int choice, string? custom, string tint) => SmokeBakedTint(choice, custom, tint, label);
+    Task<object> VerifyClipPageFits(string root, (double w, double h) size) => CaptureClipPageSync(size);
+    Task<object> VerifyStarCollision(string root) => UiChecks(root).hpu();
+    Task<object> VerifyCutPieces(string root) => UiChecks(root).hpv();
+    Task<object> VerifyCutCopySmall(string root) => UiChecks(root).hpw();
+    Task<object> VerifyLiveScrub(string root) => UiChecks(root).hpx();
+    Task<object> VerifyClickPause(string root) => UiChecks(root).hpy();
+    Task<object> VerifyBitratePop(string root) => UiChecks(root).hpz();
+    Task<object> VerifySettingsLayout(string root) => UiChecks(root).hqa();
+    Task<object> VerifyProfileBannerLayout(string root) => UiChecks(root).hqb();
+    Task<object> VerifyNativePlayerAudio(string root) => UiChecks(root).hqc();
+    Task<object> VerifyNativeHevcPlayer(string root) => UiChecks(root).hqd();
+    Task<object> VerifyProfileColorsFonts(string root) => UiChecks(root).hqe();
+    Task<object> VerifyCloseToTray(string root) => UiChecks(root).hqf();
+    Task<object> VerifyProfileEffectFade(string root, int width) => CaptureProfileArtSync(width);
+    /// <summary>
+    /// MoveNext of a state machine that awaits one task: state -1 starts the body, 0 resumes after
+    /// it, -2 is finished; the body's result or exception completes the builder's task.
+    /// </summary>
+    static void AwaitBody<M>(ref M machine, ref int state, ref System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder, ref System.Runtime.CompilerServices.TaskAwaiter<object> awaiter, Func<Task<object>> body) where M : System.Runtime.CompilerServices.IAsyncStateMachine
+    {
+        try { if (state != 0) { awaiter = body().GetAwaiter(); if (!awaiter.IsCompleted) { state = 0; builder.AwaitUnsafeOnCompleted(ref awaiter, ref machine); return; } } state = -2; builder.SetResult(awaiter.GetResult()); }
+        catch (Exception error) { state = -2; builder.SetException(error); }
+    }
+    static void AwaitBody<M>(ref M machine, ref int state, ref System.Runtime.CompilerServices.AsyncTaskMethodBuilder builder, ref System.Runtime.CompilerServices.TaskAwaiter awaiter, Func<Task> body) where M : System.Runtime.CompilerServices.IAsyncStateMachine
+    {
+        try { if (state != 0) { awaiter = body().GetAwaiter(); if (!awaiter.IsCompleted) { state = 0; builder.AwaitUnsafeOnCompleted(ref awaiter, ref machine); return; } } state = -2; awaiter.GetResult(); builder.SetResult(); }
+        catch (Exception error) { state = -2; builder.SetException(error); }
     }
 }

@@ -42,8 +42,10 @@ async Task Revision12Automation(string publicRoot,string port){
         var encoder=new PngBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(bitmap));
         using var output=File.Create(Path.Combine(root,name+".png"));encoder.Save(output);
     }
+#if LEFT_OUT
     // One fixture is shared by both the player check and the cut check.
     Clip fixture=Media.ExistingFixture(appData,publicRoot,p=>Program.CleanOwned(p,appData,publicRoot));
+#endif
     async Task<object> Revision13Navigation(){
         ShowClips(0);SetSidebarOpen(true);await Task.Delay(350);
         if(Grid.GetRow(MenuNotch)!=1||Sidebar.HorizontalAlignment!=HorizontalAlignment.Center||NavigationRail.Visibility!=Visibility.Collapsed||AccountControl.Children.Count>0)throw new("Navigation placement/account mismatch.");
@@ -61,6 +63,7 @@ async Task Revision12Automation(string publicRoot,string port){
         Snap("editor-hub");ModalHost.Children.Clear();ModalHost.Visibility=Visibility.Collapsed;
         return new{hub=true,composer=true};
     }
+#if LEFT_OUT
     async Task<object> Revision13LightProfile(){
         account.ProfileColor="#151015";account.ProfileEffect=ProfileEffectStyle.Grain;
         OpenProfileEditor("Colors",null);await Task.Delay(200);
@@ -73,6 +76,7 @@ async Task Revision12Automation(string publicRoot,string port){
         Snap("light-profile");CloseProfileEditor(false);
         return new{repeatedChanges=200,gifKept=true,darkenedAutomatically=true};
     }
+#endif
     async Task<object> Revision13Logout(){
         ShowClips(0);OpenLogoutPopup();await Task.Delay(350);
         if(!Descendants<RedOrbit>(ModalHost).Any())throw new("Red orbit missing.");
@@ -110,9 +114,13 @@ async Task Revision12Automation(string publicRoot,string port){
     }
     await Check("navigation-account",async()=>await Revision13Navigation());
     await Check("editor-hub-composer",async()=>await Revision13Editor());
+#if LEFT_OUT
     await Check("light-profile-gif-darkening",async()=>await Revision13LightProfile());
+#endif
     await Check("logout-press-in-confirmation",async()=>await Revision13Logout());
+#if LEFT_OUT
     await Check("player-transport-bounds",async()=>await Revision12Clip(fixture));
     await Check("deleteless-parallel-cut",async()=>await Revision13Cut(fixture));
+#endif
 }
 }

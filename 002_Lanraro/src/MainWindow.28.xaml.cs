@@ -10,6 +10,8 @@ namespace Lanraro;
 
 public partial class MainWindow {
     private sealed partial class UiTestHost {
+        public MainWindow window = null!; public string root = null!;
+        void Capture(string name) => window.Shot(root, name);
         /// <summary>
         /// The delay gives the opened clip time to load before playback is verified.
         /// </summary>

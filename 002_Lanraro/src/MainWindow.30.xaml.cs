@@ -44,33 +44,33 @@ public partial class MainWindow : Window {
 	}
 	private sealed class NavigationCheck {
 		public int width;
-		public adb scope;
+		public SelfTestRun scope;
 
 		internal async Task<object> RunAsync() {
-			scope.hua.Width = width;
-			scope.hua.ShowClips(0);
-			scope.hua.SetSidebarOpen(false);
+			scope.window.Width = width;
+			scope.window.ShowClips(0);
+			scope.window.SetSidebarOpen(false);
 			await Task.Delay(250);
-			scope.hua.UpdateLayout();
+			scope.window.UpdateLayout();
 
-			if (scope.hua.NavigationRail.Visibility != Visibility.Visible
-				|| !scope.hua.RailClips.IsVisible
-				|| !scope.hua.RailFriends.IsVisible
-				|| !scope.hua.RailProfile.IsVisible
-				|| !scope.hua.RailSettings.IsVisible) {
+			if (scope.window.NavigationRail.Visibility != Visibility.Visible
+				|| !scope.window.RailClips.IsVisible
+				|| !scope.window.RailFriends.IsVisible
+				|| !scope.window.RailProfile.IsVisible
+				|| !scope.window.RailSettings.IsVisible) {
 				throw new Exception("Collapsed navigation inaccessible.");
 			}
 
-			scope.hua.SetSidebarOpen(true);
+			scope.window.SetSidebarOpen(true);
 			await Task.Delay(260);
 
 			// With the sidebar open, the content must start at least 129 px from the left.
-			if (scope.hua.ContentScroll.Margin.Left < 129) {
+			if (scope.window.ContentScroll.Margin.Left < 129) {
 				throw new Exception("Expanded navigation overlaps content.");
 			}
 
 			// The sidebar is collapsed again so the screenshot shows the rail state.
-			scope.hua.SetSidebarOpen(false);
+			scope.window.SetSidebarOpen(false);
 			await Task.Delay(230);
 			scope.Render($"current-navigation-{width}");
 			return new { width, ok = true, rail = true };
@@ -78,42 +78,42 @@ public partial class MainWindow : Window {
 	}
 	private sealed class ProfileColorCheck {
 		public int width;
-		public adb scope;
+		public SelfTestRun scope;
 
 		internal async Task<object> RunAsync() {
-			scope.hua.Width = width;
-			scope.hua.ShowProfile();
-			scope.hua.OpenProfileEditor("Colors", null);
+			scope.window.Width = width;
+			scope.window.ShowProfile();
+			scope.window.OpenProfileEditor("Colors", null);
 			await Task.Delay(200);
 
 			// The colour fields are the text boxes limited to 7 characters, the length of
 			// "#RRGGBB". At least two must exist: the first holds the name colour and the second
 			// the profile colour.
-			TextBox[] e = Descendants<TextBox>(scope.hua.ModalHost).Where((TextBox t) => t.MaxLength == 7).ToArray();
+			TextBox[] e = Descendants<TextBox>(scope.window.ModalHost).Where((TextBox t) => t.MaxLength == 7).ToArray();
 			e[0].Text = "#ABCDEF";
 			e[1].Text = "#D92B88";
 			// Switching to About and back to Colors checks that a tab change keeps both draft
 			// colours.
-			Descendants<Button>(scope.hua.ModalHost).First((Button b) => b.ToolTip?.ToString() == "About").RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-			Descendants<Button>(scope.hua.ModalHost).First((Button b) => b.ToolTip?.ToString() == "Colors").RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+			Descendants<Button>(scope.window.ModalHost).First((Button b) => b.ToolTip?.ToString() == "About").RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+			Descendants<Button>(scope.window.ModalHost).First((Button b) => b.ToolTip?.ToString() == "Colors").RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
 
-			if (scope.hua.profileDraft?.NameColor != "#ABCDEF"
-				|| scope.hua.profileDraft.ProfileColor != "#D92B88"
+			if (scope.window.profileDraft?.NameColor != "#ABCDEF"
+				|| scope.window.profileDraft.ProfileColor != "#D92B88"
 				|| e[0].Text != "#ABCDEF" || e[1].Text != "#D92B88") {
 				throw new Exception("Tab switching reset a color.");
 			}
 
 			// Saving, then reopening, checks that the saved colours persist. The editor is finally
 			// closed without saving.
-			scope.hua.CloseProfileEditor(true);
-			scope.hua.OpenProfileEditor("Colors", null);
-			if (scope.hua.profileDraft.NameColor != "#ABCDEF"
-				|| scope.hua.profileDraft.ProfileColor != "#D92B88") {
+			scope.window.CloseProfileEditor(true);
+			scope.window.OpenProfileEditor("Colors", null);
+			if (scope.window.profileDraft.NameColor != "#ABCDEF"
+				|| scope.window.profileDraft.ProfileColor != "#D92B88") {
 				throw new Exception("Reopening reset a saved color.");
 			}
 
 			scope.Render($"current-hsv-{width}");
-			scope.hua.CloseProfileEditor(false);
+			scope.window.CloseProfileEditor(false);
 			return new { width, ok = true, reference = true, hsv = true };
 		}
 	}

@@ -98,7 +98,7 @@ public partial class MainWindow
 		var bitrateFields = Descendants<Grid>(Body).Where(g => Equals(g.Tag, "SettingRow") && Enumerable.OfType<TextBlock>(g.Children).Any(t => t.Text == "Bitrate · Mbps")).SelectMany(g => g.Children.OfType<TextBox>()).Single();
 		string bitrateSaved = bitrateFields.Text;
 		if (!bitrateFields.IsReadOnly) throw new Exception("Bitrate is still typed.");
-		await RealClick70.Click(bitrateFields);
+		await ClipPlayer.NativeElementClick62(bitrateFields);
 		await Task.Delay(400);
 		// The pop-up is in its own HwndSource, so every presentation source is searched, and its
 		// slider is the one with Maximum 100.
@@ -127,7 +127,7 @@ public partial class MainWindow
 	async Task<object> UIHarnessSettings() {
 		ShowSettings();
 		await Task.Delay(300);
-		SnapHarness("settings");
+		Screenshot("settings");
 		return new { shown=true, ok=true };
 	}
 	async Task<object> UIHarnessProfile() {
@@ -137,7 +137,7 @@ public partial class MainWindow
 		SaveProfile();
 		ShowProfile();
 		await Task.Delay(300);
-		SnapHarness("profile");
+		Screenshot("profile");
 		return new { name=account.DisplayName, bio=account.Bio };
 	}
 

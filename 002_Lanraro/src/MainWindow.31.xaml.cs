@@ -27,7 +27,7 @@ namespace Lanraro;
 
 public partial class MainWindow : Window
 {
-    private async void PerfRun()
+    private async Task RunEditorPerf70()
     {
         var app = AppContext.BaseDirectory;
         var results = new List<object>();
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
             // Every scenario branch ends in a return, which also skips the write at the end of the
             // method. A branch must write the file itself, or its results, including the
             // render-tier entry above, never reach disk.
-            if (File.Exists(Path.Combine(app, "editor-perf-gpu71.flag"))) { await RunGpuPerf71(path); return; }
+            if (File.Exists(Path.Combine(app, "editor-perf-gpu71.flag"))) { await RunEditorPerfProbe71(path); return; }
             if (File.Exists(Path.Combine(app, "editor-perf-split.flag")))
             {
                 ShowProfile(); await Task.Delay(800);
@@ -228,7 +228,7 @@ public partial class MainWindow : Window
                 var lines = new List<string>();
                 // These static switches stay set for the rest of the process.
                 if (File.Exists(Path.Combine(app, "editor-perf-nodc.flag"))) DeviceCache70.Disabled = true;
-                if (File.Exists(Path.Combine(app, "editor-perf-nogif.flag"))) AnimatedProfileImage.NoAnimation70 = true;
+                if (File.Exists(Path.Combine(app, "editor-perf-nogif.flag"))) AnimatedProfileImage.NoAnimation = true;
                 // Each sample gets a fresh Process object, so it reads current values without
                 // Refresh.
                 void Sample(string where) { var proc = Process.GetCurrentProcess(); lines.Add($"{where}: NON-GC {proc.PrivateMemorySize64 / 1048576} MB, GC {GC.GetTotalMemory(false) / 1048576} MB (gen0 {GC.CollectionCount(0)} gen2 {GC.CollectionCount(2)})"); }
@@ -290,7 +290,7 @@ public partial class MainWindow : Window
                 var frames = 0;
                 EventHandler handler = (_, _) => frames++;
                 CompositionTarget.Rendering += handler;
-                if (File.Exists(Path.Combine(app, "editor-perf-nogif.flag"))) { AnimatedProfileImage.NoAnimation70 = true; lines.Add("still gifs"); }
+                if (File.Exists(Path.Combine(app, "editor-perf-nogif.flag"))) { AnimatedProfileImage.NoAnimation = true; lines.Add("still gifs"); }
                 if (File.Exists(Path.Combine(app, "editor-perf-nodc.flag"))) { DeviceCache70.Disabled = true; lines.Add("no card cache"); }
                 if (File.Exists(Path.Combine(app, "editor-perf-nobg.flag")))
                 {
@@ -383,7 +383,7 @@ public partial class MainWindow : Window
                     // Only running images that have an animator are kept. The same filter decides
                     // which entries get start counts.
                     var gifs = Live70(this).Where(g => !g.Paused).Select(g => (Path.GetFileName(AnimationBehavior.GetSourceUri(g)?.LocalPath ?? "?"), (object)AnimationBehavior.GetAnimator(g))).Where(p => p.Item2 != null).ToList();
-                    var start = gifs.Select(p => (Composed: Counter(p.Item2, "ComposedFrames63"), Presented: Counter(p.Item2, "PresentedFrames63"))).ToList();
+                    var start = gifs.Select(p => (Composed: ReadInt64Property(p.Item2, "ComposedFrames63"), Presented: ReadInt64Property(p.Item2, "PresentedFrames63"))).ToList();
                     var timer = Stopwatch.StartNew();
                     var load = File.Exists(Path.Combine(app, "editor-perf-gifload.flag"));
                     // Under load, each pass busy-spins the UI thread for 25 ms and then yields 15
@@ -392,14 +392,14 @@ public partial class MainWindow : Window
                     var secs = timer.Elapsed.TotalSeconds;
                     // start[i] lines up with gifs by index. Rate is the counter delta over elapsed
                     // time, for example 180 frames in 6.0 s = 30.0 fps.
-                    lines.AddRange(gifs.Select((p, i) => $"  {where} {p.Item1}: decoder {(Counter(p.Item2, "ComposedFrames63") - start[i].Composed) / secs:0.0} fps, presented {(Counter(p.Item2, "PresentedFrames63") - start[i].Presented) / secs:0.0} fps"));
+                    lines.AddRange(gifs.Select((p, i) => $"  {where} {p.Item1}: decoder {(ReadInt64Property(p.Item2, "ComposedFrames63") - start[i].Composed) / secs:0.0} fps, presented {(ReadInt64Property(p.Item2, "PresentedFrames63") - start[i].Presented) / secs:0.0} fps"));
                 }
                 results.Add(new { kind = "gif-speed", lines });
                 Store.Write(path, new { time = DateTime.UtcNow, results }); return;
             }
             if (File.Exists(Path.Combine(app, "editor-perf-playfps.flag")))
             {
-                var fps = new PerfFps70();
+                var fps = new VideoRateReport();
                 var lib = File.ReadAllLines(Path.Combine(app, "play-fps.txt"));
                 // Paths that do not exist are dropped. If none are left, existing[0] throws.
                 // Tracks store only a file name, so every file is taken to live in the first
@@ -420,7 +420,7 @@ public partial class MainWindow : Window
                 var start = Stopwatch.StartNew();
                 await Task.Delay(8000);
                 fps.secs = start.Elapsed.TotalSeconds;
-                var lines = decoders.Select(fps.Line).ToList();
+                var lines = decoders.Select(fps.Describe).ToList();
                 results.Add(new { kind = "play-fps", lines });
                 Store.Write(path, new { time = DateTime.UtcNow, results }); return;
             }
@@ -567,7 +567,7 @@ public partial class MainWindow : Window
                             var animator = AnimationBehavior.GetAnimator((Image)gif);
                             // A name counts once it has presented two frames. It is keyed by file
                             // name, so duplicate files keep only the earliest time.
-                            if (animator != null && Counter(animator, "PresentedFrames63") >= 2 && !first.ContainsKey(name))
+                            if (animator != null && ReadInt64Property(animator, "PresentedFrames63") >= 2 && !first.ContainsKey(name))
                                 first[name] = open.Elapsed.TotalMilliseconds;
                         }
                         await Task.Delay(5);
@@ -580,7 +580,7 @@ public partial class MainWindow : Window
             var scenes = new[] { "profile", "hub", "Name", "Colors", "Effects", "Avatar frame", "Small banner", "Profile frame", "Soundtrack", "profile-again" };
             foreach (var scene in scenes)
             {
-                var rates = new GifRates();
+                var rates = new FrameCountReport();
                 ModalHost.Children.Clear(); ModalHost.Visibility = Visibility.Collapsed;
                 // Editor state is cleared so each scene starts from a freshly built profile.
                 profileDraft = null; refreshProfilePreview = null; profileModal = null;
@@ -588,22 +588,22 @@ public partial class MainWindow : Window
                 await Task.Delay(400);
                 if (!scene.StartsWith("profile") && scene != "hub")
                 {
-                    var metrics = new PopMetrics();
+                    var metrics = new RenderGapRecorder();
                     OpenProfileEditorHome();
                     await Task.Delay(900);
                     // Frames are recorded for BitrateMax70 before the open as a lead-in. open
                     // stays null until then.
                     metrics.gaps = new(); metrics.last = TimeSpan.Zero; metrics.open = null;
-                    CompositionTarget.Rendering += metrics.OnFrame;
+                    CompositionTarget.Rendering += metrics.OnRendering;
                     await Task.Delay(BitrateMax70);
                     metrics.open = Stopwatch.StartNew();
                     if (scene == "Soundtrack") OpenMusicOptions56(); else OpenProfileEditor(scene);
                     // This covers only the synchronous part of opening the tab.
                     metrics.buildMs = metrics.open.Elapsed.TotalMilliseconds;
                     await Task.Delay(500);
-                    CompositionTarget.Rendering -= metrics.OnFrame;
-                    var lateGaps = metrics.gaps.Where(metrics.IsLate).Select(g => g.Item2).ToList();
-                    var lateMax = metrics.gaps.Where(metrics.IsSettled).Select(g => g.Item2).ToList();
+                    CompositionTarget.Rendering -= metrics.OnRendering;
+                    var lateGaps = metrics.gaps.Where(metrics.IsDuringBuild).Select(g => g.Item2).ToList();
+                    var lateMax = metrics.gaps.Where(metrics.IsAfterBuild).Select(g => g.Item2).ToList();
                     // lateMax comes from the IsLate gaps. lateMax10 comes from the IsSettled gaps
                     // held in the list named lateMax. lates counts late gaps over 20 ms.
                     // DefaultIfEmpty(0) turns an empty list into 0 instead of throwing.
@@ -616,9 +616,9 @@ public partial class MainWindow : Window
                 var counted = Live70(this).Where(g => !g.Paused).Select(g => (Path.GetFileName(AnimationBehavior.GetSourceUri(g)?.LocalPath ?? "?"), (object)AnimationBehavior.GetAnimator(g))).Where(p => p.Item2 != null).ToList();
                 // Start counts line up with counted by index, and rates.Line depends on that
                 // order.
-                rates.startCounts = counted.Select(p => (Composed: Counter(p.Item2, "ComposedFrames63"), Presented: Counter(p.Item2, "PresentedFrames63"), Skipped: Counter(p.Item2, "SkippedPresentations63"))).ToList();
+                rates.startCounts = counted.Select(p => (Composed: ReadInt64Property(p.Item2, "ComposedFrames63"), Presented: ReadInt64Property(p.Item2, "PresentedFrames63"), Skipped: ReadInt64Property(p.Item2, "SkippedPresentations63"))).ToList();
                 var map = await Sample70(TimeSpan.FromSeconds(5));
-                var labels = counted.Select(rates.Line).ToArray();
+                var labels = counted.Select(rates.Describe).ToArray();
                 var leftEnabled = File.Exists(Path.Combine(app, "editor-perf-leftpanel.flag"))
                     && scene is "Colors" or "Profile frame" or "Name";
                 if (leftEnabled)
@@ -803,4 +803,13 @@ public partial class MainWindow : Window
         // caught. In the second case it saves whatever was gathered plus the failure text.
         Store.Write(path, new { time = DateTime.UtcNow, results });
     }
+    /// <summary>The visual children of node, in order.</summary>
+    static List<UIElement> VisualChildren(object node) => Enumerable.Range(0, VisualTreeHelper.GetChildrenCount((DependencyObject)node)).Select(i => VisualTreeHelper.GetChild((DependencyObject)node, i)).OfType<UIElement>().ToList();
+    /// <summary>One line per visual under node: indent by depth, type, name and size.</summary>
+    static void Dump(DependencyObject node, int depth, List<string> lines) { var element = node as FrameworkElement; lines.Add($"{new string(' ', depth * 2)}{node.GetType().Name} {element?.Name} {element?.ActualWidth:0}x{element?.ActualHeight:0}"); foreach (var child in VisualChildren(node)) Dump(child, depth + 1, lines); }
+    /// <summary>The newest media file of user whose name starts with prefix, or "".</summary>
+    static string Find(string user, string prefix, string media) { var scope = new ads { media = media }; return FindLatestMediaFile(user, prefix, ref scope); }
+    object Seam70(FrameworkElement target) => new MotionProbe { window = this }.MeasureChange(target);
+    Task HideEachChild(Panel panel, string prefix, List<object> results) => new MotionProbe { window = this, results = results }.HideOutsideAvatarsAsync(panel, prefix);
+    Task DrillChildren(Panel panel, string prefix, int depth, List<object> results) => new MotionProbe { window = this, results = results }.HideEachAsync(panel, prefix, depth);
 }

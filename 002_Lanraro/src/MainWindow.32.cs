@@ -70,7 +70,7 @@ namespace Lanraro
 			// ActualHeight is non-zero.
 			bufferButton.ApplyTemplate();
 			UpdateLayout();
-			HoverInk ink = EffectFor(bufferButton) ?? throw new Exception("Button ink template missing.");
+			HoverInk ink = FindHoverInk(bufferButton) ?? throw new Exception("Button ink template missing.");
 			// Act at the capability layer rather than through OS-synthesised input.
 			ink.Burst(new Point(18, ink.ActualHeight / 2));
 			await Task.Delay(45);
@@ -95,7 +95,7 @@ namespace Lanraro
 			await Task.Delay(250);
 			bufferButton.ApplyTemplate();
 			UpdateLayout();
-			HoverInk ink = HoverInkFor(bufferButton) ?? throw new Exception("Button ink template missing.");
+			HoverInk ink = FindFirstHoverInk(bufferButton) ?? throw new Exception("Button ink template missing.");
 			ink.BeginHover(new Point(10, ink.ActualHeight / 2));
 			// Seeding with the count after BeginHover means the hover's own burst counts toward
 			// the limit of one.
@@ -119,6 +119,10 @@ namespace Lanraro
 			if (ink.RenderingActive) throw new Exception("Held glow did not sleep after pointer exit.");
 			return new { pointerMoves = MusicMotionFps70, maximumBursts = maxBursts, cursorFollowed = true };
 		}
+		// The UI-test report: RunSmokeTest's entries and every snapshot and tint image go to root.
+		List<object> results = new();
+		string root = Path.Combine(AppContext.BaseDirectory, "UIReport");
+		void Screenshot(string name) => Shot(root, name);
 		private async Task RunSmokeTest(string id, Func<Task<object>> test)
 		{
 			try

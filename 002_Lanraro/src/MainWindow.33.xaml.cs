@@ -100,7 +100,7 @@ public partial class MainWindow : Window
                             "Profile effect does not fill the resized card.");
                         if (width == 900 || width == 1180)
                         {
-                            CapturePreview(root, $"{profile.Username}-{(int)width}-{(int)(identityScale * 100)}");
+                            Shot(root, $"{profile.Username}-{(int)width}-{(int)(identityScale * 100)}");
                         }
                         // The Grid row of the Activity panel is recorded after fitting, whatever
                         // FitProfileCard44 did to it.
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
                     Check(glyphs.CharacterToGlyphMap.ContainsKey(new[] { "Handjet", "Reem Kufi", "Amiri" }.Contains(font) ? 0x0627 : 'A'),
                         "Font lacks the expected script: " + font);
                 }
-                CapturePreview(root, "eight-status-fonts");
+                Shot(root, "eight-status-fonts");
                 foreach (var classic in new[] { false, true })
                 {
                     preferences.ButtonShape = classic ? "Classic" : "NEW";
@@ -137,7 +137,7 @@ public partial class MainWindow : Window
                     Descendants<Button>(Body).First(b => Equals(b.ToolTip, "Interface"))
                         .RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                     UpdateLayout();
-                    CapturePreview(root, classic ? "classic-interface" : "new-interface");
+                    Shot(root, classic ? "classic-interface" : "new-interface");
                     Check(ButtonArtwork.GetClassic(SettingsNav) == classic, "Navigation did not inherit button shape.");
                     // Single throws unless exactly one button carries that shape's tooltip.
                     Descendants<Button>(Body).Single(b => Equals(b.ToolTip, classic ? "Classic" : "NEW"))
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
                     UpdateLayout();
                     Check(Descendants<LanraroTileSurface>(ModalHost).All(surface => ButtonArtwork.GetClassic(surface) == classic),
                         "Profile editor did not inherit button shape.");
-                    CapturePreview(root, classic ? "classic-profile-editor" : "new-profile-editor");
+                    Shot(root, classic ? "classic-profile-editor" : "new-profile-editor");
                     DismissModal();
                     var menu = new ContextMenu();
                     menu.Items.Add(new MenuItem { Header = "Clip options" });
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
                     "Update tab badge missing.");
                 SetSidebarOpen(true);
                 await Task.Delay(300);
-                CapturePreview(root, "update-indicators");
+                Shot(root, "update-indicators");
                 SetSidebarOpen(false);
                 // A latest release equal to the current version counts as installed, so the badge
                 // must collapse.
@@ -199,7 +199,7 @@ public partial class MainWindow : Window
                 AddFriendRequests61(Body, new List<SocialProfile> { new SocialProfile { Username = "Requester", DisplayName = "Requester" } },
                     () => Task.CompletedTask);
                 Check(Descendants<TextBlock>(Body).Any(t => t.Text == "Friend Requests"), "Friend Requests heading missing.");
-                CapturePreview(root, "friends-unread-and-requests");
+                Shot(root, "friends-unread-and-requests");
                 ClearUnreadFriend61("SampleFriend");
                 Check(Descendants<NoticeDot61>(friendButton).Single().Visibility == Visibility.Collapsed, "Read friend badge did not clear.");
                 // The window is maximized before the toast so that clicking the notification can
@@ -239,7 +239,7 @@ public partial class MainWindow : Window
                         Check(!ink.RenderingActive, "Settled hover still runs a rendering loop.");
                     }
                 }
-                CapturePreview(root, "light-account-popup");
+                Shot(root, "light-account-popup");
                 DismissModal();
                 var pages = new List<WeakReference>();
                 for (var i = 0; i < 12; i++)

@@ -86,7 +86,7 @@ public partial class MainWindow : Window {
                 return;
             }
             // Take real desktop screenshots here so the image saver receives actual pixels.
-            var shot = await CaptureScreenshot();
+            var shot = await CaptureScreenshot48();
             Check(shot.Videos.Count == capture.Videos.Select(v => v.Name).Distinct().Count(), "Screenshot missed an enabled screen.");
             foreach(Track v in shot.Videos) { using var img = System.Drawing.Image.FromFile(v.File);
                 // Screen index is the last word of the track name, counted from 1; "Display 2"
@@ -171,5 +171,54 @@ public partial class MainWindow : Window {
             if (capture.Running) await capture.Stop();
             Application.Current.Shutdown();
         }
+    }
+    /// <summary>
+    /// Writes the saved clip's metadata, then decodes every track to the end with errors fatal, so
+    /// a damaged or truncated file fails the step that saved it.
+    /// </summary>
+    async Task WriteAndValidate(Clip clip) {
+        ClipLibrary.Write(clip);
+        foreach (var track in clip.Videos.Concat(clip.Audio))
+            await Media.Run(["-v", "error", "-xerror", "-i", Path.Combine(clip.Folder, track.File), "-f", "null", "-"], null, 180000);
+    }
+    /// <summary>
+    /// The microphone the sync check follows: a real microphone, not a Sonar virtual device (the
+    /// same rule that picks preparedMic).
+    /// </summary>
+    static bool IsTargetMicrophone(AudioCapture a) => a.Role == "Microphone" && !a.Name.Contains("Sonar");
+    /// <summary>
+    /// Records one microphone beside the engine as a timing reference: the first channel of its
+    /// float samples, with the engine clock read at the first buffer. Compare finds where that
+    /// reference sits in the recorded track.
+    /// </summary>
+    sealed class MicrophoneReference : IDisposable {
+        readonly NAudio.CoreAudioApi.WasapiCapture input; readonly List<float> samples = new(); double first = double.NaN;
+        public int Rate => input.WaveFormat.SampleRate;
+        public MicrophoneReference(string deviceId, Func<double> clock) {
+            using (var devices = new NAudio.CoreAudioApi.MMDeviceEnumerator()) input = new(devices.GetDevice(deviceId));
+            int frame = input.WaveFormat.BlockAlign;
+            input.DataAvailable += (_, e) => { lock (samples) { if (double.IsNaN(first)) first = clock(); for (int i = 0; i + frame <= e.BytesRecorded; i += frame) samples.Add(BitConverter.ToSingle(e.Buffer, i)); } };
+            input.StartRecording();
+        }
+        public void Stop() => input.StopRecording();
+        /// <summary>
+        /// f32 is the recorded track as mono floats at Rate from the recording start (engine time
+        /// start). A quarter second of reference, one second in, is slid ±0.25 s around where the
+        /// clocks place it; the best match gives the offset between the two.
+        /// </summary>
+        public object Compare(byte[] f32, double start) {
+            float[] recorded = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, float>(f32).ToArray(), reference;
+            lock (samples) reference = samples.ToArray();
+            int length = Rate / 4, expected = (int)Math.Round((first - start) * Rate) + Rate, bestLag = 0; double best = double.MinValue;
+            if (reference.Length < Rate + length) throw new IOException("Microphone reference is shorter than 1.25 s.");
+            for (int lag = -Rate / 4; lag <= Rate / 4; lag++) {
+                int at = expected + lag; if (at < 0 || at + length > recorded.Length) continue;
+                double sum = 0; for (int i = 0; i < length; i++) sum += reference[Rate + i] * recorded[at + i];
+                if (sum > best) { best = sum; bestLag = lag; }
+            }
+            if (best == double.MinValue) throw new IOException("Recorded microphone track does not cover the reference.");
+            return new { ReferenceStart = first, RecordingStart = start, OffsetMs = bestLag * 1000.0 / Rate, Correlation = best };
+        }
+        public void Dispose() => input.Dispose();
     }
 }

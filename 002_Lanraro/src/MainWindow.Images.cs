@@ -55,4 +55,17 @@ public partial class MainWindow
 
         return new { Frames = decoder.Frames.Count, Advanced = true, PausedWhenHidden = true, Resumed = true };
     }
+
+    /// <summary>
+    /// The element as drawn now: Pbgra32 bytes of a 96 dpi render at its truncated actual size,
+    /// at least 1 × 1.
+    /// </summary>
+    static byte[] RenderedPixels(FrameworkElement element)
+    {
+        var bitmap = new RenderTargetBitmap(Math.Max(1, (int)element.ActualWidth), Math.Max(1, (int)element.ActualHeight), 96, 96, PixelFormats.Pbgra32);
+        bitmap.Render(element);
+        var pixels = new byte[bitmap.PixelWidth * bitmap.PixelHeight * 4];
+        bitmap.CopyPixels(pixels, bitmap.PixelWidth * 4, 0);
+        return pixels;
+    }
 }

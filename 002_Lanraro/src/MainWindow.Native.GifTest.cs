@@ -20,9 +20,9 @@ public partial class MainWindow
 
         internal void OnClosed(object sender, EventArgs e) => Closed = true;
 
-        internal bool FirstPlaying() => First.SourceInitialized63 && !First.Paused;
+        internal bool FirstPlaying() => First.SourceInitialized && !First.Paused;
 
-        internal bool LastPlayingFirstPaused() => Last.SourceInitialized63 && !Last.Paused && First.Paused;
+        internal bool LastPlayingFirstPaused() => Last.SourceInitialized && !Last.Paused && First.Paused;
 
         /// <summary>
         /// Same predicate as FirstResumedLastPaused; the two names belong to different steps.
@@ -52,13 +52,13 @@ public partial class MainWindow
 
         internal async Task Advances(AnimatedProfileImage image)
         {
-            byte[] original = DisplayedPixels(image);
+            byte[] original = RenderedPixels(image);
             bool advanced = false;
             // Samples every 80 ms, at most MusicMotionFps70 times, and stops at the first change.
             for (int n = 0; n < MusicMotionFps70 && !advanced; n++)
             {
                 await Task.Delay(80);
-                advanced = !original.SequenceEqual(DisplayedPixels(image));
+                advanced = !original.SequenceEqual(RenderedPixels(image));
             }
             Check(advanced, "A visible GIF advances its displayed pixels.");
         }

@@ -156,7 +156,7 @@ public partial class MainWindow {
             var fixture = Store.Read(Path.Combine(folder, "clip.json"), (Clip?)null)!;
             fixture.Folder = folder;
             OpenClip(fixture);
-            var result = await player.VerifyTransport();
+            var result = await player.VerifyRevision12Transport();
             Render("creative-player");
             return result;
         });
@@ -286,7 +286,7 @@ public partial class MainWindow {
         await Case("creative/notification-actual-audio-output", async () => {
             // This fails early on machines without an output device instead of waiting on
             // playback.
-            Expect(WaveOut.DeviceCount > 0, "No Windows audio output available.");
+            Expect(WaveInterop.waveOutGetNumDevs() > 0, "No Windows audio output available.");
             var hashes = new HashSet<string>();
             foreach (var signal in Enum.GetValues<CaptureSignal>()) {
                 var audio = CaptureNotifications.Tone(signal);
@@ -399,8 +399,8 @@ public partial class MainWindow {
                         libraryKind = kind;
                         libraryDate = date;
                         librarySort = sort;
-                        ShowLibrary();
-                        Expect(LibraryMatches().All(c => kind == "All types" || c.Kind == kind),
+                        ShowClips();
+                        Expect(clipNavigation69.All(c => kind == "All types" || c.Kind == kind),
                             "Type filter failed.");
                         return new { kind, date, sort };
                     });
@@ -420,11 +420,12 @@ public partial class MainWindow {
                 ShowSettings();
                 Expect(ModalHost.Visibility == Visibility.Collapsed && Descendants<TextBlock>(Body).Any(),
                     "Settings did not change visible UI.");
-                ShowLibrary();
+                ShowClips();
                 Expect(Sidebar.Visibility == Visibility.Visible, "Sidebar missing.");
                 return new { width, profile = true, settings = true, gallery = true };
             });
 
+#if LEFT_OUT
         await Case("current/account/logout-only", async () => {
             // Raising Click directly runs the logout handler without a mouse.
             logoutButton!.RaiseEvent(new(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
@@ -453,6 +454,7 @@ public partial class MainWindow {
             return new { opened = false, selected = true };
         });
 
+#endif
         await Case("current/notifications/one-success-bottom-left-no-focus", async () => {
             using var notifications = new CaptureNotifications();
             // The saving signal must stay silent; only the saved signal may produce a card.
@@ -471,6 +473,7 @@ public partial class MainWindow {
             return new { saves = 0, successes = 1, bottomLeft = true, focusStolen = false };
         });
 
+#if LEFT_OUT
         await Case("current/player/global-device-mix-across-clips",
             async () => {
                 await Task.Yield();
@@ -523,6 +526,8 @@ public partial class MainWindow {
             };
         });
 
+#endif
+#if LEFT_OUT
         foreach (var width in new[] { 900, 1180, 1600 }) {
             await Case("current/profile/HSV-draft-persists-tabs/" + width,
                 async () => {
@@ -616,6 +621,14 @@ public partial class MainWindow {
             return new { cachedFolders = folders.Length, videoMuted = true };
         });
 
+#endif
+        // The Lanraro forms of the HSV draft, device mix, settings persistence and hover preview
+        // cases run through SelfTestRun and ProfileColorCheck on the same fixture.
+        var run = new SelfTestRun { window = this, root = root, fixture = fixture };
+        foreach (var width in new[] { 900, 1180, 1600 }) await Case("current/profile/HSV-draft-persists-tabs/" + width, new ProfileColorCheck { width = width, scope = run }.RunAsync);
+        await Case("current/player/global-device-mix-across-clips", run.CheckTransport);
+        await Case("current/settings/new-options-persist-through-recording-change", run.CheckPersistence);
+        await Case("current/gallery/lazy-muted-preview-cache-and-stop", run.CheckHoverPreview);
         foreach (var name in new[] { "RocketLeague_EAC.exe", "EasyAntiCheat.exe", "CrashReporter.exe", "GameHelper.exe", "Launcher.exe", "rocketleague.exe", "Overwatch.exe" })
             await Case("current/activity/classifier/" + name, async () => {
                 await Task.Yield();

@@ -13,7 +13,7 @@ public partial class MainWindow
 	/// Runs every check in order. Any exception becomes result.json with ok=false, and the finally
 	/// block always shuts the app down, whether the run passes or fails.
 	/// </summary>
-	private async Task Verify(string root, bool capture)
+	internal async Task VerifyFeedback34(string root, bool capture)
 	{
 		Directory.CreateDirectory(root);
 		try
@@ -27,7 +27,7 @@ public partial class MainWindow
 				preferences.InterfaceScale = 1.07625;
 				ApplyInterface();
 				foreach (var shortcut in new[] { "F8", "A", "D1", "Space", "OemPeriod" })
-					Check(Hotkeys.Parse(shortcut).Modifiers == 0, "Single-key shortcut rejected.");
+					Check(Hotkeys.Parse(shortcut).modifiers == 0, "Single-key shortcut rejected.");
 				Check(TryReplayDuration("30s", out var seconds) && seconds == 30 && TryReplayDuration("1.5m", out seconds)
 					&& seconds == 90, "Replay units do not parse.");
 				ShowSettings();
@@ -202,4 +202,12 @@ public partial class MainWindow
 			Application.Current.Shutdown();
 		}
 	}
+	/// <summary>
+	/// Saves element as root/name.png through the snapshot helper.
+	/// </summary>
+	void CheckRoot(FrameworkElement element, string name, string root) => new SnapshotHelper { window = this, root = root }.Save(element, name);
+	/// <summary>
+	/// A hash of the image's rendered pixels, so two reads differ only when the shown frame did.
+	/// </summary>
+	string VisibleFrame(AnimatedProfileImage image) => Convert.ToHexString(SHA256.HashData(RenderedPixels(image)));
 }

@@ -11,6 +11,8 @@ namespace Lanraro;
 
 public partial class MainWindow {
     private sealed partial class SelfTestRun {
+        public MainWindow window = null!; public string root = null!; public Clip? fixture;
+        internal void Render(string name) => window.Shot(root, name);
         internal async Task<object> CheckTransport() {
             if (fixture == null) throw new Exception("Fixture missing.");
             window.ShowClips(0);

@@ -9,21 +9,21 @@ public partial class MainWindow
  {
   internal async System.Threading.Tasks.Task<object> CheckScreenshots()
   {
-   this.hih.hhx.Screenshot();
+   this.run.window.Screenshot();
    var watch = System.Diagnostics.Stopwatch.StartNew();
    // Polls every 50 ms for up to 20 seconds, so a stuck capture fails the check below instead of
    // hanging the run.
-   while (this.hih.hhx.screenshotBusy && watch.Elapsed.TotalSeconds < 20)
+   while (this.run.window.screenshotBusy && watch.Elapsed.TotalSeconds < 20)
    {
     await System.Threading.Tasks.Task.Delay(50);
    }
 
-   MainWindow.ehj(!this.hih.hhx.screenshotBusy, "Screenshot stalled.");
+   MainWindow.ehj(!this.run.window.screenshotBusy, "Screenshot stalled.");
    int count = System.IO.Directory.GetFiles(this.screenshots, "Screenshot*.png").Length;
    // Expects one PNG per connected screen. Any older Screenshot*.png left in the folder also
    // counts and breaks the equality.
    MainWindow.ehj(count == System.Windows.Forms.Screen.AllScreens.Length, "Missing screen PNG.");
-   return new nf<int>(count);
+   return new { count };
   }
 
   internal System.Threading.Tasks.Task<object> CheckScreenshotSizes()
@@ -39,32 +39,32 @@ public partial class MainWindow
    // Only requires every screen's size to appear somewhere among the files. File order is ignored,
    // and two screens of equal size can match the same file.
    MainWindow.ehj(System.Windows.Forms.Screen.AllScreens.All(s => sizes.Contains(s.Bounds.Size)), "Screenshot dimensions incorrect.");
-   return System.Threading.Tasks.Task.FromResult((object)new ng<int>(sizes.Length));
+   return System.Threading.Tasks.Task.FromResult((object)new { sizes = sizes.Length });
   }
 
   internal async System.Threading.Tasks.Task<object> CheckReplay()
   {
-   await this.hih.hhx.engine.Replay(1);
+   await this.run.window.engine.Replay(1);
    MainWindow.ehj(this.captured.Any(c => c.Kind is "Replay"), "No replay saved.");
-   return new ni<int>(this.captured.Count);
+   return new { captured = this.captured.Count };
   }
 
   internal async System.Threading.Tasks.Task<object> CheckRecording()
   {
-   await this.hih.hhx.engine.ToggleRecording();
+   await this.run.window.engine.ToggleRecording();
    // The toggle must end a recording already in progress, because the engine has to report not
    // recording afterwards.
-   MainWindow.ehj(!this.hih.hhx.engine.Recording && this.captured.Any(c => c.Kind is "Recording"), "Recording save failed.");
-   return new ni<int>(this.captured.Count);
+   MainWindow.ehj(!this.run.window.engine.Recording && this.captured.Any(c => c.Kind is "Recording"), "Recording save failed.");
+   return new { captured = this.captured.Count };
   }
 
   internal async System.Threading.Tasks.Task<object> CheckSecondReplay()
   {
-   await this.hih.hhx.engine.Replay(5);
+   await this.run.window.engine.Replay(5);
    // At least three captures means the first replay, the recording and this replay, so this relies
    // on the earlier checks having run first.
    MainWindow.ehj(this.captured.Count >= 3, "Second replay missing.");
-   return new ni<int>(this.captured.Count);
+   return new { captured = this.captured.Count };
   }
 
   internal async System.Threading.Tasks.Task<object> CheckDecode()
@@ -81,7 +81,7 @@ public partial class MainWindow
     }
    }
 
-   return new nl<int, int>(tracks, 0);
+   return new { tracks, errors = 0 };
   }
 
   internal async System.Threading.Tasks.Task<object> CheckDurations()
@@ -100,34 +100,34 @@ public partial class MainWindow
     }
    }
 
-   return new nm<double>(worst);
+   return new { worst };
   }
 
   internal async System.Threading.Tasks.Task<object> CheckExport()
   {
    // First throws if no recording was captured, so CheckRecording must run before this.
    var recording = this.captured.First(c => c.Kind is "Recording");
-   string target = System.IO.Path.Combine(this.hih.root, "real-export.mp4");
+   string target = System.IO.Path.Combine(this.run.root, "real-export.mp4");
 
    // Only the default-mix audio tracks are exported, each at 0.5.
    await Media.Export(recording, 0, [.. recording.Audio.Where(t => t.DefaultMix).Select(t => (t, 0.5))], target);
    await Media.Run(["-v", "error", "-i", target, "-f", "null", "-"], null, 180000);
-   return new nn<string, bool>(target, true);
+   return new { target, decoded = true };
   }
 
   internal async System.Threading.Tasks.Task<object> CheckRecordingPlayback()
   {
    var clip = this.captured.First(c => c.Kind is "Recording");
 
-   this.hih.hhx.OpenClip(clip);
-   await this.hih.hhx.player.WaitForFrames();
-   object cycle = await this.hih.hhx.player.VerifyFinalCycle(0, false);
-   object smooth = await this.hih.hhx.player.VerifySmoothPlayback(2.4, false, null);
-   this.hih.smooth.Add(new df<string, object>("native-recording-while-buffering", smooth));
+   this.run.window.OpenClip(clip);
+   await this.run.window.player.WaitForFrames();
+   object cycle = await this.run.window.player.VerifyFinalCycle(0, false);
+   object smooth = await this.run.window.player.VerifySmoothPlayback(2.4, false, null);
+   this.run.smooth.Add(new { fixture = "native-recording-while-buffering", playback = smooth });
    // Rewrites the whole accumulated list on every call.
-   Store.Write<System.Collections.Generic.List<object>>(System.IO.Path.Combine(this.hih.root, "smooth-playback.json"), this.hih.smooth);
-   this.hih.hhx.ShowClips(0);
-   return new no<object, object>(cycle, smooth);
+   Store.Write<System.Collections.Generic.List<object>>(System.IO.Path.Combine(this.run.root, "smooth-playback.json"), this.run.smooth);
+   this.run.window.ShowClips(0);
+   return new { cycle, smooth };
   }
  }
 
@@ -147,7 +147,7 @@ public partial class MainWindow
    string classified = DesktopContext.Classify(System.IO.Path.Combine(game.Folder, exe));
 
    MainWindow.ehj(classified == ((this.n % 2 == 0) ? game.Name : "Desktop"), "Manifest or companion classification mismatch.");
-   return System.Threading.Tasks.Task.FromResult((object)new nb<string, string, string, string>(game.Name, game.Store, exe, classified));
+   return System.Threading.Tasks.Task.FromResult((object)new { game = game.Name, store = game.Store, exe, classified });
   }
  }
 
@@ -166,7 +166,7 @@ public partial class MainWindow
 
   internal async System.Threading.Tasks.Task<object> Run()
   {
-   return await fixtureCase.context.hih.hhx.player.VerifyFinalCycle(this.n, fixtureCase.fixture % 2 == 0).ConfigureAwait(true);
+   return await fixtureCase.context.run.window.player.VerifyFinalCycle(this.n, fixtureCase.fixture % 2 == 0).ConfigureAwait(true);
   }
  }
 
@@ -182,14 +182,14 @@ public partial class MainWindow
 
   internal async System.Threading.Tasks.Task<object> Run()
   {
-   this.context.hih.hhx.profileDraft.ProfileEffect = this.c;
-   this.context.hih.hhx.profileDraft.EffectImage = "";
+   this.context.run.window.profileDraft.ProfileEffect = this.c;
+   this.context.run.window.profileDraft.EffectImage = "";
    // v also indexes the four widths below, so it must be 0 to 3. The tint is set only at v = 3,
    // and the fade runs 0, 1/3, 2/3, 1.
-   this.context.hih.hhx.profileDraft.EffectTint = (this.v == 3) ? "#37AADB" : "";
-   this.context.hih.hhx.profileDraft.ProfileColor = (this.v % 2 == 0) ? "#000000" : "#FFFFFF";
-   this.context.hih.hhx.profileDraft.EffectScale = (this.m == 1) ? 1.15 : 1.0;
-   this.context.hih.hhx.profileDraft.EffectFade = this.v / 3.0;
+   this.context.run.window.profileDraft.EffectTint = (this.v == 3) ? "#37AADB" : "";
+   this.context.run.window.profileDraft.ProfileColor = (this.v % 2 == 0) ? "#000000" : "#FFFFFF";
+   this.context.run.window.profileDraft.EffectScale = (this.m == 1) ? 1.15 : 1.0;
+   this.context.run.window.profileDraft.EffectFade = this.v / 3.0;
    this.context.card.Width = (new double[]
     {
      320.0,
@@ -197,7 +197,7 @@ public partial class MainWindow
      740.0,
      1020.0
     })[this.v];
-   this.context.hih.hhx.ReplaceProfileArt(this.context.card, this.context.hih.hhx.profileDraft);
+   this.context.run.window.ReplaceProfileArt(this.context.card, this.context.run.window.profileDraft);
    this.context.card.UpdateLayout();
    await System.Threading.Tasks.Task.Delay(8);
 
@@ -211,13 +211,13 @@ public partial class MainWindow
    // Flipping the scale must keep the same child element, so a fit mode change does not rebuild
    // the media.
    System.Windows.UIElement child = profileArt.Child;
-   this.context.hih.hhx.profileDraft.EffectScale = ((this.m != 1) ? 1.15 : 1.0);
-   this.context.hih.hhx.ReplaceProfileArt(this.context.card, this.context.hih.hhx.profileDraft);
+   this.context.run.window.profileDraft.EffectScale = ((this.m != 1) ? 1.15 : 1.0);
+   this.context.run.window.ReplaceProfileArt(this.context.card, this.context.run.window.profileDraft);
    MainWindow.ehj(child == this.context.card.Children.OfType<ProfileArt>().Single().Child, "Fit/fill restarted GIF.");
    // Restores the scale this case started with.
-   this.context.hih.hhx.profileDraft.EffectScale = ((this.m != 1) ? 1.0 : 1.15);
-   this.context.hih.hhx.ReplaceProfileArt(this.context.card, this.context.hih.hhx.profileDraft);
-   return new mu<double, int, bool, bool>(this.context.card.ActualWidth, this.m, true, true);
+   this.context.run.window.profileDraft.EffectScale = ((this.m != 1) ? 1.0 : 1.15);
+   this.context.run.window.ReplaceProfileArt(this.context.card, this.context.run.window.profileDraft);
+   return new { width = this.context.card.ActualWidth, mode = this.m, firstFrame = true, fitKept = true };
   }
  }
 
@@ -233,7 +233,7 @@ public partial class MainWindow
   {
    this.context.slot.Children.Clear();
    // An even f renders Latin text and an odd f renders right-to-left Arabic text.
-   var status = new ComicStatus((this.f % 2 == 0) ? "Lanraro ready!" : "جاهز للعب", this.s, this.context.hih.hhx.StatusTypeface(this.context.fonts[this.f]));
+   var status = new ComicStatus((this.f % 2 == 0) ? "Lanraro ready!" : "جاهز للعب", this.s, this.context.run.window.StatusTypeface(this.context.fonts[this.f]));
 
    this.context.slot.Children.Add(status);
    status.Measure(new System.Windows.Size(260, ArrowHitHeight69));
@@ -247,7 +247,7 @@ public partial class MainWindow
    var pixels = new byte[260 * 140 * 4];
    image.CopyPixels(pixels, 260 * 4, 0);
    MainWindow.ehj(pixels.Any(x => x != 0), "Status rendered blank.");
-   return System.Threading.Tasks.Task.FromResult((object)new mv<int, string, bool>(this.s, this.context.fonts[this.f], true));
+   return System.Threading.Tasks.Task.FromResult((object)new { shape = this.s, font = this.context.fonts[this.f], rendered = true });
   }
  }
 
@@ -273,7 +273,7 @@ public partial class MainWindow
 
   internal System.Threading.Tasks.Task<object> Run()
   {
-   var crop = new ImageCrop(this.fileCase.@file, true, this.fileCase.ratioCase.context.hih.hhx, this.fileCase.ratioCase.ratio, true);
+   var crop = new ImageCrop(this.fileCase.@file, true, this.fileCase.ratioCase.context.run.window, this.fileCase.ratioCase.ratio, true);
 
    crop.Complete = delegate (bool _)
    {
@@ -295,7 +295,7 @@ public partial class MainWindow
    // The first two selection values must be non-negative and the last two positive.
    MainWindow.ehj(crop.Selection.Item1 >= 0 && crop.Selection.Item2 >= 0 && crop.Selection.Item3 > 0 && crop.Selection.Item4 > 0, "Invalid crop selection.");
    crop.Close();
-   return System.Threading.Tasks.Task.FromResult((object)new mw<double, double, bool>(this.zoom, this.fileCase.ratioCase.ratio, true));
+   return System.Threading.Tasks.Task.FromResult((object)new { zoom = this.zoom, ratio = this.fileCase.ratioCase.ratio, covered = true });
   }
  }
 
@@ -310,34 +310,34 @@ public partial class MainWindow
    // n decodes into kind n % 4, sort n / 4 % 4, date n / 16 % 4 and favorites n ≥ 64, so n from 0
    // to 127 covers every combination once. For example, n = 37 gives Replay, Oldest first, Last 7
    // days and no favorites filter.
-   this.context.hih.hhx.libraryKind = new string[]
+   this.context.run.window.libraryKind = new string[]
    {
     "All types",
     "Replay",
     "Recording",
     "Screenshot"
    }[this.n % 4];
-   this.context.hih.hhx.librarySort = new string[]
+   this.context.run.window.librarySort = new string[]
    {
     "Newest first",
     "Oldest first",
     "Longest first",
     "Name"
    }[this.n / 4 % 4];
-   this.context.hih.hhx.libraryDate = new string[]
+   this.context.run.window.libraryDate = new string[]
    {
     "Any date",
     "Today",
     "Last 7 days",
     "Last 30 days"
    }[this.n / 16 % 4];
-   this.context.hih.hhx.favoritesOnly = (this.n >= 64);
+   this.context.run.window.favoritesOnly = (this.n >= 64);
    var watch = System.Diagnostics.Stopwatch.StartNew();
-   this.context.hih.hhx.ShowClips((this.n % 2 == 0) ? 0 : 24);
-   this.context.hih.hhx.UpdateLayout();
+   this.context.run.window.ShowClips((this.n % 2 == 0) ? 0 : 24);
+   this.context.run.window.UpdateLayout();
    // An empty ContextIdle dispatch completes only after queued layout and render work has run, so
    // the timing includes it.
-   await this.context.hih.hhx.Dispatcher.InvokeAsync(delegate
+   await this.context.run.window.Dispatcher.InvokeAsync(delegate
    {
    }, System.Windows.Threading.DispatcherPriority.ContextIdle);
 
@@ -345,13 +345,13 @@ public partial class MainWindow
    this.context.libraryTimes.Add(watch.Elapsed.TotalMilliseconds);
    // Posters are found as grids 177 high. Each image must be a BitmapImage decoded at most 480 px
    // wide, and any other source type fails.
-   MainWindow.ehj(MainWindow.Descendants<System.Windows.Controls.Grid>(this.context.hih.hhx.Body).Where(g => g.Height == 177).SelectMany(g => g.Children.OfType<System.Windows.Controls.Image>()).All(im =>
+   MainWindow.ehj(MainWindow.Descendants<System.Windows.Controls.Grid>(this.context.run.window.Body).Where(g => g.Height == 177).SelectMany(g => g.Children.OfType<System.Windows.Controls.Image>()).All(im =>
    {
     System.Windows.Media.Imaging.BitmapImage bitmapImage = im.Source as System.Windows.Media.Imaging.BitmapImage;
     return bitmapImage != null && bitmapImage.DecodePixelWidth <= 480;
    }), "A poster decodes oversized images.");
-   MainWindow.ehj(this.context.hih.hhx.galleryPreview == null, "Idle library has active video preview.");
-   return new mx<double, string, string, string>(watch.Elapsed.TotalMilliseconds, this.context.hih.hhx.libraryKind, this.context.hih.hhx.librarySort, this.context.hih.hhx.libraryDate);
+   MainWindow.ehj(this.context.run.window.galleryPreview == null, "Idle library has active video preview.");
+   return new { milliseconds = watch.Elapsed.TotalMilliseconds, kind = this.context.run.window.libraryKind, sort = this.context.run.window.librarySort, date = this.context.run.window.libraryDate };
   }
  }
 
@@ -364,17 +364,17 @@ public partial class MainWindow
   internal System.Threading.Tasks.Task<object> Run()
   {
    // For example, n = 10 gives 990.
-   this.context.hih.hhx.Width = (double)(960 + this.n * 3);
+   this.context.run.window.Width = (double)(960 + this.n * 3);
    // Clearing the history makes Back step Profile → Settings → Clips.
-   this.context.hih.hhx.pageHistory.Clear();
-   this.context.hih.hhx.ShowClips(0);
-   this.context.hih.hhx.ShowSettings();
-   this.context.hih.hhx.ShowProfile();
-   this.context.hih.hhx.GoBack();
-   MainWindow.ehj(this.context.hih.hhx.page == "Settings", "Back lost settings page.");
-   this.context.hih.hhx.GoBack();
-   MainWindow.ehj(this.context.hih.hhx.page == "Clips", "Home is not Clips.");
-   return System.Threading.Tasks.Task.FromResult((object)new mz<double, string>(this.context.hih.hhx.Width, this.context.hih.hhx.page));
+   this.context.run.window.pageHistory.Clear();
+   this.context.run.window.ShowClips(0);
+   this.context.run.window.ShowSettings();
+   this.context.run.window.ShowProfile();
+   this.context.run.window.GoBack();
+   MainWindow.ehj(this.context.run.window.page == "Settings", "Back lost settings page.");
+   this.context.run.window.GoBack();
+   MainWindow.ehj(this.context.run.window.page == "Clips", "Home is not Clips.");
+   return System.Threading.Tasks.Task.FromResult((object)new { width = this.context.run.window.Width, page = this.context.run.window.page });
   }
  }
 
@@ -419,7 +419,7 @@ public partial class MainWindow
    // Validate runs before writing, so the round trip compares validated values. Both sides are
    // serialized with Store.Json.
    preferences.Validate();
-   string path = System.IO.Path.Combine(this.context.hih.root, "settings-roundtrip.json");
+   string path = System.IO.Path.Combine(this.context.run.root, "settings-roundtrip.json");
    Store.Write<Preferences>(path, preferences);
    var read = Store.Read<Preferences>(path, new Preferences());
 
@@ -435,7 +435,7 @@ public partial class MainWindow
    // Overwrites the preferences file just written at the same path.
    Store.Write<Account>(path, account);
    MainWindow.ehj(System.Text.Json.JsonSerializer.Serialize<Account>(account, Store.Json) == System.Text.Json.JsonSerializer.Serialize<Account>(Store.Read<Account>(path, new Account()), Store.Json), "Appearance fields changed after round trip.");
-   return System.Threading.Tasks.Task.FromResult((object)new na<int, int, string, bool>(preferences.Fps, preferences.Resolution, preferences.Codec, preferences.DiscordPresence));
+   return System.Threading.Tasks.Task.FromResult((object)new { preferences.Fps, preferences.Resolution, preferences.Codec, preferences.DiscordPresence });
   }
  }
 }
