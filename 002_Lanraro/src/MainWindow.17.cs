@@ -257,6 +257,17 @@ public partial class MainWindow
             throw new IOException(error);
     }
 
+    // The probe files' other names for the same check.
+    internal static void Check(bool okay, string error) => Expect(okay, error);
+    internal static void Need(bool okay, string error) => Expect(okay, error);
+    internal static void Assert(bool okay, string error) => Expect(okay, error);
+    internal static void Eq(bool okay, string error) => Expect(okay, error);
+    internal static void efi(bool okay, string error) => Expect(okay, error);
+    internal static void ehj(bool okay, string error) => Expect(okay, error);
+    internal static void eih(bool okay, string error) => Expect(okay, error);
+    internal static void eic(bool okay, string error) => Expect(okay, error);
+    internal static void eff(bool okay, string error) => Expect(okay, error);
+
     private static void LogProcessMemory(string label, Process process, List<string> lines)
     {
         // A forced, blocking, compacting full collection followed by finalizers leaves only live
