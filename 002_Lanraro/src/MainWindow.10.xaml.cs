@@ -22,6 +22,8 @@ public partial class MainWindow
     {
         var report = Path.Combine(AppContext.BaseDirectory, "Ui23Report");
         Directory.CreateDirectory(report);
+        // Screenshots saved under report.
+        void Shot(string name) { var scope = new aah { report = report }; SaveReportSnapshot(name, ref scope); }
         verifyingCore = true;
         var evidence = new List<object>();
         try
@@ -109,8 +111,8 @@ public partial class MainWindow
                 // Per entry, the largest A/V delay is kept and drops are summed across all 10
                 // entries.
                 var dropped = player.EndUiVerification();
-                maxAv = Math.Max(maxAv, dropped.MaxAvDelayMs);
-                drops += dropped.Drops;
+                maxAv = Math.Max(maxAv, dropped.avSync);
+                drops += dropped.drops;
                 if (entry == 0) Shot("scrolled-restored");
                 // Back is timed synchronously. It must return within 250 ms, and 60 ms later no
                 // native surface may remain.
@@ -236,6 +238,8 @@ public partial class MainWindow
     {
         var root = Path.Combine(AppContext.BaseDirectory, "Design24Report");
         Directory.CreateDirectory(root);
+        // Screenshots of one element saved under root.
+        void Shot(string name, FrameworkElement element) { var scope = new tq { root = root }; SaveElementSnapshot(element, name, ref scope); }
         verifyingCore = true;
         try
         {
@@ -294,6 +298,7 @@ public partial class MainWindow
     {
         var root = Path.Combine(AppContext.BaseDirectory, "Ui24Report");
         Directory.CreateDirectory(root);
+        void Shot(string name, FrameworkElement element) { var scope = new abq { root = root }; SaveElementImage(element, name, ref scope); }
         verifyingCore = true;
         var evidence = new List<object>();
         try

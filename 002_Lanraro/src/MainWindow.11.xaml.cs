@@ -94,7 +94,7 @@ public partial class MainWindow : Window
                     // The build count is taken before EndHover because the fade has to reuse the
                     // existing gradients. Any rebuild during the 600 ms fade changes the count.
                     var drawings = glow.DrawingBuildCount;
-                    CaptureRuntimeFrame($"soundtrack-hover-{(classic ? "Classic" : "NEW")}",
+                    SaveSnapshot($"soundtrack-hover-{(classic ? "Classic" : "NEW")}",
                         root);
                     glow.EndHover();
                     await Task.Delay(600);
@@ -142,7 +142,7 @@ public partial class MainWindow : Window
                             Expect(Math.Abs(orbit.SharedShake.X) +
                                 Math.Abs(orbit.SharedShake.Y) > 0.01,
                                 "Log out no longer shakes.");
-                        CaptureRuntimeFrame(
+                        SaveSnapshot(
                             $"account-{action.ToolTip}-{(classic ? "Classic" : "NEW")}", root);
                         // The pointer is parked at window point (30,60), off every action, so the
                         // next action gets a fresh enter.

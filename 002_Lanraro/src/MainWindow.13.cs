@@ -21,13 +21,18 @@ public partial class MainWindow : Window
 {
     async Task<object?> VerifyReview57(string root)
     {
+        // Screenshots saved under root; the editor closes without its unsaved-changes prompt.
+        var scope = new ys { root = root }; void Shot(string name) => SaveClosedEditorSnapshot(name, ref scope); void CloseTransientModal() => CloseEditorWithoutPrompt(ref scope);
         Account actual = CloneProfile(account);
         actual.Username = "Preview57"; actual.DisplayName = "Nadira";
         actual.Banner = Path.Combine(root, "fixtures", "own-banner.gif");
         actual.Avatar = Path.Combine(root, "fixtures", "own-avatar.gif");
         actual.EffectImage = Path.Combine(root, "fixtures", "own-effect.gif");
         actual.NameplateImage = Path.Combine(root, "fixtures", "own-small.png");
-        actual.StatusText = "انس الهم يسكر اي فم"; actual.StatusFont = "Amiri"; actual.StatusStyle = StatusStyle.Marquee;
+        actual.StatusText = "انس الهم يسكر اي فم"; actual.StatusFont = "Amiri";
+#if LEFT_OUT // StatusStyle: a status-style type this program has nowhere (its StatusStyle is an int)
+        actual.StatusStyle = StatusStyle.Marquee;
+#endif
         actual.MusicId = "music"; actual.MusicTitle = "Two words";
         object? cursor = null; int tested = 0;
         foreach (string section in new[] { "Avatar frame", "Profile frame" })

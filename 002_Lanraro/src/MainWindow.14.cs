@@ -72,7 +72,7 @@ public partial class MainWindow : Window
                     await engine.Stop();
                     // A null here means Stop returned without raising Saved. Desktop-source tracks
                     // must come from inputs in ExtraSystemAudio.
-                    if (saved == null || saved.Audio.Count != selected.Count || saved.Audio.Any(t => t.Source == "desktop" && !prefs.ExtraSystemAudio.Contains(t.DeviceId))) throw new Exception("Saved recording contains an unselected device.");
+                    if (saved == null || saved.Audio.Count != selected.Count || saved.Audio.Any(t => t.Role == "System" && !prefs.ExtraSystemAudio.Contains(t.DeviceId))) throw new Exception("Saved recording contains an unselected device.");
                     counts.Add(new { Microphones = microphones, Expected = selected.Count, Saved = saved.Audio.Count });
                     if (microphones == 2)
                     {

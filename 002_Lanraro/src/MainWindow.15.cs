@@ -1,4 +1,3 @@
-using Lanraro.Verification;
 
 using System.IO;
 using System.Diagnostics;
@@ -132,6 +131,8 @@ public partial class MainWindow
     {
         var root=Path.Combine(AppContext.BaseDirectory,"Ui25Report");
         Directory.CreateDirectory(root);
+        // Renders target alone into <name>.png under root and hands back the image.
+        BitmapSource Checkpoint(string name,FrameworkElement target)=>new CaptureProbe{owner=this,root=root}.Snapshot(name,target);
         verifyingCore=true;
         var evidence=new List<object>();
         string? phase="setup";

@@ -27,7 +27,7 @@ public partial class MainWindow : Window
     var popup = ModalCard; var settled = release;
     // An unloaded popup cannot animate, so it gets the same end state as the timer below and the
     // caller is released at once.
-    if (!popup.IsLoaded) { popup.Opacity = 1; if (ReferenceEquals(AnimatedProfileImage.HoldWithin70, popup)) AnimatedProfileImage.HoldWithin70 = null; var stack = new Stack<DependencyObject>(); stack.Push(popup); while (stack.Count > 0) { var node = stack.Pop(); if (node is AnimatedProfileImage live) live.Resync70(); for (int i = 0; i < VisualTreeHelper.GetChildrenCount(node); i++) stack.Push(VisualTreeHelper.GetChild(node, i)); } settled?.Invoke(); return; }
+    if (!popup.IsLoaded) { popup.Opacity = 1; if (ReferenceEquals(AnimatedProfileImage.HoldWithin, popup)) AnimatedProfileImage.HoldWithin = null; var stack = new Stack<DependencyObject>(); stack.Push(popup); while (stack.Count > 0) { var node = stack.Pop(); if (node is AnimatedProfileImage live) live.Resync(); for (int i = 0; i < VisualTreeHelper.GetChildrenCount(node); i++) stack.Push(VisualTreeHelper.GetChild(node, i)); } settled?.Invoke(); return; }
     double box = 1; var source = PresentationSource.FromVisual(popup);
     // TransformToAncestor throws when the popup is not under this root; the cache scale then stays
     // 1.
@@ -42,12 +42,14 @@ public partial class MainWindow : Window
     // Animations hold their last value over local values until removed with null, so each one is
     // cleared before the final opacity and scale are set; otherwise a later direct assignment
     // would have no visible effect.
-    settle.Tick += (_, _) => { settle.Stop(); popup.CacheMode = null; popup.BeginAnimation(OpacityProperty, null); popup.Opacity = 1; if (popup.RenderTransform is ScaleTransform t) { t.BeginAnimation(ScaleTransform.ScaleXProperty, null); t.BeginAnimation(ScaleTransform.ScaleYProperty, null); t.ScaleX = t.ScaleY = 1; } PopsCompleted70++; if (ReferenceEquals(AnimatedProfileImage.HoldWithin70, popup)) AnimatedProfileImage.HoldWithin70 = null; var p = new Stack<DependencyObject>(); p.Push(popup); while (p.Count > 0) { var d = p.Pop(); if (d is AnimatedProfileImage a) a.Resync70(); for (int i = 0; i < VisualTreeHelper.GetChildrenCount(d); i++) p.Push(VisualTreeHelper.GetChild(d, i)); } settled?.Invoke(); };
+    settle.Tick += (_, _) => { settle.Stop(); popup.CacheMode = null; popup.BeginAnimation(OpacityProperty, null); popup.Opacity = 1; if (popup.RenderTransform is ScaleTransform t) { t.BeginAnimation(ScaleTransform.ScaleXProperty, null); t.BeginAnimation(ScaleTransform.ScaleYProperty, null); t.ScaleX = t.ScaleY = 1; } PopsCompleted70++; if (ReferenceEquals(AnimatedProfileImage.HoldWithin, popup)) AnimatedProfileImage.HoldWithin = null; var p = new Stack<DependencyObject>(); p.Push(popup); while (p.Count > 0) { var d = p.Pop(); if (d is AnimatedProfileImage a) a.Resync(); for (int i = 0; i < VisualTreeHelper.GetChildrenCount(d); i++) p.Push(VisualTreeHelper.GetChild(d, i)); } settled?.Invoke(); };
     settle.Start();
   }
   void MoveOptions70(Panel options, params UIElement[] controls) => LayoutHygiene70(options, options.Children, controls);
   void LayoutHygiene70(Panel options, UIElementCollection source, params UIElement[] controls)
   {
+    // A scope holds a control when it is the control or one of its visual ancestors; a control's parent is its visual one.
+    static bool Contains(UIElement scope, UIElement x) => scope.IsAncestorOf(x); static DependencyObject Parent(UIElement x) => VisualTreeHelper.GetParent(x);
     var requested = new HashSet<UIElement>(controls); var moved = new List<(Panel From, List<UIElement> Items)>(); var attached = HwndSource.FromVisual(this) as HwndSource;
     var root = attached?.RootVisual;
     var displayed = root == null ? [] : ((IEnumerable<DependencyObject>) new[]{root}).Union(Descendants<UserControl>(root)).Cast<UIElement>().Where(x => x.Visibility == Visibility.Visible);

@@ -243,6 +243,13 @@ public partial class MainWindow
         return (element.GetProperty("body").GetString(), element.GetProperty("attachmentId").GetString(), element.GetProperty("clientId").GetString());
     }
 
+    // The chat send payload's recipient, text and client id, read the same way.
+    internal static (string Recipient, string Text, string Id) edx(object value)
+    {
+        var element = JsonSerializer.SerializeToElement(value);
+        return (element.GetProperty("to").GetString(), element.GetProperty("text").GetString(), element.GetProperty("clientId").GetString());
+    }
+
     private void ShowChatProfileCard(Func<bool> current, Border slot, Account view)
     {
         // The card is only placed while current() holds; otherwise the slot keeps whatever it had.

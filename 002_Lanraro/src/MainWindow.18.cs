@@ -374,7 +374,9 @@ namespace Lanraro {
             }
         }
 
+#if LEFT_OUT // a second copy of AudioOption (MainWindow.15.xaml.cs)
         private partial record AudioOption(string Id, string Name, bool Output, bool Default);
+#endif
 
         internal static void ExpectTextFound(bool condition, string reason) => ExpectAnimatorState(condition, reason);
 
@@ -446,5 +448,23 @@ namespace Lanraro {
             ((BitmapSource) scope.pixels).CopyPixels(new Int32Rect((int) ((double) ((BitmapSource) scope.pixels).PixelWidth * x), (int) ((double) ((BitmapSource) scope.pixels).PixelHeight * y), 1, 1), (Array) numArray, 4, 0);
             return numArray;
         }
+
+        // The scopes the local functions above take by ref: the locals they share with their probe.
+        private struct aea { public int removed; }
+        private struct ads { public string media; }
+        private struct tm { public string root; }
+        private struct tq { public string root; }
+        private struct tr { public Image animation; }
+        private struct tw { public Image image; }
+        private struct xe { public string root; }
+        private struct xj { public string root; }
+        private struct xn { public FrameworkElement content; }
+        private struct yf { public Image image; }
+        private struct yk { public IEnumerable<CheckBox> checks; }
+        private struct ys { public string root; }
+        private struct aah { public string report; }
+        private struct aan { public string root; }
+        private struct abq { public string root; }
+        private struct abz { public BitmapSource pixels; }
     }
 }

@@ -23,7 +23,7 @@ public partial class MainWindow
         // The selection is copied into an array before the prompt, so clearing selectedClips
         // afterwards cannot change what gets deleted. With nothing selected this returns without
         // asking.
-        var targets = all.Where(c => selectedClips.Contains(c.Id)).ToArray();
+        var targets = ClipLibrary.List(ClipFolder).Where(c => selectedClips.Contains(c.Id)).ToArray();
         if (targets.Length == 0 || !await Confirm($"Delete {targets.Length} clips?", "These videos and their saved audio tracks will be removed.", "Delete")) return;
         // All targets are deleted before the selection is cleared, and the list is redrawn once at
         // the end rather than after each file.
@@ -35,6 +35,7 @@ public partial class MainWindow
     /// </summary>
     void Combo(ComboBox box, IEnumerable<string> values, Action<string> apply) { foreach (var v in values) box.Items.Add(v); box.SelectionChanged += (_, _) => { if (box.SelectedItem is string s) { apply(s); ShowClips(0); } }; }
 
+#if LEFT_OUT // another program's library card: widget, MediaButton, Folder.Video, ClipPreview.Button, GlassButton/Menu/Item styles, Clip.ThumbPath/VideoPath/Ratio
     void ClipCard(Clip clip)
     {
         var root = new Grid { Margin = new Thickness(14), Tag = clip.Id, Cursor = Cursors.Hand, Background = Brushes.Transparent };
@@ -151,4 +152,5 @@ public partial class MainWindow
         menu.Items.Add(delete);
         return menu;
     }
+#endif
 }

@@ -51,6 +51,21 @@ public partial class MainWindow : Window
         }
     }
 
+    // The favourite-clips panel these handlers belong to: the window and its open panel; gjr tells whether it is still shown.
+    private sealed class tf
+    {
+        public MainWindow gjp;
+        public Border modal;
+
+        internal bool gjr() => gjp.ModalHost.Children.Contains(modal);
+    }
+
+    private sealed partial class tg
+    {
+        public tf gju;
+        public string id;
+    }
+
     private sealed class ClipUploadHandler
     {
         public Button upload;
@@ -86,7 +101,7 @@ public partial class MainWindow : Window
                     string thumbnailPath = clipPath + ".png";
                     // Takes the first frame of the encoded clip, at most 480 pixels wide; h=-1
                     // keeps the aspect ratio.
-                    await Media.Run(new sb<string>(new string[] { "-y", "-v", "error", "-i", clipPath, "-vf", "scale=w='min(480,iw)':h=-1", "-frames:v", "1", thumbnailPath }), null, 180000, default);
+                    await Media.Run(new string[] { "-y", "-v", "error", "-i", clipPath, "-vf", "scale=w='min(480,iw)':h=-1", "-frames:v", "1", thumbnailPath }, null, 180000, default);
                     // The thumbnail is uploaded with the clip's id to link the two, so the clip
                     // upload has to finish first.
                     await SocialService.UploadShared52(editor.gjp.account.Username, "clip-thumbnail", thumbnailPath, shared.Id);
@@ -288,11 +303,11 @@ public partial class MainWindow : Window
         {
             try
             {
-                results.Add(new fn<string, bool, object>(id, true, await test()));
+                results.Add(new { id, ok = true, result = await test() });
             }
             catch (Exception ex)
             {
-                results.Add(new di<string, bool, string>(id, false, ex.ToString()));
+                results.Add(new { id, ok = false, error = ex.ToString() });
             }
             // Rewritten after every test, so results so far survive a later crash or hang.
             Store.Write(Path.Combine(root, "results.json"), results);

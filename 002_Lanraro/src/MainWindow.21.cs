@@ -13,6 +13,7 @@ namespace Lanraro;
 
 public partial class MainWindow
 {
+#if LEFT_OUT // another program's update overlay: GlassContainer, Input/Option/GlassButton styles, AddOverlay, behaviors.DownloadFeed, Settings.LastDownloadRefreshUtc
     void Downloads()
     {
         var panel = new StackPanel { Margin = new Thickness(34), MaxWidth = 760, Background=new SolidColorBrush(Color.FromArgb(66,255,255,255)) };
@@ -63,7 +64,7 @@ public partial class MainWindow
                 var archive = await AppUpdates.Download(r, new Progress<double>(p => { progress.Report(p); status.Text = $"Downloading · {p * 100:0}%"; }));
                 progress.Complete();
                 status.Text = "Verified · restarting Lanraro…";
-                var helper = await Task.Run(() => AppUpdates.Prepare(AppContext.BaseDirectory));
+                var helper = await Task.Run(() => AppUpdates.PrepareAgent());
                 // The helper receives the archive, the install folder and this process id.
                 // ArgumentList quotes each entry separately.
                 var start = new ProcessStartInfo(helper) { UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden, ArgumentList = { "--apply-update", archive, AppContext.BaseDirectory, Environment.ProcessId.ToString() } };
@@ -80,4 +81,5 @@ public partial class MainWindow
         // DateTime.MinValue.
         _ = behaviors.DownloadFeed(f => Latest(f), Settings.LastDownloadRefreshUtc ?? DateTime.MinValue);
     }
+#endif
 }

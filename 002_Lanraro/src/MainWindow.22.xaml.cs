@@ -52,12 +52,12 @@ public partial class MainWindow : Window
         await Task.Delay(70);
         // IsVisible is checked so that collapsed sections in the dialog don't count as shown.
         if (!Descendants<TextBlock>(ModalHost).Any(text => text.Text == "Name color" && text.IsVisible) || Descendants<TextBlock>(ModalHost).Any(text => text.Text == "Profile color" && text.IsVisible)) throw new Exception("Name modal section mismatch.");
-        CloseProfileEditor();
+        CloseProfileEditor(false);
         OpenProfileEditor("Colors");
         await Task.Delay(70);
         if (Descendants<TextBlock>(ModalHost).Any(text => text.Text == "Name color" && text.IsVisible) || !Descendants<TextBlock>(ModalHost).Any(text => text.Text == "Profile color" && text.IsVisible)) throw new Exception("Profile color modal section mismatch.");
-        Checkpoint("profile-colors-" + width);
-        CloseProfileEditor();
+        Shot("profile-colors-" + width);
+        CloseProfileEditor(false);
         return new {Width = width, Remote = true, MaxWidth = 820, Profiles = true, Controls = true};
     }
 
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         // 3701 s is 1h 1m (the leftover 41 s are dropped) and 124 s is 2m; the "_EAC" entry and
         // any percentage must not be shown.
         if (Descendants<TextBlock>(panel).Any(text => text.Text.Contains('%') || text.Text.Contains("_EAC")) || !Descendants<TextBlock>(panel).Any(text => text.Text == "1h 1m") || !Descendants<TextBlock>(panel).Any(text => text.Text == "2m")) throw new Exception("Activity has stale helpers/percentages.");
-        Checkpoint("activity");
+        Shot("activity");
         return new {Format = true, NoHelper = true, NoPercent = true};
     }
 

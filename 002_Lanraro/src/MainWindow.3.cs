@@ -24,6 +24,8 @@ public partial class MainWindow
     internal async Task VerifyDesign53(string root)
     {
         Directory.CreateDirectory(root);
+        // Screenshots of the window or a toast, saved as <name>.png under root.
+        void Snapshot(FrameworkElement target, string name) { var scope = new abq { root = root }; SaveElementImage(target, name, ref scope); }
         var results = new List<object>();
         try
         {

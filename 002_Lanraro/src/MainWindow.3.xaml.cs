@@ -41,7 +41,7 @@ public partial class MainWindow : Window
             Width = 1600; Height = 1000; preferences.InterfaceScale = 1.07625; ApplyInterface();
             await VerifySmallFixes39(render);
             await VerifyProfileFrameScale44(render);
-            await VerifyFrames46(root, render);
+            await VerifyFrames(root, render);
             await VerifyFeatures44(root);
             var fixture = Path.Combine(root, "fixture"); Directory.CreateDirectory(fixture);
             // Two six-second 1920×1080 test videos at 60 fps, each encoded with NVENC. Each run
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
             // Gap is the viewport height minus the bottom edge of the last item, in scroll
             // coordinates. A viewport of 300 with the last item ending at 298 gives a gap of 2,
             // which passes. The 80 ms waits let the popup open and lay out before measuring.
-            ShowSettings(); var duration = Descendants<ComboBox>(Body).Single(c => c.Items.Cast<object>().Any(x => x.ToString() == "10m")); duration.IsDropDownOpen = true; await Task.Delay(80); var popup = (Popup)duration.Template.FindName("PART_Popup", duration); var scroll = Descendants<ScrollViewer>(popup.Child).Single(); scroll.ScrollToEnd(); await Task.Delay(80); var last = (ComboBoxItem)duration.ItemContainerGenerator.ContainerFromIndex(duration.Items.Count - 1); var gap = scroll.ViewportHeight - last.TranslatePoint(new(0, last.ActualHeight), scroll).Y; Check(gap < 4, "Blank scroll area follows 10m: " + gap); render(popup.Child, "duration-end"); duration.IsDropDownOpen = false;
+            ShowSettings(); var duration = Descendants<ComboBox>(Body).Single(c => c.Items.Cast<object>().Any(x => x.ToString() == "10m")); duration.IsDropDownOpen = true; await Task.Delay(80); var popup = (Popup)duration.Template.FindName("PART_Popup", duration); var scroll = Descendants<ScrollViewer>(popup.Child).Single(); scroll.ScrollToEnd(); await Task.Delay(80); var last = (ComboBoxItem)duration.ItemContainerGenerator.ContainerFromIndex(duration.Items.Count - 1); var gap = scroll.ViewportHeight - last.TranslatePoint(new(0, last.ActualHeight), scroll).Y; Check(gap < 4, "Blank scroll area follows 10m: " + gap); render((FrameworkElement)popup.Child, "duration-end"); duration.IsDropDownOpen = false;
             GameArtwork.RememberExecutable("Verification game", Environment.ProcessPath); Check(File.Exists(Path.Combine(Store.Root, "game-icons", "Verification game.png")), "Executable icon missing.");
             object? timing = null;
             if (capture)
@@ -82,7 +82,7 @@ public partial class MainWindow : Window
                 // With only-new turned off, a replay must again last 60 s, within 0.1 s.
                 engine.Settings.ReplayOnlyNew = false; await engine.Replay(60); var fullTimingFile = Path.Combine(Store.Root, "capture-last-save-performance.json"); JsonElement fullReplayTiming = Store.Read<JsonElement>(fullTimingFile); Check(Math.Abs(fullReplayTiming.GetProperty("duration").GetDouble() - 60) < .1, "Full replay default changed.");
                 Store.Write(Path.Combine(root, "replay-options.json"), new { incremental = true, incrementalTiming, fullReplayTiming });
-                await engine.Stop(); await VerifyRecordedColors45(Path.Combine(root, "recorded-colors")); var syncEvidence = await VerifyCapturedSync(Path.Combine(root, "sync"), MusicMotionFps70, 0, enabled: "Auto", previewSeconds: 6.2); Store.Write(Path.Combine(root, "sync-result.json"), syncEvidence);
+                await engine.Stop(); await VerifyRecordedColors45(Path.Combine(root, "recorded-colors")); var syncEvidence = await VerifyCapturedSync(Path.Combine(root, "sync"), MusicMotionFps70, 0, encoder: "Auto", seconds: 6.2); Store.Write(Path.Combine(root, "sync-result.json"), syncEvidence);
                 // Every stream of each recording is decoded and the output discarded. -xerror
                 // makes the first decode error end the run.
                 foreach (var file in Directory.EnumerateFiles(Path.Combine(root, "recordings"), "*.mp4", SearchOption.AllDirectories)) await Media.Run(new[] { "-v", "error", "-xerror", "-i", file, "-map", "0", "-f", "null", "-" }, null, 120_000);
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
             {
                 // The clip is loaded from the build output folder at each width so every width
                 // starts from the same clip state.
-                Width = width; Height = 800; Activate(); var folder = Path.Combine(AppContext.BaseDirectory, "UITestClip"); var clip = Store.Read<Clip>(Path.Combine(folder, "clip.json"))!; clip.Folder = folder; OpenClip(clip); await Task.Delay(500); var evidence = await player!.VerifyTransport(); Activate(); await Task.Delay(250); UpdateLayout();
+                Width = width; Height = 800; Activate(); var folder = Path.Combine(AppContext.BaseDirectory, "UITestClip"); var clip = Store.Read<Clip>(Path.Combine(folder, "clip.json"))!; clip.Folder = folder; OpenClip(clip); await Task.Delay(500); var evidence = await player!.VerifyRevision12Transport(); Activate(); await Task.Delay(250); UpdateLayout();
                 var slider = Descendants<Slider>(player.View).First(); var bottom = slider.TranslatePoint(new(0, slider.ActualHeight), this);
                 // The timeline's lower edge must sit at least 28 units above the bottom of the
                 // window. At an actual height of 800 the limit is 772.
@@ -132,7 +132,7 @@ public partial class MainWindow : Window
             ShowClips(0); UpdateStatus(); await Task.Delay(100);
             // Both action buttons need their template applied before their surface and icon can be
             // found in the visual tree.
-            foreach(var button in new[]{recordButton,bufferButton}){button.ApplyTemplate();if(!Descendants<ButtonSurface>(button).Any() || !Descendants<LanraroMenuIcon>(button).Any() || button.Background is not LinearGradientBrush) throw new Exception("Filled button artwork or persistent action icon missing.");}
+            foreach(var button in new[]{recordButton,bufferButton}){button.ApplyTemplate();if(!Descendants<LanraroTileSurface>(button).Any() || !Descendants<LanraroMenuIcon>(button).Any() || button.Background is not LinearGradientBrush) throw new Exception("Filled button artwork or persistent action icon missing.");}
             SetActionLabel(recordButton, "Stop  0:05"); UpdateStatus();
             if(!Descendants<TextBlock>(recordButton).Any(t=>t.Text=="Record")) throw new Exception("Dynamic action label did not update.");
             Render("feedback-filled-buttons"); return new{filled=true,elapsed=true,icon=true,capture=0};

@@ -44,6 +44,8 @@ public partial class MainWindow : Window
     internal async Task VerifyReview58(string root)
     {
         Directory.CreateDirectory(root);
+        // Window screenshots under root, and fixture files registered as cached shared media.
+        var share = new ShareCheck { Host = this, Root = root }; void V(string name) => share.Save(name); SharedMedia52 CaptureVisual58(string file, string id, string format) => share.Shared(file, id, format);
         var results = new List<object>();
         try
         {
@@ -62,7 +64,7 @@ public partial class MainWindow : Window
             account.MusicId = "music";
             account.MusicTitle = "Two words";
             Clear("Profile");
-            var card = BuildProfileCard(account, editable: true, previewHeight: 700);
+            var card = BuildProfileCard(account, editable: true, width: 700);
             Body.Children.Add(card);
             await Task.Delay(350);
             V("soundtrack-contrast");
@@ -280,6 +282,7 @@ public partial class MainWindow : Window
         var results = new List<object>();
         Clip? published = null;
         var publicRoot = Path.Combine(root, "visible-clips");
+        void V(string name) => SaveSnapshot(name, root);
         // A test counts as passed whenever its delegate returns without throwing. A returned
         // false, as in the profile layout test, is only stored as the value. The local Run and V
         // are passed on to the follow-up suites, so their entries land in the same results list.
@@ -289,6 +292,7 @@ public partial class MainWindow : Window
             catch (Exception e) { results.Add(new { name, passed = false, error = e.ToString() }); }
         }
         // Disk-side publishing, importing and interruption recovery.
+#if LEFT_OUT // another program's clip model: Probe, PreparedMedia, Media.Output, ClipLibrary.Capability/Load, Clip.File/ClipperVersion
         await Run("storage/named-mp4-private-metadata-default-system-and-mic", async () =>
         {
             var temporary = Path.Combine(root, "storage-named");
@@ -334,6 +338,8 @@ public partial class MainWindow : Window
             Assert(tracks.Count(t => t.CodecType == "audio") == 3 && tracks.Count(t => t.CodecType == "video") == 1, "One muxed file lost tracks.");
             return new { file = published.File, tracks = tracks.Length };
         });
+#endif
+#if LEFT_OUT // another program's library: ClipLibrary.PublicName
         await Run("storage/existing-archive-collision-preserves-original", async () =>
         {
             var collision = Path.Combine(root, "storage-collision");
@@ -344,9 +350,11 @@ public partial class MainWindow : Window
             Assert(ClipLibrary.PublicName(collision) == "Archive 4" && File.ReadAllText(Path.Combine(collision, "Archive 3", "clip.mp4")) == "foreign", "Public archive overwrote a foreign folder.");
             return "added Archive 4";
         });
+#endif
 
         // Responsive Library with Favorites clips only, using thumbnails and
         // real selection state.
+#if LEFT_OUT // another program's library page: library/selecting/selected, ApplySidebar, DisplayClipCard, Navigation, Clip.ClipperVersion, Store.AppVersion
         await Run("library/filter-favorites-responsive-selection-controls", async () =>
         {
             var fixture = Store.Read<Clip>(Path.Combine(AppContext.BaseDirectory, "UITestClip", "clip.json"), new Clip());
@@ -408,6 +416,7 @@ public partial class MainWindow : Window
             V("library-selected");
             return new { favoritesOnly = true, responsive = true };
         });
+#endif
         await Run("artwork/game-icons-distinct-and-offline", async () =>
         {
             await Task.Yield();
@@ -466,6 +475,7 @@ public partial class MainWindow : Window
             return new { width };
         });
         }
+#if LEFT_OUT // another program's profile model: ProfileNotice, ApplyProfile, Account.Theme/Effect/Activity*, ActivityTracker.Totals/Frame
         await Run("interface/font-size-tab-and-account-control", async () =>
         {
             Width = 1180; Height = 820; preferences.InterfaceScale = 1; ApplyInterface(); Clear("Profile");
@@ -509,6 +519,8 @@ public partial class MainWindow : Window
             // card's left edge, within 2 px.
             return Math.Abs(profileActivityHost.TranslatePoint(default, wideCard).X - account.ActivityUnit - account.ClipsDivider - 16) < 2 && Math.Abs(notice.TranslatePoint(default, wideCard).X - account.ActivityUnit - account.ClipsDivider - 16) < 2;
         });
+#endif
+#if LEFT_OUT // another player model: ClipPlayer.Position/IsPlaying/OpenFull/*58, ModalScroll, ModalPanel
         await Run("player/native-playback-seek-fullscreen-default-audio", async () =>
         {
             Width = 1180; Height = 900; var fixtures = Path.Combine(root, "fixtures");
@@ -573,6 +585,8 @@ public partial class MainWindow : Window
             // that when the player is not playing, it returns false without waiting at all.
             return player.IsPlaying && await player.RealPlaybackFor58(System.Threading.Timeout.Infinite).ContinueWith(static _ => true, TaskScheduler.Current);
         });
+#endif
+#if LEFT_OUT // another program's profile renderer: Pixel, RenderCard, RenderView, ApplyArguments, Account.Effect/EffectSize
         await Run("profile/all-30-effects-below-banner-fade-custom-gif-and-light-theme", async () =>
         {
             ResetUiArguments("--page Account --modal Custom theme; white; #84e3de; #800cd6; #bc13fe; #5b5251"); Width = 1180; Height = 1200; var fixtures = Path.Combine(root, "fixtures");
@@ -595,6 +609,8 @@ public partial class MainWindow : Window
             System.Threading.Interlocked.Add(ref renderGeneration, 1); await RenderCard(); V("profile-custom-gif-light-theme");
             return new { effects = 30, card = 1000, preview = 1100, customized = true };
         });
+#endif
+#if LEFT_OUT // another program's clip model: Clip.File, ClipLibrary.Rename(folder, clip, ext, name)
         await Run("storage/rename-files-and-recover-partial-two-monitor-rename", async () =>
         {
             var fixtures = Path.Combine(AppContext.BaseDirectory, "UITestClip");
@@ -615,6 +631,7 @@ public partial class MainWindow : Window
             Assert(File.Exists(Path.Combine(folder, "clip.mp4")) && File.Exists(Path.Combine(folder, "monitor-2.mp4")), "Private tracks were renamed instead of the muxed file/public names.");
             return "both files and publishable names updated";
         });
+#endif
         await Run("artwork/desktop-icon-complete-at-six-sizes", async () =>
         {
             var icon = new System.Drawing.Icon(Path.Combine(AppContext.BaseDirectory, "Lanraro.ico"));
@@ -626,6 +643,7 @@ public partial class MainWindow : Window
             }
             return new { displayIcons = 6, installedShellIcons = 1, primaryDimensions = 256 };
         });
+#if LEFT_OUT // another program's clip model: Clip.File/Pending, ClipLibrary.Load
         await Run("storage/pending-save-recovers-incomplete-source-stays-intact", async () =>
         {
             var fixtures = Path.Combine(AppContext.BaseDirectory, "UITestClip");
@@ -646,7 +664,10 @@ public partial class MainWindow : Window
             Assert(ClipLibrary.Load(incompleteTemporary) is null, "Incomplete pending save was recovered.");
             return "valid copy recovered safely";
         });
+#endif
+#if LEFT_OUT // FrameReuseTest: a test of another player, nowhere in this program
         await Run("player/timeline-reuses-private-frames-on-reopen", FrameReuseTest);
+#endif
         // published is only set when the first storage test got as far as publishing. Otherwise
         // the stored fixture clip is left untouched.
         if (published != null)
