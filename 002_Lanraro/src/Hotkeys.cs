@@ -7,7 +7,7 @@ public sealed class Hotkeys : IDisposable {
 
     public Hotkeys(nint handle) { source = HwndSource.FromHwnd(handle); source.AddHook(Hook); }
 
-    public static (uint modifiers, uint key) Parse(string text) {
+    public static (uint Modifiers, uint key) Parse(string text) {
         var parts = text.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         uint modifiers = 0; if (parts.Length == 0) throw new ArgumentException("Choose a shortcut key.");
         for (int i = 0; i < parts.Length - 1; i++) {
