@@ -190,7 +190,7 @@ public partial class MainWindow : Window
             player = new ClipPlayer(clip, null, false);
             Body.Children.Add(player.View);
             await Task.Delay(500);
-            results.Add(await player.VerifyPlayback62(Path.Combine(root, "playback")));
+            results.Add(await player.FullscreenProbe62(Path.Combine(root, "playback")));
             player.Dispose();
             player = null;
             Expect(AvailableStatusFonts.Length == 8, "Status font count regressed.");

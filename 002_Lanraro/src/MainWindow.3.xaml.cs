@@ -27,7 +27,7 @@ namespace Lanraro;
 
 public partial class MainWindow : Window
 {
-    async Task VerifyFeedback36(string root, bool capture)
+    internal async Task VerifyFeedback36(string root, bool capture)
     {
         Directory.CreateDirectory(root);
         // RenderTargetBitmap needs positive pixel sizes, so a collapsed or unmeasured element
