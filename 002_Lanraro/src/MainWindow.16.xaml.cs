@@ -22,7 +22,7 @@ namespace Lanraro;
 
 public partial class MainWindow : Window
 {
-  void Wait70(Action release)
+  void Wait70(FrameworkElement ModalCard, Action release)
   {
     var popup = ModalCard; var settled = release;
     // An unloaded popup cannot animate, so it gets the same end state as the timer below and the

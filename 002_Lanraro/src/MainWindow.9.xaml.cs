@@ -724,24 +724,24 @@ public partial class MainWindow : Window
             File.Copy(file, Path.Combine(clipCopy, Path.GetFileName(file)), true);
         fixture.Folder = clipCopy;
         ClipLibrary.Write(fixture);
-        await Run("navigation/floating-upper-left-no-reserved-sidebar", FloatingNavigationTest);
-        await Run("library/large-filled-favorite-and-outline-selection", FavoriteSelectionTest);
-        await Run("library/clip-menu-two-real-actions", ClipMenuActionsTest);
-        await Run("friends/visible-pink-badge-and-cleared-state", FriendsBadgeTest);
-        await Run("screenshot/real-png-per-enabled-screen", ScreenshotPerScreenTest);
+        await Run("navigation/floating-upper-left-no-reserved-sidebar", () => navigation(root));
+        await Run("library/large-filled-favorite-and-outline-selection", () => selection(root));
+        await Run("library/clip-menu-two-real-actions", ClipContextMenuMatchesCode);
+        await Run("friends/visible-pink-badge-and-cleared-state", ClipBadgeMountsAfterRemote);
+        await Run("screenshot/real-png-per-enabled-screen", VisibleScreenshotDimensions);
         foreach (var width in new[] { 900, 1180, 1600 })
-            await Run("profile/white-fade-modal-sections/" + width, () => WhiteFadeSectionsTest(width));
+            await Run("profile/white-fade-modal-sections/" + width, () => ProfileColorExpandsAbove(width));
         // Every combination runs as its own test. The DPI values 96, 120 and 144 are 100%, 125%
         // and 150%. With three fonts, that makes 3 × 4 × 3 = 36 runs.
         foreach (var dpi in new[] { 96, 120, 144 })
             foreach (var sample in new[] { "Quillfen", "Homelander", "Tovo 512", "Long_Player_Name_123" })
                 foreach (var font in NameFonts)
-                    await Run($"name/natural-proportions/{dpi}/{sample}/{font}", () => NaturalNameTest(dpi, sample, font));
-        await Run("profile/activity-readable-time-no-anticheat-or-percentage", ActivityReadableTimeTest);
-        await Run("settings/screenshot-hotkey-and-unrequested-options-removed", ScreenshotHotkeyTest);
-        await Run("notification/top-left-hidden-nonfocus", NotificationCornerTest);
-        await Run("player/early-seek-does-not-reset-and-end-does-not-wrap", EarlySeekTest);
-        await Run("trim/exact-range-real-mp4-and-preserved-original", ExactTrimTest);
+                    await Run($"name/natural-proportions/{dpi}/{sample}/{font}", () => RenderProfileName(root, dpi, sample, font));
+        await Run("profile/activity-readable-time-no-anticheat-or-percentage", LiveHoursHideStaleDetail);
+        await Run("settings/screenshot-hotkey-and-unrequested-options-removed", HotkeyPreferenceWiring);
+        await Run("notification/top-left-hidden-nonfocus", ClipWriteFailureShowsLoad);
+        await Run("player/early-seek-does-not-reset-and-end-does-not-wrap", () => seek(fixture, root));
+        await Run("trim/exact-range-real-mp4-and-preserved-original", () => cut(fixture, root));
         IsHitTestVisible = originalHitTesting;
         Store.Write(Path.Combine(root, "summary.json"), new { finished = DateTime.UtcNow, results });
     }
