@@ -211,6 +211,17 @@ public partial class MainWindow : Window
         return (firstCell,chat);
     }
 
+    /// <summary>
+    /// One incoming request: the sender's small banner with Accept and Decline under it; each answer
+    /// goes to the service, then refresh runs.
+    /// </summary>
+    FrameworkElement FriendRequestCard55(SocialProfile request,Func<Task> refresh)
+    {
+        var answers=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Center,Margin=new Thickness(0,8,0,12)};
+        answers.Children.Add(SocialButton("Accept","friend/accept",request.Username,refresh));answers.Children.Add(SocialButton("Decline","friend/decline",request.Username,refresh));
+        return new StackPanel{HorizontalAlignment=HorizontalAlignment.Left,Children={Nameplate(request,300,true),answers}};
+    }
+
     void AddFriendRequests61(StackPanel host,List<SocialProfile> incoming,Func<Task> refresh)
     {
         // With no incoming requests, not even the heading is added.
