@@ -283,6 +283,8 @@ public partial class MainWindow : Window
         Clip? published = null;
         var publicRoot = Path.Combine(root, "visible-clips");
         void V(string name) => SaveSnapshot(name, root);
+        // The cases of this run written against this program's clips (M.26); the others are another program's.
+        var fixtureRun = new FixtureRun { window = this, publicRoot = publicRoot };
         // A test counts as passed whenever its delegate returns without throwing. A returned
         // false, as in the profile layout test, is only stored as the value. The local Run and V
         // are passed on to the follow-up suites, so their entries land in the same results list.
@@ -417,6 +419,7 @@ public partial class MainWindow : Window
             return new { favoritesOnly = true, responsive = true };
         });
 #endif
+        await Run("library/filter-favorites-responsive-selection-controls", fixtureRun.VerifyLibraryFiltersDesignAsync);
         await Run("artwork/game-icons-distinct-and-offline", async () =>
         {
             await Task.Yield();
@@ -520,6 +523,7 @@ public partial class MainWindow : Window
             return Math.Abs(profileActivityHost.TranslatePoint(default, wideCard).X - account.ActivityUnit - account.ClipsDivider - 16) < 2 && Math.Abs(notice.TranslatePoint(default, wideCard).X - account.ActivityUnit - account.ClipsDivider - 16) < 2;
         });
 #endif
+        await Run("interface/font-size-tab-and-account-control", fixtureRun.VerifyProfessionalSettingsAsync);
 #if LEFT_OUT // another player model: ClipPlayer.Position/IsPlaying/OpenFull/*58, ModalScroll, ModalPanel
         await Run("player/native-playback-seek-fullscreen-default-audio", async () =>
         {
@@ -586,6 +590,7 @@ public partial class MainWindow : Window
             return player.IsPlaying && await player.RealPlaybackFor58(System.Threading.Timeout.Infinite).ContinueWith(static _ => true, TaskScheduler.Current);
         });
 #endif
+        await Run("player/native-playback-seek-fullscreen-default-audio", fixtureRun.VerifyStabilizedPlayerDesignAsync);
 #if LEFT_OUT // another program's profile renderer: Pixel, RenderCard, RenderView, ApplyArguments, Account.Effect/EffectSize
         await Run("profile/all-30-effects-below-banner-fade-custom-gif-and-light-theme", async () =>
         {
@@ -632,6 +637,7 @@ public partial class MainWindow : Window
             return "both files and publishable names updated";
         });
 #endif
+        await Run("storage/rename-files-and-recover-partial-two-monitor-rename", fixtureRun.VerifyPublicationRenameAsync);
         await Run("artwork/desktop-icon-complete-at-six-sizes", async () =>
         {
             var icon = new System.Drawing.Icon(Path.Combine(AppContext.BaseDirectory, "Lanraro.ico"));
@@ -665,9 +671,11 @@ public partial class MainWindow : Window
             return "valid copy recovered safely";
         });
 #endif
+        await Run("storage/pending-save-recovers-incomplete-source-stays-intact", fixtureRun.VerifyPendingRecoveryAsync);
 #if LEFT_OUT // FrameReuseTest: a test of another player, nowhere in this program
         await Run("player/timeline-reuses-private-frames-on-reopen", FrameReuseTest);
 #endif
+        await Run("player/timeline-reuses-private-frames-on-reopen", fixtureRun.VerifyStorageIntegrationAsync);
         // published is only set when the first storage test got as far as publishing. Otherwise
         // the stored fixture clip is left untouched.
         if (published != null)
