@@ -322,6 +322,54 @@ public partial class MainWindow : Window
         Body.Children.Add(pager);
     }
 
+    /// <summary>Hovering a clip's poster plays its preview over it; leaving stops it.</summary>
+    void AttachGalleryPreview(FrameworkElement poster, Clip clip)
+    {
+        if (poster is not Grid card) return;
+        poster.MouseEnter += (_, _) => _ = StartGalleryPreview(card, clip, false);
+        poster.MouseLeave += (_, _) => StopGalleryPreview();
+    }
+
+    /// <summary>
+    /// Plays hover.mp4 muted and looping over the card: the clip's first screen, made small once by
+    /// ffmpeg beside clip.json, one encode at a time. Unless immediate, the pointer must rest 350 ms
+    /// first. Any earlier preview is stopped, so one decoder runs at most.
+    /// </summary>
+    internal async Task StartGalleryPreview(Grid card, Clip clip, bool immediate)
+    {
+        StopGalleryPreview();
+        var job = galleryPreviewJob = new CancellationTokenSource();
+        try
+        {
+            if (!immediate) await Task.Delay(350, job.Token);
+            var path = Path.Combine(clip.Folder, "hover.mp4");
+            if (!File.Exists(path))
+            {
+                await galleryEncoder.WaitAsync(job.Token);
+                try { if (!File.Exists(path)) { await Media.Run(["-y", "-v", "error", "-i", Path.Combine(clip.Folder, clip.Videos[0].File), "-t", "6", "-an", "-vf", "scale=-2:180", "-c:v", "libx264", "-preset", "veryfast", "-crf", "30", "-pix_fmt", "yuv420p", path + ".part.mp4"]); File.Move(path + ".part.mp4", path, true); } }
+                finally { galleryEncoder.Release(); }
+            }
+            if (job.IsCancellationRequested) return;
+            var media = new MediaElement { Source = new Uri(path), LoadedBehavior = MediaState.Manual, IsMuted = true, Volume = 0,
+                Stretch = Stretch.UniformToFill, IsHitTestVisible = false };
+            media.MediaEnded += (_, _) => { media.Position = TimeSpan.Zero; media.Play(); };
+            card.Children.Add(media);
+            galleryPreview = media; galleryPreviewHost = card;
+            media.Play();
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception error) { Store.Log("Gallery preview: " + error.Message); }
+    }
+
+    internal void StopGalleryPreview()
+    {
+        galleryPreviewJob?.Cancel(); galleryPreviewJob = null;
+        if (galleryPreview == null) return;
+        galleryPreview.Close();
+        galleryPreviewHost?.Children.Remove(galleryPreview);
+        galleryPreview = null; galleryPreviewHost = null;
+    }
+
     internal static ContextMenu ClipOptionsMenu62(FontFamily font)
     {
         var menu = new ContextMenu { Background = Brushes.Transparent, Foreground = Theme.Ink, Width = 240, FontFamily = font };

@@ -86,7 +86,7 @@ public partial class MainWindow : Window
         _ = person.Username;
         // Clicking the toast closes any modal, makes the sender the current account, remembers and
         // loads it, then opens the direct message.
-        socialPopup.Show(CaptureSignal.FriendRequest, preferences.NotificationSounds, PersonName(person) + " · " + preview, () => { CloseModal(); account=person; Store.Remember(person); LoadAccount(); ShowDm(person); }, body2);
+        socialPopup.Show(CaptureSignal.FriendRequest, preferences.NotificationSounds, PersonName(person) + " · " + preview, () => { DismissModal(); account=person; Store.Remember(person); LoadAccount(); ShowDm(person); }, body2);
     }
 
     private async Task VerifySocialUi()

@@ -374,7 +374,9 @@ namespace Lanraro {
             }
         }
 
+#if LEFT_OUT // a second copy of AudioOption: the one built is MainWindow.15.xaml.cs's
         private partial record AudioOption(string Id, string Name, bool Output, bool Default);
+#endif
 
         internal static void ExpectTextFound(bool condition, string reason) => ExpectAnimatorState(condition, reason);
 

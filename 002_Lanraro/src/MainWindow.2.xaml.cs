@@ -331,7 +331,7 @@ public partial class MainWindow : Window
         return row;
     }
 
-    internal void CloseProfileEditor( bool save )
+    internal void CloseProfileEditor( bool save = false )
     {
         // When cancelling, a true result from ConfirmProfileDismiss keeps the editor open.
         if ( !save && ConfirmProfileDismiss() ) return;
@@ -344,6 +344,41 @@ public partial class MainWindow : Window
         ModalHost.Children.Clear(); ModalHost.Visibility = Visibility.Collapsed;
         profileDraft = null; refreshProfilePreview = null; profileModal = null;
         if ( account != null ) { ShowProfile(); UpdateLayout(); ContentScroll.ScrollToVerticalOffset( returnScroll ); }
+    }
+    /// <summary>
+    /// The editor's home: a tile per section, two columns by four rows, Soundtrack across the last
+    /// row. A passed-in draft is kept, as OpenProfileEditor keeps it.
+    /// </summary>
+    internal void OpenProfileEditorHome( Account? draft = null )
+    {
+        if ( account == null ) return;
+        EnsureProfileOriginal();
+        profileDraft = draft ?? CloneProfile( account );
+        ModalHost.Children.Clear(); ModalHost.Visibility = Visibility.Visible;
+        var tiles = new Grid();
+        tiles.ColumnDefinitions.Add( new ColumnDefinition() ); tiles.ColumnDefinitions.Add( new ColumnDefinition() );
+        string[] sections = { "Name", "Colors", "Effects", "Avatar frame", "Small banner", "Profile frame", "Soundtrack" };
+        for ( int i = 0; i < sections.Length; i++ )
+        {
+            string section = sections[ i ];
+            if ( i % 2 == 0 ) tiles.RowDefinitions.Add( new RowDefinition { Height = GridLength.Auto } );
+            var tile = new Button { Content = Text( section, 20 ), Height = 128, ToolTip = section, Tag = i,
+                Margin = new Thickness( i == 6 ? 0 : i % 2 * 4, 0, i == 6 ? 0 : 4 - i % 2 * 4, 8 ) };
+            tile.Click += ( _, _ ) => { if ( section == "Soundtrack" ) OpenMusicOptions56(); else OpenProfileEditor( section, profileDraft ); };
+            Grid.SetRow( tile, i / 2 ); Grid.SetColumn( tile, i % 2 ); Grid.SetColumnSpan( tile, i == 6 ? 2 : 1 );
+            tiles.Children.Add( tile );
+        }
+        var stack = new StackPanel();
+        var header = new DockPanel();
+        var close = Action( "×", ( _, _ ) => CloseProfileEditor( false ) );
+        DockPanel.SetDock( close, Dock.Right ); header.Children.Add( close );
+        header.Children.Add( Text( "Edit profile", 27 ) );
+        stack.Children.Add( header ); stack.Children.Add( tiles );
+        var modal = new Border { Width = Math.Min( 640, ActualWidth - 70 ), Background = new SolidColorBrush( Color.FromRgb( 8, 6, 10 ) ), BorderBrush = Theme.Pink,
+            BorderThickness = new Thickness( 1 ), CornerRadius = new CornerRadius( 20 ), Padding = new Thickness( 22 ),
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Child = stack };
+        ModalHost.Children.Add( modal );
+        AnimatePopup( modal );
     }
     internal void OpenProfileEditor( string section = "Name", Account existingDraft = null )
     {

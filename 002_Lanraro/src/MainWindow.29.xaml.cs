@@ -93,6 +93,7 @@ public partial class MainWindow : Window
 		clipNavigationLayer69.Children.Add(arrowButton);
 		return arrowButton;
 	}
+#if LEFT_OUT // a second, older copy of OpenProfileEditor: the one built is MainWindow.2.xaml.cs's
 	void OpenProfileEditor(string section,Account? original)
 	{
 		// Edits go to a clone, so the source account is untouched until it is assigned.
@@ -147,4 +148,5 @@ public partial class MainWindow : Window
 		// rebuilt.
 		preview.SizeChanged+=(_,_)=>{var card=ProfilePreviewCard(preview);if(card!=null)ReplaceProfileArt(card,draft);else UpdatePreview();};
 	}
+#endif
 }

@@ -305,6 +305,8 @@ public partial class MainWindow : Window
         string primaryLabel = "Done", double width = 560)
     {
         TaskCompletionSource<bool> completion = new();
+        // As in ModalCompletion.Close, the sheet closes before its result is set.
+        void Close(bool value) { ModalHost.Children.Clear(); ModalHost.Visibility = Visibility.Collapsed; nestedModalCancel = null; completion.TrySetResult(value); }
         // Only one sheet is shown at a time; opening one replaces whatever the host held.
         ModalHost.Children.Clear();
         ModalHost.Visibility = Visibility.Visible;
@@ -322,16 +324,16 @@ public partial class MainWindow : Window
         {
             HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 20, 0, 0)
         };
-        buttons.Children.Add(Action("Cancel", (_, _) => completion.TrySetResult(false)));
+        buttons.Children.Add(Action("Cancel", (_, _) => Close(false)));
         // The primary action runs before the task completes, so code awaiting the sheet already
         // sees its effects.
-        buttons.Children.Add(Action(primaryLabel, (_, _) => { primary?.Invoke(); completion.TrySetResult(true); }));
+        buttons.Children.Add(Action(primaryLabel, (_, _) => { primary?.Invoke(); Close(true); }));
         stack.Children.Add(buttons);
         panel.Child = stack;
         ModalHost.Children.Add(panel);
         // Lets code outside the sheet resolve it as Cancel. TrySetResult means only the first
         // outcome of Cancel, primary or this counts.
-        nestedModalCancel = () => completion.TrySetResult(false);
+        nestedModalCancel = () => Close(false);
         panel.Opacity = 0;
         panel.BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(140)));
         TranslateTransform slide = new(0, 12);

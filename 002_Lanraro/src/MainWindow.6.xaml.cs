@@ -290,7 +290,7 @@ public partial class MainWindow
         stack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         stack.RowDefinitions.Add(new RowDefinition());
         var heading = new DockPanel();
-        var close = Action("×", (_, _) => CloseModal());
+        var close = Action("×", (_, _) => DismissModal());
         close.Padding = new Thickness(8);
         close.Margin = new Thickness(8, 0, 0, 8);
         close.HorizontalAlignment = HorizontalAlignment.Right;
@@ -363,6 +363,48 @@ public partial class MainWindow
             closed();
         };
         return modal;
+    }
+
+    /// <summary>
+    /// Closes whatever ModalHost shows. A profile editor with unsaved changes asks first (unless
+    /// profileConfirmBypass); a pending sheet or picker is cancelled, and a panel's close callback
+    /// runs once. The editor's draft goes with the modal.
+    /// </summary>
+    internal void DismissModal()
+    {
+        if (ConfirmProfileDismiss()) return;
+        var closed = panelClosed52;
+        panelClosed52 = null;
+        nestedModalCancel?.Invoke();
+        ModalHost.Children.Clear(); ModalHost.Visibility = Visibility.Collapsed;
+        nestedModalCancel = null; settingsPromptVisible = false; musicEditorNavigation66 = false;
+        profileDraft = null; profileEditorOriginal = null; refreshProfilePreview = null; profileModal = null;
+        closed?.Invoke();
+    }
+
+    /// <summary>Closes the open panel but not the profile editing behind it: its close callback runs once.</summary>
+    void ClosePanel52()
+    {
+        var closed = panelClosed52;
+        panelClosed52 = null;
+        ModalHost.Children.Clear(); ModalHost.Visibility = Visibility.Collapsed;
+        closed?.Invoke();
+    }
+
+    /// <summary>The entrance of the player's popups (ClipPlayer.AnimatePopup36): a fade while it drops 8 px into place from 97 %.</summary>
+    void AnimatePopup(FrameworkElement element)
+    {
+        TextElement.SetFontFamily(element, FontFamily);
+        element.RenderTransformOrigin = new Point(.5, 0);
+        var scale = new ScaleTransform(.97, .97);
+        var drop = new TranslateTransform(0, -8);
+        element.RenderTransform = new TransformGroup { Children = { scale, drop } };
+        var time = TimeSpan.FromMilliseconds(210);
+        var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
+        element.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, time));
+        scale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(1, time) { EasingFunction = ease });
+        scale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(1, time) { EasingFunction = ease });
+        drop.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(0, time) { EasingFunction = ease });
     }
     internal async Task VerifyCaptureCost32(string root)
     {
