@@ -19,7 +19,7 @@ using Point = System.Windows.Point;
 using TextDataFormat = System.Windows.TextDataFormat;
 using WinButton = System.Windows.Controls.Button;
 using WinCheckBox = System.Windows.Controls.CheckBox;
-using WinEventHandler = System.Windows.EventHandler;
+using WinEventHandler = System.EventHandler;
 using WinListBox = System.Windows.Controls.ListBox;
 using WinMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using WinRoutedEventHandler = System.Windows.RoutedEventHandler;
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
             foreach (var cardWidth in new[] { 420d, 820d })
             {
             var person = new Account { Username = "sampleuser", DisplayName = "SAMPLEUSER", StatusText = "ان شاء الله البرنامج هادي", StatusStyle = status, StatusFont = "Arial", Bio = "\"Fall. You are alone, child. There is only darkness for you, and only death for your people.\nI am the end, and I have come for you, Finn.\"\n-The Lion" };
-            var card = BuildProfileCard(person, editableStatus: true, fixedWidth: cardWidth);
+            var card = BuildProfileCard(person, true, cardWidth);
             Body.Children.Clear(); Body.Children.Add(card);
             await Task.Delay(120); UpdateLayout();
             var statusBox = Descendants<ComicStatus>(card).Single();

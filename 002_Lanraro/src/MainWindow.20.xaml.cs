@@ -17,9 +17,9 @@ public partial class MainWindow {
         refresh.IsEnabled = false;
         try {
             var feed = await AppUpdates.Check();
-            SetUpdateAvailability(feed);
+            SetUpdateAvailability61(feed);
             foreach (var release in feed.Releases)
-                release.IsLatest = release.Version == feed.Latest;
+                release.IsLatest44 = release.Version == feed.Latest;
             // Keeps the running version in the list when the feed omits it.
             if (!feed.Releases.Any(r => r.Version == AppUpdates.Current)
                 && AppUpdates.CurrentRelease.Version == AppUpdates.Current)
@@ -40,7 +40,7 @@ public partial class MainWindow {
     }
 
     static string PrepareInstall(string archive) {
-        AppUpdates.CheckInstallAccess(archive, AppContext.BaseDirectory);
+        AppUpdates.CheckInstallAccess68(archive, AppContext.BaseDirectory);
         return AppUpdates.PrepareAgent();
     }
 
@@ -59,7 +59,7 @@ public partial class MainWindow {
                 // Set only after parsing succeeds, so a bad link leaves the prompt open for
                 // another try.
                 opening = true;
-                await window.EditSong(false, link.Url);
+                await window.EditSong55(false, link.Url);
             } catch (Exception ex) {
                 hint.Text = ex.Message;
                 opening = false;
@@ -83,7 +83,7 @@ public partial class MainWindow {
 
         internal async void OpenClick(object sender, RoutedEventArgs e) => await Open();
 
-        internal void ShowOptions() => window.OpenMusicOptions();
+        internal void ShowOptions() => window.OpenMusicOptions56();
 
         internal void Close() {
             closed = true;
@@ -93,7 +93,7 @@ public partial class MainWindow {
 
     async Task PollLiveMessages(string user, CancellationTokenSource cancel) {
         // Resume after the highest message id already notified, or 0 when there is none.
-        var after = messageNotified.Values.DefaultIfEmpty(0L).Max();
+        var after = messageNotified52.Values.DefaultIfEmpty(0L).Max();
         try {
             while (!cancel.IsCancellationRequested && account?.Username == user) {
                 try {
@@ -110,7 +110,7 @@ public partial class MainWindow {
                     if (ex.Message.Contains("404")
                         || ex.Message.Contains("not found", StringComparison.OrdinalIgnoreCase)
                         || ex.Message.Contains("Unknown route", StringComparison.OrdinalIgnoreCase)) {
-                        socialLiveUnavailable = true;
+                        socialLiveUnavailable54 = true;
                         break;
                     }
                     Store.Log("Live messages: " + ex.Message);
@@ -121,15 +121,16 @@ public partial class MainWindow {
         } finally {
             // Clear the shared fields only if they still belong to this poll, since a newer poll
             // may have replaced them; the source itself is always disposed here.
-            if (socialLiveCancel == cancel) {
-                socialLiveCancel = null;
-                socialLiveUser = null;
+            if (socialLiveCancel53 == cancel) {
+                socialLiveCancel53 = null;
+                socialLiveUser53 = null;
             }
             cancel.Dispose();
         }
     }
 
     sealed class BitratePicker {
+        public MainWindow window = null!;
         public Slider slider = null!;
         public TextBlock number = null!;
         public TextBlock hint = null!;
@@ -142,13 +143,13 @@ public partial class MainWindow {
             // Megabits per second times 60 seconds, divided by 8 bits per byte, gives megabytes
             // per minute, truncated; for example 20 Mbps shows 150 MB / min and 1 Mbps shows 7.
             hint.Text = mbps == 0 ? "Quality-based" : $"up to {mbps * 60 / 8} MB / min";
-            field.Text = BitrateText(mbps);
+            field.Text = BitrateText70(mbps);
         }
 
         internal void SliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e) => Update();
 
         internal void Opened(object? sender, EventArgs e) {
-            AnimatePopup(shell);
+            window.AnimatePopup(shell);
             slider.Focus();
         }
     }

@@ -16,6 +16,7 @@ public partial class MainWindow
     /// </summary>
     async void RunStartupTasks(bool smoke)
     {
+        var launch = new LaunchContext { gsd = this, smoke = smoke };
         if (!smoke) _ = Task.Run((Func<Task>)AppUpdates.CleanupAfterStartup66);
         _ = Task.Run(() =>
         {
@@ -76,7 +77,7 @@ public partial class MainWindow
                 await VerifySocialUi();
             var deviceProbe = Path.Combine(AppContext.BaseDirectory, "device-test.flag");
             if (File.Exists(deviceProbe))
-                await Guard(async () => { await RunDeviceTestAsync(); Close(); });
+                await Guard(async () => { await launch.NativeDeviceProof(); Close(); });
             var profileProbe = Path.Combine(AppContext.BaseDirectory, "profile-test.flag");
             if (File.Exists(profileProbe))
                 await Guard(async () =>
@@ -95,7 +96,7 @@ public partial class MainWindow
         // set.
         if (smoke && File.Exists(hardware))
         {
-            await Guard(async () => { await RunHardwareProofAsync(); Close(); });
+            await Guard(async () => { await RunHardwareTests(); Close(); });
         }
         else if (account != null && preferences.AutoBuffer)
             await Guard(StartBuffer);
@@ -120,7 +121,7 @@ public partial class MainWindow
             var r14 = Path.Combine(AppContext.BaseDirectory, "revision14-test.flag");
             if (File.Exists(r14)) await VerifyRevision14();
             var capture = Path.Combine(AppContext.BaseDirectory, "capture-sync-test.flag");
-            if (File.Exists(capture)) await Guard(VerifyCaptureSync);
+            if (File.Exists(capture)) await Guard(launch.VerifySyncReport);
             var selection20 = Path.Combine(AppContext.BaseDirectory, "selection20-test.flag");
             if (File.Exists(selection20)) await VerifyRevision20Selection();
             var revision22Capture = Path.Combine(AppContext.BaseDirectory, "revision22-capture.flag");

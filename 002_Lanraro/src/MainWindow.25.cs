@@ -7,7 +7,7 @@ namespace Lanraro;
 
 public partial class MainWindow
 {
-    sealed partial class TitleDrag
+    sealed partial class MaximizedTitleDrag
     {
         public MainWindow Host;
         public MouseEventHandler Move;
@@ -16,6 +16,9 @@ public partial class MainWindow
         public double Fraction;
 
         internal void OnUp(object sender, MouseButtonEventArgs e) => Release();
+
+        /// <summary>Stops tracking: both handlers come off the window and the mouse is let go.</summary>
+        void Release() { Host.MouseMove -= Move; Host.MouseLeftButtonUp -= Up; Host.ReleaseMouseCapture(); }
 
         /// <summary>
         /// Moves inside the system drag threshold are ignored, so a plain click on the title bar

@@ -70,13 +70,11 @@ public partial class MainWindow : Window
         socialChangeProbe55 = null;
 
         List<(string kind, string path)> submitted = new();
-        // The probe stands in for the gallery. It records each upload and reports audio only for
-        // music sent with the "hide" mode option.
+        // The probe stands in for the gallery and records each upload.
         sharedUploadProbe55 = (kind, path, options) => { submitted.Add((kind, path));
             return Task.FromResult(new SharedMedia52
             {
-                Id = "verified-480p", Kind = kind, Thumbnail = "verified-thumb",
-                Width = 480, Height = 270, Audio = kind == "music" && options.Contains("\"mode\":\"hide\"") }); };
+                Id = "verified-480p", Kind = kind, ThumbnailId = "verified-thumb" }); };
         ChooseFavorite55();
         Stopwatch clock = Stopwatch.StartNew();
         // ChooseFavorite55 opens the picker without being awaited, so this polls for the first
@@ -160,7 +158,7 @@ public partial class MainWindow : Window
         Grid cover = new() { Height = 177, Margin = new Thickness(0, 0, 0, 14), ClipToBounds = true };
         Image image = new() { Stretch = Stretch.UniformToFill };
         cover.Children.Add(image);
-        Library.LoadInto(image, path);
+        LibraryPosterCache.Load(path).ContinueWith(decoded => image.Source = decoded.Result, TaskScheduler.FromCurrentSynchronizationContext());
         // At 90 degrees the gradient runs top to bottom, from clear to a faint dark wash along the
         // lower edge.
         Border shade = new() { Background = new LinearGradientBrush(Colors.Transparent, Color.FromArgb(25, 7, 4, 10), 90) };

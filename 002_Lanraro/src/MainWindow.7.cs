@@ -76,25 +76,40 @@ public partial class MainWindow : Window
         InitializeSocialNotifications();
         InitializeAtmosphere();
         FontFamily = new(new Uri("pack://application:,,,/"), "./Assets/#Minecraft");
+#if LEFT_OUT // the "Account" page is the sharing smoke test's (see Loaded), against a social model this program has nowhere
         profileSyncTimer.Tick += (_,_) => { if(page == "Account" && !testMode) ShowAccountAsync(); };
+#endif
         sidebarCloseTimer.Tick += (_,_) => { sidebarCloseTimer.Stop(); SetSidebarOpen(false); };
+#if LEFT_OUT // RegionOverlay is named nowhere else in the program, and nothing tells what it overlays
         SourceInitialized += (_,_) => RegionOverlay.Attach(this);
+#endif
+        // Hotkeys need the window handle; the start-up tasks (tray, update check, recovery, auto
+        // buffer, the smoke flag probes) run once it exists.
+        SourceInitialized += (_,_) => { CreateHotkeys(smoke); RunStartupTasks(smoke); };
         toastTimer.Tick += (_,_) => Toast.Visibility = Visibility.Collapsed;
         // Engine events arrive off the UI thread. Invoke blocks the engine until the UI has
         // handled them.
         engine.Notice += message => Dispatcher.Invoke(()=>Notify(message));
-        engine.Saved += clip => Dispatcher.Invoke(()=>ShowSavedClip(clip));
+        engine.Saved += clip => Dispatcher.Invoke(()=>ClipSaved(clip));
         MemoryTrim70.Watch(this);
         // Disposal runs before Environment.Exit(0), which ends the process even if foreground
         // threads or timers are still alive. When UpdateApplier.AbortApplication is set, the
         // applier is started on the way out.
-        Closed += (_,_) => { if(panelClosed52 != null) ClosePanel52(); RegionOverlay.Hide();engine.Dispose();hotkeys?.Dispose();player?.Dispose();socialLiveCancel53?.Cancel();sidebarCloseTimer.Stop();libraryMigrationTimer.Stop();atmosphereTimer.Stop();profileSyncTimer.Stop();updatePoll61.Stop();captureNotifications.Dispose();socialNoticeTimer.Stop();socialPopup.Dispose();recordingIndicator.Dispose();tray?.Dispose();if(UpdateApplier.AbortApplication)Run(()=>UpdateApplier.Start());Environment.Exit(0);};
-        timer.Tick += (_,_) => { UpdateIndicators(); if(page == "Account" && !testMode) CheckLiveNotice61(); };timer.Start();
+        Closed += (_,_) => { if(panelClosed52 != null) ClosePanel52();
+#if LEFT_OUT // RegionOverlay and UpdateApplier are named nowhere else in the program, and nothing tells what they do
+            RegionOverlay.Hide();
+#endif
+            _ = engine.DisposeAsync();hotkeys?.Dispose();player?.Dispose();socialLiveCancel53?.Cancel();sidebarCloseTimer.Stop();libraryMigrationTimer.Stop();atmosphereTimer.Stop();profileSyncTimer.Stop();updatePoll61.Stop();captureNotifications.Dispose();socialNoticeTimer.Stop();socialPopup.Dispose();recordingIndicator.Dispose();tray?.Dispose();
+#if LEFT_OUT
+            if(UpdateApplier.AbortApplication)Run(()=>UpdateApplier.Start());
+#endif
+            Environment.Exit(0);};
+        timer.Tick += StatusTick;timer.Start();
         Closing += OnClosing;
         StateChanged += (_,_) => { if(WindowState == WindowState.Minimized && preferences != null && account != null && preferences.MinimizeToTray && tray != null) SendToTray(); };
         // Auto-buffer starts only when the window is minimized, the engine is idle and no clip
         // player is open.
-        Deactivated += (_,_) => { if(WindowState == WindowState.Minimized && preferences != null && preferences.AutoBuffer && !engine.Running && player == null) Run(engine.Start); };
+        Deactivated += (_,_) => { if(WindowState == WindowState.Minimized && preferences != null && preferences.AutoBuffer && !engine.Running && player == null) _ = Guard(StartBuffer); };
         // Registration throws once the test account exists, so later runs fall back to logging in
         // with the same credentials.
         if(smoke) { string password = "Lanraro-integration-test-only"; try { account = Store.Register("LanraroTest", password); } catch { account = Store.Login("LanraroTest", password); } } else account = Store.Session();
@@ -110,18 +125,23 @@ public partial class MainWindow : Window
                 await VerifyLinked55(linkRoot);return;
             }
             socialClosed53 = true;
-            captureNotifications.Show(CaptureSignal.ReplayReady, preferences.NotificationSounds);
-            _ = DispatcherOperationExtensions.Task(Dispatcher.BeginInvoke(new Func<Task>(async () =>
+            captureNotifications.Show(CaptureSignal.ReplayOn, preferences.NotificationSounds);
+            _ = Dispatcher.BeginInvoke(new Func<Task>(async () =>
             {
                 try
                 {
                     // Update and save checks wait 12 s so they stay out of startup. Failures are
                     // only logged.
                     await Task.Delay(12000);
+#if LEFT_OUT // ShowAttributedSave36, AppScheme71 and GameReporter are named nowhere else in the program
                     await Task.WhenAll(Task.Run(() => ShowAttributedSave36(AppScheme71.FromRegistry(), GameReporter.TryLatest(), null)), UpdateItem61.StartCheck(null));
+#else
+                    await CheckUpdateNotification();
+#endif
                 }
                 catch (Exception exception) { Store.Log("Background start failed: " + exception); }
-            })));
+            })).Task;
+#if LEFT_OUT // the promo screenshot run reads another library model (one clip list file, Clip.Screenshot, App.RequestedPage/PromoClip, CaptureWindow)
             if(System.IO.File.Exists(System.IO.Path.Combine(AppContext.BaseDirectory,"PromoView55.flag")))
             {
                 string root=System.IO.Path.Combine(AppContext.BaseDirectory,"ScreenshotPromoReport");if(!System.IO.Directory.Exists(root))root=System.IO.Path.Combine(Store.Root,"ScreenshotPromoReport");System.IO.Directory.CreateDirectory(root);
@@ -154,12 +174,22 @@ public partial class MainWindow : Window
                 }
                 return;
             }
+#endif
             // This local name hides the account field. The field is read explicitly as
             // this.account further down.
+#if LEFT_OUT // the sharing smoke test runs against a social, cloud and voice model this program has nowhere (UserDatabase, SocialSnapshot, SocialClip, MediaTransport, VoiceChat)
             string? account = System.IO.File.Exists(System.IO.Path.Combine(AppContext.BaseDirectory, "sharing-smoke.flag")) && UserDatabase.Connected() ? UserDatabase.CurrentUser() : null;
+#else
+            string? account = null;
+#endif
             // The normal start path ends here. Everything after it runs only for the sharing smoke
             // test.
+#if LEFT_OUT // ShowVerificationNoticeIfNeeded and EvaluateCloudTelemetry53 belong to that model too
             if (account == null) { SetSidebarOpen(false);ShowVerificationNoticeIfNeeded();UpdateItem61.StartCheck(null); _ = EvaluateCloudTelemetry53(true); return; }
+#else
+            if (account == null) { SetSidebarOpen(false);_ = CheckUpdateNotification(); return; }
+#endif
+#if LEFT_OUT
             if (tray != null) tray.Text = "Lanraro · " + account;
             SetSidebarOpen(false);
             page = "Account";
@@ -230,6 +260,7 @@ public partial class MainWindow : Window
                 await Task.Delay(8000);
                 Application.Current.Shutdown();
             }
+#endif
             if(System.IO.File.Exists(System.IO.Path.Combine(AppContext.BaseDirectory,"long-sync.flag")))await VerifyLongSync();
         };
     }
@@ -326,7 +357,7 @@ public partial class MainWindow : Window
             // dropped if the panel has closed, a newer keystroke has arrived, or the text has
             // changed.
             int current=++generation;string link=input.Text.Trim();
-            Lanraro.Clip.NormalizeMusicProvider(link,out _,out MusicInfo53? info);
+            MusicInfo53? info=null;try{MusicLink53.Parse(link);info=new();}catch(IOException){}
             hint.Text=info==null?"Waiting for a valid YouTube or Spotify track link":"Loading song information";
             if(info==null)return;
             try
@@ -336,7 +367,7 @@ public partial class MainWindow : Window
                 if(opening||closed)return;
                 // Both flags are set before the panel closes, so any pending keystroke
                 // continuation or button click returns early and the editor opens only once.
-                opening=true;closed=true;ClosePanel52();await this.OpenMusicEditorAsync(link,metadata);
+                opening=true;closed=true;ClosePanel52();await EditSong55(false,link);
             }
             catch(Exception exception)
             {
@@ -347,23 +378,29 @@ public partial class MainWindow : Window
         {
             try
             {
-                string link=input.Text.Trim();Lanraro.Clip.NormalizeMusicProvider(link,out _,out MusicInfo53? info);
+                string link=input.Text.Trim();MusicLink53.Parse(link);MusicInfo53? info=new();
                 if(info==null)throw new InvalidOperationException("Use a YouTube or Spotify track link.");
                 // This path checks only opening, so a click after a keystroke has started the
                 // editor does nothing.
                 MusicInfo53 metadata=await this.MusicInfo53(link);if(opening)return;
-                opening=true;closed=true;ClosePanel52();await this.OpenMusicEditorAsync(link,metadata);
-            }catch(Exception exception){Notify("Song link failed: "+Notices30.Clean(exception.Message));}
+                opening=true;closed=true;ClosePanel52();await EditSong55(false,link);
+            }catch(Exception exception){Notify("Song link failed: "+exception.Message);}
         }));
         OpenPanel52(content, "Choose song link", 600, null, new Action(() =>
         {
             // This disposes the linked player held in the music card's Tag. A missing card or a
             // Tag of another type is ignored.
-            closed=true;try{((LinkedAudio55)CardByKey72("MusicLink",MusicCardQualifier72()).Tag).Dispose();}catch{};
+            closed=true;
+#if LEFT_OUT // CardByKey72 and MusicCardQualifier72 are named nowhere else in the program
+            try{((LinkedAudio55)CardByKey72("MusicLink",MusicCardQualifier72()).Tag).Dispose();}catch{};
+#endif
         }), true).Background = Scene56(1);
         panelClosed52 = ()=>
         {
-            closed=true;try{((LinkedAudio55)CardByKey72("MusicLink",MusicCardQualifier72()).Tag).Dispose();}catch{}
+            closed=true;
+#if LEFT_OUT
+            try{((LinkedAudio55)CardByKey72("MusicLink",MusicCardQualifier72()).Tag).Dispose();}catch{}
+#endif
         };
         await Task.CompletedTask;
     }
@@ -481,6 +518,9 @@ public partial class MainWindow : Window
 
     internal bool StartsMinimized => preferences.StartMinimized;
 
+    /// <summary>The window leaves the taskbar; the tray icon brings it back (RestoreForNotice61).</summary>
+    private void SendToTray() => Hide();
+
     private void CreateTray()
     {
         tray = new() { Text = "Lanraro", Visible = true, Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!) ?? System.Drawing.SystemIcons.Application };
@@ -567,5 +607,27 @@ public partial class MainWindow : Window
         SetActionLabel(button, text);
         button.Click += click;
         return button;
+    }
+}
+
+/// <summary>
+/// Gives memory back while the window is minimized or hidden: a full collection, then the
+/// process's working set is emptied, so an idle tray copy holds little resident memory.
+/// </summary>
+static class MemoryTrim70
+{
+    [System.Runtime.InteropServices.DllImport("psapi.dll")] static extern bool EmptyWorkingSet(IntPtr process);
+
+    internal static void Watch(Window window)
+    {
+        void Trim()
+        {
+            if (window.WindowState != WindowState.Minimized && window.IsVisible) return;
+            GC.Collect(); GC.WaitForPendingFinalizers();
+            using var self = Process.GetCurrentProcess();
+            EmptyWorkingSet(self.Handle);
+        }
+        window.StateChanged += (_, _) => Trim();
+        window.IsVisibleChanged += (_, _) => Trim();
     }
 }

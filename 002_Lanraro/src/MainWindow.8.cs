@@ -105,7 +105,7 @@ public partial class MainWindow : Window
             if (heading != device.Output) { Body.Children.Add(Text(device.Output ? "Audio devices" : "Voice · Microphones", 21)); heading = device.Output; }
             var output = device.Output;
             var isDefault = device.Default;
-            var check = new CheckBox { Content = (output ? "PC Audio - " : "") + device.Name, IsChecked = AudioDeviceSelection.Selected(preferences, device.Id, output, isDefault) };
+            var check = new CheckBox { Content = (output ? "PC Audio - " : "") + device.Name, IsChecked = AudioDeviceSelection69.Selected(preferences, device.Id, output, isDefault) };
             audioChecks[device.Id] = (check, output, isDefault);
             Body.Children.Add(check);
             var bar = new ProgressBar { Minimum = 0, Maximum = 1, Height = 4, MaxWidth = 500, HorizontalAlignment = HorizontalAlignment.Left, Width = 400, Margin = new Thickness(30, 0, 0, 10) };

@@ -40,7 +40,7 @@ using VerticalAlignment = System.Windows.VerticalAlignment;
 namespace Lanraro;
 public partial class MainWindow:Window{
  Popup BitratePopup70(TextBox field){
-  View vm=new(){field=field,number=new TextBlock{FontSize=30,FontWeight=FontWeights.Bold,Foreground=Theme.Ink,HorizontalAlignment=HorizontalAlignment.Center},
+  BitratePicker vm=new(){window=this,field=field,number=new TextBlock{FontSize=30,FontWeight=FontWeights.Bold,Foreground=Theme.Ink,HorizontalAlignment=HorizontalAlignment.Center},
    hint=new TextBlock{FontSize=15.5,Foreground=Theme.Ink,Opacity=.78,HorizontalAlignment=HorizontalAlignment.Center,Margin=new(0,0,0,10)},
    slider=new(){Minimum=0,Maximum=BitrateMax70,Value=BitrateValue70(field.Text),IsSnapToTickEnabled=true,TickFrequency=1,Width=300,SmallChange=1,LargeChange=5}};
   // Slider value 0 is shown as "Auto" at the left end of the range.
@@ -55,7 +55,7 @@ public partial class MainWindow:Window{
   // StaysOpen=false closes the popup on any click outside it.
   var popup=new Popup{Child=vm.shell,PlacementTarget=field,Placement=PlacementMode.Bottom,VerticalOffset=6,StaysOpen=false,AllowsTransparency=true,PopupAnimation=PopupAnimation.None,Tag="BitratePop70"};
   // The form is reapplied each time the popup opens.
-  popup.Opened+=delegate{vm.ApplyForm();};
+  popup.Opened+=vm.Opened;
   return popup; }
  void AddButtonAppearance61(StackPanel panel,Preferences draft){var row=new StackPanel{Orientation=Orientation.Horizontal,Tag="SettingsNoDraft"};
   foreach(var classic in new[]{true,false}){
@@ -193,4 +193,18 @@ public partial class MainWindow:Window{
  Task<SharedMedia52> UploadChat64(string user,string file,string peer)=>testMode&&chatUploadProbe64!=null?chatUploadProbe64(user,file,peer):SocialService.UploadShared52(user,"chat",file,peer);
  async Task<FrameworkElement> MessageMedia52(SharedMedia52 media,string user){var file=sharedDownloadProbe52!=null?await sharedDownloadProbe52(media):await SocialService.DownloadShared52(user,media);
   var image=ProfileImage(file);image.Stretch=Stretch.Uniform;image.MaxWidth=220;image.Height=135;image.HorizontalAlignment=HorizontalAlignment.Left;image.Margin=new(0,8,0,8);return image;}
+ /// <summary>
+ /// What the speakers play, recorded through WASAPI loopback: each rising edge of the SyncPulse beep
+ /// is noted on the fixture clock, the live counterpart of the pixel sampler's realVisual. A block
+ /// counts as loud above 0.06, the level the recorded track is judged by.
+ /// </summary>
+ sealed class CalibrationLoopback:IDisposable{
+  readonly WasapiLoopbackCapture capture=new();readonly Stopwatch clock;readonly List<double> onsets;bool hot;
+  public CalibrationLoopback(Stopwatch clock,List<double> onsets){this.clock=clock;this.onsets=onsets;capture.DataAvailable+=Heard;}
+  // Shared-mode loopback delivers 32-bit float samples.
+  void Heard(object? sender,WaveInEventArgs e){float peak=0;for(int i=0;i+4<=e.BytesRecorded;i+=4)peak=Math.Max(peak,Math.Abs(BitConverter.ToSingle(e.Buffer,i)));
+   bool high=peak>0.06;if(high&&!hot)lock(onsets)onsets.Add(clock.Elapsed.TotalSeconds);hot=high;}
+  public void StartRecording()=>capture.StartRecording();
+  public void StopRecording()=>capture.StopRecording();
+  public void Dispose()=>capture.Dispose();}
 }

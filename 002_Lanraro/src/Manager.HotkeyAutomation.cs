@@ -140,6 +140,14 @@ public partial class MainWindow
         return card;
     }
 
+    /// <summary>The card's name line: the name in a panel of its own, where AddNameEditHint can wrap it in place.</summary>
+    UIElement ProfileIdentity(Account person,FixedProfileName name,bool editable)
+    {
+        var identity=new StackPanel();
+        identity.Children.Add(name);
+        return identity;
+    }
+
     void UpdateAccountControl()
     {
         AccountControl.Children.Clear();

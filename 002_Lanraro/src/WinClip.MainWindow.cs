@@ -18,7 +18,11 @@ public partial class MainWindow
 {
     sealed partial class LaunchContext
     {
-        async Task VerifySyncReport()
+        /// <summary>The window whose start-up tasks these are, and whether it runs in smoke mode.</summary>
+        public MainWindow gsd = null!;
+        public bool smoke;
+
+        internal async Task VerifySyncReport()
         {
             // Created outside the try, so a failure here propagates instead of being written to
             // complete.json.
@@ -33,7 +37,7 @@ public partial class MainWindow
             }
         }
 
-        async Task NativeDeviceProof()
+        internal async Task NativeDeviceProof()
         {
             var captured = await DeviceHardwareTests.Run(gsd.engine, Path.Combine(AppContext.BaseDirectory, "DeviceReport"));
             // A null result ends the proof without writing native-player.json.
