@@ -706,6 +706,25 @@ public partial class MainWindow : Window
     /// </summary>
     private FrameworkElement StatusBubble(string text, Account? person = null) =>
         new ComicStatus(text, person?.StatusStyle??0, StatusTypeface(person?.StatusFont??"Minecraft"));
+    /// <summary>
+    /// Inline editor of the status ("Status": text, bubble shape, font, live preview) or the about text.
+    /// </summary>
+    internal void EditInlineProfile(string kind)
+    {
+        if (account == null) return;
+        var status = kind == "Status";
+        var editor = new ProfileTextEditor { window = this, kind = kind, selectedStyle = account.StatusStyle, selectedFont = account.StatusFont,
+            input = new TextBox { Text = status ? account.StatusText : account.Bio, MaxLength = status ? 80 : 0, FontSize = 17, TextWrapping = TextWrapping.Wrap, AcceptsReturn = !status } };
+        var content = new StackPanel(); content.Children.Add(editor.input);
+        if (status)
+        {
+            var preview = new StatusPreview { editor = editor, sample = new Grid { Margin = new Thickness(0, 14, 0, 0) } };
+            var shape = BubblePicker53(editor.selectedStyle, editor.GetInput, editor.GetFont, preview.SelectStyle); ((FrameworkElement)shape).Margin = new Thickness(0, 12, 0, 12);
+            content.Children.Add(shape); content.Children.Add(StatusFontPicker44(editor.selectedFont, preview.SelectFont)); content.Children.Add(preview.sample);
+            editor.input.TextChanged += preview.OnTextChanged; preview.Refresh();
+        }
+        _ = PresentModal(kind, content, () => editor.OnSave(editor.input, new RoutedEventArgs()), "Save", 420);
+    }
     private string StatusFavoritesPath44 => Path.Combine(UserFolder,"status-font-favorites.json");
     internal string[] StatusFontChoices44()
     {

@@ -310,6 +310,33 @@ public partial class MainWindow {
         if (account?.Username == user) { socialNoticeCount = socialMessageCount; UpdateFriendBadge(); }
     }
 
+    /// <summary>
+    /// The conversations of the notification summary are the unread ones: their friends' tiles show a dot.
+    /// </summary>
+    internal void UpdateUnreadFriends61(IEnumerable<SocialConversation52> conversations) {
+        unreadFriends61.Clear();
+        foreach (var conversation in conversations) unreadFriends61.Add(conversation.Username);
+        ShowFriendDots61();
+    }
+
+    void ClearUnreadFriend61(string username) { if (unreadFriends61.Remove(username)) ShowFriendDots61(); }
+
+    void AddUnreadFriendDot61(Button button, string username) {
+        var dot = new NoticeDot61 { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 6, 6, 0) };
+        var layers = new Grid(); var content = button.Content; button.Content = layers;
+        if (content is UIElement element) layers.Children.Add(element);
+        layers.Children.Add(dot);
+        friendDots61.Add((username, new WeakReference<NoticeDot61>(dot)));
+        ShowFriendDots61();
+    }
+
+    void ShowFriendDots61() {
+        // Tiles of pages already left are dropped with their dots.
+        friendDots61.RemoveAll(entry => !entry.Item2.TryGetTarget(out _));
+        foreach (var (username, reference) in friendDots61)
+            if (reference.TryGetTarget(out var dot)) dot.Visibility = unreadFriends61.Contains(username) ? Visibility.Visible : Visibility.Collapsed;
+    }
+
     void UpdateFriendBadge() {
         var rail = new Grid { Width = 24, Height = 24 };
         rail.Children.Add(new LanraroMenuIcon { Kind = "Friends" });

@@ -168,6 +168,33 @@ public partial class MainWindow : Window
         public void Detach(object? sender, RoutedEventArgs e) => Restore();
     }
 
+    /// <summary>
+    /// The account pop-up of the Clips identity nameplate: Profile and Log out over a clear backdrop.
+    /// </summary>
+    Button? logoutButton;
+    internal void OpenLogoutPopup()
+    {
+        if (account == null) return;
+        ModalHost.Children.Clear(); ModalHost.Visibility = Visibility.Visible; ModalHost.IsHitTestVisible = true;
+        ProfileModal? modal = null;
+        var content = new Grid { Background = Brushes.Transparent };
+        var profile = Action("Profile", (s, e) => modal!.OnButtonClicked(s, e)); profile.ToolTip = "Profile";
+        var logout = Action("Log out", (s, e) => modal!.LogoutClicked(s, e)); logout.ToolTip = "Log out";
+        var logoutMotion = new TranslateTransform(); logout.RenderTransform = logoutMotion; HoverInk.SetDanger(logout, true);
+        modal = new ProfileModal(this, content, logout, logoutMotion) { backdrop = ModalHost.Background };
+        modal.activityChanged = modal.ActivityChanged;
+        Activated += modal.activityChanged; Deactivated += modal.activityChanged; StateChanged += modal.activityChanged;
+        logout.MouseEnter += modal.LogoutMouseEnter; logout.MouseLeave += modal.LogoutMouseLeave;
+        content.PreviewMouseDown += modal.ModalBackgroundClicked; content.Unloaded += modal.Detach;
+        accountPopupRestore = () => modal.Detach(content, new RoutedEventArgs());
+        logoutButton = logout;
+        var actions = new StackPanel { Orientation = Orientation.Horizontal };
+        actions.Children.Add(profile); logout.Margin = new Thickness(12, 0, 0, 0); actions.Children.Add(logout);
+        content.Children.Add(new Border { Child = actions, Padding = new Thickness(18), Background = Theme.Yellow, CornerRadius = new CornerRadius(18), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center });
+        ModalHost.Background = Brushes.Transparent;
+        ModalHost.Children.Add(content);
+    }
+
     private sealed partial class VisualTests
     {
         public List<object> results;

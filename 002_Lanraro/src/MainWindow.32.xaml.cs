@@ -26,11 +26,13 @@ using static Native;
 
 public partial class MainWindow
 {
-    public async Task FriendsAsync(string target)
+    public async Task ShowRemoteProfile(string target)
     {
         if (account == null) return;
         if (target.Equals(account.Username, StringComparison.OrdinalIgnoreCase)) { ShowProfile(); return; }
         string user = account.Username;
+        var page = new RemoteProfileView { owner = this, target = target, user = user };
+#if LEFT_OUT
         if (!Clear("Friend profile", () =>
         {
             Band("Social", AppIcons.Friends, [
@@ -42,19 +44,20 @@ public partial class MainWindow
             Y("Clips", ShowClips)]);
             H("Store", "Loading Lumberyard APIs...", "Loading", AppIcons.Friends);
         })) return;
-        int version = navigationVersion;
-        Grid card = null; ProfileArtLayout view = null;
+#endif
+        if (!Clear("Profile", page.Retry)) return;
+        page.version = navigationVersion;
         // A stored snapshot wins; otherwise the matching entry from the own friends list, matched
         // case-insensitively, lets the page render before the network reply.
-        SocialProfile cached = profileSnapshots52.GetValueOrDefault(target) ?? ownFriendsCache?.Friends.FirstOrDefault(f => f.Username.Equals(target, StringComparison.OrdinalIgnoreCase));
-        if (cached != null) ShowProfilePage(cached);
+        SocialProfile cached = profileSnapshots52.GetValueOrDefault(target) ?? ownFriendsCache?.Friends.FirstOrDefault(page.IsTarget);
+        if (cached != null) page.Show(cached);
         else Body.Children.Add(Text("Loading profile…", 17, true));
         var profile = await SocialService.Profile(user, target);
-        if (!stillCurrent()) return;
+        if (!page.IsCurrent()) return;
         // Both sides are serialized as Account, so properties found only on SocialProfile are
         // ignored here. A full redraw happens only when the Account fields differ; otherwise only
         // the activity and friends sections are rebuilt.
-        if (cached == null || JsonSerializer.Serialize<Account>(cached, Store.Json) != JsonSerializer.Serialize<Account>(profile, Store.Json)) ShowProfilePage(profile);
+        if (cached == null || JsonSerializer.Serialize<Account>(cached, Store.Json) != JsonSerializer.Serialize<Account>(profile, Store.Json)) page.Show(profile);
         else
         {
             profileActivityHost?.Children.Clear();
@@ -65,7 +68,8 @@ public partial class MainWindow
         // The downloads run in parallel, and their results come back in argument order: avatar,
         // banner, effect.
         string[] media = await Task.WhenAll(SocialService.DownloadMedia(user, profile, "avatar"), SocialService.DownloadMedia(user, profile, "banner"), SocialService.DownloadMedia(user, profile, "effect"));
-        if (!stillCurrent() || card == null || view == null) return;
+        Grid card = page.card; Account view = page.view;
+        if (!page.IsCurrent() || card == null || view == null) return;
         // The image is replaced only when its path changed and the file is on disk.
         if (media[0] != view.Avatar) { view.Avatar = media[0]; var face = Descendants<Grid>(card).FirstOrDefault(b => Equals(b.Tag, "ProfileAvatarFace52")); if (face != null && File.Exists(view.Avatar)) { face.Children.Clear(); face.Children.Add(ProfileImage(view.Avatar)); } }
         if (media[1] != view.Banner) { view.Banner = media[1]; var holder = card.Children.OfType<B>().FirstOrDefault(b => Equals(b.Tag, "ProfileBanner52")); if (holder != null && File.Exists(view.Banner)) holder.Child = ProfileImage(view.Banner); }
