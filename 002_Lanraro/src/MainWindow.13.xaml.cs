@@ -89,6 +89,7 @@ public partial class MainWindow : Window
         socialPopup.Show(CaptureSignal.FriendRequest, preferences.NotificationSounds, PersonName(person) + " · " + preview, () => { CloseModal(); account=person; Store.Remember(person); LoadAccount(); ShowDm(person); }, body2);
     }
 
+#if LEFT_OUT // VerifySocialUi: written against another program's model (SocialClient, AccountService.CurrentUser, songbooks, artist profiles)
     private async Task VerifySocialUi()
     {
         var root = Path.Combine(AppContext.BaseDirectory, "SocialReport");
@@ -416,6 +417,7 @@ public partial class MainWindow : Window
         }
         finally { activity?.Dispose(); activity=null; profileSyncTimer.Stop(); account=original; Store.Remember(original); LoadAccount(); ShowProfile(); Store.Write(Path.Combine(root,"social-ui-results.json"),new{generated=DateTime.UtcNow,service=AccountService.Address,note="Configured HTTP service with independent accounts and real WPF UI; game durations are explicit synthetic fixtures, not measured gaming sessions.",results}); }
     }
+#endif
 
     private FrameworkElement Soundtrack53(Account person,bool editable)
     {

@@ -71,9 +71,11 @@ public partial class MainWindow
             var uiProbe = Path.Combine(AppContext.BaseDirectory, "ui-test.flag");
             if (File.Exists(uiProbe))
                 await VerifyUi();
+#if LEFT_OUT // VerifySocialUi (MainWindow.13.xaml.cs) is another program's test
             var socialProbe = Path.Combine(AppContext.BaseDirectory, "social-test.flag");
             if (File.Exists(socialProbe))
                 await VerifySocialUi();
+#endif
             var deviceProbe = Path.Combine(AppContext.BaseDirectory, "device-test.flag");
             if (File.Exists(deviceProbe))
                 await Guard(async () => { await RunDeviceTestAsync(); Close(); });
