@@ -14,7 +14,7 @@ public partial class MainWindow
 {
     internal async Task VerifyProfile59(string root)
     {
-        Directory.CreateDirectory(root);
+        Directory.CreateDirectory(root);var snapshots=new SnapshotScope{ owner=this,root=root };
         try
         {
             Tag = "Lanraro.AnimatedNotification"; Width = 1180; Height = 800;
@@ -29,7 +29,7 @@ public partial class MainWindow
             // interleaved.
             foreach(var optimized in new[]{false,true,false,true})
             {
-                AnimatedProfileImage.PauseOutsideViewport59 = optimized;
+                AnimatedProfileImage.PauseOutsideViewport = optimized;
                 Clear("Profile"); var started=System.Diagnostics.Stopwatch.StartNew();
                 Body.Children.Add(BuildProfileCard(sample,false,500));
                 // The spacer pushes the avatar grid below the fixed 800-pixel window, so in
@@ -49,27 +49,27 @@ public partial class MainWindow
                     if(images.Any(i=>!i.Paused)) throw new IOException("Offscreen profile GIFs keep animating.");
                     ContentScroll.ScrollToBottom(); await Task.Delay(200);
                     if(images.All(i=>i.Paused)) throw new IOException("Profile GIFs did not resume after scrolling.");
-                    ContentScroll.ScrollToTop(); await Task.Delay(100); CaptureStep("profile");
+                    ContentScroll.ScrollToTop(); await Task.Delay(100); snapshots.Snapshot("profile");
                 }
             }
             await OpenShowcase52(account,true);UpdateLayout();
             // This cast chain assumes exactly one Border in ModalHost, whose Grid holds a
             // DockPanel first. Any other shape throws and is recorded as a failure.
             if(((DockPanel)((Grid)((Border)ModalHost.Children.OfType<Border>().Single()).Child).Children[0]).Children.OfType<Button>().Any(b=>Equals(b.ToolTip,"×"))) throw new IOException("Favorite close X remains.");
-            CaptureStep("favorite-back-only");DismissModal();
+            snapshots.Snapshot("favorite-back-only");DismissModal();
             EditInlineProfile("Status");await Task.Delay(100);
             // A reference comparison, so the button must hold the shared Brushes.Transparent
             // instance.
             if(Descendants<Button>(ModalHost).Single(b=>Equals(b.ToolTip,"Bubble shape")).Background!=Brushes.Transparent) throw new IOException("Status shape retains decorative background.");
-            CaptureStep("status-no-background");DismissModal();Body.Children.Clear();
+            snapshots.Snapshot("status-no-background");DismissModal();Body.Children.Clear();
             Body.Children.Add(Soundtrack53(new Account{ Username="Preview",MusicLink="https://www.youtube.com/watch?v=M7lc1UVf-VE",MusicTitle="Song title"},true));
             await Task.Delay(300);var dots=Descendants<Button>(Body).Single(b=>Equals(b.ToolTip,"Music options"));
             if(dots.Background!=Brushes.Transparent||dots.Content is not TextBlock content||content.Effect is not System.Windows.Media.Effects.DropShadowEffect){throw new IOException("Music options have a backing shape.");}
-            CaptureStep("dots-shadow-only");
+            snapshots.Snapshot("dots-shadow-only");
             Store.Write(Path.Combine(root,"result.json"),new{ok=true,measurements,favoriteBackOnly=true,statusNoBackground=true,dotsShadowOnly=true});
         }
         catch(Exception ex){ Store.Write(Path.Combine(root,"result.json"),new{ok=false,error=ex.ToString()});}
-        finally{ AnimatedProfileImage.PauseOutsideViewport59=false; Application.Current.Shutdown();}
+        finally{ AnimatedProfileImage.PauseOutsideViewport=false; Application.Current.Shutdown();}
     }
     internal static LinearGradientBrush ProfileBlendMask(double position)
     {
@@ -122,17 +122,16 @@ public partial class MainWindow
     }
     private void FitProfileCard44(Grid layout,Grid card)
     {
-        var fitting=false; bool? stacked=null;
+        var fit=new ProfileLayoutFit{ layout=layout,card=card };
         // Rows are added only to an empty layout, so calling this twice does not stack extra rows.
         if(layout.RowDefinitions.Count==0)
         {
             layout.RowDefinitions.Add(new RowDefinition{ Height=GridLength.Auto });
             layout.RowDefinitions.Add(new RowDefinition{ Height=GridLength.Auto });
         }
-        // fitting and stacked are shared by both handlers through the closure. Passing them by ref
-        // keeps their state across calls.
-        layout.Loaded+=(_,_)=>FitProfileCardNow44(layout,card,ref fitting,ref stacked);
-        layout.SizeChanged+=(_,_)=>FitProfileCardNow44(layout,card,ref fitting,ref stacked);
+        // fitting and stacked are shared by both handlers through the one ProfileLayoutFit.
+        layout.Loaded+=fit.OnLoaded;
+        layout.SizeChanged+=fit.OnSizeChanged;
     }
     private async Task VerifyProfileFrameScale44(Action<FrameworkElement,string> render)
     {
@@ -146,9 +145,9 @@ public partial class MainWindow
                 await Task.Delay(150);UpdateLayout();var frame=Descendants<ProfileFrame>(Body).Single();
                 var card=(Grid)frame.Parent;var content=(FrameworkElement)Content;
                 frame.FrameStyle=0;frame.InvalidateVisual();await Task.Delay(50);
-                var baseline=RenderPixels44(content);
+                var baseline=RenderContentPixels(content);
                 frame.FrameStyle=1;frame.InvalidateVisual();await Task.Delay(50);
-                var styled=RenderPixels44(content);
+                var styled=RenderContentPixels(content);
                 var bounds=((Visual)card).TransformToAncestor(content).TransformBounds(new Rect(0,0,card.ActualWidth,card.ActualHeight));
                 int top=0,sides=0,width=(int)content.ActualWidth,height=(int)content.ActualHeight;
                 for(var y=0;y<height;y++)for(var x=0;x<width;x++)

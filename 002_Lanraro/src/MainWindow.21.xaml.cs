@@ -23,6 +23,7 @@ public partial class MainWindow : Window
 {
     private sealed partial class PerformanceProbe
     {
+        public MainWindow gxx; public string root;
         internal async Task<object> Measure(string name, bool moving)
         {
             gxx.WindowState = WindowState.Normal;

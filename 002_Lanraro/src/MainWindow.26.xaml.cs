@@ -9,6 +9,7 @@ namespace Lanraro
     {
         private sealed partial class abi
         {
+            public MainWindow hmy; public Account alice, bob;
             internal async System.Threading.Tasks.Task<object> CheckFollowButton()
             {
                 // Loading bob's account first makes the button act as bob toward alice.
@@ -34,7 +35,7 @@ namespace Lanraro
                 if (button.ToolTip?.ToString() != "Unfollow" || !(await SocialService.Profile(bob.Username, alice.Username)).Following)
                     throw new System.Exception("Follow button failed.");
 
-                return new qp<bool, bool>(true, true);
+                return new { unfollowed = true, followed = true };
             }
         }
     }
@@ -364,7 +365,7 @@ namespace Lanraro
                     {
                         // The cover file name comes from the SHA-256 hex of the source path, so
                         // the same source reuses its cover and a new path gets a new file.
-                        var coverPath = IO.Path.Combine(owner.UserFolder, "song-cover-" + CC.ToHexString(SecurityHash.HashData(Text.Encoding.UTF8.GetBytes(person.MusicSource))) + ".png");
+                        var coverPath = IO.Path.Combine(owner.UserFolder, "song-cover-" + CC.ToHexString(SecurityHash.HashData(Text::Encoding.UTF8.GetBytes(person.MusicSource))) + ".png");
                         if (!IO.File.Exists(coverPath))
                             await Media.Run(["-y", "-v", "error", "-i", person.MusicSource, "-map", "0:v:0", "-frames:v", "1", coverPath]);
 

@@ -67,11 +67,11 @@ public partial class MainWindow : Window
 		// RenderTargetBitmap only supports Pbgra32. The size is truncated to whole pixels.
 		UpdateLayout(); var bitmap=new RenderTargetBitmap((int)ActualWidth,(int)ActualHeight,96,96,PixelFormats.Pbgra32); bitmap.Render(this);
 		var encoder=new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap));
-		// An existing screenshot with the same name is overwritten.
-		using var output=File.Create(Path.Combine(root,$"{name}.png")); encoder.Save(output);
+		// An existing screenshot with the same name is overwritten. These are VerifyUi's cases, which write to UIReport.
+		using var output=File.Create(Path.Combine(AppContext.BaseDirectory,"UIReport",$"{name}.png")); encoder.Save(output);
 	}
 	Account NativeProfileAccount(string name) => new(){Username=name.ToLowerInvariant(),DisplayName=name,Avatar=account.Avatar,ProfileColor="#16101D",NameColor="#EEE7EA",AvatarFrame=5,StatusText="Ready to play",NameplateBackground="#211728",NameplateEffect=2};
-	Button ClipNavigationArrow69(bool right,Effect glow)
+	Button ClipArrow69(bool right,Effect glow)
 	{
 		const string dataRight="M2,2 L26,28 L2,54";
 		const string dataLeft="M26,2 L2,28 L26,54";
@@ -93,6 +93,7 @@ public partial class MainWindow : Window
 		clipNavigationLayer69.Children.Add(arrowButton);
 		return arrowButton;
 	}
+#if LEFT_OUT // older, incomplete copy of OpenProfileEditor (MainWindow.2.xaml.cs), which is the one built
 	void OpenProfileEditor(string section,Account? original)
 	{
 		// Edits go to a clone, so the source account is untouched until it is assigned.
@@ -147,4 +148,5 @@ public partial class MainWindow : Window
 		// rebuilt.
 		preview.SizeChanged+=(_,_)=>{var card=ProfilePreviewCard(preview);if(card!=null)ReplaceProfileArt(card,draft);else UpdatePreview();};
 	}
+#endif
 }

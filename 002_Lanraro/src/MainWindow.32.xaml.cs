@@ -17,12 +17,11 @@ using CB = System.Windows.Controls.CheckBox;
 using CheckBox = System.Windows.Controls.CheckBox;
 using Grid = System.Windows.Controls.Grid;
 using ScrollBar = System.Windows.Controls.Primitives.ScrollBar;
-using ME = System.Windows.Media.MediaElement;
+using ME = System.Windows.Controls.MediaElement;
 using T = System.Windows.Controls.TextBlock;
 using Toggle = System.Windows.Controls.Primitives.ToggleButton;
 
 namespace Lanraro;
-using static Native;
 
 public partial class MainWindow
 {
@@ -129,9 +128,9 @@ public partial class MainWindow
             Eq(engine.Videos.Count == Screen.AllScreens.Length && engine.Recording, "Failed display did not reconnect during recording.");
             if (engine.Videos.Count > 1)
                 Eq(engine.Videos.Any(v => v.Process.Id == healthyPid), "Healthy monitor restarted unnecessarily.");
-            // The replacement worker is found by display id in its file name and must be using GDI
+            // The replacement worker is found by its display name and must be using GDI
             // capture.
-            Eq(engine.Videos.First(v => v.File.Contains(failed.DisplayId)).CaptureMode.Contains("GDI"), "Failed GPU path wasn't switched to fallback.");
+            Eq(engine.Videos.First(v => v.Name == failed.Name).CaptureMode.Contains("GDI"), "Failed GPU path wasn't switched to fallback.");
 
             await Task.Delay(2000);
             await engine.ToggleRecording();

@@ -30,7 +30,7 @@ public partial class MainWindow:Window
 {
  internal async Task VerifyPerformance61(string root)
  {
-  Directory.CreateDirectory(root);
+  Directory.CreateDirectory(root);var probe=new PerformanceProbe{gxx=this,root=root};
   var results=new List<object>();
   GetCursorPos(out var original);
   bool wasTopmost=Topmost;
@@ -59,20 +59,20 @@ public partial class MainWindow:Window
     UpdateLayout();
     double entry=stopwatch.Elapsed.TotalMilliseconds;
     await Task.Delay(4000);
-    results.Add(await Measure(sample.Username+"-idle",false));
-    results.Add(await Measure(sample.Username+"-moving",true));
+    results.Add(await probe.Measure(sample.Username+"-idle",false));
+    results.Add(await probe.Measure(sample.Username+"-moving",true));
     if(File.Exists(Path.Combine(root,"diagnose.flag")))
     {
      foreach(var item in Descendants<UIElement>(this).Where(i=>i.CacheMode!=null).ToArray())item.CacheMode=null;
      await Task.Delay(1500);
-     results.Add(await Measure(sample.Username+"-without-caches-idle",false));
-     results.Add(await Measure(sample.Username+"-without-caches-moving",true));
+     results.Add(await probe.Measure(sample.Username+"-without-caches-idle",false));
+     results.Add(await probe.Measure(sample.Username+"-without-caches-moving",true));
      var effects=Descendants<Image>(card).Select(i=>(i,i.Effect)).ToArray();
      foreach(var item in effects)item.Item1.Effect=null;
-     results.Add(await Measure(sample.Username+"-without-shader",false));
+     results.Add(await probe.Measure(sample.Username+"-without-shader",false));
      foreach(var item in effects)item.Item1.Effect=item.Item2;
      foreach(var image in Descendants<AnimatedProfileImage>(card)) XamlAnimatedGif.AnimationBehavior.GetAnimator(image)?.Pause();
-     results.Add(await Measure(sample.Username+"-paused-images",false));
+     results.Add(await probe.Measure(sample.Username+"-paused-images",false));
     }
     results.Add(new{sample.Username,profile=entry,props=Descendants<Image>(card).Select(i=>new{type=i.GetType().Name,width=(i.Source as BitmapSource)?.PixelWidth,height=(i.Source as BitmapSource)?.PixelHeight,effect=i.Effect?.GetType().Name}).ToArray()});
    }
@@ -81,11 +81,11 @@ public partial class MainWindow:Window
    OpenLogoutPopup();
    UpdateLayout();
    await Task.Delay(400);
-   foreach(var button in Descendants<Button>(ModalHost).ToArray()){button.RaiseEvent(new MouseEventArgs(Mouse.PrimaryDevice,0){RoutedEvent=UIElement.MouseEnterEvent});results.Add(await Measure("account-"+button.ToolTip,false));button.RaiseEvent(new MouseEventArgs(Mouse.PrimaryDevice,0){RoutedEvent=UIElement.MouseLeaveEvent});}
+   foreach(var button in Descendants<Button>(ModalHost).ToArray()){button.RaiseEvent(new MouseEventArgs(Mouse.PrimaryDevice,0){RoutedEvent=UIElement.MouseEnterEvent});results.Add(await probe.Measure("account-"+button.ToolTip,false));button.RaiseEvent(new MouseEventArgs(Mouse.PrimaryDevice,0){RoutedEvent=UIElement.MouseLeaveEvent});}
    if(File.Exists(Path.Combine(root,"diagnose.flag")))
    {
     foreach(var child in ((Grid)((ContentControl)this).Content).Children.OfType<FrameworkElement>())child.Effect=null;
-    results.Add(await Measure("",false));
+    results.Add(await probe.Measure("",false));
    }
    Store.Write(Path.Combine(root,"result.json"),new{ok=true,renderTier=RenderCapability.Tier>>16,results});
   }
