@@ -38,7 +38,7 @@ public partial class MainWindow {
         conversation.RowDefinitions.Add(new() { Height = GridLength.Auto });
         Grid.SetColumn(conversation, 1);
         layout.Children.Add(conversation);
-        Grid modal = OpenPanel52(layout, PersonName(person), 1100, 700, null, true);
+        Border modal = OpenPanel52(layout, PersonName(person), 1100, 700, null, true);
         // The conversation has its own ScrollViewer, so the panel's outer scroller is disabled and
         // only the thread scrolls.
         Descendants<ScrollViewer>(modal).First().VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
@@ -65,7 +65,12 @@ public partial class MainWindow {
         TextBlock subtitle = PresenceSubtitle64(person, 15);
         subtitle.Margin = new Thickness(0, 0, 0, 12);
         profilePane.Children.Add(subtitle);
+        var chat = new ChatSession { owner = this, layout = layout, modal = modal, user = user, peer = peer, person = person, profileSlot = profileSlot, shown = new(), liveCancel53 = new() };
+#if LEFT_OUT // another program's page loader
         profilePane.Children.Add(Action("View profile", (_, _) => LoadPage(user, UsernameKind(person.Username), person.Username)));
+#else
+        profilePane.Children.Add(Action("View profile", chat.OnProfileClick));
+#endif
         var messages = new StackPanel { Tag = "ChatMessages52" };
         var scroll = new ScrollViewer { Content = messages, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Background = ProfileBrush("#21192B", "#100C12"), Padding = new Thickness(12) };
         conversation.Children.Add(scroll);
@@ -111,6 +116,7 @@ public partial class MainWindow {
         composer.Children.Add(input);
         Button send = Action("Send", (_, _) => { }); Grid.SetColumn(send, 2); composer.Children.Add(send);
         TextBlock status = Text("", 13, true); status.Margin = new(0, 6, 0, 0); Grid.SetRow(status, 3); conversation.Children.Add(status);
+#if LEFT_OUT // written against another program's chat client (ApiClient key route api/friends/chat, appendToLog40, RenderPage29, ...); this program's chat is ChatSession
         string? chosenImage = null, pendingId = null, uploadedImage = null; long last = 0, lastRead = 0, draftVersion = 0;
         bool busy = false, sending = false;
         var shown = new HashSet<long>();
@@ -321,6 +327,33 @@ public partial class MainWindow {
             friendsPoll.Tick += async (_, _) => { if (messages.Parent is not null) await refresh(); else friendsPoll?.Stop(); };
             friendsPoll?.Start();
         }
+#else
+        chat.attachmentRow = attachmentRow; chat.attach = attach; chat.input = input; chat.send = send; chat.status = status; chat.messages = messages; chat.scroll = scroll;
+        attach.Click += chat.OnAttach; input.TextChanged += chat.OnDraftChanged; send.Click += chat.OnSendClick;
+        // PreviewKeyDown catches Enter before the TextBox, which accepts returns, inserts a new line.
+        input.PreviewKeyDown += chat.OnInputKeyDown;
+        if (testMode) chatComposerProbe64 = new ChatComposerProbe64(input, attachmentRow, send, messages, chat.SetAttachment, chat.SendMessage);
+        chat.refresh = chat.ReloadMessages; refreshCurrentChat = chat.refresh;
+        panelClosed52 = chat.Close;
+        _ = chat.PollMessages();
+#endif
+    }
+    /// <summary>
+    /// A send gate of the chat self-test: its continuations never run inline in SetResult.
+    /// </summary>
+    static TaskCompletionSource<bool> EmptyGate34() => new(TaskCreationOptions.RunContinuationsAsynchronously);
+    /// <summary>
+    /// Yields at least one UI pass, then waits until done holds; a wait past 10 s is a hang and fails the self-test.
+    /// </summary>
+    async Task UntilUi64(Func<bool> done) {
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        do { if (watch.Elapsed.TotalSeconds > 10) throw new TimeoutException("Chat64 wait timed out."); await Task.Delay(10); } while (!done());
+    }
+    /// <summary>
+    /// Awaits a social request; a failure tells which action it stopped.
+    /// </summary>
+    static async Task<T> Perform24<T>(Task<T> work, string action) {
+        try { return await work; } catch (Exception failure) { throw new IOException("Couldn't " + action + ": " + failure.Message, failure); }
     }
     internal async Task<object> VerifyChat64(string root) {
         // Runs only in test mode under a TestData store, because it replaces the signed-in account
@@ -334,7 +367,7 @@ public partial class MainWindow {
         void Check64(bool condition, string message) { checks++; if (!condition) throw new IOException(message); }
         try {
             account = new() { Username = "LanraroTest", DisplayName = "Lanraro Test" };
-            string firstFile = MakeImage(root, "first", 240), secondFile = MakeImage(root, "second", 100);
+            var images = new MessageTestState { root = root }; string firstFile = images.WriteImage("first", 240), secondFile = images.WriteImage("second", 100);
             SocialProfile peer = new() { Username = "FriendTest", DisplayName = "Friend Test", FriendState = "accepted", Online = true };
             // The first three reads wait 20 ms and later ones 150 ms. All honor cancellation.
             chatReadProbe64 = async (_, _, token) => { reads++; if (reads < 4) await Task.Delay(20, token);
@@ -344,7 +377,7 @@ public partial class MainWindow {
             chatUploadProbe64 = (_, _, path) => { uploads++; uploadFiles.Add(path!);
                 return uploadGate?.Task ?? Task.FromResult(new SharedMedia52 { Id = "uploaded-first", Kind = "chat", Owner = "LanraroTest" }); };
             chatSendProbe64 = async (_, _, raw) => {
-                var item = raw.GetType(); var text = (string)item.GetProperty("text")!.GetValue(raw)!;
+                var item = raw.GetType(); var text = (string)item.GetProperty("body")!.GetValue(raw)!;
                 var media = (string?)item.GetProperty("mediaId")!.GetValue(raw);
                 var client = (string)item.GetProperty("clientId")!.GetValue(raw)!; payloads.Add((text, media, client));
                 // The send probe holds on sendGate before recording acceptance, so each step
