@@ -25,7 +25,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Point = System.Windows.Point;
-using Lanraro.Maps;
 using Microsoft.Win32;
 using NAudio.Wave;
 using WinFormsClipboard = System.Windows.Forms.Clipboard;
@@ -34,7 +33,7 @@ namespace Lanraro;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class wm
+    private sealed partial class RangeEditor
     {
         internal void SecondsChosen(object? sender, SelectionChangedEventArgs e)
         {
@@ -51,7 +50,7 @@ public partial class MainWindow : Window
                 range.SetRange(range.Start, length);
                 return;
             }
-            gvx();
+            ShowRange();
         }
 
         internal void SecondsLostFocus(object? sender, KeyboardFocusChangedEventArgs e) => ApplySeconds();
@@ -155,14 +154,14 @@ public partial class MainWindow : Window
             // Reopening the current song keeps its saved title unless it is empty.
             if (!original || songName.Text.Length == 0)
                 songName.Text = System.IO.Path.GetFileNameWithoutExtension(path);
-            gvx();
+            ShowRange();
             state.Text = "Ready · drag to choose your exact part";
         }
 
         internal async void ChooseSong(object? sender, RoutedEventArgs e)
         {
             var dialog = new OpenFileDialog { Filter = "Audio|*.mp3;*.wav;*.m4a;*.aac;*.ogg;*.flac" };
-            if (dialog.ShowDialog(gvv) != true) return;
+            if (dialog.ShowDialog(owner) != true) return;
             try
             {
                 // The linked player is disposed first so previews fall through to the local file.
@@ -190,11 +189,11 @@ public partial class MainWindow : Window
                         if (source == null) throw new IOException("Choose a song first.");
                         // Each trim writes a new file under a fresh 32-hex-digit name, so earlier
                         // trims are never overwritten.
-                        string trimmed = System.IO.Path.Combine(gvv.UserFolder, "music-" + Guid.NewGuid().ToString("N") + ".m4a");
+                        string trimmed = System.IO.Path.Combine(owner.UserFolder, "music-" + Guid.NewGuid().ToString("N") + ".m4a");
                         await TrimMusic52(source, trimmed, range.Start, range.End - range.Start);
                         // Trim and upload finish before the profile is touched, so a failure here
                         // leaves the saved song as it was.
-                        id = (await gvv.UploadMedia55("music", trimmed, "")).Id;
+                        id = (await owner.UploadMedia55("music", trimmed, "")).Id;
                     }
                     person.MusicTitle = songName.Text.Trim();
                     person.MusicStart = range.Start;
@@ -203,7 +202,7 @@ public partial class MainWindow : Window
                     person.MusicSource = link.Length > 0 ? "" : source ?? "";
                     person.MusicLink = link;
                     person.MusicId = id;
-                    gvv.SyncMusicDraft56(); gvv.SaveProfile(); gvv.QueueProfileSync(); gvv.DismissModal(); gvv.ShowProfile();
+                    owner.SyncMusicDraft56(); owner.SaveProfile(); owner.QueueProfileSync(); owner.DismissModal(); owner.ShowProfile();
                 }
             }
             catch (Exception ex) { state.Text = ex.Message; }
@@ -211,7 +210,7 @@ public partial class MainWindow : Window
 
         internal void OpenOptions(object? sender, RoutedEventArgs e)
         {
-            gvv.OpenMusicOptions56();
+            owner.OpenMusicOptions56();
         }
 
         internal void Close()
@@ -287,14 +286,14 @@ public partial class MainWindow : Window
 
         internal async void SetLink(object? sender, RoutedEventArgs e) => await window.SetMusicLink53();
 
-        internal async void EditCurrentSong(object? sender, RoutedEventArgs e) => await window.EditSong55(true, null);
+        internal async void EditCurrentSong(object? sender, RoutedEventArgs e) => await window.EditSong55(false, null);
 
         internal void OpenColors(object? sender, RoutedEventArgs e)
         {
             window.OpenSoundtrackColors62();
         }
 
-        internal async void ChooseNewSong(object? sender, RoutedEventArgs e) => await window.EditSong55(false, null);
+        internal async void ChooseNewSong(object? sender, RoutedEventArgs e) => await window.EditSong55(true, null);
 
         internal void RemoveSong(object? s, RoutedEventArgs e)
         {

@@ -346,6 +346,10 @@ public partial class MainWindow : Window
         return file;
     }
 
+    /// <summary>
+    /// Uploads a shared asset of the signed-in user; a thumbnail names the media it belongs to.
+    /// </summary>
+    Task<SharedMedia52> UploadMedia55(string kind, string file, string parentId) => SocialService.UploadShared52(account!.Username, kind, file, parentId);
     void AddProfileHeader52(Account person, bool own)
     {
         var top = new DockPanel { Margin = new(0, 6, 0, 32) };

@@ -70,6 +70,8 @@ public partial class MainWindow {
     editControls.Children.Add(playback);editControls.Children.Add(stop);var state=Text("Loading audio…",13,true);panel.Children.Add(state);
     var media=new MediaPlayer();if(testMode)media.Volume=0;bool ready=false,playing=false,closed=false;LinkedAudio55?online=null;
     var timer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(50)};
+    var editor=new RangeEditor{owner=this,person=person,link=link,source=source,range=range,media=media,seconds=seconds,numbers=numbers,state=state,playback=playback,songName=songName,timer=timer};
+#if LEFT_OUT // written against another program's AudioRange55 (PlayStart, Loop, NextLoop, Playback, SelectedDuration, LoadSource) and account store (AppStore, MusicChanged, ReturnToProfileEditor); RangeEditor is this program's
     // Ticks are ignored once the editor is closed or the interval is no longer 50 ms. Playback
     // pauses when the preview's stop time is reached.
     timer.Tick+=(_,_)=>{if(closed||timer.Interval != TimeSpan.FromMilliseconds(50))return;var now=DateTime.UtcNow;if(playing&&ready&&now>=range.PlayStop){media.Pause();playing=false;playback.Content="Play preview";}if(playing&&ready&&now>=range.PlayStop.AddSeconds(.65)){media.Pause();playing=false;playback.Content="Play preview";range.SetPlayPreview(range.PlayStart);Update();}
@@ -100,6 +102,12 @@ public partial class MainWindow {
     playback.Click+=(_,_)=>{if(playing){media.Pause();timer.Stop();playing=false;playback.Content="Play preview";}else Resume();};stop.Click+=(_,_)=>Stop();
     var choose=Action("Choose song",(_,_)=>{var dialog=new OpenFileDialog{Filter="Audio|*.wav;*.mp3;*.aif;*.aiff;*.m4a;*.flac;*.ogg"};if(dialog.ShowDialog(this)==true)_=LoadSource(dialog.FileName,true);});
     var save=Action("Save song",(_,_)=>{Stop();person.MusicTitle=songName.Text.Trim();person.MusicStart=range.Start;person.MusicLength=range.SelectedDuration;account=AppStore.SaveAccount(person);SyncMusicDraft56();MusicChanged?.Invoke();ReturnToProfileEditor(null);});
+#else
+    timer.Tick+=editor.Tick;range.Changed+=editor.RangeChanged;range.Committed+=editor.RangeChanged;
+    seconds.SelectionChanged+=editor.SecondsChosen;seconds.LostKeyboardFocus+=editor.SecondsLostFocus;seconds.PreviewKeyDown+=editor.SecondsKeyDown;
+    media.MediaOpened+=editor.AudioOpened;media.MediaFailed+=editor.AudioFailed;playback.Click+=editor.TogglePreview;stop.Click+=editor.StopPreview;
+    var choose=Action("Choose song",editor.ChooseSong);var save=Action("Save song",editor.SaveSong);
+#endif
     var shell=OpenPanel52(panel,"Edit song",720,null,null,true);shell.Background=Scene56(0);shell.Height=Math.Min(460,ModalHost.ActualHeight-36);
     // The cast assumes the shell's first grid child is its header DockPanel, and throws otherwise.
     var header=(DockPanel)((Grid)shell.Child).Children[0];
@@ -110,23 +118,27 @@ public partial class MainWindow {
     shell.BeginAnimation(UIElement.OpacityProperty,null);shell.Opacity=1;shell.RenderTransform=null;
     // Stop runs before closed is set, because Stop returns early once closed is true and the
     // player would keep playing.
-    panelClosed52=()=>{Stop();closed=true;media.Close();};
+    panelClosed52=editor.Close;
     // The closed checks after each await stop an editor dismissed during the info or artwork
     // lookup from building the linked player or touching its controls.
-    try{if(link.Length>0){var info=await MusicInfo53(link);if(closed)return;songName.Text=info.Title;var art=await MusicArt53(info.Artwork);if(closed)return;artwork.Source=art;artwork.Visibility=artwork.Source==null?Visibility.Collapsed:Visibility.Visible;
+    try{if(link.Length>0){var info=await MusicInfo53(link);if(editor.closed)return;songName.Text=info.Title;var art=await MusicArt53(info.Artwork);if(editor.closed)return;artwork.Source=art;artwork.Visibility=artwork.Source==null?Visibility.Collapsed:Visibility.Visible;
       // The linked player is placed far off-canvas inside a zero-size clipping canvas. It stays in
       // the tree but is never seen or clicked. Index 3 puts it just after the artwork image.
-      online=new LinkedAudio55{Height=200,Width=200,Visibility=Visibility.Visible,IsHitTestVisible=false};var card=new Canvas{Height=0,Width=0,ClipToBounds=true};Canvas.SetLeft(online,-4096);card.Children.Add(online);panel.Children.Insert(3,card);
+      online=editor.online=new LinkedAudio55{Height=200,Width=200,Visibility=Visibility.Visible,IsHitTestVisible=false};var card=new Canvas{Height=0,Width=0,ClipToBounds=true};Canvas.SetLeft(online,-4096);card.Children.Add(online);panel.Children.Insert(3,card);
+#if LEFT_OUT // the other program's AudioRange55 and account store again
       // Without a loaded waveform, the local source is dropped and the range falls back to the
       // linked provider.
       online.Failed+=(_)=>{if(closed||range.Loaded)return;source=null;state.Text="Spotify controls preview here. Choose an audio file for exact waveform trimming.";range.ResetLinkedProvider55();};
       // A linked-player update is only saved when there is no local file and no waveform. A null
       // snapshot saves nothing.
       online.Updated+=()=>{if(closed||source!=null||range.Loaded)return;var snapshot=range.PendingSnapshot55();if(snapshot==null)return;person.MusicStart=snapshot.Start;person.MusicLength=snapshot.Length;account=AppStore.SaveAccount(person);SyncMusicDraft56();MusicChanged?.Invoke();};
+#else
+      online.Failed+=editor.ShowError;online.Updated+=editor.RefreshLinked;
+#endif
       await online.Initialize(link);if(MusicLink53.Parse(link).Provider=="Spotify")state.Text="Spotify controls the available preview and seeking. For exact waveform trimming, choose an audio file.";
-    }else if(source!=null)await LoadSource(source,true);else if(person.MusicId.Length>0){var loaded=await SharedFile52(person.MusicId);await LoadSource(loaded,false);}else state.Text="Choose an audio file";}catch(Exception x){state.Text=x.Message;}
+    }else if(source!=null)await editor.LoadSong(source,true);else if(person.MusicId.Length>0){var loaded=await SharedFile52(person.MusicId);await editor.LoadSong(loaded,true);}else state.Text="Choose an audio file";}catch(Exception x){state.Text=x.Message;}
     // The file chooser opens only after loading finishes and only if the editor is still open.
-    if(pick&&!closed)choose.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));}
+    if(pick&&!editor.closed)choose.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));}
     /// <summary>
     /// Test-mode only. The prior cache entry, art probe and confirm bypass are saved here and
     /// restored in finally. The pending artwork task holds the editor at its artwork await, and
@@ -153,6 +165,7 @@ public partial class MainWindow {
   /// <summary>
   /// The link box prefers an http MusicSource over MusicLink.
   /// </summary>
+#if LEFT_OUT // written against another program's window (tile, Open, RowOf, GroupHex, SetAccount, AppStore, CloseOverlayThen, AccountMenu, ProfileEditor); MusicOptionsMenu is this program's
   void OpenMusicOptions56(){if(account==null)return;musicEditorNavigation66=profileDraft!=null;var tiles=new Grid{Tag="SoundtrackOptions64"};var choices=new List<Button>();Button Choice(string title,string subtitle,string glyph,RoutedEventHandler action,int index){var b=tile(title,subtitle,glyph,action,index);choices.Add(b);tiles.Children.Add(b);return b;}Choice("YouTube link","Stream a song","YouTube",async(_,_)=>{var box=new TextBox{Margin=new Thickness(0,8,0,4),MinWidth=400,MinHeight=40,MaxLength=2048,FontSize=15,Text=account.MusicSource.StartsWith("http",StringComparison.OrdinalIgnoreCase)?account.MusicSource:account.MusicLink};var summary=new TextBlock{FontSize=15,Foreground=Theme.Muted,TextWrapping=System.Windows.TextWrapping.Wrap,MaxWidth=430,Margin=new Thickness(0,7,0,0),MinHeight=48,Text=account.MusicLink.Length==0?"Choose a YouTube, Spotify, or SoundCloud song.":"Current: "+account.MusicTitle};
       // An empty parsed Url means the text is not a recognised streaming link.
       async void ApplyLink(object? _=null,EventArgs? __=null){if(box.Text==summary.Text)return;var parsed=MusicLink53.Parse(box.Text);if(parsed.Url==""){summary.Text="Choose a YouTube, Spotify, or SoundCloud song.";return;}var info=await MusicInfo53(parsed.Url);if(box.Text!=summary.Text)summary.Text=$"{info.Title}\n{GroupHex(account.MusicColor)}";}
@@ -175,6 +188,13 @@ public partial class MainWindow {
       // count.
       UpdateColumns(Math.Min(518,Math.Max(200,ModalHost.ActualWidth-98)));tiles.SizeChanged+=(_,e)=>UpdateColumns(e.NewSize.Width);
       OpenPanel52(tiles,"Soundtrack",width:560,restore:()=>Open(profileDraft is null?AccountMenu():new ProfileEditor(this,profileDraft)),centered:true).Background=Scene56(2);}
+#else
+  void OpenMusicOptions56(){if(account==null)return;musicEditorNavigation66=profileDraft!=null;var tiles=new Grid{Tag="SoundtrackOptions64"};var menu=new MusicOptionsMenu{window=this,choices=new List<Button>(),tiles=tiles};
+    menu.AddTile("YouTube link","Stream a song","YouTube",menu.SetLink,1);menu.AddTile("Song from computer","Choose audio","Music",menu.ChooseNewSong,2);menu.color=menu.AddTile("Playback color","Soundtrack bar","Color",menu.OpenColors,3);
+    if(account.MusicId.Length>0||account.MusicLink.Length>0){menu.AddTile("Edit song","Trim & timing","Edit song",menu.EditCurrentSong,4);HoverInk.SetDanger(menu.AddTile("Remove song","Clear soundtrack","Remove",menu.RemoveSong,5),true);}
+    menu.ArrangeTiles(Math.Min(518,Math.Max(200,ModalHost.ActualWidth-98)));tiles.SizeChanged+=menu.TilesResized;
+    OpenPanel52(tiles,"Soundtrack",560,null,menu.BackToEditor,true).Background=Scene56(2);}
+#endif
   /// <summary>
   /// Frozen, so one brush can be shared across every presence label.
   /// </summary>
