@@ -68,11 +68,21 @@ public partial class MainWindow : Window
         CompositionTarget.Rendering += Capture; await Task.Delay(length); CompositionTarget.Rendering -= Capture;
         var after = ThreadTimes(); double seconds = wall.Elapsed.TotalSeconds;
         var sorted = gaps.OrderBy(g => g).ToArray();
+        double Percentile(double share) => sorted.Length == 0 ? 0 : sorted[(int)((sorted.Length - 1) * share)];
         // Dividing CPU milliseconds by seconds × 10 gives percent of one core: 500 ms of CPU over
         // 5 s is 500 / 50 = 10%. A thread can reach at most 100%. The whole-process figure below
         // can exceed 100% on several cores.
         var threads = after.Select(p => (p.Key, (p.Value - before.GetValueOrDefault(p.Key)).TotalMilliseconds / (seconds * 10))).OrderByDescending(p => p.Item2).Take(5).Select(p => $"{p.Key}:{p.Item2:0.0}%").ToArray();
         return new { fps = Math.Round(frames / seconds, 1), p50Ms = Math.Round(Percentile(0.5), 1), p95Ms = Math.Round(Percentile(0.95), 1), maxMs = Math.Round(sorted.LastOrDefault(), 1), over34ms = gaps.Count(g => g > 34), appCpuPercent = Math.Round((process.TotalProcessorTime - cpu0).TotalMilliseconds / (seconds * 10), 1), hottestThreads = string.Join(' ', threads), at = DateTime.UtcNow - wall.Elapsed };
+    }
+
+    /// <summary>
+    /// Processor time of each thread of this process, by thread id.
+    /// </summary>
+    static Dictionary<int, TimeSpan> ThreadTimes()
+    {
+        using var process = Process.GetCurrentProcess();
+        return process.Threads.Cast<ProcessThread>().ToDictionary(thread => thread.Id, thread => thread.TotalProcessorTime);
     }
 
     static void Unused70() { }
@@ -87,7 +97,7 @@ public partial class MainWindow : Window
             // Runs at Loaded priority so sizes are known. It animates the largest bordered Border
             // covering at least 80% of this window in both directions. Otherwise the popup is made
             // visible at once, so it is never left at opacity 0.
-            var hit = popup as Border ?? popup.DescendantsAndSelf().OfType<Border>().OrderByDescending(b => b.ActualWidth * b.ActualHeight).FirstOrDefault(b => b.ActualWidth >= ActualWidth * 0.8 && b.ActualHeight >= ActualHeight * 0.8 && b.BorderThickness.Left >= 1);
+            var hit = popup as Border ?? Descendants<Border>(popup).OrderByDescending(b => b.ActualWidth * b.ActualHeight).FirstOrDefault(b => b.ActualWidth >= ActualWidth * 0.8 && b.ActualHeight >= ActualHeight * 0.8 && b.BorderThickness.Left >= 1);
             if (hit != null) AnimatePopup(hit);
             else popup.Opacity = 1;
         }));
@@ -216,8 +226,13 @@ public partial class MainWindow : Window
         {
             double now = EntryTrace.Now, gap = now - last; last = now;
             maxGap = Math.Max(maxGap, gap);
+#if LEFT_OUT // Dispatcher.HasPendingInput and DispatcherOperation.Target are members WPF does not have
             if (gap > 25) beats.Add(new { label = EntryTrace.At, gap, inputPending = Dispatcher.HasPendingInput,
                 operations = operations.Where(item => item.Key.Status != DispatcherOperationStatus.Completed).Select(item => new { priority = item.Key.Priority.ToString(), pendingMs = now - item.Value, target = item.Key.Target?.ToString(), operation = item.Key.ToString() }).ToArray() });
+#else
+            if (gap > 25) beats.Add(new { label = EntryTrace.At, gap,
+                operations = operations.Where(item => item.Key.Status != DispatcherOperationStatus.Completed).Select(item => new { priority = item.Key.Priority.ToString(), pendingMs = now - item.Value, operation = item.Key.ToString() }).ToArray() });
+#endif
         };
         // Operation start times are kept so each recorded gap can show how long every unfinished
         // operation has been pending.
@@ -302,8 +317,10 @@ public partial class MainWindow : Window
         int hoverGeneration = 0;
         SoftwareVideo? videoPreview = null;
         var previewClock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+#if LEFT_OUT // another program's SoftwareVideo (Preview, Frame event, Start, LoopCompleted, Restart)
         // Every 3 s, a preview whose loop has finished is restarted.
         previewClock.Tick += (_, _) => { if (videoPreview?.LoopCompleted == true) videoPreview.Restart(); };
+#endif
         button.MouseEnter += async (_, _) =>
         {
             // Every enter and leave bumps the generation, so work started by an earlier hover
@@ -313,6 +330,7 @@ public partial class MainWindow : Window
             var id = person.Showcase.FirstOrDefault(); if (string.IsNullOrEmpty(id)) return;
             try
             {
+#if LEFT_OUT // another program's SoftwareVideo (Preview, Frame event, Start, LoopCompleted, Restart)
                 if (own)
                 {
                     var file = FavoriteFile53(id, ".mp4");
@@ -324,8 +342,9 @@ public partial class MainWindow : Window
                     previewClock.Start();
                     return;
                 }
+#endif
                 var file2 = FavoriteFile53(id, ".png");
-                if (generation == hoverGeneration && File.Exists(file2)) image.Source = Image(file2, 216);
+                if (generation == hoverGeneration && File.Exists(file2)) image.Source = LoadImage(file2, 216);
             }
             catch (Exception e) { Store.Log(e.Message); }
         };
@@ -385,6 +404,7 @@ public partial class MainWindow : Window
             var infoTask = SocialService.SharedInfo52(account.Username, id);
             var open = PlainButton53(card, "Play favorite clip", (_, _) =>
             {
+#if LEFT_OUT // another program's clip player (ClipPlayer52, LanraroPage's Clip generator.html page)
                 var play = new Func<Task>(async () =>
                 {
                     // Disposes the previous player first, so only one clip plays at a time.
@@ -412,6 +432,7 @@ public partial class MainWindow : Window
                     else playHost.Child = preview.Element;
                 });
                 _ = play();
+#endif
             }); open.Content = card; open.Margin = new(8); open.Padding = new(9); clips.Children.Add(open);
             if (own)
             {
@@ -442,6 +463,7 @@ public partial class MainWindow : Window
                 menu.Items.Add(item);
                 open.ContextMenu = menu;
             }
+#if LEFT_OUT // another program's shared-media model (base64 Thumbnail, EmbeddedMedia, Validation.ValidatePng)
             void LoadMetadata()
             {
                 async Task Load()
@@ -469,6 +491,7 @@ public partial class MainWindow : Window
                 _ = Load();
             }
             LoadMetadata();
+#endif
         }
         if (person.Showcase.Count == 0) panel.Children.Add(Text("No favorite clips yet", 18, true));
         if (own)
