@@ -16,6 +16,7 @@ public partial class MainWindow
     /// </summary>
     async void RunStartupTasks(bool smoke)
     {
+        var launch = new LaunchContext { gsd = this, smoke = smoke };
         if (!smoke) _ = Task.Run((Func<Task>)AppUpdates.CleanupAfterStartup66);
         _ = Task.Run(() =>
         {
@@ -71,12 +72,14 @@ public partial class MainWindow
             var uiProbe = Path.Combine(AppContext.BaseDirectory, "ui-test.flag");
             if (File.Exists(uiProbe))
                 await VerifyUi();
+#if LEFT_OUT // VerifySocialUi (MainWindow.13.xaml.cs) is another program's test
             var socialProbe = Path.Combine(AppContext.BaseDirectory, "social-test.flag");
             if (File.Exists(socialProbe))
                 await VerifySocialUi();
+#endif
             var deviceProbe = Path.Combine(AppContext.BaseDirectory, "device-test.flag");
             if (File.Exists(deviceProbe))
-                await Guard(async () => { await RunDeviceTestAsync(); Close(); });
+                await Guard(async () => { await launch.NativeDeviceProof(); Close(); });
             var profileProbe = Path.Combine(AppContext.BaseDirectory, "profile-test.flag");
             if (File.Exists(profileProbe))
                 await Guard(async () =>
@@ -95,7 +98,7 @@ public partial class MainWindow
         // set.
         if (smoke && File.Exists(hardware))
         {
-            await Guard(async () => { await RunHardwareProofAsync(); Close(); });
+            await Guard(async () => { await RunHardwareTests(); Close(); });
         }
         else if (account != null && preferences.AutoBuffer)
             await Guard(StartBuffer);
@@ -120,7 +123,7 @@ public partial class MainWindow
             var r14 = Path.Combine(AppContext.BaseDirectory, "revision14-test.flag");
             if (File.Exists(r14)) await VerifyRevision14();
             var capture = Path.Combine(AppContext.BaseDirectory, "capture-sync-test.flag");
-            if (File.Exists(capture)) await Guard(VerifyCaptureSync);
+            if (File.Exists(capture)) await Guard(launch.VerifySyncReport);
             var selection20 = Path.Combine(AppContext.BaseDirectory, "selection20-test.flag");
             if (File.Exists(selection20)) await VerifyRevision20Selection();
             var revision22Capture = Path.Combine(AppContext.BaseDirectory, "revision22-capture.flag");

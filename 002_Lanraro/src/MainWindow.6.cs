@@ -70,13 +70,11 @@ public partial class MainWindow : Window
         socialChangeProbe55 = null;
 
         List<(string kind, string path)> submitted = new();
-        // The probe stands in for the gallery. It records each upload and reports audio only for
-        // music sent with the "hide" mode option.
+        // The probe stands in for the gallery and records each upload.
         sharedUploadProbe55 = (kind, path, options) => { submitted.Add((kind, path));
             return Task.FromResult(new SharedMedia52
             {
-                Id = "verified-480p", Kind = kind, Thumbnail = "verified-thumb",
-                Width = 480, Height = 270, Audio = kind == "music" && options.Contains("\"mode\":\"hide\"") }); };
+                Id = "verified-480p", Kind = kind, ThumbnailId = "verified-thumb" }); };
         ChooseFavorite55();
         Stopwatch clock = Stopwatch.StartNew();
         // ChooseFavorite55 opens the picker without being awaited, so this polls for the first
@@ -160,7 +158,7 @@ public partial class MainWindow : Window
         Grid cover = new() { Height = 177, Margin = new Thickness(0, 0, 0, 14), ClipToBounds = true };
         Image image = new() { Stretch = Stretch.UniformToFill };
         cover.Children.Add(image);
-        Library.LoadInto(image, path);
+        LibraryPosterCache.Load(path).ContinueWith(decoded => image.Source = decoded.Result, TaskScheduler.FromCurrentSynchronizationContext());
         // At 90 degrees the gradient runs top to bottom, from clear to a faint dark wash along the
         // lower edge.
         Border shade = new() { Background = new LinearGradientBrush(Colors.Transparent, Color.FromArgb(25, 7, 4, 10), 90) };
@@ -305,6 +303,8 @@ public partial class MainWindow : Window
         string primaryLabel = "Done", double width = 560)
     {
         TaskCompletionSource<bool> completion = new();
+        // As in ModalCompletion.Close, the sheet closes before its result is set.
+        void Close(bool value) { ModalHost.Children.Clear(); ModalHost.Visibility = Visibility.Collapsed; nestedModalCancel = null; completion.TrySetResult(value); }
         // Only one sheet is shown at a time; opening one replaces whatever the host held.
         ModalHost.Children.Clear();
         ModalHost.Visibility = Visibility.Visible;
@@ -322,16 +322,16 @@ public partial class MainWindow : Window
         {
             HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 20, 0, 0)
         };
-        buttons.Children.Add(Action("Cancel", (_, _) => completion.TrySetResult(false)));
+        buttons.Children.Add(Action("Cancel", (_, _) => Close(false)));
         // The primary action runs before the task completes, so code awaiting the sheet already
         // sees its effects.
-        buttons.Children.Add(Action(primaryLabel, (_, _) => { primary?.Invoke(); completion.TrySetResult(true); }));
+        buttons.Children.Add(Action(primaryLabel, (_, _) => { primary?.Invoke(); Close(true); }));
         stack.Children.Add(buttons);
         panel.Child = stack;
         ModalHost.Children.Add(panel);
         // Lets code outside the sheet resolve it as Cancel. TrySetResult means only the first
         // outcome of Cancel, primary or this counts.
-        nestedModalCancel = () => completion.TrySetResult(false);
+        nestedModalCancel = () => Close(false);
         panel.Opacity = 0;
         panel.BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(140)));
         TranslateTransform slide = new(0, 12);
