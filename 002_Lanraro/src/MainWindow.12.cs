@@ -27,6 +27,7 @@ public partial class MainWindow
 		};
 		if (profileActivityHost != null) profileActivityHost.Children.Add(host);
 		else Body.Children.Add(host);
+		var view = new SocialView { owner = this, own = own, user = user, target = target, remote = remote, host = host, peopleSignature = "" };
 		// When offline, only the own profile gets cached games and a notice. The function returns
 		// before the tools and the polling loop are created.
 		if (!SocialService.Connected(user))
@@ -43,25 +44,25 @@ public partial class MainWindow
 			if (own)
 			{
 				var tools = new WrapPanel();
-				tools.Children.Add(Action("Search / Add friend", (_, _) => _ = SocialFlows.SearchDialog(this)));
-				tools.Children.Add(Action("Refresh", (_, _) => _ = RefreshFriends()));
+				tools.Children.Add(Action("Search / Add friend", view.OnSearch));
+				tools.Children.Add(Action("Refresh", view.OnShowProfile));
 				host.Children.Add(tools);
 			}
-		var activityPanel = new StackPanel();
+		var activityPanel = view.activityPanel = new StackPanel();
 		host.Children.Add(activityPanel);
 		if (own)
 			AddActivity(activityPanel, OwnActivity(), activity?.CurrentGame ?? ownSocialCache?.CurrentGame ?? "", true, false);
-		var peoplePanel = new StackPanel { Tag = "CachedFriends", MinHeight = 130 };
+		var peoplePanel = view.peoplePanel = new StackPanel { Tag = "CachedFriends", MinHeight = 130 };
 		(profileFriendsHost ?? host).Children.Add(peoplePanel);
 		var peopleSignature = "";
 		// Cached friends are painted at once so the panel is filled before the first poll
 		// finishes.
-		if (own && ownFriendsCache is not null) PaintFriends(peoplePanel, ownFriendsCache, ref peopleSignature);
+		if (own && ownFriendsCache is not null) view.RenderFriends(ownFriendsCache);
 		// Only OperationCanceledException ends this loop; any other failure waits 2 seconds and
 		// tries again. Each pass waits up to 25 seconds for new activity, reloads both caches,
 		// then repaints on the UI thread with the same signature string used for the first paint
 		// below.
-		_=Task.Run(async()=>{while(true){try{var d=Core.Directory(user);var since=SocialService.LastActivityGeneration();_=await SocialService.WaitActivity(d,since,TimeSpan.FromSeconds(25));ownSocialCache=await SocialService.Load(user,user);ownFriendsCache=await SocialService.Friends(user,user,true);await Dispatcher.InvokeAsync(()=>PaintFriends(peoplePanel,ownFriendsCache,ref peopleSignature));}catch(OperationCanceledException){return;}catch{await Task.Delay(TimeSpan.FromSeconds(2));}}});
+		_=Task.Run(async()=>{while(true){try{var d=Store.UserRoot(user);var since=SocialService.LastActivityGeneration();_=await SocialService.WaitActivity(d,since,TimeSpan.FromSeconds(25));ownSocialCache=await SocialService.Profile(user,user);ownFriendsCache=await SocialService.Friends(user);await Dispatcher.InvokeAsync(()=>view.RenderFriends(ownFriendsCache));}catch(OperationCanceledException){return;}catch{await Task.Delay(TimeSpan.FromSeconds(2));}}});
 	}
 
 	Button SocialButton(string label, string action, string target, Func<Task> refresh)
@@ -76,7 +77,7 @@ public partial class MainWindow
 			button.IsEnabled = false;
 			try
 			{
-				await ChangeSocial55(action, target);
+				await SocialService.Change(account.Username, action, target);
 				if (action == "follow") { action = "unfollow"; SetActionLabel(button, "Unfollow"); }
 				else if (action == "unfollow") { action = "follow"; SetActionLabel(button, "Follow"); }
 				else if (action == "friend/request") { pending = true; SetActionLabel(button, "Request sent"); }
@@ -94,11 +95,16 @@ public partial class MainWindow
 		// The snapshot is stored before the card is built. A click reloads the profile and falls
 		// back to this snapshot if loading fails.
 		profileSnapshots52[person.Username] = person;
-		var card = IdentityButton55(person, 300, true, async (_, _) => { try { var current = await SocialService.Load(account!.Username, person.Username); profileSnapshots52[person.Username] = current; Profile(current); } catch { Profile(person); } });
+		var card = IdentityButton55(person, 300, true, async (_, _) => { try { var current = await SocialService.Profile(account!.Username, person.Username); profileSnapshots52[person.Username] = current; } catch { } await ShowRemoteProfile(person.Username); });
 		host.Children.Add(card);
 	}
 
 	void SearchFriends() => ShowFriends(null);
+
+	/// <summary>
+	/// A hash of an element's rendered pixels.
+	/// </summary>
+	static string RenderHash(FrameworkElement element) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(RenderContentPixels(element)));
 
 	void InstallProfileStatus42(Grid card, Account person, FixedProfileName name, bool editable, Border lower)
 	{
@@ -119,7 +125,7 @@ public partial class MainWindow
 			status.ToolTip = "Edit status";
 			// A null result means the prompt was cancelled. If saving fails, the previous status
 			// is restored and saved.
-			status.MouseLeftButtonUp += (_, _) => { var previous = account!.StatusText; var value = Prompt("Status", account.StatusText, 80); if (value == null) return; account.StatusText = value; try { SaveAccount(); } catch { account.StatusText = previous; SaveAccount(); } };
+			status.MouseLeftButtonUp += async (_, _) => { var previous = account!.StatusText; var value = await Prompt("Status", account.StatusText); if (value == null) return; account.StatusText = value; try { SaveProfile(); } catch { account.StatusText = previous; SaveProfile(); } };
 		}
 		void position()
 		{
@@ -184,15 +190,20 @@ public partial class MainWindow
 	async Task VerifyProfileMedia(string root, Func<string, Func<Task<object?>>, Task> test)
 	{
 		var hashes = new HashSet<string>(); var sheet = new UniformGrid { Columns = 5 };
+		var effects = new EffectTest { owner = this, hashes = hashes, sheet = sheet, root = root };
 		// Effects 1 to 30 are tested, so Names[0] is never used. The audio hash and silence check
 		// skip the first 40 bytes; silent means every byte is within ±1 as signed.
+#if LEFT_OUT // written against another program's avatar effects (EmojiImage, AvatarEffect, Ui, ProfileArt.Emoji, a VideoCapture method, ProjectAvatarAudio); EffectCheck is this program's
 		for (var i = 1; i <= 30; i++) { var choice = i; await test($"profile/effect/{ProfileArt.Names[i]}", async () => { var emoji = EmojiImage.Create(ProfileArt.Emoji(choice), Ui.TooltipPx); var a = await AvatarEffect.Create(new Account(), emoji, IsLoaded); if (a is null) return null; for (var t = 0.0; t <= AvatarEffect.Loop; t += 1.0 / MusicMotionFps70) a.Transform(t); var video = a.Panel is { IsLoaded: false } panel ? await VideoCapture(panel, 3.2, box: AvatarEffect.Box).ContinueWith(_ => (object?)null) : null; if (video is null) { var frames = a.FrameCache(MusicMotionFps70); var audio = a.AudioWave(AvatarEffect.Loop); ProjectAvatarAudio(ref frames, ref audio, AvatarEffect.Loop, MusicMotionFps70, AvatarEffect.DoubleRows); var wave = File.OpenRead(audio); using var reader = new BinaryReader(wave); reader.BaseStream.Seek(40, SeekOrigin.Begin); var bytes = reader.ReadBytes((int)reader.BaseStream.Length); hashes.Add(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes))); video = new { frames = frames.Count, silent = bytes.All(x => Math.Abs((sbyte)x) <= 1) }; } if (a.Panel is not null) { a.Panel.Measure(new Size(420, 300)); a.Panel.Arrange(new Rect(0, 0, 420, 300)); sheet.Children.Add(new Border { Child = a.Panel, Margin = new Thickness(7) }); } emoji.Discard(); return new { choice, hash = a.FrameHash(0, MusicMotionFps70), video }; }); }
+#else
+		for (var i = 1; i <= 30; i++) await test($"profile/effect/{ProfileArt.Names[i]}", new EffectCheck { choice = i, test = effects }.RunAsync);
+#endif
 		sheet.Measure(new Size(1200, 1000)); sheet.Arrange(new Rect(0, 0, 1200, sheet.DesiredSize.Height));
 		// At 96 dpi one unit is one pixel; the height is rounded up to whole pixels.
 		var target = new RenderTargetBitmap(1200, (int)Math.Ceiling(sheet.ActualHeight), 96, 96, PixelFormats.Pbgra32); target.Render(sheet);
 		var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(target)); using (var stream = File.Create(Path.Combine(root, "profile-effects.png"))) encoder.Save(stream);
-		await test("profile/effect-animation-hides-and-minimizes", () => Task.FromResult<object?>(new { effect = Property(VisibilityProperty), minimize = Property(WindowStateProperty) }));
-		var source = Path.Combine(root, "animated-source.gif");
+		await test("profile/effect-animation-hides-and-minimizes", effects.RunAnimationTest);
+		var source = effects.source = Path.Combine(root, "animated-source.gif");
 		// This creates a 128x96 test pattern at 10 fps for 1.5 seconds (15 frames), set to loop
 		// forever.
 		await Media.Run(["-y","-v","error","-f","lavfi","-i","testsrc2=size=128x96:rate=10","-t","1.5","-loop","0",source]);
@@ -214,9 +225,9 @@ public partial class MainWindow
 					};
 					// At 124% scaling or more, the probe size is rounded up to whole device
 					// pixels.
-					if (VisualTreeHelper.GetDpi(this).PixelsPerDipY >= 1.24)
+					if (VisualTreeHelper.GetDpi(this).DpiScaleY >= 1.24)
 					{
-						var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDipY;
+						var dpi = VisualTreeHelper.GetDpi(this).DpiScaleY;
 						probe.Width = Math.Ceiling(probe.Width * dpi) / dpi;
 						probe.Height = Math.Ceiling(probe.Height * dpi) / dpi;
 					}
@@ -234,7 +245,7 @@ public partial class MainWindow
 	internal async Task<object?> VerifyProfileViewport63(string root,string gif)
 	{
 		if(!File.Exists(gif)||!Path.GetExtension(gif).Equals(".gif",StringComparison.OrdinalIgnoreCase)) throw new IOException("A local animated GIF fixture is required.");
-		Directory.CreateDirectory(root);var checks=new List<string>();var starts=AnimatedProfileImage.StartedCount63;
+		Directory.CreateDirectory(root);var checks=new List<string>();var starts=AnimatedProfileImage.StartedCount;
 		Window probe=new()
 		{Width=360,Height=320,Left=Left+40,Top=Top+40,Title="Profile viewport verification",ShowInTaskbar=false,Owner=this,Background=Brushes.Black,Tag="Lanraro.AnimatedNotification"};
 		// The close state is tracked so the finally block never closes the probe twice.
@@ -248,32 +259,32 @@ public partial class MainWindow
 		probe.Content=scroll;
 		try
 		{
-			fact(!first.SourceInitialized63&&!last.SourceInitialized63,"Constructed images do not start GIF decoder or frame-cache tasks.");
+			fact(!first.SourceInitialized&&!last.SourceInitialized,"Constructed images do not start GIF decoder or frame-cache tasks.");
 			probe.Show();probe.UpdateLayout();
-			await wait(()=>first.SourceInitialized63&&first.Animating63&&first.SourceStartCount63==1,"The first visible GIF starts and plays.");
+			await wait(()=>first.SourceInitialized&&!first.Paused&&first.SourceStartCount==1,"The first visible GIF starts and plays.");
 			await done(first);
-			fact(!last.SourceInitialized63&&last.SourceStartCount63==0,"The loaded offscreen GIF keeps its static first frame without a decoder.");
-			fact(last.IsLoaded&&last.IsVisible&&!last.InViewport63,"The deferred image is a real loaded child outside the native viewport.");
+			fact(!last.SourceInitialized&&last.SourceStartCount==0,"The loaded offscreen GIF keeps its static first frame without a decoder.");
+			fact(last.IsLoaded&&last.IsVisible&&!last.InViewport,"The deferred image is a real loaded child outside the native viewport.");
 			scroll.ScrollToBottom();probe.UpdateLayout();
-			await wait(()=>last.SourceInitialized63&&last.SourceStartCount63==1&&last.Animating63&&!first.Animating63,"Scrolling starts the newly visible GIF and pauses the first.");
-			await done(last);fact(first.SourceStartCount63==1&&last.SourceStartCount63==1,"Each GIF decoder starts once.");
+			await wait(()=>last.SourceInitialized&&last.SourceStartCount==1&&!last.Paused&&first.Paused,"Scrolling starts the newly visible GIF and pauses the first.");
+			await done(last);fact(first.SourceStartCount==1&&last.SourceStartCount==1,"Each GIF decoder starts once.");
 			scroll.ScrollToTop();probe.UpdateLayout();
-			await wait(()=>first.Animating63&&!last.Animating63,"Scrolling back resumes the first GIF and pauses the last.");
-			await done(first);fact(first.SourceStartCount63==1&&last.SourceStartCount63==1,"Returning to a previous GIF reuses its animator and sequence.");
+			await wait(()=>!first.Paused&&last.Paused,"Scrolling back resumes the first GIF and pauses the last.");
+			await done(first);fact(first.SourceStartCount==1&&last.SourceStartCount==1,"Returning to a previous GIF reuses its animator and sequence.");
 			probe.WindowState=WindowState.Minimized;
-			await wait(()=>!first.Animating63&&!last.Animating63,"Minimizing the owner pauses all initialized GIFs.");
+			await wait(()=>first.Paused&&last.Paused,"Minimizing the owner pauses all initialized GIFs.");
 			probe.WindowState=WindowState.Normal;probe.UpdateLayout();
-			await wait(()=>first.Animating63&&!last.Animating63,"Restoring the owner resumes only the visible GIF.");
+			await wait(()=>!first.Paused&&last.Paused,"Restoring the owner resumes only the visible GIF.");
 			probe.Close();await Task.Delay(100);
-			fact(!first.SourceInitialized63&&!last.SourceInitialized63,"Unloading releases both GIF sources.");
-			var result=new {migrated=true,checks,sharedStarts=AnimatedProfileImage.StartedCount63-starts,first=first.SourceStartCount63,last=last.SourceStartCount63};
+			fact(!first.SourceInitialized&&!last.SourceInitialized,"Unloading releases both GIF sources.");
+			var result=new {migrated=true,checks,sharedStarts=AnimatedProfileImage.StartedCount-starts,first=first.SourceStartCount,last=last.SourceStartCount};
 			Store.Write(Path.Combine(root,"viewport63.json"),result);return result;
 		}
 		catch(Exception error)
 		{
 			// A result file is written on failure too, listing the checks that passed before the
 			// error.
-			Store.Write(Path.Combine(root,"viewport63.json"),new{migrated=false,error=error.ToString(),checks,sharedStarts=AnimatedProfileImage.StartedCount63-starts});
+			Store.Write(Path.Combine(root,"viewport63.json"),new{migrated=false,error=error.ToString(),checks,sharedStarts=AnimatedProfileImage.StartedCount-starts});
 			throw;
 		}
 		finally{if(!closed)probe.Close();}
@@ -292,7 +303,7 @@ public partial class MainWindow
 		{
 			// After 500 ms the image must still be animating.
 			await Task.Delay(500);
-			fact(image.Animating63,"The visible GIF keeps playing.");
+			fact(!image.Paused,"The visible GIF keeps playing.");
 		}
 	}
 	async Task VerifyRecordedColors45(string root)
@@ -337,7 +348,7 @@ public partial class MainWindow
 			{
 				// This assumes the recording covers the first screen from its top-left corner at
 				// one frame pixel per screen pixel.
-				var x=(int)(points[i].X-screen.Left),y=(int)(points[i].Y-screen.Top);
+				int x=(int)(points[i].X-screen.Left),y=(int)(points[i].Y-screen.Top);
 				// Bgr32 uses 4 bytes per pixel and a stride of width*4. For example, pixel (10,2)
 				// in a 1920-wide frame starts at (2*1920+10)*4 = 15400.
 				var at=(y*frame.PixelWidth+x)*4;
@@ -362,10 +373,10 @@ public partial class MainWindow
 		// A release without a drag drops the handlers. If the window is no longer maximized, it is
 		// placed so the cursor keeps its grab point.
 		up=(_,_)=>{MouseMove-=move;MouseLeftButtonUp-=up;if(WindowState==WindowState.Maximized)return;var p=PointToScreen(Mouse.GetPosition(this));Left=p.X-ActualWidth*fraction;Top=p.Y-start.Y;};
-		// Dragging starts only after the pointer moves DragThreshold on either axis while the left
+		// Dragging starts only after the pointer moves the drag distance on either axis while the left
 		// button is still pressed, because DragMove requires a pressed left button. Both handlers
 		// are removed first so they never fire again.
-		move=(_,args)=>{if(args.LeftButton!=MouseButtonState.Pressed)return;var p=args.GetPosition(this);if(Math.Max(Math.Abs(p.X-start.X),Math.Abs(p.Y-start.Y))>=Popups.DragThreshold){MouseMove-=move;MouseLeftButtonUp-=up;ReleaseMouseCapture();DragMove();}};
+		move=(_,args)=>{if(args.LeftButton!=MouseButtonState.Pressed)return;var p=args.GetPosition(this);if(Math.Max(Math.Abs(p.X-start.X),Math.Abs(p.Y-start.Y))>=SystemParameters.MinimumHorizontalDragDistance){MouseMove-=move;MouseLeftButtonUp-=up;ReleaseMouseCapture();DragMove();}};
 		MouseMove+=move;MouseLeftButtonUp+=up;CaptureMouse();
 	}
 }
