@@ -38,7 +38,6 @@ using Image = System.Windows.Controls.Image;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using KeyEventHandler = System.Windows.Input.KeyEventHandler;
 using ListBox = System.Windows.Controls.ListBox;
-using ListView = System.Windows.Controls.ListView;
 using Microsoft.Win32;
 using MessageBox = System.Windows.MessageBox;
 using MediaColor = System.Windows.Media.Color;
@@ -81,12 +80,11 @@ public partial class MainWindow : Window
             panel.Children.Add(slot);
             // The media loads without being awaited, so the toast appears first and the slot fills
             // in later.
-            _ = LoadMedia52(slot, person, attachment);
+            _ = LoadNoticeImage(slot, attachment);
         }
         _ = person.Username;
-        // Clicking the toast closes any modal, makes the sender the current account, remembers and
-        // loads it, then opens the direct message.
-        socialPopup.Show(CaptureSignal.FriendRequest, preferences.NotificationSounds, PersonName(person) + " · " + preview, () => { CloseModal(); account=person; Store.Remember(person); LoadAccount(); ShowDm(person); }, body2);
+        // Clicking the toast closes any modal and opens the conversation with the sender.
+        socialPopup.Show(CaptureSignal.FriendRequest, preferences.NotificationSounds, PersonName(person) + " · " + preview, () => { CloseModal(); OpenNoticeChat(person); }, body2);
     }
 
 #if LEFT_OUT // VerifySocialUi: written against another program's model (SocialClient, AccountService.CurrentUser, songbooks, artist profiles)

@@ -232,6 +232,18 @@ public partial class MainWindow {
         }
     }
 
+    /// <summary>
+    /// Keeps one live message poll (PollLiveMessages) running for the signed-in user, unless the
+    /// window closed or the service has no live route.
+    /// </summary>
+    void EnsureLiveNotices53() {
+        if (socialClosed53 || socialLiveUnavailable54 || account == null || !SocialService.Connected(account.Username)) return;
+        if (socialLiveUser53 == account.Username && socialLiveCancel53 != null) return;
+        socialLiveCancel53?.Cancel();
+        socialLiveUser53 = account.Username; socialLiveCancel53 = new System.Threading.CancellationTokenSource();
+        _ = PollLiveMessages(account.Username, socialLiveCancel53);
+    }
+
     void InitializeSocialNotifications() {
         socialNoticeTimer.Tick += async (_, _) => { EnsureLiveNotices53(); await RefreshSocialNotifications(); };
         // On activation the open chat is refreshed as well, before the summary.

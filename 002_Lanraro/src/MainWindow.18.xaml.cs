@@ -29,6 +29,15 @@ using GameFinder.StoreHandlers.EADesktop;
 namespace Lanraro;
 public partial class MainWindow:Window{
 private sealed partial class ud {
+public string openUsername;public MainWindow gmb;public int version;public string user;public TextBox query;public Button search;public StackPanel people;public System.Windows.Controls.Primitives.UniformGrid? personTiles;public TextBlock info;
+internal bool gmd(SocialProfile p)=>SameUsername(p,openUsername);
+internal void gme()=>gmb.ShowFriends(openUsername);
+internal bool gmf()=>gmb.FriendsPageCurrent(version,user);
+internal Task gmg(SocialProfile person)=>gmb.OpenFriendChat52(person);
+internal void gmh(SocialProfile person)=>gmb.AddPersonTile(person,people,ref personTiles);
+internal Task gmk()=>ShowFriends();
+internal async void gml(object sender,RoutedEventArgs e)=>await SearchPeople();
+internal async void gmm(object sender,KeyEventArgs e){if(e.Key!=Key.Enter)return;e.Handled=true;await SearchPeople();}
 internal async Task SearchPeople()
 {
 var query = this.query.Text.Trim();
@@ -107,11 +116,11 @@ internal async void OnJoinClick(object sender,RoutedEventArgs e)
 }
 private sealed class FrameCountProbe {
 public long[] before;
-internal go<string,long> FrameDelta(gn<AnimatedProfileImage,Animator>p,int i)
+internal object FrameDelta((AnimatedProfileImage g,Animator animator)p,int i)
 {
 // Delta is the presented-frame count minus the snapshot in before[i]: 10 before and 25 now gives
 // 15. The name is empty when the source URI is null.
-return new(Path.GetFileName(AnimationBehavior.GetSourceUri(p.g)?.LocalPath??""),MainWindow.efj(p.animator,"PresentedFrames63")-before[i]);
+return new{name=Path.GetFileName(AnimationBehavior.GetSourceUri(p.g)?.LocalPath??""),delta=MainWindow.efj(p.animator,"PresentedFrames63")-before[i]};
 }
 }
 private sealed class ProfileTextEditor {
@@ -318,7 +327,7 @@ internal void OnSelectionToggle(object sender,RoutedEventArgs e)
 internal void BuildSelectionBar()
 {selectionBar.Children.Clear();
 if(!window.selectionMode)return;
-var delete=window.Action("Delete selected",gpr);delete.IsEnabled=window.selectedClips.Count>0;delete.SetValue(DockPanel.DockProperty,Dock.Left);selectionBar.Children.Add(delete);
+var delete=window.Action("Delete selected",(_,_)=>window.RemoveSelected());delete.IsEnabled=window.selectedClips.Count>0;delete.SetValue(DockPanel.DockProperty,Dock.Left);selectionBar.Children.Add(delete);
 // The label reads "Deselect all" only when every visible clip is selected and the page is not
 // empty.
 var center=new StackPanel{Orientation=Orientation.Horizontal};center.Children.Add(window.Action(window.selectedClips.Count==visible.Count&&visible.Count>0?"Deselect all":"Select all",OnSelectAllClick));var favorite=window.Action("Favorite selected",OnFavoriteSelectedClick);favorite.IsEnabled=window.selectedClips.Count>0;center.Children.Add(favorite);selectionBar.Children.Add(center);

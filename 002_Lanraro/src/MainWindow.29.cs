@@ -17,6 +17,8 @@ public partial class MainWindow : Window
 {
     private sealed partial class ClipTests
     {
+        public MainWindow window; public Clip fixture; public string root;
+        void Capture(string name) => new VisualTests { window = window, root = root }.Capture(name);
         internal async Task<object> DeselectLastClip()
         {
             Clip clip = await LibraryCut.Save(fixture, fixture.PublicRoot, 0.1, 1.6, "Monitor 1");

@@ -112,7 +112,7 @@ public partial class MainWindow : Window
                 // different times in the run.
                 foreach (bool flag in new bool[4] { false, true, false, true })
                 {
-                    ul frameProbe = new ul();
+                    FrameCountProbe frameProbe = new FrameCountProbe();
                     DpiScale dpi = VisualTreeHelper.GetDpi(this);
                     double dpiScale = dpi.DpiScaleX;
                     Border[] array = new Border[2] { Atmosphere, AtmosphereNext };
@@ -140,16 +140,16 @@ public partial class MainWindow : Window
 
                     // Only unpaused images that have an animator are counted. The array fixes
                     // which animators the before and after counts refer to.
-                    gn<AnimatedProfileImage, global::XamlAnimatedGif.Animator>[] animators = Live70(this)
+                    (AnimatedProfileImage g, global::XamlAnimatedGif.Animator animator)[] animators = Live70(this)
                         .Where(g => !g.Paused)
-                        .Select(g => new gn<AnimatedProfileImage, global::XamlAnimatedGif.Animator>(g, global::XamlAnimatedGif.AnimationBehavior.GetAnimator(g)))
+                        .Select(g => (g, animator: global::XamlAnimatedGif.AnimationBehavior.GetAnimator(g)))
                         .Where(p => p.animator != null)
                         .ToArray();
                     // Frame counts are read before the five-second sample and again afterwards.
                     // The difference is taken against this same animator order.
                     frameProbe.before = animators.Select(p => efj(p.animator, "PresentedFrames63")).ToArray();
                     object sample = await Sample70(System.TimeSpan.FromSeconds(5.0));
-                    var frames = animators.Select(frameProbe.gnb).ToArray();
+                    var frames = animators.Select(frameProbe.FrameDelta).ToArray();
                     System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess();
                     // Refresh is needed because Process caches its memory values. Without it,
                     // every entry would show the first reading.
