@@ -15,12 +15,17 @@ namespace Lanraro;
 
 public partial class MainWindow
 {
+    /// <summary>
+    /// A clip changed on disk: the Clips page, when shown, is listed again.
+    /// </summary>
+    void SelectClipPageAfterMutation55() { if (page == "Clips") ShowClips(); }
+
     private async void ChooseFavorite55()
     {
         var host = new StackPanel();
         host.Children.Add(Text("Loading your clips…", 17));
         // Closing the panel returns to the showcase only when an account is loaded.
-        OpenPanel52(host, "Choose from Clips", 1000, closed: () => { if (account != null) OpenShowcase52(account); }, closeVisible: true);
+        OpenPanel52(host, "Choose from Clips", 1000, back: () => { if (account != null) _ = OpenShowcase52(account, true); }, showClose: true);
         try
         {
             // Screenshots cannot be previewed as video, so they are left out. Listing runs off the
@@ -56,7 +61,7 @@ public partial class MainWindow
         var monitors = new WrapPanel();
         foreach (var track in tracks) monitors.Children.Add(Action(track.Name, (_, _) => FavoritePreview55(clip, track)));
         // Closing this chooser goes back to the clip list.
-        OpenPanel52(monitors, "Choose the screen to preview", 600, closed: ChooseFavorite55, closeVisible: true);
+        OpenPanel52(monitors, "Choose the screen to preview", 600, back: ChooseFavorite55, showClose: true);
     }
     private void FavoritePreview55(Clip clip, Track track)
     {
@@ -71,7 +76,7 @@ public partial class MainWindow
         TextBlock status = Text("Loading preview…", 13);
         box.Children.Add(status);
         var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
-        timer.Tick += (_, _) => { if (!closed) status.Text = ClipPlayer.Format(video.Position) + " / " + ClipPlayer.Format(clip.Duration); };
+        timer.Tick += (_, _) => { if (!closed) status.Text = ClipPlayer.Format(video.Position.TotalSeconds) + " / " + ClipPlayer.Format(clip.Duration); };
         // Starts playback once when the media opens, unless Play was already pressed.
         video.MediaOpened += (_, _) => { if (!closed && !playing) { playing = true; timer.Start(); video.Play(); } };
         video.Failed += message => { if (!closed) status.Text = "Preview failed: " + message; };
@@ -87,20 +92,20 @@ public partial class MainWindow
             timer.Stop();
             video.Stop();
             closed = true;
-            ClipLibrary.Favorite(clip, true);
+            clip.Favorite = true; ClipLibrary.Write(clip);
             // The stop-only hook is cleared before the modal host is emptied directly.
             panelClosed52 = null;
             SelectClipPageAfterMutation55();
-            SnackbarModel.Show(ClipLibrary.DisplayName(clip) + " added to Favorite clips");
+            Notify(ClipLibrary.DisplayName(clip) + " added to Favorite clips");
             ModalHost.Children.Clear();
         }));
-        OpenPanel52(box, ClipLibrary.DisplayName(clip) + " · " + track.Name, 800, closed: () =>
+        OpenPanel52(box, ClipLibrary.DisplayName(clip) + " · " + track.Name, 800, back: () =>
         {
             closed = true;
             timer.Stop();
             video.Stop();
             ChooseMonitor55(clip);
-        }, closeVisible: true);
+        }, showClose: true);
         // Assigned after the panel opens. This hook only stops playback, while the panel's own
         // close callback also returns to the screen chooser.
         panelClosed52 = () =>
@@ -187,7 +192,7 @@ public partial class MainWindow
         Store.Write(Path.Combine(root, "features.json"), new { sound = true, difference, sync = true, tall = true, night = true, customFont = true, originalSyncTone = true });
     }
     internal async Task VerifyFeedback31(string root)
-    {
+    { var harness = new ModalTestHarness { window = this };
         Directory.CreateDirectory(root);
         try
         {
@@ -207,16 +212,16 @@ public partial class MainWindow
             audioSplit.IsChecked = !original;
             ShowProfile();
             Expect(page == "Settings" && settingsPromptVisible, "Unsaved navigation was not blocked.");
-            FindButton("Cancel")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            harness.FindButton("Cancel")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Expect(page == "Settings" && !settingsPromptVisible && audioSplit.IsChecked == !original, "Cancel lost pending settings.");
             ShowProfile();
-            FindButton("Discard")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            harness.FindButton("Discard")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Expect(page == "Profile" && preferences.SeparateAudioTracks == original, "Discard saved changes.");
             ShowSettings();
             audioSplit = Descendants<CheckBox>(Body).Single(c => Equals(c.Content, "Separate audio tracks"));
             audioSplit.IsChecked = !original;
             ShowProfile();
-            FindButton("Save")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            harness.FindButton("Save")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             // Waits up to 100 × 40 ms = 4 s for the save to finish and navigation to continue.
             for (var i = 0; i < 100 && page == "Settings"; i++) await Task.Delay(40);
             Expect(page == "Profile" && preferences.SeparateAudioTracks != original, "Save did not persist and continue navigation.");
@@ -226,7 +231,7 @@ public partial class MainWindow
             var discord = Descendants<CheckBox>(Body).Single(c => Equals(c.Content, "Show Lanraro on Discord"));
             discord.IsChecked = true;
             ShowProfile();
-            FindButton("Save")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            harness.FindButton("Save")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             for (var i = 0; i < 100 && page == "Settings"; i++) await Task.Delay(40);
             Expect(preferences.DiscordPresence, "Interface option was not included in Apply.");
             ShowSettings();
@@ -235,10 +240,10 @@ public partial class MainWindow
             // the prompt open.
             duration.Text = "999";
             ShowProfile();
-            FindButton("Save")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            harness.FindButton("Save")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Task.Delay(300);
             Expect(settingsPromptVisible && page == "Settings", "Invalid settings navigated away.");
-            FindButton("Cancel")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            harness.FindButton("Cancel")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             // "0.5" is 30 seconds, a valid value. The dirty check is then dropped so the next page
             // change is not blocked.
             duration.Text = "0.5";

@@ -16,7 +16,7 @@ internal async Task<object> VerifyProfileMusicLayout64(string root)
 {
 // The check replaces the account and preferences, so it may run only in isolated test mode.
 if(!testMode)throw new IOException("Profile layout verification requires isolated test mode.");
-Directory.CreateDirectory(root);
+Directory.CreateDirectory(root);var theme=new SnapshotScope{owner=this,root=root};
 var original=account;
 var oldScale=preferences.InterfaceScale;
 var oldHostWidth=ModalHost.Width;
@@ -52,7 +52,7 @@ Ensure(caption.Length==1&&!string.IsNullOrWhiteSpace(caption[0].Text),"An Edit p
 var soundtrack=tiles.Single(b=>Equals(b.ToolTip,"Soundtrack"));
 Ensure(Grid.GetColumnSpan(soundtrack)==2&&soundtrack.ActualWidth>=((Grid)soundtrack.Parent).ActualWidth-1,"Soundtrack lost its full row.");
 Ensure(Descendants<TextBlock>(soundtrack).Any(t=>t.Text=="Music & color"&&t.FontSize==13),"Soundtrack caption is missing.");
-CaptureTheme($"profile-home-{(classic?"classic":"new")}-{width}-{scale:0.0}");
+theme.Snapshot($"profile-home-{(classic?"classic":"new")}-{width}-{scale:0.0}");
 foreach(var song in new[]{false,true})
 {
 account.MusicId=song?"layout-fixture":"";
@@ -75,7 +75,7 @@ Ensure(position.X>=-1&&position.X+action.ActualWidth<=grid.ActualWidth+1,"A Soun
 }
 var panel=ModalHost.Children.OfType<Border>().Single();
 Ensure(panel.Height<400&&panel.ActualWidth<=ModalHost.ActualWidth+1,"Soundtrack options are oversized.");
-if(song)CaptureTheme($"soundtrack-grid-{(classic?"classic":"new")}-{width}-{scale:0.0}");
+if(song)theme.Snapshot($"soundtrack-grid-{(classic?"classic":"new")}-{width}-{scale:0.0}");
 evidence.Add(new{classic,scale,width,song,buttons=actions.Length,bounded=true,hover=true,chrome=true});
 }
 }
@@ -92,7 +92,7 @@ foreach(var action in narrow.Children.OfType<Button>())
 var position=action.TranslatePoint(new Point(),narrow);
 Ensure(position.X>=0&&position.X+action.ActualWidth<=narrow.ActualWidth+1,"Narrow Soundtrack options overflow horizontally.");
 }
-CaptureTheme("soundtrack-narrow");
+theme.Snapshot("soundtrack-narrow");
 var picker=Descendants<Button>(narrow).Single(b=>Equals(b.ToolTip,"Playback color"));
 picker.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 await Task.Delay(150);UpdateLayout();
@@ -256,6 +256,7 @@ Body.Children.Add(Text("Account service",23,false));
 Body.Children.Add(Text("Shared accounts, friends and activity",13,true));
 var url=new TextBox{Text=AccountService.Address,MaxWidth=600,MaxLength=2048};
 Body.Children.Add(url);
+#if LEFT_OUT // another program's login view model (loginVm with Error and Notice); AccountServiceEdit is this program's Connect
 Body.Children.Add(Action("Connect",(_,_)=>
 {
 try
@@ -265,8 +266,15 @@ page="Login";DataContext=loginVm;ShowLogin();
 }
 catch(Exception ex){url.Text=AccountService.Address;loginVm.Error=ex.Message;loginVm.Notice=null;page="Login";DataContext=loginVm;ShowLogin();}
 }));
+#else
+Body.Children.Add(Action("Connect",new AccountServiceEdit{owner=this,url=url}.OnApply));
+#endif
 Body.Children.Add(Text("HTTPS address. A shared service must be hosted for friends on other computers.",12,true));
 }
+/// <summary>
+/// Activity cards and the full activity list sit on the activity scene.
+/// </summary>
+const int CardBrush=2;
 void AddActivity(StackPanel host,IReadOnlyList<GameHours> games,string currentGame="",bool online=false,bool full=false)
 {
 // Under an hour shows whole minutes, never less than 1: 30 s gives "1m", 3900 s gives "1h 5m".
