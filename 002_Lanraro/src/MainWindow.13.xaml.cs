@@ -84,7 +84,7 @@ public partial class MainWindow : Window
         }
         _ = person.Username;
         // Clicking the toast closes any modal and opens the conversation with the sender.
-        socialPopup.Show(CaptureSignal.FriendRequest, preferences.NotificationSounds, PersonName(person) + " · " + preview, () => { CloseModal(); OpenNoticeChat(person); }, body2);
+        socialPopup.Show(CaptureSignal.FriendRequest, preferences.NotificationSounds, PersonName(person) + " · " + preview, () => { DismissModal(); OpenNoticeChat(person); }, body2);
     }
 
 #if LEFT_OUT // VerifySocialUi: written against another program's model (SocialClient, AccountService.CurrentUser, songbooks, artist profiles)
