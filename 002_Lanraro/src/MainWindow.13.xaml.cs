@@ -616,6 +616,7 @@ public partial class MainWindow : Window
     }
     internal async Task<object> VerifySoundtrackColors62 (string root)
     {
+        void Attach(FrameworkElement element, string name) => new ScreenshotCapture { window = this, root = root }.Capture(element, name);
         Directory.CreateDirectory(root);
         // Account, draft, editor original and confirm flag are captured so the finally block can
         // put all four back.

@@ -29,6 +29,7 @@ public partial class MainWindow {
     /// the partial results with ok=false. The app always shuts down afterwards.
     /// </summary>
     internal async Task VerifySocial52(string root) {
+        void Capture(FrameworkElement element, string name) => new ScreenshotCapture { window = this, root = root }.Capture(element, name);
         Directory.CreateDirectory(root);
         // Fixed window size so the captures from each run come out the same size.
         Width = 1180;
