@@ -466,6 +466,8 @@ public partial class MainWindow : Window
         timer.Tick+=(_,_)=>{try{if(!ReferenceEquals(card.Parent,null)){coverClock.Controller?.Resume();closed=false;}else if(!closed){closed=true;coverClock.Controller?.Pause();}}catch(InvalidOperationException){timer.Stop();}};
         var onlineHost=new Border{Visibility=Visibility.Visible,Height=0,Width=0,ClipToBounds=true};
         Grid.SetRow(onlineHost,1);layout.Children.Add(onlineHost);
+        var song=new SongCardState{owner=this,person=person,audio=player,rail=rail,status=status,timer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(250)},transport=transport,onlineHost=onlineHost,spinLife65=spinLife,rotate=coverSpin,picture=coverPicture,title=title};
+#if LEFT_OUT // another program's soundtrack card (OnlineMusicPlayer, MusicPath, LanraroLog, MusicLink53.IsLocalAudio/Title/Label, Account.MusicArtist, ChangeMusic, ShowAssets); SongCardState is this program's
         OnlineMusicPlayer? online=null;
         var progressTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(250)};
         DateTime? openTime=null;double openPosition=0;
@@ -555,18 +557,27 @@ public partial class MainWindow : Window
             if(playing)progressTimer.Start();else progressTimer.Stop();
             status.Text=playing?"Playing":"Paused";timer.Start();
         };
+#else
+        song.timer.Tick+=song.TimerTick;transport.Click+=song.TransportClicked;cover.MouseLeftButtonUp+=song.CoverClicked;rail.MouseLeftButtonUp+=song.RailClicked;card.Unloaded+=song.Unloaded;_=song.LoadArtwork();
+#endif
         if(editable)
         {
             var menu=new ContextMenu{Background=LanraroSurface55(),Foreground=Theme.Ink};
+#if LEFT_OUT // another program's soundtrack card (OnlineMusicPlayer, MusicPath, LanraroLog, MusicLink53.IsLocalAudio/Title/Label, Account.MusicArtist, ChangeMusic, ShowAssets); SongCardState is this program's
             void Add(string name,Func<Task> action){var item=new MenuItem{Header=name};item.Click+=async(_,_)=>await action();menu.Items.Add(item);}
             // "Remove song" clears link, title and artist on the draft, then saves and redraws the
             // assets.
             Add("Song from computer",ChangeMusic);Add("YouTube link",SetMusicLink53);Add("Edit song",EditSong55);Add("Playback color",()=>{OpenSoundtrackColors62();return Task.CompletedTask;});Add("Remove song",()=>{profileDraft!.MusicLink="";profileDraft.MusicTitle=profileDraft.MusicArtist="";SaveProfile();ShowAssets();return Task.CompletedTask;});
+#else
+            var songMenu=new SongMenuState{menu=menu,song=song};
+            songMenu.AddItem("Song from computer",song.EditSongNew);songMenu.AddItem("YouTube link",SetMusicLink53);songMenu.AddItem("Edit song",song.EditSongCurrent);songMenu.AddItem("Playback color",song.OpenColors);songMenu.AddItem("Remove song",song.RemoveSong);
+#endif
             var overflow=PlainButton53("⋮","Music options",(_,_)=>{menu.IsOpen=true;});
             menu.PlacementTarget=overflow;PlaceMenuRight62(menu);
             overflow.Background=System.Windows.Media.Brushes.Transparent;overflow.Padding=new Thickness(0);overflow.FontSize=21;overflow.Background=System.Windows.Media.Brushes.Transparent;overflow.Foreground=System.Windows.Media.Brushes.White;overflow.BorderThickness=new Thickness(0);overflow.Content=new TextBlock{Text="⋮",FontSize=21,Foreground=System.Windows.Media.Brushes.White,Effect=new DropShadowEffect{Color=Colors.Black,BlurRadius=6,ShadowDepth=0,Opacity=1}};overflow.Height=28;overflow.VerticalAlignment=VerticalAlignment.Top;Grid.SetColumn(overflow,2);row.Children.Add(overflow);
             card.ContextMenu=menu;
         }
+#if LEFT_OUT // another program's soundtrack card (OnlineMusicPlayer, MusicPath, LanraroLog, MusicLink53.IsLocalAudio/Title/Label, Account.MusicArtist, ChangeMusic, ShowAssets); SongCardState is this program's
         card.Unloaded+=(_,_)=>{
             // Teardown on unload stops both timers, winds the motions back, pauses the spin,
             // closes the local player and disposes the web player. Every exception is swallowed
@@ -577,6 +588,7 @@ public partial class MainWindow : Window
         // visibility one at a time on the dispatcher, blocking this pool thread up to 3 s per
         // step. Any exception abandons the remaining steps of that pass only.
         _=Task.Run(async()=>{while(!closed){await Task.Delay(150);var visible=card.Parent!=null;foreach(var begin in visible?RestoreSoundtrackMotions62(coverClock,spinLife):PauseSoundtrackMotions62(coverClock,spinLife)){try{using var gate=new ManualResetEvent(false);Dispatcher.BeginInvoke(new Action(()=>{try{begin();}finally{gate.Set();}}));gate.WaitOne(TimeSpan.FromSeconds(3));}catch(Exception){break;}}}});
+#endif
         return card;
     }
     private void OpenSoundtrackColors62()
