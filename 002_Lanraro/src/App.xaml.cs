@@ -42,6 +42,8 @@ public partial class MainWindow : Window
     {
         if (account == null) return;
         if (!Clear("Clips", () => BuildLibrary(offset))) return;
+        // The page's handlers that outlive this call live on its scope (uz).
+        var scope = new uz { window = this, offset = offset };
         ClipsIdentity58.Child = BuildClipsIdentity();
         ClipsIdentity58.Visibility = Visibility.Visible;
         Body.Children.Add(Text("Clips", 36));
@@ -50,7 +52,7 @@ public partial class MainWindow : Window
             async (_, _) =>
             {
                 if (engine.Running) await engine.Stop();
-                else await StartReplay();
+                else await StartBuffer();
                 BuildLibrary(offset);
             });
         controls.Children.Add(bufferButton);
@@ -59,27 +61,27 @@ public partial class MainWindow : Window
             // Saving requires either the replay buffer or a recording to be active.
             if (!engine.Running && !engine.Recording)
             {
-                ManualNotice("Enable replay or start recording before saving a clip.");
+                Notify("Enable replay or start recording before saving a clip.");
                 return;
             }
-            var toast = Toast("Saving clip...");
+            var toast = ShowToast("Saving clip...");
             try
             {
-                await engine.Save();
-                NotificationBanner(toast);
-                ShowSuccessBadge("Clip saved");
+                await engine.Replay(preferences.ReplaySeconds);
+                HideToast(toast, EventArgs.Empty);
+                captureNotifications.Show(CaptureSignal.ReplaySaved, preferences.NotificationSounds, "Clip saved");
                 BuildLibrary(offset);
             }
             catch (Exception error)
             {
                 // Any FileNotFoundException from Save is reported as interrupted FFmpeg setup.
                 var message = error is FileNotFoundException ? "FFmpeg setup was interrupted. Restart Lanraro to repair it." : error.Message;
-                ManualNotice("Could not save clip\n" + message);
+                Notify("Could not save clip\n" + message);
             }
         }));
         recordButton = Action(engine.Recording ? "Stop recording" : "Record", async (_, _) =>
         {
-            if (engine.Recording) await engine.StopRecording();
+            if (engine.Recording) await engine.ToggleRecording();
             else
             {
                 if (!await StartRecording()) return;
@@ -93,9 +95,9 @@ public partial class MainWindow : Window
         captureLabel.Visibility = Visibility.Collapsed;
         Body.Children.Add(captureLabel);
         var quickSettings = new WrapPanel();
-        quickFps = Action("", (_, _) => { ToggleFps(); BuildLibrary(offset); });
-        quickDisplays = Action("", (_, _) => { ToggleDisplays(); BuildLibrary(offset); });
-        quickQuality = Action("", (_, _) => { ToggleQuality(); BuildLibrary(offset); });
+        quickFps = Action("", scope.OnFrameRateClick);
+        quickDisplays = Action("", scope.OnDisplaysClick);
+        quickQuality = Action("", scope.OnResolutionClick);
         foreach (var quickButton in new[] { quickFps, quickDisplays, quickQuality })
         {
             quickButton.FontSize = 16;
@@ -109,7 +111,7 @@ public partial class MainWindow : Window
         var libraryVersion = navigationVersion;
         var libraryRoot = ClipFolder;
         var loaded = LibraryFromCache70(libraryRoot, libraryVersion, offset)
-            ?? await Task.Run(() => ClipLibrary.Index(libraryRoot));
+            ?? await Task.Run(() => LoadLibrary70(libraryRoot));
         // Indexing runs off the UI thread. If the user left the page or another build started
         // meanwhile, this result is dropped so it cannot add controls to a newer page.
         if (page != "Clips" || navigationVersion != libraryVersion) return;
@@ -130,9 +132,11 @@ public partial class MainWindow : Window
         // page.
         filter.SelectionChanged += (_,_) => { libraryCategory = (string)filter.SelectedItem; BuildLibrary(0); };
         filters.Children.Add(filter);
-        Library(["All types", "Replay", "Recording", "Screenshot"], libraryKind, value => libraryKind = value);
-        Library(["Any date", "Today", "Last 7 days", "Last 30 days"], libraryDate, value => libraryDate = value);
-        Library(["Newest first", "Oldest first", "Longest first", "Name"], librarySort, value => librarySort = value);
+        (scope.libraryRoot, scope.all, scope.filter, scope.filters) = (libraryRoot, all, filter, filters);
+        // Like the game filter, a change starts again from the first page.
+        scope.AddFilter(["All types", "Replay", "Recording", "Screenshot"], libraryKind, value => { libraryKind = value; BuildLibrary(0); });
+        scope.AddFilter(["Any date", "Today", "Last 7 days", "Last 30 days"], libraryDate, value => { libraryDate = value; BuildLibrary(0); });
+        scope.AddFilter(["Newest first", "Oldest first", "Longest first", "Name"], librarySort, value => { librarySort = value; BuildLibrary(0); });
         var favorites = Action(favoritesOnly ? "All clips" : "Favorites", (_, _) =>
         {
             favoritesOnly = !favoritesOnly;
@@ -150,14 +154,15 @@ public partial class MainWindow : Window
         CacheClipNavigation69(visible);
         var selectionBar = new DockPanel { LastChildFill = false, Margin = new Thickness(0, 0, 0, 12) };
         Body.Children.Add(selectionBar);
-        RefreshSelectionBar();
+        (scope.selectionBar, scope.visible) = (selectionBar, visible);
+        scope.BuildSelectionBar();
         Body.Children.Add(Text($"{visible.Count} clips", 18, true));
         var cards = new WrapPanel();
         Body.Children.Add(cards);
-        var faces = new List<Grid>();
+        var faces = scope.faces = new List<Grid>();
         var materialized = 0;
-        cards.Loaded += (_, _) => SizeCards();
-        cards.SizeChanged += (_, _) => SizeCards();
+        cards.Loaded += scope.OnCardsLoaded;
+        cards.SizeChanged += scope.OnCardsSizeChanged;
         // Each page shows 24 cards. The pager below uses the same step, so the two must change
         // together. Example: offset 24 with 30 visible clips shows clips 25–30 and only a Previous
         // button.
@@ -196,7 +201,7 @@ public partial class MainWindow : Window
                 BorderBrush = selected ? ProfileBrush("#F0B9D2", "#100C12") : Theme.Pink };
             // In selection mode a click toggles selection. Otherwise it opens the player, and
             // closing the player clears player and GalleryFocus and rebuilds at the same offset.
-            open.Click += (_,_) => { if (selectionMode) ToggleClipSelection(clip, offset); else player = new ClipPlayer(clip, () => { player = null; GalleryFocus = null; BuildLibrary(offset); }, requestGallery: id => { GalleryFocus = id; SavePreferences(preferences); }); Show(old: true); };
+            open.Click += (_,_) => { if (selectionMode) ToggleClipSelection(clip, offset); else OpenClip(clip); };
             card.Children.Add(open);
             var actions = new Grid { Height = 48, VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(18), Opacity = selectionMode || clip.Favorite || selected ? 1 : 0 };
@@ -213,7 +218,7 @@ public partial class MainWindow : Window
             {
                 // Toggling a favorite rebuilds from the first page. With the favorites filter on,
                 // the clip may drop out of the list.
-                Mutate(_ => ClipLibrary.SetFavorite(clip, !clip.Favorite));
+                clip.Favorite = !clip.Favorite; ClipLibrary.Write(clip);
                 BuildLibrary(0);
             };
             actions.Children.Add(star);
@@ -231,14 +236,14 @@ public partial class MainWindow : Window
             if (!clip.Kind.Contains("Screenshot", StringComparison.OrdinalIgnoreCase))
             {
                 var added = new MenuItem { Header = "Add to Favorite clips", Tag = MenuCommand.AddToFavoriteClips };
-                added.Click += (_,_) => AddToFavoritePlaylist(clip);
+                added.Click += async (_,_) => await AddFavoriteFromLibrary53(clip);
                 menu.Items.Add(added);
             }
             var delete = new MenuItem { Header = "Delete", Tag = MenuCommand.Delete };
             delete.Click += async (_,_) =>
             {
                 var what = clip.Kind == "Screenshot" ? "screenshot" : "clip";
-                if (!await ConfirmAction($"Delete {what}?", $"This {what} will be moved to the Recycle Bin."))
+                if (!await Confirm($"Delete {what}?", $"This {what} will be moved to the Recycle Bin."))
                 {
                     // Wait for the dispatcher to reach idle so PromoteFront runs after the work
                     // queued by the closed dialog.
@@ -246,6 +251,7 @@ public partial class MainWindow : Window
                     PromoteFront(card);
                     return;
                 }
+#if LEFT_OUT // the phone-gallery (Android) backup and undo of deletes belong to another program's model: nothing here makes Android backups
                 var videoFile = clip.Videos[0].File;
                 var videoFolder = Path.GetDirectoryName(videoFile)!;
                 // Screenshots with a separate source video back up only that source. Other
@@ -285,6 +291,9 @@ public partial class MainWindow : Window
                 if (!File.Exists(videoFile)) await DeleteIfEmpty(videoFolder);
                 await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
                 PromoteFront(card);
+#else
+                await Guard(() => { ClipLibrary.Delete(clip, ClipFolder); BuildLibrary(offset); return Task.CompletedTask; });
+#endif
             };
             menu.Items.Add(delete);
             more.ContextMenu = menu;
@@ -297,7 +306,7 @@ public partial class MainWindow : Window
             card.MouseLeave += (_,_) => { if (!selectionMode && !clip.Favorite && !selectedClips.Contains(clip.Id)) actions.Opacity = 0; };
             cards.Children.Add(card);
             faces.Add(card);
-            UpdateClipSelectionState();
+            scope.BuildSelectionBar();
             // After the tenth card, yield 16 ms every fourth card (12, 16, 20, 24) so the UI can
             // render. Then check again whether a newer build has taken over before adding more
             // cards.
@@ -368,6 +377,51 @@ public partial class MainWindow : Window
         galleryPreview.Close();
         galleryPreviewHost?.Children.Remove(galleryPreview);
         galleryPreview = null; galleryPreviewHost = null;
+    }
+
+    /// <summary>What a card menu item does (its Tag).</summary>
+    enum MenuCommand { OpenClipFolder, AddToFavoriteClips, Delete }
+
+    /// <summary>Shows the text in the window's toast until toastTimer hides it.</summary>
+    Border ShowToast(string text)
+    {
+        Toast.Child = Text(text, 17);
+        Toast.Visibility = Visibility.Visible;
+        toastTimer.Stop(); toastTimer.Start();
+        return Toast;
+    }
+
+    /// <summary>Starts the buffer when it is off, then a recording; false, with the reason shown, when either fails.</summary>
+    async Task<bool> StartRecording()
+    {
+        try { if (!engine.Running) await StartBuffer(); await engine.ToggleRecording(); UpdateStatus(); return true; }
+        catch (Exception error) { Notify(error.Message); Store.Log(error.ToString()); return false; }
+    }
+
+    void ToggleClipSelection(Clip clip, int offset)
+    {
+        if (!selectedClips.Remove(clip.Id)) selectedClips.Add(clip.Id);
+        BuildLibrary(offset);
+    }
+
+    /// <summary>Draws the card above its neighbours, so its open menu and overlay are not covered.</summary>
+    static void PromoteFront(FrameworkElement card)
+    {
+        if (card.Parent is Panel panel) Panel.SetZIndex(card, panel.Children.OfType<UIElement>().Max(Panel.GetZIndex) + 1);
+    }
+
+    /// <summary>Opens the folder in Explorer; the quotes keep a path with spaces one argument.</summary>
+    static void OpenWindowsPath(string path) => Process.Start(new ProcessStartInfo("explorer.exe", "\"" + path + "\"") { UseShellExecute = true });
+
+    private sealed partial class uz
+    {
+        /// <summary>"Delete selected": every selected clip of the library, after one confirmation.</summary>
+        internal async void gpr(object sender, RoutedEventArgs e)
+        {
+            var targets = all.Where(IsSelectedClip).ToArray();
+            if (targets.Length == 0 || !await window.Confirm($"Delete {targets.Length} clips?", "These videos and their saved audio tracks will be removed.", "Delete")) return;
+            await window.Guard(() => { foreach (var c in targets) ClipLibrary.Delete(c, window.ClipFolder); window.selectedClips.Clear(); window.ShowClips(0); return Task.CompletedTask; });
+        }
     }
 
     internal static ContextMenu ClipOptionsMenu62(FontFamily font)

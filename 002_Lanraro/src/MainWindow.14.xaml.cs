@@ -10,12 +10,13 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using static System.Console;
 namespace Lanraro{public partial class MainWindow:Window{
 /// <summary>
 /// A saved font not in AvailableStatusFonts falls back to "Minecraft". A null or non-string
 /// selection is never forwarded.
 /// </summary>
-FrameworkElement StatusFontPicker44(string selected,Action<string>change){var grid=new Grid();grid.ColumnDefinitions.Add(new ColumnDefinition());grid.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});var fonts=new ComboBox{ItemsSource=StatusFontChoices44(),SelectedItem=AvailableStatusFonts.Contains(selected)?selected:"Minecraft",IsEditable=false,IsTextSearchEnabled=true,MaxDropDownHeight=220,ToolTip="Status font"};fonts.ItemTemplate=FontTemplate53();grid.Children.Add(fonts);Button star=new(){Content="☆",FontFamily=new("Segoe UI Symbol"),FontSize=22,Padding=new(10,4,10,4),Margin=new(8,0,0,0),ToolTip="Favorite status font"};Grid.SetColumn(star,1);grid.Children.Add(star);fonts.SelectionChanged+=(_,_)=>{if(fonts.SelectedItem is string font)change(font);};star.Click+=(_,_)=>{Clips.ToggleFavoriteStatusFont(preferences,fonts.SelectedItem as string);preferences.Save();Refresh();};ShowFavoriteStar44(star,fonts.SelectedItem as string);return grid;}
+FrameworkElement StatusFontPicker44(string selected,Action<string>change){var grid=new Grid();grid.ColumnDefinitions.Add(new ColumnDefinition());grid.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});var fonts=new ComboBox{ItemsSource=StatusFontChoices44(),SelectedItem=AvailableStatusFonts.Contains(selected)?selected:"Minecraft",IsEditable=false,IsTextSearchEnabled=true,MaxDropDownHeight=220,ToolTip="Status font"};fonts.ItemTemplate=FontTemplate53();grid.Children.Add(fonts);Button star=new(){Content="☆",FontFamily=new("Segoe UI Symbol"),FontSize=22,Padding=new(10,4,10,4),Margin=new(8,0,0,0),ToolTip="Favorite status font"};Grid.SetColumn(star,1);grid.Children.Add(star);var favorite=new abs{owner=this,star=star,fonts=fonts,change=change};fonts.SelectionChanged+=favorite.FontSelected;star.Click+=favorite.hpj;favorite.UpdateStar();return grid;}
 /// <summary>
 /// Clicking opens settings and presses the first button whose tooltip is exactly "Update". If none
 /// exists, nothing further happens.
@@ -85,6 +86,8 @@ void RegisterUpdateTab61(Button button){updateTab61=new WeakReference<Button>(bu
 /// </summary>
 void AttachUpdateDot61(Button button){if(button.Content is not StackPanel row)return;var dot=row.Children.OfType<NoticeDot61>().FirstOrDefault();if(dot==null){dot=new NoticeDot61{Tag="UpdateAvailable61",Margin=new Thickness(10,0,0,0),VerticalAlignment=VerticalAlignment.Center};row.Children.Add(dot);}dot.Visibility=updateAvailable61?Visibility.Visible:Visibility.Collapsed;}
 void UpdateNoticeIndicators61(){if(gearUpdateDot61!=null)gearUpdateDot61.Visibility=updateAvailable61?Visibility.Visible:Visibility.Collapsed;AttachUpdateDot61(SettingsNav);if(updateTab61!=null&&updateTab61.TryGetTarget(out var tab))AttachUpdateDot61(tab);}
+/// <summary>The BGRA bytes of the pixel at fractions x, y of the bitmap's width and height.</summary>
+static byte[] PixelAt(BitmapSource pixels,double x,double y){var pixel=new byte[4];pixels.CopyPixels(new Int32Rect((int)(pixels.PixelWidth*x),(int)(pixels.PixelHeight*y),1,1),pixel,4,0);return pixel;}
 async Task VerifyUprightCapture(string root){var grid=new Grid();grid.RowDefinitions.Add(new RowDefinition());grid.RowDefinitions.Add(new RowDefinition());grid.ColumnDefinitions.Add(new ColumnDefinition());grid.ColumnDefinitions.Add(new ColumnDefinition());
 foreach(var(row,column,brush)in new[]{(0,0,Brushes.Red),(0,1,Brushes.Lime),(1,0,Brushes.Blue),(1,1,Brushes.Yellow)}){var cell=new Border{Background=brush};Grid.SetRow(cell,row);Grid.SetColumn(cell,column);grid.Children.Add(cell);}
 var marker=new Window{Content=grid,Width=240,Height=320,Left=250,Top=180,WindowStyle=WindowStyle.None,ResizeMode=ResizeMode.NoResize,ShowInTaskbar=false,ShowActivated=false,Topmost=true};VideoCapture? capture=null;

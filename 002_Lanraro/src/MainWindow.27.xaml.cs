@@ -28,18 +28,18 @@ public partial class MainWindow
             // nothing is read or written.
             if (name.Length == 0 || name.Length > 80)
                 return;
-            HashSet<string> set = Store.Read(hpg.StatusFavoritesPath44, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+            HashSet<string> set = Store.Read(owner.StatusFavoritesPath44, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
             // Remove returns false when the name is absent, so one call flips membership: a
             // present name is dropped and a new one is added.
             if (!set.Remove(name))
                 set.Add(name);
-            Store.Write(hpg.StatusFavoritesPath44, set);
+            Store.Write(owner.StatusFavoritesPath44, set);
             // The list is rebuilt first, so the selection and text set next refer to the new
             // items.
-            fonts.ItemsSource = hpg.StatusFontChoices44();
+            fonts.ItemsSource = owner.StatusFontChoices44();
             fonts.SelectedItem = name;
             fonts.Text = name;
-            hph();
+            UpdateStar();
         }
     }
 

@@ -15,7 +15,6 @@ using System.Windows.Threading;
 using System.Net.Http.Headers;
 using System.IO;
 using System.IO.Compression;
-using Lanraro.Native;
 using File = System.IO.File;
 using System.IO.Pipes;
 using System.Net.Http;
@@ -88,6 +87,11 @@ public partial class MainWindow
     stack.Children.Add(discord);
     return stack;
    }
+   /// <summary>
+   /// The presence client reads preferences.DiscordPresence on every pass, so a change needs only a
+   /// client to exist: one is made if the account started without it.
+   /// </summary>
+   void RefreshDiscordPresence(){if(!testMode&&discordPresence==null)discordPresence=new(()=>activity?.CurrentGame??"",()=>preferences.DiscordPresence);}
    /// <summary>
    /// A duplicate Id makes ToDictionary throw, which the refresh logs.
    /// </summary>

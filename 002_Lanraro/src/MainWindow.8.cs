@@ -26,26 +26,28 @@ public partial class MainWindow : Window
         settingsDraft.HideFriends = account.HideFriends;
         Body.Children.Add(Text("Settings", 36));
         Body.Children.Add(Text("Recording", 25));
+        // The page's rows are added by AddChoice/AddText; its Apply validates, saves and applies them.
+        var settingsPage = new SettingsPage { window = this };
         var deleteCutOriginal = new CheckBox { Content = "Delete original after saving a cut", IsChecked = preferences.DeleteOriginalAfterCut };
         Body.Children.Add(deleteCutOriginal);
-        var duration = Combo("Replay length", ["30s", "1m", "2m", "3m", "4m", "5m", "6m", "7m", "8m", "9m", "10m"], ReplayDurationLabel(preferences.ReplaySeconds));
+        var duration = settingsPage.AddChoice("Replay length", ["30s", "1m", "2m", "3m", "4m", "5m", "6m", "7m", "8m", "9m", "10m"], ReplayDurationLabel(preferences.ReplaySeconds));
         duration.IsEditable = true;
         // The box is editable, so the saved length may not be one of the listed items. Setting
         // Text shows it anyway.
         duration.Text = ReplayDurationLabel(preferences.ReplaySeconds);
         var replayOnlyNew = new CheckBox { Content = "Save only new footage since the previous replay", IsChecked = preferences.ReplayOnlyNew, ToolTip = "After the first replay, save only new footage up to the chosen replay length. Off saves the full replay length every time." };
         Body.Children.Add(replayOnlyNew);
-        var fps = Combo("Frame rate", ["15", "30", "60", "120"], preferences.Fps.ToString());
+        var fps = settingsPage.AddChoice("Frame rate", ["15", "30", "60", "120"], preferences.Fps.ToString());
         // Quality of 20 or less maps to High, 21–25 to Balanced, and anything above to Small. For
         // example, 23 shows as Balanced.
-        var quality = Combo("Quality", ["High", "Balanced", "Small"], preferences.Quality <= 20 ? "High" : preferences.Quality <= 25 ? "Balanced" : "Small");
-        var encoder = Combo("Encoder", ["Auto", "NVIDIA", "Intel", "AMD", "Software"], preferences.Encoder);
-        var resolution = Combo("Resolution", ["Native", "720p", "1080p", "1440p", "4K"], ResolutionName(preferences.Resolution));
-        var codec = Combo("Codec", ["H.264", "HEVC", "AV1"], preferences.Codec);
-        var bitrate = Line("Bitrate · Mbps", preferences.BitrateMbps == 0 ? "Auto" : preferences.BitrateMbps.ToString());
+        var quality = settingsPage.AddChoice("Quality", ["High", "Balanced", "Small"], preferences.Quality <= 20 ? "High" : preferences.Quality <= 25 ? "Balanced" : "Small");
+        var encoder = settingsPage.AddChoice("Encoder", ["Auto", "NVIDIA", "Intel", "AMD", "Software"], preferences.Encoder);
+        var resolution = settingsPage.AddChoice("Resolution", ["Native", "720p", "1080p", "1440p", "4K"], ResolutionName(preferences.Resolution));
+        var codec = settingsPage.AddChoice("Codec", ["H.264", "HEVC", "AV1"], preferences.Codec);
+        var bitrate = settingsPage.AddText("Bitrate · Mbps", preferences.BitrateMbps == 0 ? "Auto" : preferences.BitrateMbps.ToString());
         bitrate.ToolTip = "Auto uses quality-based encoding with a resolution and frame-rate limit. Enter 1–100 for a fixed Mbps target.";
-        BitratePop(bitrate);
-        var folder = Line("Clip folder", ClipFolder);
+        BitratePop70(bitrate);
+        var folder = settingsPage.AddText("Clip folder", ClipFolder);
         // This has to run straight after Line(...), because it takes the last child of Body to be
         // the folder row that call just added. The Browse button then goes into the extra third
         // column.
@@ -127,6 +129,12 @@ public partial class MainWindow : Window
         Body.Children.Add(Action("Reset shortcuts", (_, _) => { replay.Text = "Ctrl+F10"; record.Text = "Ctrl+F9"; screenshot.Text = "Alt+F1"; }));
         var feedback = Text("Press Apply to save changes", 16, true);
         Body.Children.Add(feedback);
+        (settingsPage.folder, settingsPage.displayChecks, settingsPage.replay, settingsPage.record, settingsPage.screenshot, settingsPage.duration, settingsPage.settingsFeedback, settingsPage.bitrate) = (folder, displayChecks, replay, record, screenshot, duration, feedback, bitrate);
+        (settingsPage.replayOnlyNew, settingsPage.fps, settingsPage.quality, settingsPage.encoder, settingsPage.auto, settingsPage.deleteCutOriginal, settingsPage.minimized, settingsPage.separateAudio) = (replayOnlyNew, fps, quality, encoder, auto, deleteCutOriginal, minimized, separateAudio);
+        (settingsPage.soundCues, settingsPage.preferredDisplay, settingsPage.codec, settingsPage.resolution, settingsPage.startup, settingsPage.audioChecks) = (soundCues, preferredDisplay, codec, resolution, startup, audioChecks);
+        // The keys are read from their boxes by the page; a failed save leaves its reason in the
+        // feedback line and counts as an invalid config.
+        async Task apply(IEnumerable<string> keys) { if (!await settingsPage.Apply()) throw new InvalidOperationException(feedback.Text); }
         var applying = false;
         var applyButton = Action("Apply", async (_, _) =>
         {
@@ -141,7 +149,7 @@ public partial class MainWindow : Window
                 // apply.
                 await apply(from box in new[] { replay, record, screenshot } where box.Text.Length > 0 select box.Text);
                 feedback.Text = "Applied";
-                Title = $"Lanraro {BuildInfo.Version} Settings applied";
+                Title = $"Lanraro {AppUpdates.CurrentDisplay} Settings applied";
             }
             catch (InvalidOperationException ex)
             {
@@ -163,7 +171,7 @@ public partial class MainWindow : Window
             if (draft == null) return false;
             var changed = SettingsFingerprint() != settingsBaseline;
             feedback.Text = changed ? "Changes not applied" : "Press Apply to save changes";
-            Title = $"Lanraro {BuildInfo.Version}{(changed ? " Changes not applied" : " Settings")}";
+            Title = $"Lanraro {AppUpdates.CurrentDisplay}{(changed ? " Changes not applied" : " Settings")}";
             return changed;
         };
         savePendingSettings = async () =>
@@ -173,7 +181,7 @@ public partial class MainWindow : Window
             if (!settingsChanged()) return true;
             await apply(from box in new[] { replay, record, screenshot } where box.Text.Length > 0 select box.Text);
             feedback.Text = "Applied";
-            Title = $"Lanraro {BuildInfo.Version} Settings applied";
+            Title = $"Lanraro {AppUpdates.CurrentDisplay} Settings applied";
             return true;
         };
     }
@@ -200,7 +208,7 @@ public partial class MainWindow : Window
     {
         if (account == null) return;
         if (!Clear("Profile", ShowProfile)) return;
-        AddProfileHeader(account, true);
+        AddProfileHeader52(account, true);
         var columns = new Grid();
         columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.12, GridUnitType.Star) });
         columns.ColumnDefinitions.Add(new ColumnDefinition());
@@ -209,7 +217,7 @@ public partial class MainWindow : Window
         var card = BuildProfileCard(account, true, Math.Clamp((ActualWidth - 120) * .52, 400, 820));
         var profile = new StackPanel();
         profile.Children.Add(card);
-        FitProfileCard(columns, card);
+        FitProfileCard44(columns, card);
         profileFriendsHost = new StackPanel { Margin = new Thickness(32, 0, 32, 0) };
         columns.Children.Add(profile);
         profileActivityHost = new StackPanel { Margin = new Thickness(28, 16, 0, 0) };

@@ -149,7 +149,7 @@ public partial class MainWindow
         view.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         Body.Children.Add(view);
         var heading = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
-        heading.Children.Add(Action("‹ Clips", (_, _) => Clips(false)));
+        heading.Children.Add(Action("‹ Clips", (_, _) => ShowClips(0)));
         var title = Text(ClipLibrary.DisplayName(clip), 24, false); title.TextWrapping = TextWrapping.NoWrap; title.TextTrimming = TextTrimming.CharacterEllipsis; title.VerticalAlignment = VerticalAlignment.Center;
         heading.Children.Add(title);
         view.Children.Add(heading);
@@ -198,8 +198,8 @@ public partial class MainWindow
             monitorButtons.Add(monitor);
             toolbar.Children.Add(monitor);
         }
-        toolbar.Children.Add(Action("Open folder", (_, _) => Open(Path.GetDirectoryName(clip.Videos[selected].File)!)));
-        toolbar.Children.Add(Action("Rename", (_, _) => Rename(clip, () => OpenScreenshot(clip))));
+        toolbar.Children.Add(Action("Open folder", (_, _) => OpenWindowsPath(Path.GetDirectoryName(clip.Videos[selected].File)!)));
+        toolbar.Children.Add(Action("Rename", new ScreenshotView { owner = this, clip = clip }.OnRename));
 
         view.Loaded += (_, _) => ContentScroll.ScrollToTop();
         view.LayoutUpdated += (_, _) =>
@@ -254,7 +254,7 @@ public partial class MainWindow
             captureNotifications.Show(CaptureSignal.ScreenshotSaved, preferences.NotificationSounds);
             // The clip list is redrawn only when it is the visible page and no player is open over
             // it.
-            if (page == nameof(Clips) && player is null) ShowClips(0);
+            if (page == "Clips" && player is null) ShowClips(0);
         }
         catch (Exception error)
         {
@@ -284,4 +284,10 @@ public partial class MainWindow
         sliders = Descendants<Slider>(Body).Where(SettingControl).Select(x => x.Value).ToArray(),
         extra = new { settingsDraft?.ExportFolder, settingsDraft?.DiscordPresence, settingsDraft?.InterfaceBold, settingsDraft?.ReducedMotion }
     }, Store.Json);
+}
+
+/// <summary>Layout widths as device pixels at the main window's DPI, for decoding images no larger than shown: 1350 at 150 % is 2025.</summary>
+static class PhysicalMotion
+{
+    internal static int Scaled(int width) => (int)Math.Ceiling(width * (Application.Current?.MainWindow is { } window ? VisualTreeHelper.GetDpi(window).DpiScaleX : 1));
 }

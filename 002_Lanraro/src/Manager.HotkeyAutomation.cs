@@ -230,6 +230,16 @@ public partial class MainWindow
         return dialog;
     }
 
+    /// <summary>A message in a Dialog window with one button that closes it.</summary>
+    Task Dialog(string heading,string title,string message,string button)
+    {
+        var dialog=Dialog(title);var stack=new StackPanel();
+        stack.Children.Add(Text(heading,25));stack.Children.Add(Text(message,17,true));
+        var close=Action(button,(_,_)=>dialog.Close());close.HorizontalAlignment=HorizontalAlignment.Right;stack.Children.Add(close);
+        dialog.Content=stack;dialog.ShowDialog();
+        return Task.CompletedTask;
+    }
+
     void ClipsClick(object s,RoutedEventArgs e)
     {
         SetSidebarOpen(false);

@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     Action? accountPopupRestore;
     Func<string, string, string, Task<SharedMedia52>>? sharedUploadProbe55;
     Func<string, string, Task>? socialChangeProbe55;
-    (string, List<Clip>, Dictionary<string, long>, string, int)? libraryCache70;
+    (string Root, List<Clip> Clips, Dictionary<string, long> Sizes, string Signature, int Version)? libraryCache70;
     bool favoritesOnly, selectionMode, migratingLibrary;
     Func<string, Task<ImageSource>>? musicArtProbe63;
     CancellationTokenSource? socialLiveCancel53;
@@ -81,6 +81,8 @@ public partial class MainWindow : Window
     internal Func<Task>? exitSyncProbe;
     internal const int MusicMotionFps70 = 30;
     bool musicEditorNavigation66, returningPage;
+    // The profile editor's flags: a multi-line text field has focus; slider changes made while set stay out of the draft.
+    bool multiline, suppressLibraryEvents;
     Action? panelClosed52;
     Button? quickFps, quickDisplays, quickQuality;
     Account? profileEditorOriginal;
