@@ -243,6 +243,13 @@ public partial class MainWindow
         return (element.GetProperty("body").GetString(), element.GetProperty("attachmentId").GetString(), element.GetProperty("clientId").GetString());
     }
 
+    // The chat send payload's recipient, text and client id, read the same way.
+    internal static (string Recipient, string Text, string Id) edx(object value)
+    {
+        var element = JsonSerializer.SerializeToElement(value);
+        return (element.GetProperty("to").GetString(), element.GetProperty("text").GetString(), element.GetProperty("clientId").GetString());
+    }
+
     private void ShowChatProfileCard(Func<bool> current, Border slot, Account view)
     {
         // The card is only placed while current() holds; otherwise the slot keeps whatever it had.
@@ -256,6 +263,17 @@ public partial class MainWindow
         if (!okay)
             throw new IOException(error);
     }
+
+    // The probe files' other names for the same check.
+    internal static void Check(bool okay, string error) => Expect(okay, error);
+    internal static void Need(bool okay, string error) => Expect(okay, error);
+    internal static void Assert(bool okay, string error) => Expect(okay, error);
+    internal static void Eq(bool okay, string error) => Expect(okay, error);
+    internal static void efi(bool okay, string error) => Expect(okay, error);
+    internal static void ehj(bool okay, string error) => Expect(okay, error);
+    internal static void eih(bool okay, string error) => Expect(okay, error);
+    internal static void eic(bool okay, string error) => Expect(okay, error);
+    internal static void eff(bool okay, string error) => Expect(okay, error);
 
     private static void LogProcessMemory(string label, Process process, List<string> lines)
     {
