@@ -39,8 +39,8 @@ public partial class MainWindow : Window
             };
             // A frozen effect can be shared by both arrows.
             glow.Freeze();
-            olderClip69 = ClipNavigationArrow69( true, glow );
-            newerClip69 = ClipNavigationArrow69( false, glow );
+            olderClip69 = ClipArrow69( true, glow );
+            newerClip69 = ClipArrow69( false, glow );
             ( (Grid) Content ).Children.Add( clipNavigationLayer69 );
             // LayoutUpdated fires on every layout pass anywhere in the window. That is why
             // AlignClipNavigation69 skips margin changes of half a pixel or less.
@@ -357,14 +357,14 @@ public partial class MainWindow : Window
         ModalHost.Children.Clear(); ModalHost.Visibility = Visibility.Visible;
         var tiles = new Grid();
         tiles.ColumnDefinitions.Add( new ColumnDefinition() ); tiles.ColumnDefinitions.Add( new ColumnDefinition() );
-        string[] sections = { "Name", "Colors", "Effects", "Avatar frame", "Small banner", "Profile frame", "Soundtrack" };
+        string[] sections = { "Name", "Profile colors", "Effects", "Avatar frame", "Small banner", "Profile frame", "Soundtrack" };
         for ( int i = 0; i < sections.Length; i++ )
         {
             string section = sections[ i ];
             if ( i % 2 == 0 ) tiles.RowDefinitions.Add( new RowDefinition { Height = GridLength.Auto } );
             var tile = new Button { Content = Text( section, 20 ), Height = 128, ToolTip = section, Tag = i,
                 Margin = new Thickness( i == 6 ? 0 : i % 2 * 4, 0, i == 6 ? 0 : 4 - i % 2 * 4, 8 ) };
-            tile.Click += ( _, _ ) => { if ( section == "Soundtrack" ) OpenMusicOptions56(); else OpenProfileEditor( section, profileDraft ); };
+            tile.Click += ( _, _ ) => { if ( section == "Soundtrack" ) OpenMusicOptions56(); else OpenProfileEditor( section == "Profile colors" ? "Colors" : section, profileDraft ); };
             Grid.SetRow( tile, i / 2 ); Grid.SetColumn( tile, i % 2 ); Grid.SetColumnSpan( tile, i == 6 ? 2 : 1 );
             tiles.Children.Add( tile );
         }
@@ -455,5 +455,61 @@ public partial class MainWindow : Window
         modal.UpdateLayout();
         OpenPhases70[ 1 ] = paint.Elapsed.TotalMilliseconds;
         PopIn70( modal, () => { if ( atmosphereTimer != null ) atmosphereTimer.Start(); } );
+
+        // The draft's card as the profile page would show it, or its small banner.
+        void RefreshDynamicPreview()
+        {
+            preview.Children.Clear();
+            if ( editSection == "Small banner" ) { preview.Children.Add( new Viewbox { Child = Nameplate( draft, 400, false ), Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly, Margin = new Thickness( 8 ) } ); return; }
+            var card = BuildProfileCard( draft, false, Math.Clamp( ( ActualWidth - 120 ) * .52, 400, 820 ) );
+            preview.Children.Add( new Viewbox { Child = card, Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Top } );
+        }
+
+        // The section's controls write the draft and redraw the preview; the other sections are a click away.
+        void BuildProfileOptions( StackPanel host, Border shell, bool compact )
+        {
+            var tabs = new WrapPanel { Margin = new Thickness( 0, 0, 0, 12 ) };
+            foreach ( var name in new[] { "Name", "About", "Status", "Colors", "Effects", "Images", "Avatar frame", "Profile frame", "Small banner" } )
+            {
+                var tab = Action( name, ( _, _ ) => OpenProfileEditor( name, draft ) ); tab.ToolTip = name; tab.Opacity = name == editSection ? 1 : .6; tabs.Children.Add( tab );
+            }
+            host.Children.Add( tabs );
+            TextBox Field( string value, int length, bool lines, Action<string> apply )
+            {
+                var box = new TextBox { Text = value, MaxLength = length, FontSize = 18, AcceptsReturn = lines, TextWrapping = lines ? TextWrapping.Wrap : TextWrapping.NoWrap, MinHeight = lines ? 120 : 0 };
+                box.GotKeyboardFocus += ( _, _ ) => multiline = lines; box.TextChanged += ( _, _ ) => { apply( box.Text ); RefreshDynamicPreview(); };
+                host.Children.Add( box ); return box;
+            }
+            void Choices( IEnumerable<string> names, Func<int, bool> chosen, Action<int> choose )
+            {
+                var grid = new WrapPanel();
+                foreach ( var ( label, index ) in names.Select( ( label, index ) => ( label, index ) ) )
+                {
+                    var choice = Action( label, ( _, _ ) => { choose( index ); OpenProfileEditor( section, draft ); } ); choice.ToolTip = label; choice.Opacity = chosen( index ) ? 1 : .6; grid.Children.Add( choice );
+                }
+                host.Children.Add( grid );
+            }
+            void Color( string label, string value, Action<string> apply )
+            {
+                host.Children.Add( Text( label, 17, true ) ); var picker = new VisualColorPicker( value ); picker.ColorChanged += hex => { apply( hex ); RefreshDynamicPreview(); }; host.Children.Add( picker );
+            }
+            switch ( editSection )
+            {
+                case "Name": nameEditor = Field( draft.DisplayName, 32, false, value => draft.DisplayName = value ); break;
+                case "About": Field( draft.Bio, 300, true, value => draft.Bio = value ); break;
+                case "Status":
+                    Field( draft.StatusText, 80, false, value => draft.StatusText = value );
+                    host.Children.Add( StatusFontPicker44( draft.StatusFont, font => { draft.StatusFont = font; RefreshDynamicPreview(); } ) ); break;
+                case "Colors":
+                    Choices( NameFonts, i => NameFonts[ i ] == draft.NameFont, i => draft.NameFont = NameFonts[ i ] );
+                    Color( "Name color", draft.NameColor, hex => draft.NameColor = hex ); Color( "Profile color", draft.ProfileColor, hex => draft.ProfileColor = hex ); break;
+                case "Effects": Choices( Enumerable.Range( 0, 5 ).Select( i => i == ProfileEffect.None ? "No effect" : "Effect " + i ), i => draft.ProfileEffect == i, i => draft.ProfileEffect = i ); break;
+                case "Images":
+                    host.Children.Add( Action( "Change avatar", ( _, _ ) => ChooseImage( false ) ) ); host.Children.Add( Action( "Change banner", ( _, _ ) => ChooseImage( true ) ) ); break;
+                case "Avatar frame": Choices( AvatarFrame.Names, i => draft.AvatarFrame == i, i => draft.AvatarFrame = i ); break;
+                case "Profile frame": Choices( ProfileFrame.Names, i => draft.ProfileFrame == i, i => draft.ProfileFrame = i ); break;
+                case "Small banner": AddNameplateOptions( host, draft, RefreshDynamicPreview ); break;
+            }
+        }
     }
 }
