@@ -825,6 +825,7 @@ public partial class App : System.Windows.Application
             return;
         }
 
+#if LEFT_OUT // SelfTests is a class the program has nowhere, and nothing tells which checks it runs
         if (e.Args.Contains("--self-test"))
         {
             // Environment.Exit ends the process right away with the self-test result as the exit
@@ -832,6 +833,7 @@ public partial class App : System.Windows.Application
             Environment.Exit(SelfTests.Run());
             return;
         }
+#endif
 
         // Smoke mode turns on in any of three ways: the --smoke switch, an executable named
         // Lanraro.Test, or a test-mode.flag file beside the app. In that mode, data lives in

@@ -234,6 +234,8 @@ public partial class MainWindow {
     void ShowTestStatus(string s) =>
         Dispatcher.BeginInvoke(new Func<string>(() => Status.Text = s));
 
+#if LEFT_OUT // FeedbackCaptureTests is a class the program has nowhere
     Task RunSpeedTests() =>
         FeedbackCaptureTests.Run(engine, Path.Combine(AppContext.BaseDirectory, "SpeedReport"));
+#endif
 }

@@ -112,8 +112,10 @@ public partial class MainWindow
             var player = Path.Combine(AppContext.BaseDirectory, "player-test.flag");
             if (File.Exists(player))
                 await VerifyFinalPlayer();
+#if LEFT_OUT // the checks these flags start exist nowhere in the program
             var game = Path.Combine(AppContext.BaseDirectory, "game-benchmark.flag");
             if (File.Exists(game)) await RunGameBenchmark();
+#endif
             var r11 = Path.Combine(AppContext.BaseDirectory, "revision11-test.flag");
             if (File.Exists(r11)) await VerifyRevision11();
             var r12 = Path.Combine(AppContext.BaseDirectory, "revision12-test.flag");
@@ -138,6 +140,7 @@ public partial class MainWindow
             if (File.Exists(shadow)) await VerifyPlaybackProbe();
             var r19 = Path.Combine(AppContext.BaseDirectory, "revision19-test.flag");
             if (File.Exists(r19)) await VerifyRevision19();
+#if LEFT_OUT // the checks these flags start exist nowhere in the program
             var r18 = Path.Combine(AppContext.BaseDirectory, "revision18-test.flag");
             if (File.Exists(r18)) await VerifyRevision18();
             var r17 = Path.Combine(AppContext.BaseDirectory, "revision17-test.flag");
@@ -148,6 +151,7 @@ public partial class MainWindow
             if (File.Exists(delta)) await VerifyFinalDelta();
             var sp = Path.Combine(AppContext.BaseDirectory, "speed-test.flag");
             if (File.Exists(sp)) await Guard(VerifySpeedUi);
+#endif
         }
     }
 }

@@ -81,6 +81,8 @@ public partial class MainWindow : Window
     internal Func<Task>? exitSyncProbe;
     internal const int MusicMotionFps70 = 30;
     bool musicEditorNavigation66, returningPage;
+    // The last release feed an update check fetched.
+    ReleaseFeed? Latest;
     // The profile editor's flags: a multi-line text field has focus; slider changes made while set stay out of the draft.
     bool multiline, suppressLibraryEvents;
     Action? panelClosed52;
@@ -249,7 +251,7 @@ public partial class MainWindow : Window
         var refresh = Action("Check for updates", (_, _) => { });
         refresh.Click += async (_, _) => await CheckUpdates(true);
         left.Children.Add(refresh);
-        left.Children.Add(Action("Restore previous library", async (_, _) => await RestoreUpdate(progress)));
+        left.Children.Add(Action("Restore previous library", async (_, _) => await RestorePreviousData()));
         var busy = false;
         versions.SelectionChanged += async (_, _) =>
         {
@@ -264,13 +266,17 @@ public partial class MainWindow : Window
             }
             right.Children.Clear();
             right.Children.Add(Text("Validating selected version…", 18));
+#if LEFT_OUT // no changelog source is named anywhere (AppUpdates.FetchChangelog, AppRelease.Changes): a release shows the notes its feed entry carries
             var changes = await AppUpdates.FetchChangelog(selected.Version);
+#endif
             // The user may have picked another version while the changelog downloaded, so a stale
             // result is discarded.
             if (versions.SelectedItem is AppRelease current && current.Version == selected.Version)
             {
+#if LEFT_OUT
                 // An empty changelog keeps whatever changes the release already had.
                 if (changes.Length > 0) selected.Changes = changes;
+#endif
                 right.Children.Clear();
                 right.Children.Add(new UpdateHistory { Release = selected });
             }
@@ -282,15 +288,58 @@ public partial class MainWindow : Window
 
         void LoadReleases()
         {
-            versions.ItemsSource = AppUpdates.Releases();
+            versions.ItemsSource = Latest?.Releases.ToArray() ?? [AppUpdates.CurrentRelease];
             // The feed's newest release is preselected only when the feed offers a usable install.
             // Otherwise the fallback release is used.
-            versions.SelectedItem = Latest != null && AppUpdates.FeedHasUsefulInstall(Latest)
+            versions.SelectedItem = Latest != null && Latest.Releases.Any(r => r.Version == Latest.Latest && r.Url.Length > 0)
                 ? Latest.Releases.FirstOrDefault(r => r.Version == Latest.Latest)
-                : AppUpdates.FallbackRelease;
+                : AppUpdates.CurrentRelease;
             // If neither is in the list, the first item is selected so the picker is never blank
             // when it has entries.
             if (versions.SelectedItem == null && versions.Items.Count > 0) versions.SelectedIndex = 0;
+        }
+    }
+
+    /// <summary>Fetches the feed for the Update tab; asked for, the tab is rebuilt with it.</summary>
+    async Task CheckUpdates(bool show)
+    {
+        try { Latest = await AppUpdates.Check(); SetUpdateAvailability61(Latest); }
+        catch (Exception ex) { Store.Log("Update check: " + ex.Message); if (show) Notify("Couldn't check updates. Try again."); return; }
+        if (show && page == "Settings") OpenSettingsSection("Update");
+    }
+
+    /// <summary>
+    /// Downloads and checks the release with its progress shown, then hands it to a copy of the app
+    /// (PrepareInstall) that replaces this one once it exits (--apply-update).
+    /// </summary>
+    async Task OpenDownload(AppRelease? release, LanraroDownload progress)
+    {
+        if (release == null || AppUpdates.Installing66) return;
+        if (engine.Recording) { Notify("Stop the current recording before updating."); return; }
+        AppUpdates.Installing66 = true;
+        progress.Visibility = Visibility.Visible; progress.Begin(string.IsNullOrEmpty(release.DisplayVersion) ? release.Version : release.DisplayVersion, release.Bytes);
+        try
+        {
+            var archive = await AppUpdates.Download(release, new Progress<double>(progress.Report));
+            progress.Complete();
+            var helper = await Task.Run(() => PrepareInstall(archive));
+            Process.Start(new ProcessStartInfo(helper) { UseShellExecute = false, ArgumentList = { "--apply-update", archive, AppContext.BaseDirectory, Environment.ProcessId.ToString() } });
+            await Exit();
+        }
+        catch (Exception ex) { Store.Log("Update installation: " + ex); progress.Fail(); Notify(ex.Message); AppUpdates.Installing66 = false; }
+    }
+
+    /// <summary>A release's notes: "What's new · version", its date and up to 12 lines.</summary>
+    sealed class UpdateHistory : StackPanel
+    {
+        public AppRelease Release
+        {
+            init
+            {
+                Children.Add(new TextBlock { Text = "What's new · " + (string.IsNullOrEmpty(value.DisplayVersion) ? value.Version : value.DisplayVersion), FontSize = 24, Foreground = Theme.Ink, TextWrapping = TextWrapping.Wrap, Margin = new(0, 0, 0, 12) });
+                Children.Add(new TextBlock { Text = value.Date, FontSize = 14, Foreground = Theme.Muted, Margin = new(0, 0, 0, 12) });
+                foreach (var line in value.Notes.Take(12)) Children.Add(new TextBlock { Text = "• " + line, FontSize = 17, Foreground = Theme.Muted, TextWrapping = TextWrapping.Wrap, Margin = new(0, 0, 0, 12) });
+            }
         }
     }
 
@@ -301,7 +350,7 @@ public partial class MainWindow : Window
         updateCheckBusy61 = true;
         try
         {
-            var feed = await AppUpdates.Check();
+            var feed = Latest = await AppUpdates.Check();
             SetUpdateAvailability61(feed);
             // A toast is shown once per newest version, not on every check.
             if (updateAvailable61 && notifiedUpdate61 != feed.Latest)
