@@ -79,6 +79,12 @@ public partial class MainWindow : Window
 #if LEFT_OUT // the "Account" page is the sharing smoke test's (see Loaded), against a social model this program has nowhere
         profileSyncTimer.Tick += (_,_) => { if(page == "Account" && !testMode) ShowAccountAsync(); };
 #endif
+        // QueueProfileSync restarts this timer; its tick uploads the profile.
+        profileSyncTimer.Tick += UploadProfileTick;
+        // Minimizing or leaving the window pauses playback and closes the menu.
+        StateChanged += WindowStateChanged;
+        Deactivated += WindowDeactivated;
+        Closed += DisposePresence;
         sidebarCloseTimer.Tick += (_,_) => { sidebarCloseTimer.Stop(); SetSidebarOpen(false); };
 #if LEFT_OUT // RegionOverlay is named nowhere else in the program, and nothing tells what it overlays
         SourceInitialized += (_,_) => RegionOverlay.Attach(this);
