@@ -31,7 +31,7 @@ public partial class MainWindow
         if (target.Equals(account.Username, StringComparison.OrdinalIgnoreCase)) { ShowProfile(); return; }
         string user = account.Username;
         var page = new RemoteProfileView { owner = this, target = target, user = user };
-#if LEFT_OUT
+#if LEFT_OUT // another program's page header (Band, Y, Gap, H, Back, ShowMessages, ShowOnline, ShowWatch, AppIcons)
         if (!Clear("Friend profile", () =>
         {
             Band("Social", AppIcons.Friends, [
