@@ -29,6 +29,7 @@ public partial class MainWindow {
     /// the partial results with ok=false. The app always shuts down afterwards.
     /// </summary>
     internal async Task VerifySocial52(string root) {
+        void Capture(FrameworkElement element, string name) => new ScreenshotCapture { window = this, root = root }.Capture(element, name);
         Directory.CreateDirectory(root);
         // Fixed window size so the captures from each run come out the same size.
         Width = 1180;
@@ -230,6 +231,18 @@ public partial class MainWindow {
             player?.Dispose();
             Application.Current.Shutdown();
         }
+    }
+
+    /// <summary>
+    /// Keeps one live message poll (PollLiveMessages) running for the signed-in user, unless the
+    /// window closed or the service has no live route.
+    /// </summary>
+    void EnsureLiveNotices53() {
+        if (socialClosed53 || socialLiveUnavailable54 || account == null || !SocialService.Connected(account.Username)) return;
+        if (socialLiveUser53 == account.Username && socialLiveCancel53 != null) return;
+        socialLiveCancel53?.Cancel();
+        socialLiveUser53 = account.Username; socialLiveCancel53 = new System.Threading.CancellationTokenSource();
+        _ = PollLiveMessages(account.Username, socialLiveCancel53);
     }
 
     void InitializeSocialNotifications() {
