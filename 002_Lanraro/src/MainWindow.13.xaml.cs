@@ -38,7 +38,6 @@ using Image = System.Windows.Controls.Image;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using KeyEventHandler = System.Windows.Input.KeyEventHandler;
 using ListBox = System.Windows.Controls.ListBox;
-using ListView = System.Windows.Controls.ListView;
 using Microsoft.Win32;
 using MessageBox = System.Windows.MessageBox;
 using MediaColor = System.Windows.Media.Color;
@@ -81,14 +80,14 @@ public partial class MainWindow : Window
             panel.Children.Add(slot);
             // The media loads without being awaited, so the toast appears first and the slot fills
             // in later.
-            _ = LoadMedia52(slot, person, attachment);
+            _ = LoadNoticeImage(slot, attachment);
         }
         _ = person.Username;
-        // Clicking the toast closes any modal, makes the sender the current account, remembers and
-        // loads it, then opens the direct message.
-        socialPopup.Show(CaptureSignal.FriendRequest, preferences.NotificationSounds, PersonName(person) + " · " + preview, () => { CloseModal(); account=person; Store.Remember(person); LoadAccount(); ShowDm(person); }, body2);
+        // Clicking the toast closes any modal and opens the conversation with the sender.
+        socialPopup.Show(CaptureSignal.FriendRequest, preferences.NotificationSounds, PersonName(person) + " · " + preview, () => { DismissModal(); OpenNoticeChat(person); }, body2);
     }
 
+#if LEFT_OUT // VerifySocialUi: written against another program's model (SocialClient, AccountService.CurrentUser, songbooks, artist profiles)
     private async Task VerifySocialUi()
     {
         var root = Path.Combine(AppContext.BaseDirectory, "SocialReport");
@@ -416,6 +415,7 @@ public partial class MainWindow : Window
         }
         finally { activity?.Dispose(); activity=null; profileSyncTimer.Stop(); account=original; Store.Remember(original); LoadAccount(); ShowProfile(); Store.Write(Path.Combine(root,"social-ui-results.json"),new{generated=DateTime.UtcNow,service=AccountService.Address,note="Configured HTTP service with independent accounts and real WPF UI; game durations are explicit synthetic fixtures, not measured gaming sessions.",results}); }
     }
+#endif
 
     private FrameworkElement Soundtrack53(Account person,bool editable)
     {
@@ -466,6 +466,8 @@ public partial class MainWindow : Window
         timer.Tick+=(_,_)=>{try{if(!ReferenceEquals(card.Parent,null)){coverClock.Controller?.Resume();closed=false;}else if(!closed){closed=true;coverClock.Controller?.Pause();}}catch(InvalidOperationException){timer.Stop();}};
         var onlineHost=new Border{Visibility=Visibility.Visible,Height=0,Width=0,ClipToBounds=true};
         Grid.SetRow(onlineHost,1);layout.Children.Add(onlineHost);
+        var song=new SongCardState{owner=this,person=person,audio=player,rail=rail,status=status,timer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(250)},transport=transport,onlineHost=onlineHost,spinLife65=spinLife,rotate=coverSpin,picture=coverPicture,title=title};
+#if LEFT_OUT // another program's soundtrack card (OnlineMusicPlayer, MusicPath, LanraroLog, MusicLink53.IsLocalAudio/Title/Label, Account.MusicArtist, ChangeMusic, ShowAssets); SongCardState is this program's
         OnlineMusicPlayer? online=null;
         var progressTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(250)};
         DateTime? openTime=null;double openPosition=0;
@@ -555,18 +557,27 @@ public partial class MainWindow : Window
             if(playing)progressTimer.Start();else progressTimer.Stop();
             status.Text=playing?"Playing":"Paused";timer.Start();
         };
+#else
+        song.timer.Tick+=song.TimerTick;transport.Click+=song.TransportClicked;cover.MouseLeftButtonUp+=song.CoverClicked;rail.MouseLeftButtonUp+=song.RailClicked;card.Unloaded+=song.Unloaded;_=song.LoadArtwork();
+#endif
         if(editable)
         {
             var menu=new ContextMenu{Background=LanraroSurface55(),Foreground=Theme.Ink};
+#if LEFT_OUT // another program's soundtrack card (OnlineMusicPlayer, MusicPath, LanraroLog, MusicLink53.IsLocalAudio/Title/Label, Account.MusicArtist, ChangeMusic, ShowAssets); SongCardState is this program's
             void Add(string name,Func<Task> action){var item=new MenuItem{Header=name};item.Click+=async(_,_)=>await action();menu.Items.Add(item);}
             // "Remove song" clears link, title and artist on the draft, then saves and redraws the
             // assets.
             Add("Song from computer",ChangeMusic);Add("YouTube link",SetMusicLink53);Add("Edit song",EditSong55);Add("Playback color",()=>{OpenSoundtrackColors62();return Task.CompletedTask;});Add("Remove song",()=>{profileDraft!.MusicLink="";profileDraft.MusicTitle=profileDraft.MusicArtist="";SaveProfile();ShowAssets();return Task.CompletedTask;});
+#else
+            var songMenu=new SongMenuState{menu=menu,song=song};
+            songMenu.AddItem("Song from computer",song.EditSongNew);songMenu.AddItem("YouTube link",SetMusicLink53);songMenu.AddItem("Edit song",song.EditSongCurrent);songMenu.AddItem("Playback color",song.OpenColors);songMenu.AddItem("Remove song",song.RemoveSong);
+#endif
             var overflow=PlainButton53("⋮","Music options",(_,_)=>{menu.IsOpen=true;});
             menu.PlacementTarget=overflow;PlaceMenuRight62(menu);
             overflow.Background=System.Windows.Media.Brushes.Transparent;overflow.Padding=new Thickness(0);overflow.FontSize=21;overflow.Background=System.Windows.Media.Brushes.Transparent;overflow.Foreground=System.Windows.Media.Brushes.White;overflow.BorderThickness=new Thickness(0);overflow.Content=new TextBlock{Text="⋮",FontSize=21,Foreground=System.Windows.Media.Brushes.White,Effect=new DropShadowEffect{Color=Colors.Black,BlurRadius=6,ShadowDepth=0,Opacity=1}};overflow.Height=28;overflow.VerticalAlignment=VerticalAlignment.Top;Grid.SetColumn(overflow,2);row.Children.Add(overflow);
             card.ContextMenu=menu;
         }
+#if LEFT_OUT // another program's soundtrack card (OnlineMusicPlayer, MusicPath, LanraroLog, MusicLink53.IsLocalAudio/Title/Label, Account.MusicArtist, ChangeMusic, ShowAssets); SongCardState is this program's
         card.Unloaded+=(_,_)=>{
             // Teardown on unload stops both timers, winds the motions back, pauses the spin,
             // closes the local player and disposes the web player. Every exception is swallowed
@@ -577,6 +588,7 @@ public partial class MainWindow : Window
         // visibility one at a time on the dispatcher, blocking this pool thread up to 3 s per
         // step. Any exception abandons the remaining steps of that pass only.
         _=Task.Run(async()=>{while(!closed){await Task.Delay(150);var visible=card.Parent!=null;foreach(var begin in visible?RestoreSoundtrackMotions62(coverClock,spinLife):PauseSoundtrackMotions62(coverClock,spinLife)){try{using var gate=new ManualResetEvent(false);Dispatcher.BeginInvoke(new Action(()=>{try{begin();}finally{gate.Set();}}));gate.WaitOne(TimeSpan.FromSeconds(3));}catch(Exception){break;}}}});
+#endif
         return card;
     }
     private void OpenSoundtrackColors62()
@@ -616,6 +628,7 @@ public partial class MainWindow : Window
     }
     internal async Task<object> VerifySoundtrackColors62 (string root)
     {
+        void Attach(FrameworkElement element, string name) => new ScreenshotCapture { window = this, root = root }.Capture(element, name);
         Directory.CreateDirectory(root);
         // Account, draft, editor original and confirm flag are captured so the finally block can
         // put all four back.
@@ -706,6 +719,25 @@ public partial class MainWindow : Window
     /// </summary>
     private FrameworkElement StatusBubble(string text, Account? person = null) =>
         new ComicStatus(text, person?.StatusStyle??0, StatusTypeface(person?.StatusFont??"Minecraft"));
+    /// <summary>
+    /// Inline editor of the status ("Status": text, bubble shape, font, live preview) or the about text.
+    /// </summary>
+    internal void EditInlineProfile(string kind)
+    {
+        if (account == null) return;
+        var status = kind == "Status";
+        var editor = new ProfileTextEditor { window = this, kind = kind, selectedStyle = account.StatusStyle, selectedFont = account.StatusFont,
+            input = new TextBox { Text = status ? account.StatusText : account.Bio, MaxLength = status ? 80 : 0, FontSize = 17, TextWrapping = TextWrapping.Wrap, AcceptsReturn = !status } };
+        var content = new StackPanel(); content.Children.Add(editor.input);
+        if (status)
+        {
+            var preview = new StatusPreview { editor = editor, sample = new Grid { Margin = new Thickness(0, 14, 0, 0) } };
+            var shape = BubblePicker53(editor.selectedStyle, editor.GetInput, editor.GetFont, preview.SelectStyle); ((FrameworkElement)shape).Margin = new Thickness(0, 12, 0, 12);
+            content.Children.Add(shape); content.Children.Add(StatusFontPicker44(editor.selectedFont, preview.SelectFont)); content.Children.Add(preview.sample);
+            editor.input.TextChanged += preview.OnTextChanged; preview.Refresh();
+        }
+        _ = PresentModal(kind, content, () => editor.OnSave(editor.input, new RoutedEventArgs()), "Save", 420);
+    }
     private string StatusFavoritesPath44 => Path.Combine(UserFolder,"status-font-favorites.json");
     internal string[] StatusFontChoices44()
     {

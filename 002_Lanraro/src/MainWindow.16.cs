@@ -29,6 +29,7 @@ public partial class MainWindow {
     /// the partial results with ok=false. The app always shuts down afterwards.
     /// </summary>
     internal async Task VerifySocial52(string root) {
+        void Capture(FrameworkElement element, string name) => new ScreenshotCapture { window = this, root = root }.Capture(element, name);
         Directory.CreateDirectory(root);
         // Fixed window size so the captures from each run come out the same size.
         Width = 1180;
@@ -232,6 +233,18 @@ public partial class MainWindow {
         }
     }
 
+    /// <summary>
+    /// Keeps one live message poll (PollLiveMessages) running for the signed-in user, unless the
+    /// window closed or the service has no live route.
+    /// </summary>
+    void EnsureLiveNotices53() {
+        if (socialClosed53 || socialLiveUnavailable54 || account == null || !SocialService.Connected(account.Username)) return;
+        if (socialLiveUser53 == account.Username && socialLiveCancel53 != null) return;
+        socialLiveCancel53?.Cancel();
+        socialLiveUser53 = account.Username; socialLiveCancel53 = new System.Threading.CancellationTokenSource();
+        _ = PollLiveMessages(account.Username, socialLiveCancel53);
+    }
+
     void InitializeSocialNotifications() {
         socialNoticeTimer.Tick += async (_, _) => { EnsureLiveNotices53(); await RefreshSocialNotifications(); };
         // On activation the open chat is refreshed as well, before the summary.
@@ -308,6 +321,33 @@ public partial class MainWindow {
         // signed in.
         Store.Write(Path.Combine(Store.UserRoot(user), "viewed-requests.json"), data.Incoming.Select(p => p.Username).ToHashSet(StringComparer.OrdinalIgnoreCase));
         if (account?.Username == user) { socialNoticeCount = socialMessageCount; UpdateFriendBadge(); }
+    }
+
+    /// <summary>
+    /// The conversations of the notification summary are the unread ones: their friends' tiles show a dot.
+    /// </summary>
+    internal void UpdateUnreadFriends61(IEnumerable<SocialConversation52> conversations) {
+        unreadFriends61.Clear();
+        foreach (var conversation in conversations) unreadFriends61.Add(conversation.Username);
+        ShowFriendDots61();
+    }
+
+    void ClearUnreadFriend61(string username) { if (unreadFriends61.Remove(username)) ShowFriendDots61(); }
+
+    void AddUnreadFriendDot61(Button button, string username) {
+        var dot = new NoticeDot61 { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 6, 6, 0) };
+        var layers = new Grid(); var content = button.Content; button.Content = layers;
+        if (content is UIElement element) layers.Children.Add(element);
+        layers.Children.Add(dot);
+        friendDots61.Add((username, new WeakReference<NoticeDot61>(dot)));
+        ShowFriendDots61();
+    }
+
+    void ShowFriendDots61() {
+        // Tiles of pages already left are dropped with their dots.
+        friendDots61.RemoveAll(entry => !entry.Item2.TryGetTarget(out _));
+        foreach (var (username, reference) in friendDots61)
+            if (reference.TryGetTarget(out var dot)) dot.Visibility = unreadFriends61.Contains(username) ? Visibility.Visible : Visibility.Collapsed;
     }
 
     void UpdateFriendBadge() {

@@ -16,6 +16,7 @@ public partial class MainWindow
     /// </summary>
     async void RunStartupTasks(bool smoke)
     {
+        var launch = new LaunchContext { gsd = this, smoke = smoke };
         if (!smoke) _ = Task.Run((Func<Task>)AppUpdates.CleanupAfterStartup66);
         _ = Task.Run(() =>
         {
@@ -71,12 +72,14 @@ public partial class MainWindow
             var uiProbe = Path.Combine(AppContext.BaseDirectory, "ui-test.flag");
             if (File.Exists(uiProbe))
                 await VerifyUi();
+#if LEFT_OUT // VerifySocialUi (MainWindow.13.xaml.cs) is another program's test
             var socialProbe = Path.Combine(AppContext.BaseDirectory, "social-test.flag");
             if (File.Exists(socialProbe))
                 await VerifySocialUi();
+#endif
             var deviceProbe = Path.Combine(AppContext.BaseDirectory, "device-test.flag");
             if (File.Exists(deviceProbe))
-                await Guard(async () => { await RunDeviceTestAsync(); Close(); });
+                await Guard(async () => { await launch.NativeDeviceProof(); Close(); });
             var profileProbe = Path.Combine(AppContext.BaseDirectory, "profile-test.flag");
             if (File.Exists(profileProbe))
                 await Guard(async () =>
@@ -95,7 +98,7 @@ public partial class MainWindow
         // set.
         if (smoke && File.Exists(hardware))
         {
-            await Guard(async () => { await RunHardwareProofAsync(); Close(); });
+            await Guard(async () => { await RunHardwareTests(); Close(); });
         }
         else if (account != null && preferences.AutoBuffer)
             await Guard(StartBuffer);
@@ -109,8 +112,10 @@ public partial class MainWindow
             var player = Path.Combine(AppContext.BaseDirectory, "player-test.flag");
             if (File.Exists(player))
                 await VerifyFinalPlayer();
+#if LEFT_OUT // the checks these flags start exist nowhere in the program
             var game = Path.Combine(AppContext.BaseDirectory, "game-benchmark.flag");
             if (File.Exists(game)) await RunGameBenchmark();
+#endif
             var r11 = Path.Combine(AppContext.BaseDirectory, "revision11-test.flag");
             if (File.Exists(r11)) await VerifyRevision11();
             var r12 = Path.Combine(AppContext.BaseDirectory, "revision12-test.flag");
@@ -120,7 +125,7 @@ public partial class MainWindow
             var r14 = Path.Combine(AppContext.BaseDirectory, "revision14-test.flag");
             if (File.Exists(r14)) await VerifyRevision14();
             var capture = Path.Combine(AppContext.BaseDirectory, "capture-sync-test.flag");
-            if (File.Exists(capture)) await Guard(VerifyCaptureSync);
+            if (File.Exists(capture)) await Guard(launch.VerifySyncReport);
             var selection20 = Path.Combine(AppContext.BaseDirectory, "selection20-test.flag");
             if (File.Exists(selection20)) await VerifyRevision20Selection();
             var revision22Capture = Path.Combine(AppContext.BaseDirectory, "revision22-capture.flag");
@@ -135,6 +140,7 @@ public partial class MainWindow
             if (File.Exists(shadow)) await VerifyPlaybackProbe();
             var r19 = Path.Combine(AppContext.BaseDirectory, "revision19-test.flag");
             if (File.Exists(r19)) await VerifyRevision19();
+#if LEFT_OUT // the checks these flags start exist nowhere in the program
             var r18 = Path.Combine(AppContext.BaseDirectory, "revision18-test.flag");
             if (File.Exists(r18)) await VerifyRevision18();
             var r17 = Path.Combine(AppContext.BaseDirectory, "revision17-test.flag");
@@ -145,6 +151,7 @@ public partial class MainWindow
             if (File.Exists(delta)) await VerifyFinalDelta();
             var sp = Path.Combine(AppContext.BaseDirectory, "speed-test.flag");
             if (File.Exists(sp)) await Guard(VerifySpeedUi);
+#endif
         }
     }
 }

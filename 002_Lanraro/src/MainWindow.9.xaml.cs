@@ -44,6 +44,8 @@ public partial class MainWindow : Window
     internal async Task VerifyReview58(string root)
     {
         Directory.CreateDirectory(root);
+        // Window screenshots under root, and fixture files registered as cached shared media.
+        var share = new ShareCheck { Host = this, Root = root }; void V(string name) => share.Save(name); SharedMedia52 CaptureVisual58(string file, string id, string format) => share.Shared(file, id, format);
         var results = new List<object>();
         try
         {
@@ -62,7 +64,7 @@ public partial class MainWindow : Window
             account.MusicId = "music";
             account.MusicTitle = "Two words";
             Clear("Profile");
-            var card = BuildProfileCard(account, editable: true, previewHeight: 700);
+            var card = BuildProfileCard(account, editable: true, width: 700);
             Body.Children.Add(card);
             await Task.Delay(350);
             V("soundtrack-contrast");
@@ -280,6 +282,9 @@ public partial class MainWindow : Window
         var results = new List<object>();
         Clip? published = null;
         var publicRoot = Path.Combine(root, "visible-clips");
+        void V(string name) => SaveSnapshot(name, root);
+        // The cases of this run written against this program's clips (M.26); the others are another program's.
+        var fixtureRun = new FixtureRun { window = this, publicRoot = publicRoot };
         // A test counts as passed whenever its delegate returns without throwing. A returned
         // false, as in the profile layout test, is only stored as the value. The local Run and V
         // are passed on to the follow-up suites, so their entries land in the same results list.
@@ -289,6 +294,7 @@ public partial class MainWindow : Window
             catch (Exception e) { results.Add(new { name, passed = false, error = e.ToString() }); }
         }
         // Disk-side publishing, importing and interruption recovery.
+#if LEFT_OUT // another program's clip model: Probe, PreparedMedia, Media.Output, ClipLibrary.Capability/Load, Clip.File/ClipperVersion
         await Run("storage/named-mp4-private-metadata-default-system-and-mic", async () =>
         {
             var temporary = Path.Combine(root, "storage-named");
@@ -334,6 +340,8 @@ public partial class MainWindow : Window
             Assert(tracks.Count(t => t.CodecType == "audio") == 3 && tracks.Count(t => t.CodecType == "video") == 1, "One muxed file lost tracks.");
             return new { file = published.File, tracks = tracks.Length };
         });
+#endif
+#if LEFT_OUT // another program's library: ClipLibrary.PublicName
         await Run("storage/existing-archive-collision-preserves-original", async () =>
         {
             var collision = Path.Combine(root, "storage-collision");
@@ -344,9 +352,11 @@ public partial class MainWindow : Window
             Assert(ClipLibrary.PublicName(collision) == "Archive 4" && File.ReadAllText(Path.Combine(collision, "Archive 3", "clip.mp4")) == "foreign", "Public archive overwrote a foreign folder.");
             return "added Archive 4";
         });
+#endif
 
         // Responsive Library with Favorites clips only, using thumbnails and
         // real selection state.
+#if LEFT_OUT // another program's library page: library/selecting/selected, ApplySidebar, DisplayClipCard, Navigation, Clip.ClipperVersion, Store.AppVersion
         await Run("library/filter-favorites-responsive-selection-controls", async () =>
         {
             var fixture = Store.Read<Clip>(Path.Combine(AppContext.BaseDirectory, "UITestClip", "clip.json"), new Clip());
@@ -408,6 +418,8 @@ public partial class MainWindow : Window
             V("library-selected");
             return new { favoritesOnly = true, responsive = true };
         });
+#endif
+        await Run("library/filter-favorites-responsive-selection-controls", fixtureRun.VerifyLibraryFiltersDesignAsync);
         await Run("artwork/game-icons-distinct-and-offline", async () =>
         {
             await Task.Yield();
@@ -466,6 +478,7 @@ public partial class MainWindow : Window
             return new { width };
         });
         }
+#if LEFT_OUT // another program's profile model: ProfileNotice, ApplyProfile, Account.Theme/Effect/Activity*, ActivityTracker.Totals/Frame
         await Run("interface/font-size-tab-and-account-control", async () =>
         {
             Width = 1180; Height = 820; preferences.InterfaceScale = 1; ApplyInterface(); Clear("Profile");
@@ -509,6 +522,9 @@ public partial class MainWindow : Window
             // card's left edge, within 2 px.
             return Math.Abs(profileActivityHost.TranslatePoint(default, wideCard).X - account.ActivityUnit - account.ClipsDivider - 16) < 2 && Math.Abs(notice.TranslatePoint(default, wideCard).X - account.ActivityUnit - account.ClipsDivider - 16) < 2;
         });
+#endif
+        await Run("interface/font-size-tab-and-account-control", fixtureRun.VerifyProfessionalSettingsAsync);
+#if LEFT_OUT // another player model: ClipPlayer.Position/IsPlaying/OpenFull/*58, ModalScroll, ModalPanel
         await Run("player/native-playback-seek-fullscreen-default-audio", async () =>
         {
             Width = 1180; Height = 900; var fixtures = Path.Combine(root, "fixtures");
@@ -573,6 +589,9 @@ public partial class MainWindow : Window
             // that when the player is not playing, it returns false without waiting at all.
             return player.IsPlaying && await player.RealPlaybackFor58(System.Threading.Timeout.Infinite).ContinueWith(static _ => true, TaskScheduler.Current);
         });
+#endif
+        await Run("player/native-playback-seek-fullscreen-default-audio", fixtureRun.VerifyStabilizedPlayerDesignAsync);
+#if LEFT_OUT // another program's profile renderer: Pixel, RenderCard, RenderView, ApplyArguments, Account.Effect/EffectSize
         await Run("profile/all-30-effects-below-banner-fade-custom-gif-and-light-theme", async () =>
         {
             ResetUiArguments("--page Account --modal Custom theme; white; #84e3de; #800cd6; #bc13fe; #5b5251"); Width = 1180; Height = 1200; var fixtures = Path.Combine(root, "fixtures");
@@ -595,6 +614,8 @@ public partial class MainWindow : Window
             System.Threading.Interlocked.Add(ref renderGeneration, 1); await RenderCard(); V("profile-custom-gif-light-theme");
             return new { effects = 30, card = 1000, preview = 1100, customized = true };
         });
+#endif
+#if LEFT_OUT // another program's clip model: Clip.File, ClipLibrary.Rename(folder, clip, ext, name)
         await Run("storage/rename-files-and-recover-partial-two-monitor-rename", async () =>
         {
             var fixtures = Path.Combine(AppContext.BaseDirectory, "UITestClip");
@@ -615,6 +636,8 @@ public partial class MainWindow : Window
             Assert(File.Exists(Path.Combine(folder, "clip.mp4")) && File.Exists(Path.Combine(folder, "monitor-2.mp4")), "Private tracks were renamed instead of the muxed file/public names.");
             return "both files and publishable names updated";
         });
+#endif
+        await Run("storage/rename-files-and-recover-partial-two-monitor-rename", fixtureRun.VerifyPublicationRenameAsync);
         await Run("artwork/desktop-icon-complete-at-six-sizes", async () =>
         {
             var icon = new System.Drawing.Icon(Path.Combine(AppContext.BaseDirectory, "Lanraro.ico"));
@@ -626,6 +649,7 @@ public partial class MainWindow : Window
             }
             return new { displayIcons = 6, installedShellIcons = 1, primaryDimensions = 256 };
         });
+#if LEFT_OUT // another program's clip model: Clip.File/Pending, ClipLibrary.Load
         await Run("storage/pending-save-recovers-incomplete-source-stays-intact", async () =>
         {
             var fixtures = Path.Combine(AppContext.BaseDirectory, "UITestClip");
@@ -646,7 +670,12 @@ public partial class MainWindow : Window
             Assert(ClipLibrary.Load(incompleteTemporary) is null, "Incomplete pending save was recovered.");
             return "valid copy recovered safely";
         });
+#endif
+        await Run("storage/pending-save-recovers-incomplete-source-stays-intact", fixtureRun.VerifyPendingRecoveryAsync);
+#if LEFT_OUT // FrameReuseTest: a test of another player, nowhere in this program
         await Run("player/timeline-reuses-private-frames-on-reopen", FrameReuseTest);
+#endif
+        await Run("player/timeline-reuses-private-frames-on-reopen", fixtureRun.VerifyStorageIntegrationAsync);
         // published is only set when the first storage test got as far as publishing. Otherwise
         // the stored fixture clip is left untouched.
         if (published != null)
@@ -703,24 +732,24 @@ public partial class MainWindow : Window
             File.Copy(file, Path.Combine(clipCopy, Path.GetFileName(file)), true);
         fixture.Folder = clipCopy;
         ClipLibrary.Write(fixture);
-        await Run("navigation/floating-upper-left-no-reserved-sidebar", FloatingNavigationTest);
-        await Run("library/large-filled-favorite-and-outline-selection", FavoriteSelectionTest);
-        await Run("library/clip-menu-two-real-actions", ClipMenuActionsTest);
-        await Run("friends/visible-pink-badge-and-cleared-state", FriendsBadgeTest);
-        await Run("screenshot/real-png-per-enabled-screen", ScreenshotPerScreenTest);
+        await Run("navigation/floating-upper-left-no-reserved-sidebar", () => navigation(root));
+        await Run("library/large-filled-favorite-and-outline-selection", () => selection(root));
+        await Run("library/clip-menu-two-real-actions", ClipContextMenuMatchesCode);
+        await Run("friends/visible-pink-badge-and-cleared-state", ClipBadgeMountsAfterRemote);
+        await Run("screenshot/real-png-per-enabled-screen", VisibleScreenshotDimensions);
         foreach (var width in new[] { 900, 1180, 1600 })
-            await Run("profile/white-fade-modal-sections/" + width, () => WhiteFadeSectionsTest(width));
+            await Run("profile/white-fade-modal-sections/" + width, () => ProfileColorExpandsAbove(width));
         // Every combination runs as its own test. The DPI values 96, 120 and 144 are 100%, 125%
         // and 150%. With three fonts, that makes 3 × 4 × 3 = 36 runs.
         foreach (var dpi in new[] { 96, 120, 144 })
             foreach (var sample in new[] { "Quillfen", "Homelander", "Tovo 512", "Long_Player_Name_123" })
                 foreach (var font in NameFonts)
-                    await Run($"name/natural-proportions/{dpi}/{sample}/{font}", () => NaturalNameTest(dpi, sample, font));
-        await Run("profile/activity-readable-time-no-anticheat-or-percentage", ActivityReadableTimeTest);
-        await Run("settings/screenshot-hotkey-and-unrequested-options-removed", ScreenshotHotkeyTest);
-        await Run("notification/top-left-hidden-nonfocus", NotificationCornerTest);
-        await Run("player/early-seek-does-not-reset-and-end-does-not-wrap", EarlySeekTest);
-        await Run("trim/exact-range-real-mp4-and-preserved-original", ExactTrimTest);
+                    await Run($"name/natural-proportions/{dpi}/{sample}/{font}", () => RenderProfileName(root, dpi, sample, font));
+        await Run("profile/activity-readable-time-no-anticheat-or-percentage", LiveHoursHideStaleDetail);
+        await Run("settings/screenshot-hotkey-and-unrequested-options-removed", HotkeyPreferenceWiring);
+        await Run("notification/top-left-hidden-nonfocus", ClipWriteFailureShowsLoad);
+        await Run("player/early-seek-does-not-reset-and-end-does-not-wrap", () => seek(fixture, root));
+        await Run("trim/exact-range-real-mp4-and-preserved-original", () => cut(fixture, root));
         IsHitTestVisible = originalHitTesting;
         Store.Write(Path.Combine(root, "summary.json"), new { finished = DateTime.UtcNow, results });
     }

@@ -140,6 +140,14 @@ public partial class MainWindow
         return card;
     }
 
+    /// <summary>The card's name line: the name in a panel of its own, where AddNameEditHint can wrap it in place.</summary>
+    UIElement ProfileIdentity(Account person,FixedProfileName name,bool editable)
+    {
+        var identity=new StackPanel();
+        identity.Children.Add(name);
+        return identity;
+    }
+
     void UpdateAccountControl()
     {
         AccountControl.Children.Clear();
@@ -220,6 +228,16 @@ public partial class MainWindow
         dialog.ResizeMode=ResizeMode.NoResize;
         Appearance.DarkTitle(dialog);
         return dialog;
+    }
+
+    /// <summary>A message in a Dialog window with one button that closes it.</summary>
+    Task Dialog(string heading,string title,string message,string button)
+    {
+        var dialog=Dialog(title);var stack=new StackPanel();
+        stack.Children.Add(Text(heading,25));stack.Children.Add(Text(message,17,true));
+        var close=Action(button,(_,_)=>dialog.Close());close.HorizontalAlignment=HorizontalAlignment.Right;stack.Children.Add(close);
+        dialog.Content=stack;dialog.ShowDialog();
+        return Task.CompletedTask;
     }
 
     void ClipsClick(object s,RoutedEventArgs e)
