@@ -192,4 +192,9 @@ public partial class MainWindow
     /// Saves the window as name.png in the UI-test report folder.
     /// </summary>
     void Retest(string name) => SaveUiTestShot(root, name);
+    /// <summary>
+    /// Restyles the preview's card for the draft's colours in place: ReplaceProfileArt keeps the
+    /// running effect and only reapplies its appearance.
+    /// </summary>
+    void UpdateProfileColors(Grid preview, Account draft) { if (ProfilePreviewCard(preview) is { } card) ReplaceProfileArt(card, draft); }
 }

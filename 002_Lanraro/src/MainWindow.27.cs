@@ -26,7 +26,7 @@ public partial class MainWindow {
         var fonts=Descendants<Button>(ModalHost).Where(b=>NameFonts.Contains(b.ToolTip?.ToString()??""));
         if(fonts.Count()!=8 || fonts.Any(b=>b.Content is StackPanel)) throw new("Name fonts retain unrelated icons.");
         Shot($"profile-sections-{width}");
-        CloseProfileEditor(false);
+        CloseProfileEditor();
         return new { width, about=true, colors=2, fonts=8, plainFonts=true };
     }
     async Task<object> effects() {

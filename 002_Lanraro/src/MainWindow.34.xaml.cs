@@ -16,13 +16,13 @@ using static Lanraro.AvatarFrame;
 
 namespace Lanraro;
 public partial class MainWindow {
-    [StructLayout(LayoutKind.Sequential)]struct CursorInfo57{public int Size;public int Flags;public IntPtr Handle;public System.Drawing.Point Position;}
+    [StructLayout(LayoutKind.Sequential)]struct CursorInfo{public int Size;public int Flags;public IntPtr Handle;public System.Drawing.Point Position;}
     /// <summary>
     /// Checks the last 14 avatar and profile frames at scales 1 and 1.2, throws when one paints
     /// into profile content, and saves preview sheets, profile previews and editor images under
     /// root/frames.
     /// </summary>
-    async Task VerifyFrames46(string root,Action<FrameworkElement,string> render) {
+    async Task VerifyFrames(string root,Action<FrameworkElement,string> render) {
         // Indexes 11–24 and 19–32 below are the last 14 entries of these lists, so the lengths
         // must stay in step with them.
         efi(AvatarFrame.Names.Length==25&&ProfileFrame.Names.Length==33,"Frame choices missing");

@@ -37,9 +37,9 @@ public partial class MainWindow
 
         await Task.Delay(150);
         // Hash two renders 350 ms apart. Identical pixels mean no frame advanced.
-        byte[] before = SHA256.HashData(RenderedPixels(image));
+        byte[] before = SHA256.HashData(DisplayedPixels(image));
         await Task.Delay(350);
-        if (before.SequenceEqual(SHA256.HashData(RenderedPixels(image))) || image.Paused)
+        if (before.SequenceEqual(SHA256.HashData(DisplayedPixels(image))) || image.Paused)
             throw new Exception("GIF frames did not advance.");
 
         // Hiding the window must pause playback, and showing it again must resume it.
@@ -54,18 +54,5 @@ public partial class MainWindow
             throw new Exception("GIF did not resume.");
 
         return new { Frames = decoder.Frames.Count, Advanced = true, PausedWhenHidden = true, Resumed = true };
-    }
-
-    /// <summary>
-    /// The element as drawn now: Pbgra32 bytes of a 96 dpi render at its truncated actual size,
-    /// at least 1 × 1.
-    /// </summary>
-    static byte[] RenderedPixels(FrameworkElement element)
-    {
-        var bitmap = new RenderTargetBitmap(Math.Max(1, (int)element.ActualWidth), Math.Max(1, (int)element.ActualHeight), 96, 96, PixelFormats.Pbgra32);
-        bitmap.Render(element);
-        var pixels = new byte[bitmap.PixelWidth * bitmap.PixelHeight * 4];
-        bitmap.CopyPixels(pixels, bitmap.PixelWidth * 4, 0);
-        return pixels;
     }
 }

@@ -665,7 +665,7 @@ public partial class MainWindow {
             for (int i = 0; i < 120; i++) {
                 // GetCursorInfo requires the size field to hold the structure size before the
                 // call.
-                var info = new CursorInfo57 { Size = Marshal.SizeOf<CursorInfo57>() };
+                var info = new CursorInfo { Size = Marshal.SizeOf<CursorInfo>() };
                 if (GetCursorInfo(ref info)) {
                     samples++;
                     // Bit 1 of the flags is CURSOR_SHOWING; a clear bit means the cursor was

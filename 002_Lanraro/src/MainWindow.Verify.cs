@@ -27,7 +27,7 @@ public partial class MainWindow
 				preferences.InterfaceScale = 1.07625;
 				ApplyInterface();
 				foreach (var shortcut in new[] { "F8", "A", "D1", "Space", "OemPeriod" })
-					Check(Hotkeys.Parse(shortcut).modifiers == 0, "Single-key shortcut rejected.");
+					Check(Hotkeys.Parse(shortcut).Modifiers == 0, "Single-key shortcut rejected.");
 				Check(TryReplayDuration("30s", out var seconds) && seconds == 30 && TryReplayDuration("1.5m", out seconds)
 					&& seconds == 90, "Replay units do not parse.");
 				ShowSettings();
@@ -209,5 +209,5 @@ public partial class MainWindow
 	/// <summary>
 	/// A hash of the image's rendered pixels, so two reads differ only when the shown frame did.
 	/// </summary>
-	string VisibleFrame(AnimatedProfileImage image) => Convert.ToHexString(SHA256.HashData(RenderedPixels(image)));
+	string VisibleFrame(AnimatedProfileImage image) => Convert.ToHexString(SHA256.HashData(DisplayedPixels(image)));
 }

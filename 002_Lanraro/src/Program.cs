@@ -64,7 +64,7 @@ private async Task VerifyRevision19()
   profileDraft.EffectTint="#00FF00";ReplaceProfileArt(card,profileDraft);Expect(ReferenceEquals(originalSource,((Image)art.Child).Source)&&((Image)art.Child).Effect is GrainTint,"Manual tint reloaded source or did not apply.");
   profileDraft.EffectTint="";ReplaceProfileArt(card,profileDraft);Expect(((Image)art.Child).Effect==null,"Original colors did not restore.");Shot("effects-original-color");
   var preserved=profileDraft;preserved.DisplayName="Preserved draft";OpenProfileEditorHome(preserved);Descendants<Button>(ModalHost).First(b=>b.ToolTip?.ToString()=="Name").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-  Expect(profileDraft.DisplayName=="Preserved draft","Back arrow lost draft edits.");Expect(Descendants<Button>(ModalHost).Any(b=>b.ToolTip?.ToString()=="Back to edit profile"),"Editor back arrow absent.");CloseProfileEditor(false);
+  Expect(profileDraft.DisplayName=="Preserved draft","Back arrow lost draft edits.");Expect(Descendants<Button>(ModalHost).Any(b=>b.ToolTip?.ToString()=="Back to edit profile"),"Editor back arrow absent.");CloseProfileEditor();
   var fonts=StatusFonts.Concat(AvailableStatusFonts.Where(f=>!StatusFonts.Contains(f)).Take(8)).ToArray();Expect(fonts.Length>=16,"Installed font selector is incomplete.");
   Clear("Status verification");
   var slot=new Grid();Body.Children.Add(slot);
