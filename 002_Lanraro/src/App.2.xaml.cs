@@ -251,6 +251,7 @@ public partial class App : System.Windows.Application
             return;
         }
 
+#if LEFT_OUT // VerifyFeatures61 exists nowhere in the program and no code says what it checks
         if (e.Args.Length == 2 && e.Args[0] == "--features61-probe")
         {
             Store.Root = Path.Combine(AppContext.BaseDirectory, "Features61Data");
@@ -274,6 +275,7 @@ public partial class App : System.Windows.Application
             probe.Show();
             return;
         }
+#endif
 
         if (e.Args.Length == 2 && e.Args[0] == "--runtime49-probe")
         {
@@ -357,6 +359,7 @@ public partial class App : System.Windows.Application
             return;
         }
 
+#if LEFT_OUT // VerifyCapture59 exists nowhere in the program and no code says what it checks
         if (e.Args.Length == 2 && e.Args[0] == "--capture59-probe")
         {
             Store.Root = Path.Combine(AppContext.BaseDirectory, "Capture59Data");
@@ -378,7 +381,9 @@ public partial class App : System.Windows.Application
             probe.Show();
             return;
         }
+#endif
 
+#if LEFT_OUT // VerifyCapture55 exists nowhere in the program and no code says what it checks
         if (e.Args.Length == 2 && e.Args[0] == "--capture55-probe")
         {
             Store.Root = Path.Combine(AppContext.BaseDirectory, "Capture55Data");
@@ -400,6 +405,7 @@ public partial class App : System.Windows.Application
             probe.Show();
             return;
         }
+#endif
 
         // This probe only sets the root. It writes no settings and registers no user, so
         // MainWindow starts from whatever already exists in Linked55Data.
@@ -465,6 +471,7 @@ public partial class App : System.Windows.Application
             return;
         }
 
+#if LEFT_OUT // VerifyGif51 exists nowhere in the program; GifChecks may be its left-over closure, its steps are gone
         if (e.Args.Length == 2 && e.Args[0] == "--gif51-probe")
         {
             Store.Root = Path.Combine(AppContext.BaseDirectory, "Gif51Data");
@@ -485,6 +492,7 @@ public partial class App : System.Windows.Application
             probe.Show();
             return;
         }
+#endif
 
         if (e.Args.Length == 2 && e.Args[0] == "--screenshot50-probe")
         {
@@ -675,6 +683,7 @@ public partial class App : System.Windows.Application
             return;
         }
 
+#if LEFT_OUT // VerifyRelease29 exists nowhere in the program; SettingLookup/ReopenCheck may be its left-over closures, its steps are gone
         if (e.Args.Length == 2 && (e.Args[0] == "--settings29-probe" || e.Args[0] == "--settings29-reopen"))
         {
             Store.Root = Path.Combine(AppContext.BaseDirectory, "Settings29Data");
@@ -700,6 +709,7 @@ public partial class App : System.Windows.Application
             probe.Show();
             return;
         }
+#endif
 
         // Contains matches the switch at any position and with any argument count. This differs
         // from the probes above, which require exactly two arguments with the switch first.

@@ -28,7 +28,7 @@ void ShowUpdateToast44(string latest)=>socialPopup.Show(CaptureSignal.UpdateAvai
 /// remaining ones, and the report still gets an entry with the elapsed time.
 /// </summary>
 async Task VerifyUi(){var root=Path.Combine(AppContext.BaseDirectory,"UIReport");Directory.CreateDirectory(root);var results=new List<object>();async Task check(string id,Func<Task<object?>>body){var started=Stopwatch.StartNew();try{WriteLine(id+": start");var detail=await body();WriteLine(id+": end "+started.Elapsed);results.Add(new{name=id,passed=true,durationMs=started.Elapsed.TotalMilliseconds,error=(string?)null,detail});}catch(Exception error){WriteLine($"{id}: fail {error.GetType().FullName}: {error.Message}\n{error.StackTrace}");results.Add(new{name=id,passed=false,durationMs=started.Elapsed.TotalMilliseconds,error=error.GetType().FullName+": "+error.Message,detail=(object?)null});}};
-void shot(string name)=>_=Capture(this,Path.Combine(root,name+".png"));
+void shot(string name)=>new ScreenshotCapture{window=this,root=root}.Capture(this,name);
 await check("ui/sidebar-hover-open-leave-close",()=>VerifySidebarHover(root));
 await check("ui/first-account-persistent-session-backup-login",()=>VerifyFirstAccountSession(root));
 await check("ui/clips-clean-layout",()=>VerifyClipsLayout(root));

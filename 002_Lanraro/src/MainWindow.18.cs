@@ -204,11 +204,11 @@ namespace Lanraro {
                 ((BitmapEncoder)pngBitmapEncoder).Save((Stream)stream);
         }
 
-        private static byte[] RenderContentPixels(ref MainWindow.xn scope) {
+        private static byte[] RenderContentPixels(FrameworkElement content) {
             // No UpdateLayout here, so the size is whatever the last layout pass produced; a zero
             // size makes the constructor throw.
-            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)scope.content.ActualWidth, (int)scope.content.ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
-            renderTargetBitmap.Render((Visual)scope.content);
+            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)content.ActualWidth, (int)content.ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
+            renderTargetBitmap.Render((Visual)content);
             byte[] pixels = new byte[renderTargetBitmap.PixelWidth * renderTargetBitmap.PixelHeight * 4];
             renderTargetBitmap.CopyPixels((Array)pixels, renderTargetBitmap.PixelWidth * 4, 0);
             return pixels;

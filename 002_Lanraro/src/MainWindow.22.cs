@@ -120,10 +120,12 @@ public partial class MainWindow
             if (File.Exists(r11)) await VerifyRevision11();
             var r12 = Path.Combine(AppContext.BaseDirectory, "revision12-test.flag");
             if (File.Exists(r12)) await VerifyRevision12();
+#if LEFT_OUT // VerifyRevision13/14 exist nowhere in the program; which unwired suite each was is unknown
             var r13 = Path.Combine(AppContext.BaseDirectory, "revision13-test.flag");
             if (File.Exists(r13)) await VerifyRevision13();
             var r14 = Path.Combine(AppContext.BaseDirectory, "revision14-test.flag");
             if (File.Exists(r14)) await VerifyRevision14();
+#endif
             var capture = Path.Combine(AppContext.BaseDirectory, "capture-sync-test.flag");
             if (File.Exists(capture)) await Guard(launch.VerifySyncReport);
             var selection20 = Path.Combine(AppContext.BaseDirectory, "selection20-test.flag");

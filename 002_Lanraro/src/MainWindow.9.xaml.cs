@@ -773,14 +773,11 @@ public partial class MainWindow : Window
         fixture.PublicFiles = new();
         Directory.CreateDirectory(fixture.PublicRoot);
         preferences.ClipFolder = fixture.PublicRoot;
-        await Run("navigation/eye-under-titlebar-centered-expansion", EyeUnderTitlebarTest);
-        await Run("profile/activity-right-and-customization-inside-editor", ActivityRightTest);
-        await Run("profile/color-updates-preserve-gif-instance", GifInstanceTest);
-        await Run("account/clips-single-row-and-red-logout-popup", ClipsSingleRowTest);
-        await Run("player/playing-seeks-trim-range-and-compact-monitors", PlayingSeekTrimTest);
-        await Run("cut/automatic-library-save-preserves-all-tracks", AutomaticCutSaveTest);
-        await Run("selection/last-deselect-exits-mode", LastDeselectTest);
-        await Run("cut/save-button-auto-delete-original-after-commit", CutSaveDeleteTest);
+        // The first six tests are the local functions of Revision12Automation, which records them in revision-automation/results.json.
+        await Run("navigation-editor-logout-player-cut", async () => { await Revision12Automation(fixture.PublicRoot, ""); return Path.Combine(fixture.PublicRoot, "revision-automation", "results.json"); });
+        var clipTests = new ClipTests { window = this, fixture = fixture, root = root };
+        await Run("selection/last-deselect-exits-mode", clipTests.DeselectLastClip);
+        await Run("cut/save-button-auto-delete-original-after-commit", clipTests.SaveCutReplacesOriginal);
         // This sets hit testing back to true, not to the value it had before the run.
         IsHitTestVisible = true;
         Store.Write(Path.Combine(root, "summary.json"), new { finished = DateTime.UtcNow, results });

@@ -110,7 +110,7 @@ public partial class MainWindow : Window
     IReadOnlyList<Account>? websiteDemoFriends;
 
     [DllImport("user32.dll", EntryPoint = "GetCursorInfo")]
-    static extern bool GetCursorInfo(ref CursorInfo info);
+    static extern bool GetCursorInfo(ref CursorInfo57 info);
     [DllImport("user32.dll", EntryPoint = "GetCursorPos")]
     static extern bool GetCursorPos(out System.Drawing.Point point);
     [DllImport("user32.dll", EntryPoint = "SetCursorPos")]
@@ -197,7 +197,7 @@ public partial class MainWindow : Window
                                 && Math.Abs(motion.Y) < 0.001,
                             "Log out shake is absent or exceeds its gentle amplitude.");
                     }
-                    Snapshot(root, $"account-{action.ToolTip}-{(classic ? "Classic" : "NEW")}");
+                    Shot(root, $"account-{action.ToolTip}-{(classic ? "Classic" : "NEW")}");
                     // A point near the window's top-left corner moves the pointer off both actions
                     // so the hover can end.
                     var away = PointToScreen(new Point(30, 60));
