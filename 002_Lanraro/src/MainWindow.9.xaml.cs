@@ -773,11 +773,11 @@ public partial class MainWindow : Window
         fixture.PublicFiles = new();
         Directory.CreateDirectory(fixture.PublicRoot);
         preferences.ClipFolder = fixture.PublicRoot;
-        // The first six tests are the local functions of Revision12Automation, which records them in revision-automation/results.json.
-        await Run("navigation-editor-logout-player-cut", async () => { await Revision12Automation(fixture.PublicRoot, ""); return Path.Combine(fixture.PublicRoot, "revision-automation", "results.json"); });
-        var clipTests = new ClipTests { window = this, fixture = fixture, root = root };
-        await Run("selection/last-deselect-exits-mode", clipTests.DeselectLastClip);
-        await Run("cut/save-button-auto-delete-original-after-commit", clipTests.SaveCutReplacesOriginal);
+        // The first six tests are Revision12Automation's local functions; it records them in revision-automation/results.json.
+        await Run("revision12-automation", async () => { await Revision12Automation(fixture.PublicRoot, ""); return Path.Combine(fixture.PublicRoot, "revision-automation", "results.json"); });
+        var clipTests = new ClipTests { window = this, fixture = fixture, root = root }; Func<Task<object>> LastDeselectTest = clipTests.DeselectLastClip, CutSaveDeleteTest = clipTests.SaveCutReplacesOriginal;
+        await Run("selection/last-deselect-exits-mode", LastDeselectTest);
+        await Run("cut/save-button-auto-delete-original-after-commit", CutSaveDeleteTest);
         // This sets hit testing back to true, not to the value it had before the run.
         IsHitTestVisible = true;
         Store.Write(Path.Combine(root, "summary.json"), new { finished = DateTime.UtcNow, results });
