@@ -41,7 +41,7 @@ public partial class MainWindow : Window
             Width = 1600; Height = 1000; preferences.InterfaceScale = 1.07625; ApplyInterface();
             await VerifySmallFixes39(render);
             await VerifyProfileFrameScale44(render);
-            await VerifyFrames46(root, render);
+            await VerifyFrames(root, render);
             await VerifyFeatures44(root);
             var fixture = Path.Combine(root, "fixture"); Directory.CreateDirectory(fixture);
             // Two six-second 1920×1080 test videos at 60 fps, each encoded with NVENC. Each run

@@ -110,7 +110,7 @@ public partial class MainWindow : Window
     IReadOnlyList<Account>? websiteDemoFriends;
 
     [DllImport("user32.dll", EntryPoint = "GetCursorInfo")]
-    static extern bool GetCursorInfo(ref CursorInfo57 info);
+    static extern bool GetCursorInfo(ref CursorInfo info);
     [DllImport("user32.dll", EntryPoint = "GetCursorPos")]
     static extern bool GetCursorPos(out System.Drawing.Point point);
     [DllImport("user32.dll", EntryPoint = "SetCursorPos")]
