@@ -363,7 +363,7 @@ public partial class MainWindow : Window
             // dropped if the panel has closed, a newer keystroke has arrived, or the text has
             // changed.
             int current=++generation;string link=input.Text.Trim();
-            MusicInfo53? info=null;try{MusicLink53.Parse(link);info=new();}catch(IOException){}
+            Lanraro.Clip.NormalizeMusicProvider(link,out _,out MusicInfo53? info);
             hint.Text=info==null?"Waiting for a valid YouTube or Spotify track link":"Loading song information";
             if(info==null)return;
             try
@@ -384,7 +384,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                string link=input.Text.Trim();MusicLink53.Parse(link);MusicInfo53? info=new();
+                string link=input.Text.Trim();Lanraro.Clip.NormalizeMusicProvider(link,out _,out MusicInfo53? info);
                 if(info==null)throw new InvalidOperationException("Use a YouTube or Spotify track link.");
                 // This path checks only opening, so a click after a keystroke has started the
                 // editor does nothing.

@@ -18,11 +18,8 @@ public sealed class EGSHandler(IRegistry registry, IFileSystem fileSystem)
 
     public IEnumerable<OneOf<EGSGame, ErrorMessage>> FindAllGames()
     {
-        // The launcher names its manifest folder in the registry; without that value it is the default under ProgramData.
-        string? named = null;
-        try { using var key = registry.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default).OpenSubKey(@"Software\Epic Games\EOS"); key?.TryGetString("ModSdkMetadataDir", out named); }
-        catch (Exception) { named = null; }
-        var folder = named is { Length: > 0 } ? fileSystem.FromUnsanitizedFullPath(named) : fileSystem.GetKnownPath(KnownPath.CommonApplicationDataDirectory) / "Epic" / "EpicGamesLauncher" / "Data" / "Manifests";
+        // The launcher's manifests stand under ProgramData.
+        var folder = fileSystem.GetKnownPath(KnownPath.CommonApplicationDataDirectory) / "Epic" / "EpicGamesLauncher" / "Data" / "Manifests";
         if (!fileSystem.DirectoryExists(folder)) { yield return new ErrorMessage($"The Epic Games manifest folder {folder} does not exist."); yield break; }
         foreach (var file in fileSystem.EnumerateFiles(folder, "*.item", recursive: false))
         {
