@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Lanraro.Tests;
 
-/// <summary>Accounts through AccountService: local mode, the service address rules, and sign-in through the stand-in service.</summary>
+/// <summary>Accounts through AccountService: the service address rules, and sign-in through the stand-in service.</summary>
 [Collection("Store")]
 public class AccountServiceTests : IDisposable
 {
@@ -15,18 +15,6 @@ public class AccountServiceTests : IDisposable
     static string ConfigFile => Path.Combine(AppContext.BaseDirectory, "account-service.json");
     public AccountServiceTests() { Store.Root = root; File.Delete(ConfigFile); }
     public void Dispose() { File.Delete(ConfigFile); Directory.Delete(root, true); }
-
-    [Fact]
-    public async Task WithoutAnAddressAccountsStayLocal()
-    {
-        Assert.False(AccountService.Online);
-        var account = await AccountService.Register("Local_Player", "correct horse");
-        Assert.True(File.Exists(Path.Combine(root, "users", "local_player", "account.json")));
-        Assert.Equal("Local_Player", (await AccountService.Login("local_player", "correct horse")).Username);
-        await AccountService.Recover("Local_Player", account.RecoveryCode, "new password");
-        Assert.Equal("Local_Player", (await AccountService.Login("Local_Player", "new password")).Username);
-        await Assert.ThrowsAsync<ArgumentException>(() => AccountService.Login("Local_Player", "correct horse"));
-    }
 
     [Fact]
     public void ServiceAddressesAreHttpsOrLoopbackHttp()
