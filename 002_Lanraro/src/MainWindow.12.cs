@@ -58,6 +58,7 @@ public partial class MainWindow
 		// Cached friends are painted at once so the panel is filled before the first poll
 		// finishes.
 		if (own && ownFriendsCache is not null) view.RenderFriends(ownFriendsCache);
+		_ = view.LoadSocialAsync();
 		// Only OperationCanceledException ends this loop; any other failure waits 2 seconds and
 		// tries again. Each pass waits up to 25 seconds for new activity, reloads both caches,
 		// then repaints on the UI thread with the same signature string used for the first paint
