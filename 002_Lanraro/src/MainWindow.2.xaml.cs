@@ -503,7 +503,7 @@ public partial class MainWindow : Window
                 case "Colors":
                     Choices( NameFonts, i => NameFonts[ i ] == draft.NameFont, i => draft.NameFont = NameFonts[ i ] );
                     Color( "Name color", draft.NameColor, hex => draft.NameColor = hex ); Color( "Profile color", draft.ProfileColor, hex => draft.ProfileColor = hex ); break;
-                case "Effects": Choices( Enumerable.Range( 0, 5 ).Select( i => i == ProfileEffect.None ? "No effect" : "Effect " + i ), i => draft.ProfileEffect == i, i => draft.ProfileEffect = i ); break;
+                case "Effects": Choices( ProfileArt.Names, i => draft.ProfileEffect == i, i => draft.ProfileEffect = i ); break;
                 case "Images":
                     host.Children.Add( Action( "Change avatar", ( _, _ ) => ChooseImage( false ) ) ); host.Children.Add( Action( "Change banner", ( _, _ ) => ChooseImage( true ) ) ); break;
                 case "Avatar frame": Choices( AvatarFrame.Names, i => draft.AvatarFrame == i, i => draft.AvatarFrame = i ); break;

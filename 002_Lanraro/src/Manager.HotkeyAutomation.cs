@@ -200,8 +200,10 @@ public partial class MainWindow
                 File.Delete(preview);
                 if(banner)account.Banner=path;
                 else account.Avatar=path;
+                foreach(var draft in new[]{profileDraft,profileEditorOriginal})if(draft!=null){draft.Avatar=account.Avatar;draft.Banner=account.Banner;}
                 SaveProfile();
                 ShowProfile();
+                refreshProfilePreview?.Invoke();
             }
             catch(Exception error){Notify(error.Message);}
         }
