@@ -350,6 +350,7 @@ public partial class MainWindow : Window
         };
         button.MouseLeave += (_, _) => { hoverGeneration++; videoPreview?.Dispose(); videoPreview = null; previewClock.Stop(); };
         button.Unloaded += new RoutedEventHandler((_, _) => { hoverGeneration++; videoPreview?.Dispose(); previewClock.Stop(); });
+        WireFavorite52(person, own, button, layer, image, previewClock);
         return button;
     }
 
@@ -393,6 +394,7 @@ public partial class MainWindow : Window
         panel.Children.Add(playHost);
         var modal = OpenPanel52(panel, "Favorite clips", 900, null, () => { previewPlayer?.Dispose(); previewPlayer = null; }, false);
         panelClosed52 = () => previewPlayer?.Dispose();
+        var tiles = new List<(Button Tile, WpfControls.Image Image)>();
         for (int index = 0; index < person.Showcase.Count; index++)
         {
             var id = person.Showcase[index];
@@ -434,6 +436,7 @@ public partial class MainWindow : Window
                 _ = play();
 #endif
             }); open.Content = card; open.Margin = new(8); open.Padding = new(9); clips.Children.Add(open);
+            tiles.Add((open, image));
             if (own)
             {
                 var remove = Action("Remove from Favorite clips", async (_, _) =>
@@ -506,6 +509,11 @@ public partial class MainWindow : Window
                 if (dialog.ShowDialog(this) == true) await UploadFavorite53(dialog.FileName);
             };
         }
+        // The tiles play in playHost, "Choose from Clips" opens the clip chooser, and Back leaves a
+        // playing clip for the grid.
+        var showcase = WireShowcase52(person, own, modal, clips, panel, playHost, panel.Children.OfType<Button>().FirstOrDefault(b => Equals(b.ToolTip, "Choose from Clips")) ?? new Button(), tiles);
+        panelClosed52 += showcase.Closed;
+        Descendants<Button>(modal).First(b => Equals(b.ToolTip, "Back")).Click += (_, _) => showcase.Back();
     }
 
     internal static async Task EncodeFavorite52(string input, string output)

@@ -99,6 +99,8 @@ public partial class MainWindow
             Notify(ClipLibrary.DisplayName(clip) + " added to Favorite clips");
             ModalHost.Children.Clear();
         }));
+        // Adding also shares the clip among the profile's favourite clips, then shows them.
+        ((Button)box.Children[^1]).Click += new ClipPreview { window = this, video = video, file = file }.OnUploadClick;
         OpenPanel52(box, ClipLibrary.DisplayName(clip) + " · " + track.Name, 800, back: () =>
         {
             closed = true;
