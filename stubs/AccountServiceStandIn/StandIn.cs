@@ -338,6 +338,8 @@ sealed class Data
                     else if (relation.State == "pending" && relation.From == user.Name) relations[pair] = relation with { State = "accepted" };
                     break;
                 case "friend/accept":
+                    // Accepting again, once the pair are friends, is answered as done.
+                    if (relation is { State: "accepted" }) break;
                     if (relation is not { State: "pending" } || relation.From != user.Name) return Error(404, "No friend request from that account.");
                     relations[pair] = relation with { State = "accepted" }; break;
                 case "friend/decline":
@@ -395,7 +397,7 @@ sealed class Data
     {
         if (bytes is null) return Error(413, "Shared media exceeds 25 MB.");
         string format = Format(bytes);
-        bool fits = kind switch { "chat" => format is "gif" or "png", "clip" => format == "mp4", "clip-thumbnail" => format == "png", _ => false };
+        bool fits = kind switch { "chat" => format is "gif" or "png", "clip" => format == "mp4", "clip-thumbnail" => format == "png", "music" => format == "m4a", _ => false };
         if (!fits) return Error(400, "This media type can't be shared here.");
         var media = new SharedMedia { Id = Guid.NewGuid().ToString("N"), Owner = me.Name, Kind = kind, Format = format, Hash = Hex(SHA256.HashData(bytes)), Bytes = bytes.Length };
         lock (this)
