@@ -37,7 +37,7 @@ namespace Lanraro {
         /// property is missing, its value is null or it is not a boxed long (a boxed int also
         /// yields -1).
         /// </summary>
-        internal static long een(object animator, string name) {
+        internal static long ReadInt64Property(object animator, string name) {
             var property = animator.GetType().GetProperty(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
             object raw = property?.GetValue(animator);
             return raw is long l ? l : -1L;
@@ -50,12 +50,12 @@ namespace Lanraro {
             return !Directory.Exists(Path.Combine(scope.media, user)) ? "" : ((IEnumerable<string>)((IEnumerable<string>)Directory.EnumerateFiles(Path.Combine(scope.media, user), prefix + "*")).OrderByDescending<string, DateTime>(new Func<string, DateTime>(File.GetLastWriteTimeUtc))).FirstOrDefault<string>() ?? "";
         }
 
-        internal static long eeq(object target, string name) {
+        internal static long ReadInt64Value(object target, string name) {
             object b = target.GetType().GetProperty(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(target);
             return b is long l ? l : -1L;
         }
 
-        internal static long Counter(object animator, string name) {
+        internal static long ReadAnimatorTicks(object animator, string name) {
             var property = animator.GetType().GetProperty(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
             object raw = property?.GetValue(animator);
             return raw is long l ? l : -1L;
@@ -141,10 +141,10 @@ namespace Lanraro {
         internal static void ExpectCropResult(bool ok, string message) { if (!ok) throw new System.IO.IOException(message); }
 
         /// <summary>
-        /// Same lookup as eeq, but the fallback is 0 instead of -1, so a missing
+        /// Same lookup as ReadInt64Value, but the fallback is 0 instead of -1, so a missing
         /// property here cannot be told apart from a real zero.
         /// </summary>
-        internal static long efj(object target, string name) {
+        internal static long ReadInt64OrZero(object target, string name) {
             object b = target.GetType().GetProperty(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(target);
             return b is long l ? l : 0L;
         }
@@ -155,7 +155,7 @@ namespace Lanraro {
 
         internal static void DoNothing() { }
 
-        internal static byte[] egn(AnimatedProfileImage image) {
+        internal static byte[] SampleThumbnailPixels(AnimatedProfileImage image) {
             if (!(image.Source is BitmapSource source))
                 return Array.Empty<byte>();
             // Scales each axis on its own to 32×32, ignoring aspect ratio: a 64×16 source uses
@@ -223,7 +223,7 @@ namespace Lanraro {
             return pixels;
         }
 
-        internal static byte[] DisplayedPixels(AnimatedProfileImage image) {
+        internal static byte[] SampleScaledPixels(AnimatedProfileImage image) {
             if (!(image.Source is BitmapSource source2))
                 return Array.Empty<byte>();
             var bitmap = new TransformedBitmap(source2, new ScaleTransform(32.0 / source2.PixelWidth, 32.0 / source2.PixelHeight));

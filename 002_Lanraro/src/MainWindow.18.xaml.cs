@@ -120,7 +120,7 @@ internal object FrameDelta((AnimatedProfileImage g,Animator animator)p,int i)
 {
 // Delta is the presented-frame count minus the snapshot in before[i]: 10 before and 25 now gives
 // 15. The name is empty when the source URI is null.
-return new{name=Path.GetFileName(AnimationBehavior.GetSourceUri(p.g)?.LocalPath??""),delta=MainWindow.efj(p.animator,"PresentedFrames63")-before[i]};
+return new{name=Path.GetFileName(AnimationBehavior.GetSourceUri(p.g)?.LocalPath??""),delta=MainWindow.ReadInt64OrZero(p.animator,"PresentedFrames63")-before[i]};
 }
 }
 private sealed class ProfileTextEditor {

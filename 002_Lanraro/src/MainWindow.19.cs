@@ -104,7 +104,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal (string Item1, object Item2) fql(AnimatedProfileImage g) => (Path.GetFileName(AnimationBehavior.GetSourceUri(g)?.LocalPath ?? "?"), AnimationBehavior.GetAnimator(g));
         internal bool fqm((string Item1, object Item2) p) => p.Item2 != null;
-        internal (long Item1, long Item2) fqn((string Item1, object Item2) p) => (een(p.Item2, "ComposedFrames63"), een(p.Item2, "PresentedFrames63"));
+        internal (long Item1, long Item2) fqn((string Item1, object Item2) p) => (ReadInt64Property(p.Item2, "ComposedFrames63"), ReadInt64Property(p.Item2, "PresentedFrames63"));
         internal (string, int) fqo(string f, int i) => (f, i);
         internal (int Item1, int Item2) fqp(SoftwareVideo v) => (v.PresentedFrames, v.NativeDroppedFrames);
         internal string fqq(string m) => m.Replace("Rocket League® ", "").Replace(".mp4", "");
@@ -124,7 +124,7 @@ public partial class MainWindow : Window
         internal bool fqx(AnimatedProfileImage g) => !g.Paused;
         internal (string, object) fqy(AnimatedProfileImage g) => (Path.GetFileName(AnimationBehavior.GetSourceUri(g)?.LocalPath ?? "?"), AnimationBehavior.GetAnimator(g));
         internal bool fqz((string, object) p) => p.Item2 != null;
-        internal (long, long, long) fra((string, object) p) => (eeq(p.Item2, "ComposedFrames63"), eeq(p.Item2, "PresentedFrames63"), eeq(p.Item2, "SkippedPresentations63"));
+        internal (long, long, long) fra((string, object) p) => (ReadInt64Value(p.Item2, "ComposedFrames63"), ReadInt64Value(p.Item2, "PresentedFrames63"), ReadInt64Value(p.Item2, "SkippedPresentations63"));
         internal bool frb(AnimatedProfileImage g) => !g.Paused;
         internal bool frc(UIElement e) => e.CacheMode is BitmapCache;
         /// <summary>
@@ -205,7 +205,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal (AnimatedProfileImage g, Animator? Item2) fue(AnimatedProfileImage g) => (g, AnimationBehavior.GetAnimator(g));
         internal bool fuf((AnimatedProfileImage g, Animator? animator) p) => p.animator != null;
-        internal long fug((AnimatedProfileImage g, Animator? animator) p) => efj(p.animator, "PresentedFrames63");
+        internal long fug((AnimatedProfileImage g, Animator? animator) p) => ReadInt64OrZero(p.animator, "PresentedFrames63");
         internal object? fuh(Button b) => b.ToolTip;
         internal bool fuz(Window w) => w.IsActive;
         /// <summary>
@@ -222,7 +222,7 @@ public partial class MainWindow : Window
         internal bool fvg(KeyValuePair<string, CheckBox> a) => !a.Value.IsChecked.GetValueOrDefault();
         internal string fvh(KeyValuePair<string, CheckBox> a) => a.Key;
         internal AudioDeviceSelection69.Choice fvi(KeyValuePair<string, (CheckBox Box, bool Input, bool Sonar)> a) => new(a.Key, a.Value.Input, a.Value.Sonar, a.Value.Box.IsChecked.GetValueOrDefault());
-        internal (AnimatedProfileImage I, byte[] Item2) fwb(AnimatedProfileImage i) => (i, egn(i));
+        internal (AnimatedProfileImage I, byte[] Item2) fwb(AnimatedProfileImage i) => (i, SampleThumbnailPixels(i));
         /// <summary>
         /// The element order is positional; consumers that deconstruct this tuple depend on it.
         /// </summary>

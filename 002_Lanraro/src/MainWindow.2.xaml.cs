@@ -39,8 +39,8 @@ public partial class MainWindow : Window
             };
             // A frozen effect can be shared by both arrows.
             glow.Freeze();
-            olderClip69 = ClipArrow69( true, glow );
-            newerClip69 = ClipArrow69( false, glow );
+            olderClip69 = ClipNavigationArrow69( true, glow );
+            newerClip69 = ClipNavigationArrow69( false, glow );
             ( (Grid) Content ).Children.Add( clipNavigationLayer69 );
             // LayoutUpdated fires on every layout pass anywhere in the window. That is why
             // AlignClipNavigation69 skips margin changes of half a pixel or less.

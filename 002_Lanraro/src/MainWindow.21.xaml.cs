@@ -44,9 +44,9 @@ public partial class MainWindow : Window
             // The baseline processor time is read from this same process object, and the final
             // reading comes after Refresh, so the difference covers only the measured run.
             using var process = Process.GetCurrentProcess();
-            // Each animated image is paired with its egn result taken before the run. The
+            // Each animated image is paired with its SampleThumbnailPixels result taken before the run. The
             // "changed" field compares that value with a second call made afterwards.
-            var anim = Descendants<AnimatedProfileImage>(gxx.Body).Select(i => (i, egn(i))).ToArray();
+            var anim = Descendants<AnimatedProfileImage>(gxx.Body).Select(i => (i, SampleThumbnailPixels(i))).ToArray();
             var cb = process.TotalProcessorTime.TotalSeconds;
             var watch = Stopwatch.StartNew();
             var intervals = new List<double>();
@@ -116,7 +116,7 @@ public partial class MainWindow : Window
                     loaded = i.IsLoaded,
                     visible = i.IsVisible,
                     paused = i.Paused,
-                    changed = anim.Any(a => a.i == i && !a.Item2.SequenceEqual(egn(i)))
+                    changed = anim.Any(a => a.i == i && !a.Item2.SequenceEqual(SampleThumbnailPixels(i)))
                 }).ToArray(),
                 motionProbeActive = MotionBudget61.ProbeActive,
                 fps = count / elapsed,

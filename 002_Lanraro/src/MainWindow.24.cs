@@ -114,7 +114,7 @@ public partial class MainWindow : Window
             catch (Exception ex)
             {
                 // The error is shown only while the host is still in Body, so a failure never
-                // writes onto a page that OpenOwnProfile1 replaced it.
+                // writes onto a page that has replaced it.
                 if (((Panel)owner.Body).Children.Contains((UIElement)host)) ((Panel)host).Children.Add((UIElement)owner.Text(ex.Message, 13, true));
             }
         }

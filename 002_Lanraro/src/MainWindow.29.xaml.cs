@@ -71,7 +71,7 @@ public partial class MainWindow : Window
 		using var output=File.Create(Path.Combine(AppContext.BaseDirectory,"UIReport",$"{name}.png")); encoder.Save(output);
 	}
 	Account NativeProfileAccount(string name) => new(){Username=name.ToLowerInvariant(),DisplayName=name,Avatar=account.Avatar,ProfileColor="#16101D",NameColor="#EEE7EA",AvatarFrame=5,StatusText="Ready to play",NameplateBackground="#211728",NameplateEffect=2};
-	Button ClipArrow69(bool right,Effect glow)
+	Button ClipNavigationArrow69(bool right,Effect glow)
 	{
 		const string dataRight="M2,2 L26,28 L2,54";
 		const string dataLeft="M26,2 L2,28 L26,54";

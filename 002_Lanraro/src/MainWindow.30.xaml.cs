@@ -267,7 +267,7 @@ public partial class MainWindow : Window {
 
 		internal string Describe((string x, object frame) p, int i) {
 			// Index i must match the order in which startCounts was recorded.
-			return $"{p.x[..Math.Min(12, p.x.Length)]}: composed {eeq(p.frame, "ComposedFrames63") - startCounts[i].composed} presented {eeq(p.frame, "PresentedFrames63") - startCounts[i].presented} skipped {eeq(p.frame, "SkippedPresentations63") - startCounts[i].skipped}";
+			return $"{p.x[..Math.Min(12, p.x.Length)]}: composed {ReadInt64Value(p.frame, "ComposedFrames63") - startCounts[i].composed} presented {ReadInt64Value(p.frame, "PresentedFrames63") - startCounts[i].presented} skipped {ReadInt64Value(p.frame, "SkippedPresentations63") - startCounts[i].skipped}";
 		}
 	}
 	private sealed class RenderGapRecorder {
@@ -315,7 +315,7 @@ public partial class MainWindow : Window {
 		internal string Describe((string x, object frame) p, int i) {
 			// Rates are counter deltas divided by secs; for example, 300 presented frames over 5 s
 			// prints 60.0/s.
-			return $"{where}{(load ? "+load" : "")} {p.x[..Math.Min(14, p.x.Length)]}: composed {(een(p.frame, "ComposedFrames63") - start[i].composed) / secs:0.0}/s shown {(een(p.frame, "PresentedFrames63") - start[i].presented) / secs:0.0}/s";
+			return $"{where}{(load ? "+load" : "")} {p.x[..Math.Min(14, p.x.Length)]}: composed {(ReadInt64Property(p.frame, "ComposedFrames63") - start[i].composed) / secs:0.0}/s shown {(ReadInt64Property(p.frame, "PresentedFrames63") - start[i].presented) / secs:0.0}/s";
 		}
 	}
 	private sealed class VideoRateReport {

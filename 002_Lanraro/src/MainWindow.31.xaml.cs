@@ -383,7 +383,7 @@ public partial class MainWindow : Window
                     // Only running images that have an animator are kept. The same filter decides
                     // which entries get start counts.
                     var gifs = Live70(this).Where(g => !g.Paused).Select(g => (Path.GetFileName(AnimationBehavior.GetSourceUri(g)?.LocalPath ?? "?"), (object)AnimationBehavior.GetAnimator(g))).Where(p => p.Item2 != null).ToList();
-                    var start = gifs.Select(p => (Composed: Counter(p.Item2, "ComposedFrames63"), Presented: Counter(p.Item2, "PresentedFrames63"))).ToList();
+                    var start = gifs.Select(p => (Composed: ReadAnimatorTicks(p.Item2, "ComposedFrames63"), Presented: ReadAnimatorTicks(p.Item2, "PresentedFrames63"))).ToList();
                     var timer = Stopwatch.StartNew();
                     var load = File.Exists(Path.Combine(app, "editor-perf-gifload.flag"));
                     // Under load, each pass busy-spins the UI thread for 25 ms and then yields 15
@@ -392,7 +392,7 @@ public partial class MainWindow : Window
                     var secs = timer.Elapsed.TotalSeconds;
                     // start[i] lines up with gifs by index. Rate is the counter delta over elapsed
                     // time, for example 180 frames in 6.0 s = 30.0 fps.
-                    lines.AddRange(gifs.Select((p, i) => $"  {where} {p.Item1}: decoder {(Counter(p.Item2, "ComposedFrames63") - start[i].Composed) / secs:0.0} fps, presented {(Counter(p.Item2, "PresentedFrames63") - start[i].Presented) / secs:0.0} fps"));
+                    lines.AddRange(gifs.Select((p, i) => $"  {where} {p.Item1}: decoder {(ReadAnimatorTicks(p.Item2, "ComposedFrames63") - start[i].Composed) / secs:0.0} fps, presented {(ReadAnimatorTicks(p.Item2, "PresentedFrames63") - start[i].Presented) / secs:0.0} fps"));
                 }
                 results.Add(new { kind = "gif-speed", lines });
                 Store.Write(path, new { time = DateTime.UtcNow, results }); return;
@@ -567,7 +567,7 @@ public partial class MainWindow : Window
                             var animator = AnimationBehavior.GetAnimator((Image)gif);
                             // A name counts once it has presented two frames. It is keyed by file
                             // name, so duplicate files keep only the earliest time.
-                            if (animator != null && Counter(animator, "PresentedFrames63") >= 2 && !first.ContainsKey(name))
+                            if (animator != null && ReadAnimatorTicks(animator, "PresentedFrames63") >= 2 && !first.ContainsKey(name))
                                 first[name] = open.Elapsed.TotalMilliseconds;
                         }
                         await Task.Delay(5);
@@ -616,7 +616,7 @@ public partial class MainWindow : Window
                 var counted = Live70(this).Where(g => !g.Paused).Select(g => (Path.GetFileName(AnimationBehavior.GetSourceUri(g)?.LocalPath ?? "?"), (object)AnimationBehavior.GetAnimator(g))).Where(p => p.Item2 != null).ToList();
                 // Start counts line up with counted by index, and rates.Line depends on that
                 // order.
-                rates.startCounts = counted.Select(p => (Composed: Counter(p.Item2, "ComposedFrames63"), Presented: Counter(p.Item2, "PresentedFrames63"), Skipped: Counter(p.Item2, "SkippedPresentations63"))).ToList();
+                rates.startCounts = counted.Select(p => (Composed: ReadAnimatorTicks(p.Item2, "ComposedFrames63"), Presented: ReadAnimatorTicks(p.Item2, "PresentedFrames63"), Skipped: ReadAnimatorTicks(p.Item2, "SkippedPresentations63"))).ToList();
                 var map = await Sample70(TimeSpan.FromSeconds(5));
                 var labels = counted.Select(rates.Describe).ToArray();
                 var leftEnabled = File.Exists(Path.Combine(app, "editor-perf-leftpanel.flag"))

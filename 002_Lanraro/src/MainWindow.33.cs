@@ -147,7 +147,7 @@ public partial class MainWindow : Window
                         .ToArray();
                     // Frame counts are read before the five-second sample and again afterwards.
                     // The difference is taken against this same animator order.
-                    frameProbe.before = animators.Select(p => efj(p.animator, "PresentedFrames63")).ToArray();
+                    frameProbe.before = animators.Select(p => ReadInt64OrZero(p.animator, "PresentedFrames63")).ToArray();
                     object sample = await Sample70(System.TimeSpan.FromSeconds(5.0));
                     var frames = animators.Select(frameProbe.FrameDelta).ToArray();
                     System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess();

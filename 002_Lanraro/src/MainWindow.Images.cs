@@ -37,9 +37,9 @@ public partial class MainWindow
 
         await Task.Delay(150);
         // Hash two renders 350 ms apart. Identical pixels mean no frame advanced.
-        byte[] before = SHA256.HashData(DisplayedPixels(image));
+        byte[] before = SHA256.HashData(SampleScaledPixels(image));
         await Task.Delay(350);
-        if (before.SequenceEqual(SHA256.HashData(DisplayedPixels(image))) || image.Paused)
+        if (before.SequenceEqual(SHA256.HashData(SampleScaledPixels(image))) || image.Paused)
             throw new Exception("GIF frames did not advance.");
 
         // Hiding the window must pause playback, and showing it again must resume it.

@@ -52,13 +52,13 @@ public partial class MainWindow
 
         internal async Task Advances(AnimatedProfileImage image)
         {
-            byte[] original = DisplayedPixels(image);
+            byte[] original = SampleScaledPixels(image);
             bool advanced = false;
             // Samples every 80 ms, at most MusicMotionFps70 times, and stops at the first change.
             for (int n = 0; n < MusicMotionFps70 && !advanced; n++)
             {
                 await Task.Delay(80);
-                advanced = !original.SequenceEqual(DisplayedPixels(image));
+                advanced = !original.SequenceEqual(SampleScaledPixels(image));
             }
             Check(advanced, "A visible GIF advances its displayed pixels.");
         }

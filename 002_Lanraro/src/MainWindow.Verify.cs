@@ -209,5 +209,5 @@ public partial class MainWindow
 	/// <summary>
 	/// A hash of the image's rendered pixels, so two reads differ only when the shown frame did.
 	/// </summary>
-	string VisibleFrame(AnimatedProfileImage image) => Convert.ToHexString(SHA256.HashData(DisplayedPixels(image)));
+	string VisibleFrame(AnimatedProfileImage image) => Convert.ToHexString(SHA256.HashData(SampleScaledPixels(image)));
 }
