@@ -32,7 +32,7 @@ namespace Lanraro;
 
 public partial class MainWindow : Window
 {
-    private async Task<object> ProfileColorExpandsAbove(int width)
+    private async Task<object> ProfileColorExpandsAbove(string root, int width)
     {
         Width = width;
         account.ProfileColor = "#FFFFFF";
@@ -56,7 +56,7 @@ public partial class MainWindow : Window
         OpenProfileEditor("Colors");
         await Task.Delay(70);
         if (Descendants<TextBlock>(ModalHost).Any(text => text.Text == "Name color" && text.IsVisible) || !Descendants<TextBlock>(ModalHost).Any(text => text.Text == "Profile color" && text.IsVisible)) throw new Exception("Profile color modal section mismatch.");
-        Shot("profile-colors-" + width);
+        Shot(root, "profile-colors-" + width);
         CloseProfileEditor(false);
         return new {Width = width, Remote = true, MaxWidth = 820, Profiles = true, Controls = true};
     }
@@ -88,7 +88,7 @@ public partial class MainWindow : Window
         return new {Native = true, Acknowledge = true, Note = "native visual state; service read acknowledgements tested separately"};
     }
 
-    private async Task<object> LiveHoursHideStaleDetail()
+    private async Task<object> LiveHoursHideStaleDetail(string root)
     {
         await Task.Yield();
         Clear("Profile");
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         // 3701 s is 1h 1m (the leftover 41 s are dropped) and 124 s is 2m; the "_EAC" entry and
         // any percentage must not be shown.
         if (Descendants<TextBlock>(panel).Any(text => text.Text.Contains('%') || text.Text.Contains("_EAC")) || !Descendants<TextBlock>(panel).Any(text => text.Text == "1h 1m") || !Descendants<TextBlock>(panel).Any(text => text.Text == "2m")) throw new Exception("Activity has stale helpers/percentages.");
-        Shot("activity");
+        Shot(root, "activity");
         return new {Format = true, NoHelper = true, NoPercent = true};
     }
 

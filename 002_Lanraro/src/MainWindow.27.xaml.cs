@@ -443,7 +443,7 @@ internal System.Threading.Tasks.Task<object> hqf()
     Task<object> VerifyCursorInkBurst(string root) => UiChecks(root).hps();
     Task<object> VerifyClipArrows(string root) => UiChecks(root).hpt();
     Task<object> VerifyEffectTint(string root, string label, int choice, string? custom, string tint) => SmokeBakedTint(choice, custom, tint, label);
-    Task<object> VerifyClipPageFits(string root, (double w, double h) size) => CaptureClipPageSync(size);
+    Task<object> VerifyClipPageFits(string root, (double w, double h) size) => CaptureClipPageSync(root, size);
     Task<object> VerifyStarCollision(string root) => UiChecks(root).hpu();
     Task<object> VerifyCutPieces(string root) => UiChecks(root).hpv();
     Task<object> VerifyCutCopySmall(string root) => UiChecks(root).hpw();

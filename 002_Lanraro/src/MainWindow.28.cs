@@ -24,7 +24,7 @@ async Task<object> RenderProfileName(string root,int dpi,string sample,string fo
     return new{dpi,sample,font,scaleX=matrix.M11,scaleY=matrix.M22,size=name.DesiredSize,ok=true};
 }
 
-async Task Revision12Automation(string publicRoot,string port){
+async Task Revision12Automation(string publicRoot,string port,Clip fixture){
     var root=Path.Combine(publicRoot,"revision-automation");Directory.CreateDirectory(root);
     var results=new List<object>();
     async Task Check(string id,Func<Task<object>> run){
@@ -118,9 +118,7 @@ async Task Revision12Automation(string publicRoot,string port){
     await Check("light-profile-gif-darkening",async()=>await Revision13LightProfile());
 #endif
     await Check("logout-press-in-confirmation",async()=>await Revision13Logout());
-#if LEFT_OUT
     await Check("player-transport-bounds",async()=>await Revision12Clip(fixture));
     await Check("deleteless-parallel-cut",async()=>await Revision13Cut(fixture));
-#endif
 }
 }

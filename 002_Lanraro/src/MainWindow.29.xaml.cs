@@ -25,7 +25,7 @@ namespace Lanraro;
 
 public partial class MainWindow : Window
 {
-	async Task<object> CaptureClipPageSync((double w, double h) size)
+	async Task<object> CaptureClipPageSync(string root, (double w, double h) size)
 	{
 		// The window state and scale are changed for the capture and restored in finally, even
 		// when a check throws.
@@ -44,7 +44,7 @@ public partial class MainWindow : Window
 			double titleRight = space.TranslatePoint(new Point(space.ActualWidth, 0), this).X, transportLeft = this.player.TransportPanel70.TranslatePoint(new Point(), this).X; if(titleRight > transportLeft - 4) throw new Exception($"Toolbar overlaps the play controls ({titleRight:0} > {transportLeft:0}).");
 			// This is the stage height, bottom minus top. For example, a 540 px stage in a 720 px
 			// viewport gives a ratio of 0.75.
-			double bottom=stage.TranslatePoint(new Point(0,stage.ActualHeight),this).Y-stage.TranslatePoint(new Point(),this).Y,ratio=bottom/ContentScroll.ActualHeight; SaveScreenshot($"clip-page-{size.w}");
+			double bottom=stage.TranslatePoint(new Point(0,stage.ActualHeight),this).Y-stage.TranslatePoint(new Point(),this).Y,ratio=bottom/ContentScroll.ActualHeight; SaveScreenshot(root, $"clip-page-{size.w}");
 			return new{StageHeight=Math.Round(bottom),ViewportHeight=Math.Round(ContentScroll.ActualHeight),Ratio=Math.Round(ratio,3),PlayerGap=Math.Round(ContentScroll.ActualHeight-playerBottom)};
 		} finally { ShowClips(0); preferences.InterfaceScale = previousScale; ApplyInterface(); WindowState = previousState; }
 	}
@@ -62,13 +62,13 @@ public partial class MainWindow : Window
 		// when the checks above pass.
 		return new{CardWidth=card.ActualWidth,CardHeight=card.ActualHeight,ArtHeight=art.ActualHeight,ArtOverlapsName=false,ArtTouchesRight=true,RightGap=card.ActualWidth-location.X-art.ActualWidth};
 	}
-	void SaveScreenshot(string name)
+	void SaveScreenshot(string root, string name)
 	{
 		// RenderTargetBitmap only supports Pbgra32. The size is truncated to whole pixels.
 		UpdateLayout(); var bitmap=new RenderTargetBitmap((int)ActualWidth,(int)ActualHeight,96,96,PixelFormats.Pbgra32); bitmap.Render(this);
 		var encoder=new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap));
-		// An existing screenshot with the same name is overwritten. These are VerifyUi's cases, which write to UIReport.
-		using var output=File.Create(Path.Combine(AppContext.BaseDirectory,"UIReport",$"{name}.png")); encoder.Save(output);
+		// An existing screenshot with the same name is overwritten.
+		using var output=File.Create(Path.Combine(root,$"{name}.png")); encoder.Save(output);
 	}
 	Account NativeProfileAccount(string name) => new(){Username=name.ToLowerInvariant(),DisplayName=name,Avatar=account.Avatar,ProfileColor="#16101D",NameColor="#EEE7EA",AvatarFrame=5,StatusText="Ready to play",NameplateBackground="#211728",NameplateEffect=2};
 	Button ClipNavigationArrow69(bool right,Effect glow)

@@ -283,8 +283,8 @@ public partial class MainWindow : Window
         Clip? published = null;
         var publicRoot = Path.Combine(root, "visible-clips");
         void V(string name) => SaveSnapshot(name, root);
-        // The cases of this run written against this program's clips (M.26); the others are another program's.
-        var fixtureRun = new FixtureRun { window = this, publicRoot = publicRoot };
+        // The published clip and the folders that the storage, library and player cases below share.
+        var fixtureRun = new FixtureRun { window = this, publicRoot = publicRoot, root = root };
         // A test counts as passed whenever its delegate returns without throwing. A returned
         // false, as in the profile layout test, is only stored as the value. The local Run and V
         // are passed on to the follow-up suites, so their entries land in the same results list.
@@ -341,6 +341,9 @@ public partial class MainWindow : Window
             return new { file = published.File, tracks = tracks.Length };
         });
 #endif
+        var storage = new StorageChecks { PublicRoot = publicRoot };
+        await Run("storage/named-mp4-private-metadata-default-system-and-mic", storage.Publish);
+        fixtureRun.published = published = storage.Published;
 #if LEFT_OUT // another program's library: ClipLibrary.PublicName
         await Run("storage/existing-archive-collision-preserves-original", async () =>
         {
@@ -738,14 +741,14 @@ public partial class MainWindow : Window
         await Run("friends/visible-pink-badge-and-cleared-state", ClipBadgeMountsAfterRemote);
         await Run("screenshot/real-png-per-enabled-screen", VisibleScreenshotDimensions);
         foreach (var width in new[] { 900, 1180, 1600 })
-            await Run("profile/white-fade-modal-sections/" + width, () => ProfileColorExpandsAbove(width));
+            await Run("profile/white-fade-modal-sections/" + width, () => ProfileColorExpandsAbove(root, width));
         // Every combination runs as its own test. The DPI values 96, 120 and 144 are 100%, 125%
         // and 150%. With three fonts, that makes 3 × 4 × 3 = 36 runs.
         foreach (var dpi in new[] { 96, 120, 144 })
             foreach (var sample in new[] { "Quillfen", "Homelander", "Tovo 512", "Long_Player_Name_123" })
                 foreach (var font in NameFonts)
                     await Run($"name/natural-proportions/{dpi}/{sample}/{font}", () => RenderProfileName(root, dpi, sample, font));
-        await Run("profile/activity-readable-time-no-anticheat-or-percentage", LiveHoursHideStaleDetail);
+        await Run("profile/activity-readable-time-no-anticheat-or-percentage", () => LiveHoursHideStaleDetail(root));
         await Run("settings/screenshot-hotkey-and-unrequested-options-removed", HotkeyPreferenceWiring);
         await Run("notification/top-left-hidden-nonfocus", ClipWriteFailureShowsLoad);
         await Run("player/early-seek-does-not-reset-and-end-does-not-wrap", () => seek(fixture, root));
@@ -773,8 +776,8 @@ public partial class MainWindow : Window
         fixture.PublicFiles = new();
         Directory.CreateDirectory(fixture.PublicRoot);
         preferences.ClipFolder = fixture.PublicRoot;
-        // The first six tests are Revision12Automation's local functions; it records them in revision-automation/results.json.
-        await Run("revision12-automation", async () => { await Revision12Automation(fixture.PublicRoot, ""); return Path.Combine(fixture.PublicRoot, "revision-automation", "results.json"); });
+        // Revision12Automation runs its own checks on this fixture and records them in revision-automation/results.json.
+        await Run("revision12-automation", async () => { await Revision12Automation(fixture.PublicRoot, "", fixture); return Path.Combine(fixture.PublicRoot, "revision-automation", "results.json"); });
         var clipTests = new ClipTests { window = this, fixture = fixture, root = root }; Func<Task<object>> LastDeselectTest = clipTests.DeselectLastClip, CutSaveDeleteTest = clipTests.SaveCutReplacesOriginal;
         await Run("selection/last-deselect-exits-mode", LastDeselectTest);
         await Run("cut/save-button-auto-delete-original-after-commit", CutSaveDeleteTest);
