@@ -42,7 +42,7 @@ async Task Revision12Automation(string publicRoot,string port,Clip fixture){
         var encoder=new PngBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(bitmap));
         using var output=File.Create(Path.Combine(root,name+".png"));encoder.Save(output);
     }
-#if LEFT_OUT
+#if LEFT_OUT // Media.ExistingFixture, appData and Program.CleanOwned exist nowhere in the program; VerifyRevision12 hands its fixture in
     // One fixture is shared by both the player check and the cut check.
     Clip fixture=Media.ExistingFixture(appData,publicRoot,p=>Program.CleanOwned(p,appData,publicRoot));
 #endif
@@ -63,7 +63,7 @@ async Task Revision12Automation(string publicRoot,string port,Clip fixture){
         Snap("editor-hub");ModalHost.Children.Clear();ModalHost.Visibility=Visibility.Collapsed;
         return new{hub=true,composer=true};
     }
-#if LEFT_OUT
+#if LEFT_OUT // ProfileEffectStyle exists nowhere in the program (Account.ProfileEffect is a number; ProfileEffect names only None)
     async Task<object> Revision13LightProfile(){
         account.ProfileColor="#151015";account.ProfileEffect=ProfileEffectStyle.Grain;
         OpenProfileEditor("Colors",null);await Task.Delay(200);
@@ -114,7 +114,7 @@ async Task Revision12Automation(string publicRoot,string port,Clip fixture){
     }
     await Check("navigation-account",async()=>await Revision13Navigation());
     await Check("editor-hub-composer",async()=>await Revision13Editor());
-#if LEFT_OUT
+#if LEFT_OUT // Revision13LightProfile stays out above: ProfileEffectStyle exists nowhere in the program
     await Check("light-profile-gif-darkening",async()=>await Revision13LightProfile());
 #endif
     await Check("logout-press-in-confirmation",async()=>await Revision13Logout());

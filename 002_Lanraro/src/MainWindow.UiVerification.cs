@@ -425,7 +425,6 @@ public partial class MainWindow {
                 return new { width, profile = true, settings = true, gallery = true };
             });
 
-#if LEFT_OUT
         await Case("current/account/logout-only", async () => {
             // Raising Click directly runs the logout handler without a mouse.
             logoutButton!.RaiseEvent(new(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
@@ -437,6 +436,7 @@ public partial class MainWindow {
             return new { login = false, settingsQuit = false, modalEmpty = true };
         });
 
+#if LEFT_OUT // another player model: ClipPlayer.Closed/Clip/Close
         await Case("current/gallery/selection-mode-click-does-not-open-player", async () => {
             // Real bound cards must not launch playback while selection mode is active.
             string selectable = Path.Combine(AppContext.BaseDirectory, "UITestClip");
@@ -473,7 +473,7 @@ public partial class MainWindow {
             return new { saves = 0, successes = 1, bottomLeft = true, focusStolen = false };
         });
 
-#if LEFT_OUT
+#if LEFT_OUT // another player and export model: ClipPlayer.SelectAudioTrack/AudioDiagnostics, Clip.AudioTrackCount, Recorder
         await Case("current/player/global-device-mix-across-clips",
             async () => {
                 await Task.Yield();
@@ -527,7 +527,7 @@ public partial class MainWindow {
         });
 
 #endif
-#if LEFT_OUT
+#if LEFT_OUT // another program's profile and settings model: SignTemplate, Account.Sign*/WhiteThreshold/ShowMask, Set, RebuildProfileTabs, Assigned, Preferences.RecordingMonitor, Store.Path, ClearLibraryAudioStateForTest
         foreach (var width in new[] { 900, 1180, 1600 }) {
             await Case("current/profile/HSV-draft-persists-tabs/" + width,
                 async () => {
@@ -622,8 +622,8 @@ public partial class MainWindow {
         });
 
 #endif
-        // The Lanraro forms of the HSV draft, device mix, settings persistence and hover preview
-        // cases run through SelfTestRun and ProfileColorCheck on the same fixture.
+        // The HSV draft, device mix, settings persistence and hover preview cases run through
+        // SelfTestRun and ProfileColorCheck on the same fixture.
         var run = new SelfTestRun { window = this, root = root, fixture = fixture };
         foreach (var width in new[] { 900, 1180, 1600 }) await Case("current/profile/HSV-draft-persists-tabs/" + width, new ProfileColorCheck { width = width, scope = run }.RunAsync);
         await Case("current/player/global-device-mix-across-clips", run.CheckTransport);

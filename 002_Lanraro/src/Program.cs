@@ -40,7 +40,7 @@ private async Task VerifyRevision19()
   for(int choice=1;choice<=30;choice++)
    for(int mode=0;mode<2;mode++)
     for(int variant=0;variant<4;variant++){
-#if LEFT_OUT
+#if LEFT_OUT // another program's effect model: Animate, Effects, EffectMode, EffectPack, ProfileArt.Art/Frames, ApplyProfileControls/ApplyBannerControls, Card, Bounds, FilmGrain, MotionBlurEffect; ProfileEffectCase is this program's
      int c=choice;int m=mode;int v=variant;await Check($"effect/{c}/mode-{m}/layout-{v}",async()=>{
       switch(v){case 1:await Animate(ModalHost,"MarginShrink");break;case 2:await Animate(ModalHost,"MarginGrow");break;case 3:await Animate(ModalHost,"OpacityPulse");break;}
       if(v==1)await Task.Delay(1450);
@@ -71,7 +71,7 @@ private async Task VerifyRevision19()
   context.fonts=fonts;context.slot=slot;
   for(int choice=0;choice<8;choice++)
    for(int font=0;font<16;font++){
-#if LEFT_OUT
+#if LEFT_OUT // another program's status model: StatusShape, Account.Snapped*/StatusPostId/StatusPublicUrl/StatusClicks/StatusClipUrl, ReplaceProfile, Bounds; StatusCase is this program's
     int s=choice;int f=font;await Check($"status/shape-{s}/font-{fonts[f]}",async()=>{
      account.StatusText=$"Verification {s}";account.StatusShape=(StatusShape)s;account.StatusFont=fonts[f];
      account.SnappedProfile=s%2==0;account.SnappedDisplayName=s%3==0;account.SnappedStatus=s%2==1;
@@ -90,7 +90,7 @@ private async Task VerifyRevision19()
     for(int zoomIndex=0;zoomIndex<16;zoomIndex++)
     {
      double zoom=1+zoomIndex*.173;
-#if LEFT_OUT
+#if LEFT_OUT // LoadFile and Crop exist nowhere in the program; CropZoomCase is this program's
      await Check($"crop/{ratio}/{Path.GetFileName(file)}/{zoom:0.000}",()=>{using var bitmap=LoadFile(file);Expect(bitmap!=null,"Board image failed to load.");var crop=Crop(bitmap,ratio,zoom);Expect(crop.Width>1&&crop.Height>1,"Image failed to crop.");return Task.FromResult<object?>(null);});
 #endif
      await Check($"crop/{ratio}/{Path.GetFileName(file)}/{zoom:0.000}",new CropZoomCase{zoom=zoom,fileCase=new CropFileCase{file=file,ratioCase=new CropRatioCase{ratio=ratio,context=context}}}.Run);
@@ -110,11 +110,11 @@ private async Task VerifyRevision19()
   double idleCpu=(p.TotalProcessorTime.TotalSeconds-cpuBefore)/idle.Elapsed.TotalSeconds/Environment.ProcessorCount*100;
   GC.Collect();long afterLibrary=GC.GetTotalMemory(true);
   Store.Write(Path.Combine(root,"performance.json"),new{Libraries=80,AverageMs=times.Average(),MaxMs=times.Max(),IdleCpuPercent=idleCpu,BeforeMb=beforeLibrary/1048576.0,AfterMb=afterLibrary/1048576.0,GifFrames=480,Preview=galleryPreview==null?0:1});
-#if LEFT_OUT
+#if LEFT_OUT // GoRouted, CanGoBack and Back exist nowhere in the program; NavigationCase is this program's
   for(int n=0;n<80;n++)await Check($"navigation/history-width-{n}",async()=>{int wide=n%2;GoRouted(wide==1?"Clips":"Home");await Task.Delay(3);Expect(CanGoBack,"Back was unavailable.");Back();await Task.Delay(3);Expect(page==(wide==1?"Clips":"Home"),"Back restored a different tab.");return null;});
 #endif
   for(int n=0;n<80;n++)await Check($"navigation/history-width-{n}",new NavigationCase{n=n,context=context}.Run);
-#if LEFT_OUT
+#if LEFT_OUT // another program's appearance model: Account.AccentColor/ProfileBackground/CustomBackground, ProfileBackground, Save; SettingsCase is this program's
   for(int n=0;n<80;n++)await Check($"persistence/appearance-settings-{n}",async()=>{var original=(account.AccentColor,account.ProfileBackground,account.CustomBackground,account.StatusFont,preferences.ClipFolder,preferences.AutoBuffer);
    string token=n.ToString();account.AccentColor=n%2==0?"Cyan":"Orange";account.ProfileBackground=n%3==0?ProfileBackground.Custom:ProfileBackground.Steam;account.CustomBackground=$"{{\"Pattern\":\"{(n%4==0?"Scales":"Halftone")}\",\"Colors\":[\"#FF{token.Substring(0,2)}9A7C\",\"#FF{token.Substring(1)}425C\",\"#FF30C7D8\"]}}";account.StatusFont=StatusFonts[n%StatusFonts.Length];preferences.ClipFolder=Path.Combine(root,$"clips-{n}");preferences.AutoBuffer=n%2==1;Save();
     account.AccentColor=original.AccentColor;account.ProfileBackground=original.ProfileBackground;account.CustomBackground=original.CustomBackground;account.StatusFont=original.StatusFont;preferences.ClipFolder=original.ClipFolder;preferences.AutoBuffer=original.AutoBuffer;Save();
@@ -125,7 +125,7 @@ private async Task VerifyRevision19()
 #endif
   for(int n=0;n<80;n++)await Check($"persistence/appearance-settings-{n}",new SettingsCase{n=n,context=context}.Run);
   await InstalledGames.Refresh();var games=InstalledGames.All;Expect(games.Count>0,"No installed games available for recognition suite.");
-#if LEFT_OUT
+#if LEFT_OUT // another program's game model: Clip.GameTitle/Windows, a window record (ExecutablePath, ProcessName, CommandLine), InstalledGames.Entry.Title; GameClassificationCase is this program's
   for(int n=0;n<80;n++)await Check($"gamefinder/identity-helper-{n}",async()=>{if(games.Count==0)return null;
    var game=games[n%games.Count];var clip=new Clip{Folder=Path.Combine(ClipFolder,"game-fixture-"+n),GameTitle=game.Title,Windows=[new Window{ExecutablePath=game.Title+" 2024.exe",ProcessName="Notes.exe",CommandLine="Notes.exe \"Virtual proposal.gamedb\""}]};
    bool inventoryName=System.Text.RegularExpressions.Regex.IsMatch(clip.Name,game.Title.Split(' ')[0],System.Text.RegularExpressions.RegexOptions.IgnoreCase)&&game.Title.Length>10;
@@ -137,7 +137,7 @@ private async Task VerifyRevision19()
   for(int fixture=0;fixture<4;fixture++){
    string file=fixture%2==0?video:Path.Combine(AppContext.BaseDirectory,"recorded-fixture.mp4");
    var fixtureClip=new Clip{Folder=root,Duration=fixture%2==0?7:12,Videos=[new("Monitor 1",file,0d)],Audio=[new("PC Audio",audio,0d){DefaultMix=true}]};if(fixture>=2)fixtureClip.Videos.Add(new("Monitor 2",video,0d));OpenClip(fixtureClip);await player!.WaitForFrames();
-#if LEFT_OUT
+#if LEFT_OUT // another player model: ClipPlayer.Position/Playing/PlaybackClock/SwitchAudio/PreviewStart/GroupCount; FinalCycleCase is this program's
    for(int choice=0;choice<50;choice++){int n=fixture*50+choice;await Check($"player/fixture-{fixture}/seek-play-pause-{choice}",async()=>{double duration=fixture%2==0?7:12;player!.Position=n%duration;player.Play();await Task.Delay(33);player.Pause();player.Position=(n*7)%duration;player.Playing=true;await Task.Delay(33);Expect(player.PlaybackClock!=null,"Virtual clock missing.");player.SwitchAudio(Math.Min(n%player.AudioTrackCount,Math.Max(0,player.GroupCount)));player.PreviewStart();player.PreviewStart();player.PreviewStop();player.PreviewStop();player.Playing=false;await Task.Delay(10);await Task.Yield();return null;});}
 #endif
    var fixtureCase=new FixtureCase{fixture=fixture,context=context};for(int choice=0;choice<50;choice++)await Check($"player/fixture-{fixture}/seek-play-pause-{choice}",new FinalCycleCase{n=fixture*50+choice,fixtureCase=fixtureCase}.Run);
@@ -146,7 +146,7 @@ private async Task VerifyRevision19()
   Store.Write(Path.Combine(root,"smooth-playback.json"),smooth);
   var captured=new List<Clip>();engine.Saved+=captured.Add;
   context.captured=captured;context.screenshots=Path.Combine(ClipFolder,"Screenshots");
-#if LEFT_OUT
+#if LEFT_OUT // another program's capture engine and player: Engine.Workers/Microphones/LoopbackDeviceId/SaveReplay, Capture.LooksBlank/GrabDesktop, ClipPlayer.Source/DropFrames/StartPcAudioOnly, VirtualClip, Anchor, PcAudioPlayer, AppPath, CardsOf, ExpectFile; VerificationRun and zq are this program's
   await Check("hardware/01-start-all-displays",async()=>{await engine.Start(preferences);Expect(engine.Running,"Capture did not start.");Expect(engine.Workers.Length==System.Windows.Forms.Screen.AllScreens.Length,"Workers do not cover every active display.");await Task.Delay(1);Shot("production-recording");return null;});
   await Check("hardware/02-capture-workers-live",async()=>{var stamp=Stopwatch.StartNew();while(stamp.Elapsed.TotalSeconds<2){Expect(engine.Workers.All(w=>w.IsAlive),"A display capture worker stopped with over 2 seconds remaining.");await Task.Delay(200);}return null;});
   await Check("hardware/03-audio-devices-live",()=>Task.Run<object?>(()=>{using var p=new MMDeviceEnumerator();Expect(p.EnumerateAudioEndPoints(DataFlow.Render,DeviceState.Active).Any(d=>d.ID==engine.LoopbackDeviceId),"The resolved loopback device is not active.");var m=engine.Microphones.Where(d=>d.Active).Select(d=>d.Device).FirstOrDefault();if(m!=null)Expect(p.EnumerateAudioEndPoints(DataFlow.Capture,DeviceState.Active).Any(d=>d.ID==m.Id),"An enabled microphone is not active.");return null;}));
@@ -182,7 +182,7 @@ private async Task VerifyRevision19()
    OpenClip(new Clip{Folder=clip.Folder,Duration=Math.Max(.6,clip.Duration),Videos=[clip.Videos.First()],Audio=[clip.Audio.First()]});player!.StartPcAudioOnly();await Task.Delay(500);player.Dispose();player=null;File.Copy(clip.Audio[0].File,sample,true);Shot("hardware-pc-audio");return null;});
   await Check("hardware/16-stop-cleans-workers",async()=>{await engine.Stop();Expect(!engine.Running&&engine.Workers.Length==0,"Stop left capture state running.");for(int minute=0;minute<preferences.BufferMinutes*2;minute++)Expect(IncrementalChunk(root,5,minute),"10-second chunking retained chunks older than the configured limit.");return null;});
 #endif
-  // The Lanraro hardware steps: VerificationRun (01/02/03/06/08/09/16) and zq (the rest).
+  // The hardware steps: VerificationRun (01/02/03/06/08/09/16) and zq (the rest).
   foreach(var(id,step)in new(string,Func<Task<object>>)[]{("01-start-all-displays",context.run.StartCapture),("02-capture-workers-live",context.run.CheckCaptureLive),("03-audio-devices-live",context.run.CheckAudioLive),("04-screenshot-all-monitors",context.CheckScreenshots),("05-screenshot-dimensions",context.CheckScreenshotSizes),("06-screenshots-in-clips",context.run.CheckScreenshots),("07-one-second-replay",context.CheckReplay),("08-start-recording",context.run.StartRecording),
    ("09-minimized-recording",context.run.CheckMinimizedRecording),("10-save-recording",context.CheckRecording),("11-five-second-replay",context.CheckSecondReplay),("12-decode-every-track",context.CheckDecode),("13-track-timeline-durations",context.CheckDurations),("14-export-audio-mix",context.CheckExport),("15-play-real-captured-audio",context.CheckRecordingPlayback),("16-stop-cleans-workers",context.run.StopCapture)})await Check("hardware/"+id,step);
   engine.Saved-=captured.Add;
