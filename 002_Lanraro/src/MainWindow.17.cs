@@ -264,7 +264,7 @@ public partial class MainWindow
             throw new IOException(error);
     }
 
-    // The probe files' other names for the same check.
+    // The same check under the names the probes call it by.
     internal static void Check(bool okay, string error) => Expect(okay, error);
     internal static void Need(bool okay, string error) => Expect(okay, error);
     internal static void Assert(bool okay, string error) => Expect(okay, error);

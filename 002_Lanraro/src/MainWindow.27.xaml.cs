@@ -390,7 +390,7 @@ internal System.Threading.Tasks.Task<object> hqf()
     return stateMachine.ozh.Task;
 }
         /// <summary>
-        /// The display class the stubs above hand to their state machines; each machine awaits one
+        /// The display class the methods above hand to their state machines; each machine awaits one
         /// check body (UiTestHost, Smoke* or UIHarness*) and completes with its result.
         /// </summary>
         UiTestHost Host => new() { window = hpk, root = root };

@@ -19,9 +19,9 @@ public class Clip
  /// <summary>The metadata folder, set again after every read.</summary>
  [JsonIgnore] public string Folder { get; set; } = "";
  /// <summary>Bytes of the clip's media files that exist on disk.</summary>
+ [JsonIgnore] public long Size => Videos.Concat(Audio).Select(t => Path.Combine(Folder, t.File)).Concat(PublicFiles).Distinct(StringComparer.OrdinalIgnoreCase).Where(File.Exists).Sum(f => new FileInfo(f).Length);
  /// <summary>Checks a soundtrack link: the provider it names and a song record to fill, or null when it is no YouTube or Spotify track.</summary>
  public static void NormalizeMusicProvider(string link, out string provider, out MusicInfo53? info) { try { provider = MusicLink53.Parse(link).Provider; info = new(); } catch (IOException) { provider = ""; info = null; } }
- [JsonIgnore] public long Size => Videos.Concat(Audio).Select(t => Path.Combine(Folder, t.File)).Concat(PublicFiles).Distinct(StringComparer.OrdinalIgnoreCase).Where(File.Exists).Sum(f => new FileInfo(f).Length);
 }
 
 /// <summary>A user's capture and interface settings, kept in users/&lt;user&gt;/settings.json.</summary>
