@@ -390,7 +390,7 @@ internal System.Threading.Tasks.Task<object> hqf()
     return stateMachine.ozh.Task;
 }
         /// <summary>
-        /// The display class the stubs above hand to their state machines; each machine awaits one
+        /// The display class the methods above hand to their state machines; each machine awaits one
         /// check body (UiTestHost, Smoke* or UIHarness*) and completes with its result.
         /// </summary>
         UiTestHost Host => new() { window = hpk, root = root };
@@ -443,7 +443,7 @@ internal System.Threading.Tasks.Task<object> hqf()
     Task<object> VerifyCursorInkBurst(string root) => UiChecks(root).hps();
     Task<object> VerifyClipArrows(string root) => UiChecks(root).hpt();
     Task<object> VerifyEffectTint(string root, string label, int choice, string? custom, string tint) => SmokeBakedTint(choice, custom, tint, label);
-    Task<object> VerifyClipPageFits(string root, (double w, double h) size) => CaptureClipPageSync(size);
+    Task<object> VerifyClipPageFits(string root, (double w, double h) size) => CaptureClipPageSync(root, size);
     Task<object> VerifyStarCollision(string root) => UiChecks(root).hpu();
     Task<object> VerifyCutPieces(string root) => UiChecks(root).hpv();
     Task<object> VerifyCutCopySmall(string root) => UiChecks(root).hpw();
