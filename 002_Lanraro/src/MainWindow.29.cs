@@ -109,7 +109,7 @@ public partial class MainWindow : Window
             if (window.engine.Recording) throw new InvalidOperationException("Stop recording before logging out.");
             if (window.engine.Running) await window.engine.Stop();
             window.player?.Dispose();
-            window.hotkeys?.Dispose();
+            window.hotkeys?.Suspend();
             window.activity?.Dispose();
             window.activity = null;
             window.profileSyncTimer.Stop();
