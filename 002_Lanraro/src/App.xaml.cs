@@ -81,7 +81,7 @@ public partial class MainWindow : Window
         }));
         recordButton = Action(engine.Recording ? "Stop recording" : "Record", async (_, _) =>
         {
-            if (engine.Recording) await engine.ToggleRecording();
+            if (engine.Recording) Record();
             else
             {
                 if (!await StartRecording()) return;
