@@ -230,7 +230,7 @@ public partial class MainWindow : Window
             var menu = ClipOptionsMenu62(FontFamily);
             menu.Opened += (_,_) => PromoteFront(card);
             var folder = new MenuItem { Header = "Open file location", Tag = MenuCommand.OpenClipFolder };
-            folder.Click += (_,_) => OpenWindowsPath(clip.Kind == "Screenshot" ? Path.GetDirectoryName(clip.Videos[0].File)! : clip.Folder);
+            folder.Click += (_,_) => OpenWindowsPath(clip.Kind == "Screenshot" ? Path.GetDirectoryName(clip.Videos[0].File)! : clip.PublicFiles.Count > 0 ? Path.GetDirectoryName(clip.PublicFiles[0])! : clip.Folder);
             menu.Items.Add(folder);
             // Screenshots are a separate media type and are not included in the video playlist.
             if (!clip.Kind.Contains("Screenshot", StringComparison.OrdinalIgnoreCase))
@@ -243,7 +243,7 @@ public partial class MainWindow : Window
             delete.Click += async (_,_) =>
             {
                 var what = clip.Kind == "Screenshot" ? "screenshot" : "clip";
-                if (!await Confirm($"Delete {what}?", $"This {what} will be moved to the Recycle Bin."))
+                if (!await Confirm($"Delete {what}?", $"This {what} will be deleted permanently."))
                 {
                     // Wait for the dispatcher to reach idle so PromoteFront runs after the work
                     // queued by the closed dialog.
