@@ -158,7 +158,7 @@ public partial class MainWindow : Window
         Grid cover = new() { Height = 177, Margin = new Thickness(0, 0, 0, 14), ClipToBounds = true };
         Image image = new() { Stretch = Stretch.UniformToFill };
         cover.Children.Add(image);
-        LibraryPosterCache.Load(path).ContinueWith(decoded => image.Source = decoded.Result, TaskScheduler.FromCurrentSynchronizationContext());
+        LibraryCover poster = new() { path = path, cover = cover, image = image }; _ = poster.LoadPoster();
         // At 90 degrees the gradient runs top to bottom, from clear to a faint dark wash along the
         // lower edge.
         Border shade = new() { Background = new LinearGradientBrush(Colors.Transparent, Color.FromArgb(25, 7, 4, 10), 90) };
@@ -175,8 +175,9 @@ public partial class MainWindow : Window
             Opacity = 0.7
         };
         cover.Children.Add(badge);
-        cover.MouseEnter += (_, _) => badge.Opacity = 1;
-        cover.MouseLeave += (_, _) => badge.Opacity = 0.7;
+        poster.badge = badge;
+        cover.MouseEnter += poster.OnMouseEnter;
+        cover.MouseLeave += poster.OnMouseLeave;
         return cover;
     }
 
