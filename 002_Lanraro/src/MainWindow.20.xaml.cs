@@ -17,6 +17,7 @@ public partial class MainWindow {
         refresh.IsEnabled = false;
         try {
             var feed = await AppUpdates.Check();
+            Latest = feed;
             SetUpdateAvailability61(feed);
             foreach (var release in feed.Releases)
                 release.IsLatest44 = release.Version == feed.Latest;

@@ -249,7 +249,7 @@ public partial class MainWindow : Window
         var install = Action("Install selected version", (_, _) => { });
         left.Children.Add(install);
         var refresh = Action("Check for updates", (_, _) => { });
-        refresh.Click += async (_, _) => await CheckUpdates(true);
+        refresh.Click += async (_, _) => await CheckForAppUpdates(refresh, versions, install, status);
         left.Children.Add(refresh);
         left.Children.Add(Action("Restore previous library", async (_, _) => await RestorePreviousData()));
         var busy = false;
@@ -284,6 +284,7 @@ public partial class MainWindow : Window
         versions.DisplayMemberPath = "DisplayVersion44";
         install.Click += async (_, _) => await OpenDownload(versions.SelectedItem is AppRelease release ? Latest?.Releases.FirstOrDefault(r => r.Version == release.Version) : null, progress);
         LoadReleases();
+        _ = CheckForAppUpdates(refresh, versions, install, status);
         return root;
 
         void LoadReleases()
@@ -298,14 +299,6 @@ public partial class MainWindow : Window
             // when it has entries.
             if (versions.SelectedItem == null && versions.Items.Count > 0) versions.SelectedIndex = 0;
         }
-    }
-
-    /// <summary>Fetches the feed for the Update tab; asked for, the tab is rebuilt with it.</summary>
-    async Task CheckUpdates(bool show)
-    {
-        try { Latest = await AppUpdates.Check(); SetUpdateAvailability61(Latest); }
-        catch (Exception ex) { Store.Log("Update check: " + ex.Message); if (show) Notify("Couldn't check updates. Try again."); return; }
-        if (show && page == "Settings") OpenSettingsSection("Update");
     }
 
     /// <summary>
