@@ -235,10 +235,10 @@ public partial class MainWindow {
 
     /// <summary>
     /// Keeps one live message poll (PollLiveMessages) running for the signed-in user, unless the
-    /// window closed or the service has no live route.
+    /// service has no live route. Closed cancels it.
     /// </summary>
     void EnsureLiveNotices53() {
-        if (socialClosed53 || socialLiveUnavailable54 || account == null || !SocialService.Connected(account.Username)) return;
+        if (socialLiveUnavailable54 || account == null || !SocialService.Connected(account.Username)) return;
         if (socialLiveUser53 == account.Username && socialLiveCancel53 != null) return;
         socialLiveCancel53?.Cancel();
         socialLiveUser53 = account.Username; socialLiveCancel53 = new System.Threading.CancellationTokenSource();
