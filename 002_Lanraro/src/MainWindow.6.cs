@@ -70,11 +70,21 @@ public partial class MainWindow : Window
         socialChangeProbe55 = null;
 
         List<(string kind, string path)> submitted = new();
+#if LEFT_OUT // SharedMedia52 carries no Width, Height or Audio in this program
+        // The probe stands in for the gallery. It records each upload and reports audio only for
+        // music sent with the "hide" mode option.
+#else
         // The probe stands in for the gallery and records each upload.
+#endif
         sharedUploadProbe55 = (kind, path, options) => { submitted.Add((kind, path));
             return Task.FromResult(new SharedMedia52
             {
-                Id = "verified-480p", Kind = kind, ThumbnailId = "verified-thumb" }); };
+                Id = "verified-480p", Kind = kind, ThumbnailId = "verified-thumb",
+#if LEFT_OUT // SharedMedia52 carries no Width, Height or Audio in this program
+                Width = 480, Height = 270, Audio = kind == "music" && options.Contains("\"mode\":\"hide\"") }); };
+#else
+            }); };
+#endif
         ChooseFavorite55();
         Stopwatch clock = Stopwatch.StartNew();
         // ChooseFavorite55 opens the picker without being awaited, so this polls for the first

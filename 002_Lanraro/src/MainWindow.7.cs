@@ -110,7 +110,11 @@ public partial class MainWindow : Window
             if(UpdateApplier.AbortApplication)Run(()=>UpdateApplier.Start());
 #endif
             Environment.Exit(0);};
+#if LEFT_OUT // UpdateIndicators and CheckLiveNotice61 are named nowhere else in the program (StatusTick is its status tick), and the "Account" page is the sharing smoke test's
+        timer.Tick += (_,_) => { UpdateIndicators(); if(page == "Account" && !testMode) CheckLiveNotice61(); };timer.Start();
+#else
         timer.Tick += StatusTick;timer.Start();
+#endif
         Closing += OnClosing;
         StateChanged += (_,_) => { if(WindowState == WindowState.Minimized && preferences != null && account != null && preferences.MinimizeToTray && tray != null) SendToTray(); };
         // Auto-buffer starts only when the window is minimized, the engine is idle and no clip
@@ -390,7 +394,11 @@ public partial class MainWindow : Window
                 // editor does nothing.
                 MusicInfo53 metadata=await this.MusicInfo53(link);if(opening)return;
                 opening=true;closed=true;ClosePanel52();await EditSong55(false,link);
+#if LEFT_OUT // Notices30 is named nowhere else in the program
+            }catch(Exception exception){Notify("Song link failed: "+Notices30.Clean(exception.Message));}
+#else
             }catch(Exception exception){Notify("Song link failed: "+exception.Message);}
+#endif
         }));
         OpenPanel52(content, "Choose song link", 600, null, new Action(() =>
         {
