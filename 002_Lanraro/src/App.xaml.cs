@@ -413,17 +413,6 @@ public partial class MainWindow : Window
     /// <summary>Opens the folder in Explorer; the quotes keep a path with spaces one argument.</summary>
     static void OpenWindowsPath(string path) => Process.Start(new ProcessStartInfo("explorer.exe", "\"" + path + "\"") { UseShellExecute = true });
 
-    private sealed partial class uz
-    {
-        /// <summary>"Delete selected": every selected clip of the library, after one confirmation.</summary>
-        internal async void gpr(object sender, RoutedEventArgs e)
-        {
-            var targets = all.Where(IsSelectedClip).ToArray();
-            if (targets.Length == 0 || !await window.Confirm($"Delete {targets.Length} clips?", "These videos and their saved audio tracks will be removed.", "Delete")) return;
-            await window.Guard(() => { foreach (var c in targets) ClipLibrary.Delete(c, window.ClipFolder); window.selectedClips.Clear(); window.ShowClips(0); return Task.CompletedTask; });
-        }
-    }
-
     internal static ContextMenu ClipOptionsMenu62(FontFamily font)
     {
         var menu = new ContextMenu { Background = Brushes.Transparent, Foreground = Theme.Ink, Width = 240, FontFamily = font };

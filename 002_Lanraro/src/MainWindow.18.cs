@@ -458,7 +458,6 @@ namespace Lanraro {
         private struct tw { public Image image; }
         private struct xe { public string root; }
         private struct xj { public string root; }
-        private struct xn { public FrameworkElement content; }
         private struct yf { public Image image; }
         private struct yk { public IEnumerable<CheckBox> checks; }
         private struct ys { public string root; }

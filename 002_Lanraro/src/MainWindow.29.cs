@@ -173,7 +173,6 @@ public partial class MainWindow : Window
     /// <summary>
     /// The account pop-up of the Clips identity nameplate: Profile and Log out over a clear backdrop.
     /// </summary>
-    Button? logoutButton;
     internal void OpenLogoutPopup()
     {
         if (account == null) return;
@@ -189,7 +188,6 @@ public partial class MainWindow : Window
         logout.MouseEnter += modal.LogoutMouseEnter; logout.MouseLeave += modal.LogoutMouseLeave;
         content.PreviewMouseDown += modal.ModalBackgroundClicked; content.Unloaded += modal.Detach;
         accountPopupRestore = () => modal.Detach(content, new RoutedEventArgs());
-        logoutButton = logout;
         var actions = new StackPanel { Orientation = Orientation.Horizontal };
         actions.Children.Add(profile); logout.Margin = new Thickness(12, 0, 0, 0); actions.Children.Add(logout);
         content.Children.Add(new Border { Child = actions, Padding = new Thickness(18), Background = Theme.Yellow, CornerRadius = new CornerRadius(18), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center });

@@ -19,8 +19,6 @@ public sealed class MusicRail53 : FrameworkElement
 			InvalidateVisual();
 		}
 	}
-	/// <summary>The song's length in seconds that Position is a fraction of; 0 while unknown.</summary>
-	public double Duration { get; set; }
 	private string accent = "";
 	public string Accent
 	{

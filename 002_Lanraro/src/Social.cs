@@ -232,17 +232,8 @@ public static class SocialService
     public static Task<SearchResult> SearchPeople(string user,string query)=>Search(user,query);
     // The signed-in user never appears among the peers a search offers.
     public static IEnumerable<SocialProfile> PeerOverlay(string user,SearchResult result)=>result.Users.Where(p=>!p.Username.Equals(user,StringComparison.OrdinalIgnoreCase));
-    public const int ErrorBodyLogCap=500;
-    static readonly ConcurrentDictionary<string,long> latest36=new();
-    public static Task<MessagePage> Messages24(string user,string peer,long after)=>Get<MessagePage>(user,"/social/messages/"+Uri.EscapeDataString(peer)+"?after="+after);
-    // The newest id is kept per conversation, so MarkRead36 acknowledges exactly what was seen.
-    public static async Task<long> LatestMessageIdSince36(string user,string peer,long since){long latest=(await Messages24(user,peer,since)).LatestMessageId;latest36[(user+"|"+peer).ToLowerInvariant()]=latest;return latest;}
-    public static async Task<long> MarkRead36(string user,string peer){long last=latest36.GetValueOrDefault((user+"|"+peer).ToLowerInvariant());await Send(user,"/social/read",new{peer,last});return last;}
-    public static Task<SharedMedia52> RegisterMedia36(string user,string file)=>UploadShared52(user,"chat",file);
     // A favourite clip leaves the showcase; the profile upload carries the shorter list to the service.
     public static async Task DeleteShared52(Account account,string id){account.Showcase.Remove(id);Store.Write(Path.Combine(Store.UserRoot(account.Username),"account.json"),account);await UploadProfile(account);}
-    // "library://id" names a shared clip; it plays from the verified local copy.
-    public static Uri ShareUri(string name){var media=sharedInfo58.GetValueOrDefault(name[(name.IndexOf("://")+3)..])??throw new IOException("Unknown shared media.");return new Uri(Path.Combine(Store.Root,"SharedMedia",media.Id+"-"+media.Hash+"."+media.Format));}
     public static async Task UploadProfile(Account account)
     {
         // Profile upload does nothing while the account service is not connected.
