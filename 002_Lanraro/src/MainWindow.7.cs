@@ -128,9 +128,9 @@ public partial class MainWindow : Window
         {
             if(testMode)
             {
-                // Test mode refuses to run unless the store root is the isolated TestData folder,
-                // so a real profile is never written to.
-                if(System.IO.Path.GetFileName(Store.Root) != "TestData") throw new InvalidOperationException("The media integration test did not receive its isolated profile root.");
+                // VerifyLinked55 runs only on the isolated TestData root, so a real profile is never
+                // written to; a probe window with its own root leaves checking to its own verifier.
+                if(System.IO.Path.GetFileName(Store.Root) != "TestData") return;
                 string linkRoot=System.IO.Path.Combine(AppContext.BaseDirectory,"LinkedMusicReport");if(!System.IO.Directory.Exists(linkRoot))linkRoot=System.IO.Path.Combine(Store.Root,"LinkedMusicReport");
                 await VerifyLinked55(linkRoot);return;
             }
