@@ -106,7 +106,7 @@ public partial class MainWindow : Window
             RegionOverlay.Hide();
 #endif
             _ = engine.DisposeAsync();hotkeys?.Dispose();player?.Dispose();socialLiveCancel53?.Cancel();sidebarCloseTimer.Stop();libraryMigrationTimer.Stop();atmosphereTimer.Stop();profileSyncTimer.Stop();updatePoll61.Stop();captureNotifications.Dispose();socialNoticeTimer.Stop();socialPopup.Dispose();recordingIndicator.Dispose();tray?.Dispose();
-#if LEFT_OUT
+#if LEFT_OUT // UpdateApplier exists nowhere in this program
             if(UpdateApplier.AbortApplication)Run(()=>UpdateApplier.Start());
 #endif
             Environment.Exit(0);};
@@ -199,7 +199,7 @@ public partial class MainWindow : Window
 #else
             if (account == null) { SetSidebarOpen(false);_ = CheckUpdateNotification(); return; }
 #endif
-#if LEFT_OUT
+#if LEFT_OUT // the rest of the sharing smoke test: UserDatabase, SocialSnapshot, SocialClip, MediaTransport, VoiceChat, Guid42 and UpdateItem61 exist nowhere in this program
             if (tray != null) tray.Text = "Lanraro · " + account;
             SetSidebarOpen(false);
             page = "Account";
@@ -412,7 +412,7 @@ public partial class MainWindow : Window
         panelClosed52 = ()=>
         {
             closed=true;
-#if LEFT_OUT
+#if LEFT_OUT // CardByKey72 and MusicCardQualifier72 exist nowhere in this program
             try{((LinkedAudio55)CardByKey72("MusicLink",MusicCardQualifier72()).Tag).Dispose();}catch{}
 #endif
         };

@@ -273,7 +273,7 @@ public partial class MainWindow : Window
             // result is discarded.
             if (versions.SelectedItem is AppRelease current && current.Version == selected.Version)
             {
-#if LEFT_OUT
+#if LEFT_OUT // AppRelease.Changes and AppUpdates.FetchChangelog exist nowhere in this program
                 // An empty changelog keeps whatever changes the release already had.
                 if (changes.Length > 0) selected.Changes = changes;
 #endif
