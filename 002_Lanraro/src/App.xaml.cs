@@ -81,7 +81,7 @@ public partial class MainWindow : Window
         }));
         recordButton = Action(engine.Recording ? "Stop recording" : "Record", async (_, _) =>
         {
-            if (engine.Recording) await engine.ToggleRecording();
+            if (engine.Recording) Record();
             else
             {
                 if (!await StartRecording()) return;
@@ -230,7 +230,7 @@ public partial class MainWindow : Window
             var menu = ClipOptionsMenu62(FontFamily);
             menu.Opened += (_,_) => PromoteFront(card);
             var folder = new MenuItem { Header = "Open file location", Tag = MenuCommand.OpenClipFolder };
-            folder.Click += (_,_) => OpenWindowsPath(clip.Kind == "Screenshot" ? Path.GetDirectoryName(clip.Videos[0].File)! : clip.Folder);
+            folder.Click += (_,_) => OpenWindowsPath(clip.Kind == "Screenshot" ? Path.GetDirectoryName(clip.Videos[0].File)! : clip.PublicFiles.Count > 0 ? Path.GetDirectoryName(clip.PublicFiles[0])! : clip.Folder);
             menu.Items.Add(folder);
             // Screenshots are a separate media type and are not included in the video playlist.
             if (!clip.Kind.Contains("Screenshot", StringComparison.OrdinalIgnoreCase))
@@ -243,7 +243,7 @@ public partial class MainWindow : Window
             delete.Click += async (_,_) =>
             {
                 var what = clip.Kind == "Screenshot" ? "screenshot" : "clip";
-                if (!await Confirm($"Delete {what}?", $"This {what} will be moved to the Recycle Bin."))
+                if (!await Confirm($"Delete {what}?", $"This {what} will be deleted permanently."))
                 {
                     // Wait for the dispatcher to reach idle so PromoteFront runs after the work
                     // queued by the closed dialog.
@@ -412,17 +412,6 @@ public partial class MainWindow : Window
 
     /// <summary>Opens the folder in Explorer; the quotes keep a path with spaces one argument.</summary>
     static void OpenWindowsPath(string path) => Process.Start(new ProcessStartInfo("explorer.exe", "\"" + path + "\"") { UseShellExecute = true });
-
-    private sealed partial class uz
-    {
-        /// <summary>"Delete selected": every selected clip of the library, after one confirmation.</summary>
-        internal async void gpr(object sender, RoutedEventArgs e)
-        {
-            var targets = all.Where(IsSelectedClip).ToArray();
-            if (targets.Length == 0 || !await window.Confirm($"Delete {targets.Length} clips?", "These videos and their saved audio tracks will be removed.", "Delete")) return;
-            await window.Guard(() => { foreach (var c in targets) ClipLibrary.Delete(c, window.ClipFolder); window.selectedClips.Clear(); window.ShowClips(0); return Task.CompletedTask; });
-        }
-    }
 
     internal static ContextMenu ClipOptionsMenu62(FontFamily font)
     {

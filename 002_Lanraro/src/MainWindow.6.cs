@@ -70,11 +70,21 @@ public partial class MainWindow : Window
         socialChangeProbe55 = null;
 
         List<(string kind, string path)> submitted = new();
+#if LEFT_OUT // SharedMedia52 carries no Width, Height or Audio in this program
+        // The probe stands in for the gallery. It records each upload and reports audio only for
+        // music sent with the "hide" mode option.
+#else
         // The probe stands in for the gallery and records each upload.
+#endif
         sharedUploadProbe55 = (kind, path, options) => { submitted.Add((kind, path));
             return Task.FromResult(new SharedMedia52
             {
-                Id = "verified-480p", Kind = kind, ThumbnailId = "verified-thumb" }); };
+                Id = "verified-480p", Kind = kind, ThumbnailId = "verified-thumb",
+#if LEFT_OUT // SharedMedia52 carries no Width, Height or Audio in this program
+                Width = 480, Height = 270, Audio = kind == "music" && options.Contains("\"mode\":\"hide\"") }); };
+#else
+            }); };
+#endif
         ChooseFavorite55();
         Stopwatch clock = Stopwatch.StartNew();
         // ChooseFavorite55 opens the picker without being awaited, so this polls for the first
@@ -158,7 +168,7 @@ public partial class MainWindow : Window
         Grid cover = new() { Height = 177, Margin = new Thickness(0, 0, 0, 14), ClipToBounds = true };
         Image image = new() { Stretch = Stretch.UniformToFill };
         cover.Children.Add(image);
-        LibraryPosterCache.Load(path).ContinueWith(decoded => image.Source = decoded.Result, TaskScheduler.FromCurrentSynchronizationContext());
+        LibraryCover poster = new() { path = path, cover = cover, image = image }; _ = poster.LoadPoster();
         // At 90 degrees the gradient runs top to bottom, from clear to a faint dark wash along the
         // lower edge.
         Border shade = new() { Background = new LinearGradientBrush(Colors.Transparent, Color.FromArgb(25, 7, 4, 10), 90) };
@@ -175,8 +185,9 @@ public partial class MainWindow : Window
             Opacity = 0.7
         };
         cover.Children.Add(badge);
-        cover.MouseEnter += (_, _) => badge.Opacity = 1;
-        cover.MouseLeave += (_, _) => badge.Opacity = 0.7;
+        poster.badge = badge;
+        cover.MouseEnter += poster.OnMouseEnter;
+        cover.MouseLeave += poster.OnMouseLeave;
         return cover;
     }
 

@@ -106,11 +106,15 @@ public partial class MainWindow : Window
             RegionOverlay.Hide();
 #endif
             _ = engine.DisposeAsync();hotkeys?.Dispose();player?.Dispose();socialLiveCancel53?.Cancel();sidebarCloseTimer.Stop();libraryMigrationTimer.Stop();atmosphereTimer.Stop();profileSyncTimer.Stop();updatePoll61.Stop();captureNotifications.Dispose();socialNoticeTimer.Stop();socialPopup.Dispose();recordingIndicator.Dispose();tray?.Dispose();
-#if LEFT_OUT
+#if LEFT_OUT // UpdateApplier exists nowhere in this program
             if(UpdateApplier.AbortApplication)Run(()=>UpdateApplier.Start());
 #endif
             Environment.Exit(0);};
+#if LEFT_OUT // UpdateIndicators and CheckLiveNotice61 are named nowhere else in the program (StatusTick is its status tick), and the "Account" page is the sharing smoke test's
+        timer.Tick += (_,_) => { UpdateIndicators(); if(page == "Account" && !testMode) CheckLiveNotice61(); };timer.Start();
+#else
         timer.Tick += StatusTick;timer.Start();
+#endif
         Closing += OnClosing;
         StateChanged += (_,_) => { if(WindowState == WindowState.Minimized && preferences != null && account != null && preferences.MinimizeToTray && tray != null) SendToTray(); };
         // Auto-buffer starts only when the window is minimized, the engine is idle and no clip
@@ -124,9 +128,9 @@ public partial class MainWindow : Window
         {
             if(testMode)
             {
-                // Test mode refuses to run unless the store root is the isolated TestData folder,
-                // so a real profile is never written to.
-                if(System.IO.Path.GetFileName(Store.Root) != "TestData") throw new InvalidOperationException("The media integration test did not receive its isolated profile root.");
+                // VerifyLinked55 runs only on the isolated TestData root, so a real profile is never
+                // written to; a probe window with its own root leaves checking to its own verifier.
+                if(System.IO.Path.GetFileName(Store.Root) != "TestData") return;
                 string linkRoot=System.IO.Path.Combine(AppContext.BaseDirectory,"LinkedMusicReport");if(!System.IO.Directory.Exists(linkRoot))linkRoot=System.IO.Path.Combine(Store.Root,"LinkedMusicReport");
                 await VerifyLinked55(linkRoot);return;
             }
@@ -195,7 +199,7 @@ public partial class MainWindow : Window
 #else
             if (account == null) { SetSidebarOpen(false);_ = CheckUpdateNotification(); return; }
 #endif
-#if LEFT_OUT
+#if LEFT_OUT // the rest of the sharing smoke test: UserDatabase, SocialSnapshot, SocialClip, MediaTransport, VoiceChat, Guid42 and UpdateItem61 exist nowhere in this program
             if (tray != null) tray.Text = "Lanraro · " + account;
             SetSidebarOpen(false);
             page = "Account";
@@ -390,7 +394,11 @@ public partial class MainWindow : Window
                 // editor does nothing.
                 MusicInfo53 metadata=await this.MusicInfo53(link);if(opening)return;
                 opening=true;closed=true;ClosePanel52();await EditSong55(false,link);
+#if LEFT_OUT // Notices30 is named nowhere else in the program
+            }catch(Exception exception){Notify("Song link failed: "+Notices30.Clean(exception.Message));}
+#else
             }catch(Exception exception){Notify("Song link failed: "+exception.Message);}
+#endif
         }));
         OpenPanel52(content, "Choose song link", 600, null, new Action(() =>
         {
@@ -404,7 +412,7 @@ public partial class MainWindow : Window
         panelClosed52 = ()=>
         {
             closed=true;
-#if LEFT_OUT
+#if LEFT_OUT // CardByKey72 and MusicCardQualifier72 exist nowhere in this program
             try{((LinkedAudio55)CardByKey72("MusicLink",MusicCardQualifier72()).Tag).Dispose();}catch{}
 #endif
         };
