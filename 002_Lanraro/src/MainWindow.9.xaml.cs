@@ -356,6 +356,7 @@ public partial class MainWindow : Window
             return "added Archive 4";
         });
 #endif
+        await Run("storage/existing-archive-collision-preserves-original", storage.Collision);
 
         // Responsive Library with Favorites clips only, using thumbnails and
         // real selection state.
@@ -776,6 +777,14 @@ public partial class MainWindow : Window
         fixture.PublicFiles = new();
         Directory.CreateDirectory(fixture.PublicRoot);
         preferences.ClipFolder = fixture.PublicRoot;
+#if LEFT_OUT // EyeUnderTitlebarTest, ActivityRightTest, GifInstanceTest, ClipsSingleRowTest, PlayingSeekTrimTest and AutomaticCutSaveTest exist nowhere in this program; Revision12Automation runs its checks below
+        await Run("navigation/eye-under-titlebar-centered-expansion", EyeUnderTitlebarTest);
+        await Run("profile/activity-right-and-customization-inside-editor", ActivityRightTest);
+        await Run("profile/color-updates-preserve-gif-instance", GifInstanceTest);
+        await Run("account/clips-single-row-and-red-logout-popup", ClipsSingleRowTest);
+        await Run("player/playing-seeks-trim-range-and-compact-monitors", PlayingSeekTrimTest);
+        await Run("cut/automatic-library-save-preserves-all-tracks", AutomaticCutSaveTest);
+#endif
         // Revision12Automation runs its own checks on this fixture and records them in revision-automation/results.json.
         await Run("revision12-automation", async () => { await Revision12Automation(fixture.PublicRoot, "", fixture); return Path.Combine(fixture.PublicRoot, "revision-automation", "results.json"); });
         var clipTests = new ClipTests { window = this, fixture = fixture, root = root }; Func<Task<object>> LastDeselectTest = clipTests.DeselectLastClip, CutSaveDeleteTest = clipTests.SaveCutReplacesOriginal;

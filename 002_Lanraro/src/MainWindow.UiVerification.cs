@@ -425,6 +425,7 @@ public partial class MainWindow {
                 return new { width, profile = true, settings = true, gallery = true };
             });
 
+#if LEFT_OUT // another program's offline preview: logoutButton and its "Offline Preview" account; another player model: ClipPlayer.Closed/Clip/Close
         await Case("current/account/logout-only", async () => {
             // Raising Click directly runs the logout handler without a mouse.
             logoutButton!.RaiseEvent(new(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
@@ -436,7 +437,6 @@ public partial class MainWindow {
             return new { login = false, settingsQuit = false, modalEmpty = true };
         });
 
-#if LEFT_OUT // another player model: ClipPlayer.Closed/Clip/Close
         await Case("current/gallery/selection-mode-click-does-not-open-player", async () => {
             // Real bound cards must not launch playback while selection mode is active.
             string selectable = Path.Combine(AppContext.BaseDirectory, "UITestClip");
