@@ -30,9 +30,9 @@ internal static bool Scroll(DependencyObject? source,int delta)
 for(DependencyObject? parent=source;parent != null;parent=VisualTreeHelper.GetParent(parent))
 if(parent is ScrollViewer viewer)
 {
-// A viewer that cannot scroll stops the walk and reports false instead of passing the wheel on to
+// A viewer that cannot scroll does not stop the walk; the wheel is passed on to
 // an outer viewer.
-if(viewer.ScrollableHeight <= 0)return false;
+if(viewer.ScrollableHeight <= 0)continue;
 double step=Math.Max(1,SystemParameters.WheelScrollLines)*20;
 // One wheel notch (delta 120) moves 20 pixels per system scroll line; with 3 lines that is 60
 // pixels up for a positive delta.
