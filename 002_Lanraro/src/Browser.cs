@@ -27,7 +27,7 @@ public sealed class LinkedAudio55:Microsoft.Web.WebView2.Wpf.WebView2
                 // An error message records the text in Error and stops handling, so PlayRange
                 // throws on every later call. Codes 101 and 150 get a fixed text; any other code
                 // is shown as sent.
-                if(r.TryGetProperty("error",out var err)){string code=err.ToString();Error=code is "101" or "150"?"This video disables playback inside apps. Choose another link or an audio file.":"The provider couldn't play this link ("+err+").";Failed?.Invoke(Error);return;}
+                if(r.TryGetProperty("error",out var err)){string code=err.ToString();Error=code is "101" or "150"?"This video disables playback inside apps. Choose another link or an audio file.":"The provider couldn't play this link ("+err+").";ready.TrySetResult();Failed?.Invoke(Error);return;}
                 // Ready is also completed when the page reports it, which releases any PlayRange
                 // waiting on it.
                 if(r.TryGetProperty("ready",out _)){Ready=true;ready.TrySetResult();}
