@@ -174,10 +174,10 @@ public sealed class SmallBannerFrame55:FrameworkElement
         // Draws an L-shaped bracket at each corner, with its arms pointing inward.
         foreach(double x in new[]{6,w-6})foreach(double y in new[]{6,h-6}){dc.DrawLine(new Pen(c,3),new Point(x,y),new Point(x+(x<w/2?18:-18),y));dc.DrawLine(new Pen(c,3),new Point(x,y),new Point(x,y+(y<h/2?12:-12)));}
         if(kind==7){for(int i=1;i<4;i++){double m=i*6;dc.DrawLine(pen,new Point(3,m),new Point(m,3));dc.DrawLine(pen,new Point(w-3,h-m),new Point(w-m,h-3));}}
-        else if(kind==4){for(int i=0;i<7;i++){double x=20+i*(w-40)/6;dc.DrawGeometry(c,null,Geometry.Parse($"M {x},1 L {x+5},6 {x-5},6 Z M {x},{h-1} L {x+5},{h-6} {x-5},{h-6} Z"));}}
+        else if(kind==4){for(int i=0;i<7;i++){double x=20+i*(w-40)/6;dc.DrawGeometry(c,null,Geometry.Parse(FormattableString.Invariant($"M {x},1 L {x+5},6 {x-5},6 Z M {x},{h-1} L {x+5},{h-6} {x-5},{h-6} Z")));}}
         else if(kind==8){for(int i=0;i<4;i++)dc.DrawEllipse(c,null,new Point(w*0.35+i*11,3),2,2);}
         else if(kind==9){dc.DrawRectangle(c,null,new Rect(12,h-5,w*0.64,3));}
-        else{for(int i=1;i<=3;i++){double x=w*i/4;dc.DrawGeometry(c,null,Geometry.Parse($"M {x},0 L {x+4},4 {x},8 {x-4},4 Z"));}}
+        else{for(int i=1;i<=3;i++){double x=w*i/4;dc.DrawGeometry(c,null,Geometry.Parse(FormattableString.Invariant($"M {x},0 L {x+4},4 {x},8 {x-4},4 Z")));}}
     }
 }
 
