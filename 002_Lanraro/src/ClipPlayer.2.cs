@@ -402,11 +402,12 @@ public sealed partial class ClipPlayer : IDisposable
 		catch { }
 		poster.Visibility = poster.Source == null ? Visibility.Collapsed : Visibility.Visible;
 		host.Children.Add(poster);
+		var live = false;
 		// The poster is hidden once the first real frame arrives. The handler can be called from
 		// any thread, so it goes through the dispatcher.
 		media.FirstFrameReady66 += () =>
 		{
-			host.Dispatcher.InvokeAsync(() => poster.Visibility = Visibility.Collapsed);
+			host.Dispatcher.InvokeAsync(() => { live = true; poster.Visibility = Visibility.Collapsed; });
 		};
 		// With no cached frame, one is captured in the background, written to the cache for the
 		// next load, and read back into the poster. Any failure leaves the poster hidden.
@@ -422,7 +423,7 @@ public sealed partial class ClipPlayer : IDisposable
 					host.Dispatcher.InvokeAsync(() =>
 					{
 						poster.Source = image;
-						poster.Visibility = Visibility.Visible;
+						if (!live) poster.Visibility = Visibility.Visible;
 					});
 				}
 				catch { }
