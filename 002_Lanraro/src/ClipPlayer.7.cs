@@ -226,7 +226,7 @@ public sealed partial class ClipPlayer : IDisposable
             // Centre the popup (192 wide) on the pointer, but keep it inside the slider's width.
             previewPopup.HorizontalOffset = Clamp(x - 96, 0, Max(0, seek.ActualWidth - 192));
             previewPopup.VerticalOffset = -145;
-            previewPopup.IsOpen = false;
+            previewPopup.IsOpen = true;
         };
         seek.MouseLeave += (_, _) => previewPopup.IsOpen = false;
         View.SizeChanged += (_, _) => ResizeStage();
