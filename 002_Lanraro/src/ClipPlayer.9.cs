@@ -196,10 +196,10 @@ public sealed partial class ClipPlayer:IDisposable
                         checkedFrames++;
                         // The synthetic native source is a 34-frame moving luma ramp.
                         var pixels=new byte[16];
-                        // Reads a 4x4 BGRA patch at quarter width and half height into a 16-byte
-                        // buffer with a 16-byte stride, so only the first row of the patch fits.
+                        // Reads a 4x1 BGRA row at quarter width and half height into a 16-byte
+                        // buffer with a 16-byte stride.
                         frame.CopyPixels(new System.Windows.Int32Rect(
-                            frame.PixelWidth/4,frame.PixelHeight/2,4,4),pixels,16,0);
+                            frame.PixelWidth/4,frame.PixelHeight/2,4,1),pixels,16,0);
                         long total=0;
                         for(int i=0;i<pixels.Length;i+=4)total+=pixels[i]+pixels[i+1]+pixels[i+2];
                         // Maps presented time onto the 34-frame ramp cycle; e.g. 1.0s gives
