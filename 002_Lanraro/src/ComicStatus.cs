@@ -59,12 +59,12 @@ public ComicStatus(string text,int style,FontFamily font)
             // Each path leaves room at the bottom for a tail pointing down-left. The default case
             // covers styles 0 and 7, which differ only in corner radius.
             Geometry shape=Style switch{
-                1=>Geometry.Parse($"M 5,2 L {w-3},5 {w-7},{h-14} 29,{h-14} 14,{h-2} 18,{h-14} 3,{h-18} Z"),
-                2=>Geometry.Parse($"M 17,2 L {w-17},2 {w-2},15 {w-8},{h-17} 36,{h-17} 21,{h-2} 23,{h-17} 2,{h-17} 2,17 Z"),
+                1=>Geometry.Parse(FormattableString.Invariant($"M 5,2 L {w-3},5 {w-7},{h-14} 29,{h-14} 14,{h-2} 18,{h-14} 3,{h-18} Z")),
+                2=>Geometry.Parse(FormattableString.Invariant($"M 17,2 L {w-17},2 {w-2},15 {w-8},{h-17} 36,{h-17} 21,{h-2} 23,{h-17} 2,{h-17} 2,17 Z")),
                 3=>StarGeometry(w,h),
-                5=>Geometry.Parse($"M 12,2 L {w-13},2 {w-2},13 {w-2},{h-21} {w-14},{h-10} 30,{h-10} 14,{h-2} 20,{h-10} 2,{h-10} 2,12 Z"),
-                6=>Geometry.Parse($"M 2,2 L {w-2},2 {w-10},{(h-10)/2} {w-2},{h-10} 17,{h-10} 8,{h-2} 8,{h-10} 2,{h-10} Z"),
-                _=>new CombinedGeometry(GeometryCombineMode.Union,new RectangleGeometry(rect,Style==7?22:12,Style==7?22:12),Geometry.Parse($"M 22,{h-12} L 14,{h-2} 39,{h-12} Z"))
+                5=>Geometry.Parse(FormattableString.Invariant($"M 12,2 L {w-13},2 {w-2},13 {w-2},{h-21} {w-14},{h-10} 30,{h-10} 14,{h-2} 20,{h-10} 2,{h-10} 2,12 Z")),
+                6=>Geometry.Parse(FormattableString.Invariant($"M 2,2 L {w-2},2 {w-10},{(h-10)/2} {w-2},{h-10} 17,{h-10} 8,{h-2} 8,{h-10} 2,{h-10} Z")),
+                _=>new CombinedGeometry(GeometryCombineMode.Union,new RectangleGeometry(rect,Style==7?22:12,Style==7?22:12),Geometry.Parse(FormattableString.Invariant($"M 22,{h-12} L 14,{h-2} 39,{h-12} Z")))
             };
             dc.DrawGeometry(fill,pen,shape);
             if(Style==5){dc.DrawLine(pen,new Point(12,7),new Point(35,7));dc.DrawLine(pen,new Point(w-12,h-16),new Point(w-35,h-16));}
