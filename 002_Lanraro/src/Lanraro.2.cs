@@ -123,7 +123,7 @@ public sealed class HologramBeam : FrameworkElement
     protected override void OnRender(DrawingContext dc)
     {
         var fill=new LinearGradientBrush(Color.FromArgb(5,205,174,246),Color.FromArgb(50,205,174,246),90);
-        var g=Geometry.Parse($"M {ActualWidth/2-14},0 L 0,{ActualHeight} {ActualWidth},{ActualHeight} {ActualWidth/2+14},0 Z");
+        var g=Geometry.Parse(FormattableString.Invariant($"M {ActualWidth/2-14},0 L 0,{ActualHeight} {ActualWidth},{ActualHeight} {ActualWidth/2+14},0 Z"));
         dc.DrawGeometry(fill,new Pen(new SolidColorBrush(Color.FromArgb(70,223,191,255)),1),g);
     }
 }
