@@ -72,7 +72,7 @@ internal sealed class DesktopFrames58 : IDisposable
                 if (now < due) { stop.Token.WaitHandle.WaitOne(Math.Max(1, (int)((due - now) * 1000))); continue; }
                 // The deadline never falls behind the clock, so frames are dropped after a stall
                 // rather than written in a burst. At 30 fps a 100 ms stall sets it to now + 33 ms.
-                due = Math.Max(due + 1.0 / fps, now + 1.0 / fps);
+                due += 1.0 / fps; if (due <= now) due = now + 1.0 / fps;
                 if (!BitBlt(dc, 0, 0, b.Width, b.Height, desktop, b.X, b.Y, 0x00CC0020))
                     throw new IOException("Desktop fallback could not copy a frame.");
                 var cursor = new CursorInfo { Size = Marshal.SizeOf<CursorInfo>() };
