@@ -37,7 +37,7 @@ public static class LibraryCut
         else if (encoder.StartsWith("libx264")) args.AddRange(new[] { "-c:v", "libx264", "-preset", "veryfast", "-crf", "21", "-maxrate", bitrate.ToString(), "-bufsize", (bitrate * 2).ToString(), "-threads", "4" });
         else args.AddRange(Media.Encoding(encoder, 21, 60, (int)Math.Max(1, bitrate / 1_000_000), 1920, 1080, false));
         // hvc1 tagging goes with the HEVC branch only.
-        if (codec == "hevc") args.AddRange(new[] { "-tag:v", "hvc1" });
+        if (codec == "hevc" && !encoder.StartsWith("libx264")) args.AddRange(new[] { "-tag:v", "hvc1" });
         args.AddRange(new[] { "-movflags", "+faststart", target });
         return args;
     }
