@@ -485,7 +485,7 @@ public partial class MainWindow : Window
                 // The fresh player only replaces the old one if the card has not been detached
                 // meanwhile. It plays muted for 180 ms, then pauses and stops the visibility
                 // timer. Local audio never sets opened.
-                if(!closed){player=new MediaPlayer{Volume=.25,IsMuted=true};player.Open(new Uri(file));player.Play();card.Tag=player;localAudioActive=true;status.Text=person.MusicArtist;await Task.Delay(180);player.Pause();timer.Stop();}
+                if(!closed){player=new MediaPlayer{Volume=.25,IsMuted=true};player.Open(new Uri(file));player.Play();card.Tag=player;localAudioActive=true;status.Text=person.MusicArtist;await Task.Delay(180);player.Pause();player.IsMuted=false;player.Position=TimeSpan.FromSeconds(person.MusicStart);timer.Stop();}
                 return;
             }
             onlineHost.Height=0;
@@ -582,12 +582,14 @@ public partial class MainWindow : Window
             // Teardown on unload stops both timers, winds the motions back, pauses the spin,
             // closes the local player and disposes the web player. Every exception is swallowed
             // because the card may already be half torn down.
-            try{timer.Stop();progressTimer.Stop();localAudioActive=false;foreach(var begin in RestoreSoundtrackMotions62(coverClock,spinLife))begin();coverClock.Controller?.Pause();player.Stop();player.Close();online?.Dispose();online=null;opened=false;}catch{}
+            try{closed=true;timer.Stop();progressTimer.Stop();localAudioActive=false;foreach(var begin in RestoreSoundtrackMotions62(coverClock,spinLife))begin();coverClock.Controller?.Pause();player.Stop();player.Close();online?.Dispose();online=null;opened=false;}catch{}
         };
         // Polls every 150 ms until closed. It applies the restore or pause steps for the card's
         // visibility one at a time on the dispatcher, blocking this pool thread up to 3 s per
         // step. Any exception abandons the remaining steps of that pass only.
-        _=Task.Run(async()=>{while(!closed){await Task.Delay(150);var visible=card.Parent!=null;foreach(var begin in visible?RestoreSoundtrackMotions62(coverClock,spinLife):PauseSoundtrackMotions62(coverClock,spinLife)){try{using var gate=new ManualResetEvent(false);Dispatcher.BeginInvoke(new Action(()=>{try{begin();}finally{gate.Set();}}));gate.WaitOne(TimeSpan.FromSeconds(3));}catch(Exception){break;}}}});
+        Func<Task> watch=async()=>{while(!closed){await Task.Delay(150);var visible=card.Parent!=null;foreach(var begin in visible?RestoreSoundtrackMotions62(coverClock,spinLife):PauseSoundtrackMotions62(coverClock,spinLife)){try{using var gate=new ManualResetEvent(false);Dispatcher.BeginInvoke(new Action(()=>{try{begin();}finally{gate.Set();}}));gate.WaitOne(TimeSpan.FromSeconds(3));}catch(Exception){break;}}}};
+        _=Task.Run(watch);
+        card.Loaded+=(_,_)=>{if(closed){closed=false;_=Task.Run(watch);}};
 #endif
         return card;
     }
