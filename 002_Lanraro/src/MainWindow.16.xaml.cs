@@ -63,9 +63,9 @@ public partial class MainWindow : Window
       // Nothing is moved when the controls already sit directly in options or the scope is options
       // itself.
       if (scope == options || (from.Length == 1 && from[0] == options)) continue;
-      // Every child of each source panel is cleared, but only the requested controls are queued
-      // for re-adding.
-      foreach (var panel in from) { var items = owned.Where(x => ReferenceEquals(Parent(x), panel)).ToList(); panel.Children.Clear(); moved.Add((panel, items)); }
+      // Only the requested controls are removed from each source panel, and they are queued for
+      // re-adding.
+      foreach (var panel in from) { var items = owned.Where(x => ReferenceEquals(Parent(x), panel)).ToList(); foreach (var item in items) panel.Children.Remove(item); moved.Add((panel, items)); }
       break;
     }
     if (moved.Count == 0) return;
