@@ -330,7 +330,7 @@ if(!window.selectionMode)return;
 var delete=window.Action("Delete selected",(_,_)=>window.RemoveSelected());delete.IsEnabled=window.selectedClips.Count>0;delete.SetValue(DockPanel.DockProperty,Dock.Left);selectionBar.Children.Add(delete);
 // The label reads "Deselect all" only when every visible clip is selected and the page is not
 // empty.
-var center=new StackPanel{Orientation=Orientation.Horizontal};center.Children.Add(window.Action(window.selectedClips.Count==visible.Count&&visible.Count>0?"Deselect all":"Select all",OnSelectAllClick));var favorite=window.Action("Favorite selected",OnFavoriteSelectedClick);favorite.IsEnabled=window.selectedClips.Count>0;center.Children.Add(favorite);selectionBar.Children.Add(center);
+var center=new StackPanel{Orientation=Orientation.Horizontal};center.Children.Add(window.Action(visible.Count>0&&visible.All(IsSelected)?"Deselect all":"Select all",OnSelectAllClick));var favorite=window.Action("Favorite selected",OnFavoriteSelectedClick);favorite.IsEnabled=window.selectedClips.Count>0;center.Children.Add(favorite);selectionBar.Children.Add(center);
 var count=window.Text($"{window.selectedClips.Count} selected",18,false);count.VerticalAlignment=VerticalAlignment.Center;count.Margin=new(16,0,0,10);count.SetValue(DockPanel.DockProperty,Dock.Right);selectionBar.Children.Add(count);
 }
 internal bool IsSelected(Clip c)
@@ -339,8 +339,8 @@ return window.selectedClips.Contains(c.Id);
 }
 internal void OnSelectAllClick(object sender,RoutedEventArgs e)
 {
-// The counts decide the toggle. ShowClips runs after either branch.
-if(window.selectedClips.Count==visible.Count)window.selectedClips.Clear();else foreach(var c in visible)window.selectedClips.Add(c.Id);window.ShowClips(0);
+// Whether every visible clip is selected decides the toggle. ShowClips runs after either branch.
+if(visible.Count>0&&visible.All(IsSelected))window.selectedClips.Clear();else foreach(var c in visible)window.selectedClips.Add(c.Id);window.ShowClips(0);
 }
 internal void OnFavoriteSelectedClick(object sender,RoutedEventArgs e)
 {
