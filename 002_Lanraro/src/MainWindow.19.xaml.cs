@@ -27,7 +27,7 @@ public partial class MainWindow
         if (targets.Length == 0 || !await Confirm($"Delete {targets.Length} clips?", "These videos and their saved audio tracks will be removed.", "Delete")) return;
         // All targets are deleted before the selection is cleared, and the list is redrawn once at
         // the end rather than after each file.
-        await Guard(async () => { foreach (var c in targets) ClipLibrary.Delete(c, ClipFolder); selectedClips.Clear(); ShowClips(); });
+        await Guard(async () => { foreach (var c in targets) ClipLibrary.Delete(c, ClipFolder); selectedClips.Clear(); selectionMode = false; ShowClips(); });
     }
 
     /// <summary>
