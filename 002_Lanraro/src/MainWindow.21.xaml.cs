@@ -123,7 +123,7 @@ public partial class MainWindow : Window
                 p95 = intervals.Count == 0 ? 0 : intervals[(int)((intervals.Count - 1) * .95)],
                 worst = intervals.DefaultIfEmpty(0).Max(),
                 latency95 = latency.Count == 0 ? 0 : latency[(int)((latency.Count - 1) * .95)],
-                cpuPercent = (process.TotalProcessorTime.TotalSeconds - cb),
+                cpuPercent = (process.TotalProcessorTime.TotalSeconds - cb) / elapsed / Environment.ProcessorCount * 100.0,
                 privateMb = process.PrivateMemorySize64 / 1048576.0
             };
             // Spaces become hyphens in the file name, and each run overwrites the file of the same
