@@ -55,8 +55,8 @@ public sealed class TrackOverview55 : FrameworkElement {
     public TrackOverview55() {
         Height = 24; Cursor = Cursors.Hand;
         // A click moves the range start to the clicked fraction of the track while keeping the
-        // current length. This handler does not check whether Range is null.
-        MouseLeftButtonDown += (_, e) => { var start = e.GetPosition(this).X / Math.Max(1, ActualWidth) * Range.Duration; Range.SetRange(start, Range.End - Range.Start); e.Handled = true; };
+        // current length. This handler does nothing while Range is null.
+        MouseLeftButtonDown += (_, e) => { if (Range is null) return; var start = e.GetPosition(this).X / Math.Max(1, ActualWidth) * Range.Duration; Range.SetRange(start, Range.End - Range.Start); e.Handled = true; };
     }
     protected override void OnRender(DrawingContext dc) {
         var width = ActualWidth;
