@@ -389,11 +389,11 @@ public partial class MainWindow : Window
         panel.Children.Add(Text(own ? "Choose the clips you want to share on your profile." : PersonName(person) + " · Favorite clips", 17, true));
         var clips = new WrapPanel();
         panel.Children.Add(clips);
-        ClipPlayer? previewPlayer = null; int selection = 0;
+        ClipPlayer? previewPlayer = null; int selection = 0; int playToken = 0;
         var playHost = new Border();
         panel.Children.Add(playHost);
-        var modal = OpenPanel52(panel, "Favorite clips", 900, null, () => { previewPlayer?.Dispose(); previewPlayer = null; }, false);
-        panelClosed52 = () => previewPlayer?.Dispose();
+        var modal = OpenPanel52(panel, "Favorite clips", 900, null, () => { playToken++; previewPlayer?.Dispose(); previewPlayer = null; }, false);
+        panelClosed52 = () => { playToken++; previewPlayer?.Dispose(); };
         var tiles = new List<(Button Tile, WpfControls.Image Image)>();
         for (int index = 0; index < person.Showcase.Count; index++)
         {
@@ -411,6 +411,7 @@ public partial class MainWindow : Window
                 {
                     // Disposes the previous player first, so only one clip plays at a time.
                     previewPlayer?.Dispose(); playHost.Child = null;
+                    int token = ++playToken;
                     Func<string, string> url = name => SocialService.ShareUri(name).AbsoluteUri;
                     var preview = ClipPlayer52("library://" + id, u =>
                     {
@@ -421,6 +422,7 @@ public partial class MainWindow : Window
                         return true;
                     }, play: true, url: name => name == "library://" + id ? url(name) : LanraroPage.Asset("Clip generator.html").AbsoluteUri);
                     await preview.WaitUntilReady(TimeSpan.FromSeconds(8));
+                    if (token != playToken) { preview.Dispose(); return; }
                     previewPlayer = preview;
                     if (own)
                     {
