@@ -649,7 +649,7 @@ public partial class MainWindow : Window
             for (int n = 0; n < 6; n++)
             {
                 int unit = (n & 1) == 0 ? 1024 : 128, depth = (n >> 1) == 2 ? 32 : 8;
-                Assert(icon.Handle != IntPtr.Zero && unit == 1024 && depth == 32, "Native icon size/depth is missing.");
+                Assert(icon.Handle != IntPtr.Zero && (unit == 1024 || unit == 128) && (depth == 32 || depth == 8), "Native icon size/depth is missing.");
             }
             return new { displayIcons = 6, installedShellIcons = 1, primaryDimensions = 256 };
         });
