@@ -485,7 +485,14 @@ public partial class MainWindow
 
         internal void Close()
         {
-            liveCancel53.Cancel();
+            try
+            {
+                liveCancel53.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The polling loop has already ended and released its token source.
+            }
             owner.activeChat52 = null;
             owner.chatComposerProbe64 = null;
             // Only clear the refresh hook if it is still this session's. A chat opened later keeps
