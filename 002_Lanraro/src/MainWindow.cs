@@ -224,10 +224,11 @@ public partial class MainWindow {
                 } catch (Exception failure) {
                     MainWindow.appendToLog40("S-SC Stage -- sending: failure uid=" + (user ?? "(null)") + " elapsedMs=" + sendWatch.ElapsedMilliseconds + " cause=" + failure);
                     if (current()) {
-                        input.Text = messageText;
+                        bool untouched = draftVersion == sendVersion;
+                        if (untouched) input.Text = messageText;
                         // Restores the attachment only when nothing newer was typed or chosen, so
                         // a failed older send cannot overwrite a newer draft.
-                        if (draftVersion == sendVersion) ChooseImage(attachmentPath);
+                        if (untouched) ChooseImage(attachmentPath);
                         // The retry callback captures this send's path and version. pendingId is
                         // not cleared on failure, so the retry keeps the original clientId.
                         MarkOptimisticFailed40(messages, attachmentPath is null ? messageText : "", media, pendingId, () => send24(user, peer, attachmentPath, sendVersion));
