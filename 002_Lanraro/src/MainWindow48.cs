@@ -182,7 +182,7 @@ public partial class MainWindow
                 // The monitor index is read from the clicked button's Tag. "Open folder" reads the
                 // same captured variable at click time, so it follows the current selection.
                 selected = (int)selectedButton.Tag!;
-                image.Source = LoadImage(clip.Videos[selected].File, PhysicalMotion.Scaled(1350));
+                image.Source = LoadImage(clip.Videos[selected].File, 0);
                 image.InvalidateVisual();
                 foreach (var button in monitorButtons)
                 {
