@@ -101,7 +101,7 @@ private async Task VerifyRevision19()
   await Media.Run(new[]{"-y","-v","error","-f","lavfi","-i","sine=frequency=440:sample_rate=48000","-t","15","-ac","2",audio});
   for(int i=0;i<60;i++){var clip=new Clip{Kind=i%2==0?"Replay":"Recording",Category="Desktop",Name="Fixture "+i,Duration=7,Created=DateTime.Now.AddDays(-i),Favorite=i%3==0,Videos=[new("Monitor 1",video,0)]};
    clip.Folder=Path.Combine(ClipFolder,clip.Id);Directory.CreateDirectory(clip.Folder);File.Copy(custom,Path.Combine(clip.Folder,"thumbnail.jpg"));ClipLibrary.Write(clip);}
-  var screenshots=Path.Combine(ClipFolder,"Screenshots");Directory.CreateDirectory(screenshots);File.Copy(custom,Path.Combine(screenshots,"Fixture shot.png"));
+  var screenshots=Path.Combine(ClipFolder,"Screenshots");Directory.CreateDirectory(screenshots);File.Copy(custom,Path.Combine(screenshots,"Fixture shot.png"),true);
   var times=new List<double>();GC.Collect();long beforeLibrary=GC.GetTotalMemory(true);
   for(int n=0;n<80;n++)await Check($"library/filter-sort-page-{n}",async()=>{switch(n%5){case 0:favoritesOnly=n<24;libraryKind="All types";libraryDate="Any date";break;case 1:libraryKind="Replay";break;case 2:libraryKind="Recording";break;case 3:libraryKind="All types";libraryDate="Today";break;default:libraryKind="All types";libraryDate="Any date";break;}
    var started=Stopwatch.StartNew();ShowClips(n%2);await Task.Delay(5);Expect(Descendants<ItemsControl>(ModalHost).Concat(Descendants<ItemsControl>(Body)).Sum(i=>i.Items.Cast<object>().Count(m=>m is not Grid&&m is not StackPanel&&m is not TextBlock))>0,"Filtered library rendered no clips.");times.Add(started.Elapsed.TotalMilliseconds);await Task.Yield();return null;});
@@ -116,12 +116,12 @@ private async Task VerifyRevision19()
   for(int n=0;n<80;n++)await Check($"navigation/history-width-{n}",new NavigationCase{n=n,context=context}.Run);
 #if LEFT_OUT // another program's appearance model: Account.AccentColor/ProfileBackground/CustomBackground, ProfileBackground, Save; SettingsCase is this program's
   for(int n=0;n<80;n++)await Check($"persistence/appearance-settings-{n}",async()=>{var original=(account.AccentColor,account.ProfileBackground,account.CustomBackground,account.StatusFont,preferences.ClipFolder,preferences.AutoBuffer);
-   string token=n.ToString();account.AccentColor=n%2==0?"Cyan":"Orange";account.ProfileBackground=n%3==0?ProfileBackground.Custom:ProfileBackground.Steam;account.CustomBackground=$"{{\"Pattern\":\"{(n%4==0?"Scales":"Halftone")}\",\"Colors\":[\"#FF{token.Substring(0,2)}9A7C\",\"#FF{token.Substring(1)}425C\",\"#FF30C7D8\"]}}";account.StatusFont=StatusFonts[n%StatusFonts.Length];preferences.ClipFolder=Path.Combine(root,$"clips-{n}");preferences.AutoBuffer=n%2==1;Save();
-    account.AccentColor=original.AccentColor;account.ProfileBackground=original.ProfileBackground;account.CustomBackground=original.CustomBackground;account.StatusFont=original.StatusFont;preferences.ClipFolder=original.ClipFolder;preferences.AutoBuffer=original.AutoBuffer;Save();
+   string token=n.ToString("00");account.AccentColor=n%2==0?"Cyan":"Orange";account.ProfileBackground=n%3==0?ProfileBackground.Custom:ProfileBackground.Steam;account.CustomBackground=$"{{\"Pattern\":\"{(n%4==0?"Scales":"Halftone")}\",\"Colors\":[\"#FF{token.Substring(0,2)}9A7C\",\"#FF{token.Substring(1)}425C\",\"#FF30C7D8\"]}}";account.StatusFont=StatusFonts[n%StatusFonts.Length];preferences.ClipFolder=Path.Combine(root,$"clips-{n}");preferences.AutoBuffer=n%2==1;Save();
    MainWindow? reloaded=null;try{reloaded=Activator.CreateInstance(GetType()) as MainWindow;Expect(reloaded!=null,"Could not create isolated reopen.");
     reloaded!.WindowStyle=WindowStyle.None;reloaded.ShowInTaskbar=false;reloaded.Opacity=0.01;reloaded.Width=520;reloaded.Height=420;reloaded.Show();await Task.Delay(50);
-    Expect(reloaded!.account.AccentColor==(n%2==0?"Cyan":"Orange")&&reloaded.account.ProfileBackground==(n%3==0?ProfileBackground.Custom:ProfileBackground.Steam)&&reloaded.account.CustomBackground.Contains("#FF39C9D0"),"Appearance did not reopen.");}
-   finally{reloaded?.Close();}return null;});
+    Expect(reloaded!.account.AccentColor==(n%2==0?"Cyan":"Orange")&&reloaded.account.ProfileBackground==(n%3==0?ProfileBackground.Custom:ProfileBackground.Steam)&&reloaded.account.CustomBackground==account.CustomBackground,"Appearance did not reopen.");}
+   finally{reloaded?.Close();
+    account.AccentColor=original.AccentColor;account.ProfileBackground=original.ProfileBackground;account.CustomBackground=original.CustomBackground;account.StatusFont=original.StatusFont;preferences.ClipFolder=original.ClipFolder;preferences.AutoBuffer=original.AutoBuffer;Save();}return null;});
 #endif
   for(int n=0;n<80;n++)await Check($"persistence/appearance-settings-{n}",new SettingsCase{n=n,context=context}.Run);
   await InstalledGames.Refresh();var games=InstalledGames.All;Expect(games.Count>0,"No installed games available for recognition suite.");
