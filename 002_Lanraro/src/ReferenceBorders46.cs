@@ -42,7 +42,7 @@ internal static class ReferenceBorders46
   /// by one unit, which matches how the rectangle moves inward.
   /// </summary>
   static void Ring(DrawingContext d,double w,double h,bool circle,Brush brush,double thickness,double inset=14)
-  {if(circle)d.DrawEllipse(null,P(brush,thickness),new(w/2,h/2),w*.435-(inset-14),w*.435-(inset-14));else d.DrawRoundedRectangle(null,P(brush,thickness),new Rect(inset,inset,w-inset*2,h-inset*2),9,9);}
+  {if(circle)d.DrawEllipse(null,P(brush,thickness),new(w/2,h/2),w*.435-(inset-14),w*.435-(inset-14));else d.DrawRoundedRectangle(null,P(brush,thickness),new Rect(inset,inset,Math.Max(0,w-inset*2),Math.Max(0,h-inset*2)),9,9);}
   /// <summary>
   /// A star uses n*2 vertices that alternate between the outer radius r and an inner radius of
   /// r*.42. It starts pointing straight up.
@@ -83,8 +83,8 @@ internal static class ReferenceBorders46
 
   internal static void Draw(DrawingContext d,double w,double h,int theme,bool circle)
   {
-    // Areas under 24 px on either side draw nothing. This also keeps the rectangle path's width
-    // and height positive at the fixed 14 px inset.
+    // Areas under 24 px on either side draw nothing. Ring clamps a rectangle's width and height
+    // at zero when an inset is too deep for a small area.
     if(w<24||h<24)return;
     // The scale is tied to width. Circles grow linearly, so w=160 gives 1. Rectangles are clamped:
     // w=350 gives .55 and w=1000 gives 1.15.
