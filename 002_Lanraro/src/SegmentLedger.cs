@@ -64,7 +64,7 @@ public sealed class SegmentLedger(string folder)
             ? Media.ReadLiveList(Path.Combine(folder, "segments.csv")) : [];
         // History comes before live lines and the last line per name wins, so a reused segment
         // name keeps only its newest entry.
-        return archive.Concat(live).GroupBy(Key).Select(g => g.Last())
+        return archive.Concat(live).Reverse().DistinctBy(Key).Reverse()
             .Where(line => File.Exists(Path.Combine(folder, Key(line)))).ToArray();
     }
 }

@@ -155,8 +155,8 @@ public class ModelsTests : IDisposable
         File.WriteAllLines(list, ["seg000.ts,6.000000,8.000000"]); File.WriteAllText(Path.Combine(folder, "seg000.ts"), "ts");
         Assert.Equal(lines[1..], ledger.Read());
         Assert.Equal(3, File.ReadAllLines(Path.Combine(folder, "history.csv")).Length);
-        // After a restart that reused seg000.ts, recovery keeps only its newest line.
-        Assert.Equal(["seg000.ts,6.000000,8.000000", lines[1], lines[2]], SegmentLedger.Recover(folder));
+        // After a restart that reused seg000.ts, recovery keeps only its newest line, in the place it was recorded.
+        Assert.Equal([lines[1], lines[2], "seg000.ts,6.000000,8.000000"], SegmentLedger.Recover(folder));
     }
 
     [Fact]
