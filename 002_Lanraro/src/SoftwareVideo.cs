@@ -384,6 +384,7 @@ public sealed class SoftwareVideo : Grid,IDisposable
                         }
                         NaturalDuration=new(TimeSpan.FromSeconds(duration));
                         opened=true;
+                        if(position>0){awaitingSeek=true;MpvNative.Command(handle,++commandId,"seek",Media.Num(position),"absolute+exact");}
                         surface?.Present();
                         Store.Log("mpv opened "+width+"x"+height);
                         MediaOpened?.Invoke(this,EventArgs.Empty);
