@@ -254,6 +254,8 @@ public partial class MainWindow : Window
           // mix.
           if ((await Media.Run(["-v", "error", "-select_streams", "a", "-show_entries", "stream=index", "-of", "csv=p=0", path], Media.Probe, 15000)).Trim().Length > 0)
             clip.Audio.Add(new Track("Clip audio", path, 0) { DefaultMix = true });
+          // The panel may have closed, or another tile been clicked, while the clip was probed.
+          if (!IsOpen() || current != selection) return;
           previewPlayer = new ClipPlayer(clip, UserFolder, true);
           previewPlayer.Notice += Notify;
           playHost.Child = previewPlayer.View;
