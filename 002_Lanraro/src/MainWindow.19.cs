@@ -37,12 +37,12 @@ using XamlAnimatedGif;
 namespace Lanraro;
 public partial class MainWindow : Window
 {
-    sealed partial class sp {
+    sealed partial class SharedLambdas {
         /// <summary>
         /// The single shared instance these helpers are called through, so callers pass its methods
         /// as delegates instead of writing new lambdas.
         /// </summary>
-        public static readonly sp ero = new();
+        public static readonly SharedLambdas Instance = new();
         internal bool fnd(AppRelease r) => r.Version == AppUpdates.Current;
         /// <summary>
         /// Version.Parse throws on a version string that is not dotted numbers. For example,
