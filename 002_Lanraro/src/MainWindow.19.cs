@@ -43,59 +43,59 @@ public partial class MainWindow : Window
         /// as delegates instead of writing new lambdas.
         /// </summary>
         public static readonly SharedLambdas Instance = new();
-        internal bool fnd(AppRelease r) => r.Version == AppUpdates.Current;
+        internal bool IsCurrentRelease(AppRelease r) => r.Version == AppUpdates.Current;
         /// <summary>
         /// Version.Parse throws on a version string that is not dotted numbers. For example,
         /// "1.2.3" parses, but "v1.2" or a null Version throws.
         /// </summary>
-        internal Version fne(AppRelease r) => Version.Parse(r.Version);
-        internal bool fng(Clip c) => c.Kind == "Recording";
-        internal int fnh(VideoCapture v) => v.Process.Id;
-        internal string fni(AudioCapture a) => a.Name;
+        internal Version ParseReleaseVersion(AppRelease r) => Version.Parse(r.Version);
+        internal bool IsRecording(Clip c) => c.Kind == "Recording";
+        internal int VideoProcessId(VideoCapture v) => v.Process.Id;
+        internal string AudioCaptureName(AudioCapture a) => a.Name;
         /// <summary>
         /// The name check uses string.Contains, which is ordinal and case-sensitive, so only that
         /// exact spelling in a device name excludes a microphone.
         /// </summary>
-        internal bool fnj(AudioCapture a) => a.Role == "Microphone" && !a.Name.Contains("Sonar");
-        internal bool fnk(Clip c) => c.Kind == "Recording";
-        internal string fnl(Track a) => a.Name;
-        internal string fnm(VideoCapture v) => v.Name;
-        internal bool fnn(Button b) => b.Tag is int;
-        internal bool fno(VideoCapture v) => v.HasRecentFrames;
-        internal int fnp(VideoCapture v) => v.Process.Id;
-        internal bool fnq(VideoCapture v) => v.HasRecentFrames;
-        internal bool fny(TextBlock t) => Equals(t.Tag, "ChatSendFailure64");
+        internal bool IsNonSonarMicrophone(AudioCapture a) => a.Role == "Microphone" && !a.Name.Contains("Sonar");
+        internal bool IsRecordingClip(Clip c) => c.Kind == "Recording";
+        internal string AudioTrackName(Track a) => a.Name;
+        internal string VideoCaptureName(VideoCapture v) => v.Name;
+        internal bool HasIntTag(Button b) => b.Tag is int;
+        internal bool HasRecentVideoFrames(VideoCapture v) => v.HasRecentFrames;
+        internal int CaptureProcessId(VideoCapture v) => v.Process.Id;
+        internal bool IsCaptureFresh(VideoCapture v) => v.HasRecentFrames;
+        internal bool IsChatSendFailure(TextBlock t) => Equals(t.Tag, "ChatSendFailure64");
         /// <summary>
         /// Grid.GetRow returns 0 when no row was set, so a Border without the attached property
         /// also matches here.
         /// </summary>
-        internal bool foo(Border b) => Grid.GetRow(b) == 0;
-        internal bool fop(Button b) => b.ToolTip?.ToString() == "Upload effect";
-        internal bool fpc(Border b) => Grid.GetRow(b) == 1 && !b.IsHitTestVisible;
+        internal bool IsInTopRow(Border b) => Grid.GetRow(b) == 0;
+        internal bool HasUploadEffectTooltip(Button b) => b.ToolTip?.ToString() == "Upload effect";
+        internal bool IsUnclickableSecondRow(Border b) => Grid.GetRow(b) == 1 && !b.IsHitTestVisible;
         /// <summary>
         /// Builds a sample clip from its index. Even indexes get the first category and odd ones
         /// the second. Multiples of 3 are recordings, the rest replays. Duration is i + 1, and
         /// Created moves back one day per index. "D3" pads to three digits: if BitrateMax70 - i is
         /// 7, the name is "Clip 007".
         /// </summary>
-        internal Clip fpd(int i) => new() {
+        internal Clip MakeSampleClip(int i) => new() {
             Category = i % 2 == 0 ? "Desktop" : "Rocket League",
             Kind = i % 3 == 0 ? "Recording" : "Replay", Name = "Clip " + (BitrateMax70 - i).ToString("D3"),
             Duration = i + 1, Created = DateTime.Now.AddDays(-i) };
-        internal bool fpe(Button b) => b.ToolTip?.ToString() == "Select clips";
-        internal bool fpf(Button b) => b.ToolTip?.ToString() == "Select clip";
-        internal bool fpi(Slider s) => s.ToolTip?.ToString() == "Track volume";
-        internal bool fpj(Slider s) => s.ToolTip?.ToString() == "Track volume";
+        internal bool HasSelectClipsTooltip(Button b) => b.ToolTip?.ToString() == "Select clips";
+        internal bool HasSelectClipTooltip(Button b) => b.ToolTip?.ToString() == "Select clip";
+        internal bool IsTrackVolumeSlider(Slider s) => s.ToolTip?.ToString() == "Track volume";
+        internal bool IsTrackVolume(Slider s) => s.ToolTip?.ToString() == "Track volume";
         /// <summary>
         /// Matches the field by its length limit rather than by a label.
         /// </summary>
-        internal bool fpl(TextBox t) => t.MaxLength == 7;
-        internal bool fpm(Button b) => b.ToolTip?.ToString() == "About";
-        internal bool fpn(Button b) => b.ToolTip?.ToString() == "Colors";
-        internal bool fpo(Button b) => b.ToolTip?.ToString() == "Interface";
-        internal bool fpp(CheckBox c) => c.Content?.ToString() == "Stronger interface text";
-        internal bool fpq(CheckBox c) => c.Content?.ToString() == "Reduce motion";
-        internal bool fpr(Grid g) => g.Children.OfType<TextBlock>().Any(t => t.Text == "Export folder");
+        internal bool HasSevenCharLimit(TextBox t) => t.MaxLength == 7;
+        internal bool HasAboutTooltip(Button b) => b.ToolTip?.ToString() == "About";
+        internal bool HasColorsTooltip(Button b) => b.ToolTip?.ToString() == "Colors";
+        internal bool HasInterfaceTooltip(Button b) => b.ToolTip?.ToString() == "Interface";
+        internal bool IsStrongerTextCheckBox(CheckBox c) => c.Content?.ToString() == "Stronger interface text";
+        internal bool IsReduceMotionCheckBox(CheckBox c) => c.Content?.ToString() == "Reduce motion";
+        internal bool HasExportFolderLabel(Grid g) => g.Children.OfType<TextBlock>().Any(t => t.Text == "Export folder");
         internal void fqj() {}
         internal bool fqk(AnimatedProfileImage g) => !g.Paused;
         /// <summary>
