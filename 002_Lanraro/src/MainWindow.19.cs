@@ -96,125 +96,125 @@ public partial class MainWindow : Window
         internal bool IsStrongerTextCheckBox(CheckBox c) => c.Content?.ToString() == "Stronger interface text";
         internal bool IsReduceMotionCheckBox(CheckBox c) => c.Content?.ToString() == "Reduce motion";
         internal bool HasExportFolderLabel(Grid g) => g.Children.OfType<TextBlock>().Any(t => t.Text == "Export folder");
-        internal void fqj() {}
-        internal bool fqk(AnimatedProfileImage g) => !g.Paused;
+        internal void IgnoreCall() {}
+        internal bool IsPlayingImage(AnimatedProfileImage g) => !g.Paused;
         /// <summary>
         /// A missing source URI yields "?" as the file name, so the pair still carries the
         /// animator.
         /// </summary>
-        internal (string Item1, object Item2) fql(AnimatedProfileImage g) => (Path.GetFileName(AnimationBehavior.GetSourceUri(g)?.LocalPath ?? "?"), AnimationBehavior.GetAnimator(g));
-        internal bool fqm((string Item1, object Item2) p) => p.Item2 != null;
-        internal (long Item1, long Item2) fqn((string Item1, object Item2) p) => (ReadInt64Property(p.Item2, "ComposedFrames63"), ReadInt64Property(p.Item2, "PresentedFrames63"));
-        internal (string, int) fqo(string f, int i) => (f, i);
-        internal (int Item1, int Item2) fqp(SoftwareVideo v) => (v.PresentedFrames, v.NativeDroppedFrames);
-        internal string fqq(string m) => m.Replace("Rocket League® ", "").Replace(".mp4", "");
-        internal bool fqr(AnimatedProfileImage g) => !g.Paused;
-        internal void fqs(object a, RoutedEventArgs b) {}
+        internal (string Item1, object Item2) GifFileAndAnimator(AnimatedProfileImage g) => (Path.GetFileName(AnimationBehavior.GetSourceUri(g)?.LocalPath ?? "?"), AnimationBehavior.GetAnimator(g));
+        internal bool HasAnimator((string Item1, object Item2) p) => p.Item2 != null;
+        internal (long Item1, long Item2) ComposedAndPresentedFrames((string Item1, object Item2) p) => (ReadInt64Property(p.Item2, "ComposedFrames63"), ReadInt64Property(p.Item2, "PresentedFrames63"));
+        internal (string, int) FileWithIndex(string f, int i) => (f, i);
+        internal (int Item1, int Item2) PresentedAndDroppedFrames(SoftwareVideo v) => (v.PresentedFrames, v.NativeDroppedFrames);
+        internal string ShortClipName(string m) => m.Replace("Rocket League® ", "").Replace(".mp4", "");
+        internal bool IsNotPaused(AnimatedProfileImage g) => !g.Paused;
+        internal void DoNothingOnClick(object a, RoutedEventArgs b) {}
         /// <summary>
         /// Math.Min keeps Substring from throwing on keys shorter than 10 characters. The "0"
         /// format rounds the value, so key "RenderLoopTick" with 12.6 gives "RenderLoop 13ms".
         /// </summary>
-        internal string fqt(KeyValuePair<string, double> p) => $"{p.Key.Substring(0, Math.Min(10, p.Key.Length))} {p.Value:0}ms";
-        internal double fqu((double Item1, double Item2) g) => g.Item2;
-        internal double fqv((double Item1, double Item2) g) => g.Item2;
+        internal string FormatTiming(KeyValuePair<string, double> p) => $"{p.Key.Substring(0, Math.Min(10, p.Key.Length))} {p.Value:0}ms";
+        internal double SecondValue((double Item1, double Item2) g) => g.Item2;
+        internal double SecondItem((double Item1, double Item2) g) => g.Item2;
         /// <summary>
         /// Strictly above 20; a value of exactly 20 is not counted.
         /// </summary>
-        internal bool fqw(double g) => g > 20;
-        internal bool fqx(AnimatedProfileImage g) => !g.Paused;
-        internal (string, object) fqy(AnimatedProfileImage g) => (Path.GetFileName(AnimationBehavior.GetSourceUri(g)?.LocalPath ?? "?"), AnimationBehavior.GetAnimator(g));
-        internal bool fqz((string, object) p) => p.Item2 != null;
-        internal (long, long, long) fra((string, object) p) => (ReadInt64Value(p.Item2, "ComposedFrames63"), ReadInt64Value(p.Item2, "PresentedFrames63"), ReadInt64Value(p.Item2, "SkippedPresentations63"));
-        internal bool frb(AnimatedProfileImage g) => !g.Paused;
-        internal bool frc(UIElement e) => e.CacheMode is BitmapCache;
+        internal bool IsAboveTwenty(double g) => g > 20;
+        internal bool IsAnimating(AnimatedProfileImage g) => !g.Paused;
+        internal (string, object) GifNameAndAnimator(AnimatedProfileImage g) => (Path.GetFileName(AnimationBehavior.GetSourceUri(g)?.LocalPath ?? "?"), AnimationBehavior.GetAnimator(g));
+        internal bool HasNamedAnimator((string, object) p) => p.Item2 != null;
+        internal (long, long, long) FrameAndSkipCounts((string, object) p) => (ReadInt64Value(p.Item2, "ComposedFrames63"), ReadInt64Value(p.Item2, "PresentedFrames63"), ReadInt64Value(p.Item2, "SkippedPresentations63"));
+        internal bool IsUnpaused(AnimatedProfileImage g) => !g.Paused;
+        internal bool HasBitmapCache(UIElement e) => e.CacheMode is BitmapCache;
         /// <summary>
         /// "0.##" drops trailing zeros: 1 gives "1", 0.5 gives "0.5", and 0.333 gives "0.33".
         /// Elements without a BitmapCache show "-".
         /// </summary>
-        internal string frd(UIElement e) => e.CacheMode is BitmapCache c ? c.RenderAtScale.ToString("0.##") : "-";
-        internal bool fre(AnimatedProfileImage g) => !g.Paused;
-        internal bool frf((UIElement e, Effect ef, Brush m) s) => s.ef != null;
-        internal bool frg((UIElement e, Effect ef, Brush m) s) => s.m != null;
+        internal string BitmapCacheScale(UIElement e) => e.CacheMode is BitmapCache c ? c.RenderAtScale.ToString("0.##") : "-";
+        internal bool IsGifRunning(AnimatedProfileImage g) => !g.Paused;
+        internal bool HasEffect((UIElement e, Effect ef, Brush m) s) => s.ef != null;
+        internal bool HasMask((UIElement e, Effect ef, Brush m) s) => s.m != null;
         /// <summary>
         /// Produces labels such as "Border:BlurEffect:mask". The effect and mask parts appear only
         /// when set.
         /// </summary>
-        internal string frh((UIElement e, Effect ef, Brush m) s) => s.e.GetType().Name + (s.ef != null ? ":" + s.ef.GetType().Name : "") + (s.m != null ? ":mask" : "");
+        internal string EffectLabel((UIElement e, Effect ef, Brush m) s) => s.e.GetType().Name + (s.ef != null ? ":" + s.ef.GetType().Name : "") + (s.m != null ? ":mask" : "");
         /// <summary>
         /// With no source the path falls back to an empty string, so the image counts as
         /// non-avatar. The check is case-sensitive.
         /// </summary>
-        internal bool fri(AnimatedProfileImage g) => !g.Paused && !(AnimationBehavior.GetSourceUri(g)?.LocalPath ?? "").Contains("avatar");
-        internal bool frj(AnimatedProfileImage g) => (AnimationBehavior.GetSourceUri(g)?.LocalPath ?? "").Contains("avatar");
-        internal bool frk(AnimatedProfileImage g) => !g.Paused;
-        internal string fry(Track v) => v.Name;
+        internal bool IsPlayingNonAvatar(AnimatedProfileImage g) => !g.Paused && !(AnimationBehavior.GetSourceUri(g)?.LocalPath ?? "").Contains("avatar");
+        internal bool IsAvatarGif(AnimatedProfileImage g) => (AnimationBehavior.GetSourceUri(g)?.LocalPath ?? "").Contains("avatar");
+        internal bool IsPlayingGif(AnimatedProfileImage g) => !g.Paused;
+        internal string VideoTrackName(Track v) => v.Name;
         /// <summary>
         /// A feed whose latest version is the current one, with an empty release list.
         /// </summary>
-        internal Task<ReleaseFeed?> fsd() => Task.FromResult<ReleaseFeed?>(new() { Latest = AppUpdates.Current, Releases = new() });
-        internal void fse(string a) {}
+        internal Task<ReleaseFeed?> CurrentReleaseFeed() => Task.FromResult<ReleaseFeed?>(new() { Latest = AppUpdates.Current, Releases = new() });
+        internal void IgnoreMessage(string a) {}
         /// <summary>
         /// Equals matches only when ToolTip is that string itself. The ToString comparisons
         /// elsewhere also match any object whose text equals the label.
         /// </summary>
-        internal bool fsf(Button b) => Equals(b.ToolTip, "Interface");
+        internal bool HasExactInterfaceTooltip(Button b) => Equals(b.ToolTip, "Interface");
         /// <summary>
         /// The single release uses the same version as Latest, and it parses under Version.Parse.
         /// </summary>
-        internal Task<ReleaseFeed?> fsg() => Task.FromResult<ReleaseFeed?>(new() { Latest = "99.0.0", Releases = new() { new() { Version = "99.0.0", DisplayVersion = "Preview update" } } });
-        internal bool fsh(NoticeDot61 d) => d.Visibility == Visibility.Visible;
-        internal bool fsi(NoticeDot61 d) => Equals(d.Tag, "UpdateAvailable61") && d.Visibility == Visibility.Visible;
-        internal void fsj(object a, RoutedEventArgs b) {}
-        internal Task fsk() => Task.CompletedTask;
-        internal bool fsl(TextBlock t) => t.Text == "Friend Requests";
-        internal bool fsm(FrameworkElement e) => e.Effect is not BlurEffect;
-        internal void fsn() {}
+        internal Task<ReleaseFeed?> PreviewUpdateFeed() => Task.FromResult<ReleaseFeed?>(new() { Latest = "99.0.0", Releases = new() { new() { Version = "99.0.0", DisplayVersion = "Preview update" } } });
+        internal bool IsNoticeVisible(NoticeDot61 d) => d.Visibility == Visibility.Visible;
+        internal bool IsUpdateNoticeVisible(NoticeDot61 d) => Equals(d.Tag, "UpdateAvailable61") && d.Visibility == Visibility.Visible;
+        internal void IgnoreEvent(object a, RoutedEventArgs b) {}
+        internal Task DoNothingAsync() => Task.CompletedTask;
+        internal bool IsFriendRequestsTitle(TextBlock t) => t.Text == "Friend Requests";
+        internal bool IsNotBlurred(FrameworkElement e) => e.Effect is not BlurEffect;
+        internal void NoOp() {}
         /// <summary>
         /// True once the referenced object has been collected.
         /// </summary>
-        internal bool fso(WeakReference p) => !p.IsAlive;
-        internal string fsp(FontFamily f) => f.Source;
-        internal bool fsu(TextBlock t) => t.Text == "Export folder";
-        internal bool fsv(ComboBox c) => c.Items.Cast<object>().Any(x => x.ToString() == "30s");
+        internal bool IsCollected(WeakReference p) => !p.IsAlive;
+        internal string FontSource(FontFamily f) => f.Source;
+        internal bool IsExportFolderLabel(TextBlock t) => t.Text == "Export folder";
+        internal bool HasThirtySecondOption(ComboBox c) => c.Items.Cast<object>().Any(x => x.ToString() == "30s");
         /// <summary>
         /// ActualWidth and ActualHeight are 0 before layout, so buttons not yet measured fail this
         /// size check.
         /// </summary>
-        internal bool fsz(Button b) => b.IsVisible && b.ActualWidth > 30 && b.ActualHeight > 20;
+        internal bool IsVisibleAndSized(Button b) => b.IsVisible && b.ActualWidth > 30 && b.ActualHeight > 20;
         /// <summary>
         /// The `with` copy changes only DeviceId, and the index keeps the IDs distinct:
         /// "delta-device-0", "delta-device-1", and so on.
         /// </summary>
-        internal Track ftl(Track t, int i) => t with { DeviceId = "delta-device-" + i };
-        internal bool ftm(Slider s) => s.ToolTip?.ToString() == "Track volume";
-        internal bool ftn(Slider s) => s.ToolTip?.ToString() == "Track volume";
-        internal bool fto(Button b) => b.ToolTip?.ToString() == "Delete selected";
+        internal Track WithDeltaDeviceId(Track t, int i) => t with { DeviceId = "delta-device-" + i };
+        internal bool HasTrackVolumeTooltip(Slider s) => s.ToolTip?.ToString() == "Track volume";
+        internal bool IsVolumeSlider(Slider s) => s.ToolTip?.ToString() == "Track volume";
+        internal bool HasDeleteSelectedTooltip(Button b) => b.ToolTip?.ToString() == "Delete selected";
         /// <summary>
         /// Directory.Exists also returns false for a null, empty or inaccessible path, so those
         /// clips count as missing too.
         /// </summary>
-        internal bool ftp(Clip c) => !Directory.Exists(c.Folder);
-        internal bool ftq(Button b) => b.ToolTip?.ToString() == "Delete";
-        internal bool ftr(Button b) => Equals(b.ToolTip, "Error signal");
-        internal void fts(object a, RoutedEventArgs b) {}
-        internal void ftt(object a, RoutedEventArgs b) {}
-        internal bool fud(AnimatedProfileImage g) => !g.Paused;
+        internal bool HasMissingFolder(Clip c) => !Directory.Exists(c.Folder);
+        internal bool HasDeleteTooltip(Button b) => b.ToolTip?.ToString() == "Delete";
+        internal bool HasErrorSignalTooltip(Button b) => Equals(b.ToolTip, "Error signal");
+        internal void IgnoreRoutedEvent(object a, RoutedEventArgs b) {}
+        internal void IgnoreClick(object a, RoutedEventArgs b) {}
+        internal bool IsActiveGif(AnimatedProfileImage g) => !g.Paused;
         /// <summary>
-        /// The tuple's second element name differs from fuf's parameter. Tuples convert by
+        /// The tuple's second element name differs from HasGifAnimator's parameter. Tuples convert by
         /// position, so the animator still lines up.
         /// </summary>
-        internal (AnimatedProfileImage g, Animator? Item2) fue(AnimatedProfileImage g) => (g, AnimationBehavior.GetAnimator(g));
-        internal bool fuf((AnimatedProfileImage g, Animator? animator) p) => p.animator != null;
-        internal long fug((AnimatedProfileImage g, Animator? animator) p) => ReadInt64OrZero(p.animator, "PresentedFrames63");
-        internal object? fuh(Button b) => b.ToolTip;
-        internal bool fuz(Window w) => w.IsActive;
+        internal (AnimatedProfileImage g, Animator? Item2) GifWithAnimator(AnimatedProfileImage g) => (g, AnimationBehavior.GetAnimator(g));
+        internal bool HasGifAnimator((AnimatedProfileImage g, Animator? animator) p) => p.animator != null;
+        internal long PresentedFrameCount((AnimatedProfileImage g, Animator? animator) p) => ReadInt64OrZero(p.animator, "PresentedFrames63");
+        internal object? TooltipOf(Button b) => b.ToolTip;
+        internal bool IsWindowActive(Window w) => w.IsActive;
         /// <summary>
         /// PrepareMethod compiles the ClipPlayer constructor ahead of first use. If that
         /// constructor no longer takes (Clip, string, bool), GetConstructor returns null and the
         /// call throws. That failure, like one from MpvNative.Ensure, is logged with the "Player
         /// warmup:" prefix rather than propagated.
         /// </summary>
-        internal void fva() { try { RuntimeHelpers.PrepareMethod(typeof(ClipPlayer).GetConstructor(new[] { typeof(Clip), typeof(string), typeof(bool) })!.MethodHandle); MpvNative.Ensure(); } catch (Exception e) { Store.Log("Player warmup: " + e.Message); } }
+        internal void WarmUpPlayer() { try { RuntimeHelpers.PrepareMethod(typeof(ClipPlayer).GetConstructor(new[] { typeof(Clip), typeof(string), typeof(bool) })!.MethodHandle); MpvNative.Ensure(); } catch (Exception e) { Store.Log("Player warmup: " + e.Message); } }
         /// <summary>
         /// An indeterminate (null) check state counts as unchecked.
         /// </summary>
