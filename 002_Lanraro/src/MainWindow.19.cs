@@ -218,129 +218,129 @@ public partial class MainWindow : Window
         /// <summary>
         /// An indeterminate (null) check state counts as unchecked.
         /// </summary>
-        internal bool fve(CheckBox c) => c.IsChecked.GetValueOrDefault();
-        internal bool fvg(KeyValuePair<string, CheckBox> a) => !a.Value.IsChecked.GetValueOrDefault();
-        internal string fvh(KeyValuePair<string, CheckBox> a) => a.Key;
-        internal AudioDeviceSelection69.Choice fvi(KeyValuePair<string, (CheckBox Box, bool Input, bool Sonar)> a) => new(a.Key, a.Value.Input, a.Value.Sonar, a.Value.Box.IsChecked.GetValueOrDefault());
-        internal (AnimatedProfileImage I, byte[] Item2) fwb(AnimatedProfileImage i) => (i, SampleThumbnailPixels(i));
+        internal bool IsBoxChecked(CheckBox c) => c.IsChecked.GetValueOrDefault();
+        internal bool IsEntryUnchecked(KeyValuePair<string, CheckBox> a) => !a.Value.IsChecked.GetValueOrDefault();
+        internal string EntryKey(KeyValuePair<string, CheckBox> a) => a.Key;
+        internal AudioDeviceSelection69.Choice ToDeviceChoice(KeyValuePair<string, (CheckBox Box, bool Input, bool Sonar)> a) => new(a.Key, a.Value.Input, a.Value.Sonar, a.Value.Box.IsChecked.GetValueOrDefault());
+        internal (AnimatedProfileImage I, byte[] Item2) WithThumbnailPixels(AnimatedProfileImage i) => (i, SampleThumbnailPixels(i));
         /// <summary>
         /// The element order is positional; consumers that deconstruct this tuple depend on it.
         /// </summary>
-        internal (string, string, string, string, string, int, string, bool, SocialMedia, SocialMedia) fxs(SocialProfile p) => (p.Username, p.DisplayName, p.NameFont, p.NameColor, p.StatusText, p.StatusStyle, p.StatusFont, p.Online, p.Avatar, p.Nameplate);
-        internal bool fxu(Grid b) => Equals(b.Tag, "ProfileAvatarFace52");
-        internal bool fxv(Border b) => Equals(b.Tag, "ProfileBanner52");
-        internal bool fxw(byte b) => b != 0;
+        internal (string, string, string, string, string, int, string, bool, SocialMedia, SocialMedia) ProfileValues(SocialProfile p) => (p.Username, p.DisplayName, p.NameFont, p.NameColor, p.StatusText, p.StatusStyle, p.StatusFont, p.Online, p.Avatar, p.Nameplate);
+        internal bool IsProfileAvatarFace(Grid b) => Equals(b.Tag, "ProfileAvatarFace52");
+        internal bool IsProfileBanner(Border b) => Equals(b.Tag, "ProfileBanner52");
+        internal bool IsNonZero(byte b) => b != 0;
         /// <summary>
         /// Without a cancellation token, this task never completes.
         /// </summary>
-        internal Task fyf() => Task.Delay(-1);
-        internal bool fyg(System.Windows.Forms.ToolStripItem i) => i.Text == "Exit";
-        internal bool fyj(TextBox t) => Equals(t.Tag, "ShortcutCapture");
-        internal bool fyk(Button b) => Equals(b.ToolTip, "Apply settings");
-        internal bool fyl(Button b) => Equals(b.ToolTip, "Cancel");
-        internal bool fym(Button b) => Equals(b.ToolTip, "Profile colors");
+        internal Task WaitForever() => Task.Delay(-1);
+        internal bool IsExitItem(System.Windows.Forms.ToolStripItem i) => i.Text == "Exit";
+        internal bool IsShortcutCaptureBox(TextBox t) => Equals(t.Tag, "ShortcutCapture");
+        internal bool HasApplySettingsTooltip(Button b) => Equals(b.ToolTip, "Apply settings");
+        internal bool HasCancelTooltip(Button b) => Equals(b.ToolTip, "Cancel");
+        internal bool HasProfileColorsTooltip(Button b) => Equals(b.ToolTip, "Profile colors");
         /// <summary>
         /// Matches regardless of letter case.
         /// </summary>
-        internal bool fyn(InstalledGames.Entry g) => g.Name.Equals("Rematch", StringComparison.OrdinalIgnoreCase);
+        internal bool IsRematch(InstalledGames.Entry g) => g.Name.Equals("Rematch", StringComparison.OrdinalIgnoreCase);
         /// <summary>
         /// Items.Contains uses Equals, so only an item equal to that string matches, not one whose
         /// ToString gives it.
         /// </summary>
-        internal bool fzx(ComboBox c) => c.Items.Contains("Desktop");
-        internal bool fzy(Button b) => b.ToolTip?.ToString() == "Favorite";
-        internal bool fzz(TextBlock t) => t.Text == "Desktop";
-        internal bool gac(Button b) => b.ToolTip?.ToString() == "About";
-        internal bool gad(TextBox t) => t.IsVisible && t.AcceptsReturn;
-        internal bool gae(Button b) => b.ToolTip?.ToString() == "Colors";
-        internal bool gaf(Slider s) => s.IsVisible;
-        internal bool gag(Button b) => NameFonts.Contains(b.ToolTip?.ToString() ?? "");
-        internal bool gah(Button b) => b.Content is StackPanel;
-        internal bool gai(Button b) => b.ToolTip?.ToString() == "Interface";
-        internal bool gaj(Button b) => b.IsVisible && b.ToolTip?.ToString() == "Upload font";
-        internal bool gak(CheckBox c) => c.IsChecked.GetValueOrDefault();
-        internal string? gal(CheckBox c) => c.Content?.ToString();
-        internal string gao(string f) => Path.GetFileName(f);
-        internal DateTime gaq(string f) => File.GetLastWriteTimeUtc(f);
-        internal bool gas(Button b) => b.ToolTip?.ToString() == "Favorite";
-        internal bool gat(TextBlock t) => t.Text == "★";
-        internal bool gau(Button b) => b.ToolTip?.ToString() == "Select clip";
-        internal bool gav(DockPanel p) => p.Children.OfType<Button>().Any(b => b.ToolTip?.ToString() == "Delete selected");
+        internal bool HasDesktopItem(ComboBox c) => c.Items.Contains("Desktop");
+        internal bool HasFavoriteTooltip(Button b) => b.ToolTip?.ToString() == "Favorite";
+        internal bool IsDesktopText(TextBlock t) => t.Text == "Desktop";
+        internal bool IsAboutButton(Button b) => b.ToolTip?.ToString() == "About";
+        internal bool IsVisibleMultilineBox(TextBox t) => t.IsVisible && t.AcceptsReturn;
+        internal bool IsColorsButton(Button b) => b.ToolTip?.ToString() == "Colors";
+        internal bool IsSliderVisible(Slider s) => s.IsVisible;
+        internal bool HasNameFontTooltip(Button b) => NameFonts.Contains(b.ToolTip?.ToString() ?? "");
+        internal bool HasStackPanelContent(Button b) => b.Content is StackPanel;
+        internal bool IsInterfaceButton(Button b) => b.ToolTip?.ToString() == "Interface";
+        internal bool IsVisibleUploadFont(Button b) => b.IsVisible && b.ToolTip?.ToString() == "Upload font";
+        internal bool IsTicked(CheckBox c) => c.IsChecked.GetValueOrDefault();
+        internal string? CheckBoxLabel(CheckBox c) => c.Content?.ToString();
+        internal string FileNameOf(string f) => Path.GetFileName(f);
+        internal DateTime LastWriteUtc(string f) => File.GetLastWriteTimeUtc(f);
+        internal bool IsFavoriteButton(Button b) => b.ToolTip?.ToString() == "Favorite";
+        internal bool IsStarText(TextBlock t) => t.Text == "★";
+        internal bool IsSelectClipButton(Button b) => b.ToolTip?.ToString() == "Select clip";
+        internal bool HasDeleteSelectedButton(DockPanel p) => p.Children.OfType<Button>().Any(b => b.ToolTip?.ToString() == "Delete selected");
         /// <summary>
         /// The alignment check separates the centered count label from other text with the same
         /// wording.
         /// </summary>
-        internal bool gax(TextBlock t) => t.Text == "1 selected" && t.VerticalAlignment == VerticalAlignment.Center;
-        internal bool gay(Button b) => b.ToolTip?.ToString() == "Clip options";
-        internal string? gaz(MenuItem m) => m.Header?.ToString();
-        internal System.Drawing.Size gba(System.Windows.Forms.Screen s) => s.Bounds.Size;
+        internal bool IsSelectedCountLabel(TextBlock t) => t.Text == "1 selected" && t.VerticalAlignment == VerticalAlignment.Center;
+        internal bool HasClipOptionsTooltip(Button b) => b.ToolTip?.ToString() == "Clip options";
+        internal string? MenuHeader(MenuItem m) => m.Header?.ToString();
+        internal System.Drawing.Size ScreenSize(System.Windows.Forms.Screen s) => s.Bounds.Size;
         /// <summary>
         /// Disposing the image releases the file lock that Image.FromFile holds. A missing or
         /// unreadable file throws here.
         /// </summary>
-        internal System.Drawing.Size gbb(string f) { using var im = System.Drawing.Image.FromFile(f); return im.Size; }
-        internal (int Item1, int Item2) gbc(System.Drawing.Size s) => (s.Width, s.Height);
-        internal bool gbd(Grid g) => g.RowDefinitions.Count == 2 && g.Width > 0;
+        internal System.Drawing.Size ImageFileSize(string f) { using var im = System.Drawing.Image.FromFile(f); return im.Size; }
+        internal (int Item1, int Item2) SizeAsPair(System.Drawing.Size s) => (s.Width, s.Height);
+        internal bool IsSizedTwoRowGrid(Grid g) => g.RowDefinitions.Count == 2 && g.Width > 0;
         /// <summary>
         /// The opacity comparison is exact, so only a fully opaque white brush in row 1 matches.
         /// </summary>
-        internal bool gbe(Border b) => Grid.GetRow(b) == 1 && b.Background is SolidColorBrush bg && bg.Color == Colors.White && bg.Opacity == 1;
-        internal bool gbf(TextBlock t) => t.Text == "Game profiles";
-        internal bool gbg(TextBlock t) => t.Text == "Name color" && t.IsVisible;
-        internal bool gbh(TextBlock t) => t.Text == "Profile color" && t.IsVisible;
-        internal bool gbi(TextBlock t) => t.Text == "Name color" && t.IsVisible;
-        internal bool gbj(TextBlock t) => t.Text == "Profile color" && t.IsVisible;
-        internal bool gbk(TextBlock t) => t.Text.Contains('%') || t.Text.Contains("_EAC");
-        internal bool gbl(TextBlock t) => t.Text == "1h 1m";
-        internal bool gbm(TextBlock t) => t.Text == "2m";
-        internal bool gbn(CheckBox c) => c.Content?.ToString() is "Stronger interface text" or "Reduce motion";
-        internal bool gbp(WrapPanel w) => w.Children.OfType<Button>().Any(b => b.Content?.ToString() == "Effects");
-        internal bool gbr(TextBlock t) => t.Text == "Edit profile";
-        internal bool gbs(Grid g) => g.Children.OfType<Grid>().Any(c => c.Children.OfType<ProfileArt>().Any());
-        internal bool gbu(Button b) => b.ToolTip?.ToString() == "Play / Pause · Space";
-        internal bool gbv(Button b) => b.ToolTip?.ToString() == "Select clip";
-        internal bool gbw(Button b) => b.ToolTip?.ToString() == "Select clip";
-        internal bool gbx(Button b) => b.Content?.ToString() == "Save cut";
-        internal bool gca(TextBlock t) => t.Text == "Small banner";
-        internal bool gcb(TextBlock t) => t.Text == "Add about me";
-        internal bool gcc(Button b) => b.ToolTip?.ToString() == "Upload effect";
-        internal bool gcd(TextBlock t) => t.Text == "Activity";
-        internal bool gce(TextBlock t) => t.Text == "Activity";
-        internal bool gcf(Button b) => b.ToolTip?.ToString() == "Voice & Audio";
-        internal string gcg(TextBlock t) => t.Text;
-        internal bool gch(FrameworkElement e) => e.Effect is BlurEffect;
-        internal bool gci(Button b) => b.ToolTip?.ToString() is "About" or "Status";
-        internal bool gcj(Slider s) => s.ToolTip?.ToString() == "Drag to move the fade";
-        internal bool gcl(Grid g) => g.Children.OfType<ProfileArt>().Any();
-        internal bool gcm(Border b) => Grid.GetRowSpan(b) == 1 && Grid.GetRow(b) == 0;
-        internal bool gcn(Button b) => b.Content is StackPanel sp && sp.Children.OfType<ProfileArt>().Any();
-        internal bool gco(Clip c) => c.Kind == "Screenshot";
-        internal bool gcp(TextBlock t) => t.Text.Contains("fixture");
-        internal bool gcq(Image i) => i.Source is BitmapSource;
-        internal bool gdb(byte x) => x != 0;
-        internal void gdf() {}
+        internal bool IsWhiteSecondRow(Border b) => Grid.GetRow(b) == 1 && b.Background is SolidColorBrush bg && bg.Color == Colors.White && bg.Opacity == 1;
+        internal bool IsGameProfilesTitle(TextBlock t) => t.Text == "Game profiles";
+        internal bool IsNameColorLabel(TextBlock t) => t.Text == "Name color" && t.IsVisible;
+        internal bool IsProfileColorLabel(TextBlock t) => t.Text == "Profile color" && t.IsVisible;
+        internal bool IsVisibleNameColor(TextBlock t) => t.Text == "Name color" && t.IsVisible;
+        internal bool IsVisibleProfileColor(TextBlock t) => t.Text == "Profile color" && t.IsVisible;
+        internal bool HasPercentOrEac(TextBlock t) => t.Text.Contains('%') || t.Text.Contains("_EAC");
+        internal bool IsOneHourOneMinute(TextBlock t) => t.Text == "1h 1m";
+        internal bool IsTwoMinutes(TextBlock t) => t.Text == "2m";
+        internal bool IsInterfaceOptionBox(CheckBox c) => c.Content?.ToString() is "Stronger interface text" or "Reduce motion";
+        internal bool HasEffectsButton(WrapPanel w) => w.Children.OfType<Button>().Any(b => b.Content?.ToString() == "Effects");
+        internal bool IsEditProfileTitle(TextBlock t) => t.Text == "Edit profile";
+        internal bool HasNestedProfileArt(Grid g) => g.Children.OfType<Grid>().Any(c => c.Children.OfType<ProfileArt>().Any());
+        internal bool HasPlayPauseTooltip(Button b) => b.ToolTip?.ToString() == "Play / Pause · Space";
+        internal bool IsClipSelectButton(Button b) => b.ToolTip?.ToString() == "Select clip";
+        internal bool SelectsClip(Button b) => b.ToolTip?.ToString() == "Select clip";
+        internal bool IsSaveCutButton(Button b) => b.Content?.ToString() == "Save cut";
+        internal bool IsSmallBannerLabel(TextBlock t) => t.Text == "Small banner";
+        internal bool IsAddAboutMeLabel(TextBlock t) => t.Text == "Add about me";
+        internal bool IsUploadEffectButton(Button b) => b.ToolTip?.ToString() == "Upload effect";
+        internal bool IsActivityTitle(TextBlock t) => t.Text == "Activity";
+        internal bool IsActivityLabel(TextBlock t) => t.Text == "Activity";
+        internal bool HasVoiceAudioTooltip(Button b) => b.ToolTip?.ToString() == "Voice & Audio";
+        internal string TextOf(TextBlock t) => t.Text;
+        internal bool IsBlurred(FrameworkElement e) => e.Effect is BlurEffect;
+        internal bool IsAboutOrStatusButton(Button b) => b.ToolTip?.ToString() is "About" or "Status";
+        internal bool IsFadeSlider(Slider s) => s.ToolTip?.ToString() == "Drag to move the fade";
+        internal bool HasProfileArt(Grid g) => g.Children.OfType<ProfileArt>().Any();
+        internal bool IsSingleTopRow(Border b) => Grid.GetRowSpan(b) == 1 && Grid.GetRow(b) == 0;
+        internal bool ShowsProfileArt(Button b) => b.Content is StackPanel sp && sp.Children.OfType<ProfileArt>().Any();
+        internal bool IsScreenshot(Clip c) => c.Kind == "Screenshot";
+        internal bool MentionsFixture(TextBlock t) => t.Text.Contains("fixture");
+        internal bool HasBitmapSource(Image i) => i.Source is BitmapSource;
+        internal bool IsNonZeroByte(byte x) => x != 0;
+        internal void StayIdle() {}
         /// <summary>
         /// Height is NaN when never set, so only a grid given exactly 177 matches.
         /// </summary>
-        internal bool gdg(Grid g) => g.Height == 177;
-        internal IEnumerable<Image> gdh(Grid g) => g.Children.OfType<Image>();
+        internal bool HasHeight177(Grid g) => g.Height == 177;
+        internal IEnumerable<Image> ChildImages(Grid g) => g.Children.OfType<Image>();
         /// <summary>
         /// DecodePixelWidth is 0 when no decode width was set, which also passes this check.
         /// </summary>
-        internal bool gdi(Image im) => im.Source is BitmapImage b && b.DecodePixelWidth <= 480;
-        internal bool gdn(Clip c) => c.Kind == "Screenshot";
-        internal bool gdp(VideoCapture v) => v.IsLive;
-        internal bool gdu(Clip c) => c.Kind == "Recording";
-        internal bool ggt(TextBlock t) => t.Text == "Rocket League";
-        internal bool ggu(TextBlock t) => t.Text.Contains("2.0 h");
-        internal Task ggv() => Task.CompletedTask;
-        internal bool ggw(TextBlock t) => t.Text == "Alice synced";
-        internal bool ggx(Button b) => Descendants<TextBlock>(b).Any(t => t.Text == "Alice synced");
-        internal bool ggz(TextBox t) => t.MaxLength == 2000;
-        internal bool gha(Button b) => b.ToolTip?.ToString() == "Send";
-        internal bool ghb(TextBlock t) => t.Text == "Native UI reply";
-        internal bool ghc(TextBlock t) => t.Text == "Native UI reply";
-        internal bool ghm(TextBlock t) => t.Text == "Create account";
-        internal bool ghn(TextBlock t) => t.Text == "Log in";
+        internal bool IsDownscaledImage(Image im) => im.Source is BitmapImage b && b.DecodePixelWidth <= 480;
+        internal bool IsScreenshotClip(Clip c) => c.Kind == "Screenshot";
+        internal bool IsLiveCapture(VideoCapture v) => v.IsLive;
+        internal bool IsRecordingKind(Clip c) => c.Kind == "Recording";
+        internal bool IsRocketLeagueText(TextBlock t) => t.Text == "Rocket League";
+        internal bool ShowsTwoHours(TextBlock t) => t.Text.Contains("2.0 h");
+        internal Task NoOpAsync() => Task.CompletedTask;
+        internal bool IsAliceSynced(TextBlock t) => t.Text == "Alice synced";
+        internal bool ShowsAliceSynced(Button b) => Descendants<TextBlock>(b).Any(t => t.Text == "Alice synced");
+        internal bool HasMessageLimit(TextBox t) => t.MaxLength == 2000;
+        internal bool HasSendTooltip(Button b) => b.ToolTip?.ToString() == "Send";
+        internal bool IsNativeUiReply(TextBlock t) => t.Text == "Native UI reply";
+        internal bool IsNativeReplyText(TextBlock t) => t.Text == "Native UI reply";
+        internal bool IsCreateAccountText(TextBlock t) => t.Text == "Create account";
+        internal bool IsLogInText(TextBlock t) => t.Text == "Log in";
     }
 }
