@@ -13,14 +13,14 @@ namespace Lanraro;
 
 public sealed partial class ClipPlayer : IDisposable
 {
-    // InstallTrimming's handlers run the bodies below (anm, TrimHandleScope), each given the
-    // controls it works on; kzi lays the handles out again.
-    anm Trimming(Button edit, Button save, Grid layer, Border selected, Thumb start, Thumb end) => new() { kze = this, edit = edit, save = save, layer = layer, start = start, kzi = () => LayoutTrim(layer, selected, start, end) };
-    void TrimDragStarted(object sender, DragStartedEventArgs e) => new anm { kze = this }.OnScrubDragStarted(sender, e);
-    void TrimDragCompleted(object sender, DragCompletedEventArgs e) => new anm { kze = this }.OnScrubDragCompleted(sender, e);
+    // InstallTrimming's handlers run the bodies below (TrimEditor, TrimHandleScope), each given the
+    // controls it works on; layoutHandles lays the handles out again.
+    TrimEditor Trimming(Button edit, Button save, Grid layer, Border selected, Thumb start, Thumb end) => new() { owner = this, edit = edit, save = save, layer = layer, start = start, layoutHandles = () => LayoutTrim(layer, selected, start, end) };
+    void TrimDragStarted(object sender, DragStartedEventArgs e) => new TrimEditor { owner = this }.OnScrubDragStarted(sender, e);
+    void TrimDragCompleted(object sender, DragCompletedEventArgs e) => new TrimEditor { owner = this }.OnScrubDragCompleted(sender, e);
     void TrimDragDelta(Thumb handle, DragDeltaEventArgs e, Grid layer, Border selected, Thumb start, Thumb end) => new TrimHandleScope { handle = handle, editor = Trimming(null!, null!, layer, selected, start, end) }.OnHandleDragDelta(handle, e);
     void ToggleTrim(Button edit, Button save, Grid layer, Border selected, Thumb start, Thumb end) => Trimming(edit, save, layer, selected, start, end).OnEditClick(edit, new RoutedEventArgs());
-    void SaveTrim(Button edit, Button save) => new anm { kze = this, edit = edit, save = save }.OnSaveClick(save, new RoutedEventArgs());
+    void SaveTrim(Button edit, Button save) => new TrimEditor { owner = this, edit = edit, save = save }.OnSaveClick(save, new RoutedEventArgs());
 
     /// <summary>A trim handle on the trim canvas, centred on its time by LayoutTrim.</summary>
     Thumb TrimHandle(string tip)
@@ -43,76 +43,76 @@ public sealed partial class ClipPlayer : IDisposable
         trimLabel.Text = $"{Format(trimStart)} – {Format(trimEnd)}";
     }
 
-    private sealed partial class anm
+    private sealed partial class TrimEditor
     {
-        internal ClipPlayer kze = null!; internal Action kzi = null!; internal Button edit = null!, save = null!; internal Grid layer = null!; internal Thumb start = null!;
+        internal ClipPlayer owner = null!; internal Action layoutHandles = null!; internal Button edit = null!, save = null!; internal Grid layer = null!; internal Thumb start = null!;
         /// <summary>
         /// Clearing resumeAfterDrag here means EndScrub does not restart playback after a drag.
         /// </summary>
         internal void OnScrubDragStarted(object sender, DragStartedEventArgs e)
         {
-            kze.Pause();
-            kze.scrubbing = true;
-            kze.resumeAfterDrag = false;
+            owner.Pause();
+            owner.scrubbing = true;
+            owner.resumeAfterDrag = false;
         }
 
         internal void OnScrubDragCompleted(object sender, DragCompletedEventArgs e)
         {
-            kze.EndScrub();
+            owner.EndScrub();
         }
 
         internal void OnTrimLayerSizeChanged(object sender, SizeChangedEventArgs e)
         {
-            kzi();
+            layoutHandles();
         }
 
         internal void OnEditClick(object sender, RoutedEventArgs e)
         {
-            kze.Pause();
-            kze.trimMode = !kze.trimMode;
-            if (kze.trimMode)
+            owner.Pause();
+            owner.trimMode = !owner.trimMode;
+            if (owner.trimMode)
             {
-                kze.Seek(kze.trimStart);
+                owner.Seek(owner.trimStart);
             }
-            var visibility = kze.trimMode ? Visibility.Visible : Visibility.Collapsed;
-            kze.trimLabel.Visibility = visibility;
+            var visibility = owner.trimMode ? Visibility.Visible : Visibility.Collapsed;
+            owner.trimLabel.Visibility = visibility;
             save.Visibility = visibility;
-            kze.trimCanvas.Visibility = visibility;
-            edit.Content = kze.trimMode ? "Done editing" : "✂  Edit clip";
-            kzi();
+            owner.trimCanvas.Visibility = visibility;
+            edit.Content = owner.trimMode ? "Done editing" : "✂  Edit clip";
+            layoutHandles();
         }
 
         internal async void OnSaveClick(object sender, RoutedEventArgs e)
         {
-            kze.Pause();
+            owner.Pause();
             save.IsEnabled = false;
             try
             {
-                var preferences = kze.playbackPreferences == null
+                var preferences = owner.playbackPreferences == null
                     ? new Preferences()
-                    : Store.Read<Preferences>(Path.Combine(Path.GetDirectoryName(kze.playbackPreferences)!, "settings.json"), new Preferences());
-                var folder = !string.IsNullOrEmpty(kze.clip.PublicRoot)
-                    ? kze.clip.PublicRoot
+                    : Store.Read<Preferences>(Path.Combine(Path.GetDirectoryName(owner.playbackPreferences)!, "settings.json"), new Preferences());
+                var folder = !string.IsNullOrEmpty(owner.clip.PublicRoot)
+                    ? owner.clip.PublicRoot
                     : string.IsNullOrWhiteSpace(preferences.ClipFolder)
                         ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "Lanraro")
                         : preferences.ClipFolder;
-                var cut = await LibraryCut.Save(kze.clip, folder, kze.trimStart, kze.trimEnd, preferences.PreferredMonitor);
-                kze.CutSaved?.Invoke(cut);
-                kze.Notice?.Invoke("Cut saved");
+                var cut = await LibraryCut.Save(owner.clip, folder, owner.trimStart, owner.trimEnd, preferences.PreferredMonitor);
+                owner.CutSaved?.Invoke(cut);
+                owner.Notice?.Invoke("Cut saved");
                 if (preferences.DeleteOriginalAfterCut)
                 {
                     // The player is disposed before the original clip is deleted. The disposed
                     // check stops a second Dispose.
-                    if (!kze.disposed)
+                    if (!owner.disposed)
                     {
-                        kze.Dispose();
+                        owner.Dispose();
                     }
-                    ClipLibrary.Delete(kze.clip, folder);
+                    ClipLibrary.Delete(owner.clip, folder);
                 }
             }
             catch (Exception ex)
             {
-                kze.Notice?.Invoke("Cut couldn't be saved: " + ex.Message);
+                owner.Notice?.Invoke("Cut couldn't be saved: " + ex.Message);
                 Store.Log(ex.ToString());
             }
             finally
@@ -126,11 +126,11 @@ public sealed partial class ClipPlayer : IDisposable
     private sealed class TrimHandleScope
     {
         public Thumb handle = null!;
-        public anm editor = null!;
+        public TrimEditor editor = null!;
 
         internal void OnHandleDragDelta(object sender, DragDeltaEventArgs e)
         {
-            var player = editor.kze;
+            var player = editor.owner;
             // Converts the handle's pixel drag into seconds of clip time. The 24 px are taken off
             // the layer width, and a floor of 1 keeps the divisor positive when the layer is
             // narrower. Example: a 60 s clip on a 624 px layer gives 600 px, so a 10 px drag moves
@@ -151,7 +151,7 @@ public sealed partial class ClipPlayer : IDisposable
                 player.trimEnd = Math.Clamp(player.trimEnd + delta, Math.Min(player.clip.Duration, player.trimStart + 0.1), player.clip.Duration);
             }
             player.ScrubTo(isStart ? player.trimStart : player.trimEnd);
-            editor.kzi();
+            editor.layoutHandles();
         }
     }
 
