@@ -7,16 +7,16 @@ namespace Lanraro
 {
     public partial class MainWindow
     {
-        private sealed partial class abi
+        private sealed partial class FollowButtonCheck
         {
-            public MainWindow hmy; public Account alice, bob;
+            public MainWindow owner; public Account alice, bob;
             internal async System.Threading.Tasks.Task<object> CheckFollowButton()
             {
                 // Loading bob's account first makes the button act as bob toward alice.
-                hmy.account = bob;
-                hmy.LoadAccount();
-                var button = hmy.SocialButton("Unfollow", "unfollow", alice.Username, () => System.Threading.Tasks.Task.CompletedTask);
-                ((System.Windows.Controls.Panel)hmy.Body).Children.Add(button);
+                owner.account = bob;
+                owner.LoadAccount();
+                var button = owner.SocialButton("Unfollow", "unfollow", alice.Username, () => System.Threading.Tasks.Task.CompletedTask);
+                ((System.Windows.Controls.Panel)owner.Body).Children.Add(button);
                 button.RaiseEvent(new Wpf.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                 // Polls until the button is enabled again or the attempts run out. The same
                 // constant sets both the attempt count and the delay in milliseconds.
