@@ -283,27 +283,27 @@ public partial class MainWindow : Window
         public EffectTest test;
     }
 
-    sealed partial class ye
+    sealed partial class GifCropCase
     {
         public bool shifted;
         public BannerCheck check;
 
-        [AsyncStateMachine(typeof(bby))]
+        [AsyncStateMachine(typeof(RunAsyncStateMachine))]
         internal Task<object> RunAsync()
         {
-            bby machine = default;
-            machine.nyz = AsyncTaskMethodBuilder<object>.Create();
-            machine.nza = this;
-            machine.nyy = -1;
-            machine.nyz.Start(ref machine);
-            return machine.nyz.Task;
+            RunAsyncStateMachine machine = default;
+            machine.builder = AsyncTaskMethodBuilder<object>.Create();
+            machine.cropCase = this;
+            machine.state = -1;
+            machine.builder.Start(ref machine);
+            return machine.builder.Task;
         }
         /// <summary>The state machine RunAsync starts: it awaits the GIF crop check for this case.</summary>
-        internal struct bby : IAsyncStateMachine
+        internal struct RunAsyncStateMachine : IAsyncStateMachine
         {
-            public int nyy; public AsyncTaskMethodBuilder<object> nyz; public ye nza; TaskAwaiter<object> awaiter;
-            public void MoveNext() { var test = nza; AwaitBody(ref this, ref nyy, ref nyz, ref awaiter, () => test.check.test.owner.CheckGifCrop(test.check.test.root, test.check.test.source, test.check.banner, test.shifted)); }
-            public void SetStateMachine(IAsyncStateMachine machine) => nyz.SetStateMachine(machine);
+            public int state; public AsyncTaskMethodBuilder<object> builder; public GifCropCase cropCase; TaskAwaiter<object> awaiter;
+            public void MoveNext() { var test = cropCase; AwaitBody(ref this, ref state, ref builder, ref awaiter, () => test.check.test.owner.CheckGifCrop(test.check.test.root, test.check.test.source, test.check.banner, test.shifted)); }
+            public void SetStateMachine(IAsyncStateMachine machine) => builder.SetStateMachine(machine);
         }
     }
 }
