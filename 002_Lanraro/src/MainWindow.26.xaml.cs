@@ -439,7 +439,7 @@ namespace Lanraro
 {
     public partial class MainWindow
     {
-        private sealed partial class abs
+        private sealed partial class FavoriteFontStar
         {
             public MainWindow owner = null!;
             public System.Windows.Controls.Button star = null!;

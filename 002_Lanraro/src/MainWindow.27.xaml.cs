@@ -14,14 +14,14 @@ namespace Lanraro;
 
 public partial class MainWindow
 {
-    private sealed partial class abs
+    private sealed partial class FavoriteFontStar
     {
         /// <summary>
         /// Toggles the typed font name in the status favourites and saves the set. Only the
         /// fallback set built here ignores case, so its matching depends on what Store.Read
         /// returns.
         /// </summary>
-        internal void hpj(object sender, RoutedEventArgs e)
+        internal void OnStarClick(object sender, RoutedEventArgs e)
         {
             string name = fonts.Text.Trim();
             // A name that is empty after trimming or longer than 80 characters is ignored, and
