@@ -43,129 +43,129 @@ public partial class MainWindow
         }
     }
 
-    private sealed partial class abt
+    private sealed partial class UiCheckRun
     {
-        public MainWindow hpk;
+        public MainWindow window;
         public List<object> results;
         public string root;
 
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgz))]
-internal System.Threading.Tasks.Task hpl(string id, Func<Task<object>> test)
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgz))]
+internal System.Threading.Tasks.Task RunCheck(string id, Func<Task<object>> test)
 {
-    MainWindow.abt.bgz stateMachine = default;
+    MainWindow.UiCheckRun.bgz stateMachine = default;
     stateMachine.pba = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
     stateMachine.pbb = this;
     stateMachine.id = id;
     stateMachine.test = test;
     stateMachine.paz = -1;
-    stateMachine.pba.Start<MainWindow.abt.bgz>(ref stateMachine);
+    stateMachine.pba.Start<MainWindow.UiCheckRun.bgz>(ref stateMachine);
     return stateMachine.pba.Task;
 }
         /// <summary>
         /// Saves a PNG of the whole window under root, replacing any file with the same name.
         /// </summary>
-        internal void hpm(string name) {
+        internal void SaveWindowShot(string name) {
             // Layout is brought up to date so ActualWidth and ActualHeight match what is about to
             // be rendered.
-            hpk.UpdateLayout();
+            window.UpdateLayout();
             // At 96 DPI one pixel equals one layout unit. The casts truncate, so a width of 1280.6
             // gives 1280 pixels.
-            RenderTargetBitmap capture = new RenderTargetBitmap((int)hpk.ActualWidth, (int)hpk.ActualHeight, 96, 96, PixelFormats.Pbgra32);
-            capture.Render(hpk);
+            RenderTargetBitmap capture = new RenderTargetBitmap((int)window.ActualWidth, (int)window.ActualHeight, 96, 96, PixelFormats.Pbgra32);
+            capture.Render(window);
             PngBitmapEncoder encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(capture));
             using FileStream stream = File.Create(System.IO.Path.Combine(root, name + ".png"));
             encoder.Save(stream); }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgs))]
-internal System.Threading.Tasks.Task<object> hpn()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgs))]
+internal System.Threading.Tasks.Task<object> VerifySidebarHover()
 {
-    MainWindow.abt.bgs stateMachine = default;
+    MainWindow.UiCheckRun.bgs stateMachine = default;
     stateMachine.ozp = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.ozq = this;
     stateMachine.ozo = -1;
-    stateMachine.ozp.Start<MainWindow.abt.bgs>(ref stateMachine);
+    stateMachine.ozp.Start<MainWindow.UiCheckRun.bgs>(ref stateMachine);
     return stateMachine.ozp.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgt))]
-internal System.Threading.Tasks.Task<object> hpo()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgt))]
+internal System.Threading.Tasks.Task<object> VerifyFirstAccountSession()
 {
-    MainWindow.abt.bgt stateMachine = default;
+    MainWindow.UiCheckRun.bgt stateMachine = default;
     stateMachine.ozt = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.ozu = this;
     stateMachine.ozs = -1;
-    stateMachine.ozt.Start<MainWindow.abt.bgt>(ref stateMachine);
+    stateMachine.ozt.Start<MainWindow.UiCheckRun.bgt>(ref stateMachine);
     return stateMachine.ozt.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgu))]
-internal System.Threading.Tasks.Task<object> hpp()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgu))]
+internal System.Threading.Tasks.Task<object> VerifyClipsLayout()
 {
-    MainWindow.abt.bgu stateMachine = default;
+    MainWindow.UiCheckRun.bgu stateMachine = default;
     stateMachine.ozx = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.ozy = this;
     stateMachine.ozw = -1;
-    stateMachine.ozx.Start<MainWindow.abt.bgu>(ref stateMachine);
+    stateMachine.ozx.Start<MainWindow.UiCheckRun.bgu>(ref stateMachine);
     return stateMachine.ozx.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgv))]
-internal System.Threading.Tasks.Task<object> hpq()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgv))]
+internal System.Threading.Tasks.Task<object> VerifyTitleArtWidths()
 {
-    MainWindow.abt.bgv stateMachine = default;
+    MainWindow.UiCheckRun.bgv stateMachine = default;
     stateMachine.pab = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.pac = this;
     stateMachine.paa = -1;
-    stateMachine.pab.Start<MainWindow.abt.bgv>(ref stateMachine);
+    stateMachine.pab.Start<MainWindow.UiCheckRun.bgv>(ref stateMachine);
     return stateMachine.pab.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgw))]
-internal System.Threading.Tasks.Task<object> hpr()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgw))]
+internal System.Threading.Tasks.Task<object> VerifyCursorInkDecay()
 {
-    MainWindow.abt.bgw stateMachine = default;
+    MainWindow.UiCheckRun.bgw stateMachine = default;
     stateMachine.paj = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.pak = this;
     stateMachine.pai = -1;
-    stateMachine.paj.Start<MainWindow.abt.bgw>(ref stateMachine);
+    stateMachine.paj.Start<MainWindow.UiCheckRun.bgw>(ref stateMachine);
     return stateMachine.paj.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgx))]
-internal System.Threading.Tasks.Task<object> hps()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgx))]
+internal System.Threading.Tasks.Task<object> VerifyCursorInkBurst()
 {
-    MainWindow.abt.bgx stateMachine = default;
+    MainWindow.UiCheckRun.bgx stateMachine = default;
     stateMachine.pao = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.pap = this;
     stateMachine.pan = -1;
-    stateMachine.pao.Start<MainWindow.abt.bgx>(ref stateMachine);
+    stateMachine.pao.Start<MainWindow.UiCheckRun.bgx>(ref stateMachine);
     return stateMachine.pao.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgy))]
-internal System.Threading.Tasks.Task<object> hpt()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgy))]
+internal System.Threading.Tasks.Task<object> VerifyClipArrows()
 {
-    MainWindow.abt.bgy stateMachine = default;
+    MainWindow.UiCheckRun.bgy stateMachine = default;
     stateMachine.pav = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.paw = this;
     stateMachine.pau = -1;
-    stateMachine.pav.Start<MainWindow.abt.bgy>(ref stateMachine);
+    stateMachine.pav.Start<MainWindow.UiCheckRun.bgy>(ref stateMachine);
     return stateMachine.pav.Task;
 }
         /// <summary>
         /// Checks that the star field reacts to the pointer and then stops rendering once it is
         /// left alone.
         /// </summary>
-        internal async Task<object> hpu()
+        internal async Task<object> VerifyStarCollision()
         {
-            hpk.StarField.Interact(hpk.StarField.FirstStar);
+            window.StarField.Interact(window.StarField.FirstStar);
             // Gives the stars 350 ms to move before the displacement is read. A maximum below 3
             // counts as no reaction.
             await Task.Delay(350);
-            double displacement = hpk.StarField.MaximumDisplacement;
+            double displacement = window.StarField.MaximumDisplacement;
             if (displacement < 3)
                 throw new Exception("Stars did not respond to the pointer.");
-            hpm("stars-reacting");
+            SaveWindowShot("stars-reacting");
             // A point far outside the field takes the pointer away, so the stars can return and go
             // idle.
-            hpk.StarField.Interact(new System.Windows.Point(-1000, -1000));
+            window.StarField.Interact(new System.Windows.Point(-1000, -1000));
             // The field has 5 s to settle. If it is still rendering after that, the test fails.
             await Task.Delay(5000);
-            if (hpk.StarField.RenderingActive)
+            if (window.StarField.RenderingActive)
                 throw new Exception("Stars continued rendering after settling.");
             return new { displacement, idleTicks = false, frameMs = 52 };
         }
@@ -173,15 +173,15 @@ internal System.Threading.Tasks.Task<object> hpt()
         /// Cuts a clip whose video is split into several pieces and lists each piece's start and
         /// measured length.
         /// </summary>
-        internal async Task<object> hpv()
+        internal async Task<object> VerifyCutPieces()
         {
-            hpk.ShowClips(0);
+            window.ShowClips(0);
             // Waits 800 ms after showing the clips so that clipNavigation69 holds the library
             // before it is searched.
             await Task.Delay(800);
             // Multi-piece means at least two tracks share a name. The clip must also be at least
             // 10 s long.
-            Clip clip = hpk.clipNavigation69.FirstOrDefault(
+            Clip clip = window.clipNavigation69.FirstOrDefault(
                 (Clip c) => c.Videos.GroupBy((Track v) => v.Name).Any(
                     (IGrouping<string, Track> g) => g.Count() > 1) && c.Duration >= 10.0);
             if (clip == null)
@@ -190,7 +190,7 @@ internal System.Threading.Tasks.Task<object> hpt()
             // preference folder when PublicRoot is empty.
             Clip saved = await LibraryCut.Save(
                 clip,
-                ((clip.PublicRoot.Length > 0) ? clip.PublicRoot : hpk.preferences.ClipFolder),
+                ((clip.PublicRoot.Length > 0) ? clip.PublicRoot : window.preferences.ClipFolder),
                 3.0,
                 9.0,
                 "Monitor 1");
@@ -217,12 +217,12 @@ internal System.Threading.Tasks.Task<object> hpt()
         /// Cuts a 3 s span from a single-piece clip and checks each output's length and size
         /// against the source.
         /// </summary>
-        internal async Task<object> hpw()
+        internal async Task<object> VerifyCutCopySmall()
         {
-            hpk.ShowClips(0);
+            window.ShowClips(0);
             await Task.Delay(800);
             // Takes the longest clip of at least 5 s that has video and no repeated track name.
-            Clip item = hpk.clipNavigation69.Where(
+            Clip item = window.clipNavigation69.Where(
                 (Clip c) => c.Duration >= 5.0 && c.Videos.Count > 0
                     && c.Videos.GroupBy((Track v) => v.Name).All(
                         (IGrouping<string, Track> g) => g.Count() == 1))
@@ -234,7 +234,7 @@ internal System.Threading.Tasks.Task<object> hpt()
             Stopwatch watch = Stopwatch.StartNew();
             Clip saved = await LibraryCut.Save(
                 item,
-                ((item.PublicRoot.Length > 0) ? item.PublicRoot : hpk.preferences.ClipFolder),
+                ((item.PublicRoot.Length > 0) ? item.PublicRoot : window.preferences.ClipFolder),
                 1.3,
                 4.3,
                 "Monitor 1");
@@ -242,15 +242,15 @@ internal System.Threading.Tasks.Task<object> hpt()
             List<string> files = new List<string>();
             foreach (Track current in saved.Videos)
             {
-                abw match = new abw();
+                TrackNameMatch match = new TrackNameMatch();
                 match.v = current;
                 string path = (System.IO.Path.IsPathRooted(match.v.File)
                     ? match.v.File
                     : System.IO.Path.Combine(saved.Folder, match.v.File));
                 double d = await Media.Duration(path);
                 // Looks up the source track that corresponds to this output piece through
-                // match.hql.
-                Track track = item.Videos.First(match.hql);
+                // match.HasSameName.
+                Track track = item.Videos.First(match.HasSameName);
                 string sourcePath = (System.IO.Path.IsPathRooted(track.File)
                     ? track.File
                     : System.IO.Path.Combine(item.Folder, track.File));
@@ -268,14 +268,14 @@ internal System.Threading.Tasks.Task<object> hpt()
             ClipLibrary.Delete(saved, saved.PublicRoot);
             return new { ok = elapsedMs, files };
         }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgj))]
-internal System.Threading.Tasks.Task<object> hpx()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgj))]
+internal System.Threading.Tasks.Task<object> VerifyLiveScrub()
 {
-    MainWindow.abt.bgj stateMachine = default;
+    MainWindow.UiCheckRun.bgj stateMachine = default;
     stateMachine.oxi = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.oxj = this;
     stateMachine.oxh = -1;
-    stateMachine.oxi.Start<MainWindow.abt.bgj>(ref stateMachine);
+    stateMachine.oxi.Start<MainWindow.UiCheckRun.bgj>(ref stateMachine);
     return stateMachine.oxi.Task;
 }
 
@@ -286,7 +286,7 @@ internal partial struct bgj : System.Runtime.CompilerServices.IAsyncStateMachine
 
     public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oxi;
 
-    public MainWindow.abt oxj;
+    public MainWindow.UiCheckRun oxj;
 
     private Clip oxk;
 
@@ -306,156 +306,156 @@ internal partial struct bgj : System.Runtime.CompilerServices.IAsyncStateMachine
 
     private int oxs;
     private System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-    public void MoveNext() => AwaitBody(ref this, ref oxh, ref oxi, ref awaiter, oxj.hpk.UIHarness);
+    public void MoveNext() => AwaitBody(ref this, ref oxh, ref oxi, ref awaiter, oxj.window.UIHarness);
     public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oxi.SetStateMachine(machine);
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgk))]
-internal System.Threading.Tasks.Task<object> hpy()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgk))]
+internal System.Threading.Tasks.Task<object> VerifyClickPause()
 {
-    MainWindow.abt.bgk stateMachine = default;
+    MainWindow.UiCheckRun.bgk stateMachine = default;
     stateMachine.oxu = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.oxv = this;
     stateMachine.oxt = -1;
-    stateMachine.oxu.Start<MainWindow.abt.bgk>(ref stateMachine);
+    stateMachine.oxu.Start<MainWindow.UiCheckRun.bgk>(ref stateMachine);
     return stateMachine.oxu.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgl))]
-internal System.Threading.Tasks.Task<object> hpz()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgl))]
+internal System.Threading.Tasks.Task<object> VerifyBitratePop()
 {
-    MainWindow.abt.bgl stateMachine = default;
+    MainWindow.UiCheckRun.bgl stateMachine = default;
     stateMachine.oyb = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.oyc = this;
     stateMachine.oya = -1;
-    stateMachine.oyb.Start<MainWindow.abt.bgl>(ref stateMachine);
+    stateMachine.oyb.Start<MainWindow.UiCheckRun.bgl>(ref stateMachine);
     return stateMachine.oyb.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgm))]
-internal System.Threading.Tasks.Task<object> hqa()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgm))]
+internal System.Threading.Tasks.Task<object> VerifySettingsLayout()
 {
-    MainWindow.abt.bgm stateMachine = default;
+    MainWindow.UiCheckRun.bgm stateMachine = default;
     stateMachine.oyi = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.oyj = this;
     stateMachine.oyh = -1;
-    stateMachine.oyi.Start<MainWindow.abt.bgm>(ref stateMachine);
+    stateMachine.oyi.Start<MainWindow.UiCheckRun.bgm>(ref stateMachine);
     return stateMachine.oyi.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgn))]
-internal System.Threading.Tasks.Task<object> hqb()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgn))]
+internal System.Threading.Tasks.Task<object> VerifyProfileBannerLayout()
 {
-    MainWindow.abt.bgn stateMachine = default;
+    MainWindow.UiCheckRun.bgn stateMachine = default;
     stateMachine.oym = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.oyn = this;
     stateMachine.oyl = -1;
-    stateMachine.oym.Start<MainWindow.abt.bgn>(ref stateMachine);
+    stateMachine.oym.Start<MainWindow.UiCheckRun.bgn>(ref stateMachine);
     return stateMachine.oym.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgo))]
-internal System.Threading.Tasks.Task<object> hqc()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgo))]
+internal System.Threading.Tasks.Task<object> VerifyNativePlayerAudio()
 {
-    MainWindow.abt.bgo stateMachine = default;
+    MainWindow.UiCheckRun.bgo stateMachine = default;
     stateMachine.oyq = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.oyr = this;
     stateMachine.oyp = -1;
-    stateMachine.oyq.Start<MainWindow.abt.bgo>(ref stateMachine);
+    stateMachine.oyq.Start<MainWindow.UiCheckRun.bgo>(ref stateMachine);
     return stateMachine.oyq.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgp))]
-internal System.Threading.Tasks.Task<object> hqd()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgp))]
+internal System.Threading.Tasks.Task<object> VerifyNativeHevcPlayer()
 {
-    MainWindow.abt.bgp stateMachine = default;
+    MainWindow.UiCheckRun.bgp stateMachine = default;
     stateMachine.oyv = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.oyw = this;
     stateMachine.oyu = -1;
-    stateMachine.oyv.Start<MainWindow.abt.bgp>(ref stateMachine);
+    stateMachine.oyv.Start<MainWindow.UiCheckRun.bgp>(ref stateMachine);
     return stateMachine.oyv.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgq))]
-internal System.Threading.Tasks.Task<object> hqe()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgq))]
+internal System.Threading.Tasks.Task<object> VerifyProfileColorsFonts()
 {
-    MainWindow.abt.bgq stateMachine = default;
+    MainWindow.UiCheckRun.bgq stateMachine = default;
     stateMachine.oza = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.ozb = this;
     stateMachine.oyz = -1;
-    stateMachine.oza.Start<MainWindow.abt.bgq>(ref stateMachine);
+    stateMachine.oza.Start<MainWindow.UiCheckRun.bgq>(ref stateMachine);
     return stateMachine.oza.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.abt.bgr))]
-internal System.Threading.Tasks.Task<object> hqf()
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgr))]
+internal System.Threading.Tasks.Task<object> VerifyCloseToTray()
 {
-    MainWindow.abt.bgr stateMachine = default;
+    MainWindow.UiCheckRun.bgr stateMachine = default;
     stateMachine.ozh = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
     stateMachine.ozi = this;
     stateMachine.ozg = -1;
-    stateMachine.ozh.Start<MainWindow.abt.bgr>(ref stateMachine);
+    stateMachine.ozh.Start<MainWindow.UiCheckRun.bgr>(ref stateMachine);
     return stateMachine.ozh.Task;
 }
         /// <summary>
         /// The display class the methods above hand to their state machines; each machine awaits one
         /// check body (UiTestHost, Smoke* or UIHarness*) and completes with its result.
         /// </summary>
-        UiTestHost Host => new() { window = hpk, root = root };
+        UiTestHost Host => new() { window = window, root = root };
         /// <summary>The cut piece's source track is the one with the same name.</summary>
-        sealed class abw { public Track v = null!; internal bool hql(Track t) => t.Name == v.Name; }
-        internal struct bgz : System.Runtime.CompilerServices.IAsyncStateMachine { public int paz; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder pba; public abt pbb; public string id; public Func<Task<object>> test; System.Runtime.CompilerServices.TaskAwaiter awaiter;
+        sealed class TrackNameMatch { public Track v = null!; internal bool HasSameName(Track t) => t.Name == v.Name; }
+        internal struct bgz : System.Runtime.CompilerServices.IAsyncStateMachine { public int paz; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder pba; public UiCheckRun pbb; public string id; public Func<Task<object>> test; System.Runtime.CompilerServices.TaskAwaiter awaiter;
             public void MoveNext() { var (run, name, body) = (pbb, id, test); AwaitBody(ref this, ref paz, ref pba, ref awaiter, async () => { var started = Stopwatch.StartNew(); try { var detail = await body(); run.results.Add(new { name, passed = true, durationMs = started.Elapsed.TotalMilliseconds, error = (string?)null, detail }); } catch (Exception error) { run.results.Add(new { name, passed = false, durationMs = started.Elapsed.TotalMilliseconds, error = error.GetType().FullName + ": " + error.Message, detail = (object?)null }); } }); }
             public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => pba.SetStateMachine(machine); }
-        internal struct bgs : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozo; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozp; public abt ozq; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+        internal struct bgs : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozo; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozp; public UiCheckRun ozq; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
             public void MoveNext() { var m = ozq; AwaitBody(ref this, ref ozo, ref ozp, ref awaiter, m.Host.VerifySidebarInteraction); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => ozp.SetStateMachine(machine); }
-        internal struct bgt : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozs; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozt; public abt ozu; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+        internal struct bgt : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozs; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozt; public UiCheckRun ozu; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
             public void MoveNext() { var m = ozu; AwaitBody(ref this, ref ozs, ref ozt, ref awaiter, m.Host.VerifyFirstLaunchAuth); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => ozt.SetStateMachine(machine); }
-        internal struct bgu : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozw; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozx; public abt ozy; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+        internal struct bgu : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozw; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozx; public UiCheckRun ozy; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
             public void MoveNext() { var m = ozy; AwaitBody(ref this, ref ozw, ref ozx, ref awaiter, m.Host.VerifyCleanFooter); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => ozx.SetStateMachine(machine); }
-        internal struct bgv : System.Runtime.CompilerServices.IAsyncStateMachine { public int paa; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> pab; public abt pac; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = pac; AwaitBody(ref this, ref paa, ref pab, ref awaiter, m.hpk.SmokeTitleArtworkScalingStatic); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => pab.SetStateMachine(machine); }
-        internal struct bgw : System.Runtime.CompilerServices.IAsyncStateMachine { public int pai; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> paj; public abt pak; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = pak; AwaitBody(ref this, ref pai, ref paj, ref awaiter, m.hpk.SmokeCursorEffect); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => paj.SetStateMachine(machine); }
-        internal struct bgx : System.Runtime.CompilerServices.IAsyncStateMachine { public int pan; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> pao; public abt pap; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = pap; AwaitBody(ref this, ref pan, ref pao, ref awaiter, m.hpk.SmokeHoldGlowFollowsPointer); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => pao.SetStateMachine(machine); }
-        internal struct bgy : System.Runtime.CompilerServices.IAsyncStateMachine { public int pau; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> pav; public abt paw; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = paw; AwaitBody(ref this, ref pau, ref pav, ref awaiter, m.hpk.SmokeClipNavigationArrows); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => pav.SetStateMachine(machine); }
-        internal struct bgk : System.Runtime.CompilerServices.IAsyncStateMachine { public int oxt; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oxu; public abt oxv; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = oxv; AwaitBody(ref this, ref oxt, ref oxu, ref awaiter, m.hpk.UIHarnessFullscreen); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oxu.SetStateMachine(machine); }
-        internal struct bgl : System.Runtime.CompilerServices.IAsyncStateMachine { public int oya; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyb; public abt oyc; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = oyc; AwaitBody(ref this, ref oya, ref oyb, ref awaiter, m.hpk.UIHarnessBitrate); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oyb.SetStateMachine(machine); }
-        internal struct bgm : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyh; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyi; public abt oyj; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = oyj; AwaitBody(ref this, ref oyh, ref oyi, ref awaiter, m.hpk.UIHarnessSettings); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oyi.SetStateMachine(machine); }
-        internal struct bgn : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyl; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oym; public abt oyn; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = oyn; AwaitBody(ref this, ref oyl, ref oym, ref awaiter, m.hpk.UIHarnessProfile); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oym.SetStateMachine(machine); }
-        internal struct bgo : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyp; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyq; public abt oyr; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+        internal struct bgv : System.Runtime.CompilerServices.IAsyncStateMachine { public int paa; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> pab; public UiCheckRun pac; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = pac; AwaitBody(ref this, ref paa, ref pab, ref awaiter, m.window.SmokeTitleArtworkScalingStatic); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => pab.SetStateMachine(machine); }
+        internal struct bgw : System.Runtime.CompilerServices.IAsyncStateMachine { public int pai; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> paj; public UiCheckRun pak; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = pak; AwaitBody(ref this, ref pai, ref paj, ref awaiter, m.window.SmokeCursorEffect); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => paj.SetStateMachine(machine); }
+        internal struct bgx : System.Runtime.CompilerServices.IAsyncStateMachine { public int pan; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> pao; public UiCheckRun pap; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = pap; AwaitBody(ref this, ref pan, ref pao, ref awaiter, m.window.SmokeHoldGlowFollowsPointer); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => pao.SetStateMachine(machine); }
+        internal struct bgy : System.Runtime.CompilerServices.IAsyncStateMachine { public int pau; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> pav; public UiCheckRun paw; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = paw; AwaitBody(ref this, ref pau, ref pav, ref awaiter, m.window.SmokeClipNavigationArrows); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => pav.SetStateMachine(machine); }
+        internal struct bgk : System.Runtime.CompilerServices.IAsyncStateMachine { public int oxt; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oxu; public UiCheckRun oxv; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = oxv; AwaitBody(ref this, ref oxt, ref oxu, ref awaiter, m.window.UIHarnessFullscreen); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oxu.SetStateMachine(machine); }
+        internal struct bgl : System.Runtime.CompilerServices.IAsyncStateMachine { public int oya; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyb; public UiCheckRun oyc; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = oyc; AwaitBody(ref this, ref oya, ref oyb, ref awaiter, m.window.UIHarnessBitrate); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oyb.SetStateMachine(machine); }
+        internal struct bgm : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyh; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyi; public UiCheckRun oyj; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = oyj; AwaitBody(ref this, ref oyh, ref oyi, ref awaiter, m.window.UIHarnessSettings); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oyi.SetStateMachine(machine); }
+        internal struct bgn : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyl; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oym; public UiCheckRun oyn; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = oyn; AwaitBody(ref this, ref oyl, ref oym, ref awaiter, m.window.UIHarnessProfile); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oym.SetStateMachine(machine); }
+        internal struct bgo : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyp; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyq; public UiCheckRun oyr; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
             public void MoveNext() { var m = oyr; AwaitBody(ref this, ref oyp, ref oyq, ref awaiter, m.Host.Seed); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oyq.SetStateMachine(machine); }
-        internal struct bgp : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyu; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyv; public abt oyw; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+        internal struct bgp : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyu; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyv; public UiCheckRun oyw; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
             public void MoveNext() { var m = oyw; AwaitBody(ref this, ref oyu, ref oyv, ref awaiter, m.Host.SeedHevc); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oyv.SetStateMachine(machine); }
-        internal struct bgq : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyz; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oza; public abt ozb; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+        internal struct bgq : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyz; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oza; public UiCheckRun ozb; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
             public void MoveNext() { var m = ozb; AwaitBody(ref this, ref oyz, ref oza, ref awaiter, m.Host.VerifyProfileAppearance); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oza.SetStateMachine(machine); }
-        internal struct bgr : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozg; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozh; public abt ozi; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+        internal struct bgr : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozg; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozh; public UiCheckRun ozi; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
             public void MoveNext() { var m = ozi; AwaitBody(ref this, ref ozg, ref ozh, ref awaiter, m.Host.VerifyTrayRecording); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => ozh.SetStateMachine(machine); }
     }
     /// <summary>
     /// The ui-test.flag checks (VerifyUi): each runs through the UI-test display class rooted at
     /// the report folder, or directly where the body is a window method.
     /// </summary>
-    abt UiChecks(string root) => new() { hpk = this, root = root, results = new() };
-    Task<object> VerifySidebarHover(string root) => UiChecks(root).hpn();
-    Task<object> VerifyFirstAccountSession(string root) => UiChecks(root).hpo();
-    Task<object> VerifyClipsLayout(string root) => UiChecks(root).hpp();
-    Task<object> VerifyTitleArtWidths(string root) => UiChecks(root).hpq();
-    Task<object> VerifyCursorInkDecay(string root) => UiChecks(root).hpr();
-    Task<object> VerifyCursorInkBurst(string root) => UiChecks(root).hps();
-    Task<object> VerifyClipArrows(string root) => UiChecks(root).hpt();
+    UiCheckRun UiChecks(string root) => new() { window = this, root = root, results = new() };
+    Task<object> VerifySidebarHover(string root) => UiChecks(root).VerifySidebarHover();
+    Task<object> VerifyFirstAccountSession(string root) => UiChecks(root).VerifyFirstAccountSession();
+    Task<object> VerifyClipsLayout(string root) => UiChecks(root).VerifyClipsLayout();
+    Task<object> VerifyTitleArtWidths(string root) => UiChecks(root).VerifyTitleArtWidths();
+    Task<object> VerifyCursorInkDecay(string root) => UiChecks(root).VerifyCursorInkDecay();
+    Task<object> VerifyCursorInkBurst(string root) => UiChecks(root).VerifyCursorInkBurst();
+    Task<object> VerifyClipArrows(string root) => UiChecks(root).VerifyClipArrows();
     Task<object> VerifyEffectTint(string root, string label, int choice, string? custom, string tint) => SmokeBakedTint(choice, custom, tint, label);
     Task<object> VerifyClipPageFits(string root, (double w, double h) size) => CaptureClipPageSync(root, size);
-    Task<object> VerifyStarCollision(string root) => UiChecks(root).hpu();
-    Task<object> VerifyCutPieces(string root) => UiChecks(root).hpv();
-    Task<object> VerifyCutCopySmall(string root) => UiChecks(root).hpw();
-    Task<object> VerifyLiveScrub(string root) => UiChecks(root).hpx();
-    Task<object> VerifyClickPause(string root) => UiChecks(root).hpy();
-    Task<object> VerifyBitratePop(string root) => UiChecks(root).hpz();
-    Task<object> VerifySettingsLayout(string root) => UiChecks(root).hqa();
-    Task<object> VerifyProfileBannerLayout(string root) => UiChecks(root).hqb();
-    Task<object> VerifyNativePlayerAudio(string root) => UiChecks(root).hqc();
-    Task<object> VerifyNativeHevcPlayer(string root) => UiChecks(root).hqd();
-    Task<object> VerifyProfileColorsFonts(string root) => UiChecks(root).hqe();
-    Task<object> VerifyCloseToTray(string root) => UiChecks(root).hqf();
+    Task<object> VerifyStarCollision(string root) => UiChecks(root).VerifyStarCollision();
+    Task<object> VerifyCutPieces(string root) => UiChecks(root).VerifyCutPieces();
+    Task<object> VerifyCutCopySmall(string root) => UiChecks(root).VerifyCutCopySmall();
+    Task<object> VerifyLiveScrub(string root) => UiChecks(root).VerifyLiveScrub();
+    Task<object> VerifyClickPause(string root) => UiChecks(root).VerifyClickPause();
+    Task<object> VerifyBitratePop(string root) => UiChecks(root).VerifyBitratePop();
+    Task<object> VerifySettingsLayout(string root) => UiChecks(root).VerifySettingsLayout();
+    Task<object> VerifyProfileBannerLayout(string root) => UiChecks(root).VerifyProfileBannerLayout();
+    Task<object> VerifyNativePlayerAudio(string root) => UiChecks(root).VerifyNativePlayerAudio();
+    Task<object> VerifyNativeHevcPlayer(string root) => UiChecks(root).VerifyNativeHevcPlayer();
+    Task<object> VerifyProfileColorsFonts(string root) => UiChecks(root).VerifyProfileColorsFonts();
+    Task<object> VerifyCloseToTray(string root) => UiChecks(root).VerifyCloseToTray();
     Task<object> VerifyProfileEffectFade(string root, int width) => CaptureProfileArtSync(width);
     /// <summary>
     /// MoveNext of a state machine that awaits one task: state -1 starts the body, 0 resumes after
