@@ -49,17 +49,17 @@ public partial class MainWindow
         public List<object> results;
         public string root;
 
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgz))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.RunCheckStateMachine))]
 internal System.Threading.Tasks.Task RunCheck(string id, Func<Task<object>> test)
 {
-    MainWindow.UiCheckRun.bgz stateMachine = default;
-    stateMachine.pba = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-    stateMachine.pbb = this;
+    MainWindow.UiCheckRun.RunCheckStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
+    stateMachine.checkRun = this;
     stateMachine.id = id;
     stateMachine.test = test;
-    stateMachine.paz = -1;
-    stateMachine.pba.Start<MainWindow.UiCheckRun.bgz>(ref stateMachine);
-    return stateMachine.pba.Task;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.RunCheckStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
         /// <summary>
         /// Saves a PNG of the whole window under root, replacing any file with the same name.
@@ -76,75 +76,75 @@ internal System.Threading.Tasks.Task RunCheck(string id, Func<Task<object>> test
             encoder.Frames.Add(BitmapFrame.Create(capture));
             using FileStream stream = File.Create(System.IO.Path.Combine(root, name + ".png"));
             encoder.Save(stream); }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgs))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifySidebarHoverStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifySidebarHover()
 {
-    MainWindow.UiCheckRun.bgs stateMachine = default;
-    stateMachine.ozp = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.ozq = this;
-    stateMachine.ozo = -1;
-    stateMachine.ozp.Start<MainWindow.UiCheckRun.bgs>(ref stateMachine);
-    return stateMachine.ozp.Task;
+    MainWindow.UiCheckRun.VerifySidebarHoverStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifySidebarHoverStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgt))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifyFirstAccountSessionStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifyFirstAccountSession()
 {
-    MainWindow.UiCheckRun.bgt stateMachine = default;
-    stateMachine.ozt = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.ozu = this;
-    stateMachine.ozs = -1;
-    stateMachine.ozt.Start<MainWindow.UiCheckRun.bgt>(ref stateMachine);
-    return stateMachine.ozt.Task;
+    MainWindow.UiCheckRun.VerifyFirstAccountSessionStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifyFirstAccountSessionStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgu))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifyClipsLayoutStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifyClipsLayout()
 {
-    MainWindow.UiCheckRun.bgu stateMachine = default;
-    stateMachine.ozx = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.ozy = this;
-    stateMachine.ozw = -1;
-    stateMachine.ozx.Start<MainWindow.UiCheckRun.bgu>(ref stateMachine);
-    return stateMachine.ozx.Task;
+    MainWindow.UiCheckRun.VerifyClipsLayoutStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifyClipsLayoutStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgv))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifyTitleArtWidthsStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifyTitleArtWidths()
 {
-    MainWindow.UiCheckRun.bgv stateMachine = default;
-    stateMachine.pab = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.pac = this;
-    stateMachine.paa = -1;
-    stateMachine.pab.Start<MainWindow.UiCheckRun.bgv>(ref stateMachine);
-    return stateMachine.pab.Task;
+    MainWindow.UiCheckRun.VerifyTitleArtWidthsStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifyTitleArtWidthsStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgw))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifyCursorInkDecayStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifyCursorInkDecay()
 {
-    MainWindow.UiCheckRun.bgw stateMachine = default;
-    stateMachine.paj = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.pak = this;
-    stateMachine.pai = -1;
-    stateMachine.paj.Start<MainWindow.UiCheckRun.bgw>(ref stateMachine);
-    return stateMachine.paj.Task;
+    MainWindow.UiCheckRun.VerifyCursorInkDecayStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifyCursorInkDecayStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgx))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifyCursorInkBurstStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifyCursorInkBurst()
 {
-    MainWindow.UiCheckRun.bgx stateMachine = default;
-    stateMachine.pao = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.pap = this;
-    stateMachine.pan = -1;
-    stateMachine.pao.Start<MainWindow.UiCheckRun.bgx>(ref stateMachine);
-    return stateMachine.pao.Task;
+    MainWindow.UiCheckRun.VerifyCursorInkBurstStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifyCursorInkBurstStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgy))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifyClipArrowsStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifyClipArrows()
 {
-    MainWindow.UiCheckRun.bgy stateMachine = default;
-    stateMachine.pav = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.paw = this;
-    stateMachine.pau = -1;
-    stateMachine.pav.Start<MainWindow.UiCheckRun.bgy>(ref stateMachine);
-    return stateMachine.pav.Task;
+    MainWindow.UiCheckRun.VerifyClipArrowsStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifyClipArrowsStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
         /// <summary>
         /// Checks that the star field reacts to the pointer and then stops rendering once it is
@@ -268,126 +268,126 @@ internal System.Threading.Tasks.Task<object> VerifyClipArrows()
             ClipLibrary.Delete(saved, saved.PublicRoot);
             return new { ok = elapsedMs, files };
         }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgj))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifyLiveScrubStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifyLiveScrub()
 {
-    MainWindow.UiCheckRun.bgj stateMachine = default;
-    stateMachine.oxi = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.oxj = this;
-    stateMachine.oxh = -1;
-    stateMachine.oxi.Start<MainWindow.UiCheckRun.bgj>(ref stateMachine);
-    return stateMachine.oxi.Task;
+    MainWindow.UiCheckRun.VerifyLiveScrubStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifyLiveScrubStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
 
 [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-internal partial struct bgj : System.Runtime.CompilerServices.IAsyncStateMachine
+internal partial struct VerifyLiveScrubStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
 {
-    public int oxh;
+    public int state;
 
-    public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oxi;
+    public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder;
 
-    public MainWindow.UiCheckRun oxj;
+    public MainWindow.UiCheckRun checkRun;
 
-    private Clip oxk;
+    private Clip clip;
 
-    private Stopwatch oxl;
+    private Stopwatch timer;
 
-    private List<string> oxm;
+    private List<string> seeks;
 
-    private double oxn;
+    private double held;
 
-    private System.Runtime.CompilerServices.TaskAwaiter oxo;
+    private System.Runtime.CompilerServices.TaskAwaiter delayAwaiter;
 
-    private double[] oxp;
+    private double[] targets;
 
-    private int oxq;
+    private int step;
 
-    private double oxr;
+    private double target;
 
-    private int oxs;
+    private int jitter;
     private System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-    public void MoveNext() => AwaitBody(ref this, ref oxh, ref oxi, ref awaiter, oxj.window.UIHarness);
-    public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oxi.SetStateMachine(machine);
+    public void MoveNext() => AwaitBody(ref this, ref state, ref builder, ref awaiter, checkRun.window.UIHarness);
+    public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine);
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgk))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifyClickPauseStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifyClickPause()
 {
-    MainWindow.UiCheckRun.bgk stateMachine = default;
-    stateMachine.oxu = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.oxv = this;
-    stateMachine.oxt = -1;
-    stateMachine.oxu.Start<MainWindow.UiCheckRun.bgk>(ref stateMachine);
-    return stateMachine.oxu.Task;
+    MainWindow.UiCheckRun.VerifyClickPauseStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifyClickPauseStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgl))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifyBitratePopStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifyBitratePop()
 {
-    MainWindow.UiCheckRun.bgl stateMachine = default;
-    stateMachine.oyb = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.oyc = this;
-    stateMachine.oya = -1;
-    stateMachine.oyb.Start<MainWindow.UiCheckRun.bgl>(ref stateMachine);
-    return stateMachine.oyb.Task;
+    MainWindow.UiCheckRun.VerifyBitratePopStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifyBitratePopStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgm))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifySettingsLayoutStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifySettingsLayout()
 {
-    MainWindow.UiCheckRun.bgm stateMachine = default;
-    stateMachine.oyi = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.oyj = this;
-    stateMachine.oyh = -1;
-    stateMachine.oyi.Start<MainWindow.UiCheckRun.bgm>(ref stateMachine);
-    return stateMachine.oyi.Task;
+    MainWindow.UiCheckRun.VerifySettingsLayoutStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifySettingsLayoutStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgn))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifyProfileBannerLayoutStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifyProfileBannerLayout()
 {
-    MainWindow.UiCheckRun.bgn stateMachine = default;
-    stateMachine.oym = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.oyn = this;
-    stateMachine.oyl = -1;
-    stateMachine.oym.Start<MainWindow.UiCheckRun.bgn>(ref stateMachine);
-    return stateMachine.oym.Task;
+    MainWindow.UiCheckRun.VerifyProfileBannerLayoutStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifyProfileBannerLayoutStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgo))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifyNativePlayerAudioStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifyNativePlayerAudio()
 {
-    MainWindow.UiCheckRun.bgo stateMachine = default;
-    stateMachine.oyq = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.oyr = this;
-    stateMachine.oyp = -1;
-    stateMachine.oyq.Start<MainWindow.UiCheckRun.bgo>(ref stateMachine);
-    return stateMachine.oyq.Task;
+    MainWindow.UiCheckRun.VerifyNativePlayerAudioStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifyNativePlayerAudioStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgp))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifyNativeHevcPlayerStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifyNativeHevcPlayer()
 {
-    MainWindow.UiCheckRun.bgp stateMachine = default;
-    stateMachine.oyv = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.oyw = this;
-    stateMachine.oyu = -1;
-    stateMachine.oyv.Start<MainWindow.UiCheckRun.bgp>(ref stateMachine);
-    return stateMachine.oyv.Task;
+    MainWindow.UiCheckRun.VerifyNativeHevcPlayerStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifyNativeHevcPlayerStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgq))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifyProfileColorsFontsStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifyProfileColorsFonts()
 {
-    MainWindow.UiCheckRun.bgq stateMachine = default;
-    stateMachine.oza = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.ozb = this;
-    stateMachine.oyz = -1;
-    stateMachine.oza.Start<MainWindow.UiCheckRun.bgq>(ref stateMachine);
-    return stateMachine.oza.Task;
+    MainWindow.UiCheckRun.VerifyProfileColorsFontsStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifyProfileColorsFontsStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
-        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.bgr))]
+        [System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.UiCheckRun.VerifyCloseToTrayStateMachine))]
 internal System.Threading.Tasks.Task<object> VerifyCloseToTray()
 {
-    MainWindow.UiCheckRun.bgr stateMachine = default;
-    stateMachine.ozh = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
-    stateMachine.ozi = this;
-    stateMachine.ozg = -1;
-    stateMachine.ozh.Start<MainWindow.UiCheckRun.bgr>(ref stateMachine);
-    return stateMachine.ozh.Task;
+    MainWindow.UiCheckRun.VerifyCloseToTrayStateMachine stateMachine = default;
+    stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object>.Create();
+    stateMachine.checkRun = this;
+    stateMachine.state = -1;
+    stateMachine.builder.Start<MainWindow.UiCheckRun.VerifyCloseToTrayStateMachine>(ref stateMachine);
+    return stateMachine.builder.Task;
 }
         /// <summary>
         /// The display class the methods above hand to their state machines; each machine awaits one
@@ -396,39 +396,39 @@ internal System.Threading.Tasks.Task<object> VerifyCloseToTray()
         UiTestHost Host => new() { window = window, root = root };
         /// <summary>The cut piece's source track is the one with the same name.</summary>
         sealed class TrackNameMatch { public Track v = null!; internal bool HasSameName(Track t) => t.Name == v.Name; }
-        internal struct bgz : System.Runtime.CompilerServices.IAsyncStateMachine { public int paz; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder pba; public UiCheckRun pbb; public string id; public Func<Task<object>> test; System.Runtime.CompilerServices.TaskAwaiter awaiter;
-            public void MoveNext() { var (run, name, body) = (pbb, id, test); AwaitBody(ref this, ref paz, ref pba, ref awaiter, async () => { var started = Stopwatch.StartNew(); try { var detail = await body(); run.results.Add(new { name, passed = true, durationMs = started.Elapsed.TotalMilliseconds, error = (string?)null, detail }); } catch (Exception error) { run.results.Add(new { name, passed = false, durationMs = started.Elapsed.TotalMilliseconds, error = error.GetType().FullName + ": " + error.Message, detail = (object?)null }); } }); }
-            public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => pba.SetStateMachine(machine); }
-        internal struct bgs : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozo; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozp; public UiCheckRun ozq; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = ozq; AwaitBody(ref this, ref ozo, ref ozp, ref awaiter, m.Host.VerifySidebarInteraction); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => ozp.SetStateMachine(machine); }
-        internal struct bgt : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozs; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozt; public UiCheckRun ozu; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = ozu; AwaitBody(ref this, ref ozs, ref ozt, ref awaiter, m.Host.VerifyFirstLaunchAuth); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => ozt.SetStateMachine(machine); }
-        internal struct bgu : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozw; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozx; public UiCheckRun ozy; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = ozy; AwaitBody(ref this, ref ozw, ref ozx, ref awaiter, m.Host.VerifyCleanFooter); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => ozx.SetStateMachine(machine); }
-        internal struct bgv : System.Runtime.CompilerServices.IAsyncStateMachine { public int paa; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> pab; public UiCheckRun pac; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = pac; AwaitBody(ref this, ref paa, ref pab, ref awaiter, m.window.SmokeTitleArtworkScalingStatic); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => pab.SetStateMachine(machine); }
-        internal struct bgw : System.Runtime.CompilerServices.IAsyncStateMachine { public int pai; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> paj; public UiCheckRun pak; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = pak; AwaitBody(ref this, ref pai, ref paj, ref awaiter, m.window.SmokeCursorEffect); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => paj.SetStateMachine(machine); }
-        internal struct bgx : System.Runtime.CompilerServices.IAsyncStateMachine { public int pan; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> pao; public UiCheckRun pap; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = pap; AwaitBody(ref this, ref pan, ref pao, ref awaiter, m.window.SmokeHoldGlowFollowsPointer); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => pao.SetStateMachine(machine); }
-        internal struct bgy : System.Runtime.CompilerServices.IAsyncStateMachine { public int pau; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> pav; public UiCheckRun paw; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = paw; AwaitBody(ref this, ref pau, ref pav, ref awaiter, m.window.SmokeClipNavigationArrows); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => pav.SetStateMachine(machine); }
-        internal struct bgk : System.Runtime.CompilerServices.IAsyncStateMachine { public int oxt; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oxu; public UiCheckRun oxv; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = oxv; AwaitBody(ref this, ref oxt, ref oxu, ref awaiter, m.window.UIHarnessFullscreen); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oxu.SetStateMachine(machine); }
-        internal struct bgl : System.Runtime.CompilerServices.IAsyncStateMachine { public int oya; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyb; public UiCheckRun oyc; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = oyc; AwaitBody(ref this, ref oya, ref oyb, ref awaiter, m.window.UIHarnessBitrate); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oyb.SetStateMachine(machine); }
-        internal struct bgm : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyh; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyi; public UiCheckRun oyj; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = oyj; AwaitBody(ref this, ref oyh, ref oyi, ref awaiter, m.window.UIHarnessSettings); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oyi.SetStateMachine(machine); }
-        internal struct bgn : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyl; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oym; public UiCheckRun oyn; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = oyn; AwaitBody(ref this, ref oyl, ref oym, ref awaiter, m.window.UIHarnessProfile); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oym.SetStateMachine(machine); }
-        internal struct bgo : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyp; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyq; public UiCheckRun oyr; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = oyr; AwaitBody(ref this, ref oyp, ref oyq, ref awaiter, m.Host.Seed); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oyq.SetStateMachine(machine); }
-        internal struct bgp : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyu; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oyv; public UiCheckRun oyw; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = oyw; AwaitBody(ref this, ref oyu, ref oyv, ref awaiter, m.Host.SeedHevc); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oyv.SetStateMachine(machine); }
-        internal struct bgq : System.Runtime.CompilerServices.IAsyncStateMachine { public int oyz; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> oza; public UiCheckRun ozb; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = ozb; AwaitBody(ref this, ref oyz, ref oza, ref awaiter, m.Host.VerifyProfileAppearance); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => oza.SetStateMachine(machine); }
-        internal struct bgr : System.Runtime.CompilerServices.IAsyncStateMachine { public int ozg; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> ozh; public UiCheckRun ozi; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
-            public void MoveNext() { var m = ozi; AwaitBody(ref this, ref ozg, ref ozh, ref awaiter, m.Host.VerifyTrayRecording); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => ozh.SetStateMachine(machine); }
+        internal struct RunCheckStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder builder; public UiCheckRun checkRun; public string id; public Func<Task<object>> test; System.Runtime.CompilerServices.TaskAwaiter awaiter;
+            public void MoveNext() { var (run, name, body) = (checkRun, id, test); AwaitBody(ref this, ref state, ref builder, ref awaiter, async () => { var started = Stopwatch.StartNew(); try { var detail = await body(); run.results.Add(new { name, passed = true, durationMs = started.Elapsed.TotalMilliseconds, error = (string?)null, detail }); } catch (Exception error) { run.results.Add(new { name, passed = false, durationMs = started.Elapsed.TotalMilliseconds, error = error.GetType().FullName + ": " + error.Message, detail = (object?)null }); } }); }
+            public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
+        internal struct VerifySidebarHoverStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder; public UiCheckRun checkRun; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = checkRun; AwaitBody(ref this, ref state, ref builder, ref awaiter, m.Host.VerifySidebarInteraction); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
+        internal struct VerifyFirstAccountSessionStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder; public UiCheckRun checkRun; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = checkRun; AwaitBody(ref this, ref state, ref builder, ref awaiter, m.Host.VerifyFirstLaunchAuth); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
+        internal struct VerifyClipsLayoutStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder; public UiCheckRun checkRun; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = checkRun; AwaitBody(ref this, ref state, ref builder, ref awaiter, m.Host.VerifyCleanFooter); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
+        internal struct VerifyTitleArtWidthsStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder; public UiCheckRun checkRun; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = checkRun; AwaitBody(ref this, ref state, ref builder, ref awaiter, m.window.SmokeTitleArtworkScalingStatic); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
+        internal struct VerifyCursorInkDecayStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder; public UiCheckRun checkRun; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = checkRun; AwaitBody(ref this, ref state, ref builder, ref awaiter, m.window.SmokeCursorEffect); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
+        internal struct VerifyCursorInkBurstStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder; public UiCheckRun checkRun; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = checkRun; AwaitBody(ref this, ref state, ref builder, ref awaiter, m.window.SmokeHoldGlowFollowsPointer); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
+        internal struct VerifyClipArrowsStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder; public UiCheckRun checkRun; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = checkRun; AwaitBody(ref this, ref state, ref builder, ref awaiter, m.window.SmokeClipNavigationArrows); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
+        internal struct VerifyClickPauseStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder; public UiCheckRun checkRun; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = checkRun; AwaitBody(ref this, ref state, ref builder, ref awaiter, m.window.UIHarnessFullscreen); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
+        internal struct VerifyBitratePopStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder; public UiCheckRun checkRun; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = checkRun; AwaitBody(ref this, ref state, ref builder, ref awaiter, m.window.UIHarnessBitrate); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
+        internal struct VerifySettingsLayoutStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder; public UiCheckRun checkRun; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = checkRun; AwaitBody(ref this, ref state, ref builder, ref awaiter, m.window.UIHarnessSettings); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
+        internal struct VerifyProfileBannerLayoutStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder; public UiCheckRun checkRun; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = checkRun; AwaitBody(ref this, ref state, ref builder, ref awaiter, m.window.UIHarnessProfile); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
+        internal struct VerifyNativePlayerAudioStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder; public UiCheckRun checkRun; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = checkRun; AwaitBody(ref this, ref state, ref builder, ref awaiter, m.Host.Seed); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
+        internal struct VerifyNativeHevcPlayerStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder; public UiCheckRun checkRun; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = checkRun; AwaitBody(ref this, ref state, ref builder, ref awaiter, m.Host.SeedHevc); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
+        internal struct VerifyProfileColorsFontsStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder; public UiCheckRun checkRun; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = checkRun; AwaitBody(ref this, ref state, ref builder, ref awaiter, m.Host.VerifyProfileAppearance); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
+        internal struct VerifyCloseToTrayStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine { public int state; public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<object> builder; public UiCheckRun checkRun; System.Runtime.CompilerServices.TaskAwaiter<object> awaiter;
+            public void MoveNext() { var m = checkRun; AwaitBody(ref this, ref state, ref builder, ref awaiter, m.Host.VerifyTrayRecording); } public void SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine machine) => builder.SetStateMachine(machine); }
     }
     /// <summary>
     /// The ui-test.flag checks (VerifyUi): each runs through the UI-test display class rooted at
