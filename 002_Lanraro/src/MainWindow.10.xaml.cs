@@ -23,7 +23,7 @@ public partial class MainWindow
         var report = Path.Combine(AppContext.BaseDirectory, "Ui23Report");
         Directory.CreateDirectory(report);
         // Screenshots saved under report.
-        void Shot(string name) { var scope = new aah { report = report }; SaveReportSnapshot(name, ref scope); }
+        void Shot(string name) { var scope = new ReportSnapshotScope { report = report }; SaveReportSnapshot(name, ref scope); }
         verifyingCore = true;
         var evidence = new List<object>();
         try
@@ -239,7 +239,7 @@ public partial class MainWindow
         var root = Path.Combine(AppContext.BaseDirectory, "Design24Report");
         Directory.CreateDirectory(root);
         // Screenshots of one element saved under root.
-        void Shot(string name, FrameworkElement element) { var scope = new tq { root = root }; SaveElementSnapshot(element, name, ref scope); }
+        void Shot(string name, FrameworkElement element) { var scope = new ElementSnapshotScope { root = root }; SaveElementSnapshot(element, name, ref scope); }
         verifyingCore = true;
         try
         {
@@ -298,7 +298,7 @@ public partial class MainWindow
     {
         var root = Path.Combine(AppContext.BaseDirectory, "Ui24Report");
         Directory.CreateDirectory(root);
-        void Shot(string name, FrameworkElement element) { var scope = new abq { root = root }; SaveElementImage(element, name, ref scope); }
+        void Shot(string name, FrameworkElement element) { var scope = new ElementImageScope { root = root }; SaveElementImage(element, name, ref scope); }
         verifyingCore = true;
         var evidence = new List<object>();
         try

@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     async Task<object?> VerifyReview57(string root)
     {
         // Screenshots saved under root; the editor closes without its unsaved-changes prompt.
-        var scope = new ys { root = root }; void Shot(string name) => SaveClosedEditorSnapshot(name, ref scope); void CloseTransientModal() => CloseEditorWithoutPrompt(ref scope);
+        var scope = new ClosedEditorScope { root = root }; void Shot(string name) => SaveClosedEditorSnapshot(name, ref scope); void CloseTransientModal() => CloseEditorWithoutPrompt(ref scope);
         Account actual = CloneProfile(account);
         actual.Username = "Preview57"; actual.DisplayName = "Nadira";
         actual.Banner = Path.Combine(root, "fixtures", "own-banner.gif");

@@ -20,7 +20,7 @@ namespace Lanraro {
         /// Depth-first over the visual tree. Every UIElement that carries an Effect has it cleared,
         /// and each one cleared adds one to scope.removed.
         /// </summary>
-        private static void StripEffects(DependencyObject d, ref MainWindow.aea scope) {
+        private static void StripEffects(DependencyObject d, ref MainWindow.EffectStripScope scope) {
             UIElement uiElement = d as UIElement;
             if (uiElement != null && uiElement.Effect != null) {
                 uiElement.Effect = (Effect)null;
@@ -46,7 +46,7 @@ namespace Lanraro {
         /// Returns "" when the user folder is missing or no file starts with the prefix; otherwise
         /// the file with the newest UTC write time.
         /// </summary>
-        private static string FindLatestMediaFile(string user, string prefix, ref MainWindow.ads scope) {
+        private static string FindLatestMediaFile(string user, string prefix, ref MainWindow.MediaSearchScope scope) {
             return !Directory.Exists(Path.Combine(scope.media, user)) ? "" : ((IEnumerable<string>)((IEnumerable<string>)Directory.EnumerateFiles(Path.Combine(scope.media, user), prefix + "*")).OrderByDescending<string, DateTime>(new Func<string, DateTime>(File.GetLastWriteTimeUtc))).FirstOrDefault<string>() ?? "";
         }
 
@@ -76,7 +76,7 @@ namespace Lanraro {
         /// DPI one pixel equals one layout unit, and sizes are truncated to whole pixels.
         /// File.Create overwrites an earlier snapshot of the same name.
         /// </summary>
-        private void SaveWindowSnapshot(string name, ref MainWindow.tm scope) {
+        private void SaveWindowSnapshot(string name, ref MainWindow.WindowSnapshotScope scope) {
             ((UIElement)this).UpdateLayout();
             RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)((FrameworkElement)this).ActualWidth, (int)((FrameworkElement)this).ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
             renderTargetBitmap.Render((Visual)this);
@@ -99,7 +99,7 @@ namespace Lanraro {
 
         internal static void ExpectModalOutcome(bool value, string text) => ExpectAnimatorState(value, text);
 
-        private static void SaveElementSnapshot(FrameworkElement area, string name, ref MainWindow.tq scope) {
+        private static void SaveElementSnapshot(FrameworkElement area, string name, ref MainWindow.ElementSnapshotScope scope) {
             area.UpdateLayout();
             // Math.Max keeps each dimension at least 1, because RenderTargetBitmap rejects a zero
             // size, for example for a collapsed element.
@@ -111,7 +111,7 @@ namespace Lanraro {
                 ((BitmapEncoder)pngBitmapEncoder).Save((Stream)stream);
         }
 
-        private static long HashAnimationFrame(ref MainWindow.tr scope) {
+        private static long HashAnimationFrame(ref MainWindow.AnimationFrameScope scope) {
             // A missing or non-bitmap source hashes to 0.
             if (!(scope.animation.Source is BitmapSource source))
                 return 0;
@@ -129,7 +129,7 @@ namespace Lanraro {
         internal static void ExpectFrameHold(bool pass, string message) { if (!pass) throw new System.IO.IOException(message); }
 
         internal static void ExpectFrameLoop(bool pass, string message) { if (!pass) throw new System.IO.IOException(message); }
-        private static byte[] HashCropPixels(ref MainWindow.tw scope) {
+        private static byte[] HashCropPixels(ref MainWindow.CropPixelsScope scope) {
             // An unloaded image throws here instead of returning an empty hash. The SHA-256 digest
             // matches only for identical pixel bytes.
             BitmapSource source = (BitmapSource)(scope.image.Source ?? throw new Exception("Animated crop did not load."));
@@ -169,7 +169,7 @@ namespace Lanraro {
             return pixels;
         }
 
-        private void SaveContentSnapshot(string name, ref MainWindow.xe scope) {
+        private void SaveContentSnapshot(string name, ref MainWindow.ContentSnapshotScope scope) {
             ((UIElement)this).UpdateLayout();
             RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)((FrameworkElement)this).ActualWidth, (int)((FrameworkElement)this).ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
             // Only the window's content is rendered, into a bitmap of the full window size, so any
@@ -190,11 +190,11 @@ namespace Lanraro {
         /// "ProfileUnsavedPrompt". Single throws unless exactly one such grid exists and exactly
         /// one button inside it carries the tooltip.
         /// </summary>
-        private void ClickUnsavedPromptButton(string name, ref MainWindow.xe scope) {
+        private void ClickUnsavedPromptButton(string name, ref MainWindow.ContentSnapshotScope scope) {
             ((UIElement)Enumerable.Single<Button>((IEnumerable<Button>)Descendants<Button>((DependencyObject)Enumerable.Single<Grid>(Enumerable.OfType<Grid>((IEnumerable)((Panel)ModalHost).Children), (Func<Grid, bool>)(g => object.Equals(((FrameworkElement)g).Tag, (object)"ProfileUnsavedPrompt")))), (Func<Button, bool>)(b => object.Equals(((FrameworkElement)b).ToolTip, (object)name)))).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
 
-        private void SaveEditorSnapshot(string name, ref MainWindow.xj scope) {
+        private void SaveEditorSnapshot(string name, ref MainWindow.EditorSnapshotScope scope) {
             ((UIElement)this).UpdateLayout();
             RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)((FrameworkElement)this).ActualWidth, (int)((FrameworkElement)this).ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
             renderTargetBitmap.Render((Visual)this);
@@ -216,7 +216,7 @@ namespace Lanraro {
 
         internal static void ExpectRenderedContent(bool okay, string why) { if (!okay) throw new System.IO.IOException(why); }
 
-        private static byte[] ReadGifPixels(ref MainWindow.yf scope) {
+        private static byte[] ReadGifPixels(ref MainWindow.GifPixelsScope scope) {
             BitmapSource source = (BitmapSource)(scope.image.Source ?? throw new Exception("GIF did not load."));
             byte[] pixels = new byte[source.PixelWidth * source.PixelHeight * 4];
             source.CopyPixels((Array)pixels, source.PixelWidth * 4, 0);
@@ -243,7 +243,7 @@ namespace Lanraro {
         /// Matches by Content equality, so the label must equal the checkbox's content exactly.
         /// Single throws on no match or on duplicates.
         /// </summary>
-        private static CheckBox FindOption(string label, ref MainWindow.yk scope) {
+        private static CheckBox FindOption(string label, ref MainWindow.OptionSearchScope scope) {
             return Enumerable.Single<CheckBox>((IEnumerable<CheckBox>)scope.checks, (Func<CheckBox, bool>)(c => object.Equals(((ContentControl)c).Content, (object)label)));
         }
 
@@ -260,7 +260,7 @@ namespace Lanraro {
         /// dismissals run with it off. The draft and its original are cleared only after the modal
         /// is dismissed.
         /// </summary>
-        private void CloseEditorWithoutPrompt(ref MainWindow.ys scope) {
+        private void CloseEditorWithoutPrompt(ref MainWindow.ClosedEditorScope scope) {
             this.profileConfirmBypass = true;
             this.DismissModal();
             this.profileConfirmBypass = false;
@@ -268,7 +268,7 @@ namespace Lanraro {
             this.profileEditorOriginal = (Account)null;
         }
 
-        private void SaveClosedEditorSnapshot(string name, ref MainWindow.ys scope) {
+        private void SaveClosedEditorSnapshot(string name, ref MainWindow.ClosedEditorScope scope) {
             ((UIElement)this).UpdateLayout();
             RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)((FrameworkElement)this).ActualWidth, (int)((FrameworkElement)this).ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
             renderTargetBitmap.Render((Visual)this);
@@ -292,7 +292,7 @@ namespace Lanraro {
             if (!ok) throw new System.IO.IOException(message);
         }
 
-        private void SaveReportSnapshot(string name, ref MainWindow.aah scope) {
+        private void SaveReportSnapshot(string name, ref MainWindow.ReportSnapshotScope scope) {
             // Only these two names render a WPF element ("banner-color" uses ModalHost,
             // "profile-exterior" uses Body); every other name takes the screen-capture branch
             // below.
@@ -340,7 +340,7 @@ namespace Lanraro {
             if (!valid) throw new IOException(message);
         }
 
-        private void SaveLayoutSnapshot(string name, ref MainWindow.aan scope) {
+        private void SaveLayoutSnapshot(string name, ref MainWindow.LayoutSnapshotScope scope) {
             ((UIElement)this).UpdateLayout();
             RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)((FrameworkElement)this).ActualWidth, (int)((FrameworkElement)this).ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
             renderTargetBitmap.Render((Visual)this);
@@ -380,7 +380,7 @@ namespace Lanraro {
 
         internal static void ExpectTextFound(bool condition, string reason) => ExpectAnimatorState(condition, reason);
 
-        private static void SaveElementImage(FrameworkElement element, string name, ref MainWindow.abq scope) {
+        private static void SaveElementImage(FrameworkElement element, string name, ref MainWindow.ElementImageScope scope) {
             ((UIElement) element).UpdateLayout();
             RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap(Math.Max(1, (int) element.ActualWidth), Math.Max(1, (int) element.ActualHeight), 96.0, 96.0, PixelFormats.Pbgra32);
             renderTargetBitmap.Render((Visual) element);
@@ -443,27 +443,27 @@ namespace Lanraro {
         /// a 200-px-wide bitmap reads column 100. A value of 1.0 points one past the last pixel,
         /// and CopyPixels throws on it.
         /// </summary>
-        private static byte[] SamplePixel(double x, double y, ref MainWindow.abz scope) {
+        private static byte[] SamplePixel(double x, double y, ref MainWindow.PixelSampleScope scope) {
             byte[] numArray = new byte[4];
             ((BitmapSource) scope.pixels).CopyPixels(new Int32Rect((int) ((double) ((BitmapSource) scope.pixels).PixelWidth * x), (int) ((double) ((BitmapSource) scope.pixels).PixelHeight * y), 1, 1), (Array) numArray, 4, 0);
             return numArray;
         }
 
         // The scopes the local functions above take by ref: the locals they share with their probe.
-        private struct aea { public int removed; }
-        private struct ads { public string media; }
-        private struct tm { public string root; }
-        private struct tq { public string root; }
-        private struct tr { public Image animation; }
-        private struct tw { public Image image; }
-        private struct xe { public string root; }
-        private struct xj { public string root; }
-        private struct yf { public Image image; }
-        private struct yk { public IEnumerable<CheckBox> checks; }
-        private struct ys { public string root; }
-        private struct aah { public string report; }
-        private struct aan { public string root; }
-        private struct abq { public string root; }
-        private struct abz { public BitmapSource pixels; }
+        private struct EffectStripScope { public int removed; }
+        private struct MediaSearchScope { public string media; }
+        private struct WindowSnapshotScope { public string root; }
+        private struct ElementSnapshotScope { public string root; }
+        private struct AnimationFrameScope { public Image animation; }
+        private struct CropPixelsScope { public Image image; }
+        private struct ContentSnapshotScope { public string root; }
+        private struct EditorSnapshotScope { public string root; }
+        private struct GifPixelsScope { public Image image; }
+        private struct OptionSearchScope { public IEnumerable<CheckBox> checks; }
+        private struct ClosedEditorScope { public string root; }
+        private struct ReportSnapshotScope { public string report; }
+        private struct LayoutSnapshotScope { public string root; }
+        private struct ElementImageScope { public string root; }
+        private struct PixelSampleScope { public BitmapSource pixels; }
     }
 }

@@ -25,7 +25,7 @@ public partial class MainWindow
     {
         Directory.CreateDirectory(root);
         // Screenshots of the window or a toast, saved as <name>.png under root.
-        void Snapshot(FrameworkElement target, string name) { var scope = new abq { root = root }; SaveElementImage(target, name, ref scope); }
+        void Snapshot(FrameworkElement target, string name) { var scope = new ElementImageScope { root = root }; SaveElementImage(target, name, ref scope); }
         var results = new List<object>();
         try
         {

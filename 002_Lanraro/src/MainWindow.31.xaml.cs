@@ -808,7 +808,7 @@ public partial class MainWindow : Window
     /// <summary>One line per visual under node: indent by depth, type, name and size.</summary>
     static void Dump(DependencyObject node, int depth, List<string> lines) { var element = node as FrameworkElement; lines.Add($"{new string(' ', depth * 2)}{node.GetType().Name} {element?.Name} {element?.ActualWidth:0}x{element?.ActualHeight:0}"); foreach (var child in VisualChildren(node)) Dump(child, depth + 1, lines); }
     /// <summary>The newest media file of user whose name starts with prefix, or "".</summary>
-    static string Find(string user, string prefix, string media) { var scope = new ads { media = media }; return FindLatestMediaFile(user, prefix, ref scope); }
+    static string Find(string user, string prefix, string media) { var scope = new MediaSearchScope { media = media }; return FindLatestMediaFile(user, prefix, ref scope); }
     object Seam70(FrameworkElement target) => new MotionProbe { window = this }.MeasureChange(target);
     Task HideEachChild(Panel panel, string prefix, List<object> results) => new MotionProbe { window = this, results = results }.HideOutsideAvatarsAsync(panel, prefix);
     Task DrillChildren(Panel panel, string prefix, int depth, List<object> results) => new MotionProbe { window = this, results = results }.HideEachAsync(panel, prefix, depth);
