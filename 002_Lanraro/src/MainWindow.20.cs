@@ -16,21 +16,21 @@ namespace Lanraro;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class tg
+    private sealed partial class ClipRemoveHandler
     {
         internal async void RemoveAndRefresh(object sender, RoutedEventArgs e)
         {
             try
             {
                 // Saved locally before syncing, so a failed sync does not lose the removal.
-                gju.gjp.account.Showcase.Remove(id);
-                gju.gjp.SaveProfile();
-                gju.gjp.QueueProfileSync();
-                await gju.gjp.OpenShowcase52(gju.gjp.account, true);
+                editor.window.account.Showcase.Remove(id);
+                editor.window.SaveProfile();
+                editor.window.QueueProfileSync();
+                await editor.window.OpenShowcase52(editor.window.account, true);
             }
             catch (Exception ex)
             {
-                gju.gjp.Notify(ex.Message);
+                editor.window.Notify(ex.Message);
             }
         }
 
@@ -38,49 +38,49 @@ public partial class MainWindow : Window
         {
             try
             {
-                gju.gjp.account.Showcase.Remove(id);
-                gju.gjp.SaveProfile();
+                editor.window.account.Showcase.Remove(id);
+                editor.window.SaveProfile();
                 // Unlike RemoveAndRefresh, this uploads the profile at once and waits for it.
-                await SocialService.UploadProfile(gju.gjp.account);
-                await gju.gjp.OpenShowcase52(gju.gjp.account, true);
+                await SocialService.UploadProfile(editor.window.account);
+                await editor.window.OpenShowcase52(editor.window.account, true);
             }
             catch (Exception ex)
             {
-                gju.gjp.Notify(ex.Message);
+                editor.window.Notify(ex.Message);
             }
         }
     }
 
-    // The favourite-clips panel these handlers belong to: the window and its open panel; gjr tells whether it is still shown.
-    private sealed class tf
+    // The favourite-clips panel these handlers belong to: the window and its open panel; IsOpen tells whether it is still shown.
+    private sealed class ShowcaseEditor
     {
-        public MainWindow gjp;
+        public MainWindow window;
         public Border modal;
 
-        internal bool gjr() => gjp.ModalHost.Children.Contains(modal);
+        internal bool IsOpen() => window.ModalHost.Children.Contains(modal);
     }
 
-    private sealed partial class tg
+    private sealed partial class ClipRemoveHandler
     {
-        public tf gju;
+        public ShowcaseEditor editor;
         public string id;
     }
 
     private sealed class ClipUploadHandler
     {
         public Button upload;
-        public tf editor;
+        public ShowcaseEditor editor;
 
         // Encodes a chosen clip, uploads it with a thumbnail and adds it to the shared showcase.
         internal async void UploadClip(object sender, RoutedEventArgs e)
         {
             OpenFileDialog picker = new OpenFileDialog { Filter = "Video clips|*.mp4;*.mkv;*.mov;*.webm" };
-            if (!picker.ShowDialog(editor.gjp).GetValueOrDefault()) return;
+            if (!picker.ShowDialog(editor.window).GetValueOrDefault()) return;
             // The limit is checked after the picker closes, so a seventh clip is refused even
             // though a file was chosen.
-            if (editor.gjp.account.Showcase.Count >= 6)
+            if (editor.window.account.Showcase.Count >= 6)
             {
-                editor.gjp.Notify("You can share up to six favorite clips.");
+                editor.window.Notify("You can share up to six favorite clips.");
                 return;
             }
             // Disabled until the finally block, which restores it and the label even when encoding
@@ -91,31 +91,31 @@ public partial class MainWindow : Window
                 try
                 {
                     SetActionLabel(upload, "Preparing…");
-                    string clipPath = Path.Combine(editor.gjp.UserFolder, "featured-" + Guid.NewGuid().ToString("N") + ".mp4");
+                    string clipPath = Path.Combine(editor.window.UserFolder, "featured-" + Guid.NewGuid().ToString("N") + ".mp4");
                     await EncodeFavorite52(picker.FileName, clipPath);
                     // 26214400 bytes is 25 × 1024 × 1024, the 25 MB limit. It is checked on the
                     // encoded output, so a larger source file can still pass.
                     if (new FileInfo(clipPath).Length > 26214400L) throw new IOException("Choose a shorter clip. Shared clips can be up to 25 MB.");
                     SetActionLabel(upload, "Uploading…");
-                    SharedMedia52 shared = await SocialService.UploadShared52(editor.gjp.account.Username, "clip", clipPath, "");
+                    SharedMedia52 shared = await SocialService.UploadShared52(editor.window.account.Username, "clip", clipPath, "");
                     string thumbnailPath = clipPath + ".png";
                     // Takes the first frame of the encoded clip, at most 480 pixels wide; h=-1
                     // keeps the aspect ratio.
                     await Media.Run(new string[] { "-y", "-v", "error", "-i", clipPath, "-vf", "scale=w='min(480,iw)':h=-1", "-frames:v", "1", thumbnailPath }, null, 180000, default);
                     // The thumbnail is uploaded with the clip's id to link the two, so the clip
                     // upload has to finish first.
-                    await SocialService.UploadShared52(editor.gjp.account.Username, "clip-thumbnail", thumbnailPath, shared.Id);
+                    await SocialService.UploadShared52(editor.window.account.Username, "clip-thumbnail", thumbnailPath, shared.Id);
                     // The id joins the showcase only after both uploads succeed. Any failure
                     // before this leaves the showcase unchanged and shows the error.
-                    editor.gjp.account.Showcase.Add(shared.Id);
-                    editor.gjp.SaveProfile();
-                    await SocialService.UploadProfile(editor.gjp.account);
-                    if (editor.gjr())
-                        await editor.gjp.OpenShowcase52(editor.gjp.account, true);
+                    editor.window.account.Showcase.Add(shared.Id);
+                    editor.window.SaveProfile();
+                    await SocialService.UploadProfile(editor.window.account);
+                    if (editor.IsOpen())
+                        await editor.window.OpenShowcase52(editor.window.account, true);
                 }
                 catch (Exception ex)
                 {
-                    editor.gjp.Notify(ex.Message);
+                    editor.window.Notify(ex.Message);
                 }
             }
             finally
@@ -292,7 +292,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed partial class tx
+    private sealed partial class PlayerTestRun
     {
         public List<object> results;
         public string root;
