@@ -42,8 +42,8 @@ public partial class MainWindow : Window
     {
         if (account == null) return;
         if (!Clear("Clips", () => BuildLibrary(offset))) return;
-        // The page's handlers that outlive this call live on its scope (uz).
-        var scope = new uz { window = this, offset = offset };
+        // The page's handlers that outlive this call live on its scope (LibraryPage).
+        var scope = new LibraryPage { window = this, offset = offset };
         ClipsIdentity58.Child = BuildClipsIdentity();
         ClipsIdentity58.Visibility = Visibility.Visible;
         Body.Children.Add(Text("Clips", 36));

@@ -28,16 +28,16 @@ using GameFinder.StoreHandlers.Origin;
 using GameFinder.StoreHandlers.EADesktop;
 namespace Lanraro;
 public partial class MainWindow:Window{
-private sealed partial class ud {
-public string openUsername;public MainWindow gmb;public int version;public string user;public TextBox query;public Button search;public StackPanel people;public System.Windows.Controls.Primitives.UniformGrid? personTiles;public TextBlock info;
-internal bool gmd(SocialProfile p)=>SameUsername(p,openUsername);
-internal void gme()=>gmb.ShowFriends(openUsername);
-internal bool gmf()=>gmb.FriendsPageCurrent(version,user);
-internal Task gmg(SocialProfile person)=>gmb.OpenFriendChat52(person);
-internal void gmh(SocialProfile person)=>gmb.AddPersonTile(person,people,ref personTiles);
-internal Task gmk()=>ShowFriends();
-internal async void gml(object sender,RoutedEventArgs e)=>await SearchPeople();
-internal async void gmm(object sender,KeyEventArgs e){if(e.Key!=Key.Enter)return;e.Handled=true;await SearchPeople();}
+private sealed partial class FriendsPage {
+public string openUsername;public MainWindow window;public int version;public string user;public TextBox query;public Button search;public StackPanel people;public System.Windows.Controls.Primitives.UniformGrid? personTiles;public TextBlock info;
+internal bool MatchesOpenUsername(SocialProfile p)=>SameUsername(p,openUsername);
+internal void ReloadPage()=>window.ShowFriends(openUsername);
+internal bool IsCurrent()=>window.FriendsPageCurrent(version,user);
+internal Task OpenChat(SocialProfile person)=>window.OpenFriendChat52(person);
+internal void AddTile(SocialProfile person)=>window.AddPersonTile(person,people,ref personTiles);
+internal Task LoadFriends()=>ShowFriends();
+internal async void OnSearchClick(object sender,RoutedEventArgs e)=>await SearchPeople();
+internal async void OnQueryKeyDown(object sender,KeyEventArgs e){if(e.Key!=Key.Enter)return;e.Handled=true;await SearchPeople();}
 internal async Task SearchPeople()
 {
 var query = this.query.Text.Trim();
@@ -51,19 +51,19 @@ this.search.IsEnabled = false;
 try
 {
 var result = await SocialService.Search(this.user, query,0);
-// If gmf() is false once the search returns, the results are dropped and the panel is left
+// If IsCurrent() is false once the search returns, the results are dropped and the panel is left
 // untouched.
-if (!this.gmf())
+if (!this.IsCurrent())
 return;
 this.people.Children.Clear();
 this.personTiles = null;
-this.people.Children.Add(this.gmb.Text("Search results",19,false));
+this.people.Children.Add(this.window.Text("Search results",19,false));
 // Your own account is left out of the results, with the name compared case-insensitively.
 foreach (var person in result.Users.Where(p=>!p.Username.Equals(this.user,StringComparison.OrdinalIgnoreCase)))
-this.gmh(person);
+this.AddTile(person);
 // A count of 1 means only the heading was added, so no account matched.
 if (this.people.Children.Count==1)
-this.people.Children.Add(this.gmb.Text("No accounts found",15,true));
+this.people.Children.Add(this.window.Text("No accounts found",15,true));
 }
 catch(Exception exception)
 {
@@ -72,7 +72,7 @@ this.info.Text="Search unavailable. Try again.";
 }
 finally
 {
-// Search is re-enabled on success, failure and the early return after gmf().
+// Search is re-enabled on success, failure and the early return after IsCurrent().
 this.search.IsEnabled=true;
 }
 }
@@ -81,37 +81,37 @@ internal async Task ShowFriends()
 try
 {
 var friends=await SocialService.Friends(this.user);
-if (!this.gmf())
+if (!this.IsCurrent())
 return;
 // The cache, viewed-request marks and notifications are updated before the panel is cleared and
 // rebuilt.
-this.gmb.ownFriendsCache=friends;this.gmb.MarkRequestsViewed(this.user,friends);this.gmb.RefreshSocialNotifications();this.people.Children.Clear();
+this.window.ownFriendsCache=friends;this.window.MarkRequestsViewed(this.user,friends);this.window.RefreshSocialNotifications();this.people.Children.Clear();
 this.personTiles=null;
-this.people.Children.Add(this.gmb.Text($"Friends · {friends.Friends.Count}",22,false));
+this.people.Children.Add(this.window.Text($"Friends · {friends.Friends.Count}",22,false));
 foreach (var friend in friends.Friends)
-this.gmh(friend);
+this.AddTile(friend);
 if (friends.Friends.Count==0)
-this.people.Children.Add(this.gmb.Text("No friends yet",16,true));
+this.people.Children.Add(this.window.Text("No friends yet",16,true));
 // ShowFriends is passed as the callback so the list reloads after a request is answered.
-this.gmb.AddFriendRequests61(this.people,friends.Incoming,this.ShowFriends);
+this.window.AddFriendRequests61(this.people,friends.Incoming,this.ShowFriends);
 foreach (var request in friends.Outgoing)
 {
-this.people.Children.Add(this.gmb.Text("Sent to @"+request.Username,15,true));
-this.people.Children.Add(this.gmb.SocialButton("Cancel","friend/remove",request.Username,this.ShowFriends));
+this.people.Children.Add(this.window.Text("Sent to @"+request.Username,15,true));
+this.people.Children.Add(this.window.SocialButton("Cancel","friend/remove",request.Username,this.ShowFriends));
 }
 }
 catch(Exception exception)
 {
 Store.Log(exception.Message);
-// The error text is written only while gmf() still holds.
-if(this.gmf()) this.info.Text="Couldn't load friends. Try Search again.";
+// The error text is written only while IsCurrent() still holds.
+if(this.IsCurrent()) this.info.Text="Couldn't load friends. Try Search again.";
 }
 }
 }
 private sealed class PersonJoinHandler{public SocialProfile person;
-public  ud panel;
+public  FriendsPage panel;
 internal async void OnJoinClick(object sender,RoutedEventArgs e)
-{await panel.gmg(person);
+{await panel.OpenChat(person);
 }
 }
 private sealed class FrameCountProbe {
@@ -239,7 +239,7 @@ internal void Cancel()
 Close(false);
 }
 }
-private sealed partial class uz {
+private sealed partial class LibraryPage {
 public MainWindow window;
 public int offset;
 public string libraryRoot;

@@ -191,9 +191,9 @@ public partial class MainWindow : Window
     /// </summary>
     private async void ShowFriends(string openUsername)
     {
-        ud view = new ud();
+        FriendsPage view = new FriendsPage();
         view.openUsername = openUsername;
-        view.gmb = this;
+        view.window = this;
         if (account == null)
         {
             return;
@@ -211,7 +211,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                socialProfile = socialFriends.Friends.FirstOrDefault(view.gmd);
+                socialProfile = socialFriends.Friends.FirstOrDefault(view.MatchesOpenUsername);
             }
             if (socialProfile == null)
             {
@@ -227,7 +227,7 @@ public partial class MainWindow : Window
             await OpenFriendChat52(socialProfile);
             return;
         }
-        if (!Clear("Friends", view.gme))
+        if (!Clear("Friends", view.ReloadPage))
         {
             return;
         }
@@ -332,20 +332,20 @@ public partial class MainWindow : Window
             view.people.Children.Add(Text("Friends · " + ownFriendsCache.Friends.Count, 22.0, false));
             foreach (SocialProfile current2 in ownFriendsCache.Friends)
             {
-                view.gmh(current2);
+                view.AddTile(current2);
             }
         }
         // Handlers are attached before the load is awaited, so searching already works while
         // friends are loading.
-        view.search.Click += view.gml;
-        view.query.KeyDown += view.gmm;
-        await view.gmk();
-        if (view.openUsername != null && view.gmf())
+        view.search.Click += view.OnSearchClick;
+        view.query.KeyDown += view.OnQueryKeyDown;
+        await view.LoadFriends();
+        if (view.openUsername != null && view.IsCurrent())
         {
             try
             {
                 SocialProfile result = await SocialService.Profile(view.user, view.openUsername);
-                await view.gmg(result);
+                await view.OpenChat(result);
             }
             catch (Exception ex)
             {
