@@ -496,7 +496,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed partial class ww
+    private sealed partial class WindowReportScope
     {
         public MainWindow window;
         public string root;

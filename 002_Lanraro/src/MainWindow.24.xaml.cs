@@ -14,31 +14,31 @@ namespace Lanraro;
 
 public partial class MainWindow : Window
 {
-    sealed partial class zo
+    sealed partial class AppChecks
     {
-        public MainWindow hhe = null!; public string root = null!;
-        void hhj(string name) => hhe.Shot(root, name);
+        public MainWindow window = null!; public string root = null!;
+        void Snapshot(string name) => window.Shot(root, name);
         // The toasts' open actions: both lead to the friends page.
-        void hhs() => hhe.ShowFriends(null);
-        void hht() => hhe.ShowFriends(null);
+        void OnOnlineToastOpen() => window.ShowFriends(null);
+        void OnMessageToastOpen() => window.ShowFriends(null);
 
         internal async Task<object> VerifyBackHistory()
         {
             await Task.Yield();
             // History is cleared first so pages from earlier checks don't change where GoBack
             // lands.
-            hhe.pageHistory.Clear();
-            hhe.ShowClips(0);
-            hhe.ShowSettings();
-            hhe.ShowProfile();
-            hhe.GoBack(); // Profile → Settings
-            if (hhe.page != "Settings")
+            window.pageHistory.Clear();
+            window.ShowClips(0);
+            window.ShowSettings();
+            window.ShowProfile();
+            window.GoBack(); // Profile → Settings
+            if (window.page != "Settings")
             {
                 throw new Exception("Back history lost settings.");
             }
 
-            hhe.GoBack(); // Settings → Clips
-            if (hhe.page != "Clips")
+            window.GoBack(); // Settings → Clips
+            if (window.page != "Clips")
             {
                 throw new Exception("Home fallback missing.");
             }
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
 
         internal async Task<object> VerifyScreenshots()
         {
-            string screenshots = Path.Combine(hhe.ClipFolder, "Screenshots");
+            string screenshots = Path.Combine(window.ClipFolder, "Screenshots");
             Directory.CreateDirectory(screenshots);
             string fixture = Path.Combine(screenshots, "Screenshot fixture.png");
             // -y overwrites the fixture, so a rerun keeps a single file under this name.
@@ -66,25 +66,25 @@ public partial class MainWindow : Window
             ]);
             // Exactly one screenshot is expected, so any other screenshot in the clip folder fails
             // this check.
-            Clip[] found = ClipLibrary.List(hhe.ClipFolder).Where((Clip c) => c.Kind == "Screenshot").ToArray();
+            Clip[] found = ClipLibrary.List(window.ClipFolder).Where((Clip c) => c.Kind == "Screenshot").ToArray();
             if (found.Length != 1)
             {
                 throw new Exception("Screenshot absent from library.");
             }
 
-            hhe.ShowClips(0);
+            window.ShowClips(0);
             // The delay and layout pass let the Clips cards exist before the visual tree is
             // searched.
             await Task.Delay(150);
-            hhe.UpdateLayout();
-            if (!Descendants<TextBlock>(hhe.Body).Any((TextBlock t) => t.Text.Contains("fixture")))
+            window.UpdateLayout();
+            if (!Descendants<TextBlock>(window.Body).Any((TextBlock t) => t.Text.Contains("fixture")))
             {
                 throw new Exception("Screenshot absent from Clips cards.");
             }
 
-            hhe.OpenClip(found[0]);
+            window.OpenClip(found[0]);
             // A screenshot must open as an image with no player created.
-            if (hhe.player != null || !Descendants<Image>(hhe.Body).Any((Image i) => i.Source is BitmapSource))
+            if (window.player != null || !Descendants<Image>(window.Body).Any((Image i) => i.Source is BitmapSource))
             {
                 throw new Exception("Screenshot sent to video player.");
             }
@@ -124,12 +124,12 @@ public partial class MainWindow : Window
                     new Track("Monitor", video, 0.0)
                 }
             };
-            hhe.OpenClip(clip);
-            ClipPlayer player = hhe.player;
+            window.OpenClip(clip);
+            ClipPlayer player = window.player;
             object frames = await player.VerifyCompleteFrames();
-            hhj("player-software-frames");
+            Snapshot("player-software-frames");
             await player.VerifyRevision14Pointer();
-            hhe.ShowClips(0);
+            window.ShowClips(0);
             return frames;
         }
 
@@ -151,13 +151,13 @@ public partial class MainWindow : Window
                 Duration = await Media.Duration(video),
                 Videos = new List<Track> { new Track("Recorded monitor", video, 0.0) }
             };
-            hhe.OpenClip(clip);
-            ClipPlayer player = hhe.player;
+            window.OpenClip(clip);
+            ClipPlayer player = window.player;
             await player.WaitForFrames();
             player.PauseForBackground();
-            hhj("player-recorded");
+            Snapshot("player-recorded");
             object result = await player.VerifyRevision14Pointer();
-            hhe.ShowClips(0);
+            window.ShowClips(0);
             return result;
         }
 
@@ -202,28 +202,28 @@ public partial class MainWindow : Window
                     }
                 }
             };
-            hhe.OpenClip(clip);
-            await hhe.player.WaitForFrames();
-            object result = await hhe.player.VerifyPlayback();
-            hhe.ShowClips(0);
+            window.OpenClip(clip);
+            await window.player.WaitForFrames();
+            object result = await window.player.VerifyPlayback();
+            window.ShowClips(0);
             return result;
         }
 
         internal async Task<object> VerifySocialNotices()
         {
-            hhe.ShowSocialToast("Jordan is online", hhs);
-            hhe.ShowSocialToast("New message", hht);
+            window.ShowSocialToast("Jordan is online", OnOnlineToastOpen);
+            window.ShowSocialToast("New message", OnMessageToastOpen);
             await Task.Delay(250);
             // Exactly two toasts are required, so a toast left over from elsewhere fails this
             // check.
-            if (hhe.SocialToasts.Children.Count != 2 || hhe.SocialToasts.HorizontalAlignment != HorizontalAlignment.Left || hhe.SocialToasts.VerticalAlignment != VerticalAlignment.Bottom)
+            if (window.SocialToasts.Children.Count != 2 || window.SocialToasts.HorizontalAlignment != HorizontalAlignment.Left || window.SocialToasts.VerticalAlignment != VerticalAlignment.Bottom)
             {
                 throw new Exception("Social toasts not bottom-left.");
             }
 
-            hhj("social-notices");
+            Snapshot("social-notices");
             // Toasts are removed so later checks start with none.
-            hhe.SocialToasts.Children.Clear();
+            window.SocialToasts.Children.Clear();
             return new { toasts = 2, bottomLeft = true };
         }
     }
@@ -364,7 +364,7 @@ public partial class MainWindow : Window
         }
     }
 
-    sealed partial class zq
+    sealed partial class VerificationContext
     {
         public Grid card;
 

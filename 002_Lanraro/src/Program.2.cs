@@ -5,7 +5,7 @@ namespace Lanraro;
 
 public partial class MainWindow
 {
- private sealed partial class zq
+ private sealed partial class VerificationContext
  {
   internal async System.Threading.Tasks.Task<object> CheckScreenshots()
   {
@@ -135,7 +135,7 @@ public partial class MainWindow
  {
   public int n;
 
-  public MainWindow.zq context;
+  public MainWindow.VerificationContext context;
 
   internal System.Threading.Tasks.Task<object> Run()
   {
@@ -155,7 +155,7 @@ public partial class MainWindow
  {
   public int fixture;
 
-  public MainWindow.zq context;
+  public MainWindow.VerificationContext context;
  }
 
  private sealed class FinalCycleCase
@@ -178,7 +178,7 @@ public partial class MainWindow
 
   public int m;
 
-  public MainWindow.zq context;
+  public MainWindow.VerificationContext context;
 
   internal async System.Threading.Tasks.Task<object> Run()
   {
@@ -227,7 +227,7 @@ public partial class MainWindow
 
   public int s;
 
-  public MainWindow.zq context;
+  public MainWindow.VerificationContext context;
 
   internal System.Threading.Tasks.Task<object> Run()
   {
@@ -255,7 +255,7 @@ public partial class MainWindow
  {
   public double ratio;
 
-  public MainWindow.zq context;
+  public MainWindow.VerificationContext context;
  }
 
  private sealed class CropFileCase
@@ -303,7 +303,7 @@ public partial class MainWindow
  {
   public int n;
 
-  public MainWindow.zq context;
+  public MainWindow.VerificationContext context;
 
   internal async System.Threading.Tasks.Task<object> Run()
   {
@@ -359,7 +359,7 @@ public partial class MainWindow
  {
   public int n;
 
-  public MainWindow.zq context;
+  public MainWindow.VerificationContext context;
 
   internal System.Threading.Tasks.Task<object> Run()
   {
@@ -382,7 +382,7 @@ public partial class MainWindow
  {
   public int n;
 
-  public MainWindow.zq context;
+  public MainWindow.VerificationContext context;
 
   internal System.Threading.Tasks.Task<object> Run()
   {

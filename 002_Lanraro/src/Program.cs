@@ -36,7 +36,7 @@ private async Task VerifyRevision19()
   preferences=new Preferences{AutoBuffer=false,NotificationSounds=false,StartWithWindows=false,ClipFolder=Path.Combine(root,"clips")};
   Directory.CreateDirectory(ClipFolder);account.StatusText="Final profile verification";OpenProfileEditor("Effects");await Task.Delay(250);var card=Descendants<Grid>(ModalHost).First(g=>g.Children.OfType<ProfileArt>().Any());
   var banner=card.Children.OfType<Border>().First(b=>Grid.GetRow(b)==0&&Grid.GetRowSpan(b)==1);var bannerImage=banner.Child;
-  var context=new zq{run=new VerificationRun{results=results,root=root,clock=clock,window=this,smooth=smooth},card=card,banner=banner,bannerImage=bannerImage,libraryTimes=new(),captured=new()};
+  var context=new VerificationContext{run=new VerificationRun{results=results,root=root,clock=clock,window=this,smooth=smooth},card=card,banner=banner,bannerImage=bannerImage,libraryTimes=new(),captured=new()};
   for(int choice=1;choice<=30;choice++)
    for(int mode=0;mode<2;mode++)
     for(int variant=0;variant<4;variant++){
@@ -146,7 +146,7 @@ private async Task VerifyRevision19()
   Store.Write(Path.Combine(root,"smooth-playback.json"),smooth);
   var captured=new List<Clip>();engine.Saved+=captured.Add;
   context.captured=captured;context.screenshots=Path.Combine(ClipFolder,"Screenshots");
-#if LEFT_OUT // another program's capture engine and player: Engine.Workers/Microphones/LoopbackDeviceId/SaveReplay, Capture.LooksBlank/GrabDesktop, ClipPlayer.Source/DropFrames/StartPcAudioOnly, VirtualClip, Anchor, PcAudioPlayer, AppPath, CardsOf, ExpectFile; VerificationRun and zq are this program's
+#if LEFT_OUT // another program's capture engine and player: Engine.Workers/Microphones/LoopbackDeviceId/SaveReplay, Capture.LooksBlank/GrabDesktop, ClipPlayer.Source/DropFrames/StartPcAudioOnly, VirtualClip, Anchor, PcAudioPlayer, AppPath, CardsOf, ExpectFile; VerificationRun and VerificationContext are this program's
   await Check("hardware/01-start-all-displays",async()=>{await engine.Start(preferences);Expect(engine.Running,"Capture did not start.");Expect(engine.Workers.Length==System.Windows.Forms.Screen.AllScreens.Length,"Workers do not cover every active display.");await Task.Delay(1);Shot("production-recording");return null;});
   await Check("hardware/02-capture-workers-live",async()=>{var stamp=Stopwatch.StartNew();while(stamp.Elapsed.TotalSeconds<2){Expect(engine.Workers.All(w=>w.IsAlive),"A display capture worker stopped with over 2 seconds remaining.");await Task.Delay(200);}return null;});
   await Check("hardware/03-audio-devices-live",()=>Task.Run<object?>(()=>{using var p=new MMDeviceEnumerator();Expect(p.EnumerateAudioEndPoints(DataFlow.Render,DeviceState.Active).Any(d=>d.ID==engine.LoopbackDeviceId),"The resolved loopback device is not active.");var m=engine.Microphones.Where(d=>d.Active).Select(d=>d.Device).FirstOrDefault();if(m!=null)Expect(p.EnumerateAudioEndPoints(DataFlow.Capture,DeviceState.Active).Any(d=>d.ID==m.Id),"An enabled microphone is not active.");return null;}));
@@ -182,7 +182,7 @@ private async Task VerifyRevision19()
    OpenClip(new Clip{Folder=clip.Folder,Duration=Math.Max(.6,clip.Duration),Videos=[clip.Videos.First()],Audio=[clip.Audio.First()]});player!.StartPcAudioOnly();await Task.Delay(500);player.Dispose();player=null;File.Copy(clip.Audio[0].File,sample,true);Shot("hardware-pc-audio");return null;});
   await Check("hardware/16-stop-cleans-workers",async()=>{await engine.Stop();Expect(!engine.Running&&engine.Workers.Length==0,"Stop left capture state running.");for(int minute=0;minute<preferences.BufferMinutes*2;minute++)Expect(IncrementalChunk(root,5,minute),"10-second chunking retained chunks older than the configured limit.");return null;});
 #endif
-  // The hardware steps: VerificationRun (01/02/03/06/08/09/16) and zq (the rest).
+  // The hardware steps: VerificationRun (01/02/03/06/08/09/16) and VerificationContext (the rest).
   foreach(var(id,step)in new(string,Func<Task<object>>)[]{("01-start-all-displays",context.run.StartCapture),("02-capture-workers-live",context.run.CheckCaptureLive),("03-audio-devices-live",context.run.CheckAudioLive),("04-screenshot-all-monitors",context.CheckScreenshots),("05-screenshot-dimensions",context.CheckScreenshotSizes),("06-screenshots-in-clips",context.run.CheckScreenshots),("07-one-second-replay",context.CheckReplay),("08-start-recording",context.run.StartRecording),
    ("09-minimized-recording",context.run.CheckMinimizedRecording),("10-save-recording",context.CheckRecording),("11-five-second-replay",context.CheckSecondReplay),("12-decode-every-track",context.CheckDecode),("13-track-timeline-durations",context.CheckDurations),("14-export-audio-mix",context.CheckExport),("15-play-real-captured-audio",context.CheckRecordingPlayback),("16-stop-cleans-workers",context.run.StopCapture)})await Check("hardware/"+id,step);
   engine.Saved-=captured.Add;
