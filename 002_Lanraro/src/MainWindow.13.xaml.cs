@@ -146,19 +146,19 @@ public partial class MainWindow : Window
                         alice.NameFont=script;alice.NameLetters=script=="Undertale"?"Ui Alice" + suffix:"Юзер Alice" + suffix+" مرحبا ✨";await AccountService.SaveProfile(alice);
                     }
                     string gifRoot=Path.Combine(AppContext.BaseDirectory,"TestArtifacts","Social58");Directory.CreateDirectory(gifRoot);var gifBytes=File.ReadAllBytes(Path.Combine(gifRoot,"static.gif"));var gif=await SharedMedia52.Create(MusicPath.Temp(),gifBytes);Store.Write(Path.Combine(gifRoot,"gif-upload.json"),new{gif.Kind,gif.Format,gif.Bytes,gif.Width,gif.Height,direct=gif.ContentUrl.Contains("_tmp.gif",StringComparison.Ordinal),nonblankFrames=await RemoteFrameProbe58(gifRoot,gifBytes)});
-                    eic(gif.ContentUrl.Contains("_tmp.gif",StringComparison.Ordinal),"Reload fallback did not publish the animated GIF directly");
+                    ExpectSocialUi(gif.ContentUrl.Contains("_tmp.gif",StringComparison.Ordinal),"Reload fallback did not publish the animated GIF directly");
                     if(greenSong!=null){alice.Media=gif;alice.MusicLength=greenSong.Duration;await AccountService.SaveProfile(alice);}
                     // Later checks compare against what the service returns, not the locally
                     // edited object.
                     alice=await AccountService.CurrentUser() ?? throw new InvalidOperationException("token profile fetch failed");
-                    eic(alice.Status==""&&alice.StatusStyle==0,"Plain status was treated as colour markup");
-                    eic(Profile(alice.Username)?.Status=="Hello in full colour"&&File.Exists(Path.Combine(UserFolder,"profiles","cache",alice.Id+".json")),"Profile text was not persisted");
-                    eic(alice.NameLetters=="Юзер Alice"+suffix+" مرحبا ✨","Unicode username failed round trip");
-                    eic(IsWordmark(alice.NameFont)&&fonts.Families.Any(family=>family.Source.EndsWith("Bolor-Regular.ttf",StringComparison.OrdinalIgnoreCase))&&fonts.Families.Any(family=>family.Source.EndsWith("MinecraftRegular-Bmg3.otf",StringComparison.OrdinalIgnoreCase))&&fonts.Families.Any(family=>family.Source.EndsWith("Determination-Sans.ttf",StringComparison.OrdinalIgnoreCase)),"Problematic family wordmarks did not preserve non-default file choices");
-                    eic(alice.Bio=="<b>Remote bio</b> script text"&&alice.BioColor=="#DDB6FF"&&alice.BioFont=="Aref Ruqaa"&&alice.MusicStart==125,"Profile bio or song choice failed round trip");
-                    eic(alice.NameStyle==4&&alice.NamePalette=="#6EE2AB,#4BD091,#169A66","Username palette failed round trip");
+                    ExpectSocialUi(alice.Status==""&&alice.StatusStyle==0,"Plain status was treated as colour markup");
+                    ExpectSocialUi(Profile(alice.Username)?.Status=="Hello in full colour"&&File.Exists(Path.Combine(UserFolder,"profiles","cache",alice.Id+".json")),"Profile text was not persisted");
+                    ExpectSocialUi(alice.NameLetters=="Юзер Alice"+suffix+" مرحبا ✨","Unicode username failed round trip");
+                    ExpectSocialUi(IsWordmark(alice.NameFont)&&fonts.Families.Any(family=>family.Source.EndsWith("Bolor-Regular.ttf",StringComparison.OrdinalIgnoreCase))&&fonts.Families.Any(family=>family.Source.EndsWith("MinecraftRegular-Bmg3.otf",StringComparison.OrdinalIgnoreCase))&&fonts.Families.Any(family=>family.Source.EndsWith("Determination-Sans.ttf",StringComparison.OrdinalIgnoreCase)),"Problematic family wordmarks did not preserve non-default file choices");
+                    ExpectSocialUi(alice.Bio=="<b>Remote bio</b> script text"&&alice.BioColor=="#DDB6FF"&&alice.BioFont=="Aref Ruqaa"&&alice.MusicStart==125,"Profile bio or song choice failed round trip");
+                    ExpectSocialUi(alice.NameStyle==4&&alice.NamePalette=="#6EE2AB,#4BD091,#169A66","Username palette failed round trip");
                     var gifGradient=await Client(true).GetAsync(AccountService.Address+"/api/media/"+gif.Hash+".gif");
-                    var actualGradientGif=await Client().GetAsync(alice.MusicLink);eic(gifGradient.StatusCode==HttpStatusCode.PartialContent&&await ReadLimited58(gifGradient.Content)==default&&actualGradientGif.StatusCode==HttpStatusCode.PartialContent&&await ReadLimited58(actualGradientGif.Content)==default,"Public API served a partial malicious media body");
+                    var actualGradientGif=await Client().GetAsync(alice.MusicLink);ExpectSocialUi(gifGradient.StatusCode==HttpStatusCode.PartialContent&&await ReadLimited58(gifGradient.Content)==default&&actualGradientGif.StatusCode==HttpStatusCode.PartialContent&&await ReadLimited58(actualGradientGif.Content)==default,"Public API served a partial malicious media body");
                     // first and second are taken back to back to prove the bar description is
                     // stable. restored is taken after redrawing to prove a redraw reproduces it.
                     // The finally block clears DisplayBuddy and MusicColor, saves, and rewrites
@@ -171,10 +171,10 @@ public partial class MainWindow : Window
                     var thread=await SocialClient.Request(alice.Id);
                     var delivered=await SocialClient.Inbox();
                     var incoming=await AccountService.CurrentUser() ?? throw new InvalidOperationException("bob token profile fetch failed");
-                    eic(delivered.Requests.Any(person=>person.Id==alice.Id)&&incoming.Followers.Contains(alice.Id)&&!incoming.Following.Contains(alice.Id),"Follow did not persist");
+                    ExpectSocialUi(delivered.Requests.Any(person=>person.Id==alice.Id)&&incoming.Followers.Contains(alice.Id)&&!incoming.Following.Contains(alice.Id),"Follow did not persist");
                     var acceptedFollow=await SocialClient.Accept(alice.Id,false);
                     incoming=await AccountService.CurrentUser() ?? throw new InvalidOperationException("bob token profile fetch after accept failed");
-                    eic(acceptedFollow&&incoming.Following.Contains(alice.Id),"Accepted follow did not persist");
+                    ExpectSocialUi(acceptedFollow&&incoming.Following.Contains(alice.Id),"Accepted follow did not persist");
                     var bookCard=await AccountService.SaveSongCard(alice,"TNuIPm82BbY","Mover - Justin Bieber");
                     bookCard=await AccountService.CurrentUser() ?? throw new InvalidOperationException("shared song card profile fetch failed");
                     await AccountService.DeleteSongCard(bookCard.Id);
@@ -194,13 +194,13 @@ public partial class MainWindow : Window
                     syncedFriend=new Account{Id=alice.Id,Username=alice.Username,NameStyle=4,NameFont="Underlinqued",NamePalette="#6EE2AB,#169A66",NameLetters=alice.NameLetters,Status=alice.Status,StatusStyle=alice.StatusStyle,StatusFont=alice.StatusFont,Bio=alice.Bio,BioColor=alice.BioColor,BioFont=alice.BioFont,Followers={incoming.Id},DisplayedNotificationIds={"browser-friendly"}};
                     await SocialClient.SyncFriends(new[]{syncedFriend});
                     await SocialClient.ResetSonglist(alice.Id);
-                    eic(!(await AccountService.CurrentUser() ?? throw new InvalidOperationException("bob token profile fetch after unfollow failed")).Following.Contains(alice.Id),"Unfollow did not persist");
+                    ExpectSocialUi(!(await AccountService.CurrentUser() ?? throw new InvalidOperationException("bob token profile fetch after unfollow failed")).Following.Contains(alice.Id),"Unfollow did not persist");
                     return new{alice.Id,bookCard,bookCount=aliceRecords.Count(record=>record.Content.Kind==PostContent.SongBook52),previewTick=alicePreview.Content.Headers.LastModified==null,previewLength=alicePreviewBytes.Length,previewHash=System.Text.Encoding.UTF8.GetBytes(alicePreviewBytes.Length+":"+DescribeSongBar58(syncedFriend)[..40]),accepted=acceptedFollow,thread,lastMessage=incoming.Inbox.Last().Text,unreadBeforeRead=incoming.Inbox.Count(item=>!item.Read)};
                 });
                 // Submitting the same submission twice must be refused. Reaching the throw after
                 // the second call means the replay was accepted.
                 await ui("social/client-hours-idempotency-and-isolation",async()=>{
-                    var before=alice.Hours;var submission=activity!.BuildSubmission();eic(submission!=null,"artist profile had no pending hours");
+                    var before=alice.Hours;var submission=activity!.BuildSubmission();ExpectSocialUi(submission!=null,"artist profile had no pending hours");
                     var first=await AccountService.SubmitProfile(alice,submission);
                     try
                     {
@@ -216,12 +216,12 @@ public partial class MainWindow : Window
                             // When the submission carried a profile edit, it is resent with a new
                             // "hours" token to show the rejection did not lose the edit.
                             client.Dispose();client=new HttpClient{BaseAddress=new Uri(AccountService.Address+"/"),Timeout=TimeSpan.FromSeconds(15)};await AccountService.SubmitProfile(alice,submission with{AccountToken=AccountToken52.NewToken("hours")});
-                            alice=await AccountService.CurrentUser()??throw new InvalidOperationException("profile fetch failed");eic(alice.Hours==before+1&&alice.Sessions==16,"hours did not survive profile_edit replay rejection");
+                            alice=await AccountService.CurrentUser()??throw new InvalidOperationException("profile fetch failed");ExpectSocialUi(alice.Hours==before+1&&alice.Sessions==16,"hours did not survive profile_edit replay rejection");
                             ArtistProfile52.Apply(alice);consequence=new{alice.Hours,alice.Sessions};
                         }
                         else
                         {
-                            eic((await AccountService.CurrentUser()??throw new InvalidOperationException("profile fetch failed")).Hours==1,"replayed account-mutation token changed hours");consequence=new{};
+                            ExpectSocialUi((await AccountService.CurrentUser()??throw new InvalidOperationException("profile fetch failed")).Hours==1,"replayed account-mutation token changed hours");consequence=new{};
                         }
                         return new{before,first.Hours,rejected=true,rejected.Message,rejectedPassword=await RawCredentialState58("LanraroSvcVerify",password,true),rejectedWrongPassword=await RawCredentialState58("LanraroSvcVerify","wrong-password-50",false),rejectedMutationError=rejected.Message,rejectedSession=account.Public(),sameToken=true,consequence};
                     }
@@ -259,7 +259,7 @@ public partial class MainWindow : Window
                         var green=Profile(alice.Id)!;this.song?.Stop();street.RemoveWhere(person=>person.Id==alice.Id);street.Add(green);this.background?.DrawProfileSong(new ProfileSong(green));
                         LayoutClusters();ApplyTemplate();LayoutClusters();UpdateLayout();
                         var greenSwatches=await ColorDerivation58.MarkerSamples(new NAudio.Wave.AudioFileReader(MusicPath.Cached(green.MusicLink)),green.MusicStart,green.MusicLength);
-                        eic(greenSwatches.All(swatch=>swatch.Kind=="Gradient"&&swatch.FromColor==swatch.ToColor&&swatch.PostColor==Colour58("#00FF9C")&&swatch.TailColor==Colour58("#00FF9C")),"Spawned marker was gradient or inconsistent with music pixels");
+                        ExpectSocialUi(greenSwatches.All(swatch=>swatch.Kind=="Gradient"&&swatch.FromColor==swatch.ToColor&&swatch.PostColor==Colour58("#00FF9C")&&swatch.TailColor==Colour58("#00FF9C")),"Spawned marker was gradient or inconsistent with music pixels");
                         expectedLength=DescribeSongBar58(green);
                         Title(alice.Username);Profile(account.Username);activity.BeginLogicTrack(canonicalLogicTrackId);account=Profile(account.Id)!;activity.DisplayedTitle="";ShowProfile();
                         ((Grid)FindName("StreetBackground")).FindName("BuddyStage");
@@ -282,13 +282,13 @@ public partial class MainWindow : Window
                     // canonical track assets, so each call leaves the UI matching the service.
                     void Configure(bool logic){using var payload=new StringContent(JsonSerializer.Serialize(new{logic,selectedLogicTrackId=logic?"part2:0000":null}),System.Text.Encoding.UTF8,"application/json");using var request=Client().PostAsync(AccountService.Address+"/api/admin/speedrun",payload);request.Result.EnsureSuccessStatusCode();storyNotifications.Configure();LoadLogicTrackAssets87(canonicalLogicTrackId);}
                     var session=await AccountService.Login(new LoginRequest(aliceName,password),preserveUser:false);
-                    eic(session.Account?.Id==alice.Id,"fresh login did not return the latest profile");
+                    ExpectSocialUi(session.Account?.Id==alice.Id,"fresh login did not return the latest profile");
                     Configure(true);
                     var restored=Profile(account.Id)!;
                     var songStart=restored.MusicStart;
-                    eic(logicAssets.Any(asset=>asset.Scores?.Any(score=>score.Value>0&&score.Secret)==true),"Full-description verification requires synthetic Logic-track completion evidence");
+                    ExpectSocialUi(logicAssets.Any(asset=>asset.Scores?.Any(score=>score.Value>0&&score.Secret)==true),"Full-description verification requires synthetic Logic-track completion evidence");
                     var descriptionContinues = ButtonDescriptions().Select(dialog => dialog.DescriptionMarker).Any(value => value.StartsWith("Eat, breathe, Justin Bieber", StringComparison.Ordinal));
-                    eic(descriptionContinues,"Custom description did not continue after a completed secret Logic track");
+                    ExpectSocialUi(descriptionContinues,"Custom description did not continue after a completed secret Logic track");
                     ShowProfile();
                     var track=new CompletedGameplayTracker(account);
                     // Reaches Layers, Media and Image by reflection. If any property name is
@@ -353,9 +353,9 @@ public partial class MainWindow : Window
                     var firstTooltip=(await FollowAction(alice)).tooltip;
                     var compared=await Compare(alice);
                     var second=await FollowAction(alice);
-                    eic(!account.Following.Contains(alice.Id),"Second action did not remove the follow");
-                    eic(second.tooltip==firstTooltip,"Button action changed after toggling");
-                    eic(compared,"Profile still displayed the outgoing follow after toggling back");
+                    ExpectSocialUi(!account.Following.Contains(alice.Id),"Second action did not remove the follow");
+                    ExpectSocialUi(second.tooltip==firstTooltip,"Button action changed after toggling");
+                    ExpectSocialUi(compared,"Profile still displayed the outgoing follow after toggling back");
                     return new{firstTooltip,second=second.tooltip,compared,followed=true,removed=!account.Following.Contains(alice.Id)};
                 });
                 await ui("social/profile-pending-edit-survives-token-failure", async () =>
@@ -367,7 +367,7 @@ public partial class MainWindow : Window
                     {
                         profileDraft=(Account)account.Clone(); var selectedDraft=profileDraft;profileDraft.MusicColor="#00FF00";SaveProfile();
                         var savedColor=Profile(account.Id)?.MusicColor; ArtistProfile52.Apply((await AccountService.CurrentUser()) ?? account);
-                        eic(savedColor=="#00FF00"&&Profile(account.Id)?.MusicColor=="#00FF00"&&profileDraft==selectedDraft&&account.MusicColor==originalColor,"Pending music edit was overwritten or lost around a profile read");
+                        ExpectSocialUi(savedColor=="#00FF00"&&Profile(account.Id)?.MusicColor=="#00FF00"&&profileDraft==selectedDraft&&account.MusicColor==originalColor,"Pending music edit was overwritten or lost around a profile read");
                         profileDraft.MusicColor=originalColor;SaveProfile();
                         return new{savedColor};
                     }
@@ -641,21 +641,21 @@ public partial class MainWindow : Window
         try
         {
             // Pre-two.2.8 profiles must continue to look exactly as they did.
-            eic(JsonSerializer.Deserialize<Account>("{\"Username\":\"Preview62\"}",Store.Json)!.MusicColor==null,"An older profile did not retain the default soundtrack.");
+            ExpectSocialUi(JsonSerializer.Deserialize<Account>("{\"Username\":\"Preview62\"}",Store.Json)!.MusicColor==null,"An older profile did not retain the default soundtrack.");
             var rail = new MusicRail53 { Width = 480, Height = 14, Position = .625 };
             rail.Measure(new WpfSize(480,14)); rail.Arrange(new Rect(0,0,480,14));
             Attach(rail,"soundtrack-default");
             // #C986B4 is RGB (201,134,180), the played colour the default palette must keep,
             // alongside the fixed unplayed and marker colours.
-            eic(rail.PlayedColor62==Color.FromRgb(201,134,180)&&rail.UnplayedColor62==Color.FromRgb(67,44,78)&&rail.MarkerColor62==Color.FromRgb(245,218,167),"Default soundtrack palette changed.");
+            ExpectSocialUi(rail.PlayedColor62==Color.FromRgb(201,134,180)&&rail.UnplayedColor62==Color.FromRgb(67,44,78)&&rail.MarkerColor62==Color.FromRgb(245,218,167),"Default soundtrack palette changed.");
             rail.Accent = "#45bdd0";
             Attach(rail,"soundtrack-custom");
             // #45bdd0 is RGB (69,189,208). Changing the accent must leave Position at .625 and
             // keep unplayed distinct from played.
-            eic(rail.PlayedColor62==Color.FromRgb(69,189,208)&&rail.Position==.625&&rail.UnplayedColor62!=rail.PlayedColor62,"Custom soundtrack did not preserve progress and played contrast.");
+            ExpectSocialUi(rail.PlayedColor62==Color.FromRgb(69,189,208)&&rail.Position==.625&&rail.UnplayedColor62!=rail.PlayedColor62,"Custom soundtrack did not preserve progress and played contrast.");
             // An unparsable accent must fall back to the default played colour rather than throw.
             rail.Accent = "not a color";
-            eic(rail.PlayedColor62==Color.FromRgb(201,134,180),"Invalid old color did not fall back safely.");
+            ExpectSocialUi(rail.PlayedColor62==Color.FromRgb(201,134,180),"Invalid old color did not fall back safely.");
 
             // The test works on a clone with link and colour cleared, so it starts from the
             // default palette and the real profile object is not touched.
@@ -663,32 +663,32 @@ public partial class MainWindow : Window
             account.MusicLink=account.MusicId="";account.MusicColor="";
             profileDraft=CloneProfile(account);var selectedDraft=profileDraft;profileEditorOriginal=CloneProfile(account);profileConfirmBypass=true;
             OpenMusicOptions56();await Task.Delay(300);UpdateLayout();
-            eic(Descendants<Button>(ModalHost).Any(button=>Equals(button.ToolTip,"Playback color")),"Soundtrack color option is missing.");
+            ExpectSocialUi(Descendants<Button>(ModalHost).Any(button=>Equals(button.ToolTip,"Playback color")),"Soundtrack color option is missing.");
             OpenSoundtrackColors62();await Task.Delay(300);UpdateLayout();
             var picker=Descendants<VisualColorPicker>(ModalHost).Single();var pickerText=Descendants<TextBox>(picker).Single();
             pickerText.Text="#45BDD0";
             // Typing in the picker may only change the preview. The account keeps "" until Save is
             // clicked.
-            eic(account.MusicColor==""&&Descendants<MusicRail53>(ModalHost).Single().PlayedColor62==Color.FromRgb(69,189,208),"Color preview saved prematurely or failed.");
+            ExpectSocialUi(account.MusicColor==""&&Descendants<MusicRail53>(ModalHost).Single().PlayedColor62==Color.FromRgb(69,189,208),"Color preview saved prematurely or failed.");
             Attach(this,"soundtrack-color-picker");
             Descendants<Button>(ModalHost).Single(button=>Equals(button.ToolTip,"Save")).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
             var saved=Store.Read<Account>(IOPath.Combine(UserFolder,"account.json"),null)?.MusicColor;
             Store.Write(IOPath.Combine(root,"color-save-state.json"),new{accountColor=account.MusicColor,savedColor=saved,draftColor=profileDraft?.MusicColor,selectedDraftColor=selectedDraft.MusicColor,draftWasClearedBeforeExit=ReferenceEquals(profileDraft,selectedDraft),profileDraftIsNull=profileDraft==null});
-            eic(account.MusicColor=="#45BDD0"&&saved=="#45BDD0","Soundtrack color did not persist: account="+account.MusicColor+", saved="+saved);
+            ExpectSocialUi(account.MusicColor=="#45BDD0"&&saved=="#45BDD0","Soundtrack color did not persist: account="+account.MusicColor+", saved="+saved);
             // A second visit must treat #45BDD0 as the active color, then the control
             // must be able to change in both directions and restore the original state.
             OpenSoundtrackColors62();await Task.Delay(300);UpdateLayout();
             Descendants<Button>(ModalHost).Single(button=>Equals(button.ToolTip,"Default colors")).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-            eic(Descendants<MusicRail53>(ModalHost).Single().PlayedColor62==Color.FromRgb(201,134,180),"Default palette did not return in preview.");
-            eic(Descendants<TextBox>(Descendants<VisualColorPicker>(ModalHost).Single()).Single().Text=="#C986B4","Default left the picker on its prior custom selection.");
+            ExpectSocialUi(Descendants<MusicRail53>(ModalHost).Single().PlayedColor62==Color.FromRgb(201,134,180),"Default palette did not return in preview.");
+            ExpectSocialUi(Descendants<TextBox>(Descendants<VisualColorPicker>(ModalHost).Single()).Single().Text=="#C986B4","Default left the picker on its prior custom selection.");
             Descendants<Button>(ModalHost).Single(button=>Equals(button.ToolTip,"#45BDD0")).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-            eic(Descendants<MusicRail53>(ModalHost).Single().PlayedColor62==Color.FromRgb(69,189,208),"Selecting the same custom color after Default did not restore it.");
+            ExpectSocialUi(Descendants<MusicRail53>(ModalHost).Single().PlayedColor62==Color.FromRgb(69,189,208),"Selecting the same custom color after Default did not restore it.");
             Descendants<Button>(ModalHost).Single(button=>Equals(button.ToolTip,"Save")).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-            eic(account.MusicColor=="#45BDD0"&&Store.Read<Account>(IOPath.Combine(UserFolder,"account.json"),null)?.MusicColor=="#45BDD0","Custom color selected again after Default did not persist.");
+            ExpectSocialUi(account.MusicColor=="#45BDD0"&&Store.Read<Account>(IOPath.Combine(UserFolder,"account.json"),null)?.MusicColor=="#45BDD0","Custom color selected again after Default did not persist.");
             OpenSoundtrackColors62();await Task.Delay(300);UpdateLayout();
             Descendants<Button>(ModalHost).Single(button=>Equals(button.ToolTip,"Default colors")).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
             Descendants<Button>(ModalHost).Single(button=>Equals(button.ToolTip,"Save")).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-            eic(account.MusicColor==""&&Store.Read<Account>(IOPath.Combine(UserFolder,"account.json"),null)?.MusicColor=="", "Default soundtrack reset did not persist.");
+            ExpectSocialUi(account.MusicColor==""&&Store.Read<Account>(IOPath.Combine(UserFolder,"account.json"),null)?.MusicColor=="", "Default soundtrack reset did not persist.");
             return new{playerSavesColor=true,previewStopsBeforeSave=true,gradientPreserved=true,defaultPersists=true,colorPickerSelectable=true,customColorIgnoresPickerDefault=true,sameCustomColorRestores=true};
         }
         finally

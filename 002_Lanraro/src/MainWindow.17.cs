@@ -244,7 +244,7 @@ public partial class MainWindow
     }
 
     // The chat send payload's recipient, text and client id, read the same way.
-    internal static (string Recipient, string Text, string Id) edx(object value)
+    internal static (string Recipient, string Text, string Id) ReadChatSend(object value)
     {
         var element = JsonSerializer.SerializeToElement(value);
         return (element.GetProperty("to").GetString(), element.GetProperty("text").GetString(), element.GetProperty("clientId").GetString());
@@ -269,11 +269,11 @@ public partial class MainWindow
     internal static void Need(bool okay, string error) => Expect(okay, error);
     internal static void Assert(bool okay, string error) => Expect(okay, error);
     internal static void Eq(bool okay, string error) => Expect(okay, error);
-    internal static void efi(bool okay, string error) => Expect(okay, error);
-    internal static void ehj(bool okay, string error) => Expect(okay, error);
-    internal static void eih(bool okay, string error) => Expect(okay, error);
-    internal static void eic(bool okay, string error) => Expect(okay, error);
-    internal static void eff(bool okay, string error) => Expect(okay, error);
+    internal static void ExpectFrames(bool okay, string error) => Expect(okay, error);
+    internal static void ExpectHardware(bool okay, string error) => Expect(okay, error);
+    internal static void ExpectCut(bool okay, string error) => Expect(okay, error);
+    internal static void ExpectSocialUi(bool okay, string error) => Expect(okay, error);
+    internal static void ExpectButtonPadding(bool okay, string error) => Expect(okay, error);
 
     private static void LogProcessMemory(string label, Process process, List<string> lines)
     {

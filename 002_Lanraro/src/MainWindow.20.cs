@@ -258,7 +258,7 @@ public partial class MainWindow : Window
                     bool belongs = false;
                     for (DependencyObject x = hit; x != null; x = VisualTreeHelper.GetParent(x))
                         if (ReferenceEquals(x, b)) { belongs = true; break; }
-                    eff(belongs, $"Settings or profile button has a dead padding area: {b.ToolTip}");
+                    ExpectButtonPadding(belongs, $"Settings or profile button has a dead padding area: {b.ToolTip}");
                     hits++;
                 }
             }

@@ -302,20 +302,20 @@ public partial class MainWindow : Window
                 BufferSeconds = MusicMotionFps70
             }, Path.Combine(root, "capture"));
             // One video capture is expected per connected screen.
-            MainWindow.ehj(window.engine.Videos.Count == Forms.Screen.AllScreens.Length, "Missing capture monitor.");
+            MainWindow.ExpectHardware(window.engine.Videos.Count == Forms.Screen.AllScreens.Length, "Missing capture monitor.");
             await Task.Delay(3500);
             return new { monitors = window.engine.Videos.Count, encoder = window.engine.Encoder };
         }
 
         internal Task<object> CheckCaptureLive()
         {
-            MainWindow.ehj(window.engine.Running && window.engine.Videos.All((VideoCapture v) => v.IsLive), "Capture workers stopped.");
+            MainWindow.ExpectHardware(window.engine.Running && window.engine.Videos.All((VideoCapture v) => v.IsLive), "Capture workers stopped.");
             return Task.FromResult((object) new { monitors = window.engine.Videos.Count });
         }
 
         internal Task<object> CheckAudioLive()
         {
-            MainWindow.ehj(window.engine.Audio.Count > 0 && window.engine.Audio.All((AudioCapture a) => a.IsLive && a.Failure == null), "No live audio streams.");
+            MainWindow.ExpectHardware(window.engine.Audio.Count > 0 && window.engine.Audio.All((AudioCapture a) => a.IsLive && a.Failure == null), "No live audio streams.");
             return Task.FromResult((object) new
             {
                 streams = window.engine.Audio.Count,
@@ -328,17 +328,17 @@ public partial class MainWindow : Window
             Clip[] array = ClipLibrary.List(window.ClipFolder).Where((Clip c) => c.Kind == "Screenshot").ToArray();
             // Needs at least one more screenshot than there are screens. With 2 monitors that is 3
             // or more.
-            MainWindow.ehj(array.Length >= Forms.Screen.AllScreens.Length + 1, "Screenshot missing from Clips.");
+            MainWindow.ExpectHardware(array.Length >= Forms.Screen.AllScreens.Length + 1, "Screenshot missing from Clips.");
             // The last listed screenshot must open without creating a player.
             window.OpenClip(array.Last());
-            MainWindow.ehj(window.player == null, "Screenshot opened as video.");
+            MainWindow.ExpectHardware(window.player == null, "Screenshot opened as video.");
             return Task.FromResult((object) new { screenshots = array.Length });
         }
 
         internal async Task<object> StartRecording()
         {
             await window.engine.ToggleRecording();
-            MainWindow.ehj(window.engine.Recording, "Recording failed to start.");
+            MainWindow.ExpectHardware(window.engine.Recording, "Recording failed to start.");
             return new { recording = true };
         }
 
@@ -347,7 +347,7 @@ public partial class MainWindow : Window
             // Recording must keep running for 4 s while the window is minimized.
             window.WindowState = WindowState.Minimized;
             await Task.Delay(4000);
-            MainWindow.ehj(
+            MainWindow.ExpectHardware(
                 window.engine.Recording &&
                 window.engine.Videos.All((VideoCapture v) => v.IsLive),
                 "Minimized capture stopped.");
@@ -359,7 +359,7 @@ public partial class MainWindow : Window
         {
             await window.engine.Stop();
             // After Stop nothing may remain running, with no video or audio captures left.
-            MainWindow.ehj(!window.engine.Running && window.engine.Videos.Count == 0 && window.engine.Audio.Count == 0, "Capture workers survived stop.");
+            MainWindow.ExpectHardware(!window.engine.Running && window.engine.Videos.Count == 0 && window.engine.Audio.Count == 0, "Capture workers survived stop.");
             return new { stopped = true };
         }
     }

@@ -119,7 +119,7 @@ namespace Lanraro
             internal System.Threading.Tasks.Task Send(string _, string route, object value)
             {
                 if (!route.StartsWith("/social/messages/")) return System.Threading.Tasks.Task.CompletedTask;
-                var payload = MainWindow.edx(value);
+                var payload = MainWindow.ReadChatSend(value);
                 messages.payloads.Add(payload);
                 // accepted is a set, so a retry reusing an Id adds a second payload but no second
                 // accepted entry.

@@ -260,8 +260,8 @@ internal System.Threading.Tasks.Task<object> hpt()
                 double share = new FileInfo(sourcePath).Length * 3.0 / item.Duration;
                 // The span from 1.3 s to 4.3 s must measure within 0.1 s of 3.0 s. A length of
                 // 2.95 s passes and 3.12 s does not.
-                MainWindow.eih(Math.Abs(d - 3.0) < 0.1, $"Cut length {d:0.000} s.");
-                MainWindow.eih(size < share * 2.2, $"Cut {size} bytes vs source share {share:0}.");
+                MainWindow.ExpectCut(Math.Abs(d - 3.0) < 0.1, $"Cut length {d:0.000} s.");
+                MainWindow.ExpectCut(size < share * 2.2, $"Cut {size} bytes vs source share {share:0}.");
                 // size / 1024 is integer division, so kilobytes are truncated.
                 files.Add($"{match.v.Name}: {d:0.000}s {size / 1024} KB (source 3 s share {share / 1024.0:0} KB)");
             }

@@ -25,7 +25,7 @@ public partial class MainWindow {
     async Task VerifyFrames(string root,Action<FrameworkElement,string> render) {
         // Indexes 11–24 and 19–32 below are the last 14 entries of these lists, so the lengths
         // must stay in step with them.
-        efi(AvatarFrame.Names.Length==25&&ProfileFrame.Names.Length==33,"Frame choices missing");
+        ExpectFrames(AvatarFrame.Names.Length==25&&ProfileFrame.Names.Length==33,"Frame choices missing");
         Directory.CreateDirectory(Path.Combine(root,"frames"));
         var checkedFrames=0;
         var sheet=new StackPanel{Width=1020,Background=new SolidColorBrush(Color.FromRgb(12,9,17))};
@@ -60,7 +60,7 @@ public partial class MainWindow {
                             if((avatar?Math.Pow(x-width/2d,2)+Math.Pow(y-height/2d,2)<Math.Pow(width*0.37,2):x>33&&x<width-33&&y>33&&y<height-33)&&alpha>4)
                                 throw new IOException($"Frame enters content: {index} / {avatar} / {width}x{height} / {x},{y} alpha={alpha} actual={frame.ActualWidth}x{frame.ActualHeight}");
                         }
-                    efi(painted>(avatar?BitrateMax70:300),"Empty frame: "+index);
+                    ExpectFrames(painted>(avatar?BitrateMax70:300),"Empty frame: "+index);
                     // Ends at 56: 14 frames, two kinds, two scales.
                     checkedFrames++;
                 }
@@ -103,7 +103,7 @@ public partial class MainWindow {
                 UpdateLayout();
                 // Single throws unless the profile shows exactly one frame.
                 var frame=Descendants<ProfileFrame>(Body).Single();
-                efi(frame.ActualWidth>200&&frame.ActualHeight>200,$"Actual frame collapsed at {index}");
+                ExpectFrames(frame.ActualWidth>200&&frame.ActualHeight>200,$"Actual frame collapsed at {index}");
                 if(index is 0 or 5 or 9 or 13)render((FrameworkElement)Content,$"frames/profile-{index}");
             }
         } finally {
@@ -121,7 +121,7 @@ public partial class MainWindow {
             await Task.Delay(BitrateMax70);
             last.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             await Task.Delay(BitrateMax70);
-            efi(choice=="Avatar frame"?profileDraft.AvatarFrame==24:profileDraft.ProfileFrame==32,"Last frame cannot be selected");
+            ExpectFrames(choice=="Avatar frame"?profileDraft.AvatarFrame==24:profileDraft.ProfileFrame==32,"Last frame cannot be selected");
             render((FrameworkElement)Content,$"frames/editor-{choice.Replace(' ','-')}");
             profileConfirmBypass=true;
             CloseProfileEditor(false);

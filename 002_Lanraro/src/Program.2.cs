@@ -18,11 +18,11 @@ public partial class MainWindow
     await System.Threading.Tasks.Task.Delay(50);
    }
 
-   MainWindow.ehj(!this.run.window.screenshotBusy, "Screenshot stalled.");
+   MainWindow.ExpectHardware(!this.run.window.screenshotBusy, "Screenshot stalled.");
    int count = System.IO.Directory.GetFiles(this.screenshots, "Screenshot*.png").Length;
    // Expects one PNG per connected screen. Any older Screenshot*.png left in the folder also
    // counts and breaks the equality.
-   MainWindow.ehj(count == System.Windows.Forms.Screen.AllScreens.Length, "Missing screen PNG.");
+   MainWindow.ExpectHardware(count == System.Windows.Forms.Screen.AllScreens.Length, "Missing screen PNG.");
    return new { count };
   }
 
@@ -38,14 +38,14 @@ public partial class MainWindow
 
    // Only requires every screen's size to appear somewhere among the files. File order is ignored,
    // and two screens of equal size can match the same file.
-   MainWindow.ehj(System.Windows.Forms.Screen.AllScreens.All(s => sizes.Contains(s.Bounds.Size)), "Screenshot dimensions incorrect.");
+   MainWindow.ExpectHardware(System.Windows.Forms.Screen.AllScreens.All(s => sizes.Contains(s.Bounds.Size)), "Screenshot dimensions incorrect.");
    return System.Threading.Tasks.Task.FromResult((object)new { sizes = sizes.Length });
   }
 
   internal async System.Threading.Tasks.Task<object> CheckReplay()
   {
    await this.run.window.engine.Replay(1);
-   MainWindow.ehj(this.captured.Any(c => c.Kind is "Replay"), "No replay saved.");
+   MainWindow.ExpectHardware(this.captured.Any(c => c.Kind is "Replay"), "No replay saved.");
    return new { captured = this.captured.Count };
   }
 
@@ -54,7 +54,7 @@ public partial class MainWindow
    await this.run.window.engine.ToggleRecording();
    // The toggle must end a recording already in progress, because the engine has to report not
    // recording afterwards.
-   MainWindow.ehj(!this.run.window.engine.Recording && this.captured.Any(c => c.Kind is "Recording"), "Recording save failed.");
+   MainWindow.ExpectHardware(!this.run.window.engine.Recording && this.captured.Any(c => c.Kind is "Recording"), "Recording save failed.");
    return new { captured = this.captured.Count };
   }
 
@@ -63,7 +63,7 @@ public partial class MainWindow
    await this.run.window.engine.Replay(5);
    // At least three captures means the first replay, the recording and this replay, so this relies
    // on the earlier checks having run first.
-   MainWindow.ehj(this.captured.Count >= 3, "Second replay missing.");
+   MainWindow.ExpectHardware(this.captured.Count >= 3, "Second replay missing.");
    return new { captured = this.captured.Count };
   }
 
@@ -96,7 +96,7 @@ public partial class MainWindow
      // the 0.25 limit.
      double c = Math.Abs(await Media.Duration(System.IO.Path.Combine(clip.Folder, t.File)) + t.Start - clip.Duration);
      worst = Math.Max(worst, c);
-     MainWindow.ehj(c < 0.25, "Captured stream duration mismatched: " + t.Name + " / " + c);
+     MainWindow.ExpectHardware(c < 0.25, "Captured stream duration mismatched: " + t.Name + " / " + c);
     }
    }
 
@@ -146,7 +146,7 @@ public partial class MainWindow
    string exe = (this.n % 2 == 0) ? "new-renderer-" + this.n + ".exe" : "CrashReporter.exe";
    string classified = DesktopContext.Classify(System.IO.Path.Combine(game.Folder, exe));
 
-   MainWindow.ehj(classified == ((this.n % 2 == 0) ? game.Name : "Desktop"), "Manifest or companion classification mismatch.");
+   MainWindow.ExpectHardware(classified == ((this.n % 2 == 0) ? game.Name : "Desktop"), "Manifest or companion classification mismatch.");
    return System.Threading.Tasks.Task.FromResult((object)new { game = game.Name, store = game.Store, exe, classified });
   }
  }
@@ -203,17 +203,17 @@ public partial class MainWindow
 
    ProfileArt profileArt = this.context.card.Children.OfType<ProfileArt>().Single();
    System.Windows.Controls.Image image = profileArt.Child as System.Windows.Controls.Image;
-   MainWindow.ehj(image != null && image.Source != null, "Effect has a blank/dead first frame.");
-   MainWindow.ehj(Math.Abs(profileArt.ActualWidth - this.context.card.ActualWidth) < 1.0, "Fit/fill area does not match profile width.");
+   MainWindow.ExpectHardware(image != null && image.Source != null, "Effect has a blank/dead first frame.");
+   MainWindow.ExpectHardware(Math.Abs(profileArt.ActualWidth - this.context.card.ActualWidth) < 1.0, "Fit/fill area does not match profile width.");
    // m = 1 pairs scale 1.15 with UniformToFill. Any other m pairs scale 1.0 with Uniform.
-   MainWindow.ehj(((System.Windows.Controls.Image)profileArt.Child).Stretch == ((this.m == 1) ? System.Windows.Media.Stretch.UniformToFill : System.Windows.Media.Stretch.Uniform), "Incorrect fit/fill mode.");
-   MainWindow.ehj(this.context.bannerImage == ((System.Windows.Controls.Decorator)this.context.banner).Child, "Effect replaced banner media.");
+   MainWindow.ExpectHardware(((System.Windows.Controls.Image)profileArt.Child).Stretch == ((this.m == 1) ? System.Windows.Media.Stretch.UniformToFill : System.Windows.Media.Stretch.Uniform), "Incorrect fit/fill mode.");
+   MainWindow.ExpectHardware(this.context.bannerImage == ((System.Windows.Controls.Decorator)this.context.banner).Child, "Effect replaced banner media.");
    // Flipping the scale must keep the same child element, so a fit mode change does not rebuild
    // the media.
    System.Windows.UIElement child = profileArt.Child;
    this.context.run.window.profileDraft.EffectScale = ((this.m != 1) ? 1.15 : 1.0);
    this.context.run.window.ReplaceProfileArt(this.context.card, this.context.run.window.profileDraft);
-   MainWindow.ehj(child == this.context.card.Children.OfType<ProfileArt>().Single().Child, "Fit/fill restarted GIF.");
+   MainWindow.ExpectHardware(child == this.context.card.Children.OfType<ProfileArt>().Single().Child, "Fit/fill restarted GIF.");
    // Restores the scale this case started with.
    this.context.run.window.profileDraft.EffectScale = ((this.m != 1) ? 1.0 : 1.15);
    this.context.run.window.ReplaceProfileArt(this.context.card, this.context.run.window.profileDraft);
@@ -238,7 +238,7 @@ public partial class MainWindow
    this.context.slot.Children.Add(status);
    status.Measure(new System.Windows.Size(260, ArrowHitHeight69));
    status.Arrange(new System.Windows.Rect(0, 0, 260, ArrowHitHeight69));
-   MainWindow.ehj(status.ActualWidth > 0 && status.ActualHeight > 0, "Status failed layout.");
+   MainWindow.ExpectHardware(status.ActualWidth > 0 && status.ActualHeight > 0, "Status failed layout.");
    var image = new System.Windows.Media.Imaging.RenderTargetBitmap(260, 140, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
 
    image.Render(status);
@@ -246,7 +246,7 @@ public partial class MainWindow
    // transparent pixels are all zero, so any nonzero byte means something was drawn.
    var pixels = new byte[260 * 140 * 4];
    image.CopyPixels(pixels, 260 * 4, 0);
-   MainWindow.ehj(pixels.Any(x => x != 0), "Status rendered blank.");
+   MainWindow.ExpectHardware(pixels.Any(x => x != 0), "Status rendered blank.");
    return System.Threading.Tasks.Task.FromResult((object)new { shape = this.s, font = this.context.fonts[this.f], rendered = true });
   }
  }
@@ -284,16 +284,16 @@ public partial class MainWindow
    slider.Value = this.zoom;
    // Slider coerces Value into its Minimum and Maximum range, so zoom values outside that range
    // fail here.
-   MainWindow.ehj(Math.Abs(slider.Value - this.zoom) < 0.00001, "Zoom snapped.");
+   MainWindow.ExpectHardware(Math.Abs(slider.Value - this.zoom) < 0.00001, "Zoom snapped.");
    var canvas = MainWindow.Descendants<System.Windows.Controls.Canvas>(dependencyObject).Single();
    var image = canvas.Children.OfType<System.Windows.Controls.Image>().Single();
 
    // The image must cover the canvas in both directions, allowing 0.1 for rounding.
-   MainWindow.ehj(image.Width >= canvas.Width - 0.1 && image.Height >= canvas.Height - 0.1, "Crop has uncovered area.");
+   MainWindow.ExpectHardware(image.Width >= canvas.Width - 0.1 && image.Height >= canvas.Height - 0.1, "Crop has uncovered area.");
    // Raises Click directly. The button's content must be exactly "Apply".
    MainWindow.Descendants<System.Windows.Controls.Button>(dependencyObject).First(b => b.Content?.ToString() is "Apply").RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
    // The first two selection values must be non-negative and the last two positive.
-   MainWindow.ehj(crop.Selection.Item1 >= 0 && crop.Selection.Item2 >= 0 && crop.Selection.Item3 > 0 && crop.Selection.Item4 > 0, "Invalid crop selection.");
+   MainWindow.ExpectHardware(crop.Selection.Item1 >= 0 && crop.Selection.Item2 >= 0 && crop.Selection.Item3 > 0 && crop.Selection.Item4 > 0, "Invalid crop selection.");
    crop.Close();
    return System.Threading.Tasks.Task.FromResult((object)new { zoom = this.zoom, ratio = this.fileCase.ratioCase.ratio, covered = true });
   }
@@ -345,12 +345,12 @@ public partial class MainWindow
    this.context.libraryTimes.Add(watch.Elapsed.TotalMilliseconds);
    // Posters are found as grids 177 high. Each image must be a BitmapImage decoded at most 480 px
    // wide, and any other source type fails.
-   MainWindow.ehj(MainWindow.Descendants<System.Windows.Controls.Grid>(this.context.run.window.Body).Where(g => g.Height == 177).SelectMany(g => g.Children.OfType<System.Windows.Controls.Image>()).All(im =>
+   MainWindow.ExpectHardware(MainWindow.Descendants<System.Windows.Controls.Grid>(this.context.run.window.Body).Where(g => g.Height == 177).SelectMany(g => g.Children.OfType<System.Windows.Controls.Image>()).All(im =>
    {
     System.Windows.Media.Imaging.BitmapImage bitmapImage = im.Source as System.Windows.Media.Imaging.BitmapImage;
     return bitmapImage != null && bitmapImage.DecodePixelWidth <= 480;
    }), "A poster decodes oversized images.");
-   MainWindow.ehj(this.context.run.window.galleryPreview == null, "Idle library has active video preview.");
+   MainWindow.ExpectHardware(this.context.run.window.galleryPreview == null, "Idle library has active video preview.");
    return new { milliseconds = watch.Elapsed.TotalMilliseconds, kind = this.context.run.window.libraryKind, sort = this.context.run.window.librarySort, date = this.context.run.window.libraryDate };
   }
  }
@@ -371,9 +371,9 @@ public partial class MainWindow
    this.context.run.window.ShowSettings();
    this.context.run.window.ShowProfile();
    this.context.run.window.GoBack();
-   MainWindow.ehj(this.context.run.window.page == "Settings", "Back lost settings page.");
+   MainWindow.ExpectHardware(this.context.run.window.page == "Settings", "Back lost settings page.");
    this.context.run.window.GoBack();
-   MainWindow.ehj(this.context.run.window.page == "Clips", "Home is not Clips.");
+   MainWindow.ExpectHardware(this.context.run.window.page == "Clips", "Home is not Clips.");
    return System.Threading.Tasks.Task.FromResult((object)new { width = this.context.run.window.Width, page = this.context.run.window.page });
   }
  }
@@ -423,7 +423,7 @@ public partial class MainWindow
    Store.Write<Preferences>(path, preferences);
    var read = Store.Read<Preferences>(path, new Preferences());
 
-   MainWindow.ehj(System.Text.Json.JsonSerializer.Serialize<Preferences>(preferences, Store.Json) == System.Text.Json.JsonSerializer.Serialize<Preferences>(read, Store.Json), "Settings changed after round trip.");
+   MainWindow.ExpectHardware(System.Text.Json.JsonSerializer.Serialize<Preferences>(preferences, Store.Json) == System.Text.Json.JsonSerializer.Serialize<Preferences>(read, Store.Json), "Settings changed after round trip.");
    var account = new Account
    {
     StatusFont = this.context.fonts[this.n % 16],
@@ -434,7 +434,7 @@ public partial class MainWindow
 
    // Overwrites the preferences file just written at the same path.
    Store.Write<Account>(path, account);
-   MainWindow.ehj(System.Text.Json.JsonSerializer.Serialize<Account>(account, Store.Json) == System.Text.Json.JsonSerializer.Serialize<Account>(Store.Read<Account>(path, new Account()), Store.Json), "Appearance fields changed after round trip.");
+   MainWindow.ExpectHardware(System.Text.Json.JsonSerializer.Serialize<Account>(account, Store.Json) == System.Text.Json.JsonSerializer.Serialize<Account>(Store.Read<Account>(path, new Account()), Store.Json), "Appearance fields changed after round trip.");
    return System.Threading.Tasks.Task.FromResult((object)new { preferences.Fps, preferences.Resolution, preferences.Codec, preferences.DiscordPresence });
   }
  }
