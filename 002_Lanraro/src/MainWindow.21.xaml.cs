@@ -23,12 +23,12 @@ public partial class MainWindow : Window
 {
     private sealed partial class PerformanceProbe
     {
-        public MainWindow gxx; public string root;
+        public MainWindow window; public string root;
         internal async Task<object> Measure(string name, bool moving)
         {
-            gxx.WindowState = WindowState.Normal;
-            ShowPerformanceWindow61(new WindowInteropHelper(gxx).Handle, 9);
-            gxx.Activate();
+            window.WindowState = WindowState.Normal;
+            ShowPerformanceWindow61(new WindowInteropHelper(window).Handle, 9);
+            window.Activate();
             await Task.Delay(200);
             // phase.json records which measurement is in progress before any numbers are taken.
             Store.Write(Path.Combine(root, "phase.json"), new
@@ -37,7 +37,7 @@ public partial class MainWindow : Window
             });
             // Instead of recording numbers from a window that is not showing, the measurement
             // stops with an exception.
-            if (!PerformanceWindowVisible61(new WindowInteropHelper(gxx).Handle))
+            if (!PerformanceWindowVisible61(new WindowInteropHelper(window).Handle))
             {
                 throw new IOException("Native performance window is hidden.");
             }
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
             using var process = Process.GetCurrentProcess();
             // Each animated image is paired with its SampleThumbnailPixels result taken before the run. The
             // "changed" field compares that value with a second call made afterwards.
-            var anim = Descendants<AnimatedProfileImage>(gxx.Body).Select(i => (i, SampleThumbnailPixels(i))).ToArray();
+            var anim = Descendants<AnimatedProfileImage>(window.Body).Select(i => (i, SampleThumbnailPixels(i))).ToArray();
             var cb = process.TotalProcessorTime.TotalSeconds;
             var watch = Stopwatch.StartNew();
             var intervals = new List<double>();
@@ -62,7 +62,7 @@ public partial class MainWindow : Window
                 // The cursor traces a curve around window point (350, 400), swinging ±250
                 // horizontally and ±180 vertically. The point is converted to screen coordinates
                 // because SetCursorPos expects them.
-                var point = gxx.PointToScreen(new Point(350 + 250 * Math.Sin(p * 5), 400 + 180 * Math.Cos(p * 4)));
+                var point = window.PointToScreen(new Point(350 + 250 * Math.Sin(p * 5), 400 + 180 * Math.Cos(p * 4)));
                 SetCursorPos((int)point.X, (int)point.Y);
             };
             var latency = new List<double>();
@@ -107,11 +107,11 @@ public partial class MainWindow : Window
             var value = new
             {
                 name,
-                active = gxx.IsActive,
-                visible = gxx.IsVisible,
-                window = gxx.WindowState.ToString(),
-                popup = Equals(gxx.Tag, "Lanraro.AnimatedNotification"),
-                animatedImages = Descendants<AnimatedProfileImage>(gxx.Body).Select(i => new
+                active = window.IsActive,
+                visible = window.IsVisible,
+                window = window.WindowState.ToString(),
+                popup = Equals(window.Tag, "Lanraro.AnimatedNotification"),
+                animatedImages = Descendants<AnimatedProfileImage>(window.Body).Select(i => new
                 {
                     loaded = i.IsLoaded,
                     visible = i.IsVisible,

@@ -16,7 +16,7 @@ public partial class MainWindow
     /// </summary>
     async void RunStartupTasks(bool smoke)
     {
-        var launch = new LaunchContext { gsd = this, smoke = smoke };
+        var launch = new LaunchContext { window = this, smoke = smoke };
         if (!smoke) _ = Task.Run((Func<Task>)AppUpdates.CleanupAfterStartup66);
         _ = Task.Run(() =>
         {

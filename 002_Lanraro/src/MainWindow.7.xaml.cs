@@ -30,7 +30,7 @@ public partial class MainWindow:Window
 {
  internal async Task VerifyPerformance61(string root)
  {
-  Directory.CreateDirectory(root);var probe=new PerformanceProbe{gxx=this,root=root};
+  Directory.CreateDirectory(root);var probe=new PerformanceProbe{window=this,root=root};
   var results=new List<object>();
   GetCursorPos(out var original);
   bool wasTopmost=Topmost;

@@ -19,7 +19,7 @@ public partial class MainWindow
     sealed partial class LaunchContext
     {
         /// <summary>The window whose start-up tasks these are, and whether it runs in smoke mode.</summary>
-        public MainWindow gsd = null!;
+        public MainWindow window = null!;
         public bool smoke;
 
         internal async Task VerifySyncReport()
@@ -29,7 +29,7 @@ public partial class MainWindow
             Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "SyncReport"));
             try
             {
-                Store.Write(Path.Combine(AppContext.BaseDirectory, "SyncReport", "complete.json"), new { ok = true, result = await gsd.VerifyCapturedSync(Path.Combine(AppContext.BaseDirectory, "SyncReport"), MusicMotionFps70, 0, "Auto", 6.2) });
+                Store.Write(Path.Combine(AppContext.BaseDirectory, "SyncReport", "complete.json"), new { ok = true, result = await window.VerifyCapturedSync(Path.Combine(AppContext.BaseDirectory, "SyncReport"), MusicMotionFps70, 0, "Auto", 6.2) });
             }
             catch (Exception e)
             {
@@ -39,20 +39,20 @@ public partial class MainWindow
 
         internal async Task NativeDeviceProof()
         {
-            var captured = await DeviceHardwareTests.Run(gsd.engine, Path.Combine(AppContext.BaseDirectory, "DeviceReport"));
+            var captured = await DeviceHardwareTests.Run(window.engine, Path.Combine(AppContext.BaseDirectory, "DeviceReport"));
             // A null result ends the proof without writing native-player.json.
             if (captured == null)
             {
                 return;
             }
-            gsd.OpenClip(captured);
-            var report = await gsd.player.VerifyPlayback();
+            window.OpenClip(captured);
+            var report = await window.player.VerifyPlayback();
             Store.Write(Path.Combine(AppContext.BaseDirectory, "DeviceReport", "native-player.json"), report);
         }
 
         void ReportStatus(string s)
         {
-            gsd.Status.Text = s;
+            window.Status.Text = s;
             Store.Log(s);
             // Cue notifications are skipped in smoke mode. Only the three exact messages and the
             // "Buffering " prefix raise a signal.
@@ -67,21 +67,21 @@ public partial class MainWindow
                 };
                 if (signal.HasValue)
                 {
-                    gsd.captureNotifications.Show(signal.Value, gsd.preferences.NotificationSounds, null, null, null);
+                    window.captureNotifications.Show(signal.Value, window.preferences.NotificationSounds, null, null, null);
                 }
             }
 
             // This runs even in smoke mode. The matching is case-insensitive.
             if (s.Contains("unavailable", StringComparison.OrdinalIgnoreCase) || s.Contains("Low disk", StringComparison.OrdinalIgnoreCase))
             {
-                gsd.Notify(s);
+                window.Notify(s);
             }
         }
 
         /// <summary>
         /// Only sets the text, with no log entry or notification.
         /// </summary>
-        string ShowStatus(string s) => gsd.Status.Text = s;
+        string ShowStatus(string s) => window.Status.Text = s;
     }
 
     sealed class SupervisedCapture
