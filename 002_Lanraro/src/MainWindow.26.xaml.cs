@@ -49,8 +49,8 @@ namespace Lanraro
             internal void Check(bool okay, string error)
             {
                 // Counted before the throw, so the failing check is included.
-                int om = checks;
-                checks = om + 1;
+                int previous = checks;
+                checks = previous + 1;
                 if (!okay) throw new IO.IOException(error);
             }
 
@@ -69,14 +69,14 @@ namespace Lanraro
 
             internal async System.Threading.Tasks.Task<MessagePage> ReadMessages(string _, string route, System.Threading.CancellationToken token)
             {
-                int om = reads;
-                reads = om + 1;
+                int previous = reads;
+                reads = previous + 1;
                 // A waiting poll never completes on its own; it ends only by cancellation, which
                 // is counted and rethrown so the caller still sees it.
                 if (route.Contains("&wait=1"))
                 {
                     try { await System.Threading.Tasks.Task.Delay(System.Threading.Timeout.Infinite, token); }
-                    catch (System.OperationCanceledException) { om = cancelled; cancelled = om + 1; throw; }
+                    catch (System.OperationCanceledException) { previous = cancelled; cancelled = previous + 1; throw; }
                 }
                 return new();
             }
