@@ -93,7 +93,7 @@ public partial class MainWindow : Window
 		clipNavigationLayer69.Children.Add(arrowButton);
 		return arrowButton;
 	}
-#if LEFT_OUT // a second, older copy of OpenProfileEditor: the one built is MainWindow.2.xaml.cs's
+#if LEFT_OUT // a second, older copy of OpenProfileEditor: the one built is MainWindow.ProfileEditor.cs's
 	void OpenProfileEditor(string section,Account? original)
 	{
 		// Edits go to a clone, so the source account is untouched until it is assigned.

@@ -374,7 +374,7 @@ namespace Lanraro {
             }
         }
 
-#if LEFT_OUT // a second copy of AudioOption: the one built is MainWindow.15.xaml.cs's
+#if LEFT_OUT // a second copy of AudioOption: the one built is MainWindow.HelperTypes.cs's
         private partial record AudioOption(string Id, string Name, bool Output, bool Default);
 #endif
 

@@ -72,7 +72,7 @@ public partial class MainWindow
             var uiProbe = Path.Combine(AppContext.BaseDirectory, "ui-test.flag");
             if (File.Exists(uiProbe))
                 await VerifyUi();
-#if LEFT_OUT // VerifySocialUi (MainWindow.13.xaml.cs) is another program's test
+#if LEFT_OUT // VerifySocialUi (MainWindow.SoundtrackCard.cs) is another program's test
             var socialProbe = Path.Combine(AppContext.BaseDirectory, "social-test.flag");
             if (File.Exists(socialProbe))
                 await VerifySocialUi();

@@ -2,7 +2,7 @@ using NAudio.CoreAudioApi;
 
 namespace Lanraro;
 
-/// <summary>The microphone side of the audio probe (`--design-audio-probe`), beside PcAudioVerification (Lanraro.2.cs):
+/// <summary>The microphone side of the audio probe (`--design-audio-probe`), beside PcAudioVerification (Lanraro.NotchAndDownload.cs):
 /// the capture clock, and 20 seconds recorded from the fifine microphone through the capture path into one AAC file.</summary>
 static class MicrophoneVerification
 {
