@@ -713,8 +713,8 @@ public partial class MainWindow : Window
                         while (h2.Count > 0)
                         {
                             var node = h2.Pop();
-                            if (node is UIElement element3 && (element3.Effect != null || element3.OpacityMask != null))
-                                fxs.Add((element3, element3.Effect, element3.OpacityMask));
+                            if (node is UIElement element && (element.Effect != null || element.OpacityMask != null))
+                                fxs.Add((element, element.Effect, element.OpacityMask));
                             for (var i = 0; i < VisualTreeHelper.GetChildrenCount(node); i++) h2.Push(VisualTreeHelper.GetChild(node, i));
                         }
                         // The following steps add up. Shadows are cached, then removed, then all

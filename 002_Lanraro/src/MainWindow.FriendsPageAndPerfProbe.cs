@@ -330,9 +330,9 @@ public partial class MainWindow : Window
             view.people.Children.Clear();
             view.info.Text = "";
             view.people.Children.Add(Text("Friends · " + ownFriendsCache.Friends.Count, 22.0, false));
-            foreach (SocialProfile current2 in ownFriendsCache.Friends)
+            foreach (SocialProfile friend in ownFriendsCache.Friends)
             {
-                view.AddTile(current2);
+                view.AddTile(friend);
             }
         }
         // Handlers are attached before the load is awaited, so searching already works while
