@@ -298,13 +298,13 @@ namespace Lanraro {
             // below.
             if (name == "profile-exterior" || name == "banner-color") {
                 this.UpdateLayout();
-                FrameworkElement frameworkElement = name == "banner-color" ? (FrameworkElement)this.ModalHost : (FrameworkElement)this.Body;
+                FrameworkElement frameworkElement = name == "banner-color" ? this.ModalHost : this.Body;
                 RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int) frameworkElement.ActualWidth, (int) frameworkElement.ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
-                renderTargetBitmap.Render((Visual) frameworkElement);
+                renderTargetBitmap.Render(frameworkElement);
                 PngBitmapEncoder pngBitmapEncoder = new PngBitmapEncoder();
-                ((ICollection<BitmapFrame>) ((BitmapEncoder) pngBitmapEncoder).Frames).Add(BitmapFrame.Create((BitmapSource) renderTargetBitmap));
+                pngBitmapEncoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
                 using (FileStream stream = File.Create(Path.Combine(scope.report, name + ".png")))
-                    ((BitmapEncoder) pngBitmapEncoder).Save((Stream) stream);
+                    pngBitmapEncoder.Save(stream);
             }
             else {
                 // Captured with GDI from the screen, not rendered from the visual tree, so the
@@ -381,13 +381,13 @@ namespace Lanraro {
         internal static void ExpectTextFound(bool condition, string reason) => ExpectAnimatorState(condition, reason);
 
         private static void SaveElementImage(FrameworkElement element, string name, ref MainWindow.ElementImageScope scope) {
-            ((UIElement) element).UpdateLayout();
+            element.UpdateLayout();
             RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap(Math.Max(1, (int) element.ActualWidth), Math.Max(1, (int) element.ActualHeight), 96.0, 96.0, PixelFormats.Pbgra32);
-            renderTargetBitmap.Render((Visual) element);
+            renderTargetBitmap.Render(element);
             PngBitmapEncoder pngBitmapEncoder = new PngBitmapEncoder();
-            ((ICollection<BitmapFrame>) ((BitmapEncoder) pngBitmapEncoder).Frames).Add(BitmapFrame.Create((BitmapSource) renderTargetBitmap));
+            pngBitmapEncoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
             using (FileStream stream = File.Create(Path.Combine(scope.root, name + ".png")))
-                ((BitmapEncoder) pngBitmapEncoder).Save((Stream) stream);
+                pngBitmapEncoder.Save(stream);
         }
 
         /// <summary>
@@ -402,7 +402,7 @@ namespace Lanraro {
                 if (hoverInk2 != null)
                     return hoverInk2;
             }
-            return (HoverInk) null;
+            return null;
         }
 
         /// <summary>
@@ -416,7 +416,7 @@ namespace Lanraro {
                 if (hoverInk2 != null)
                     return hoverInk2;
             }
-            return (HoverInk) null;
+            return null;
         }
 
         /// <summary>
@@ -445,7 +445,7 @@ namespace Lanraro {
         /// </summary>
         private static byte[] SamplePixel(double x, double y, ref MainWindow.PixelSampleScope scope) {
             byte[] numArray = new byte[4];
-            ((BitmapSource) scope.pixels).CopyPixels(new Int32Rect((int) ((double) ((BitmapSource) scope.pixels).PixelWidth * x), (int) ((double) ((BitmapSource) scope.pixels).PixelHeight * y), 1, 1), (Array) numArray, 4, 0);
+            scope.pixels.CopyPixels(new Int32Rect((int) (scope.pixels.PixelWidth * x), (int) (scope.pixels.PixelHeight * y), 1, 1), numArray, 4, 0);
             return numArray;
         }
 
