@@ -81,9 +81,9 @@ public sealed class CaptureNotifications:IDisposable{
   var card=new WpfControls.Border{
    Background=tile,Width=130,HorizontalAlignment=HorizontalAlignment.Right,
    RenderTransformOrigin=new(.5,.5),RenderTransform=new ScaleTransform(1,1)};
-  ((Animatable)card.RenderTransform).BeginAnimation(ScaleTransform.ScaleXProperty,
+  card.RenderTransform.BeginAnimation(ScaleTransform.ScaleXProperty,
    new DoubleAnimation(1.06,TimeSpan.FromSeconds(3.5)));
-  ((Animatable)card.RenderTransform).BeginAnimation(ScaleTransform.ScaleYProperty,
+  card.RenderTransform.BeginAnimation(ScaleTransform.ScaleYProperty,
    new DoubleAnimation(1.06,TimeSpan.FromSeconds(3.5)));
   WpfControls.Grid.SetColumn(card,2);
   grid.Children.Add(card);

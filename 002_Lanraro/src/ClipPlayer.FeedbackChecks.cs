@@ -277,7 +277,7 @@ public sealed partial class ClipPlayer : IDisposable
 		Check(videoHosts[0].Height > multiHeight, "Single monitor did not enlarge.");
 		Check(scroll.ExtentHeight <= scroll.ViewportHeight + 2, "Single monitor requires vertical scrolling: " +
 			scroll.ExtentHeight + " / " + scroll.ViewportHeight);
-		render((FrameworkElement)((ContentControl)Window.GetWindow(View)!).Content, "single-monitor");
+		render((FrameworkElement)Window.GetWindow(View)!.Content, "single-monitor");
 		// The second click on the same button brings back the multi-monitor layout before the
 		// transport row is measured.
 		monitorButtons[1].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -313,7 +313,7 @@ public sealed partial class ClipPlayer : IDisposable
 				Check(Math.Abs(videoHosts[0].Width - widthBeforePopup) < 1,
 					"Opening audio shrank video.");
 				render(audioPopupShell, "audio-popup");
-				render((FrameworkElement)((ContentControl)Window.GetWindow(View)!).Content, "audio-popup-page");
+				render((FrameworkElement)Window.GetWindow(View)!.Content, "audio-popup-page");
 			}
 			CloseAudioPopup36();
 			await Task.Delay(100);

@@ -94,8 +94,8 @@ public sealed class HoverInk : FrameworkElement
     internal Point GlowCenter => new(glowPosition.X, glowPosition.Y);
     /// <summary>The luminous field's centre colour.</summary>
     internal Color GlowCoreColor => GetDanger(this)
-        ? ((GradientBrush)DangerHeldGlow).GradientStops[0].Color
-        : ((GradientBrush)HeldGlow).GradientStops[0].Color;
+        ? DangerHeldGlow.GradientStops[0].Color
+        : HeldGlow.GradientStops[0].Color;
     protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs args)
     {
         base.OnPropertyChanged(args);

@@ -23,7 +23,7 @@ namespace Lanraro {
         private static void StripEffects(DependencyObject d, ref MainWindow.EffectStripScope scope) {
             UIElement uiElement = d as UIElement;
             if (uiElement != null && uiElement.Effect != null) {
-                uiElement.Effect = (Effect)null;
+                uiElement.Effect = null;
                 ++scope.removed;
             }
             int childrenCount = VisualTreeHelper.GetChildrenCount(d);
@@ -47,7 +47,7 @@ namespace Lanraro {
         /// the file with the newest UTC write time.
         /// </summary>
         private static string FindLatestMediaFile(string user, string prefix, ref MainWindow.MediaSearchScope scope) {
-            return !Directory.Exists(Path.Combine(scope.media, user)) ? "" : ((IEnumerable<string>)((IEnumerable<string>)Directory.EnumerateFiles(Path.Combine(scope.media, user), prefix + "*")).OrderByDescending<string, DateTime>(new Func<string, DateTime>(File.GetLastWriteTimeUtc))).FirstOrDefault<string>() ?? "";
+            return !Directory.Exists(Path.Combine(scope.media, user)) ? "" : Directory.EnumerateFiles(Path.Combine(scope.media, user), prefix + "*").OrderByDescending<string, DateTime>(new Func<string, DateTime>(File.GetLastWriteTimeUtc)).FirstOrDefault<string>() ?? "";
         }
 
         internal static long ReadInt64Value(object target, string name) {
@@ -77,13 +77,13 @@ namespace Lanraro {
         /// File.Create overwrites an earlier snapshot of the same name.
         /// </summary>
         private void SaveWindowSnapshot(string name, ref MainWindow.WindowSnapshotScope scope) {
-            ((UIElement)this).UpdateLayout();
-            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)((FrameworkElement)this).ActualWidth, (int)((FrameworkElement)this).ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
-            renderTargetBitmap.Render((Visual)this);
+            this.UpdateLayout();
+            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)this.ActualWidth, (int)this.ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
+            renderTargetBitmap.Render(this);
             PngBitmapEncoder pngBitmapEncoder = new PngBitmapEncoder();
-            ((ICollection<BitmapFrame>)((BitmapEncoder)pngBitmapEncoder).Frames).Add(BitmapFrame.Create((BitmapSource)renderTargetBitmap));
+            pngBitmapEncoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
             using (FileStream stream = File.Create(Path.Combine(scope.root, name + ".png")))
-                ((BitmapEncoder)pngBitmapEncoder).Save((Stream)stream);
+                pngBitmapEncoder.Save(stream);
         }
 
         internal static void ExpectModalStep(bool ok, string message) { if (!ok) throw new System.IO.IOException(message); }
@@ -94,7 +94,7 @@ namespace Lanraro {
         /// executed this way.
         /// </summary>
         private void ClickModalButton(string name) {
-            Enumerable.Single<Button>(Descendants<Button>((DependencyObject)ModalHost), (Func<Button, bool>)(b => object.Equals(((FrameworkElement)b).ToolTip, (object)name))).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            Enumerable.Single<Button>(Descendants<Button>(ModalHost), b => object.Equals(b.ToolTip, name)).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
 
         internal static void ExpectModalOutcome(bool value, string text) => ExpectAnimatorState(value, text);
@@ -104,11 +104,11 @@ namespace Lanraro {
             // Math.Max keeps each dimension at least 1, because RenderTargetBitmap rejects a zero
             // size, for example for a collapsed element.
             RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap(Math.Max(1, (int)area.ActualWidth), Math.Max(1, (int)area.ActualHeight), 96.0, 96.0, PixelFormats.Pbgra32);
-            renderTargetBitmap.Render((Visual)area);
+            renderTargetBitmap.Render(area);
             PngBitmapEncoder pngBitmapEncoder = new PngBitmapEncoder();
-            ((ICollection<BitmapFrame>)((BitmapEncoder)pngBitmapEncoder).Frames).Add(BitmapFrame.Create((BitmapSource)renderTargetBitmap));
+            pngBitmapEncoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
             using (FileStream stream = File.Create(Path.Combine(scope.root, name + ".png")))
-                ((BitmapEncoder)pngBitmapEncoder).Save((Stream)stream);
+                pngBitmapEncoder.Save(stream);
         }
 
         private static long HashAnimationFrame(ref MainWindow.AnimationFrameScope scope) {
@@ -117,11 +117,11 @@ namespace Lanraro {
                 return 0;
             // The buffer size assumes four bytes per pixel, so the source must be a 32-bit format.
             byte[] pixels = new byte[source.PixelWidth * source.PixelHeight * 4];
-            source.CopyPixels((Array)pixels, source.PixelWidth * 4, 0);
+            source.CopyPixels(pixels, source.PixelWidth * 4, 0);
             // Polynomial hash seeded with 17 and multiplied by 31, wrapping on overflow. For pixel
             // bytes [1, 2]: 17*31+1 = 528, then 528*31+2 = 16370. The value only serves to compare
             // frames with each other.
-            return Enumerable.Aggregate<byte, long>((IEnumerable<byte>)pixels, 17L, (Func<long, byte, long>)((hash, value) => hash * 31L + (long)value));
+            return Enumerable.Aggregate<byte, long>(pixels, 17L, (hash, value) => hash * 31L + value);
         }
 
         internal static void ExpectFrameChange(bool pass, string message) { if (!pass) throw new System.IO.IOException(message); }
@@ -134,7 +134,7 @@ namespace Lanraro {
             // matches only for identical pixel bytes.
             BitmapSource source = (BitmapSource)(scope.image.Source ?? throw new Exception("Animated crop did not load."));
             byte[] pixels = new byte[source.PixelWidth * source.PixelHeight * 4];
-            source.CopyPixels((Array)pixels, source.PixelWidth * 4, 0);
+            source.CopyPixels(pixels, source.PixelWidth * 4, 0);
             return SHA256.HashData(pixels);
         }
 
@@ -160,7 +160,7 @@ namespace Lanraro {
                 return Array.Empty<byte>();
             // Scales each axis on its own to 32×32, ignoring aspect ratio: a 64×16 source uses
             // factors 0.5 and 2.
-            TransformedBitmap bitmap = new TransformedBitmap(source, (Transform)new ScaleTransform(32.0 / (double)source.PixelWidth, 32.0 / (double)source.PixelHeight));
+            TransformedBitmap bitmap = new TransformedBitmap(source, new ScaleTransform(32.0 / source.PixelWidth, 32.0 / source.PixelHeight));
             // Stride comes from the actual format, rounded up to whole bytes: 32 px at 32 bpp
             // gives 128 bytes, and at 24 bpp gives 96.
             int stride = (bitmap.PixelWidth * bitmap.Format.BitsPerPixel + 7) / 8;
@@ -170,15 +170,15 @@ namespace Lanraro {
         }
 
         private void SaveContentSnapshot(string name, ref MainWindow.ContentSnapshotScope scope) {
-            ((UIElement)this).UpdateLayout();
-            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)((FrameworkElement)this).ActualWidth, (int)((FrameworkElement)this).ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
+            this.UpdateLayout();
+            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)this.ActualWidth, (int)this.ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
             // Only the window's content is rendered, into a bitmap of the full window size, so any
             // area the content does not cover stays transparent.
-            renderTargetBitmap.Render((Visual)((ContentControl)this).Content);
+            renderTargetBitmap.Render((Visual)this.Content);
             PngBitmapEncoder pngBitmapEncoder = new PngBitmapEncoder();
-            ((ICollection<BitmapFrame>)((BitmapEncoder)pngBitmapEncoder).Frames).Add(BitmapFrame.Create((BitmapSource)renderTargetBitmap));
+            pngBitmapEncoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
             using (FileStream stream = File.Create(Path.Combine(scope.root, name + ".png")))
-                ((BitmapEncoder)pngBitmapEncoder).Save((Stream)stream);
+                pngBitmapEncoder.Save(stream);
         }
 
         internal static void ExpectUnsavedPrompt(bool ok, string message) {
@@ -191,26 +191,26 @@ namespace Lanraro {
         /// one button inside it carries the tooltip.
         /// </summary>
         private void ClickUnsavedPromptButton(string name, ref MainWindow.ContentSnapshotScope scope) {
-            ((UIElement)Enumerable.Single<Button>((IEnumerable<Button>)Descendants<Button>((DependencyObject)Enumerable.Single<Grid>(Enumerable.OfType<Grid>((IEnumerable)((Panel)ModalHost).Children), (Func<Grid, bool>)(g => object.Equals(((FrameworkElement)g).Tag, (object)"ProfileUnsavedPrompt")))), (Func<Button, bool>)(b => object.Equals(((FrameworkElement)b).ToolTip, (object)name)))).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            Enumerable.Single<Button>(Descendants<Button>(Enumerable.Single<Grid>(Enumerable.OfType<Grid>(ModalHost.Children), g => object.Equals(g.Tag, "ProfileUnsavedPrompt"))), b => object.Equals(b.ToolTip, name)).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
 
         private void SaveEditorSnapshot(string name, ref MainWindow.EditorSnapshotScope scope) {
-            ((UIElement)this).UpdateLayout();
-            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)((FrameworkElement)this).ActualWidth, (int)((FrameworkElement)this).ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
-            renderTargetBitmap.Render((Visual)this);
+            this.UpdateLayout();
+            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)this.ActualWidth, (int)this.ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
+            renderTargetBitmap.Render(this);
             PngBitmapEncoder pngBitmapEncoder = new PngBitmapEncoder();
-            ((ICollection<BitmapFrame>)((BitmapEncoder)pngBitmapEncoder).Frames).Add(BitmapFrame.Create((BitmapSource)renderTargetBitmap));
+            pngBitmapEncoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
             using (FileStream stream = File.Create(Path.Combine(scope.root, name + ".png")))
-                ((BitmapEncoder)pngBitmapEncoder).Save((Stream)stream);
+                pngBitmapEncoder.Save(stream);
         }
 
         private static byte[] RenderContentPixels(FrameworkElement content) {
             // No UpdateLayout here, so the size is whatever the last layout pass produced; a zero
             // size makes the constructor throw.
             RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)content.ActualWidth, (int)content.ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
-            renderTargetBitmap.Render((Visual)content);
+            renderTargetBitmap.Render(content);
             byte[] pixels = new byte[renderTargetBitmap.PixelWidth * renderTargetBitmap.PixelHeight * 4];
-            renderTargetBitmap.CopyPixels((Array)pixels, renderTargetBitmap.PixelWidth * 4, 0);
+            renderTargetBitmap.CopyPixels(pixels, renderTargetBitmap.PixelWidth * 4, 0);
             return pixels;
         }
 
@@ -219,7 +219,7 @@ namespace Lanraro {
         private static byte[] ReadGifPixels(ref MainWindow.GifPixelsScope scope) {
             BitmapSource source = (BitmapSource)(scope.image.Source ?? throw new Exception("GIF did not load."));
             byte[] pixels = new byte[source.PixelWidth * source.PixelHeight * 4];
-            source.CopyPixels((Array)pixels, source.PixelWidth * 4, 0);
+            source.CopyPixels(pixels, source.PixelWidth * 4, 0);
             return pixels;
         }
 
@@ -244,7 +244,7 @@ namespace Lanraro {
         /// Single throws on no match or on duplicates.
         /// </summary>
         private static CheckBox FindOption(string label, ref MainWindow.OptionSearchScope scope) {
-            return Enumerable.Single<CheckBox>((IEnumerable<CheckBox>)scope.checks, (Func<CheckBox, bool>)(c => object.Equals(((ContentControl)c).Content, (object)label)));
+            return Enumerable.Single<CheckBox>(scope.checks, c => object.Equals(c.Content, label));
         }
 
         internal static void ExpectOptionChecked(bool value, string error) {
@@ -264,18 +264,18 @@ namespace Lanraro {
             this.profileConfirmBypass = true;
             this.DismissModal();
             this.profileConfirmBypass = false;
-            this.profileDraft = (Account)null;
-            this.profileEditorOriginal = (Account)null;
+            this.profileDraft = null;
+            this.profileEditorOriginal = null;
         }
 
         private void SaveClosedEditorSnapshot(string name, ref MainWindow.ClosedEditorScope scope) {
-            ((UIElement)this).UpdateLayout();
-            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)((FrameworkElement)this).ActualWidth, (int)((FrameworkElement)this).ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
-            renderTargetBitmap.Render((Visual)this);
+            this.UpdateLayout();
+            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)this.ActualWidth, (int)this.ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
+            renderTargetBitmap.Render(this);
             PngBitmapEncoder pngBitmapEncoder = new PngBitmapEncoder();
-            ((ICollection<BitmapFrame>)((BitmapEncoder)pngBitmapEncoder).Frames).Add(BitmapFrame.Create((BitmapSource)renderTargetBitmap));
+            pngBitmapEncoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
             using (FileStream stream = File.Create(Path.Combine(scope.root, name + ".png")))
-                ((BitmapEncoder)pngBitmapEncoder).Save((Stream)stream);
+                pngBitmapEncoder.Save(stream);
         }
 
         internal static void ExpectEditorClosed(bool okay, string why) { if (!okay) throw new System.IO.IOException(why); }
@@ -316,7 +316,7 @@ namespace Lanraro {
                 Point screen = this.PointToScreen(new Point(this.ActualWidth, this.ActualHeight));
                 Bitmap bitmap = new Bitmap((int) (screen.X - location.X), (int) (screen.Y - location.Y));
                 try {
-                    using (Graphics graphics = Graphics.FromImage((System.Drawing.Image) bitmap))
+                    using (Graphics graphics = Graphics.FromImage(bitmap))
                         graphics.CopyFromScreen((int) location.X, (int) location.Y, 0, 0, bitmap.Size);
                     bitmap.Save(Path.Combine(scope.report, name + ".png"));
                 }
@@ -341,13 +341,13 @@ namespace Lanraro {
         }
 
         private void SaveLayoutSnapshot(string name, ref MainWindow.LayoutSnapshotScope scope) {
-            ((UIElement)this).UpdateLayout();
-            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)((FrameworkElement)this).ActualWidth, (int)((FrameworkElement)this).ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
-            renderTargetBitmap.Render((Visual)this);
+            this.UpdateLayout();
+            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)this.ActualWidth, (int)this.ActualHeight, 96.0, 96.0, PixelFormats.Pbgra32);
+            renderTargetBitmap.Render(this);
             PngBitmapEncoder pngBitmapEncoder = new PngBitmapEncoder();
-            ((ICollection<BitmapFrame>)((BitmapEncoder)pngBitmapEncoder).Frames).Add(BitmapFrame.Create((BitmapSource)renderTargetBitmap));
+            pngBitmapEncoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
             using (FileStream stream = File.Create(Path.Combine(scope.root, name + ".png")))
-                ((BitmapEncoder)pngBitmapEncoder).Save((Stream)stream);
+                pngBitmapEncoder.Save(stream);
         }
 
         internal static void ExpectLayoutStep(bool condition, string reason) => ExpectAnimatorState(condition, reason);

@@ -281,7 +281,7 @@ public partial class MainWindow
                     UpdateLayout();
                     var panel = ModalHost.Children.OfType<Border>().Single();
                     var commonBanner = (FrameworkElement)Content;
-                    var bounds = panel.TransformToAncestor((Visual)commonBanner)
+                    var bounds = panel.TransformToAncestor(commonBanner)
                         .TransformBounds(new Rect(0, 0, panel.ActualWidth, panel.ActualHeight));
                     Snapshot(this, "chat-bounds-" + width + "-" + (int)(scale * 100));
                     // The 1 px slack absorbs sub-pixel rounding on the right and bottom edges.

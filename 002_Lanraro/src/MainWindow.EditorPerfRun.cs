@@ -564,7 +564,7 @@ public partial class MainWindow : Window
                         foreach (var gif in Live70(ModalHost))
                         {
                             var name = Path.GetFileName(AnimationBehavior.GetSourceUri(gif)?.LocalPath ?? "?");
-                            var animator = AnimationBehavior.GetAnimator((Image)gif);
+                            var animator = AnimationBehavior.GetAnimator(gif);
                             // A name counts once it has presented two frames. It is keyed by file
                             // name, so duplicate files keep only the earliest time.
                             if (animator != null && ReadAnimatorTicks(animator, "PresentedFrames63") >= 2 && !first.ContainsKey(name))
@@ -651,7 +651,7 @@ public partial class MainWindow : Window
                 var spots = new List<string>();
                 // The search starts from the modal when it is showing, otherwise from the whole
                 // window.
-                var firstGif = Live70(ModalHost.IsVisible ? ModalHost : (Visual)this).FirstOrDefault(g => !g.Paused);
+                var firstGif = Live70(ModalHost.IsVisible ? ModalHost : this).FirstOrDefault(g => !g.Paused);
                 // This walks from the image up to the root and lists ancestors that carry an
                 // effect, mask, cache, partial opacity, clip or non-identity transform.
                 for (DependencyObject? node = firstGif; node != null; node = VisualTreeHelper.GetParent(node))
@@ -675,10 +675,10 @@ public partial class MainWindow : Window
                         var playing = Live70(this).Where(g => !g.Paused).ToList();
                         // The match is a case-sensitive substring of the local path. Everything
                         // else that is playing is paused, then resumed after the sample.
-                        foreach (var gif in playing) { if ((AnimationBehavior.GetSourceUri(gif)?.LocalPath ?? "").Contains(only)) continue; AnimationBehavior.GetAnimator((Image)gif)?.Pause(); }
+                        foreach (var gif in playing) { if ((AnimationBehavior.GetSourceUri(gif)?.LocalPath ?? "").Contains(only)) continue; AnimationBehavior.GetAnimator(gif)?.Pause(); }
                         await Task.Delay(1500);
                         results.Add(new { kind = scene + "/only-" + only, map = await Sample70(TimeSpan.FromSeconds(5)) });
-                        foreach (var gif in playing) AnimationBehavior.GetAnimator((Image)gif)?.Play();
+                        foreach (var gif in playing) AnimationBehavior.GetAnimator(gif)?.Play();
                     }
                 }
 
@@ -746,7 +746,7 @@ public partial class MainWindow : Window
                         // All running images except the avatar ones are paused, and they are
                         // played again at the end.
                         var paused = Live70(this).Where(g => !g.Paused && !(AnimationBehavior.GetSourceUri(g)?.LocalPath ?? "").Contains("avatar")).ToList();
-                        foreach (var gif in paused) AnimationBehavior.GetAnimator((Image)gif)?.Pause();
+                        foreach (var gif in paused) AnimationBehavior.GetAnimator(gif)?.Pause();
                         await Task.Delay(1200);
                         results.Add(new { kind = "avatar-only/base", map = await Sample70(TimeSpan.FromSeconds(4)) });
                         await HideEachChild(drawer, "card ", results);
@@ -760,7 +760,7 @@ public partial class MainWindow : Window
                             results.Add(new { kind = "avatar-only/hide page behind modal", map = await Sample70(TimeSpan.FromSeconds(4)) });
                             Body.Visibility = before;
                         }
-                        foreach (var gif in paused) AnimationBehavior.GetAnimator((Image)gif)?.Play();
+                        foreach (var gif in paused) AnimationBehavior.GetAnimator(gif)?.Play();
                     }
                 }
 
@@ -788,10 +788,10 @@ public partial class MainWindow : Window
                 if (scene == "Colors")
                 {
                     var playing = Live70(this).Where(g => !g.Paused).ToList();
-                    foreach (var gif in playing) AnimationBehavior.GetAnimator((Image)gif)?.Pause();
+                    foreach (var gif in playing) AnimationBehavior.GetAnimator(gif)?.Pause();
                     await Task.Delay(1500);
                     results.Add(new { kind = scene + "/no-gifs", map = await Sample70(TimeSpan.FromSeconds(5)) });
-                    foreach (var gif in playing) AnimationBehavior.GetAnimator((Image)gif)?.Play();
+                    foreach (var gif in playing) AnimationBehavior.GetAnimator(gif)?.Play();
                 }
                 // A null time marks a partial write after each scene, so a crash or hang keeps the
                 // scenes already measured. Only the write after the sweep stamps a time.

@@ -215,7 +215,7 @@ public partial class MainWindow : Window
             }
             if (socialProfile == null)
             {
-                socialProfile = ((IReadOnlyDictionary<string, SocialProfile>)profileSnapshots52).GetValueOrDefault(view.openUsername);
+                socialProfile = profileSnapshots52.GetValueOrDefault(view.openUsername);
                 if (socialProfile == null)
                 {
                     socialProfile = new SocialProfile();

@@ -28,7 +28,7 @@ public partial class MainWindow
 
         Clear("GIF test", null);
         var image = new AnimatedProfileImage(file, this) { Width = banner ? 580 : 200, Height = banner ? 145 : 200 };
-        ((Panel)Body).Children.Add(image);
+        Body.Children.Add(image);
         var clock = Stopwatch.StartNew();
         // Wait up to 10 seconds for the first decoded frame. A timeout does not throw, so the
         // pixel checks below fail instead.

@@ -84,7 +84,7 @@ public partial class MainWindow:Window
    foreach(var button in Descendants<Button>(ModalHost).ToArray()){button.RaiseEvent(new MouseEventArgs(Mouse.PrimaryDevice,0){RoutedEvent=UIElement.MouseEnterEvent});results.Add(await probe.Measure("account-"+button.ToolTip,false));button.RaiseEvent(new MouseEventArgs(Mouse.PrimaryDevice,0){RoutedEvent=UIElement.MouseLeaveEvent});}
    if(File.Exists(Path.Combine(root,"diagnose.flag")))
    {
-    foreach(var child in ((Grid)((ContentControl)this).Content).Children.OfType<FrameworkElement>())child.Effect=null;
+    foreach(var child in ((Grid)this.Content).Children.OfType<FrameworkElement>())child.Effect=null;
     results.Add(await probe.Measure("",false));
    }
    Store.Write(Path.Combine(root,"result.json"),new{ok=true,renderTier=RenderCapability.Tier>>16,results});

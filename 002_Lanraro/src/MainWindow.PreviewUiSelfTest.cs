@@ -26,7 +26,7 @@ public partial class MainWindow
         Shot("profile-inline");
         // This walks a fixed visual tree. A change to the nameplate structure fails here with a
         // cast or Single exception instead of the message below.
-        var small=(Border)Nameplate(account,400,false);var avatar=((Grid)((Grid)small.Child).Children.OfType<Grid>().Last()).Children.OfType<Border>().Single();
+        var small=(Border)Nameplate(account,400,false);var avatar=((Grid)small.Child).Children.OfType<Grid>().Last().Children.OfType<Border>().Single();
         if(avatar.Width!=100||avatar.Height!=100||avatar.BorderThickness.Left!=0)throw new Exception("Avatar has margins.");
         if(Descendants<FixedProfileName>(small).Single().FontFamily.Source!=name.FontFamily.Source)throw new Exception("Small banner font mismatch.");
         OpenProfileEditorHome(); if(Descendants<Button>(ModalHost).Any(b=>b.ToolTip?.ToString() is "About" or "Status"))throw new Exception("Inline sections still in hub.");

@@ -55,7 +55,7 @@ public partial class MainWindow
             await OpenShowcase52(account,true);UpdateLayout();
             // This cast chain assumes exactly one Border in ModalHost, whose Grid holds a
             // DockPanel first. Any other shape throws and is recorded as a failure.
-            if(((DockPanel)((Grid)((Border)ModalHost.Children.OfType<Border>().Single()).Child).Children[0]).Children.OfType<Button>().Any(b=>Equals(b.ToolTip,"×"))) throw new IOException("Favorite close X remains.");
+            if(((DockPanel)((Grid)ModalHost.Children.OfType<Border>().Single().Child).Children[0]).Children.OfType<Button>().Any(b=>Equals(b.ToolTip,"×"))) throw new IOException("Favorite close X remains.");
             snapshots.Snapshot("favorite-back-only");DismissModal();
             EditInlineProfile("Status");await Task.Delay(100);
             // A reference comparison, so the button must hold the shared Brushes.Transparent
@@ -148,7 +148,7 @@ public partial class MainWindow
                 var baseline=RenderContentPixels(content);
                 frame.FrameStyle=1;frame.InvalidateVisual();await Task.Delay(50);
                 var styled=RenderContentPixels(content);
-                var bounds=((Visual)card).TransformToAncestor(content).TransformBounds(new Rect(0,0,card.ActualWidth,card.ActualHeight));
+                var bounds=card.TransformToAncestor(content).TransformBounds(new Rect(0,0,card.ActualWidth,card.ActualHeight));
                 int top=0,sides=0,width=(int)content.ActualWidth,height=(int)content.ActualHeight;
                 for(var y=0;y<height;y++)for(var x=0;x<width;x++)
                 {

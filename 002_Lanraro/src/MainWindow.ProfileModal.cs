@@ -126,7 +126,7 @@ public partial class MainWindow : Window
             window.ShowLogin(false);
         }
         private void Deactivate() {
-            ((Animatable)this.logoutMotion).BeginAnimation(TranslateTransform.XProperty, null);
+            this.logoutMotion.BeginAnimation(TranslateTransform.XProperty, null);
             this.logoutMotion.X = this.logoutMotion.Y = 0;
         }
         private void AnimateLogout() {
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
                 EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut }
             };
             Timeline.SetDesiredFrameRate(animation, MusicMotionFps70);
-            ((Animatable)this.logoutMotion).BeginAnimation(TranslateTransform.XProperty, animation);
+            this.logoutMotion.BeginAnimation(TranslateTransform.XProperty, animation);
         }
         public void ActivityChanged(object? sender, EventArgs e) => AnimateLogout();
         public void LogoutMouseEnter(object? sender, MouseEventArgs e) => AnimateLogout();

@@ -75,9 +75,9 @@ public partial class MainWindow : Window
       // Six controls per Background pass keep each layout pass short; panels unloaded meanwhile do
       // not get their controls back.
       for (int i = 0; i < 6 && queue.Count > 0; i++) { var (p, it) = queue.Dequeue(); if (p.IsLoaded) p.Children.Add(it); }
-      if (queue.Count > 0) options.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)Add);
+      if (queue.Count > 0) options.Dispatcher.BeginInvoke(DispatcherPriority.Background, Add);
     }
-    if (queue.Count > 0) options.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)Add);
+    if (queue.Count > 0) options.Dispatcher.BeginInvoke(DispatcherPriority.Background, Add);
   }
 
   static bool HasRepeatedSources(Clip c) => c.Videos.GroupBy(v => v.Name).Any(g => g.Count() > 1) && c.Duration >= 10;
@@ -132,9 +132,9 @@ public partial class MainWindow : Window
       var (flag, frame) = pending.Dequeue();
       FrameBitmap70(flag, frame);
       // One frame per ApplicationIdle pass, so input and rendering run between bitmaps.
-      Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, (Action)Next);
+      Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, Next);
     }
-    Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, (Action)Next);
+    Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, Next);
   }
 
   async Task<(double MaxGap, List<object> Beats)> TraceDispatcher70(TimeSpan span)

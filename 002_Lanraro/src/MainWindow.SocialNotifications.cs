@@ -121,7 +121,7 @@ public partial class MainWindow {
                 Ensure((NoticeStyle52(noticeHandle, -20) & 0x08000000) != 0, "Notification has no WS_EX_NOACTIVATE.");
                 // 0x21 is WM_MOUSEACTIVATE. The lParam carries HTCLIENT with WM_LBUTTONDOWN, and
                 // the reply must be 3, MA_NOACTIVATE.
-                Ensure(SendMessage(noticeHandle, 0x21, IntPtr.Zero, (IntPtr)0x02010001).ToInt32() == 3, "Notification auto-activates on mouse input.");
+                Ensure(SendMessage(noticeHandle, 0x21, IntPtr.Zero, 0x02010001).ToInt32() == 3, "Notification auto-activates on mouse input.");
                 if (kind == 1) Capture(noticeWindow, "message-notification");
             }
             results.Add(new { focusPreserved = true, noactivate = true, mouseNoActivate = true });
@@ -161,7 +161,7 @@ public partial class MainWindow {
                 var musicCard = BuildProfileCard(sample, true, 520);
                 Body.Children.Add(musicCard);
                 await Task.Delay(150); UpdateLayout();
-                Ensure(((Panel)musicCard).Children.OfType<ProfileFrame>().Any(), "Profile frame missing after music insertion.");
+                Ensure(musicCard.Children.OfType<ProfileFrame>().Any(), "Profile frame missing after music insertion.");
                 // Capture names become music-profile-100 and music-profile-120.
                 Capture(this, "music-profile-" + ((int)(scale * 100)));
             }

@@ -41,7 +41,7 @@ public partial class MainWindow : Window
                 if (own)
                 {
                     owner.ownSocialCache = profile;
-                    ((Panel)activityPanel).Children.Clear();
+                    activityPanel.Children.Clear();
                     // The live tracker's current game wins over the one in the fetched profile.
                     owner.AddActivity(activityPanel, owner.OwnActivity(), owner.activity?.CurrentGame ?? profile.CurrentGame, true, false);
                     SocialFriends friends = await SocialService.Friends(user);
@@ -52,23 +52,23 @@ public partial class MainWindow : Window
                     RenderFriends(friends);
                     if (friends.Incoming.Count > 0)
                     {
-                        ((Panel)host).Children.Add((UIElement)owner.Text("Friend Requests", 20));
+                        host.Children.Add(owner.Text("Friend Requests", 20));
                         foreach (SocialProfile request in friends.Incoming)
                         {
                             owner.AddPerson(host, request);
                             WrapPanel buttons = new WrapPanel();
-                            buttons.Children.Add((UIElement)owner.SocialButton("Accept", "friend/accept", request.Username, new Func<Task>(OpenOwnProfile1)));
-                            buttons.Children.Add((UIElement)owner.SocialButton("Decline", "friend/decline", request.Username, new Func<Task>(OpenOwnProfile2)));
-                            ((Panel)host).Children.Add(buttons);
+                            buttons.Children.Add(owner.SocialButton("Accept", "friend/accept", request.Username, new Func<Task>(OpenOwnProfile1)));
+                            buttons.Children.Add(owner.SocialButton("Decline", "friend/decline", request.Username, new Func<Task>(OpenOwnProfile2)));
+                            host.Children.Add(buttons);
                         }
                     }
                     if (friends.Outgoing.Count > 0)
                     {
-                        ((Panel)host).Children.Add((UIElement)owner.Text("Sent requests", 20));
+                        host.Children.Add(owner.Text("Sent requests", 20));
                         foreach (SocialProfile sent in friends.Outgoing)
                         {
                             owner.AddPerson(host, sent);
-                            ((Panel)host).Children.Add((UIElement)owner.SocialButton("Cancel", "friend/remove", sent.Username, new Func<Task>(OpenOwnProfile3)));
+                            host.Children.Add(owner.SocialButton("Cancel", "friend/remove", sent.Username, new Func<Task>(OpenOwnProfile3)));
                         }
                     }
                 }
@@ -77,8 +77,8 @@ public partial class MainWindow : Window
                     WrapPanel actions = new WrapPanel();
                     if (profile.FriendState == "accepted")
                     {
-                        actions.Children.Add((UIElement)owner.Action("Message", OnShowFriends));
-                        actions.Children.Add((UIElement)owner.SocialButton("Remove friend", "friend/remove", target, new Func<Task>(OpenRemoteProfile1)));
+                        actions.Children.Add(owner.Action("Message", OnShowFriends));
+                        actions.Children.Add(owner.SocialButton("Remove friend", "friend/remove", target, new Func<Task>(OpenRemoteProfile1)));
                     }
                     else if (profile.FriendState == "pending")
                     {
@@ -86,18 +86,18 @@ public partial class MainWindow : Window
                         // accepted; one the user sent can only be cancelled.
                         if (!profile.RequestFrom.Equals(user, StringComparison.OrdinalIgnoreCase))
                         {
-                            actions.Children.Add((UIElement)owner.SocialButton("Accept friend", "friend/accept", target, new Func<Task>(OpenRemoteProfile2)));
+                            actions.Children.Add(owner.SocialButton("Accept friend", "friend/accept", target, new Func<Task>(OpenRemoteProfile2)));
                         }
                         else
                         {
-                            actions.Children.Add((UIElement)owner.SocialButton("Cancel request", "friend/remove", target, new Func<Task>(OpenRemoteProfile3)));
+                            actions.Children.Add(owner.SocialButton("Cancel request", "friend/remove", target, new Func<Task>(OpenRemoteProfile3)));
                         }
                     }
                     else
                     {
-                        actions.Children.Add((UIElement)owner.SocialButton("Add friend", "friend/request", target, new Func<Task>(OpenRemoteProfile4)));
+                        actions.Children.Add(owner.SocialButton("Add friend", "friend/request", target, new Func<Task>(OpenRemoteProfile4)));
                     }
-                    ((Panel)host).Children.Add(actions);
+                    host.Children.Add(actions);
                     owner.AddActivity(host, profile.Activity, profile.CurrentGame, profile.Online);
                     // The target is escaped because it becomes part of the request path.
                     PublicFriends52 publicFriends = await SocialService.Get<PublicFriends52>(user, "/social/profile-friends/" + Uri.EscapeDataString(target));
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
                     if (!owner.ProfileHostIsCurrent(host)) return;
                     StackPanel friendsHost = owner.profileFriendsHost ?? host;
                     // A hidden list shows "Friends · Private"; the grid below is still added.
-                    friendsHost.Children.Add((UIElement)owner.Text(publicFriends.Hidden ? "Friends · Private" : "Friends / " + publicFriends.Friends.Count, 23));
+                    friendsHost.Children.Add(owner.Text(publicFriends.Hidden ? "Friends · Private" : "Friends / " + publicFriends.Friends.Count, 23));
                     UniformGrid grid = new UniformGrid { Columns = 4 };
                     friendsHost.Children.Add(grid);
                     foreach (SocialProfile friend in publicFriends.Friends) owner.AddPerson(grid, friend);
@@ -115,7 +115,7 @@ public partial class MainWindow : Window
             {
                 // The error is shown only while the host is still in Body, so a failure never
                 // writes onto a page that has replaced it.
-                if (((Panel)owner.Body).Children.Contains((UIElement)host)) ((Panel)host).Children.Add((UIElement)owner.Text(ex.Message, 13, true));
+                if (owner.Body.Children.Contains(host)) host.Children.Add(owner.Text(ex.Message, 13, true));
             }
         }
     }
@@ -165,7 +165,7 @@ public partial class MainWindow : Window
             page.Children.Add(card); owner.FitProfileCard44(page, card);
             owner.profileActivityHost = new StackPanel { Margin = new Thickness(28, 16, 0, 0) }; Grid.SetColumn(owner.profileActivityHost, 1); page.Children.Add(owner.profileActivityHost);
             owner.profileFriendsHost = new StackPanel { Margin = new Thickness(32, 0, 32, 0) };
-            ((Panel)owner.Body).Children.Add(page); ((Panel)owner.Body).Children.Add(owner.profileFriendsHost);
+            owner.Body.Children.Add(page); owner.Body.Children.Add(owner.profileFriendsHost);
             owner.AddProfileSocial(target, false, data);
         }
     }
@@ -220,7 +220,7 @@ public partial class MainWindow : Window
             owner.Clear("Profile test");
             ProfileArt drift = new ProfileArt(2, owner, true);
             drift.Width = 400; drift.Height = 240;
-            ((Panel)owner.Body).Children.Add(drift);
+            owner.Body.Children.Add(drift);
             // The delay gives the animation time to start before its state is read.
             await Task.Delay(700);
             if (drift.Animation?.Paused ?? true) throw new Exception("Effect did not animate.");
@@ -263,7 +263,7 @@ public partial class MainWindow : Window
             // The delay and UpdateLayout let ActualWidth and TranslatePoint reflect the rebuilt
             // page.
             test.owner.ShowProfile(); await Task.Delay(60); test.owner.UpdateLayout();
-            var page = ((Panel)test.owner.Body).Children.OfType<Grid>().First();
+            var page = test.owner.Body.Children.OfType<Grid>().First();
             var profileArt = page.Children.OfType<ProfileArt>().Single();
             var position = profileArt.TranslatePoint(new Point(0, 0), page);
             // The art must sit alone in row 1 at y = 200, end flush with the page's right edge,
@@ -271,7 +271,7 @@ public partial class MainWindow : Window
             if (Grid.GetRow(profileArt) != 1 || Grid.GetRowSpan(profileArt) != 1 || Math.Abs(position.Y - 200) > 1 || Math.Abs(position.X + profileArt.ActualWidth - page.ActualWidth) > 1 || profileArt.OpacityMask is not LinearGradientBrush mask || mask.GradientStops[0].Color.A != 0 || mask.GradientStops[^1].Color.A != 255) throw new Exception("Selected effect must remain below the banner, touch the right edge, and fade toward the name.");
             var cell = new StackPanel { Background = Theme.Cream };
             cell.Children.Add(new Image { Source = bitmap, Width = 240, Height = 130 });
-            cell.Children.Add((UIElement)test.owner.Text(ProfileArt.Names[choice], 12)); test.sheet.Children.Add(cell);
+            cell.Children.Add(test.owner.Text(ProfileArt.Names[choice], 12)); test.sheet.Children.Add(cell);
             await Task.Yield();
             return new { choice, hash, drawn = true, distinct = true, persisted = true, placed = true };
         }

@@ -16,7 +16,7 @@ namespace Lanraro
                 owner.account = bob;
                 owner.LoadAccount();
                 var button = owner.SocialButton("Unfollow", "unfollow", alice.Username, () => System.Threading.Tasks.Task.CompletedTask);
-                ((System.Windows.Controls.Panel)owner.Body).Children.Add(button);
+                owner.Body.Children.Add(button);
                 button.RaiseEvent(new Wpf.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                 // Polls until the button is enabled again or the attempts run out. The same
                 // constant sets both the attempt count and the delay in milliseconds.
@@ -129,7 +129,7 @@ namespace Lanraro
                 return sendGate!.Task;
             }
 
-            internal bool SendEnabled() => ((System.Windows.UIElement)ui.Send).IsEnabled;
+            internal bool SendEnabled() => ui.Send.IsEnabled;
 
             internal bool HasFirstPayload() => messages.payloads.Count == beforePayload + 1;
 
@@ -139,7 +139,7 @@ namespace Lanraro
 
             internal bool HasSecondRetry() => messages.payloads.Count == beforePayload + 2;
 
-            internal bool SendEnabledAgain() => ((System.Windows.UIElement)ui.Send).IsEnabled;
+            internal bool SendEnabledAgain() => ui.Send.IsEnabled;
 
             public System.Threading.Tasks.TaskCompletionSource<SharedMedia52>? uploadGate;
             public System.Threading.Tasks.TaskCompletionSource<bool>? sendGate;

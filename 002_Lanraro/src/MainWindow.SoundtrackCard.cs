@@ -734,7 +734,7 @@ public partial class MainWindow : Window
         if (status)
         {
             var preview = new StatusPreview { editor = editor, sample = new Grid { Margin = new Thickness(0, 14, 0, 0) } };
-            var shape = BubblePicker53(editor.selectedStyle, editor.GetInput, editor.GetFont, preview.SelectStyle); ((FrameworkElement)shape).Margin = new Thickness(0, 12, 0, 12);
+            var shape = BubblePicker53(editor.selectedStyle, editor.GetInput, editor.GetFont, preview.SelectStyle); shape.Margin = new Thickness(0, 12, 0, 12);
             content.Children.Add(shape); content.Children.Add(StatusFontPicker44(editor.selectedFont, preview.SelectFont)); content.Children.Add(preview.sample);
             editor.input.TextChanged += preview.OnTextChanged; preview.Refresh();
         }

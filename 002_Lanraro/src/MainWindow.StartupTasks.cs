@@ -17,7 +17,7 @@ public partial class MainWindow
     async void RunStartupTasks(bool smoke)
     {
         var launch = new LaunchContext { window = this, smoke = smoke };
-        if (!smoke) _ = Task.Run((Func<Task>)AppUpdates.CleanupAfterStartup66);
+        if (!smoke) _ = Task.Run(AppUpdates.CleanupAfterStartup66);
         _ = Task.Run(() =>
         {
             try

@@ -68,7 +68,7 @@ public static class Media
         double speed=Math.Clamp(fps,1,240)/60.0;
         double quality=q<=20?1.75:q>=26?0.6:1;
         // The result is clamped to at least 1 Mbps and to the int range before the cast.
-        return(int)Math.Min((long)int.MaxValue,Math.Max(1_000_000,22_000_000.0*area*speed*quality*(hevc?.8:1)));
+        return(int)Math.Min(int.MaxValue,Math.Max(1_000_000,22_000_000.0*area*speed*quality*(hevc?.8:1)));
     }
     public static IEnumerable<string> Encoding(string encoder,int q,int fps,int bitrateMbps=0,int width=1920,int height=1080,bool desktop=false)
     {

@@ -106,7 +106,7 @@ public sealed class MusicRail53 : FrameworkElement
 		if (width <= 0 || ActualHeight <= 0) return;
 		PrepareSegments(RenderSize);
 		for (int i = 0; i < 24; i++)
-			dc.DrawGeometry((double)i / 24d < Position
+			dc.DrawGeometry(i / 24d < Position
 				? (i % 5 == 0 ? highlight : played)
 				: unplayed, null, segments[i]);
 		// Keeps the 2px marker inside the bounds; widths under 6 pin it at 3.

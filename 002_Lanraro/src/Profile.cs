@@ -103,7 +103,7 @@ public sealed class AnimatedProfileImage : System.Windows.Controls.Image
     /// Until a pixel filter is set, the poster is the unfiltered first frame; once one is set, the
     /// tinted copy replaces it everywhere the poster is used.
     /// </summary>
-    internal BitmapSource Poster => (BitmapSource)filteredPoster ?? firstFrame;
+    internal BitmapSource Poster => filteredPoster ?? firstFrame;
     internal bool FilterBaked => pixelFilter != null;
     // Images inside this element do not animate.
     internal static FrameworkElement HoldWithin;

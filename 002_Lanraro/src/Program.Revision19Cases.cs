@@ -207,7 +207,7 @@ public partial class MainWindow
    MainWindow.ExpectHardware(Math.Abs(profileArt.ActualWidth - this.context.card.ActualWidth) < 1.0, "Fit/fill area does not match profile width.");
    // m = 1 pairs scale 1.15 with UniformToFill. Any other m pairs scale 1.0 with Uniform.
    MainWindow.ExpectHardware(((System.Windows.Controls.Image)profileArt.Child).Stretch == ((this.m == 1) ? System.Windows.Media.Stretch.UniformToFill : System.Windows.Media.Stretch.Uniform), "Incorrect fit/fill mode.");
-   MainWindow.ExpectHardware(this.context.bannerImage == ((System.Windows.Controls.Decorator)this.context.banner).Child, "Effect replaced banner media.");
+   MainWindow.ExpectHardware(this.context.bannerImage == this.context.banner.Child, "Effect replaced banner media.");
    // Flipping the scale must keep the same child element, so a fit mode change does not rebuild
    // the media.
    System.Windows.UIElement child = profileArt.Child;
@@ -364,7 +364,7 @@ public partial class MainWindow
   internal System.Threading.Tasks.Task<object> Run()
   {
    // For example, n = 10 gives 990.
-   this.context.run.window.Width = (double)(960 + this.n * 3);
+   this.context.run.window.Width = 960 + this.n * 3;
    // Clearing the history makes Back step Profile → Settings → Clips.
    this.context.run.window.pageHistory.Clear();
    this.context.run.window.ShowClips(0);

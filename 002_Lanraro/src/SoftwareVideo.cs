@@ -279,7 +279,7 @@ public sealed class SoftwareVideo : Grid,IDisposable
                     // The property struct is read at offset 16 of the event: its name is at 0, its
                     // format at 8 and its data pointer at 16. Only Double values are handled.
                     var value=Marshal.ReadIntPtr(eventValue,16);
-                    if(value!=IntPtr.Zero&&Marshal.ReadInt32(value,8)==(int)MpvNative.Format.Double)
+                    if(value!=IntPtr.Zero&&Marshal.ReadInt32(value,8)==MpvNative.Format.Double)
                     {
                         var number=Marshal.ReadIntPtr(value,16);
                         if(number!=IntPtr.Zero)
@@ -364,7 +364,7 @@ public sealed class SoftwareVideo : Grid,IDisposable
                             // Rounds the raw allocation up to a 64-byte boundary. pixelAllocation
                             // keeps the raw pointer because that is the one passed to FreeHGlobal
                             // on cleanup.
-                            pixels=new IntPtr(pixelAllocation.ToInt64()+rowMultiple-1&~(long)(rowMultiple-1));
+                            pixels=new IntPtr(pixelAllocation.ToInt64()+rowMultiple-1&~(rowMultiple-1));
                             sizePointer=Marshal.AllocHGlobal(8);
                             Marshal.WriteInt32(sizePointer,width);
                             Marshal.WriteInt32(sizePointer,4,height);
