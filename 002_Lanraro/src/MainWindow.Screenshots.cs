@@ -285,9 +285,3 @@ public partial class MainWindow
         extra = new { settingsDraft?.ExportFolder, settingsDraft?.DiscordPresence, settingsDraft?.InterfaceBold, settingsDraft?.ReducedMotion }
     }, Store.Json);
 }
-
-/// <summary>Layout widths as device pixels at the main window's DPI, for decoding images no larger than shown: 1350 at 150 % is 2025.</summary>
-static class PhysicalMotion
-{
-    internal static int Scaled(int width) => (int)Math.Ceiling(width * (Application.Current?.MainWindow is { } window ? VisualTreeHelper.GetDpi(window).DpiScaleX : 1));
-}
