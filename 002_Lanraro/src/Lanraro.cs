@@ -51,7 +51,7 @@ private sealed partial class SocialChecks {
         // CheckPendingProfileRetry, so that check has to run first. This waits up to 15 seconds
         // for it.
         while (!Texts(window.Body).Any(t => t.Text == "Alice synced") && watch.Elapsed.TotalSeconds < 15)
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
         Descendants<Button>(window.Body).First(b => Descendants<TextBlock>(b).Any(t => t.Text == "Alice synced"))
             .RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         await Task.Delay(1000);
@@ -62,7 +62,7 @@ private sealed partial class SocialChecks {
         // Send stays disabled while a message is in flight. The server is queried only once the
         // button is enabled again or 15 seconds pass.
         while (!send.IsEnabled && watch.Elapsed.TotalSeconds < 15)
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
         var messages = (await SocialService.Get<MessagePage>(alice.Username, "/social/messages/" + bob.Username)).Messages;
         if (!messages.Any(m => m.Sender == bob.Username && m.Body == "Lanraro native UI message ✦"))
             throw new Exception("Real Friends send button did not deliver a message.");
@@ -73,7 +73,7 @@ private sealed partial class SocialChecks {
             await window.refreshCurrentChat();
         watch.Restart();
         while (!Texts(window.Body).Any(t => t.Text == "Native UI reply") && watch.Elapsed.TotalSeconds < 12)
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
         if (!Texts(window.Body).Any(t => t.Text == "Native UI reply"))
             throw new Exception("Friends refresh did not receive a reply.");
         Snap("friend-messages");
@@ -127,7 +127,7 @@ private sealed partial class SocialChecks {
         while (parent != null && parent is not ScrollViewer) parent = VisualTreeHelper.GetParent(parent);
         if (parent is ScrollViewer scroll) {
             scroll.ScrollToVerticalOffset(550);
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             Snap("friend-activity");
             scroll.ScrollToTop();
         }

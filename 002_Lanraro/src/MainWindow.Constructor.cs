@@ -298,10 +298,10 @@ public partial class MainWindow : Window
                     await player.Initialize(link);
                     // The loop waits up to 25 s for the player to become ready and stops early on
                     // a reported error.
-                    var ready=System.Diagnostics.Stopwatch.StartNew();while(!player.Ready&&error.Length==0&&ready.Elapsed.TotalSeconds<25)await Task.Delay(BitrateMax70);
+                    var ready=System.Diagnostics.Stopwatch.StartNew();while(!player.Ready&&error.Length==0&&ready.Elapsed.TotalSeconds<25)await Task.Delay(100);
                     // The loop waits up to 20 s for the range to finish, meaning not playing and
                     // past 12.2 s.
-                    if(player.Ready){await player.PlayRange(12,16,false);ready.Restart();while((player.Playing||player.Position<12.2)&&error.Length==0&&ready.Elapsed.TotalSeconds<20)await Task.Delay(BitrateMax70);}
+                    if(player.Ready){await player.PlayRange(12,16,false);ready.Restart();while((player.Playing||player.Position<12.2)&&error.Length==0&&ready.Elapsed.TotalSeconds<20)await Task.Delay(100);}
                     // "stopped" allows 0.5 s of slack past the 16 s range end.
                     results.Add(new{provider=link,ready=player.Ready,duration=player.Duration,position=player.Position,playing=player.Playing,error,firstPlayingPosition,moved=firstPlayingPosition>=11.7,stopped=player.Position<=16.5&&!player.Playing});await player.PauseAudio();
                 }

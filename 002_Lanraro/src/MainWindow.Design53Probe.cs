@@ -121,9 +121,9 @@ public partial class MainWindow
             for (var friend = 0; friend < 8; friend++)
                 AddPerson(friendGrid, new SocialProfile { Username = "Test" + friend });
             Body.Children.Add(friendGrid);
-            // Wait BitrateMax70 milliseconds, then force layout so TranslatePoint reads arranged
+            // Wait 100 milliseconds, then force layout so TranslatePoint reads arranged
             // positions rather than zeros.
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             UpdateLayout();
             var friendButtons = friendGrid.Children.OfType<System.Windows.Controls.Button>().ToArray();
             // With Columns = 4 and eight friends there are two rows. Buttons 0 and 3 must share a
@@ -155,7 +155,7 @@ public partial class MainWindow
                 Path.Combine(cache, "nameplate-" + request.Nameplate.Hash + ".png"), true);
             var requestCard = FriendRequestCard55(request, () => Task.CompletedTask);
             Body.Children.Add(requestCard);
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             UpdateLayout();
             Require(Descendants<System.Windows.Controls.Button>(requestCard).Count() == 2
                     && Descendants<System.Windows.Controls.Button>(requestCard)
@@ -188,7 +188,7 @@ public partial class MainWindow
             var musicRendering = Soundtrack53(sample, false);
             Body.Children.Clear();
             Body.Children.Add(musicRendering);
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             Descendants<System.Windows.Controls.Button>(musicRendering)
                 .Single(b => Equals(b.ToolTip, "Play / pause soundtrack")).RaiseEvent(
                 new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
@@ -254,7 +254,7 @@ public partial class MainWindow
             var picker = Descendants<System.Windows.Controls.Button>(ModalHost)
                 .Single(b => Equals(b.ToolTip, "Bubble shape"));
             picker.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             picker.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
             DismissModal();
             results.Add(new { editButton = true, musicBackground = true, style = true });
@@ -362,7 +362,7 @@ public partial class MainWindow
                 "Image not inside toast.");
             Snapshot(popup, "image-notification");
             ShowFriendRequest55(sample);
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             Require(Descendants<TextBlock>(socialPopup.Popup)
                     .Any(t => t.Text.Contains("sent you a friend request")),
                 "Friend request banner text missing.");

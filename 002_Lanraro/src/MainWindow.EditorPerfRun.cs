@@ -388,7 +388,7 @@ public partial class MainWindow : Window
                     var load = File.Exists(Path.Combine(app, "editor-perf-gifload.flag"));
                     // Under load, each pass busy-spins the UI thread for 25 ms and then yields 15
                     // ms, keeping it about 60% busy.
-                    while (timer.Elapsed.TotalSeconds < 6) { if (load) { var spin = Stopwatch.StartNew(); while (spin.ElapsedMilliseconds < 25) { } } await Task.Delay(load ? 15 : BitrateMax70); }
+                    while (timer.Elapsed.TotalSeconds < 6) { if (load) { var spin = Stopwatch.StartNew(); while (spin.ElapsedMilliseconds < 25) { } } await Task.Delay(load ? 15 : 100); }
                     var secs = timer.Elapsed.TotalSeconds;
                     // start[i] lines up with gifs by index. Rate is the counter delta over elapsed
                     // time, for example 180 frames in 6.0 s = 30.0 fps.
@@ -591,11 +591,11 @@ public partial class MainWindow : Window
                     var metrics = new RenderGapRecorder();
                     OpenProfileEditorHome();
                     await Task.Delay(900);
-                    // Frames are recorded for BitrateMax70 before the open as a lead-in. open
+                    // Frames are recorded for 100 ms before the open as a lead-in. open
                     // stays null until then.
                     metrics.gaps = new(); metrics.last = TimeSpan.Zero; metrics.open = null;
                     CompositionTarget.Rendering += metrics.OnRendering;
-                    await Task.Delay(BitrateMax70);
+                    await Task.Delay(100);
                     metrics.open = Stopwatch.StartNew();
                     if (scene == "Soundtrack") OpenMusicOptions56(); else OpenProfileEditor(scene);
                     // This covers only the synchronous part of opening the tab.

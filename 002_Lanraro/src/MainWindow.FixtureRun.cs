@@ -37,7 +37,7 @@ public partial class MainWindow {
                     throw new Exception("Desktop artwork crops to fill.");
                 cells.Children.Add(cell);
             }
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             Capture("desktop-icon-six-sizes");
             return new { sizes = new[] { 16, 24, 36, 64, 96, 128 }, square = true, six = true };
         }
@@ -150,7 +150,7 @@ public partial class MainWindow {
             Capture("library");
             window.favoritesOnly = true;
             window.ShowClips();
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             if (!Descendants<TextBlock>(window.Body).Any(t => t.Text == "Desktop")) throw new Exception("Favorite filter lost selected clip.");
             // The filter is cleared so that later checks see the full library.
             window.favoritesOnly = false;
@@ -161,7 +161,7 @@ public partial class MainWindow {
             window.Width = 1180;
             window.ShowSettings();
             Descendants<Button>(window.Body).First(b => b.ToolTip?.ToString() == "Interface").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             if (!Descendants<Button>(window.Body).Any(b => b.IsVisible && b.ToolTip?.ToString() == "Upload font") || window.AccountControl.Children.Count != 1)
                 throw new Exception("Interface/account controls missing.");
             window.SetSidebarOpen(true);

@@ -73,10 +73,10 @@ public partial class MainWindow : Window
                 {
                     throw new System.Exception("Editor lost its background cache.");
                 }
-                // Closing is simulated by collapsing the modal host. BitrateMax70 is then used as
+                // Closing is simulated by collapsing the modal host. 100 is then used as
                 // the wait in milliseconds before the release check.
                 ModalHost.Visibility = System.Windows.Visibility.Collapsed;
-                await System.Threading.Tasks.Task.Delay(BitrateMax70);
+                await System.Threading.Tasks.Task.Delay(100);
                 UpdateAtmosphereCache71();
                 if (Atmosphere.CacheMode != null || AtmosphereNext.CacheMode != null)
                 {

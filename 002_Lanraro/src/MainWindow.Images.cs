@@ -33,7 +33,7 @@ public partial class MainWindow
         // Wait up to 10 seconds for the first decoded frame. A timeout does not throw, so the
         // pixel checks below fail instead.
         while (image.Source is not BitmapSource && clock.Elapsed.TotalSeconds < 10)
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
 
         await Task.Delay(150);
         // Hash two renders 350 ms apart. Identical pixels mean no frame advanced.
@@ -44,12 +44,12 @@ public partial class MainWindow
 
         // Hiding the window must pause playback, and showing it again must resume it.
         Hide();
-        await Task.Delay(BitrateMax70);
+        await Task.Delay(100);
         if (!image.Paused)
             throw new Exception("Hidden GIF did not pause.");
 
         Show();
-        await Task.Delay(BitrateMax70);
+        await Task.Delay(100);
         if (image.Paused)
             throw new Exception("GIF did not resume.");
 

@@ -56,14 +56,14 @@ public partial class MainWindow
             if(!Descendants<TextBlock>(profileActivityHost).Any(t=>t.Text=="Activity"))throw new Exception("Activity disappeared after editing.");
         }
         // Twelve passes with two assertions each give the reported 24 checks.
-        await Task.Delay(BitrateMax70);return new { checks=24 };
+        await Task.Delay(100);return new { checks=24 };
     }
 
     private async Task<object> VerifyVoiceAudio()
     {
         ShowSettings();var tabs=Descendants<Button>(Body).Where(b=>b.ToolTip?.ToString()=="Voice & Audio").ToArray();
         if(tabs.Length!=1)throw new Exception("Voice & Audio tab missing.");
-        tabs[0].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));await Task.Delay(BitrateMax70);
+        tabs[0].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));await Task.Delay(100);
         var texts=Descendants<TextBlock>(Body).Select(t=>t.Text).ToArray();
         if(!texts.Contains("Audio devices")||!texts.Contains("Voice · Microphones"))throw new Exception("Device groups missing.");
         Shot("voice-audio");return new { tab=true, groups=true };
@@ -75,7 +75,7 @@ public partial class MainWindow
         if(ModalHost.Children.OfType<Border>().Single().BorderThickness.Left!=0)throw new Exception("Logout still framed.");
         // The modal is torn down by hand here, so restoring the blur must not depend on the
         // popup's own close path.
-        Shot("logout");(ModalHost.Children).Clear();ModalHost.Visibility=Visibility.Collapsed;await Task.Delay(BitrateMax70);
+        Shot("logout");(ModalHost.Children).Clear();ModalHost.Visibility=Visibility.Collapsed;await Task.Delay(100);
         if(((Grid)Content).Children.OfType<FrameworkElement>().Any(e=>e.Effect is BlurEffect))throw new Exception("Logout blur not restored.");
         return new { logout=true, blur=true };
     }

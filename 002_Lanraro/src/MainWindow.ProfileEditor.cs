@@ -143,13 +143,13 @@ public partial class MainWindow : Window
                 Path.Combine( root, "background" ) );
             OpenClip( clip );
             await player.WaitForFrames();
-            for ( int i = 0; i < BitrateMax70; i++ )
+            for ( int i = 0; i < 100; i++ )
             {
                 cycles.Add( await player.VerifyFinalCycle( i, false ) );
                 // Progress is rewritten after every cycle so a run that stops part way still shows
                 // how far it got.
                 Store.Write( Path.Combine( root, "progress.json" ),
-                    new { completed = cycles.Count, expected = BitrateMax70, phase = "native seek/play/pause while capturing two monitors" } );
+                    new { completed = cycles.Count, expected = 100, phase = "native seek/play/pause while capturing two monitors" } );
             }
             var playback = await player.VerifySmoothPlayback( 45, false, 60 );
             // Release the open clip before the fresh recordings are made.

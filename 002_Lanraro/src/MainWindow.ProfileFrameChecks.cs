@@ -60,7 +60,7 @@ public partial class MainWindow {
                             if((avatar?Math.Pow(x-width/2d,2)+Math.Pow(y-height/2d,2)<Math.Pow(width*0.37,2):x>33&&x<width-33&&y>33&&y<height-33)&&alpha>4)
                                 throw new IOException($"Frame enters content: {index} / {avatar} / {width}x{height} / {x},{y} alpha={alpha} actual={frame.ActualWidth}x{frame.ActualHeight}");
                         }
-                    ExpectFrames(painted>(avatar?BitrateMax70:300),"Empty frame: "+index);
+                    ExpectFrames(painted>(avatar?100:300),"Empty frame: "+index);
                     // Ends at 56: 14 frames, two kinds, two scales.
                     checkedFrames++;
                 }
@@ -118,15 +118,15 @@ public partial class MainWindow {
             // Brings the last option into view before clicking it. 24 and 32 are the final indexes
             // of 25 and 33 choices.
             Descendants<ScrollViewer>(ModalHost).First(viewer => viewer.IsAncestorOf(last)).ScrollToEnd();
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             last.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             ExpectFrames(choice=="Avatar frame"?profileDraft.AvatarFrame==24:profileDraft.ProfileFrame==32,"Last frame cannot be selected");
             render((FrameworkElement)Content,$"frames/editor-{choice.Replace(' ','-')}");
             profileConfirmBypass=true;
             CloseProfileEditor(false);
             profileConfirmBypass=false;
         }
-        Store.Write(Path.Combine(root,"frames/result.json"),new{passed=true,avatarFrames=14,profileFrames=14,profilePreviews=14,checks=checkedFrames,editor=true,delays=new[]{BitrateMax70,120}});
+        Store.Write(Path.Combine(root,"frames/result.json"),new{passed=true,avatarFrames=14,profileFrames=14,profilePreviews=14,checks=checkedFrames,editor=true,delays=new[]{100,120}});
     }
 }

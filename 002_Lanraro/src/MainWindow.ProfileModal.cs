@@ -23,7 +23,7 @@ public partial class MainWindow : Window
         {
             Clip clip = await LibraryCut.Save(fixture, fixture.PublicRoot, 0.1, 1.6, "Monitor 1");
             window.ShowClips(0);
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             // Clicking the same select button twice first selects the clip and then deselects it.
             // Deselecting the only selected clip must also end selection mode.
             Descendants<Button>(window.Body).First(b => b.ToolTip?.ToString() == "Select clip")
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
                 // result was opened. The wait is capped at 90 seconds so a stalled save fails the
                 // test instead of hanging it.
                 while (window.player == player && watch.Elapsed.TotalSeconds < 90)
-                    await Task.Delay(BitrateMax70);
+                    await Task.Delay(100);
                 if (window.player == player)
                     throw new Exception("Save cut did not open the result.");
                 await Task.Delay(200);

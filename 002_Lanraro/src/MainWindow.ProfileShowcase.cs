@@ -266,9 +266,9 @@ public partial class MainWindow : Window
             Dispatcher.Hooks.OperationStarted -= started;
             Dispatcher.Hooks.OperationCompleted -= completed;
             player?.Dispose();
-            // Polls at most BitrateMax70 times, 25 ms apart, for pending video cleanup before
+            // Polls at most 100 times, 25 ms apart, for pending video cleanup before
             // shutting down.
-            for (int i = 0; i < BitrateMax70 && SoftwareVideo.PendingCleanup > 0; i++) await Task.Delay(25);
+            for (int i = 0; i < 100 && SoftwareVideo.PendingCleanup > 0; i++) await Task.Delay(25);
             // The application always shuts down after the self-test, whether it passed or failed.
             Application.Current.Shutdown();
         }

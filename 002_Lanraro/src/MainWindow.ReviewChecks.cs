@@ -71,10 +71,10 @@ public partial class MainWindow : Window
             Assert(Descendants<Button>(card).Any(b => Equals(b.ToolTip, "Music options") && b.Background == Brushes.Transparent
                 && b.Content is TextBlock { Effect: DropShadowEffect }), "Music dots not darkened.");
             OpenMusicOptions56();
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             V("soundtrack-options");
             await SetMusicLink53();
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             V("song-link");
             DismissModal();
             this.account.MusicSource = Path.Combine(fixtures, "long.m4a");

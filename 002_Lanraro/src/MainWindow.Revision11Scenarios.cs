@@ -106,7 +106,7 @@ public partial class MainWindow {
         if(glyph.FontSize<32 || glyph.ActualWidth<20 || ((SolidColorBrush)glyph.Foreground).Color!=ProfileBrush("#FFD76C","#100C12").Color)
             throw new("Rendered favorite glyph did not inherit size/color.");
         Descendants<Button>(Body).First(b=>b.ToolTip?.ToString()=="Select clip").RaiseEvent(new(ButtonBase.ClickEvent));
-        await Task.Delay(BitrateMax70);
+        await Task.Delay(100);
         var bar=Descendants<DockPanel>(Body).First(p=>p.Children.OfType<Button>().Any(b=>b.ToolTip?.ToString()=="Delete selected"));
         if(bar.Children[0] is not Button delete || delete.ToolTip?.ToString()!="Delete selected") throw new("Delete is not first at the left edge.");
         if(!Descendants<TextBlock>(bar).Any(t=>t.Text=="1 selected" && t.VerticalAlignment==VerticalAlignment.Center)) throw new("Count is not aligned.");

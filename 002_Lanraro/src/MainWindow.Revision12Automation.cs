@@ -17,8 +17,8 @@ async Task<object> RenderProfileName(string root,int dpi,string sample,string fo
     // Horizontal and vertical scale must match within 1e-6, or the check fails.
     if(Math.Abs(matrix.M11-matrix.M22)>1e-6)throw new Exception("Font has unequal axis scaling.");
     // Pixel size scales with dpi over 96, so at 144 dpi the width is 600 × 1.5 = 900 and the
-    // height is BitrateMax70 × 1.5, truncated to whole pixels.
-    var bitmap=new RenderTargetBitmap((int)(600*dpi/96d),(int)(BitrateMax70*dpi/96d),dpi,dpi,PixelFormats.Pbgra32);bitmap.Render(name);
+    // height is 100 × 1.5, truncated to whole pixels.
+    var bitmap=new RenderTargetBitmap((int)(600*dpi/96d),(int)(100*dpi/96d),dpi,dpi,PixelFormats.Pbgra32);bitmap.Render(name);
     var encoder=new PngBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(bitmap));
     using var output=File.Create(Path.Combine(root,$"name-{dpi}-{sample}-{font.Replace(' ','-')}.png"));encoder.Save(output);
     return new{dpi,sample,font,scaleX=matrix.M11,scaleY=matrix.M22,size=name.DesiredSize,ok=true};

@@ -134,7 +134,7 @@ public partial class MainWindow : Window
             await player!.WaitForFrames();
             // progress.json is rewritten after every cycle, so the count survives a failure in a
             // later cycle.
-            for (var i = 0; i < BitrateMax70; i++) { results.Add(await player.VerifyFinalCycle(i, false)); Store.Write(Path.Combine(root, "progress.json"), new { Completed = results.Count, Requested = BitrateMax70 }); }
+            for (var i = 0; i < 100; i++) { results.Add(await player.VerifyFinalCycle(i, false)); Store.Write(Path.Combine(root, "progress.json"), new { Completed = results.Count, Requested = 100 }); }
             var smooth = await player.VerifySmoothPlayback(45, false, 60);
             player.Dispose(); player = null;
             // This is a snapshot taken before Stop, while the engine still exposes its live audio

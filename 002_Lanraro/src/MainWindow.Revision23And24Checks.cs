@@ -169,7 +169,7 @@ public partial class MainWindow
             var card = BuildProfileCard(sample, true, 520);
             Body.Children.Add(card);
             ContentScroll.ScrollToTop();
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             UpdateLayout();
             var cardFrame = card.Children.OfType<ProfileFrame>().Single();
             // A -32 margin matches the 32 px reserve tested above. A null Clip keeps frame art

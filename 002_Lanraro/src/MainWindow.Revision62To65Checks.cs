@@ -443,7 +443,7 @@ public partial class MainWindow : Window
             // The decoration is inserted into the visual tree so its visibility and unloading
             // affect the clock.
             Body.Children.Insert(0, decorative);
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             var animatedTransform = new WpfMedia.TranslateTransform();
             decorative.RenderTransform = animatedTransform;
             var animation = new WpfMedia.Animation.DoubleAnimation(0, 10, TimeSpan.FromSeconds(1))
@@ -496,7 +496,7 @@ public partial class MainWindow : Window
                 "Visible soundtrack decorations stopped moving.");
             disc.Visibility = Visibility.Collapsed;
             marquee.Visibility = Visibility.Collapsed;
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             // The baseline is taken only after the collapse has had time to apply, so a frame
             // already in flight does not count as movement.
             oldSpin = spin.Angle;

@@ -133,7 +133,7 @@ public partial class MainWindow : Window
                     preferences.ButtonShape = classic ? "Classic" : "NEW";
                     ApplyInterface();
                     ShowSettings();
-                    await Task.Delay(BitrateMax70);
+                    await Task.Delay(100);
                     Descendants<Button>(Body).First(b => Equals(b.ToolTip, "Interface"))
                         .RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                     UpdateLayout();
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
                     menu.Items.Add(new MenuItem { Header = "Clip options" });
                     menu.PlacementTarget = SettingsNav;
                     menu.IsOpen = true;
-                    await Task.Delay(BitrateMax70);
+                    await Task.Delay(100);
                     Check(Descendants<LanraroTileSurface>(menu).All(surface => ButtonArtwork.GetClassic(surface) == classic),
                         "Context menu did not inherit button shape.");
                     menu.IsOpen = false;
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
                 var friend = new SocialProfile { Username = "SampleFriend", DisplayName = "SampleFriend" };
                 var friendButton = IdentityButton55(friend, 280, true, (_, _) => { });
                 Body.Children.Add(friendButton);
-                await Task.Delay(BitrateMax70);
+                await Task.Delay(100);
                 UpdateLayout();
                 Check(Descendants<NoticeDot61>(friendButton).Single().Visibility == Visibility.Visible, "Unread friend badge missing.");
                 AddFriendRequests61(Body, new List<SocialProfile> { new SocialProfile { Username = "Requester", DisplayName = "Requester" } },
@@ -207,12 +207,12 @@ public partial class MainWindow : Window
                 WindowState = WindowState.Maximized;
                 await Task.Delay(150);
                 ShowMessageToast52(new Account { Username = "PreviewFriend", DisplayName = "Preview friend" }, "Preview message", null);
-                await Task.Delay(BitrateMax70);
+                await Task.Delay(100);
                 socialPopup.Popup.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left)
                 {
                     RoutedEvent = MouseLeftButtonUpEvent,
                 });
-                await Task.Delay(BitrateMax70);
+                await Task.Delay(100);
                 Check(WindowState == WindowState.Maximized, "Notification changed a maximized window to normal.");
                 DismissModal();
                 WindowState = WindowState.Minimized;
@@ -223,7 +223,7 @@ public partial class MainWindow : Window
                 WindowState = WindowState.Normal;
                 Clear("Account");
                 OpenLogoutPopup();
-                await Task.Delay(BitrateMax70);
+                await Task.Delay(100);
                 // This assumes the window's root content is a Grid; any other root throws
                 // InvalidCastException and the run is recorded as failed.
                 Check(((Grid)Content).Children.OfType<FrameworkElement>().All(element => element.Effect is not BlurEffect),
@@ -245,7 +245,7 @@ public partial class MainWindow : Window
                 for (var i = 0; i < 12; i++)
                 {
                     ShowSettings();
-                    await Task.Delay(BitrateMax70);
+                    await Task.Delay(100);
                     // This throws if ShowSettings leaves Body without children.
                     pages.Add(new WeakReference(Body.Children[0]));
                     Clear("Navigation check");

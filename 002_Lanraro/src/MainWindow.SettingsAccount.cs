@@ -294,7 +294,7 @@ if(!full)host.Children.Add(title);
 if(online)host.Children.Add(Text(string.IsNullOrEmpty(currentGame)?"Online":"Playing "+currentGame,19,true));
 if(usage.Length==0){host.Children.Add(Text("No playtime yet",18,true));return;}
 host.Children.Add(Text(Time(usage.Sum(g=>g.Seconds))+" played",20,true));
-foreach(var game in usage.Take(full?BitrateMax70:3))
+foreach(var game in usage.Take(full?100:3))
 {
 var grid=new Grid{Margin=new(0,0,0,12)};grid.ColumnDefinitions.Add(new(){Width=new GridLength(62)});grid.ColumnDefinitions.Add(new());grid.ColumnDefinitions.Add(new(){Width=GridLength.Auto});
 var save=GameArtwork.Badge(game.Game,48);

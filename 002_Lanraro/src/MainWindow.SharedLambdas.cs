@@ -75,12 +75,12 @@ public partial class MainWindow : Window
         /// <summary>
         /// Builds a sample clip from its index. Even indexes get the first category and odd ones
         /// the second. Multiples of 3 are recordings, the rest replays. Duration is i + 1, and
-        /// Created moves back one day per index. "D3" pads to three digits: if BitrateMax70 - i is
+        /// Created moves back one day per index. "D3" pads to three digits: if 100 - i is
         /// 7, the name is "Clip 007".
         /// </summary>
         internal Clip MakeSampleClip(int i) => new() {
             Category = i % 2 == 0 ? "Desktop" : "Rocket League",
-            Kind = i % 3 == 0 ? "Recording" : "Replay", Name = "Clip " + (BitrateMax70 - i).ToString("D3"),
+            Kind = i % 3 == 0 ? "Recording" : "Replay", Name = "Clip " + (100 - i).ToString("D3"),
             Duration = i + 1, Created = DateTime.Now.AddDays(-i) };
         internal bool HasSelectClipsTooltip(Button b) => b.ToolTip?.ToString() == "Select clips";
         internal bool HasSelectClipTooltip(Button b) => b.ToolTip?.ToString() == "Select clip";

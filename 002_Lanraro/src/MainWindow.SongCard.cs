@@ -20,8 +20,8 @@ namespace Lanraro
                 button.RaiseEvent(new Wpf.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                 // Polls until the button is enabled again or the attempts run out. The same
                 // constant sets both the attempt count and the delay in milliseconds.
-                for (var attempt = 0; attempt < BitrateMax70 && !button.IsEnabled; attempt++)
-                    await System.Threading.Tasks.Task.Delay(BitrateMax70);
+                for (var attempt = 0; attempt < 100 && !button.IsEnabled; attempt++)
+                    await System.Threading.Tasks.Task.Delay(100);
 
                 // The tooltip must flip and the server must agree that bob no longer follows
                 // alice.
@@ -29,8 +29,8 @@ namespace Lanraro
                     throw new System.Exception("Unfollow button failed.");
 
                 button.RaiseEvent(new Wpf.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-                for (var attempt = 0; attempt < BitrateMax70 && !button.IsEnabled; attempt++)
-                    await System.Threading.Tasks.Task.Delay(BitrateMax70);
+                for (var attempt = 0; attempt < 100 && !button.IsEnabled; attempt++)
+                    await System.Threading.Tasks.Task.Delay(100);
 
                 if (button.ToolTip?.ToString() != "Unfollow" || !(await SocialService.Profile(bob.Username, alice.Username)).Following)
                     throw new System.Exception("Follow button failed.");

@@ -106,7 +106,7 @@ public partial class MainWindow
 		bitratePop.Value = 30;
 		bitratePop.UpdateLayout();
 		((FrameworkElement)((FrameworkElement)bitratePop.Parent).Parent).UpdateLayout();
-		await Task.Delay(BitrateMax70);
+		await Task.Delay(100);
 		if (bitrateFields.Text != "30") throw new Exception("Slider did not set 30 Mbps: " + bitrateFields.Text);
 		string bitrateShown = Descendants<TextBlock>((FrameworkElement)bitratePop.Parent).First().Text;
 		if (bitrateShown != "30 Mbps") throw new Exception("Number does not follow the slider: " + bitrateShown);

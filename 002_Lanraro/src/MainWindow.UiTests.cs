@@ -87,7 +87,7 @@ public partial class MainWindow
         profileDraft.ProfileColor="#FF99B8"; UpdateProfileColors((Grid)((Grid)profileArt.Parent).Parent,profileDraft); Retest("fade-pink");
         CloseProfileEditor(false);
         ImageCrop crop=new(Path.Combine(AppContext.BaseDirectory,"Assets","Effects","0.gif"),true,this,4,true);
-        var cropResult=CropInApp(crop); await Task.Delay(BitrateMax70);
+        var cropResult=CropInApp(crop); await Task.Delay(100);
         Viewbox preview=Descendants<Viewbox>(ModalHost).Single();
         if(preview.Width>650||preview.MaxHeight>560||preview.StretchDirection!=StretchDirection.DownOnly)throw new Exception("Crop popup too big.");
         Retest("crop-medium");
@@ -149,7 +149,7 @@ public partial class MainWindow
             byte[] pixels=new byte[900*100]; r.CopyPixels(pixels,900,0);
             if(!designs.Add(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pixels))))throw new Exception("Duplicate bubble design.");
         }
-        await Task.Delay(BitrateMax70);
+        await Task.Delay(100);
         Retest("status-designs");
         ShowProfile();
         if(Descendants<PencilMark>(Body).Count()<3)throw new Exception("Direct profile edit hints missing.");
@@ -170,7 +170,7 @@ public partial class MainWindow
             if(Math.Abs(zoom.Value-value)>0.0001)throw new Exception("Crop zoom snapped.");
         }
         crop.Close();
-        return await Task.FromResult<object>(new{zoom=BitrateMax70,fullCoverage=true,smooth=true});
+        return await Task.FromResult<object>(new{zoom=100,fullCoverage=true,smooth=true});
     }
 
     private async Task<object> TestDiscordPresence()

@@ -120,7 +120,7 @@ public partial class MainWindow
 				}
 				ContentScroll.ScrollToTop();
 				// Give desktop Activate() time to finish.
-				await Task.Delay(BitrateMax70);
+				await Task.Delay(100);
 				CheckRoot((FrameworkElement)Content, "player", root);
 				player.ShowAudio34();
 				await Task.Delay(150);

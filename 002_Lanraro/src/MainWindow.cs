@@ -322,7 +322,7 @@ public partial class MainWindow {
             await refresh();
             // Any older timer is stopped before being replaced, so two chats never poll at once.
             friendsPoll?.Stop();
-            friendsPoll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(BitrateMax70) };
+            friendsPoll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(100) };
             // A tick after the message list has been detached stops the timer instead of polling a
             // dead view.
             friendsPoll.Tick += async (_, _) => { if (messages.Parent is not null) await refresh(); else friendsPoll?.Stop(); };

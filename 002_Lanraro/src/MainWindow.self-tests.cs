@@ -209,10 +209,10 @@ public partial class MainWindow {
             // Names count down as i rises while creation dates go back one day per step. Name
             // order therefore runs opposite to date order. Every third clip is a Recording, and
             // duration is i + 1.
-            var probe = Enumerable.Range(0, BitrateMax70).Select(i => new Clip {
+            var probe = Enumerable.Range(0, 100).Select(i => new Clip {
                 Category = i % 2 == 0 ? "Desktop" : "Rocket League",
                 Kind = i % 3 == 0 ? "Recording" : "Replay",
-                Name = "Clip " + (BitrateMax70 - i).ToString("D3"), Duration = i + 1,
+                Name = "Clip " + (100 - i).ToString("D3"), Duration = i + 1,
                 Created = DateTime.Now.AddDays(-i)
             }).ToArray();
             var outputProbe = window.FilterLibrary(probe).ToArray();
@@ -239,7 +239,7 @@ public partial class MainWindow {
                 kind = kind,
                 date = date,
                 sort = sort,
-                fixture = BitrateMax70,
+                fixture = 100,
                 visible = outputProbe.Length
             };
         }

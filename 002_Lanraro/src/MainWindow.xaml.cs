@@ -68,7 +68,7 @@ public partial class MainWindow:Window{
   SettingRow(panel,"Button Shape",row);}
  async Task<object> VerifyCapturedSync(string root,int fps=30,int screenIndex=0,string encoder="Auto",double seconds=6.2){
   var screen=System.Windows.Forms.Screen.AllScreens[screenIndex];
-  var mark=new Border{Background=Brushes.Black};var fixture=new Window{Owner=this,Title="Lanraro audio/video calibration",WindowStyle=WindowStyle.None,ResizeMode=ResizeMode.NoResize,Width=240,Height=240,Left=screen.Bounds.Left+BitrateMax70,Top=screen.Bounds.Top+BitrateMax70,Topmost=true,ShowInTaskbar=false,Content=mark};
+  var mark=new Border{Background=Brushes.Black};var fixture=new Window{Owner=this,Title="Lanraro audio/video calibration",WindowStyle=WindowStyle.None,ResizeMode=ResizeMode.NoResize,Width=240,Height=240,Left=screen.Bounds.Left+100,Top=screen.Bounds.Top+100,Topmost=true,ShowInTaskbar=false,Content=mark};
   Clip captured=null;
   void Saved(Clip clip){captured=clip;}
   engine.Saved+=Saved;

@@ -212,7 +212,7 @@ public partial class MainWindow
 
     async Task<string> Prompt(string title,string value)
     {
-        var input=new System.Windows.Controls.TextBox{Text=value,MaxLength=BitrateMax70,FontSize=19};
+        var input=new System.Windows.Controls.TextBox{Text=value,MaxLength=100,FontSize=19};
         // Returns null when the dialog is cancelled.
         return await PresentModal(title,input,null,"Save",560)?input.Text:null;
     }
