@@ -297,9 +297,9 @@ public partial class MainWindow : Window
             {
                 AutoBuffer = false,
                 NotificationSounds = false,
-                Fps = MusicMotionFps70,
+                Fps = 30,
                 ReplaySeconds = 5,
-                BufferSeconds = MusicMotionFps70
+                BufferSeconds = 30
             }, Path.Combine(root, "capture"));
             // One video capture is expected per connected screen.
             MainWindow.ExpectHardware(window.engine.Videos.Count == Forms.Screen.AllScreens.Length, "Missing capture monitor.");

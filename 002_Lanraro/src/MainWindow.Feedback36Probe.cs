@@ -82,7 +82,7 @@ public partial class MainWindow : Window
                 // With only-new turned off, a replay must again last 60 s, within 0.1 s.
                 engine.Settings.ReplayOnlyNew = false; await engine.Replay(60); var fullTimingFile = Path.Combine(Store.Root, "capture-last-save-performance.json"); JsonElement fullReplayTiming = Store.Read<JsonElement>(fullTimingFile); Check(Math.Abs(fullReplayTiming.GetProperty("duration").GetDouble() - 60) < .1, "Full replay default changed.");
                 Store.Write(Path.Combine(root, "replay-options.json"), new { incremental = true, incrementalTiming, fullReplayTiming });
-                await engine.Stop(); await VerifyRecordedColors45(Path.Combine(root, "recorded-colors")); var syncEvidence = await VerifyCapturedSync(Path.Combine(root, "sync"), MusicMotionFps70, 0, encoder: "Auto", seconds: 6.2); Store.Write(Path.Combine(root, "sync-result.json"), syncEvidence);
+                await engine.Stop(); await VerifyRecordedColors45(Path.Combine(root, "recorded-colors")); var syncEvidence = await VerifyCapturedSync(Path.Combine(root, "sync"), 30, 0, encoder: "Auto", seconds: 6.2); Store.Write(Path.Combine(root, "sync-result.json"), syncEvidence);
                 // Every stream of each recording is decoded and the output discarded. -xerror
                 // makes the first decode error end the run.
                 foreach (var file in Directory.EnumerateFiles(Path.Combine(root, "recordings"), "*.mp4", SearchOption.AllDirectories)) await Media.Run(new[] { "-v", "error", "-xerror", "-i", file, "-map", "0", "-f", "null", "-" }, null, 120_000);

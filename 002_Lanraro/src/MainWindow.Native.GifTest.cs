@@ -54,8 +54,8 @@ public partial class MainWindow
         {
             byte[] original = SampleScaledPixels(image);
             bool advanced = false;
-            // Samples every 80 ms, at most MusicMotionFps70 times, and stops at the first change.
-            for (int n = 0; n < MusicMotionFps70 && !advanced; n++)
+            // Samples every 80 ms, at most 30 times, and stops at the first change.
+            for (int n = 0; n < 30 && !advanced; n++)
             {
                 await Task.Delay(80);
                 advanced = !original.SequenceEqual(SampleScaledPixels(image));

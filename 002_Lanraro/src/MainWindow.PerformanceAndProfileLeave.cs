@@ -137,7 +137,7 @@ public partial class MainWindow:Window
   var reports=new List<object>();
   try
   {
-   await engine.Start(new(){Fps=MusicMotionFps70,AutoBuffer=false,BufferSeconds=30},Path.Combine(root,"capture"));
+   await engine.Start(new(){Fps=30,AutoBuffer=false,BufferSeconds=30},Path.Combine(root,"capture"));
    OpenClip(clip);await player!.WaitForFrames();reports.Add(await player.ProbeClock());
    try{reports.Add(await player.VerifySmoothPlayback(2.4,false));}catch(Exception exception){reports.Add(new{exception=exception.ToString()});}
   }

@@ -221,13 +221,13 @@ public partial class MainWindow : Window
                 doubleAnimation.AutoReverse = true;
                 doubleAnimation.RepeatBehavior = RepeatBehavior.Forever;
                 DoubleAnimation doubleAnimation2 = doubleAnimation;
-                System.Windows.Media.Animation.Timeline.SetDesiredFrameRate(doubleAnimation2, MusicMotionFps70);
+                System.Windows.Media.Animation.Timeline.SetDesiredFrameRate(doubleAnimation2, 30);
                 drift.BeginAnimation(TranslateTransform.YProperty, doubleAnimation2);
                 DoubleAnimation doubleAnimation3 = new DoubleAnimation(0.30, 1.0, new Duration(TimeSpan.FromSeconds(1.7)));
                 doubleAnimation3.AutoReverse = true;
                 doubleAnimation3.RepeatBehavior = RepeatBehavior.Forever;
                 DoubleAnimation doubleAnimation4 = doubleAnimation3;
-                System.Windows.Media.Animation.Timeline.SetDesiredFrameRate(doubleAnimation4, MusicMotionFps70);
+                System.Windows.Media.Animation.Timeline.SetDesiredFrameRate(doubleAnimation4, 30);
                 glyph.BeginAnimation(UIElement.OpacityProperty, doubleAnimation4);
             }
         }

@@ -165,7 +165,7 @@ public partial class MainWindow {
         var transform = new TranslateTransform(); element.RenderTransform = transform;
         // Rises 2 px over 1.8 s, then falls back, repeating forever.
         var animation = new DoubleAnimation(0, -2, TimeSpan.FromSeconds(1.8)) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever };
-        Timeline.SetDesiredFrameRate(animation, MusicMotionFps70); transform.BeginAnimation(TranslateTransform.YProperty, animation);
+        Timeline.SetDesiredFrameRate(animation, 30); transform.BeginAnimation(TranslateTransform.YProperty, animation);
         var glow = new DropShadowEffect { Color = Color.FromRgb(0xCC, 0x8F, 0xB8), BlurRadius = 8, ShadowDepth = 0, Opacity = .10 }; element.Effect = glow;
         glow.Opacity = .25;
     }

@@ -156,8 +156,8 @@ public partial class MainWindow : Window
             player.Dispose(); player = null;
             await engine.Stop();
             var recordings = new (int fps, int display, string encoder)[] {
-                (MusicMotionFps70, 0, "Auto"), (MusicMotionFps70, 1, "Auto"), (60, 0, "Auto"), (60, 1, "Auto"),
-                (15, 0, "Auto"), (MusicMotionFps70, 0, "Software")
+                (30, 0, "Auto"), (30, 1, "Auto"), (60, 0, "Auto"), (60, 1, "Auto"),
+                (15, 0, "Auto"), (30, 0, "Software")
             };
             for ( int i = 0; i < recordings.Length; i++ )
             {

@@ -142,7 +142,7 @@ public partial class MainWindow : Window
                 RepeatBehavior = RepeatBehavior.Forever,
                 EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut }
             };
-            Timeline.SetDesiredFrameRate(animation, MusicMotionFps70);
+            Timeline.SetDesiredFrameRate(animation, 30);
             this.logoutMotion.BeginAnimation(TranslateTransform.XProperty, animation);
         }
         public void ActivityChanged(object? sender, EventArgs e) => AnimateLogout();
@@ -257,8 +257,8 @@ public partial class MainWindow : Window
             await Task.Delay(250);
             if (!Descendants<TextBlock>(window.ModalHost).Any(t => t.Text == "Small banner"))
                 throw new Exception("Small banner missing.");
-            // At least MusicMotionFps70 profile art choices must be rendered in the editor.
-            if (Descendants<ProfileArt>(window.ModalHost).Count() < MusicMotionFps70)
+            // At least 30 profile art choices must be rendered in the editor.
+            if (Descendants<ProfileArt>(window.ModalHost).Count() < 30)
                 throw new Exception("30 animated choices missing.");
             Capture("small-banner");
             window.CloseProfileEditor(false);
@@ -269,7 +269,7 @@ public partial class MainWindow : Window
             if (Descendants<TextBlock>(window.Body).Any(t => t.Text == "Add about me"))
                 throw new Exception("About placeholder retained.");
             Capture("profile-status");
-            return new { animatedChoices = MusicMotionFps70, nameplateSlots = 7, statusShown = true, profileEffect = 4 };
+            return new { animatedChoices = 30, nameplateSlots = 7, statusShown = true, profileEffect = 4 };
         }
     }
 }

@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                for (int n = 1; n <= MusicMotionFps70; n++) ProfileArt.Thumbnail70(n);
+                for (int n = 1; n <= 30; n++) ProfileArt.Thumbnail70(n);
                 var folder = Path.Combine(AppContext.BaseDirectory, "Assets", "Nameplates");
                 foreach (var file in Directory.Exists(folder) ? Directory.EnumerateFiles(folder, "*.png") : Array.Empty<string>()) ThumbCache70.Load(file, 500);
             }

@@ -91,7 +91,7 @@ public partial class MainWindow
         {
             var screen = Screen.AllScreens[0];
 
-            Preferences preferences = new Preferences { AutoBuffer = false, Fps = 15, Resolution = 720, BufferSeconds = MusicMotionFps70, ReplaySeconds = 2, EnabledAudio = [] };
+            Preferences preferences = new Preferences { AutoBuffer = false, Fps = 15, Resolution = 720, BufferSeconds = 30, ReplaySeconds = 2, EnabledAudio = [] };
             var stopwatch = Stopwatch.StartNew();
 
             backup = new VideoCapture("Backup test", Path.Combine(root, "software-backup"), stopwatch);

@@ -34,7 +34,7 @@ public partial class MainWindow {
         // color changes below never touch this.account.
         var account=JsonSerializer.Deserialize<Account>(JsonSerializer.Serialize(this.account,Store.Json),Store.Json)!;
         int changes=0;
-        foreach(int effect in Enumerable.Range(1,MusicMotionFps70)){
+        foreach(int effect in Enumerable.Range(1,30)){
             account.ProfileEffect=effect;
             var card=BuildProfileCard(account,false);
             Body.Children.Clear();

@@ -197,7 +197,7 @@ public partial class MainWindow
             foreach (var color in new[] { "#FFFF00", "#2A76CD", "#FF4F99", "#101A15" })
             {
                 hex.Text = color;
-                await Task.Delay(MusicMotionFps70);
+                await Task.Delay(30);
                 Require(((SolidColorBrush)selectedBanner.Background).Color == ProfileBrush(color, "#100C12").Color, "Banner background color did not update.");
                 // Reference equality proves the banner media element was kept rather than rebuilt
                 // for a colour change.
@@ -335,7 +335,7 @@ public partial class MainWindow
                 // freshly opened home view.
                 Descendants<Button>(ModalHost).Single(b => Equals(b.ToolTip, name))
                     .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                await Task.Delay(MusicMotionFps70);
+                await Task.Delay(30);
                 Require(Descendants<Button>(ModalHost).Any(b => Equals(b.ToolTip, "Back to edit profile")), "Tile did not enter its editor.");
             }
             CloseProfileEditor(false);

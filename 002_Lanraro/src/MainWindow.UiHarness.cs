@@ -37,7 +37,7 @@ public partial class MainWindow
 				// Six steps from half a second before the target up to the target itself, e.g.
 				// target 4.00 gives 3.50, 3.60 … 4.00, so the drag settles on the target.
 				player.ScrubTo70(harnessTarget - .5 + harnessJitter * .1);
-				await Task.Delay(MusicMotionFps70);
+				await Task.Delay(30);
 			}
 			await Task.Delay(250);
 			// If no screen is visible this reads 0, and the error becomes the whole target time.

@@ -24,7 +24,7 @@ public partial class MainWindow {
         public async Task<object> VerifyProfileAppearance() { if (NameFonts.Length != 8 || NameFonts.Distinct().Count() != 8) throw new Exception("Expected eight name fonts."); foreach (string font in NameFonts) { window.account.NameFont = font; window.account.NameColor = "#B987A4"; window.account.ProfileColor = "#110C17"; window.SaveProfile(); window.ShowProfile(); await Task.Delay(20); Account saved = Store.Read<Account>(Path.Combine(window.UserFolder, "account.json"), null); if (saved?.NameFont != font || saved.NameColor != "#B987A4" || saved.ProfileColor != "#110C17") throw new Exception("Profile appearance was not saved."); if (ProfileBrush(saved.NameColor, "#100C12").Color.R != 185) throw new Exception("Incorrect RGB color."); } window.account.NameFont = "Minecraft"; window.account.NameColor = "#EEE7EA"; window.account.ProfileColor = "#100C12"; window.SaveProfile(); window.ShowProfile(); Capture("profile"); return new { Fonts = NameFonts, Preview = true, Persisted = true }; }
         public async Task<object> VerifyTrayRecording() {
             try {
-                await window.engine.Start(new() { Fps = MusicMotionFps70 }, Path.Combine(root, "TrayClips"));
+                await window.engine.Start(new() { Fps = 30 }, Path.Combine(root, "TrayClips"));
                 await window.engine.ToggleRecording();
                 window.Close();
                 await Task.Delay(3500);

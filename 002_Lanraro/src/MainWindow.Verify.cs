@@ -182,7 +182,7 @@ public partial class MainWindow
 				// no audio or no video still decode.
 				foreach (var file in Directory.EnumerateFiles(Path.Combine(root, "recordings"), "*.mp4", SearchOption.AllDirectories))
 					await Media.Run(["-v", "error", "-xerror", "-i", file, "-map", "0:v?", "-map", "0:a?", "-f", "null", "-"], null, 120000);
-				var syncCheck = await VerifyCapturedSync(Path.Combine(root, "sync"), MusicMotionFps70, 0, "Auto", 6.2);
+				var syncCheck = await VerifyCapturedSync(Path.Combine(root, "sync"), 30, 0, "Auto", 6.2);
 				Store.Write(Path.Combine(root, "sync35.json"), syncCheck);
 				Store.Write(Path.Combine(root, "result.json"), new { ok = true, gifPlays = true, ownCrop = true, indicator = true, captured = true, layout, memoryReplayMs = asyncReplayMs, memoryReplay = asyncReplayTiming, separateStopMs = asyncStopMs, separateStop = asyncStopTiming, mixedStopMs = syncStopMs, mixedStop = syncStopTiming });
 			}

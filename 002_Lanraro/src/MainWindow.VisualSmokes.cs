@@ -100,7 +100,7 @@ namespace Lanraro
 			// Seeding with the count after BeginHover means the hover's own burst counts toward
 			// the limit of one.
 			int maxBursts = ink.ActiveBursts;
-			for (int i = 0; i < MusicMotionFps70; i++)
+			for (int i = 0; i < 30; i++)
 			{
 				// X advances 8 units per step while Y jitters by −4, 0 and +4, which must never
 				// start a new burst.
@@ -117,7 +117,7 @@ namespace Lanraro
 			ink.EndHover();
 			await Task.Delay(1000);
 			if (ink.RenderingActive) throw new Exception("Held glow did not sleep after pointer exit.");
-			return new { pointerMoves = MusicMotionFps70, maximumBursts = maxBursts, cursorFollowed = true };
+			return new { pointerMoves = 30, maximumBursts = maxBursts, cursorFollowed = true };
 		}
 		// The UI-test report: RunSmokeTest's entries and every snapshot and tint image go to root.
 		List<object> results = new();

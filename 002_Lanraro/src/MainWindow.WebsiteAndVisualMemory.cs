@@ -95,7 +95,7 @@ public partial class MainWindow
                     Name = index % 2 == 0 ? "Replay Desktop" : "Recording Desktop",
                     Kind = index % 2 == 0 ? "Replay" : "Recording",
                     Category = "Desktop",
-                    Duration = MusicMotionFps70 + index * 15,
+                    Duration = 30 + index * 15,
                     Created = DateTime.Now.AddHours(-index),
                     Folder = folder,
                     PublicRoot = Path.GetFullPath(preferences.ClipFolder),

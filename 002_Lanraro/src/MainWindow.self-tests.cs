@@ -152,7 +152,7 @@ public partial class MainWindow {
             if (preview.Children.OfType<Border>().First(b => Grid.GetRow(b) == 1 && !b.IsHitTestVisible).Background.Opacity > .2)
                 throw new Exception("Profile color is no longer a subtle tint.");
             // Snapshots are rendered for only two effects at each width.
-            if (effect == 1 || effect == MusicMotionFps70) widthCase.run.Render($"current-effect-{effect}-{widthCase.width}");
+            if (effect == 1 || effect == 30) widthCase.run.Render($"current-effect-{effect}-{widthCase.width}");
             return new {
                 width = widthCase.width,
                 effect = effect,

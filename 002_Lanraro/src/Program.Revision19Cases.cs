@@ -393,7 +393,7 @@ public partial class MainWindow
     Fps = (new int[]
     {
      15,
-     MusicMotionFps70,
+     30,
      60,
      120
     })[this.n % 4],

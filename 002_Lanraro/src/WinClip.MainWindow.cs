@@ -29,7 +29,7 @@ public partial class MainWindow
             Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "SyncReport"));
             try
             {
-                Store.Write(Path.Combine(AppContext.BaseDirectory, "SyncReport", "complete.json"), new { ok = true, result = await window.VerifyCapturedSync(Path.Combine(AppContext.BaseDirectory, "SyncReport"), MusicMotionFps70, 0, "Auto", 6.2) });
+                Store.Write(Path.Combine(AppContext.BaseDirectory, "SyncReport", "complete.json"), new { ok = true, result = await window.VerifyCapturedSync(Path.Combine(AppContext.BaseDirectory, "SyncReport"), 30, 0, "Auto", 6.2) });
             }
             catch (Exception e)
             {
