@@ -132,7 +132,7 @@ public partial class MainWindow : Window
                 }
                 var counter = new TextBlock { FontSize = 200, Foreground = Brushes.White };
                 canvas.Children.Add(counter);
-                Canvas.SetLeft(counter, ArrowHitWidth69); Canvas.SetTop(counter, ArrowHitWidth69);
+                Canvas.SetLeft(counter, 80); Canvas.SetTop(counter, 80);
                 var sw = Stopwatch.StartNew(); long n = 0;
                 EventHandler tick = (_, _) =>
                 {
@@ -463,7 +463,7 @@ public partial class MainWindow : Window
                     .Where(File.Exists).ToArray();
                 for (var i = 0; i < 8; i++)
                 {
-                    var img = new AnimatedProfileImage(avatars[i % avatars.Length], this) { Width = 300, Height = ArrowHitWidth69, Stretch = Stretch.UniformToFill, Margin = new Thickness(4) };
+                    var img = new AnimatedProfileImage(avatars[i % avatars.Length], this) { Width = 300, Height = 80, Stretch = Stretch.UniformToFill, Margin = new Thickness(4) };
                     panel.Children.Add(img);
                 }
                 // The panel goes at index 3, or at the end if Body has fewer children. It is not

@@ -102,7 +102,7 @@ public partial class MainWindow
         layer.Children.Add(new Viewbox
         {
             Child = shell,
-            Width = Math.Min(650, ActualWidth - ArrowHitWidth69),
+            Width = Math.Min(650, ActualWidth - 80),
             MaxHeight = Math.Min(560, ActualHeight - 90),
             Stretch = Stretch.Uniform,
             StretchDirection = StretchDirection.DownOnly,

@@ -115,7 +115,7 @@ public partial class MainWindow : Window
         if (!Clear("Login", () => ShowLogin(registration))) return;
         Sidebar.IsEnabled = false;
         Identity.Text = "";
-        var card = new StackPanel { Width = 390, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, ArrowHitWidth69, 0, 0) };
+        var card = new StackPanel { Width = 390, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 80, 0, 0) };
         Body.Children.Add(card);
         card.Children.Add(Text(create ? "Create account" : "Log in", 36, false));
         card.Children.Add(Text("Username", 15, false));

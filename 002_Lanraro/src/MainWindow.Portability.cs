@@ -149,7 +149,7 @@ public partial class MainWindow
             // Each gap is measured from the previous tick. With ticks at 100 and 350 ms the gap is
             // 250, and it is logged with the current phase if it exceeds the threshold.
             maxBeat = Math.Max(maxBeat, elapsed - lastBeat);
-            if (elapsed - lastBeat > ArrowHitWidth69)
+            if (elapsed - lastBeat > 80)
             {
                 stalls.Add(new { phase, gap = elapsed - lastBeat });
             }

@@ -129,7 +129,7 @@ public partial class MainWindow:Window{
    int cropX=(int)((point.X-monitorBounds.X)*xScale),cropY=(int)((point.Y-monitorBounds.Y)*yScale);
    // The crop is never smaller than 8 pixels, so downscaling still leaves a sample inside the
    // marker.
-   var luminance=await ReadTestBytes(["-v","error","-i",source,"-vf",$"crop={Math.Max(8,(int)(ArrowHitWidth69*xScale))}:{Math.Max(8,(int)(ArrowHitWidth69*yScale))}:{cropX}:{cropY},scale=1:1,format=gray","-fps_mode","passthrough","-f","rawvideo","pipe:1"]);
+   var luminance=await ReadTestBytes(["-v","error","-i",source,"-vf",$"crop={Math.Max(8,(int)(80*xScale))}:{Math.Max(8,(int)(80*yScale))}:{cropX}:{cropY},scale=1:1,format=gray","-fps_mode","passthrough","-f","rawvideo","pipe:1"]);
    // Takes only the first channel and keeps about 100 Hz around the test tone. Output is 48 kHz
    // mono float32, which is 4 bytes per sample as the loop below expects.
    var pcm=await ReadTestBytes(["-v","error","-i",Path.Combine(captured.Folder,audio.File),"-af","pan=mono|c0=c0,bandpass=f=1780:width_type=h:width=100","-ar","48000","-ac","1","-f","f32le","pipe:1"]);
