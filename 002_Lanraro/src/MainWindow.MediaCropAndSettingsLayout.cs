@@ -261,7 +261,7 @@ public partial class MainWindow
         SettingsFooter.Visibility = Visibility.Visible;
         // Keep the scaled control block fully above the fixed footer even on
         // short windows; Viewbox shrinks rather than relying on scrollbars.
-        Body.Margin = new Thickness(32, 10, 32, ArrowHitHeight69);
+        Body.Margin = new Thickness(32, 10, 32, 140);
     }
 
     /// <summary>

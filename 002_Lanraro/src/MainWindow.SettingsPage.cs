@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         // the folder row that call just added. The Browse button then goes into the extra third
         // column.
         var row = (Grid)Body.Children[^1];
-        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(ArrowHitHeight69) });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(140) });
         var browse = Action("Browse", (_, _) =>
         {
             var dialog = new Forms.FolderBrowserDialog { SelectedPath = folder.Text };

@@ -236,8 +236,8 @@ public partial class MainWindow
    var status = new ComicStatus((this.f % 2 == 0) ? "Lanraro ready!" : "جاهز للعب", this.s, this.context.run.window.StatusTypeface(this.context.fonts[this.f]));
 
    this.context.slot.Children.Add(status);
-   status.Measure(new System.Windows.Size(260, ArrowHitHeight69));
-   status.Arrange(new System.Windows.Rect(0, 0, 260, ArrowHitHeight69));
+   status.Measure(new System.Windows.Size(260, 140));
+   status.Arrange(new System.Windows.Rect(0, 0, 260, 140));
    MainWindow.ExpectHardware(status.ActualWidth > 0 && status.ActualHeight > 0, "Status failed layout.");
    var image = new System.Windows.Media.Imaging.RenderTargetBitmap(260, 140, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
 
