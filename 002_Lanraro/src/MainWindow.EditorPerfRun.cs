@@ -132,7 +132,7 @@ public partial class MainWindow : Window
                 }
                 var counter = new TextBlock { FontSize = 200, Foreground = Brushes.White };
                 canvas.Children.Add(counter);
-                Canvas.SetLeft(counter, ArrowHitWidth69); Canvas.SetTop(counter, ArrowHitWidth69);
+                Canvas.SetLeft(counter, 80); Canvas.SetTop(counter, 80);
                 var sw = Stopwatch.StartNew(); long n = 0;
                 EventHandler tick = (_, _) =>
                 {
@@ -388,7 +388,7 @@ public partial class MainWindow : Window
                     var load = File.Exists(Path.Combine(app, "editor-perf-gifload.flag"));
                     // Under load, each pass busy-spins the UI thread for 25 ms and then yields 15
                     // ms, keeping it about 60% busy.
-                    while (timer.Elapsed.TotalSeconds < 6) { if (load) { var spin = Stopwatch.StartNew(); while (spin.ElapsedMilliseconds < 25) { } } await Task.Delay(load ? 15 : BitrateMax70); }
+                    while (timer.Elapsed.TotalSeconds < 6) { if (load) { var spin = Stopwatch.StartNew(); while (spin.ElapsedMilliseconds < 25) { } } await Task.Delay(load ? 15 : 100); }
                     var secs = timer.Elapsed.TotalSeconds;
                     // start[i] lines up with gifs by index. Rate is the counter delta over elapsed
                     // time, for example 180 frames in 6.0 s = 30.0 fps.
@@ -463,7 +463,7 @@ public partial class MainWindow : Window
                     .Where(File.Exists).ToArray();
                 for (var i = 0; i < 8; i++)
                 {
-                    var img = new AnimatedProfileImage(avatars[i % avatars.Length], this) { Width = 300, Height = ArrowHitWidth69, Stretch = Stretch.UniformToFill, Margin = new Thickness(4) };
+                    var img = new AnimatedProfileImage(avatars[i % avatars.Length], this) { Width = 300, Height = 80, Stretch = Stretch.UniformToFill, Margin = new Thickness(4) };
                     panel.Children.Add(img);
                 }
                 // The panel goes at index 3, or at the end if Body has fewer children. It is not
@@ -591,11 +591,11 @@ public partial class MainWindow : Window
                     var metrics = new RenderGapRecorder();
                     OpenProfileEditorHome();
                     await Task.Delay(900);
-                    // Frames are recorded for BitrateMax70 before the open as a lead-in. open
+                    // Frames are recorded for 100 ms before the open as a lead-in. open
                     // stays null until then.
                     metrics.gaps = new(); metrics.last = TimeSpan.Zero; metrics.open = null;
                     CompositionTarget.Rendering += metrics.OnRendering;
-                    await Task.Delay(BitrateMax70);
+                    await Task.Delay(100);
                     metrics.open = Stopwatch.StartNew();
                     if (scene == "Soundtrack") OpenMusicOptions56(); else OpenProfileEditor(scene);
                     // This covers only the synchronous part of opening the tab.

@@ -102,7 +102,7 @@ public partial class MainWindow
         layer.Children.Add(new Viewbox
         {
             Child = shell,
-            Width = Math.Min(650, ActualWidth - ArrowHitWidth69),
+            Width = Math.Min(650, ActualWidth - 80),
             MaxHeight = Math.Min(560, ActualHeight - 90),
             Stretch = Stretch.Uniform,
             StretchDirection = StretchDirection.DownOnly,
@@ -261,7 +261,7 @@ public partial class MainWindow
         SettingsFooter.Visibility = Visibility.Visible;
         // Keep the scaled control block fully above the fixed footer even on
         // short windows; Viewbox shrinks rather than relying on scrollbars.
-        Body.Margin = new Thickness(32, 10, 32, ArrowHitHeight69);
+        Body.Margin = new Thickness(32, 10, 32, 140);
     }
 
     /// <summary>

@@ -143,21 +143,21 @@ public partial class MainWindow : Window
                 Path.Combine( root, "background" ) );
             OpenClip( clip );
             await player.WaitForFrames();
-            for ( int i = 0; i < BitrateMax70; i++ )
+            for ( int i = 0; i < 100; i++ )
             {
                 cycles.Add( await player.VerifyFinalCycle( i, false ) );
                 // Progress is rewritten after every cycle so a run that stops part way still shows
                 // how far it got.
                 Store.Write( Path.Combine( root, "progress.json" ),
-                    new { completed = cycles.Count, expected = BitrateMax70, phase = "native seek/play/pause while capturing two monitors" } );
+                    new { completed = cycles.Count, expected = 100, phase = "native seek/play/pause while capturing two monitors" } );
             }
             var playback = await player.VerifySmoothPlayback( 45, false, 60 );
             // Release the open clip before the fresh recordings are made.
             player.Dispose(); player = null;
             await engine.Stop();
             var recordings = new (int fps, int display, string encoder)[] {
-                (MusicMotionFps70, 0, "Auto"), (MusicMotionFps70, 1, "Auto"), (60, 0, "Auto"), (60, 1, "Auto"),
-                (15, 0, "Auto"), (MusicMotionFps70, 0, "Software")
+                (30, 0, "Auto"), (30, 1, "Auto"), (60, 0, "Auto"), (60, 1, "Auto"),
+                (15, 0, "Auto"), (30, 0, "Software")
             };
             for ( int i = 0; i < recordings.Length; i++ )
             {

@@ -23,7 +23,7 @@ public partial class MainWindow : Window
         {
             Clip clip = await LibraryCut.Save(fixture, fixture.PublicRoot, 0.1, 1.6, "Monitor 1");
             window.ShowClips(0);
-            await Task.Delay(BitrateMax70);
+            await Task.Delay(100);
             // Clicking the same select button twice first selects the clip and then deselects it.
             // Deselecting the only selected clip must also end selection mode.
             Descendants<Button>(window.Body).First(b => b.ToolTip?.ToString() == "Select clip")
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
                 // result was opened. The wait is capped at 90 seconds so a stalled save fails the
                 // test instead of hanging it.
                 while (window.player == player && watch.Elapsed.TotalSeconds < 90)
-                    await Task.Delay(BitrateMax70);
+                    await Task.Delay(100);
                 if (window.player == player)
                     throw new Exception("Save cut did not open the result.");
                 await Task.Delay(200);
@@ -142,7 +142,7 @@ public partial class MainWindow : Window
                 RepeatBehavior = RepeatBehavior.Forever,
                 EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut }
             };
-            Timeline.SetDesiredFrameRate(animation, MusicMotionFps70);
+            Timeline.SetDesiredFrameRate(animation, 30);
             this.logoutMotion.BeginAnimation(TranslateTransform.XProperty, animation);
         }
         public void ActivityChanged(object? sender, EventArgs e) => AnimateLogout();
@@ -257,8 +257,8 @@ public partial class MainWindow : Window
             await Task.Delay(250);
             if (!Descendants<TextBlock>(window.ModalHost).Any(t => t.Text == "Small banner"))
                 throw new Exception("Small banner missing.");
-            // At least MusicMotionFps70 profile art choices must be rendered in the editor.
-            if (Descendants<ProfileArt>(window.ModalHost).Count() < MusicMotionFps70)
+            // At least 30 profile art choices must be rendered in the editor.
+            if (Descendants<ProfileArt>(window.ModalHost).Count() < 30)
                 throw new Exception("30 animated choices missing.");
             Capture("small-banner");
             window.CloseProfileEditor(false);
@@ -269,7 +269,7 @@ public partial class MainWindow : Window
             if (Descendants<TextBlock>(window.Body).Any(t => t.Text == "Add about me"))
                 throw new Exception("About placeholder retained.");
             Capture("profile-status");
-            return new { animatedChoices = MusicMotionFps70, nameplateSlots = 7, statusShown = true, profileEffect = 4 };
+            return new { animatedChoices = 30, nameplateSlots = 7, statusShown = true, profileEffect = 4 };
         }
     }
 }

@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                for (int n = 1; n <= MusicMotionFps70; n++) ProfileArt.Thumbnail70(n);
+                for (int n = 1; n <= 30; n++) ProfileArt.Thumbnail70(n);
                 var folder = Path.Combine(AppContext.BaseDirectory, "Assets", "Nameplates");
                 foreach (var file in Directory.Exists(folder) ? Directory.EnumerateFiles(folder, "*.png") : Array.Empty<string>()) ThumbCache70.Load(file, 500);
             }
@@ -266,9 +266,9 @@ public partial class MainWindow : Window
             Dispatcher.Hooks.OperationStarted -= started;
             Dispatcher.Hooks.OperationCompleted -= completed;
             player?.Dispose();
-            // Polls at most BitrateMax70 times, 25 ms apart, for pending video cleanup before
+            // Polls at most 100 times, 25 ms apart, for pending video cleanup before
             // shutting down.
-            for (int i = 0; i < BitrateMax70 && SoftwareVideo.PendingCleanup > 0; i++) await Task.Delay(25);
+            for (int i = 0; i < 100 && SoftwareVideo.PendingCleanup > 0; i++) await Task.Delay(25);
             // The application always shuts down after the self-test, whether it passed or failed.
             Application.Current.Shutdown();
         }

@@ -37,7 +37,7 @@ public partial class MainWindow
 				// Six steps from half a second before the target up to the target itself, e.g.
 				// target 4.00 gives 3.50, 3.60 … 4.00, so the drag settles on the target.
 				player.ScrubTo70(harnessTarget - .5 + harnessJitter * .1);
-				await Task.Delay(MusicMotionFps70);
+				await Task.Delay(30);
 			}
 			await Task.Delay(250);
 			// If no screen is visible this reads 0, and the error becomes the whole target time.
@@ -106,7 +106,7 @@ public partial class MainWindow
 		bitratePop.Value = 30;
 		bitratePop.UpdateLayout();
 		((FrameworkElement)((FrameworkElement)bitratePop.Parent).Parent).UpdateLayout();
-		await Task.Delay(BitrateMax70);
+		await Task.Delay(100);
 		if (bitrateFields.Text != "30") throw new Exception("Slider did not set 30 Mbps: " + bitrateFields.Text);
 		string bitrateShown = Descendants<TextBlock>((FrameworkElement)bitratePop.Parent).First().Text;
 		if (bitrateShown != "30 Mbps") throw new Exception("Number does not follow the slider: " + bitrateShown);

@@ -152,7 +152,7 @@ public partial class MainWindow {
             if (preview.Children.OfType<Border>().First(b => Grid.GetRow(b) == 1 && !b.IsHitTestVisible).Background.Opacity > .2)
                 throw new Exception("Profile color is no longer a subtle tint.");
             // Snapshots are rendered for only two effects at each width.
-            if (effect == 1 || effect == MusicMotionFps70) widthCase.run.Render($"current-effect-{effect}-{widthCase.width}");
+            if (effect == 1 || effect == 30) widthCase.run.Render($"current-effect-{effect}-{widthCase.width}");
             return new {
                 width = widthCase.width,
                 effect = effect,
@@ -209,10 +209,10 @@ public partial class MainWindow {
             // Names count down as i rises while creation dates go back one day per step. Name
             // order therefore runs opposite to date order. Every third clip is a Recording, and
             // duration is i + 1.
-            var probe = Enumerable.Range(0, BitrateMax70).Select(i => new Clip {
+            var probe = Enumerable.Range(0, 100).Select(i => new Clip {
                 Category = i % 2 == 0 ? "Desktop" : "Rocket League",
                 Kind = i % 3 == 0 ? "Recording" : "Replay",
-                Name = "Clip " + (BitrateMax70 - i).ToString("D3"), Duration = i + 1,
+                Name = "Clip " + (100 - i).ToString("D3"), Duration = i + 1,
                 Created = DateTime.Now.AddDays(-i)
             }).ToArray();
             var outputProbe = window.FilterLibrary(probe).ToArray();
@@ -239,7 +239,7 @@ public partial class MainWindow {
                 kind = kind,
                 date = date,
                 sort = sort,
-                fixture = BitrateMax70,
+                fixture = 100,
                 visible = outputProbe.Length
             };
         }
