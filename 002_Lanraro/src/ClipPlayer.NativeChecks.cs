@@ -305,6 +305,12 @@ public sealed partial class ClipPlayer : IDisposable
         return new { rows };
     }
 
+#if LEFT_OUT // a second copy of View and ExportTools; ClipPlayer.Constructor.cs declares the one built
+    public StackPanel View { get; }
+
+    public WrapPanel ExportTools { get; }
+
+#endif
     public event Action<Clip>? CutSaved;
 
     public event Action<string>? Notice;

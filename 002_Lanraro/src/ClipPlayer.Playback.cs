@@ -344,6 +344,9 @@ public sealed partial class ClipPlayer : IDisposable {
         _ = Task.Run(DeletePreview);
     }
 
+#if LEFT_OUT // a second copy of PopupTools36; ClipPlayer.Constructor.cs declares the one built
+    internal StackPanel PopupTools36 { get; } = new();
+#endif
     internal System.Windows.Controls.Button ExportButton() {
         var button = new System.Windows.Controls.Button { Content = "Export", Padding = new Thickness(18, 8, 18, 8), Margin = new Thickness(8, 0, 0, 8) };
         exportPopup = new System.Windows.Controls.Primitives.Popup {

@@ -30,17 +30,26 @@ public sealed partial class ClipPlayer : IDisposable
     private TextBlock trimLabel = null!;
     private Button? audioToggle;
     private StackPanel? audioPanel;
+#if LEFT_OUT // a second copy of fields ClipPlayer.Constructor.cs declares; that copy is built
+    private readonly Popup audioPopup;
+#endif
     private Rect fullscreenBounds;
     private WindowStyle previousStyle;
     private ResizeMode previousResize;
     private bool previousTopmost;
     private Grid? fullscreenControls36;
     private Border? fullscreenBackground36;
+#if LEFT_OUT // a second copy of fields ClipPlayer.Constructor.cs declares; that copy is built
+    private readonly DispatcherTimer fullscreenIdle36 = new() { Interval = TimeSpan.FromSeconds(2.5) };
+#endif
     private bool fullscreenHovered36;
     private Button? fullscreenPlay36;
     private Button? fullscreenSpeaker37;
     private Slider? fullscreenVolume37;
     private Grid? fullscreenVolumeHost37;
+#if LEFT_OUT // a second copy of fields ClipPlayer.Constructor.cs declares; that copy is built
+    private double masterVolume37 = 100;
+#endif
     private Window? fullscreenChrome62;
     private Action? revealFullscreen62;
     private double fullscreenRevealEdge62;
@@ -67,15 +76,38 @@ public sealed partial class ClipPlayer : IDisposable
     [DllImport("gdi32.dll", EntryPoint = "BitBlt")]
     private static extern bool CopyScreen62(nint destination, int x, int y,
         int width, int height, nint source, int sx, int sy, uint operation);
+#if LEFT_OUT // a second copy of fields ClipPlayer.Constructor.cs declares; that copy is built
+    private readonly List<Button> monitorButtons = [];
+#endif
     private StackPanel transportPanel = null!;
     private Grid transportRow36 = null!;
     private Button fullscreenButton = null!;
     private readonly string playbackPreferences = Path.Combine(Store.Root, "preferences.json");
+#if LEFT_OUT // a second copy of fields ClipPlayer.Constructor.cs declares; that copy is built
+    private readonly DispatcherTimer mixSaveTimer = new() { Interval = TimeSpan.FromMilliseconds(350) };
+#endif
     private readonly bool nativeAudio;
     private readonly bool favoritePreview58;
     private readonly Clip clip;
+#if LEFT_OUT // a second copy of fields ClipPlayer.Constructor.cs declares; that copy is built
+    private readonly List<SoftwareVideo> screens = [];
+    private readonly List<AudioFileReader> readers = [];
+    private readonly List<VolumeSampleProvider> volumes = [];
+    private readonly List<Task> audioPreparation = [];
+    private readonly List<Track> screenTracks = [];
+    private readonly Stopwatch timeline = new();
+#endif
     private double positionBase;
+#if LEFT_OUT // a second copy of fields ClipPlayer.Constructor.cs declares; that copy is built
+    private readonly List<Grid> videoHosts = [];
+    private readonly List<CheckBox> checks = [];
+    private readonly List<Slider> gains = [];
+    private readonly List<TextBlock> gainLabels = [];
+#endif
     private WaveOutEvent? output;
+#if LEFT_OUT // a second copy of fields ClipPlayer.Constructor.cs declares; that copy is built
+    private readonly Stopwatch syncClock = new();
+#endif
     private bool renderingSubscribed;
     private bool autoStarted;
     private readonly Slider seek;
@@ -86,6 +118,11 @@ public sealed partial class ClipPlayer : IDisposable
     private readonly Button export;
     private bool updating;
     private bool playing, disposed;
+#if LEFT_OUT // a second copy of fields ClipPlayer.Constructor.cs declares; that copy is built
+    private readonly HashSet<SoftwareVideo> openedVideos = [];
+    private readonly string previewFolder;
+    private readonly System.Threading.CancellationTokenSource previewCancellation = new();
+#endif
     private bool preparing;
     private int playGeneration;
     private long audioOrigin;
@@ -95,15 +132,39 @@ public sealed partial class ClipPlayer : IDisposable
     private bool suppressAudioReopen;
     private bool closingAudio36;
     private Button? audioAnchor36;
+#if LEFT_OUT // a second copy of fields ClipPlayer.Constructor.cs declares; that copy is built
+    private readonly List<(FrameworkElement Card, Button Button)> rotateButtons70 = [];
+#endif
+#if LEFT_OUT // a second copy of fields ClipPlayer.Constructor.cs declares; that copy is built
+    private readonly StackPanel screenChoice70; private StackPanel? toolbar70;
+#else
     private StackPanel? toolbar70;
+#endif
     private bool screenChoiceInToolbar70;
+#if LEFT_OUT // a second copy of fields ClipPlayer.Constructor.cs declares; that copy is built
+    private Dictionary<string, int> viewRotations = [];
+#endif
     private AdaptiveMonitorWall52? videoWall; private Border? videoStage; private Window? fullscreenWindow;
     private Slider? fullscreenSeek; private TextBlock? fullscreenTime;
     private bool scrubbing, resumeAfterDrag;
+#if LEFT_OUT // a second copy of fields ClipPlayer.Constructor.cs declares; that copy is built
+    private readonly HashSet<SoftwareVideo> playingScreens = [];
+    private double lastScrub;
+    private readonly Stopwatch scrubClock = new();
+    private double liveScrubTarget70; private DispatcherTimer? scrubTrail70; internal int LiveScrubs70;
+    private readonly Popup previewPopup; private readonly Image hoverFrame;
+    private readonly TextBlock hoverTime; private readonly List<BitmapImage> filmFrames = [];
+    private readonly System.Windows.Controls.Primitives.UniformGrid filmstrip;
+    private Task? activeThumbnail;
+#else
     private DispatcherTimer? scrubTrail70; internal int LiveScrubs70;
+#endif
     private Grid? fullscreenLayer; private Grid? fullscreenRoot; private WindowState fullscreenPreviousState;
     private double fullscreenScrollOffset36;
     private KeyEventHandler? fullscreenKeys;
+#if LEFT_OUT // a second copy of fields ClipPlayer.Constructor.cs declares; that copy is built
+    private readonly Image scrubPoster;
+#endif
     private int uiDropBaseline; private FrameworkElement? pointerTarget;
 
     /// <summary>
