@@ -15,6 +15,9 @@ using System.Windows.Threading;
 using System.Net.Http.Headers;
 using System.IO;
 using System.IO.Compression;
+#if LEFT_OUT // namespace Lanraro.Native exists nowhere in the program
+using Lanraro.Native;
+#endif
 using File = System.IO.File;
 using System.IO.Pipes;
 using System.Net.Http;

@@ -25,6 +25,9 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Point = System.Windows.Point;
+#if LEFT_OUT // namespace Lanraro.Maps exists nowhere in the program
+using Lanraro.Maps;
+#endif
 using Microsoft.Win32;
 using NAudio.Wave;
 using WinFormsClipboard = System.Windows.Forms.Clipboard;

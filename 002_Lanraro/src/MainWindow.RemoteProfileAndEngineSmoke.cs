@@ -22,6 +22,9 @@ using T = System.Windows.Controls.TextBlock;
 using Toggle = System.Windows.Controls.Primitives.ToggleButton;
 
 namespace Lanraro;
+#if LEFT_OUT // a type Native exists nowhere in the program
+using static Native;
+#endif
 
 public partial class MainWindow
 {

@@ -1,3 +1,6 @@
+#if LEFT_OUT // namespace Lanraro.Verification exists nowhere in the program
+using Lanraro.Verification;
+#endif
 
 using System.IO;
 using System.Diagnostics;

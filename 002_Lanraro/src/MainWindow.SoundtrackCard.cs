@@ -38,6 +38,9 @@ using Image = System.Windows.Controls.Image;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using KeyEventHandler = System.Windows.Input.KeyEventHandler;
 using ListBox = System.Windows.Controls.ListBox;
+#if LEFT_OUT // the global usings already alias ListView, and a second alias of the name does not compile
+using ListView = System.Windows.Controls.ListView;
+#endif
 using Microsoft.Win32;
 using MessageBox = System.Windows.MessageBox;
 using MediaColor = System.Windows.Media.Color;
