@@ -47,13 +47,13 @@ public sealed partial class ClipPlayer : IDisposable
     {
         internal ClipPlayer owner = null!; internal Action layoutHandles = null!; internal Button edit = null!, save = null!; internal Grid layer = null!; internal Thumb start = null!;
         /// <summary>
-        /// Clearing resumeAfterDrag here means EndScrub does not restart playback after a drag.
+        /// Remembers whether playback was running, so EndScrub resumes it after the drag.
         /// </summary>
         internal void OnScrubDragStarted(object sender, DragStartedEventArgs e)
         {
+            owner.resumeAfterDrag = owner.playing;
             owner.Pause();
             owner.scrubbing = true;
-            owner.resumeAfterDrag = false;
         }
 
         internal void OnScrubDragCompleted(object sender, DragCompletedEventArgs e)
