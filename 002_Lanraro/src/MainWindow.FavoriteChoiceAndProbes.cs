@@ -106,10 +106,10 @@ public partial class MainWindow
             closed = true;
             timer.Stop();
             video.Stop();
-            ChooseMonitor55(clip);
+            if (clip.Videos.DistinctBy(track => track.Name).Count() > 1) ChooseMonitor55(clip); else ChooseFavorite55();
         }, showClose: true);
-        // Assigned after the panel opens. This hook only stops playback, while the panel's own
-        // close callback also returns to the screen chooser.
+        // Assigned after the panel opens. This hook only stops playback, while the panel's Back
+        // also returns to the screen chooser, or to the clip list when the chooser was skipped.
         panelClosed52 = () =>
         {
             closed = true;
