@@ -266,12 +266,13 @@ public partial class MainWindow : Window
             }
             finally
             {
-                // The 8 s delay runs on success and on failure alike, before the app shuts down.
+                // The 8 s delay runs on success and on failure alike, before the long-sync check
+                // and the shutdown.
                 await Task.Delay(8000);
-                Application.Current.Shutdown();
             }
 #endif
             if(System.IO.File.Exists(System.IO.Path.Combine(AppContext.BaseDirectory,"long-sync.flag")))await VerifyLongSync();
+            Application.Current.Shutdown();
         };
     }
 
