@@ -212,7 +212,8 @@ public static class SocialService
         if(res.IsSuccessStatusCode)return;
         // Error bodies are expected as JSON with an "error" field; otherwise the generic message
         // is used.
-        var error=await res.Content.ReadFromJsonAsync<Dictionary<string,string>>();
+        Dictionary<string,string>? error=null;
+        try{error=await res.Content.ReadFromJsonAsync<Dictionary<string,string>>();}catch(JsonException){}
         throw new IOException(error?.GetValueOrDefault("error")??"Account service unavailable.");
     }
     public static async Task<string> UploadGameIcon(string user,byte[] png)

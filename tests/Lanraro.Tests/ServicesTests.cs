@@ -53,6 +53,17 @@ public class AccountServiceTests : IDisposable
         Assert.Equal("That username is taken.", (await Assert.ThrowsAsync<ArgumentException>(() => AccountService.Register("SERVICE_PLAYER", "correct horse"))).Message);
         await Assert.ThrowsAsync<ArgumentException>(() => AccountService.Recover("Service_Player", "not the code", "new password"));
     }
+
+    [Fact]
+    public async Task SocialFailuresCarryTheServiceErrorOrTheGenericMessage()
+    {
+        // Every social call checks its reply here; its requests need DPAPI, which only Windows has.
+        var check = typeof(SocialService).GetMethod("Check", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        Task Check(string body) => (Task)check.Invoke(null, [new HttpResponseMessage(System.Net.HttpStatusCode.BadGateway) { Content = new StringContent(body) }])!;
+        Assert.Equal("Friend not found.", (await Assert.ThrowsAsync<IOException>(() => Check("{\"error\":\"Friend not found.\"}"))).Message);
+        foreach (var body in new[] { "", "<html>Bad gateway</html>", "{\"error\":5}" })
+            Assert.Equal("Account service unavailable.", (await Assert.ThrowsAsync<IOException>(() => Check(body))).Message);
+    }
 }
 
 /// <summary>Discord presence over the discord-ipc pipe protocol, against a pipe the test serves in Discord's place.</summary>
